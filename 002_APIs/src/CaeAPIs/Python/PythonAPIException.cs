@@ -1,0 +1,11 @@
+using System;
+
+namespace APIs.Python
+{
+    public class PythonAPIException : Exception
+    {
+        public PythonAPIException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using CaeGlobals;
+using CaeMesh;
+using CaeModel;
+
+namespace APIs.Python
+{
+    public enum SelectionLimitToEnum
+    {
+        None,
+        FirstPart,
+        FirstGeometryType,
+        FirstMesherType
+    }
+}

@@ -1,0 +1,11 @@
+namespace vtkControl
+{
+    public enum DataFieldType
+    {
+        Static,
+        Frequency,
+        FrequencySensitivity,
+        Buckling,
+        LastIterations
+    }
+}
