@@ -1,0 +1,107 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace PrePoMax
+{
+    static class Program
+    {
+        // The exit code of a session stopped by the cancel event; PrePoMaxCmd reports it as cancelled.
+        private const int CancelledExitCode = -1;
+        // The exit code of a command line that cannot be read.
+        private const int CommandLineErrorExitCode = 1;
+        // The event name prefix followed by the PID of this process; PrePoMaxCmd signals it.
+        private const string CancelEventNamePrefix = "PrePoMax.Cancel.";
+
+        private static EventWaitHandle _cancelEvent;
+
+        // Properties
+        public static bool ShowGui { get; private set; } = true;
+        public static string FileName { get; private set; }
+        public static string WorkDirectory { get; private set; }
+        public static bool Regenerate { get; private set; }
+        public static bool StartAutomationServer { get; private set; }
+        public static bool AutomationReadOnly { get; private set; }
+
+
+        // Methods
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            string error = ReadCommandLine(args);
+            if (error != null)
+            {
+                Console.Error.WriteLine(error);
+                return CommandLineErrorExitCode;
+            }
+            //
+            StartCancelListener();
+            //
+            if (!ShowGui)
+            {
+                Controller controller = new Controller(null);
+                return 0;
+            }
+            //
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            using (FrmMain form = new FrmMain())
+            {
+                Application.Run(form);
+            }
+            return 0;
+        }
+        private static string ReadCommandLine(string[] args)
+        {
+            for (int i = 0; i < args.Length; i++)
+            {
+                string arg = args[i];
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                //
+                if (arg == "-r") Regenerate = true;
+                else if (arg == "--rpc")
+                {
+                    StartAutomationServer = true;
+                    if (value != null && value.Equals("ReadOnly", StringComparison.OrdinalIgnoreCase))
+                    {
+                        AutomationReadOnly = true;
+                        i++;
+                    }
+                }
+                else if (arg == "-f" || arg == "-w" || arg == "-g")
+                {
+                    if (value == null) return "The switch " + arg + " needs a value.";
+                    i++;
+                    if (arg == "-f") FileName = value;
+                    else if (arg == "-w") WorkDirectory = value;
+                    else if (value.Equals("No", StringComparison.OrdinalIgnoreCase)) ShowGui = false;
+                    else if (value.Equals("Yes", StringComparison.OrdinalIgnoreCase)) ShowGui = true;
+                    else return "The switch -g takes Yes or No, not '" + value + "'.";
+                }
+                else return "Unknown argument: '" + arg + "'. Use -f FILE, -g Yes|No, -w DIR, -r, --rpc [ReadOnly].";
+            }
+            return null;
+        }
+        private static void StartCancelListener()
+        {
+            try
+            {
+                _cancelEvent = new EventWaitHandle(false, EventResetMode.ManualReset,
+                                                   CancelEventNamePrefix + System.Diagnostics.Process.GetCurrentProcess().Id);
+            }
+            catch
+            {
+                // Without the event PrePoMaxCmd terminates the session instead of cancelling it.
+                return;
+            }
+            //
+            Thread listener = new Thread(() =>
+            {
+                _cancelEvent.WaitOne();
+                Environment.Exit(CancelledExitCode);
+            });
+            listener.IsBackground = true;
+            listener.Start();
+        }
+    }
+}
