@@ -1,0 +1,12 @@
+using System;
+
+namespace CaeJob
+{
+    [Serializable]
+    public enum FEMSolverEnum
+    {
+        Calculix,
+        Abaqus,
+        FEMaster
+    }
+}
