@@ -31,6 +31,27 @@ namespace CaeGlobals
             MaxY = -double.MaxValue;
             MaxZ = -double.MaxValue;
         }
+        /// <summary>
+        /// Makes the box the point.
+        /// </summary>
+        public void IncludeFirstCoor(double[] coor)
+        {
+            MinX = MaxX = coor[0];
+            MinY = MaxY = coor[1];
+            MinZ = MaxZ = coor[2];
+        }
+        /// <summary>
+        /// Includes the point in a box that holds a point already.
+        /// </summary>
+        public void IncludeCoorFast(double[] coor)
+        {
+            if (coor[0] < MinX) MinX = coor[0];
+            else if (coor[0] > MaxX) MaxX = coor[0];
+            if (coor[1] < MinY) MinY = coor[1];
+            else if (coor[1] > MaxY) MaxY = coor[1];
+            if (coor[2] < MinZ) MinZ = coor[2];
+            else if (coor[2] > MaxZ) MaxZ = coor[2];
+        }
         public void IncludeCoor(double[] coor)
         {
             if (coor[0] < MinX) MinX = coor[0];
@@ -55,10 +76,6 @@ namespace CaeGlobals
             double dy = MaxY - MinY;
             double dz = MaxZ - MinZ;
             return Math.Sqrt(dx * dx + dy * dy + dz * dz);
-        }
-        public double[] GetCenter()
-        {
-            return new double[] { (MinX + MaxX) / 2, (MinY + MaxY) / 2, (MinZ + MaxZ) / 2 };
         }
         public BoundingBox DeepCopy()
         {

@@ -28,7 +28,6 @@ namespace CaeGlobals
         /// </summary>
         public string String { get { return _equation.Equation; } }
         public double Value { get { return GetValue(_equation.Equation); } }
-        public Type StringDoubleConverterType { get { return _stringDoubleConverterType; } }
 
 
         // Constructors                                                                                                             

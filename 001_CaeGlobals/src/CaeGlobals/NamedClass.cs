@@ -15,15 +15,7 @@ namespace CaeGlobals
 
 
         // Properties                                                                                                               
-        public virtual string Name
-        {
-            get { return _name; }
-            set
-            {
-                CheckName(value);
-                _name = value;
-            }
-        }
+        public virtual string Name { get { return _name; } set { _name = value; } }
         public virtual bool Active { get { return _active; } set { _active = value; } }
         public virtual bool Visible { get { return _visible; } set { _visible = value; } }
         public virtual bool Valid { get { return _valid; } set { _valid = value; } }
@@ -46,14 +38,6 @@ namespace CaeGlobals
 
 
         // Methods                                                                                                                  
-        /// <summary>
-        /// Throws a CaeException if the name is not a valid name.
-        /// </summary>
-        public static void CheckName(string name)
-        {
-            string error = CheckNameError(name, null);
-            if (error != null) throw new CaeException(error);
-        }
         /// <summary>
         /// Returns the reason the name is not valid, or null for a valid name. A valid name is not empty and holds
         /// letters, digits, spaces and the characters _ - . and the given additional characters.

@@ -20,7 +20,6 @@ namespace CaeGlobals
 
 
         // Properties                                                                                                               
-        public string Description { get { return _description; } }
         public IEqualityComparer<TKey> Comparer { get { return _dictionary.Comparer; } }
         public int Count { get { return _keys.Count; } }
         public bool IsReadOnly { get { return false; } }
@@ -144,6 +143,22 @@ namespace CaeGlobals
                 if (!placed.Contains(key)) _nodes.Add(OrderedDictionaryItemNode<TKey>.CreateItem(key));
             }
             UpdateKeys();
+        }
+        /// <summary>
+        /// Sets the layout the dictionary had, as SetItemLayout.
+        /// </summary>
+        public void RestoreItemLayout(OrderedDictionaryItemLayout<TKey> layout)
+        {
+            SetItemLayout(layout);
+        }
+        /// <summary>
+        /// Creates an empty group with a new id and returns the id.
+        /// </summary>
+        public Guid CreateGroup(string groupName, Guid? parentGroupId, int index)
+        {
+            Guid groupId = Guid.NewGuid();
+            CreateGroup(groupId, groupName, parentGroupId, index);
+            return groupId;
         }
         /// <summary>
         /// Creates an empty group at the index of the children of the parent group, or of the top level for null.

@@ -86,5 +86,13 @@ namespace CaeGlobals
         ICollection<TKey> Keys { get; }
         bool ContainsKey(TKey key);
         OrderedDictionaryItemLayout<TKey> GetItemLayoutSnapshot();
+        void SetItemLayout(OrderedDictionaryItemLayout<TKey> layout);
+        void RestoreItemLayout(OrderedDictionaryItemLayout<TKey> layout);
+        Guid CreateGroup(string groupName, Guid? parentGroupId, int index);
+        void CreateGroup(Guid groupId, string groupName, Guid? parentGroupId, int index);
+        void RenameGroup(Guid groupId, string groupName);
+        void RemoveGroup(Guid groupId);
+        void MoveItems(IEnumerable<TKey> keys, Guid? targetGroupId, int index);
+        void MoveGroup(Guid groupId, Guid? targetGroupId, int index);
     }
 }

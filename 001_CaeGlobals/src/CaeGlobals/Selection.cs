@@ -102,23 +102,10 @@ namespace CaeGlobals
         /// <param name="deepCopyNodes">Clone the copied nodes; otherwise the copy shares them.</param>
         public Selection DeepCopy(bool copyNodes, bool deepCopyNodes = false)
         {
-            List<SelectionNode> nodes = _nodes;
-            _nodes = new List<SelectionNode>();
-            Selection copy;
-            try
-            {
-                copy = this.DeepClone();
-            }
-            finally
-            {
-                _nodes = nodes;
-            }
-            //
-            if (copyNodes)
-            {
-                if (deepCopyNodes) copy._nodes = nodes.Select(node => node.DeepClone()).ToList();
-                else copy._nodes = new List<SelectionNode>(nodes);
-            }
+            Selection copy = (Selection)MemberwiseClone();
+            if (!copyNodes) copy._nodes = new List<SelectionNode>();
+            else if (deepCopyNodes) copy._nodes = _nodes.Select(node => node.DeepClone()).ToList();
+            else copy._nodes = new List<SelectionNode>(_nodes);
             return copy;
         }
     }

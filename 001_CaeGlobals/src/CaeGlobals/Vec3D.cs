@@ -50,13 +50,17 @@ namespace CaeGlobals
         {
             return new double[] { Math.Round(X, digits), Math.Round(Y, digits), Math.Round(Z, digits) };
         }
-        public void Normalize()
+        /// <summary>
+        /// Makes the vector a unit vector and returns its length before; a zero vector is left as it is.
+        /// </summary>
+        public double Normalize()
         {
             double len = Len;
-            if (len == 0) return;
+            if (len == 0) return 0;
             X /= len;
             Y /= len;
             Z /= len;
+            return len;
         }
         public static double DotProduct(Vec3D a, Vec3D b)
         {

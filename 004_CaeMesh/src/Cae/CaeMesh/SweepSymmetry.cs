@@ -207,7 +207,7 @@ namespace CaeMesh
                 if (!_partIdPart.TryGetValue(partId, out part)) continue;
                 var visualization = part.Visualization;
                 if (visualization.FaceTypes == null || itemId >= visualization.FaceTypes.Length) continue;
-                if (visualization.FaceTypes[itemId] != GeometryFaceType.Plane) continue;
+                if (visualization.FaceTypes[itemId] != GeomFaceType.Plane) continue;
                 var plane = _partIdShape[partId].GetFacePlane(itemId);
                 if (plane == null) continue;
                 if (planes.Any(p => IsSamePlane(p, plane))) continue;

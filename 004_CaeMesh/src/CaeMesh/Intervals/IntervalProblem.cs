@@ -350,7 +350,7 @@ namespace CaeMesh
             }
             try
             {
-                LpSolve.set_verbose(lp, LpSolve.CRITICAL);
+                LpSolve.set_verbose(lp, LpSolve.Critical);
                 LpSolve.set_add_rowmode(lp, 1);
 
                 // Only the columns with a price enter the objective.
@@ -390,7 +390,7 @@ namespace CaeMesh
                 }
 
                 int status = LpSolve.solve(lp);
-                if (status != LpSolve.OPTIMAL && status != LpSolve.SUBOPTIMAL)
+                if (status != LpSolve.Optimal && status != LpSolve.SubOptimal)
                 {
                     return new IntervalSolution(status, null, null, 0, stopwatch.Elapsed.TotalSeconds);
                 }
@@ -495,11 +495,11 @@ namespace CaeMesh
             {
                 switch (_status)
                 {
-                    case LpSolve.OPTIMAL: return "optimal";
-                    case LpSolve.SUBOPTIMAL: return "suboptimal";
-                    case LpSolve.INFEASIBLE: return "infeasible";
-                    case LpSolve.UNBOUNDED: return "unbounded";
-                    case LpSolve.TIMEOUT: return "timeout";
+                    case LpSolve.Optimal: return "optimal";
+                    case LpSolve.SubOptimal: return "suboptimal";
+                    case LpSolve.Infeasible: return "infeasible";
+                    case LpSolve.Unbounded: return "unbounded";
+                    case LpSolve.Timeout: return "timeout";
                     default: return "status " + _status;
                 }
             }

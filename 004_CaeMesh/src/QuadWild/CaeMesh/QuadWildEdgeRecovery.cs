@@ -140,6 +140,16 @@ namespace CaeMesh
             edgeIdEdgeCells.Add(modelEdge.Id, path.Select(item => item.EdgeCell).ToList());
         }
 
+        /// <summary>
+        /// Whether a node or element set was created for the QuadWild preview of the part (named by the part
+        /// name followed by "_QW_" or "_patch_").
+        /// </summary>
+        public static bool IsQuadWildSetForPart(string setName, string partName)
+        {
+            return setName.StartsWith(partName + "_QW_", StringComparison.Ordinal)
+                || setName.StartsWith(partName + "_patch_", StringComparison.Ordinal);
+        }
+
         private static QuadWildEdgeRecoveryInfo Failed(string warning)
         {
             return new QuadWildEdgeRecoveryInfo(false, 0, 0, false, warning);

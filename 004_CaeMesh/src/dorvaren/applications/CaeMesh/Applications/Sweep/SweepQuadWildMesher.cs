@@ -107,7 +107,7 @@ namespace CaeMesh.Sweep
 
             //< stage 1: prepare the patch and its feature edges, trace the patches on its inner
             //< edges, and densify them — everything up to remeshed.obj
-            QuadWildRuntime.WritePrepConfig(runtimeDirectory, prepConfig, isMixedMesh: false);
+            QuadWildRuntime.WritePrepConfig(runtimeDirectory, prepConfig, oldAlgorithm: false);
             string prepParams = QuadWildRuntime.Quote(inputObj) + " 2 " + QuadWildRuntime.Quote(prepConfig) +
                 " " + QuadWildRuntime.Quote(sharpFile);
             QuadWildRuntime.DeleteIfExists(remeshedObj);
@@ -116,7 +116,7 @@ namespace CaeMesh.Sweep
                 quadWildExe, prepParams, patchFiles);
             //< a group QuadWild discarded is a hard failure, likewise the one it leaves no
             //< remeshed output for; in both cases Mesh leaves gmsh's mesh untouched
-            QuadWildRuntime.EnsureNoPatchesErased(remeshedObj, prevObj);
+            QuadWildRuntime.EnsureNoPatchesErased(remeshedObj, prevObj, null);
 
             //< stage 2: generate the quadrilaterals from the traced patches with fixed flow
             //< options and any transfinite options
