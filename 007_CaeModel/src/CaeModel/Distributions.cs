@@ -84,12 +84,14 @@ namespace CaeModel
     }
 
     /// <summary>
-    /// A distribution given at points, mapped onto the model after scaling and translating the points.
+    /// A distribution given at points, mapped onto the model after scaling and translating the points; the Gauss and
+    /// Shepard interpolators weigh the points within the interpolator radius.
     /// </summary>
     [Serializable]
     public abstract class MappedDistribution : Distribution
     {
         // Variables                                                                                                                
+        protected CaeResults.CloudInterpolatorEnum _interpolatorType;
         protected EquationContainer _interpolatorRadius;
         protected EquationContainer _scaleX;
         protected EquationContainer _scaleY;
@@ -100,6 +102,11 @@ namespace CaeModel
 
 
         // Properties                                                                                                               
+        public CaeResults.CloudInterpolatorEnum InterpolatorType
+        {
+            get { return _interpolatorType; }
+            set { _interpolatorType = value; }
+        }
         public EquationContainer InterpolatorRadius { get { return _interpolatorRadius; } set { _interpolatorRadius = value; } }
         public EquationContainer ScaleX { get { return _scaleX; } set { _scaleX = value; } }
         public EquationContainer ScaleY { get { return _scaleY; } set { _scaleY = value; } }
@@ -113,6 +120,7 @@ namespace CaeModel
         public MappedDistribution(string name)
             : base(name)
         {
+            _interpolatorType = CaeResults.CloudInterpolatorEnum.ClosestPoint;
             _interpolatorRadius = EquationValues.Create(1);
             _scaleX = EquationValues.Create(1);
             _scaleY = EquationValues.Create(1);

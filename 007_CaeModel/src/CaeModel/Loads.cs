@@ -204,7 +204,7 @@ namespace CaeModel
     }
 
     /// <summary>
-    /// A pressure read from the scalar field of one time of an OpenFOAM case.
+    /// A pressure read from the scalar field of one time of an OpenFOAM case, interpolated onto the surface.
     /// </summary>
     [Serializable]
     public class ImportedPressure : Load
@@ -215,6 +215,7 @@ namespace CaeModel
         public string PressureVariableName { get; set; }
         public EquationContainer GeometryScaleFactor { get; set; }
         public EquationContainer MagnitudeFactor { get; set; }
+        public CaeResults.InterpolatorEnum InterpolatorType { get; set; }
 
 
         // Constructors                                                                                                             
@@ -227,6 +228,7 @@ namespace CaeModel
             PressureVariableName = null;
             GeometryScaleFactor = EquationValues.Create(1);
             MagnitudeFactor = EquationValues.Create(1);
+            InterpolatorType = CaeResults.InterpolatorEnum.ClosestNode;
         }
 
 

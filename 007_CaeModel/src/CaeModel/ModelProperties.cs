@@ -21,6 +21,7 @@ namespace CaeModel
         public EquationContainer CyclesIncrement { get; set; }
         public EquationContainer NumOfSmoothingSteps { get; set; }
         public bool BdmRemeshing { get; set; }
+        public CaeResults.SlipWearResultsEnum SlipWearResults { get; set; }
 
 
         // Constructors                                                                                                             
@@ -36,6 +37,7 @@ namespace CaeModel
             CyclesIncrement = EquationValues.Create(100);
             NumOfSmoothingSteps = EquationValues.Create(3);
             BdmRemeshing = false;
+            SlipWearResults = CaeResults.SlipWearResultsEnum.All;
         }
     }
 
