@@ -6,27 +6,26 @@ using CaeGlobals;
 namespace CaeModel
 {
     /// <summary>
-    /// A named parameter that equations of values may use; its equation may use other parameters.
+    /// A named parameter that equations of values may use; its equation may use other parameters. Setting the
+    /// equation evaluates it with the existing parameters (MyNCalc) and throws a CaeException if it cannot be
+    /// evaluated; the value is evaluated each time it is read.
     /// </summary>
     [Serializable]
     public class EquationParameter : NamedClass
     {
         // Variables                                                                                                                
-        private EquationString _equationStr;
+        private EquationContainer _equation;
         private string _description;
 
 
         // Properties                                                                                                               
+        public EquationContainer Equation { get { return _equation; } }
         public EquationString EquationStr
         {
-            get { return _equationStr; }
-            set
-            {
-                if (value == null || string.IsNullOrWhiteSpace(value.Equation))
-                    throw new CaeException("The equation of the parameter '" + _name + "' must not be empty.");
-                _equationStr = value;
-            }
+            get { return _equation.Equation; }
+            set { _equation.Equation = value; }
         }
+        public double Value { get { return _equation.Value; } }
         public string Description { get { return _description; } set { _description = value; } }
 
 
@@ -34,7 +33,7 @@ namespace CaeModel
         public EquationParameter()
             : base()
         {
-            _equationStr = new EquationString("0");
+            _equation = EquationValues.Create(0);
             _description = "";
         }
     }
@@ -62,7 +61,7 @@ namespace CaeModel
         /// </summary>
         public void ImportFromFile(string fileName, bool replaceExisting, IDictionary<string, double> propertyParameters)
         {
-            List<EquationParameter> imported = new List<EquationParameter>();
+            List<string[]> imported = new List<string[]>();
             Dictionary<string, int> lineNumbers = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             string[] lines = File.ReadAllLines(fileName);
             for (int i = 0; i < lines.Length; i++)
@@ -90,11 +89,7 @@ namespace CaeModel
                 if (!double.TryParse(equation, System.Globalization.NumberStyles.Float,
                                      System.Globalization.CultureInfo.InvariantCulture, out _) &&
                     !equation.StartsWith("=")) equation = "=" + equation;
-                EquationParameter parameter = new EquationParameter();
-                parameter.Name = name;
-                parameter.EquationStr = new EquationString(equation);
-                parameter.Description = description;
-                imported.Add(parameter);
+                imported.Add(new string[] { name, equation, description });
                 lineNumbers.Add(name, i + 1);
             }
             // Evaluate the imported parameters with the ones held
@@ -104,26 +99,32 @@ namespace CaeModel
                 if (!lineNumbers.ContainsKey(parameter.Name))
                     nameEquations.Add(new KeyValuePair<string, string>(parameter.Name, parameter.EquationStr.Equation));
             }
-            foreach (EquationParameter parameter in imported)
-                nameEquations.Add(new KeyValuePair<string, string>(parameter.Name, parameter.EquationStr.Equation));
+            foreach (string[] item in imported) nameEquations.Add(new KeyValuePair<string, string>(item[0], item[1]));
             //
+            List<EquationParameter> parameters = new List<EquationParameter>();
             OrderedDictionary<string, object> existingParameters = MyNCalc.ExistingParameters;
-            Dictionary<string, string> errors;
             try
             {
-                errors = EquationParameterResolver.Evaluate(nameEquations, propertyParameters, out _);
+                Dictionary<string, string> errors = EquationParameterResolver.Evaluate(nameEquations, propertyParameters,
+                                                                                       out _);
+                foreach (string[] item in imported)
+                {
+                    if (errors.TryGetValue(item[0], out string error))
+                        throw new CaeException(GetLineError(fileName, lineNumbers[item[0]], error));
+                    // The evaluated parameters are the existing ones here
+                    EquationParameter parameter = new EquationParameter();
+                    parameter.Name = item[0];
+                    parameter.EquationStr = new EquationString(item[1]);
+                    parameter.Description = item[2];
+                    parameters.Add(parameter);
+                }
             }
             finally
             {
                 MyNCalc.ExistingParameters = existingParameters;
             }
-            foreach (EquationParameter parameter in imported)
-            {
-                if (errors.TryGetValue(parameter.Name, out string error))
-                    throw new CaeException(GetLineError(fileName, lineNumbers[parameter.Name], error));
-            }
             //
-            foreach (EquationParameter parameter in imported)
+            foreach (EquationParameter parameter in parameters)
             {
                 if (ContainsKey(parameter.Name)) Remove(parameter.Name);
                 Add(parameter.Name, parameter);

@@ -17,6 +17,26 @@ namespace CaeMesh
     }
 
     /// <summary>
+    /// The translational directions in which a reference point follows the nodes it is connected to, e.g. the
+    /// coupled directions of a kinematic coupling; a rigid body follows in all of them.
+    /// </summary>
+    [Serializable]
+    public class FeReferencePointMotion
+    {
+        public bool[] FollowedDirections { get; set; }
+
+        public FeReferencePointMotion()
+        {
+            FollowedDirections = new bool[] { true, true, true };
+        }
+
+        public bool IsDirectionFollowed(int index)
+        {
+            return FollowedDirections[index];
+        }
+    }
+
+    /// <summary>
     /// A point with two nodes, a reference and a rotational node, used by rigid bodies and couplings.
     /// </summary>
     [Serializable]
@@ -37,6 +57,7 @@ namespace CaeMesh
         private Selection _creationData;
         private int _refNodeId;
         private int _rotNodeId;
+        private FeReferencePointMotion _motion;
 
         #endregion
 
@@ -56,6 +77,7 @@ namespace CaeMesh
         public Selection CreationData { get { return _creationData; } set { _creationData = value; } }
         public int RefNodeId { get { return _refNodeId; } set { _refNodeId = value; } }
         public int RotNodeId { get { return _rotNodeId; } set { _rotNodeId = value; } }
+        public FeReferencePointMotion Motion { get { return _motion; } set { _motion = value; } }
         public bool HasNodeIds { get { return _refNodeId > 0 && _rotNodeId > 0; } }
 
         #endregion
@@ -83,6 +105,7 @@ namespace CaeMesh
             _creationData = null;
             _refNodeId = -1;
             _rotNodeId = -1;
+            _motion = new FeReferencePointMotion();
         }
 
         #endregion
@@ -100,6 +123,7 @@ namespace CaeMesh
             copy._y = _y.DeepClone();
             copy._z = _z.DeepClone();
             copy._creationIds = _creationIds?.ToArray();
+            copy._motion = new FeReferencePointMotion { FollowedDirections = _motion.FollowedDirections.ToArray() };
             copy._creationData = _creationData?.DeepCopy(true, true);
             return copy;
         }

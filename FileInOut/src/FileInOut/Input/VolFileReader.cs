@@ -1,0 +1,82 @@
+using CaeMesh;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+
+namespace FileInOut.Input
+{
+    /// <summary>
+    /// Reads a Netgen .vol file: the points and the linear surface elements and tetrahedra. With volume elements the
+    /// surface elements are left out.
+    /// </summary>
+    public static class VolFileReader
+    {
+        #region Methods
+
+        public static FeMesh Read(string fileName, MeshRepresentation representation)
+        {
+            string[] lines = File.ReadAllLines(fileName);
+            Dictionary<int, FeNode> nodes = new Dictionary<int, FeNode>();
+            List<int[]> triangles = new List<int[]>();
+            List<int[]> tetrahedra = new List<int[]>();
+            for (int i = 0; i < lines.Length; i++)
+            {
+                string section = lines[i].Trim();
+                if (section != "points" && section != "surfaceelements" && section != "surfaceelementsgi" &&
+                    section != "surfaceelementsuv" && section != "volumeelements") continue;
+                int count = int.Parse(lines[++i].Trim(), CultureInfo.InvariantCulture);
+                for (int j = 0; j < count; j++)
+                {
+                    string[] values = lines[++i].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (section == "points")
+                    {
+                        int id = nodes.Count + 1;
+                        nodes.Add(id, new FeNode(id, values.Take(3).Select(Parse).ToArray()));
+                    }
+                    else if (section == "volumeelements")
+                    {
+                        // matnr np p1 ...
+                        if (values[1] == "4") tetrahedra.Add(values.Skip(2).Take(4).Select(int.Parse).ToArray());
+                    }
+                    else
+                    {
+                        // surfnr bcnr domin domout np p1 ...
+                        if (values[4] == "3") triangles.Add(values.Skip(5).Take(3).Select(int.Parse).ToArray());
+                    }
+                }
+            }
+            Dictionary<int, FeElement> elements = new Dictionary<int, FeElement>();
+            if (tetrahedra.Count > 0)
+            {
+                foreach (int[] nodeIds in tetrahedra)
+                    elements.Add(elements.Count + 1, new LinearTetraElement(elements.Count + 1, OrientTetra(nodeIds, nodes)));
+            }
+            else
+            {
+                foreach (int[] nodeIds in triangles)
+                    elements.Add(elements.Count + 1, new LinearTriangleElement(elements.Count + 1, nodeIds));
+            }
+            return new FeMesh(nodes, elements, representation, Path.GetFileNameWithoutExtension(fileName));
+        }
+        /// <summary>
+        /// The corner nodes in the .inp order: the fourth node on the side the normal of the first three points to.
+        /// </summary>
+        public static int[] OrientTetra(int[] nodeIds, Dictionary<int, FeNode> nodes)
+        {
+            double[][] p = nodeIds.Take(4).Select(id => nodes[id].Coor).ToArray();
+            double[] a = { p[1][0] - p[0][0], p[1][1] - p[0][1], p[1][2] - p[0][2] };
+            double[] b = { p[2][0] - p[0][0], p[2][1] - p[0][1], p[2][2] - p[0][2] };
+            double[] c = { p[3][0] - p[0][0], p[3][1] - p[0][1], p[3][2] - p[0][2] };
+            double volume = a[0] * (b[1] * c[2] - b[2] * c[1]) - a[1] * (b[0] * c[2] - b[2] * c[0]) + a[2] * (b[0] * c[1] - b[1] * c[0]);
+            return volume >= 0 ? nodeIds : new[] { nodeIds[0], nodeIds[2], nodeIds[1], nodeIds[3] };
+        }
+        private static double Parse(string value)
+        {
+            return double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,958 @@
+using CaeGlobals;
+using CaeMesh;
+using CaeModel;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace FileInOut.Output.Calculix
+{
+    /// <summary>
+    /// Writes a model as a CalculiX input file. The keywords are generated as a tree (titles hold the keywords of
+    /// their group, a step its keywords); the user edits of generated keywords (overrides) and the user keywords are
+    /// applied to the tree by their index paths before it is written.
+    /// </summary>
+    public static partial class CalculixFileWriter
+    {
+        #region Enums
+
+        public enum UserKeywordStatus
+        {
+            Live,
+            Inactive,
+            Invalid
+        }
+
+        #endregion
+
+        #region Write
+
+        public static void Write(string fileName, FeModel model, ModelExportFormatEnum format = ModelExportFormatEnum.Calculix)
+        {
+            File.WriteAllText(fileName, GetInpText(model, format));
+        }
+        /// <summary>
+        /// The input file text: the generated keywords with the overrides and the user keywords of the model applied.
+        /// The Abaqus input asks for the results file output with *Output and names the shell elements Abaqus has.
+        /// </summary>
+        public static string GetInpText(FeModel model, ModelExportFormatEnum format = ModelExportFormatEnum.Calculix)
+        {
+            List<CalculixKeyword> keywords = GetModelKeywords(model);
+            if (format == ModelExportFormatEnum.Abaqus) ConvertToAbaqus(keywords);
+            ApplyOverrides(keywords, model.CalculixKeywordOverrides);
+            if (model.CalculixUserKeywords != null)
+            {
+                foreach (var entry in model.CalculixUserKeywords)
+                    AddUserKeywordByIndices(keywords, entry.Key, new CalculixUserKeyword(entry.Value.Data));
+            }
+            StringBuilder sb = new StringBuilder();
+            foreach (CalculixKeyword keyword in keywords) AppendKeyword(sb, keyword, false);
+            return sb.ToString();
+        }
+        private static void AppendKeyword(StringBuilder sb, CalculixKeyword keyword, bool commented)
+        {
+            string text = GetCompleteKeywordData(keyword);
+            if (text.Length > 0 && !text.EndsWith("\n")) text += Environment.NewLine;
+            if (commented)
+            {
+                foreach (string line in text.Split(new[] { Environment.NewLine, "\n" }, StringSplitOptions.None))
+                {
+                    if (line.Length > 0) sb.Append(line.StartsWith("**") ? line : "** " + line).Append(Environment.NewLine);
+                }
+            }
+            else sb.Append(text);
+            //
+            bool commentChildren = commented || keyword is CalDeactivated ||
+                                   (keyword is CalOverridden overridden && overridden.Disabled);
+            foreach (CalculixKeyword child in keyword.Keywords) AppendKeyword(sb, child, commentChildren);
+        }
+        private static void ConvertToAbaqus(List<CalculixKeyword> keywords)
+        {
+            for (int i = 0; i < keywords.Count; i++)
+            {
+                if (keywords[i] is CalKeyword keyword && !(keyword is CalTitle) && !(keyword is CalDeactivated))
+                {
+                    string line = keyword.GetKeywordString();
+                    string abaqusLine = line.StartsWith("*Node file") ? "*Output, field" + Environment.NewLine + "*Node output" :
+                                        line.StartsWith("*El file") ? "*Output, field" + Environment.NewLine + "*Element output" :
+                                        line.StartsWith("*Contact file") ? "*Output, field" + Environment.NewLine + "*Contact output" :
+                                        line.StartsWith("*Element, Type=S8,") ? line.Replace("Type=S8,", "Type=S8R,") :
+                                        line.StartsWith("*Element, Type=S6,") ? line.Replace("Type=S6,", "Type=STRI65,") : null;
+                    if (abaqusLine != null)
+                    {
+                        if (!abaqusLine.EndsWith(Environment.NewLine)) abaqusLine += Environment.NewLine;
+                        CalKeyword abaqusKeyword = new CalKeyword(abaqusLine, keyword.GetDataString());
+                        abaqusKeyword.Keywords.AddRange(keyword.Keywords);
+                        keywords[i] = abaqusKeyword;
+                    }
+                }
+                ConvertToAbaqus(keywords[i].Keywords);
+            }
+        }
+
+        #endregion
+
+        #region Keyword tree
+
+        /// <summary>
+        /// The text of a keyword without the keywords nested in it.
+        /// </summary>
+        public static string GetCompleteKeywordData(CalculixKeyword keyword)
+        {
+            return keyword.GetKeywordString() + keyword.GetDataString();
+        }
+        /// <summary>
+        /// What identifies a generated keyword: its kind and its first line.
+        /// </summary>
+        public static string GetKeywordSignature(CalculixKeyword keyword)
+        {
+            if (keyword is CalOverridden overridden) return overridden.Signature;
+            string text = keyword is CalTitle title ? title.Title : GetCompleteKeywordData(keyword);
+            string firstLine = text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
+            return keyword.GetType().Name + ":" + firstLine.Trim();
+        }
+        /// <summary>
+        /// Whether a user keyword can be inserted at the index path: the path must name an existing keyword at each
+        /// level but the last, which is an insertion position; a path inside a deactivated keyword is inactive.
+        /// </summary>
+        public static UserKeywordStatus GetUserKeywordStatus(List<CalculixKeyword> keywords, int[] indices)
+        {
+            if (indices == null || indices.Length == 0) return UserKeywordStatus.Invalid;
+            List<CalculixKeyword> level = keywords;
+            for (int i = 0; i < indices.Length - 1; i++)
+            {
+                if (indices[i] < 0 || indices[i] >= level.Count) return UserKeywordStatus.Invalid;
+                CalculixKeyword keyword = level[indices[i]];
+                if (keyword is CalculixUserKeyword) return UserKeywordStatus.Invalid;
+                if (keyword is CalDeactivated) return UserKeywordStatus.Inactive;
+                level = keyword.Keywords;
+            }
+            int last = indices[indices.Length - 1];
+            if (last < 0 || last > level.Count) return UserKeywordStatus.Invalid;
+            return UserKeywordStatus.Live;
+        }
+        public static bool AddUserKeywordByIndices(List<CalculixKeyword> keywords, int[] indices, CalculixUserKeyword userKeyword)
+        {
+            if (GetUserKeywordStatus(keywords, indices) != UserKeywordStatus.Live) return false;
+            List<CalculixKeyword> level = keywords;
+            for (int i = 0; i < indices.Length - 1; i++) level = level[indices[i]].Keywords;
+            level.Insert(indices[indices.Length - 1], userKeyword);
+            return true;
+        }
+        /// <summary>
+        /// Replaces each generated keyword an override addresses, if it is still the keyword the override was made on.
+        /// </summary>
+        private static void ApplyOverrides(List<CalculixKeyword> keywords, List<CalculixKeywordOverride> overrides)
+        {
+            if (overrides == null) return;
+            foreach (CalculixKeywordOverride keywordOverride in overrides)
+            {
+                if (keywordOverride == null || keywordOverride.IsSuppressed || keywordOverride.Indices.Length == 0) continue;
+                List<CalculixKeyword> level = keywords;
+                int[] indices = keywordOverride.Indices;
+                for (int i = 0; i < indices.Length && level != null; i++)
+                {
+                    if (indices[i] < 0 || indices[i] >= level.Count) level = null;
+                    else if (i < indices.Length - 1) level = level[indices[i]].Keywords;
+                }
+                if (level == null) continue;
+                CalculixKeyword keyword = level[indices[indices.Length - 1]];
+                if (GetKeywordSignature(keyword) != keywordOverride.OriginalSignature) continue;
+                level[indices[indices.Length - 1]] = new CalOverridden(keyword, keywordOverride.Data, keywordOverride.Disabled);
+            }
+        }
+
+        #endregion
+
+        #region Model keywords
+
+        /// <summary>
+        /// The generated keywords of the model, without the user edits.
+        /// </summary>
+        public static List<CalculixKeyword> GetModelKeywords(FeModel model)
+        {
+            List<CalculixKeyword> keywords = new List<CalculixKeyword>();
+            FeMesh mesh = model.Mesh ?? new FeMesh(MeshRepresentation.Mesh);
+            //
+            CalTitle heading = new CalTitle("Heading");
+            heading.Keywords.Add(new CalKeyword("*Heading" + Environment.NewLine, "Model: " + model.Name + Environment.NewLine));
+            keywords.Add(heading);
+            //
+            CalTitle nodes = new CalTitle("Nodes");
+            nodes.Keywords.Add(GetNodes(mesh));
+            keywords.Add(nodes);
+            //
+            CalTitle elements = new CalTitle("Elements");
+            foreach (BasePart part in mesh.Parts.Values) elements.Keywords.AddRange(GetElements(mesh, part, model));
+            keywords.Add(elements);
+            //
+            CalTitle nodeSets = new CalTitle("Node sets");
+            foreach (BasePart part in mesh.Parts.Values)
+                nodeSets.Keywords.Add(GetSet("*Nset, Nset=" + part.Name, part.NodeLabels.OrderBy(id => id).Select(ToString)));
+            foreach (FeNodeSet nodeSet in mesh.NodeSets.Values)
+                AddActive(nodeSets, nodeSet, GetSet("*Nset, Nset=" + nodeSet.Name, nodeSet.Labels.Select(ToString)));
+            keywords.Add(nodeSets);
+            //
+            CalTitle elementSets = new CalTitle("Element sets");
+            foreach (FeElementSet elementSet in mesh.ElementSets.Values)
+            {
+                IEnumerable<string> items = elementSet.CreatedFromParts ?
+                    elementSet.Labels.Select(partId => mesh.Parts.Values.First(part => part.PartId == partId).Name) :
+                    elementSet.Labels.Select(ToString);
+                AddActive(elementSets, elementSet, GetSet("*Elset, Elset=" + elementSet.Name, items));
+            }
+            keywords.Add(elementSets);
+            //
+            CalTitle surfaces = new CalTitle("Surfaces");
+            foreach (FeSurface surface in mesh.Surfaces.Values) AddActive(surfaces, surface, GetSurface(surface));
+            keywords.Add(surfaces);
+            //
+            CalTitle materials = new CalTitle("Materials");
+            foreach (Material material in model.Materials.Values) AddActive(materials, material, GetMaterial(material));
+            keywords.Add(materials);
+            //
+            CalTitle orientations = new CalTitle("Material orientations");
+            foreach (MaterialOrientation orientation in model.MaterialOrientations.Values)
+                AddActive(orientations, orientation, GetOrientation(orientation, mesh));
+            keywords.Add(orientations);
+            //
+            CalTitle sections = new CalTitle("Sections");
+            foreach (Section section in model.Sections.Values)
+            {
+                // The orientation of the elements of a section is given by the section
+                MaterialOrientation orientation = section is MassSection ? null :
+                    model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&
+                    item.RegionType == section.RegionType && item.RegionName == section.RegionName);
+                AddActive(sections, section, GetSection(section, orientation == null ? "" : ", Orientation=" + orientation.Name));
+            }
+            keywords.Add(sections);
+            //
+            AddModelItemKeywords(keywords, model);
+            //
+            CalTitle steps = new CalTitle("Steps");
+            HashSet<string> previousKeywordNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (Step step in model.StepCollection.StepsList)
+            {
+                if (step is BoundaryDisplacementStep) continue;
+                AddActive(steps, step, GetStep(step, model, step.Active ? previousKeywordNames : new HashSet<string>()));
+            }
+            keywords.Add(steps);
+            return keywords;
+        }
+        private static void AddActive(CalculixKeyword parent, NamedClass item, CalculixKeyword keyword)
+        {
+            if (keyword == null) return;
+            if (item.Active) parent.Keywords.Add(keyword);
+            else
+            {
+                CalDeactivated deactivated = new CalDeactivated(item.Name);
+                deactivated.Keywords.Add(keyword);
+                parent.Keywords.Add(deactivated);
+            }
+        }
+
+        #endregion
+
+        #region Mesh
+
+        private static CalKeyword GetNodes(FeMesh mesh)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (FeNode node in mesh.Nodes.Values.OrderBy(node => node.Id))
+                sb.Append(node.Id).Append(", ").Append(ToString(node.X)).Append(", ").Append(ToString(node.Y))
+                  .Append(", ").Append(ToString(node.Z)).Append(Environment.NewLine);
+            return new CalKeyword("*Node" + Environment.NewLine, sb.ToString());
+        }
+        private static List<CalculixKeyword> GetElements(FeMesh mesh, BasePart part, FeModel model)
+        {
+            List<CalculixKeyword> keywords = new List<CalculixKeyword>();
+            ModelSpaceEnum modelSpace = model.Properties.ModelSpace;
+            foreach (var group in part.Labels.Select(id => mesh.Elements[id]).GroupBy(element => GetElementType(element, modelSpace)))
+            {
+                StringBuilder sb = new StringBuilder();
+                foreach (FeElement element in group.OrderBy(element => element.Id))
+                {
+                    List<string> items = new List<string>() { element.Id.ToString() };
+                    items.AddRange(element.NodeIds.Select(ToString));
+                    AppendLines(sb, items, 16);
+                }
+                keywords.Add(new CalKeyword("*Element, Type=" + group.Key + ", Elset=" + part.Name + Environment.NewLine,
+                                            sb.ToString()));
+            }
+            return keywords;
+        }
+        /// <summary>
+        /// The CalculiX element type: shells of a two dimensional model are plane stress, plane strain or
+        /// axisymmetric elements.
+        /// </summary>
+        public static string GetElementType(FeElement element, ModelSpaceEnum modelSpace)
+        {
+            string prefix = modelSpace == ModelSpaceEnum.PlaneStress ? "CPS" : modelSpace == ModelSpaceEnum.PlaneStrain ? "CPE" :
+                            modelSpace == ModelSpaceEnum.Axisymmetric ? "CAX" : "S";
+            if (element is LinearTetraElement) return "C3D4";
+            if (element is ParabolicTetraElement) return "C3D10";
+            if (element is LinearWedgeElement) return "C3D6";
+            if (element is ParabolicWedgeElement) return "C3D15";
+            if (element is LinearHexaElement) return "C3D8";
+            if (element is ParabolicHexaElement) return "C3D20R";
+            if (element is LinearTriangleElement) return prefix + "3";
+            if (element is ParabolicTriangleElement) return prefix + "6";
+            if (element is LinearQuadrilateralElement) return prefix + "4";
+            if (element is ParabolicQuadrilateralElement) return prefix + "8";
+            if (element is LinearBeamElement) return "B31";
+            if (element is ParabolicBeamElement) return "B32";
+            throw new CaeException("The element type " + element.GetType().Name + " cannot be written.");
+        }
+        private static CalKeyword GetSet(string keywordLine, IEnumerable<string> items)
+        {
+            StringBuilder sb = new StringBuilder();
+            AppendLines(sb, items.ToList(), 10);
+            return new CalKeyword(keywordLine + Environment.NewLine, sb.ToString());
+        }
+        private static CalKeyword GetSurface(FeSurface surface)
+        {
+            StringBuilder sb = new StringBuilder();
+            if (surface.Type == FeSurfaceType.Node)
+            {
+                sb.Append(surface.NodeSetName ?? surface.CreatedFromNodeSetName).Append(Environment.NewLine);
+                return new CalKeyword("*Surface, Name=" + surface.Name + ", Type=Node" + Environment.NewLine, sb.ToString());
+            }
+            foreach (int faceId in surface.FaceIds ?? new int[0])
+            {
+                sb.Append(FeSurface.GetElementIdFromFaceId(faceId)).Append(", ")
+                  .Append(FeSurface.GetFaceNameFromFaceId(faceId)).Append(Environment.NewLine);
+            }
+            return new CalKeyword("*Surface, Name=" + surface.Name + ", Type=Element" + Environment.NewLine, sb.ToString());
+        }
+
+        #endregion
+
+        #region Materials and sections
+
+        private static CalculixKeyword GetMaterial(Material material)
+        {
+            CalKeyword keyword = new CalKeyword("*Material, Name=" + material.Name + Environment.NewLine, "");
+            bool temp = material.TemperatureDependent;
+            foreach (MaterialProperty property in material.Properties)
+            {
+                switch (property)
+                {
+                    case Density density:
+                        keyword.Keywords.Add(new CalKeyword("*Density" + Environment.NewLine, GetTable(density.DensityTemp, temp)));
+                        break;
+                    case Elastic elastic:
+                        keyword.Keywords.Add(new CalKeyword("*Elastic" + Environment.NewLine,
+                                                            GetTable(elastic.YoungsPoissonsTemp, temp)));
+                        break;
+                    case ElasticWithDensity withDensity:
+                        keyword.Keywords.Add(new CalKeyword("*Elastic" + Environment.NewLine,
+                                                            GetLine(withDensity.YoungsModulus, withDensity.PoissonsRatio)));
+                        keyword.Keywords.Add(new CalKeyword("*Density" + Environment.NewLine, GetLine(withDensity.Density)));
+                        break;
+                    case ElasticEngineeringConstants engineering:
+                        keyword.Keywords.Add(new CalKeyword("*Elastic, Type=Engineering constants" + Environment.NewLine,
+                                                            GetTable(engineering.EngineeringConstantsTemp, temp, 8)));
+                        break;
+                    case ElasticLamina lamina:
+                        keyword.Keywords.Add(new CalKeyword("*Elastic, Type=Lamina" + Environment.NewLine,
+                                                            GetTable(lamina.LaminaConstantsTemp, temp, 8)));
+                        break;
+                    case Plastic plastic:
+                        keyword.Keywords.Add(new CalKeyword("*Plastic, Hardening=" + plastic.Hardening + Environment.NewLine,
+                                                            GetTable(plastic.StressStrainTemp, temp, 8, true)));
+                        break;
+                    case SpecificHeat specificHeat:
+                        keyword.Keywords.Add(new CalKeyword("*Specific heat" + Environment.NewLine,
+                                                            GetTable(specificHeat.SpecificHeatTemp, temp)));
+                        break;
+                    case ThermalConductivity conductivity:
+                        keyword.Keywords.Add(new CalKeyword("*Conductivity" + Environment.NewLine,
+                                                            GetTable(conductivity.ThermalConductivityTemp, temp)));
+                        break;
+                    case ThermalExpansion expansion:
+                        string zero = expansion.ZeroTemperature == null ? "" : ", Zero=" + ToString(expansion.ZeroTemperature.Value);
+                        keyword.Keywords.Add(new CalKeyword("*Expansion" + zero + Environment.NewLine,
+                                                            GetTable(expansion.ThermalExpansionTemp, temp)));
+                        break;
+                    // SlipWear and CompositeStrength are used by PrePoMax itself, not by the solver
+                }
+            }
+            return keyword;
+        }
+        /// <summary>
+        /// The rows of a table with the temperature in the last column; without a temperature dependency the first
+        /// row without its temperature (all rows of a plastic curve).
+        /// </summary>
+        private static string GetTable(EquationContainer[][] table, bool temperatureDependent, int perLine = 8,
+                                       bool allRows = false)
+        {
+            StringBuilder sb = new StringBuilder();
+            IEnumerable<EquationContainer[]> rows = temperatureDependent || allRows ? table : table.Take(1);
+            foreach (EquationContainer[] row in rows)
+            {
+                IEnumerable<EquationContainer> values = temperatureDependent ? row : row.Take(row.Length - 1);
+                AppendLines(sb, values.Select(value => ToString(value.Value)).ToList(), perLine);
+            }
+            return sb.ToString();
+        }
+        private static string GetLine(params EquationContainer[] values)
+        {
+            return string.Join(", ", values.Select(value => ToString(value.Value))) + Environment.NewLine;
+        }
+        /// <summary>
+        /// A rectangular orientation by the directions of the x and y axes of the coordinate system, a cylindrical one
+        /// by two points on its z axis; then the rotation about the reference axis.
+        /// </summary>
+        private static CalculixKeyword GetOrientation(MaterialOrientation orientation, FeMesh mesh)
+        {
+            if (!mesh.CoordinateSystems.TryGetValue(orientation.CoordinateSystemName ?? "", out CoordinateSystem coordinateSystem))
+                return null;
+            double[][] axes = coordinateSystem.GetAxes();
+            double[] center = coordinateSystem.Center();
+            string data = coordinateSystem.Type == CoordinateSystemTypeEnum.Cylindrical ?
+                GetLine(center[0], center[1], center[2], center[0] + axes[2][0], center[1] + axes[2][1], center[2] + axes[2][2]) :
+                GetLine(axes[0][0], axes[0][1], axes[0][2], axes[1][0], axes[1][1], axes[1][2]);
+            data += ((int)orientation.ReferenceAxis + 1) + ", " + ToString(orientation.RotationAngle.Value) + Environment.NewLine;
+            return new CalKeyword("*Orientation, Name=" + orientation.Name + ", System=" + coordinateSystem.Type + Environment.NewLine,
+                                  data);
+        }
+        private static CalculixKeyword GetSection(Section section, string orientation)
+        {
+            string elset = section.RegionName + orientation;
+            switch (section)
+            {
+                case SolidSection solid:
+                    return new CalKeyword("*Solid section, Elset=" + elset + ", Material=" + solid.MaterialName + Environment.NewLine,
+                                          solid.TwoD ? GetLine(solid.Thickness) : "");
+                case ShellSection shell:
+                    return new CalKeyword("*Shell section, Elset=" + elset + ", Material=" + shell.MaterialName +
+                                          ", Offset=" + ToString(shell.Offset.Value) + Environment.NewLine, GetLine(shell.Thickness));
+                case MembraneSection membrane:
+                    return new CalKeyword("*Membrane section, Elset=" + elset + ", Material=" + membrane.MaterialName +
+                                          ", Offset=" + ToString(membrane.Offset.Value) + Environment.NewLine,
+                                          GetLine(membrane.Thickness));
+                case CompositeShellSection composite:
+                    StringBuilder sb = new StringBuilder();
+                    List<CompositeLayer> layers = composite.Layers.ToList();
+                    if (composite.Symmetric) layers.AddRange(composite.Layers.AsEnumerable().Reverse());
+                    foreach (CompositeLayer layer in layers)
+                        sb.Append(ToString(layer.Thickness.Value)).Append(", , ").Append(layer.MaterialName).Append(Environment.NewLine);
+                    return new CalKeyword("*Shell section, Elset=" + elset + ", Composite, Offset=" +
+                                          ToString(composite.Offset.Value) + Environment.NewLine, sb.ToString());
+                case PointMassSection pointMass:
+                    return new CalKeyword("*Mass, Elset=" + elset + Environment.NewLine, GetLine(pointMass.Mass));
+                case DistributedMassSection distributedMass:
+                    return new CalKeyword("*Mass, Elset=" + elset + Environment.NewLine, GetLine(distributedMass.Mass));
+                default:
+                    return null;
+            }
+        }
+
+        #endregion
+
+        #region Steps
+
+        /// <summary>
+        /// A step keyword with the keywords of the step. The boundary conditions and loads of a step replace the ones of
+        /// the previous steps: a keyword written in a previous step starts with Op=New.
+        /// </summary>
+        private static CalculixKeyword GetStep(Step step, FeModel model, HashSet<string> previousKeywordNames)
+        {
+            string parameters = "";
+            if (step.Nlgeom) parameters += ", Nlgeom";
+            if (step.Perturbation) parameters += ", Perturbation";
+            if (!(step is FrequencyStep || step is BuckleStep || step is ComplexFrequencyStep))
+                parameters += ", Inc=" + step.MaxIncrements;
+            CalKeyword keyword = new CalKeyword("*Step" + parameters + Environment.NewLine, "");
+            keyword.Keywords.Add(GetProcedure(step));
+            ModalDamping modalDamping = step is ModalDynamicsStep modal ? modal.ModalDamping :
+                                        step is SteadyStateDynamicsStep steady ? steady.ModalDamping : null;
+            if (modalDamping != null && modalDamping.DampingType != ModalDampingTypeEnum.Off)
+                keyword.Keywords.Add(GetModalDamping(modalDamping));
+            foreach (StepControlParameter parameter in step.StepControls.Parameters)
+                keyword.Keywords.Add(GetStepControlParameter(parameter));
+            //
+            CalTitle boundaryConditions = new CalTitle("Boundary conditions");
+            foreach (BoundaryCondition boundaryCondition in step.BoundaryConditions.Values)
+                AddActive(boundaryConditions, boundaryCondition, GetBoundaryCondition(boundaryCondition, model));
+            keyword.Keywords.Add(boundaryConditions);
+            //
+            CalTitle loads = new CalTitle("Loads");
+            foreach (Load load in step.Loads.Values) AddActive(loads, load, GetLoad(load, model));
+            keyword.Keywords.Add(loads);
+            //
+            foreach (string name in previousKeywordNames.OrderBy(name => name))
+            {
+                CalTitle title = name == "*Boundary" ? boundaryConditions : loads;
+                title.Keywords.Insert(0, new CalKeyword(name + ", Op=New" + Environment.NewLine, ""));
+            }
+            foreach (CalculixKeyword item in boundaryConditions.Keywords.Concat(loads.Keywords))
+            {
+                if (item is CalDeactivated) continue;
+                previousKeywordNames.Add(item.GetKeywordString().Split(new[] { ',', '\r', '\n' })[0]);
+            }
+            //
+            CalTitle definedFields = new CalTitle("Defined fields");
+            foreach (DefinedField definedField in step.DefinedFields.Values)
+                AddActive(definedFields, definedField, GetDefinedField(definedField));
+            keyword.Keywords.Add(definedFields);
+            //
+            CalTitle fieldOutputs = new CalTitle("Field outputs");
+            foreach (FieldOutput fieldOutput in step.FieldOutputs.Values)
+                AddActive(fieldOutputs, fieldOutput, GetFieldOutput(fieldOutput, step));
+            keyword.Keywords.Add(fieldOutputs);
+            //
+            CalTitle historyOutputs = new CalTitle("History outputs");
+            foreach (HistoryOutput historyOutput in step.HistoryOutputs.Values)
+                AddActive(historyOutputs, historyOutput, GetHistoryOutput(historyOutput, model, step));
+            keyword.Keywords.Add(historyOutputs);
+            //
+            keyword.Keywords.Add(new CalKeyword("*End step" + Environment.NewLine, ""));
+            return keyword;
+        }
+        private static string GetSolver(Step step)
+        {
+            switch (step.SolverType)
+            {
+                case SolverTypeEnum.Spooles: return ", Solver=Spooles";
+                case SolverTypeEnum.Pardiso: return ", Solver=Pardiso";
+                case SolverTypeEnum.PaStiX: return ", Solver=PaStiX";
+                case SolverTypeEnum.IterativeScaling: return ", Solver=Iterative scaling";
+                case SolverTypeEnum.IterativeCholesky: return ", Solver=Iterative Cholesky";
+                default: return "";
+            }
+        }
+        private static string GetIncrements(StaticStep step)
+        {
+            if (step.IncrementationType == IncrementationTypeEnum.Default) return "";
+            return GetLine(step.InitialTimeIncrement, step.TimePeriod, step.MinTimeIncrement, step.MaxTimeIncrement);
+        }
+        private static string GetDirect(StaticStep step)
+        {
+            return step.IncrementationType == IncrementationTypeEnum.Direct || step.Direct ? ", Direct" : "";
+        }
+        private static CalKeyword GetProcedure(Step step)
+        {
+            string solver = GetSolver(step);
+            string nl = Environment.NewLine;
+            switch (step)
+            {
+                case CoupledTempDispStep coupled:
+                    return new CalKeyword("*Coupled temperature-displacement" + solver + GetDirect(coupled) +
+                                          (coupled.SteadyState ? ", Steady state" : "") + GetDeltmx(coupled) + nl,
+                                          GetIncrements(coupled));
+                case UncoupledTempDispStep uncoupled:
+                    return new CalKeyword("*Uncoupled temperature-displacement" + solver + GetDirect(uncoupled) +
+                                          (uncoupled.SteadyState ? ", Steady state" : "") + GetDeltmx(uncoupled) + nl,
+                                          GetIncrements(uncoupled));
+                case HeatTransferStep heat:
+                    return new CalKeyword("*Heat transfer" + solver + GetDirect(heat) + (heat.SteadyState ? ", Steady state" : "") +
+                                          GetDeltmx(heat) + nl, GetIncrements(heat));
+                case DynamicStep dynamic:
+                    return new CalKeyword("*Dynamic" + solver + GetDirect(dynamic) + ", Alpha=" + ToString(dynamic.Alpha) +
+                                          (dynamic.SolutionProcedure == SolutionProcedureEnum.Explicit ? ", Explicit" : "") + nl,
+                                          GetIncrements(dynamic));
+                case ModalDynamicsStep modal:
+                    return new CalKeyword("*Modal dynamic" + solver + (modal.SteadyState ? ", Steady state" : "") + nl,
+                                          GetLine(modal.InitialTimeIncrement, modal.TimePeriod));
+                case StaticStep staticStep:
+                    return new CalKeyword("*Static" + solver + GetDirect(staticStep) + nl, GetIncrements(staticStep));
+                case FrequencyStep frequency:
+                    string range = double.IsNaN(frequency.LowerFrequency) ? "" : ", " + ToString(frequency.LowerFrequency) +
+                                   (double.IsNaN(frequency.UpperFrequency) ? "" : ", " + ToString(frequency.UpperFrequency));
+                    return new CalKeyword("*Frequency" + solver + (frequency.Storage ? ", Storage=Yes" : "") + nl,
+                                          frequency.NumOfFrequencies + range + nl);
+                case ComplexFrequencyStep complexFrequency:
+                    return new CalKeyword("*Complex frequency, Coriolis" + nl, complexFrequency.NumOfFrequencies + nl);
+                case BuckleStep buckle:
+                    return new CalKeyword("*Buckle" + solver + nl, buckle.NumOfBucklingFactors + ", " + ToString(buckle.Accuracy) + nl);
+                case SteadyStateDynamicsStep steady:
+                    if (steady.Harmonic)
+                        return new CalKeyword("*Steady state dynamics" + solver + nl,
+                                              GetLine(steady.LowerFrequency, steady.UpperFrequency, steady.NumDataPoints, steady.Bias));
+                    return new CalKeyword("*Steady state dynamics" + solver + ", Harmonic=No" + nl,
+                                          GetLine(steady.LowerFrequency, steady.UpperFrequency, steady.NumDataPoints, steady.Bias,
+                                                  steady.NumFourierTerms, steady.TimeLower, steady.TimeUpper));
+                default:
+                    throw new CaeException("The step type " + step.GetType().Name + " cannot be written.");
+            }
+        }
+        private static CalKeyword GetModalDamping(ModalDamping damping)
+        {
+            string nl = Environment.NewLine;
+            switch (damping.DampingType)
+            {
+                case ModalDampingTypeEnum.Viscous:
+                    return new CalKeyword("*Modal damping" + nl, "1, 1000000, " + ToString(damping.ViscousDampingRatio) + nl);
+                case ModalDampingTypeEnum.Direct:
+                    return new CalKeyword("*Modal damping" + nl, string.Concat(damping.DampingRatiosAndRanges.Select(range =>
+                        range.LowestMode + ", " + range.HighestMode + ", " + ToString(range.DampingRatio) + nl)));
+                default:
+                    return new CalKeyword("*Modal damping, Rayleigh" + nl, ", , " + ToString(damping.Alpha) + ", " +
+                                                                           ToString(damping.Beta) + nl);
+            }
+        }
+        /// <summary>
+        /// A solver control; an unset value (int.MinValue or NaN) is left empty for the solver default.
+        /// </summary>
+        private static CalKeyword GetStepControlParameter(StepControlParameter parameter)
+        {
+            string nl = Environment.NewLine;
+            Func<double, string> value = number => double.IsNaN(number) ? "" : ToString(number);
+            Func<int, string> count = number => number == int.MinValue ? "" : ToString(number);
+            switch (parameter)
+            {
+                case TimeIncrementationStepControlParameter t:
+                    return new CalKeyword("*Controls, Parameters=Time incrementation" + nl,
+                        string.Join(", ", new[] { t.I0, t.IR, t.IP, t.IC, t.IL, t.IG, t.IS, t.IA, t.IJ, t.IT }.Select(count)) + nl +
+                        string.Join(", ", new[] { t.Df, t.DC, t.DB, t.DA, t.DS, t.DH, t.DD, t.WG }.Select(value)) + nl);
+                case FieldStepControlParameter f:
+                    return new CalKeyword("*Controls, Parameters=Field" + nl,
+                        string.Join(", ", new[] { f.Rna, f.Cna, f.Q0a, f.Qua, f.Rpa, f.Ea, f.Cea, f.Rla }.Select(value)) + nl);
+                case ContactStepControlParameter c:
+                    return new CalKeyword("*Controls, Parameters=Contact" + nl,
+                        value(c.Delcon) + ", " + value(c.Alea) + ", " + count(c.Kscalemax) + ", " + count(c.Itf2f) + nl);
+                default:
+                    return new CalKeyword("*Controls, Reset" + nl, "");
+            }
+        }
+        private static string GetDeltmx(HeatTransferStep step)
+        {
+            return double.IsInfinity(step.Deltmx) ? "" : ", Deltmx=" + ToString(step.Deltmx);
+        }
+        private static string GetLine(params double[] values)
+        {
+            return string.Join(", ", values.Select(ToString)) + Environment.NewLine;
+        }
+
+        #endregion
+
+        #region Boundary conditions and loads
+
+        /// <summary>
+        /// The node set of a region: a node set, the node set of a surface or of a part, or a node id.
+        /// </summary>
+        private static string GetNodeRegion(IMultiRegion item, FeModel model)
+        {
+            if (item.RegionType == RegionTypeEnum.SurfaceName && model.Mesh != null &&
+                model.Mesh.Surfaces.TryGetValue(item.RegionName, out FeSurface surface) && surface.NodeSetName != null)
+                return surface.NodeSetName;
+            return item.RegionName;
+        }
+        private static string GetAmplitude(string amplitudeName)
+        {
+            return amplitudeName == null || amplitudeName == "Default" ? "" : ", Amplitude=" + amplitudeName;
+        }
+        private static CalculixKeyword GetBoundaryCondition(BoundaryCondition boundaryCondition, FeModel model)
+        {
+            string region = GetNodeRegion(boundaryCondition, model);
+            string amplitude = GetAmplitude(boundaryCondition.AmplitudeName);
+            string nl = Environment.NewLine;
+            StringBuilder sb = new StringBuilder();
+            switch (boundaryCondition)
+            {
+                case FixedBC fixedBC:
+                    // Solid elements have no rotational degrees of freedom
+                    int lastDof = model.Mesh != null && model.Mesh.Elements.Values.All(element => element is FeElement3D) ? 3 : 6;
+                    if (fixedBC.TwoD) lastDof = 2;
+                    if (fixedBC.RegionType == RegionTypeEnum.ReferencePointName)
+                        sb.Append(region).Append(", 1, 3").Append(nl).Append(region).Append("_rot, 1, 3").Append(nl);
+                    else sb.Append(region).Append(", 1, ").Append(lastDof).Append(nl);
+                    return new CalKeyword("*Boundary" + nl, sb.ToString());
+                case DisplacementRotation displacement:
+                    EquationContainer[] dofs = { displacement.U1, displacement.U2, displacement.U3,
+                                                 displacement.UR1, displacement.UR2, displacement.UR3 };
+                    // The rotations of a reference point are the displacements of its rotational node
+                    bool referencePoint = displacement.RegionType == RegionTypeEnum.ReferencePointName;
+                    foreach (int dof in displacement.GetConstrainedDirections())
+                    {
+                        double value = dofs[dof - 1].Value;
+                        int nodeDof = referencePoint && dof > 3 ? dof - 3 : dof;
+                        sb.Append(referencePoint && dof > 3 ? region + "_rot" : region).Append(", ").Append(nodeDof).Append(", ").Append(nodeDof);
+                        if (!double.IsInfinity(value)) sb.Append(", ").Append(ToString(value));
+                        sb.Append(nl);
+                    }
+                    return new CalKeyword("*Boundary" + amplitude + nl, sb.ToString());
+                case SubmodelBC submodel:
+                    foreach (int dof in submodel.GetConstrainedDirections())
+                        sb.Append(region).Append(", ").Append(dof).Append(", ").Append(dof).Append(nl);
+                    return new CalKeyword("*Boundary, Submodel, Step=" + (int)submodel.StepNumber.Value + nl, sb.ToString());
+                case TemperatureBC temperature:
+                    sb.Append(region).Append(", 11, 11, ").Append(ToString(temperature.Temperature.Value)).Append(nl);
+                    return new CalKeyword("*Boundary" + amplitude + nl, sb.ToString());
+                default:
+                    return null;
+            }
+        }
+        private static CalculixKeyword GetLoad(Load load, FeModel model)
+        {
+            string region = load.RegionName;
+            string amplitude = GetAmplitude(load.AmplitudeName);
+            string nl = Environment.NewLine;
+            StringBuilder sb = new StringBuilder();
+            switch (load)
+            {
+                case CLoad cLoad:
+                    AppendComponents(sb, GetNodeRegion(load, model), 1, cLoad.F1, cLoad.F2, cLoad.F3);
+                    return new CalKeyword("*Cload" + amplitude + nl, sb.ToString());
+                case MomentLoad moment:
+                    if (load.RegionType == RegionTypeEnum.ReferencePointName)
+                        AppendComponents(sb, load.RegionName + "_rot", 1, moment.M1, moment.M2, moment.M3);
+                    else AppendComponents(sb, GetNodeRegion(load, model), 4, moment.M1, moment.M2, moment.M3);
+                    return new CalKeyword("*Cload" + amplitude + nl, sb.ToString());
+                case DLoad dLoad:
+                    return GetSurfaceLoad("*Dsload" + amplitude, region, "P", ToString(dLoad.Magnitude.Value));
+                case STLoad stLoad:
+                    // A surface traction is written as the forces on the nodes of the surface, each node taking its
+                    // share of the face areas
+                    Dictionary<int, double> nodeIdArea = GetNodeAreas(region, model);
+                    double area = nodeIdArea.Values.Sum();
+                    if (area == 0) return null;
+                    double[] force = { stLoad.F1.Value, stLoad.F2.Value, stLoad.F3.Value };
+                    foreach (var entry in nodeIdArea.OrderBy(item => item.Key))
+                    {
+                        for (int i = 0; i < 3; i++)
+                        {
+                            if (force[i] != 0)
+                                sb.Append(entry.Key).Append(", ").Append(i + 1).Append(", ")
+                                  .Append(ToString(force[i] * entry.Value / area)).Append(nl);
+                        }
+                    }
+                    return new CalKeyword("*Cload" + amplitude + nl, sb.ToString());
+                case ShellEdgeLoad edgeLoad:
+                    return GetSurfaceLoad("*Dsload" + amplitude, region, "EDNOR", ToString(edgeLoad.Magnitude.Value));
+                case HydrostaticPressure hydrostatic:
+                    return GetHydrostaticPressure(hydrostatic, model, amplitude);
+                case GravityLoad gravity:
+                    double g = gravity.Magnitude.Value;
+                    if (g == 0) return null;
+                    sb.Append(region).Append(", GRAV, ").Append(ToString(g)).Append(", ")
+                      .Append(ToString(gravity.F1.Value / g)).Append(", ").Append(ToString(gravity.F2.Value / g)).Append(", ")
+                      .Append(ToString(gravity.F3.Value / g)).Append(nl);
+                    return new CalKeyword("*Dload" + amplitude + nl, sb.ToString());
+                case CentrifLoad centrif:
+                    sb.Append(region).Append(", CENTRIF, ").Append(ToString(centrif.RotationalSpeed2)).Append(", ")
+                      .Append(GetLine(centrif.X, centrif.Y, centrif.Z, centrif.N1, centrif.N2, centrif.N3));
+                    return new CalKeyword("*Dload" + amplitude + nl, sb.ToString());
+                case CFlux cFlux:
+                    sb.Append(GetNodeRegion(load, model)).Append(", 11, ").Append(ToString(cFlux.Magnitude.Value)).Append(nl);
+                    return new CalKeyword("*Cflux" + (cFlux.AddFlux ? ", Add" : "") + amplitude + nl, sb.ToString());
+                case DFlux dFlux:
+                    return GetFaceLoad("*Dflux" + amplitude, region, model, "S", ToString(dFlux.Magnitude.Value));
+                case BodyFlux bodyFlux:
+                    sb.Append(region).Append(", BF, ").Append(ToString(bodyFlux.Magnitude.Value)).Append(nl);
+                    return new CalKeyword("*Dflux" + amplitude + nl, sb.ToString());
+                case FilmHeatTransfer film:
+                    return GetFaceLoad("*Film" + amplitude, region, model, "F",
+                                          ToString(film.SinkTemperature.Value) + ", " + ToString(film.FilmCoefficient.Value));
+                case RadiationHeatTransfer radiation:
+                    return GetFaceLoad("*Radiate" + amplitude, region, model, radiation.CavityRadiation ? "CR" : "R",
+                                          ToString(radiation.SinkTemperature.Value) + ", " + ToString(radiation.Emissivity.Value));
+                default:
+                    return null;
+            }
+        }
+        private static void AppendComponents(StringBuilder sb, string region, int firstDof, params EquationContainer[] values)
+        {
+            for (int i = 0; i < values.Length; i++)
+            {
+                if (values[i].Value == 0) continue;
+                sb.Append(region).Append(", ").Append(firstDof + i).Append(", ").Append(ToString(values[i].Value))
+                  .Append(Environment.NewLine);
+            }
+        }
+        /// <summary>
+        /// A load on each face of an element surface: the load type is the type with the face number, e.g. P3.
+        /// </summary>
+        private static CalKeyword GetSurfaceLoad(string keywordLine, string surfaceName, string loadType, string values)
+        {
+            return new CalKeyword(keywordLine + Environment.NewLine,
+                                  surfaceName + ", " + loadType + ", " + values + Environment.NewLine);
+        }
+        /// <summary>
+        /// A load on each element face of a surface, given by the element and the load type with the face number.
+        /// </summary>
+        private static CalKeyword GetFaceLoad(string keywordLine, string surfaceName, FeModel model, string loadType, string values)
+        {
+            StringBuilder sb = new StringBuilder();
+            if (model.Mesh != null && model.Mesh.Surfaces.TryGetValue(surfaceName, out FeSurface surface) && surface.FaceIds != null)
+            {
+                foreach (int faceId in surface.FaceIds)
+                {
+                    sb.Append(FeSurface.GetElementIdFromFaceId(faceId)).Append(", ").Append(loadType)
+                      .Append((int)FeSurface.GetFaceNameFromFaceId(faceId) + 1).Append(", ").Append(values).Append(Environment.NewLine);
+                }
+            }
+            return new CalKeyword(keywordLine + Environment.NewLine, sb.ToString());
+        }
+        /// <summary>
+        /// The pressure at the center of each face of the surface, linear along the direction from the first to the
+        /// second point; a cutoff sets the pressures of that sign to zero.
+        /// </summary>
+        private static CalKeyword GetHydrostaticPressure(HydrostaticPressure load, FeModel model, string amplitude)
+        {
+            StringBuilder sb = new StringBuilder();
+            double[] n = { load.N1.Value, load.N2.Value, load.N3.Value };
+            double[] x1 = { load.X1.Value, load.Y1.Value, load.Z1.Value };
+            double[] x2 = { load.X2.Value, load.Y2.Value, load.Z2.Value };
+            double length = (x2[0] - x1[0]) * n[0] + (x2[1] - x1[1]) * n[1] + (x2[2] - x1[2]) * n[2];
+            if (model.Mesh != null && length != 0 && model.Mesh.Surfaces.TryGetValue(load.RegionName, out FeSurface surface) &&
+                surface.FaceIds != null)
+            {
+                foreach (int faceId in surface.FaceIds)
+                {
+                    int elementId = FeSurface.GetElementIdFromFaceId(faceId);
+                    FeFaceName faceName = FeSurface.GetFaceNameFromFaceId(faceId);
+                    int[] nodeIds = model.Mesh.GetElementFaceNodeIds(elementId, faceName);
+                    double distance = 0;
+                    for (int i = 0; i < 3; i++) distance += (nodeIds.Average(id => model.Mesh.Nodes[id].Coor[i]) - x1[i]) * n[i];
+                    double pressure = load.FirstPointPressure.Value +
+                                      (load.SecondPointPressure.Value - load.FirstPointPressure.Value) * distance / length;
+                    if ((load.HydrostaticPressureCutoff == HydrostaticPressureCutoffEnum.Positive && pressure > 0) ||
+                        (load.HydrostaticPressureCutoff == HydrostaticPressureCutoffEnum.Negative && pressure < 0)) pressure = 0;
+                    sb.Append(elementId).Append(", P").Append((int)faceName + 1).Append(", ").Append(ToString(pressure))
+                      .Append(Environment.NewLine);
+                }
+            }
+            return new CalKeyword("*Dload" + amplitude + Environment.NewLine, sb.ToString());
+        }
+        /// <summary>
+        /// The node ids of a node set, of the node set of a surface or of a part.
+        /// </summary>
+        private static int[] GetRegionNodeIds(IMultiRegion item, FeModel model)
+        {
+            if (model.Mesh == null) return new int[0];
+            string name = GetNodeRegion(item, model);
+            if (model.Mesh.NodeSets.TryGetValue(name, out FeNodeSet nodeSet)) return nodeSet.Labels;
+            if (model.Mesh.Parts.TryGetValue(name, out BasePart part)) return part.NodeLabels;
+            return new int[0];
+        }
+        /// <summary>
+        /// The share of the face areas of a surface of each of its nodes: a face gives each of its nodes an equal part.
+        /// </summary>
+        private static Dictionary<int, double> GetNodeAreas(string surfaceName, FeModel model)
+        {
+            Dictionary<int, double> nodeIdArea = new Dictionary<int, double>();
+            if (model.Mesh == null || !model.Mesh.Surfaces.TryGetValue(surfaceName, out FeSurface surface) || surface.FaceIds == null)
+                return nodeIdArea;
+            foreach (int faceId in surface.FaceIds)
+            {
+                int[] nodeIds = model.Mesh.GetElementFaceNodeIds(FeSurface.GetElementIdFromFaceId(faceId),
+                                                                 FeSurface.GetFaceNameFromFaceId(faceId));
+                double area = model.Mesh.GetCellAreaAndNormal(nodeIds, out _);
+                foreach (int nodeId in nodeIds)
+                {
+                    nodeIdArea.TryGetValue(nodeId, out double nodeArea);
+                    nodeIdArea[nodeId] = nodeArea + area / nodeIds.Length;
+                }
+            }
+            return nodeIdArea;
+        }
+        private static CalculixKeyword GetDefinedField(DefinedField definedField)
+        {
+            if (definedField is DefinedTemperature temperature)
+                return new CalKeyword("*Temperature" + Environment.NewLine,
+                                      temperature.RegionName + ", " + ToString(temperature.Temperature.Value) + Environment.NewLine);
+            return null;
+        }
+
+        #endregion
+
+        #region Outputs
+
+        private static string GetVariables(Enum variables)
+        {
+            return string.Join(", ", Enum.GetValues(variables.GetType()).Cast<Enum>()
+                                         .Where(value => Convert.ToInt64(value) != 0 && variables.HasFlag(value))
+                                         .Select(value => value.ToString()));
+        }
+        private static string GetFrequency(Step step)
+        {
+            return step.OutputFrequency > 1 ? ", Frequency=" + step.OutputFrequency : "";
+        }
+        private static CalculixKeyword GetFieldOutput(FieldOutput fieldOutput, Step step)
+        {
+            string parameters = GetFrequency(step);
+            if (!fieldOutput.Global) parameters += ", Global=No";
+            if (fieldOutput.LastIterations) parameters += ", Last iterations";
+            if (fieldOutput.ContactElements) parameters += ", Contact elements";
+            string nl = Environment.NewLine;
+            switch (fieldOutput)
+            {
+                case NodalFieldOutput nodal:
+                    return new CalKeyword("*Node file" + parameters + nl, GetVariables(nodal.Variables) + nl);
+                case ElementFieldOutput element:
+                    string output = element.Output == ElementFieldOutputOutputEnum.TwoD ? ", Output=2D" :
+                                    element.Output == ElementFieldOutputOutputEnum.ThreeD ? ", Output=3D" : "";
+                    return new CalKeyword("*El file" + parameters + output + nl, GetVariables(element.Variables) + nl);
+                case ContactFieldOutput contact:
+                    return new CalKeyword("*Contact file" + GetFrequency(step) + (fieldOutput.LastIterations ? ", Last iterations" : "") + nl,
+                                          GetVariables(contact.Variables) + nl);
+                default:
+                    return null;
+            }
+        }
+        private static CalculixKeyword GetHistoryOutput(HistoryOutput historyOutput, FeModel model, Step step)
+        {
+            string parameters = GetFrequency(step);
+            if (historyOutput.TotalsType == TotalsTypeEnum.Yes) parameters += ", Totals=Yes";
+            else if (historyOutput.TotalsType == TotalsTypeEnum.Only) parameters += ", Totals=Only";
+            if (!historyOutput.Global) parameters += ", Global=No";
+            string nl = Environment.NewLine;
+            switch (historyOutput)
+            {
+                case NodalHistoryOutput nodal:
+                    return new CalKeyword("*Node print, Nset=" + GetNodeRegion(historyOutput, model) + parameters + nl,
+                                          GetVariables(nodal.Variables) + nl);
+                case ElementHistoryOutput element:
+                    return new CalKeyword("*El print, Elset=" + historyOutput.RegionName + parameters + nl,
+                                          GetVariables(element.Variables) + nl);
+                case ContactHistoryOutput contact:
+                    ContactPair contactPair = model.ContactPairs.TryGetValue(historyOutput.RegionName, out ContactPair pair) ? pair : null;
+                    string surfaces = contactPair == null ? "" : ", Master=" + contactPair.MasterRegionName + ", Slave=" +
+                                                                contactPair.SlaveRegionName;
+                    return new CalKeyword("*Contact print" + surfaces + GetFrequency(step) + nl, GetVariables(contact.Variables) + nl);
+                case SectionHistoryOutput section:
+                    return new CalKeyword("*Section print, Surface=" + historyOutput.RegionName + ", Name=" + historyOutput.Name +
+                                          GetFrequency(step) + nl, GetVariables(section.Variables) + nl);
+                default:
+                    return null;
+            }
+        }
+
+        #endregion
+
+        #region Formatting
+
+        private static string ToString(int value)
+        {
+            return value.ToString(CultureInfo.InvariantCulture);
+        }
+        /// <summary>
+        /// A real number always with a decimal point or an exponent: the solver misreads a long integer as a real.
+        /// </summary>
+        private static string ToString(double value)
+        {
+            string text = value.ToString("R", CultureInfo.InvariantCulture);
+            return text.IndexOfAny(new[] { '.', 'E', 'N', 'I' }) < 0 ? text + "." : text;
+        }
+        /// <summary>
+        /// The items separated by commas, the given number of items in a line; a continued line ends with a comma.
+        /// </summary>
+        private static void AppendLines(StringBuilder sb, List<string> items, int perLine)
+        {
+            for (int i = 0; i < items.Count; i++)
+            {
+                sb.Append(items[i]);
+                if (i == items.Count - 1) sb.Append(Environment.NewLine);
+                else if ((i + 1) % perLine == 0) sb.Append(",").Append(Environment.NewLine);
+                else sb.Append(", ");
+            }
+        }
+
+        #endregion
+    }
+}
