@@ -104,6 +104,13 @@ namespace CaeGlobals
         {
             return _dictionary.ContainsKey(key);
         }
+        /// <summary>
+        /// True if the key is present and its value, if a named item, is valid.
+        /// </summary>
+        public bool ContainsValidKey(TKey key)
+        {
+            return _dictionary.TryGetValue(key, out TValue value) && (!(value is NamedClass namedClass) || namedClass.Valid);
+        }
         public bool Contains(KeyValuePair<TKey, TValue> item)
         {
             return _dictionary.TryGetValue(item.Key, out TValue value) &&

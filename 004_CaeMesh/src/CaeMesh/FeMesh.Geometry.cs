@@ -37,7 +37,7 @@ namespace CaeMesh
                 int count = faces ? visualization.FaceCount : visualization.EdgeCount;
                 for (int itemId = 0; itemId < count; itemId++)
                 {
-                    int[] nodeIds = faces ? visualization.GetNodeIdsForFaceId(itemId) : visualization.GetNodeIdsForEdgeId(itemId);
+                    int[] nodeIds = faces ? visualization.GetNodeIdsForFaceId(itemId) : visualization.GetNodeIdsForEdgeId(itemId).ToArray();
                     string signature = string.Join(" ", nodeIds.Select(nodeKey).Distinct().OrderBy(key => key));
                     int id = GmshTopologyId(itemId, part.PartId);
                     if (signatureFirstId.TryGetValue(signature, out int firstId))

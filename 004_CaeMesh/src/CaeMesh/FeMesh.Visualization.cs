@@ -42,6 +42,32 @@ namespace CaeMesh
             part.MassProperties = ComputeMassProperties(part);
         }
         /// <summary>
+        /// Finds the faces and edges of a surface part anew: the cells are split into faces at the edges sharper than
+        /// the edge angle; the faces of a CAD part are kept and only its edges found again.
+        /// </summary>
+        public void ExtractShellPartVisualization(GeometryPart part, bool isCADPart, double edgeAngle)
+        {
+            VisualizationData visualization = part.Visualization;
+            int[] cellFaceIds;
+            if (isCADPart)
+            {
+                cellFaceIds = new int[visualization.Cells.Length];
+                for (int faceId = 0; faceId < visualization.FaceCount; faceId++)
+                {
+                    foreach (int cellId in visualization.CellIdsByFace[faceId]) cellFaceIds[cellId] = faceId;
+                }
+            }
+            else
+            {
+                cellFaceIds = GetFacesOfCells(visualization.Cells, null, edgeAngle);
+                visualization.CellIdsByFace = GroupCellsByFace(cellFaceIds);
+                visualization.FaceTypes = null;
+                visualization.FaceKernelIds = null;
+            }
+            visualization.EdgeKernelIds = null;
+            SetEdges(visualization, GetEdgesBetweenFaces(visualization.Cells, cellFaceIds), cellFaceIds);
+        }
+        /// <summary>
         /// Sets the model edges of the part's visualization to the edge cells given for each edge and splits the cells
         /// into the faces these edges bound. Throws if an edge cell is not an edge of the cells or if the open boundary
         /// of the cells is not covered by the edges.

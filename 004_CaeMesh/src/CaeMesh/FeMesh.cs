@@ -32,6 +32,7 @@ namespace CaeMesh
         private int _maxNodeId;
         private int _maxElementId;
         [NonSerialized] private Dictionary<int, int[]> _nodeIdElementIds;
+        [NonSerialized] private HashSet<int> _heldPartIds;
 
         #endregion
 
@@ -51,6 +52,8 @@ namespace CaeMesh
         public BoundingBox BoundingBox { get { return _boundingBox; } }
         public int MaxNodeId { get { return _maxNodeId; } }
         public int MaxElementId { get { return _maxElementId; } }
+        /// <summary>Part ids not to be given to new parts; null if none.</summary>
+        public HashSet<int> HeldPartIds { get { return _heldPartIds; } set { _heldPartIds = value; } }
         /// <summary>The ids of the elements of each node, as of the last UpdateNodeIdElementIds.</summary>
         public Dictionary<int, int[]> NodeIdElementIds
         {
@@ -374,10 +377,10 @@ namespace CaeMesh
         /// <summary>
         /// The unit normal of a cell given by its node ids, the corners first.
         /// </summary>
-        public double[] ComputeNormalFromFaceCellIndices(int[] cell)
+        public FeNode ComputeNormalFromFaceCellIndices(int[] cell)
         {
             GetCellAreaAndNormal(cell, out double[] normal);
-            return normal;
+            return new FeNode(0, normal);
         }
         /// <summary>
         /// The largest node id of the nodes and of the reference and rotational nodes of the reference points.
@@ -526,9 +529,14 @@ namespace CaeMesh
         {
             return _parts.Values.Where(part => part.IsCADPart).Select(part => part.Name).ToArray();
         }
+        /// <summary>
+        /// The id after the largest id of the parts and of the held part ids.
+        /// </summary>
         public int GetNextPartId()
         {
-            return _parts.Count == 0 ? 1 : _parts.Values.Max(part => part.PartId) + 1;
+            int maxId = _parts.Count == 0 ? 0 : _parts.Values.Max(part => part.PartId);
+            if (_heldPartIds != null && _heldPartIds.Count > 0) maxId = Math.Max(maxId, _heldPartIds.Max());
+            return maxId + 1;
         }
         /// <summary>
         /// Adds a part of the elements: a mesh, geometry or result part as the mesh represents; sets the part id of the
@@ -743,6 +751,32 @@ namespace CaeMesh
 
         #endregion
 
+        #region Node sets
+
+        /// <summary>
+        /// Sets the center of gravity of the node set: the mean of the coordinates of its nodes.
+        /// </summary>
+        public void UpdateNodeSetCenterOfGravity(FeNodeSet nodeSet)
+        {
+            int[] nodeIds = nodeSet.Labels.Where(_nodes.ContainsKey).ToArray();
+            if (nodeIds.Length == 0)
+            {
+                nodeSet.CenterOfGravity = new double[0];
+                return;
+            }
+            double[] center = new double[3];
+            foreach (int nodeId in nodeIds)
+            {
+                FeNode node = _nodes[nodeId];
+                center[0] += node.X / nodeIds.Length;
+                center[1] += node.Y / nodeIds.Length;
+                center[2] += node.Z / nodeIds.Length;
+            }
+            nodeSet.CenterOfGravity = center;
+        }
+
+        #endregion
+
         #region Surfaces
 
         /// <summary>
@@ -914,6 +948,29 @@ namespace CaeMesh
             return ids.OrderBy(id => id).ToArray();
         }
         /// <summary>
+        /// The element face ids (see FeSurface.GetFaceId) of the visualization cells of the parts: of all parts or only
+        /// of the visible and/or the active ones.
+        /// </summary>
+        public int[] GetActiveVisualizationFaceIds(bool onlyVisibleParts, bool onlyActiveParts)
+        {
+            List<int> faceIds = new List<int>();
+            foreach (BasePart part in _parts.Values)
+            {
+                if ((onlyVisibleParts && !part.Visible) || (onlyActiveParts && !part.Active)) continue;
+                for (int cellId = 0; cellId < part.Visualization.Cells.Length; cellId++)
+                    faceIds.Add(GetCellFaceId(part.Visualization, cellId));
+            }
+            return faceIds.ToArray();
+        }
+        /// <summary>
+        /// The names of the parts of the geometry ids.
+        /// </summary>
+        public string[] GetPartNamesFromGeometryIds(int[] geometryIds)
+        {
+            return geometryIds.Select(GetPartFromGeometryId).Where(part => part != null).Select(part => part.Name)
+                              .Distinct().ToArray();
+        }
+        /// <summary>
         /// The element face id (see FeSurface.GetFaceId) of a visualization cell.
         /// </summary>
         public int GetCellFaceId(VisualizationData visualization, int cellId)
@@ -948,7 +1005,7 @@ namespace CaeMesh
                 case GeometryType.Vertex:
                     return new int[] { visualization.VertexNodeIds[itemTypePartIds[0]] };
                 case GeometryType.Edge:
-                    return visualization.GetNodeIdsForEdgeId(itemTypePartIds[0]);
+                    return visualization.GetNodeIdsForEdgeId(itemTypePartIds[0]).ToArray();
                 default:
                     return visualization.GetNodeIdsForFaceId(itemTypePartIds[0]);
             }

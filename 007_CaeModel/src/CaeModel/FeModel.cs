@@ -235,6 +235,67 @@ namespace CaeModel
             }
             return true;
         }
+        /// <summary>
+        /// Adds the nodes, elements and parts of a generated mesh to the mesh of the model, which is created if there is
+        /// none; the node-element connectivity is updated when asked.
+        /// </summary>
+        public void ImportGeneratedMesh(FeMesh mesh, bool updateNodeIdElementIds)
+        {
+            if (_mesh == null) _mesh = new FeMesh(MeshRepresentation.Mesh);
+            _mesh.AddMesh(mesh);
+            if (updateNodeIdElementIds) _mesh.UpdateNodeIdElementIds();
+        }
+        /// <summary>
+        /// Gives the parts of a mesh generated from the geometry part what the mesh file does not hold: the color and
+        /// the element types chosen for the geometry part, to the mesh parts named as the geometry part or as one of its
+        /// sub-parts.
+        /// </summary>
+        public void TransferMissingGeometryDataToMesh(GeometryPart geometryPart, FeMesh mesh)
+        {
+            HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { geometryPart.Name };
+            if (geometryPart is CompoundGeometryPart compound && compound.SubPartNames != null)
+                names.UnionWith(compound.SubPartNames);
+            //
+            foreach (BasePart part in mesh.Parts.Values)
+            {
+                if (!names.Contains(part.Name)) continue;
+                //
+                BasePart source = geometryPart;
+                if (_geometry != null && _geometry.Parts.TryGetValue(part.Name, out BasePart subPart)) source = subPart;
+                part.Color = source.Color;
+                part.SetElementTypeEnums(source.GetElementTypeEnums());
+            }
+        }
+        /// <summary>
+        /// Sets the element types of the mesh parts the model space does not offer to the ones it offers: the shell
+        /// elements of a three dimensional model, the plane stress, plane strain or axisymmetric elements of a two
+        /// dimensional one. With resetToDefaults every element type is set to the one the model space offers first.
+        /// </summary>
+        public void UpdateMeshPartsElementTypes(bool resetToDefaults)
+        {
+            if (_mesh == null) return;
+            //
+            Dictionary<Type, HashSet<string>> unavailable = _properties.ModelSpace.GetUnavailableElementTypeNames();
+            foreach (BasePart part in _mesh.Parts.Values)
+            {
+                Enum[] elementTypes = part.GetElementTypeEnums();
+                for (int i = 0; i < elementTypes.Length; i++)
+                {
+                    Type enumType = elementTypes[i].GetType();
+                    if (Convert.ToInt32(elementTypes[i]) == 0) continue;
+                    if (!resetToDefaults && !unavailable[enumType].Contains(elementTypes[i].ToString())) continue;
+                    //
+                    Enum defaultType = ElementKinds.Defaults[i];
+                    if (unavailable[enumType].Contains(defaultType.ToString()))
+                    {
+                        string name = Enum.GetNames(enumType).Skip(1).FirstOrDefault(n => !unavailable[enumType].Contains(n));
+                        defaultType = name == null ? null : (Enum)Enum.Parse(enumType, name);
+                    }
+                    if (defaultType != null) elementTypes[i] = defaultType;
+                }
+                part.SetElementTypeEnums(elementTypes);
+            }
+        }
         private Section GetSectionOfPart(BasePart part)
         {
             HashSet<int> partElementIds = new HashSet<int>(part.Labels);

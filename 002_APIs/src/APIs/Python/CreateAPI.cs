@@ -138,7 +138,7 @@ namespace APIs.Python
                    Example = "pmx.create.plastic([[250, 0, 0], [300, 0.05, 0]], hardening='Kinematic')")]
         public MaterialPropertyAPI plastic(object stress_strain, object hardening = null)
         {
-            string hardeningText = PythonValueConverter.ToText(hardening, nameof(hardening), isRequired: true);
+            string hardeningText = PythonValueConverter.ToText(hardening, nameof(hardening), allowNone: true);
 
             return new MaterialPropertyAPI(MaterialPropertyFactory.CreatePlastic(stress_strain, hardeningText));
         }
@@ -211,7 +211,7 @@ namespace APIs.Python
         public SurfaceInteractionPropertyAPI surface_behavior(object pressure_overclosure_type = null, object c0 = null, object p0 = null, object k = null, object s_inf = null, object pressure_overclosure = null)
         {
             return new SurfaceInteractionPropertyAPI(SurfaceInteractionPropertyFactory.CreateSurfaceBehavior(
-                PythonValueConverter.ToText(pressure_overclosure_type, nameof(pressure_overclosure_type), isRequired: true), c0, p0, k, s_inf, pressure_overclosure));
+                PythonValueConverter.ToText(pressure_overclosure_type, nameof(pressure_overclosure_type), allowNone: true), c0, p0, k, s_inf, pressure_overclosure));
         }
 
         [PythonAPI("Names an existing region of the model, so that a model item can point at it instead of carrying its own selection. Possible " +
@@ -222,7 +222,7 @@ namespace APIs.Python
         public RegionAPI region(object region_type, object name)
         {
             string regionTypeText = PythonValueConverter.ToText(region_type, nameof(region_type));
-            string nameText = PythonValueConverter.ToText(name, nameof(name), isRequired: true);
+            string nameText = PythonValueConverter.ToText(name, nameof(name), allowNone: false);
             string[] narrowedRegionTypes = PythonEnumVocabulary.GetNarrowedValues(nameof(CreateAPI), nameof(region), nameof(region_type));
             CaeGlobals.RegionTypeEnum regionType = PythonValueConverter.ToEnum<CaeGlobals.RegionTypeEnum>(regionTypeText, nameof(region_type), narrowedRegionTypes);
 
@@ -341,7 +341,7 @@ namespace APIs.Python
             }
             else
             {
-                tool.DirectionType = CaeMesh.SplitExtrusionDirectionTypeEnum.Selection;
+                tool.DirectionType = CaeMesh.SplitExtrusionDirectionTypeEnum.Selected;
             }
 
             if (length != null)
@@ -351,12 +351,12 @@ namespace APIs.Python
                 if (lengthValue <= 0)
                     throw new PythonAPIException("The argument '" + nameof(length) + "' must be larger than zero.");
 
-                tool.LengthType = CaeMesh.SplitExtrusionLengthTypeEnum.Distance;
+                tool.LengthType = CaeMesh.SplitExtrusionLengthTypeEnum.Value;
                 tool.Length = lengthValue;
             }
             else
             {
-                tool.LengthType = CaeMesh.SplitExtrusionLengthTypeEnum.ThroughAll;
+                tool.LengthType = CaeMesh.SplitExtrusionLengthTypeEnum.ThroughRegion;
             }
 
             tool.BothDirections = PythonValueConverter.ToBoolOrDefault(both_directions, defaultValue: true, nameof(both_directions));
@@ -365,31 +365,31 @@ namespace APIs.Python
         }
 
         [PythonAPI("Creates a Rayleigh damping part for a dynamic step. Possible damping_type values are Off, the default, and " +
-                   "Rayleigh. alpha and beta must be finite, and only the Rayleigh" +
+                   "RayleighMass. alpha and beta must be finite, and only the RayleighMass" +
                    " type uses them, as the dialog shows them: the Off type refuses them. " +
                    "The part reads its values back with get_values, under these argument names, a value its type does not use as None.",
                    Arguments = "damping_type: str = None, alpha: float = None, beta: float = None", Returns = "Damping",
-                   Example = "pmx.create.damping('Rayleigh', alpha=0.1, beta=0.001)")]
+                   Example = "pmx.create.damping('RayleighMass', alpha=0.1, beta=0.001)")]
         public DampingAPI damping(object damping_type = null, object alpha = null, object beta = null)
         {
             return new DampingAPI(StepPartFactory.CreateDamping(
-                PythonValueConverter.ToText(damping_type, nameof(damping_type), isRequired: true), alpha, beta));
+                PythonValueConverter.ToText(damping_type, nameof(damping_type), allowNone: true), alpha, beta));
         }
 
         [PythonAPI("Creates a modal damping part for a modal dynamics or steady state dynamics step. Possible damping_type values are " +
-                   "Off, the default, Constant, Direct and " +
-                   "Rayleigh. Each type takes only the values it uses, as the dialog shows them, and refuses the others: alpha" +
-                   " and beta the Rayleigh type, viscous_damping_ratio the Constant" +
+                   "Off, the default, Viscous, Direct and " +
+                   "RayleighMassAndStiffness. Each type takes only the values it uses, as the dialog shows them, and refuses the others: alpha" +
+                   " and beta the RayleighMassAndStiffness type, viscous_damping_ratio the Viscous" +
                    " type, and damping_ratios the Direct type, which needs them. " +
                    "alpha, beta and viscous_damping_ratio must be finite. " +
                    "The part reads its values back with get_values, under these argument names, a value its type does not use as None.",
                    Arguments = "damping_type: str = None, alpha: float = None, beta: float = None, viscous_damping_ratio: float = None, damping_ratios: DampingRatio or list[DampingRatio] = None",
-                   Returns = "ModalDamping", Example = "pmx.create.modal_damping('Constant', viscous_damping_ratio=0.02)")]
+                   Returns = "ModalDamping", Example = "pmx.create.modal_damping('Viscous', viscous_damping_ratio=0.02)")]
         public ModalDampingAPI modal_damping(object damping_type = null, object alpha = null, object beta = null,
                                              object viscous_damping_ratio = null, object damping_ratios = null)
         {
             return new ModalDampingAPI(StepPartFactory.CreateModalDamping(
-                PythonValueConverter.ToText(damping_type, nameof(damping_type), isRequired: true), alpha, beta, viscous_damping_ratio, damping_ratios));
+                PythonValueConverter.ToText(damping_type, nameof(damping_type), allowNone: true), alpha, beta, viscous_damping_ratio, damping_ratios));
         }
 
         [PythonAPI("Creates a viscous damping ratio for a mode range, used by the Direct modal damping type. The " +

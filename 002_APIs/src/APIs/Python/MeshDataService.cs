@@ -151,7 +151,7 @@ namespace APIs.Python
 
         public ResultNodeSetAPI GetNodeSet(string resultName, string nodeSetName)
         {
-            ValidateUserRegion(resultName, RegionTypeEnum.NodeSetRegion, nodeSetName);
+            ValidateUserRegion(resultName, RegionTypeEnum.NodeSetName, nodeSetName);
             FeNodeSet nodeSet = ResolveUserNodeSet(resultName, nodeSetName);
             return new ResultNodeSetAPI(resultName, nodeSet.Name, this);
         }
@@ -173,7 +173,7 @@ namespace APIs.Python
 
         public ResultElementSetAPI GetElementSet(string resultName, string elementSetName)
         {
-            ValidateUserRegion(resultName, RegionTypeEnum.ElementSetRegion, elementSetName);
+            ValidateUserRegion(resultName, RegionTypeEnum.ElementSetName, elementSetName);
             FeElementSet elementSet = ResolveUserElementSet(resultName, elementSetName);
             return new ResultElementSetAPI(resultName, elementSet.Name, this);
         }
@@ -195,7 +195,7 @@ namespace APIs.Python
 
         public ResultSurfaceAPI GetSurface(string resultName, string surfaceName)
         {
-            ValidateUserRegion(resultName, RegionTypeEnum.SurfaceRegion, surfaceName);
+            ValidateUserRegion(resultName, RegionTypeEnum.SurfaceName, surfaceName);
             FeSurface surface = ResolveUserSurface(resultName, surfaceName);
             return new ResultSurfaceAPI(resultName, surface.Name, this);
         }
@@ -224,17 +224,17 @@ namespace APIs.Python
 
         public void ValidateUserRegion(string resultName, RegionTypeEnum regionType, string regionName)
         {
-            if (regionType == RegionTypeEnum.NodeSetRegion)
+            if (regionType == RegionTypeEnum.NodeSetName)
             {
                 ResolveUserNodeSet(resultName, regionName);
                 return;
             }
-            if (regionType == RegionTypeEnum.ElementSetRegion)
+            if (regionType == RegionTypeEnum.ElementSetName)
             {
                 ResolveUserElementSet(resultName, regionName);
                 return;
             }
-            if (regionType == RegionTypeEnum.SurfaceRegion)
+            if (regionType == RegionTypeEnum.SurfaceName)
             {
                 ResolveUserSurface(resultName, regionName);
                 return;

@@ -44,7 +44,7 @@ namespace APIs.Python
         [PythonAPI("Returns the result mesh part bounding box as [xMin, xMax, yMin, yMax, zMin, zMax].", Returns = "list[float]")]
         public object get_bounding_box()
         {
-            BoundingBox boundingBox = ResolvePart().BoundingBox;
+            CaeGlobals.BoundingBox boundingBox = ResolvePart().BoundingBox;
             if (boundingBox == null)
                 return PythonListConverter.ToPythonList(new double[0]);
 

@@ -215,7 +215,7 @@ namespace APIs.Python
             return ToInt(value, argumentName);
         }
 
-        public static string ToText(object value, string argumentName, bool allowNone)
+        public static string ToText(object value, string argumentName, bool allowNone = false)
         {
             if (value == null)
             {
@@ -245,7 +245,7 @@ namespace APIs.Python
 
         // Converts a Python API object argument and names the accepted Python
         // type in the error message.
-        public static T ToApiObject<T>(object value, string argumentName, bool allowNone) where T : class
+        public static T ToApiObject<T>(object value, string argumentName, bool allowNone = false) where T : class
         {
             if (value == null)
             {

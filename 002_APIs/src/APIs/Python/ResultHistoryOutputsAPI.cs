@@ -172,7 +172,7 @@ namespace APIs.Python
                   Returns = "bool")]
         public bool contains(object name)
         {
-            string text = PythonValueConverter.ToText(name, "name", allowEmpty: true);
+            string text = PythonValueConverter.ToText(name, "name", allowNone: true);
             return _dataService.ContainsHistoryOutput(_resultName, text);
         }
 
@@ -253,11 +253,11 @@ namespace APIs.Python
         {
             string text = PythonValueConverter.ToText(name, "name");
             string type = PythonValueConverter.ToText(integral_type, "integral_type");
-            string field = PythonValueConverter.ToText(field_name, "field_name", allowEmpty: true);
+            string field = PythonValueConverter.ToText(field_name, "field_name", allowNone: true);
             string resultText = PythonValueConverter.ToTextOrDefault(integral_result, "Geometry", "integral_result");
             string deformation = PythonValueConverter.ToTextOrDefault(deformation_variable_name, "Displacements", "deformation_variable_name");
             string unitText = PythonValueConverter.ToTextOrDefault(unit, "/", "unit");
-            string cross = PythonValueConverter.ToText(cross_section, "cross_section", allowEmpty: true);
+            string cross = PythonValueConverter.ToText(cross_section, "cross_section", allowNone: true);
             return _service.CreateFromIntegration(
                 text,
                 type,
@@ -449,8 +449,8 @@ namespace APIs.Python
         {
             string text = PythonValueConverter.ToText(name, "name");
             string field = PythonValueConverter.ToText(field_name, "field_name");
-            string complexResultType = PythonValueConverter.ToText(complex_result_type, "complex_result_type", allowEmpty: true);
-            string coordinates = PythonValueConverter.ToText(output_node_coordinates, "output_node_coordinates", allowEmpty: true);
+            string complexResultType = PythonValueConverter.ToText(complex_result_type, "complex_result_type", allowNone: true);
+            string coordinates = PythonValueConverter.ToText(output_node_coordinates, "output_node_coordinates", allowNone: true);
             var first = PythonValueConverter.ToApiObject<ResultHistoryOutputFilterAPI>(filter1, "filter1", true);
             var second = PythonValueConverter.ToApiObject<ResultHistoryOutputFilterAPI>(filter2, "filter2", true);
 
@@ -471,8 +471,8 @@ namespace APIs.Python
             string oldText = PythonValueConverter.ToText(old_name, "old_name");
             string text = PythonValueConverter.ToText(name, "name");
             string field = PythonValueConverter.ToText(field_name, "field_name");
-            string complexResultType = PythonValueConverter.ToText(complex_result_type, "complex_result_type", allowEmpty: true);
-            string coordinates = PythonValueConverter.ToText(output_node_coordinates, "output_node_coordinates", allowEmpty: true);
+            string complexResultType = PythonValueConverter.ToText(complex_result_type, "complex_result_type", allowNone: true);
+            string coordinates = PythonValueConverter.ToText(output_node_coordinates, "output_node_coordinates", allowNone: true);
             var first = PythonValueConverter.ToApiObject<ResultHistoryOutputFilterAPI>(filter1, "filter1", true);
             var second = PythonValueConverter.ToApiObject<ResultHistoryOutputFilterAPI>(filter2, "filter2", true);
 
@@ -523,11 +523,11 @@ namespace APIs.Python
         {
             string text = PythonValueConverter.ToText(name, "name");
             string type = PythonValueConverter.ToText(integral_type, "integral_type");
-            string field = PythonValueConverter.ToText(field_name, "field_name", allowEmpty: true);
+            string field = PythonValueConverter.ToText(field_name, "field_name", allowNone: true);
             string resultText = PythonValueConverter.ToTextOrDefault(integral_result, "Geometry", "integral_result");
             string deformation = PythonValueConverter.ToTextOrDefault(deformation_variable_name, "Displacements", "deformation_variable_name");
             string unitText = PythonValueConverter.ToTextOrDefault(unit, "/", "unit");
-            string cross = PythonValueConverter.ToText(cross_section, "cross_section", allowEmpty: true);
+            string cross = PythonValueConverter.ToText(cross_section, "cross_section", allowNone: true);
             var first = PythonValueConverter.ToApiObject<ResultHistoryOutputFilterAPI>(filter1, "filter1", true);
             var second = PythonValueConverter.ToApiObject<ResultHistoryOutputFilterAPI>(filter2, "filter2", true);
 
@@ -548,11 +548,11 @@ namespace APIs.Python
             string oldText = PythonValueConverter.ToText(old_name, "old_name");
             string text = PythonValueConverter.ToText(name, "name");
             string type = PythonValueConverter.ToText(integral_type, "integral_type");
-            string field = PythonValueConverter.ToText(field_name, "field_name", allowEmpty: true);
+            string field = PythonValueConverter.ToText(field_name, "field_name", allowNone: true);
             string resultText = PythonValueConverter.ToTextOrDefault(integral_result, "Geometry", "integral_result");
             string deformation = PythonValueConverter.ToTextOrDefault(deformation_variable_name, "Displacements", "deformation_variable_name");
             string unitText = PythonValueConverter.ToTextOrDefault(unit, "/", "unit");
-            string cross = PythonValueConverter.ToText(cross_section, "cross_section", allowEmpty: true);
+            string cross = PythonValueConverter.ToText(cross_section, "cross_section", allowNone: true);
             var first = PythonValueConverter.ToApiObject<ResultHistoryOutputFilterAPI>(filter1, "filter1", true);
             var second = PythonValueConverter.ToApiObject<ResultHistoryOutputFilterAPI>(filter2, "filter2", true);
 

@@ -8,7 +8,7 @@ namespace APIs.Python
         public int count => MeshService.GetNodeSetIds(ResultName, name).Length;
 
         internal ResultNodeSetAPI(string resultName, string name, MeshDataService meshService)
-            : base(resultName, name, RegionTypeEnum.NodeSetRegion, meshService)
+            : base(resultName, name, RegionTypeEnum.NodeSetName, meshService)
         {
         }
 

@@ -559,7 +559,7 @@ namespace APIs.Python
             compiled.SelectItem = ParseTarget(selection.target);
             var union = new HashSet<int>();
             bool requiresResolution = false;
-            for (int i = 0; i < selection.GetItems().Count; i++)
+            for (int i = 0; i < selection.GetItems().Length; i++)
             {
                 SelectionItemAPI item = selection.GetItems()[i];
                 vtkSelectOperation operation = item.Operation ??
@@ -907,11 +907,11 @@ namespace APIs.Python
         {
             switch (part.PartType)
             {
-                case PartType.VolumeBased:
-                case PartType.LineBased:
-                    return GeometryType.FaceType;
-                case PartType.ShellBased:
-                    return GeometryType.ShellType;
+                case PartType.Solid:
+                case PartType.SolidAsShell:
+                    return GeometryType.SolidSurface;
+                case PartType.Shell:
+                    return GeometryType.ShellFrontSurface;
                 default:
                     throw new PythonAPIException("Part ID " + part.PartId + " does not contain selectable surfaces.");
             }
@@ -992,13 +992,13 @@ namespace APIs.Python
 
         private static vtkSelectItem ParseTarget(string target)
         {
-            if (target == "nodes") return vtkSelectItem.Nodes;
-            if (target == "elements") return vtkSelectItem.Elements;
-            if (target == "surfaces") return vtkSelectItem.Surfaces;
-            if (target == "edges") return vtkSelectItem.Edges;
-            if (target == "parts") return vtkSelectItem.Parts;
+            if (target == "nodes") return vtkSelectItem.Node;
+            if (target == "elements") return vtkSelectItem.Element;
+            if (target == "surfaces") return vtkSelectItem.Surface;
+            if (target == "edges") return vtkSelectItem.Edge;
+            if (target == "parts") return vtkSelectItem.Part;
             if (target == "geometry") return vtkSelectItem.Geometry;
-            if (target == "geometry_surfaces") return vtkSelectItem.Geometry_Surfaces;
+            if (target == "geometry_surfaces") return vtkSelectItem.GeometrySurface;
             throw new PythonAPIException("Unsupported selection target '" + target + "'.");
         }
 

@@ -2,7 +2,7 @@ using System;
 
 namespace APIs.Python
 {
-    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
     public class PythonAPIAttribute : Attribute
     {
         public string Description { get; private set; }

@@ -162,7 +162,7 @@ namespace APIs.Python.Model
             FeMesh mesh = model.Mesh;
             if (mesh == null || model.Properties.ModelSpace != ModelSpaceEnum.ThreeD)
                 return false;
-            if (materialOrientation.RegionType == RegionTypeEnum.Part)
+            if (materialOrientation.RegionType == RegionTypeEnum.PartName)
             {
                 return mesh.Parts.TryGetValue(materialOrientation.RegionName, out var part) && part.PartType == PartType.Shell;
             }
@@ -208,7 +208,7 @@ namespace APIs.Python.Model
             FeMesh mesh = _modelResolver.GetModel().Mesh;
             if (mesh == null)
                 return true;
-            if (materialOrientation.RegionType == RegionTypeEnum.Part)
+            if (materialOrientation.RegionType == RegionTypeEnum.PartName)
                 return !mesh.Parts.ContainsKey(materialOrientation.RegionName);
             return materialOrientation.RegionType == RegionTypeEnum.ElementSetName && !mesh.ElementSets.ContainsKey(materialOrientation.RegionName);
         }

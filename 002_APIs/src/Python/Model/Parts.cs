@@ -200,7 +200,7 @@ namespace APIs.Python.Model
 
             if (elementTypes != null)
             {
-                Dictionary<string, string> types = PythonDictionaryConverter.ToStringStringDictionary(
+                OrderedDictionary<string, string> types = PythonDictionaryConverter.ToStringStringDictionary(
                     elementTypes, "element_types");
                 foreach (KeyValuePair<string, string> type in types)
                 {

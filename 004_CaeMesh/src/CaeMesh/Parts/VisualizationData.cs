@@ -247,11 +247,103 @@ namespace CaeMesh
             foreach (int cellId in _cellIdsByFace[faceId]) nodeIds.UnionWith(_cells[cellId]);
             return nodeIds.ToArray();
         }
-        public int[] GetNodeIdsForEdgeId(int edgeId)
+        public HashSet<int> GetNodeIdsForEdgeId(int edgeId)
         {
             HashSet<int> nodeIds = new HashSet<int>();
             foreach (int edgeCellId in _edgeCellIdsByEdge[edgeId]) nodeIds.UnionWith(_edgeCells[edgeCellId]);
-            return nodeIds.ToArray();
+            return nodeIds;
+        }
+        /// <summary>
+        /// The node ids along the edge in order, the mid nodes of parabolic edge cells included; a closed edge
+        /// starts and ends with the same node.
+        /// </summary>
+        public int[] GetOrderedNodeIdsForEdgeId(int edgeId)
+        {
+            int[][] edgeCells = _edgeCellIdsByEdge[edgeId].Select(id => _edgeCells[id]).ToArray();
+            if (edgeCells.Length == 0) return new int[0];
+            Dictionary<int, List<int>> nodeIdCellIndices = new Dictionary<int, List<int>>();
+            for (int i = 0; i < edgeCells.Length; i++)
+            {
+                for (int j = 0; j < 2; j++)
+                {
+                    if (!nodeIdCellIndices.TryGetValue(edgeCells[i][j], out List<int> indices))
+                        nodeIdCellIndices.Add(edgeCells[i][j], indices = new List<int>());
+                    indices.Add(i);
+                }
+            }
+            // Start at an end of an open edge
+            int[] ends = GetVertexNodeIdsForEdgeId(edgeId);
+            int nodeId = ends.Length > 0 && nodeIdCellIndices.ContainsKey(ends[0]) &&
+                         nodeIdCellIndices[ends[0]].Count == 1 ? ends[0] : edgeCells[0][0];
+            //
+            bool[] used = new bool[edgeCells.Length];
+            List<int> ordered = new List<int> { nodeId };
+            while (true)
+            {
+                int index = -1;
+                foreach (int i in nodeIdCellIndices[nodeId])
+                {
+                    if (!used[i])
+                    {
+                        index = i;
+                        break;
+                    }
+                }
+                if (index < 0) break;
+                used[index] = true;
+                int[] edgeCell = edgeCells[index];
+                if (edgeCell.Length == 3) ordered.Add(edgeCell[2]);
+                nodeId = edgeCell[0] == nodeId ? edgeCell[1] : edgeCell[0];
+                ordered.Add(nodeId);
+            }
+            return ordered.ToArray();
+        }
+        /// <summary>
+        /// For each face the ids of its nodes.
+        /// </summary>
+        public Dictionary<int, HashSet<int>> GetSurfaceIdNodeIds()
+        {
+            Dictionary<int, HashSet<int>> surfaceIdNodeIds = new Dictionary<int, HashSet<int>>();
+            for (int faceId = 0; faceId < FaceCount; faceId++)
+                surfaceIdNodeIds.Add(faceId, new HashSet<int>(GetNodeIdsForFaceId(faceId)));
+            return surfaceIdNodeIds;
+        }
+        /// <summary>
+        /// True if a cell edge is shared by more than two cells.
+        /// </summary>
+        public bool IsNonManifold()
+        {
+            Dictionary<(int, int), int> edgeKeyCount = new Dictionary<(int, int), int>();
+            foreach (int[] cell in _cells)
+            {
+                foreach (int[] edgeCell in FeMesh.GetVisualizationEdgeCells(cell, ElementFaceType.Face))
+                {
+                    var key = GetEdgeKey(edgeCell[0], edgeCell[1]);
+                    edgeKeyCount.TryGetValue(key, out int count);
+                    if (count == 2) return true;
+                    edgeKeyCount[key] = count + 1;
+                }
+            }
+            return false;
+        }
+        /// <summary>
+        /// Reverses the node order of all cells, which flips their normals.
+        /// </summary>
+        public void FlipTriangleNormals()
+        {
+            for (int i = 0; i < _cells.Length; i++)
+            {
+                int[] cell = _cells[i];
+                int n = cell.Length == 3 || cell.Length == 6 ? 3 : 4;
+                int[] flipped = new int[cell.Length];
+                flipped[0] = cell[0];
+                for (int j = 1; j < n; j++) flipped[j] = cell[n - j];
+                if (cell.Length > n)
+                {
+                    for (int j = 0; j < n; j++) flipped[n + j] = cell[n + (2 * n - 1 - j) % n];
+                }
+                _cells[i] = flipped;
+            }
         }
         //
         internal static (int, int) GetEdgeKey(int nodeId1, int nodeId2)

@@ -11,6 +11,7 @@ namespace CaeMesh
 
         private int[] _creationIds;
         private Selection _creationData;
+        private double[] _centerOfGravity;
 
         #endregion
 
@@ -19,6 +20,8 @@ namespace CaeMesh
         /// <summary>The ids the set was created from (geometry or node ids).</summary>
         public int[] CreationIds { get { return _creationIds; } set { _creationIds = value; } }
         public Selection CreationData { get { return _creationData; } set { _creationData = value; } }
+        /// <summary>The mean of the node coordinates (see FeMesh.UpdateNodeSetCenterOfGravity); empty if unknown.</summary>
+        public double[] CenterOfGravity { get { return _centerOfGravity; } set { _centerOfGravity = value; } }
 
         #endregion
 
@@ -28,6 +31,7 @@ namespace CaeMesh
             : base(name, labels)
         {
             _creationIds = null;
+            _centerOfGravity = new double[0];
         }
 
         #endregion
@@ -38,6 +42,7 @@ namespace CaeMesh
         {
             FeNodeSet copy = (FeNodeSet)MemberwiseClone();
             copy._labels = _labels?.ToArray();
+            copy._centerOfGravity = _centerOfGravity?.ToArray();
             copy._creationIds = _creationIds?.ToArray();
             copy._creationData = _creationData?.DeepCopy(true, true);
             return copy;

@@ -62,7 +62,7 @@ namespace APIs.Python
         protected override ResultHistoryOutput CreateHistoryOutput()
         {
             ResultHistoryOutput historyOutput = new ResultHistoryOutputFromIntegration(
-                name, _integralType, "", RegionTypeEnum.INVALID, _fieldName, _componentNames, _deformationVariableName);
+                name, _integralType, "", RegionTypeEnum.None, _fieldName, _componentNames, _deformationVariableName);
             ResultHistoryOutputFromIntegration value = (ResultHistoryOutputFromIntegration)historyOutput;
             value.IntegralResult = _integralResult;
             value.Unit = _unit;

@@ -78,11 +78,11 @@ namespace APIs.Python
         {
             if (_allowedValues != null)
                 return _allowedValues;
-            string[] regionCreatedFrom = Names(CaeMesh.FeReferencePointCreatedFrom.Selection,
-                                               CaeMesh.FeReferencePointCreatedFrom.ReferencePoints,
-                                               CaeMesh.FeReferencePointCreatedFrom.Part);
-            string[] resultsRegionCreatedFrom = Names(CaeMesh.FeReferencePointCreatedFrom.PreviousApi,
-                                                      CaeMesh.FeReferencePointCreatedFrom.PartsAndElementSets);
+            string[] regionCreatedFrom = Names(CaeMesh.FeReferencePointCreatedFrom.OnPoint,
+                                               CaeMesh.FeReferencePointCreatedFrom.BetweenTwoPoints,
+                                               CaeMesh.FeReferencePointCreatedFrom.CircleCenter);
+            string[] resultsRegionCreatedFrom = Names(CaeMesh.FeReferencePointCreatedFrom.CenterOfGravity,
+                                                      CaeMesh.FeReferencePointCreatedFrom.BoundingBoxCenter);
             string[] csPointCreatedFrom = Names(CaeMesh.CsPointCreatedFromEnum.Global,
                                                 CaeMesh.CsPointCreatedFromEnum.Selection,
                                                 CaeMesh.CsPointCreatedFromEnum.Coordinates);
@@ -93,7 +93,7 @@ namespace APIs.Python
             values.Add("replace_from_selection.created_from", regionCreatedFrom);
             values.Add("add_from_region.created_from", resultsRegionCreatedFrom);
             values.Add("replace_from_region.created_from", resultsRegionCreatedFrom);
-            string[] resultsRegionType = Names(CaeGlobals.RegionTypeEnum.Node, CaeGlobals.RegionTypeEnum.Element);
+            string[] resultsRegionType = Names(CaeGlobals.RegionTypeEnum.NodeSetName, CaeGlobals.RegionTypeEnum.SurfaceName);
             values.Add("add_from_region.region_type", resultsRegionType);
             values.Add("replace_from_region.region_type", resultsRegionType);
             var regionTypes = new string[RegionAPI.NamedRegionTypes.Length];
@@ -112,9 +112,9 @@ namespace APIs.Python
                 values.Add("add_from_selections." + geometryPointArgument + "_created_from", csPointCreatedFrom);
                 values.Add("replace_from_selections." + geometryPointArgument + "_created_from", csPointCreatedFrom);
             }
-            values.Add("group_by", NamesExcept(CaeMesh.GroupContactPairsByEnum.AngleFromNormal));
-            values.Add("ContactSearchResultAPI.add.method", Names(CaeModel.ContactPairMethod.Node_To_Surface,
-                                                                  CaeModel.ContactPairMethod.Surface_To_Surface));
+            values.Add("group_by", NamesExcept(CaeMesh.GroupContactPairsByEnum.SurfaceAngle));
+            values.Add("ContactSearchResultAPI.add.method", Names(CaeModel.ContactPairMethod.NodeToSurface,
+                                                                  CaeModel.ContactPairMethod.SurfaceToSurface));
             _allowedValues = values;
             return _allowedValues;
         }
@@ -255,7 +255,7 @@ namespace APIs.Python
                 { "optimize_high_order", typeof(CaeMesh.GmshOptimizeHighOrderEnum) },
                 { "optimize_first_order_shell", typeof(CaeMesh.GmshOptimizeFirstOrderShellEnum) },
                 { "optimize_first_order_solid", typeof(CaeMesh.GmshOptimizeFirstOrderSolidEnum) },
-                { "triangulation_mesher", typeof(CaeMesh.QuadWildTriangulationMesherEnum) },
+                { "triangulation_mesher", typeof(CaeMesh.MesherTypeEnum) },
                 { "flow_profile", typeof(CaeMesh.QuadWildFlowProfileEnum) },
                 { "boundary_layer", typeof(CaeMesh.QuadWildBoundaryLayerEnum) },
                 { "add_sweep_mesh.algorithm_2d", typeof(CaeMesh.SweepAlgorithmMesh2DEnum) },
@@ -409,7 +409,7 @@ namespace APIs.Python
             }
         }
 
-        public static void ValidateFormat(string name, string argumentName, string allowedExistingName)
+        public static void ValidateFormat(string name, string argumentName, string allowedExistingName = null)
         {
             ValidateFormat(name, argumentName, allowedExistingName, null);
         }

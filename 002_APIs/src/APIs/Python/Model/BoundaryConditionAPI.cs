@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using APIs.Python.Toolset;
 using CaeModel;
 
 namespace APIs.Python.Model

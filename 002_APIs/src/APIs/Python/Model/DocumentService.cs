@@ -380,7 +380,7 @@ namespace APIs.Python.Model
             int minimum, string argumentName)
         {
             CaeGlobals.EquationString equation = PythonValueConverter.ToEquationString(value, argumentName);
-            int number = PythonModelArgumentCheck.Evaluate(container, equation, argumentName);
+            int number = (int)PythonModelArgumentCheck.Evaluate(container, equation, argumentName);
             if (number < minimum)
             {
                 throw new PythonAPIException("The argument '" + argumentName + "' must be " + minimum.ToString() + " or larger.");

@@ -1,5 +1,5 @@
 using CaeModel;
-using PythonModel = CaeModel.Model;
+using PythonModel = CaeModel.FeModel;
 
 namespace APIs.Python.Model
 {

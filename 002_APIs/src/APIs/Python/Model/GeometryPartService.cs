@@ -1,3 +1,4 @@
+using CaeGlobals;
 using CaeMesh;
 using System;
 using System.Collections.Generic;
@@ -96,7 +97,7 @@ namespace APIs.Python.Model
             foreach (string name in partNames)
             {
                 GeometryPart part = ResolvePart(name) as GeometryPart;
-                if (part == null || !part.IsCADPart || part.PartType != PartType.ShellCAD)
+                if (part == null || !part.IsCADPart || part.PartType != PartType.Shell)
                 {
                     throw new PythonAPIException(
                         $"The argument 'part_names' names the part '{name}', which is not a CAD shell part. Only a CAD shell part can be converted to a solid part.");
@@ -119,7 +120,7 @@ namespace APIs.Python.Model
                 GeometryPart part = ResolvePart(name) as GeometryPart;
                 bool solid = part is CompoundGeometryPart
                     || (part != null && part.IsCADPart
-                        && (part.PartType == PartType.SolidCAD || part.PartType == PartType.SolidCADByMerit));
+                        && (part.PartType == PartType.Solid || part.PartType == PartType.SolidAsShell));
                 if (!solid || subPartNames.Contains(name))
                 {
                     throw new PythonAPIException(
@@ -157,7 +158,7 @@ namespace APIs.Python.Model
             {
                 throw new PythonAPIException("The argument 'tool' must not be None.");
             }
-            if (splitType == SplitTypeEnum.Parts && tool.GeometryFeature is SplitByLineTwoPoints)
+            if (splitType == SplitTypeEnum.Solid && tool.GeometryFeature is SplitByLineTwoPoints)
             {
                 throw new PythonAPIException(
                     "A line drawn on the surfaces only splits faces. Use split_face with the surfaces the line is drawn on.");
@@ -166,7 +167,7 @@ namespace APIs.Python.Model
             GeometryFeature geometryFeature = tool.GeometryFeature.DeepClone();
             geometryFeature.SplitType = splitType;
             GeometrySelection creationSelection = BuildGeometrySelection(selection, "selection",
-                splitType == SplitTypeEnum.Parts ? new[] { "parts" } : new[] { "geometry_surfaces" });
+                splitType == SplitTypeEnum.Solid ? new[] { "parts" } : new[] { "geometry_surfaces" });
             geometryFeature.CreationIds = creationSelection.GeometryIds;
             geometryFeature.CreationData = creationSelection.CreationData;
             if (tool.Splitter != null)

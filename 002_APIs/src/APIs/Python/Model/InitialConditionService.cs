@@ -1,7 +1,7 @@
 using System.Linq;
 using CaeGlobals;
 using CaeModel;
-using PythonModel = CaeModel.Model;
+using PythonModel = CaeModel.FeModel;
 
 namespace APIs.Python.Model
 {
@@ -100,7 +100,7 @@ namespace APIs.Python.Model
             TInitialCondition replacement = (TInitialCondition)initialCondition.DeepClone();
             if (replacement.CreationData != null)
             {
-                replacement.RegionType = RegionTypeEnum.Unknown;
+                replacement.RegionType = RegionTypeEnum.UnknownType;
             }
             return replacement;
         }

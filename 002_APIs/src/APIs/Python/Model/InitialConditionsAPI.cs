@@ -1,7 +1,7 @@
 using System;
 using CaeGlobals;
 using CaeModel;
-using PythonModel = CaeModel.Model;
+using PythonModel = CaeModel.FeModel;
 
 namespace APIs.Python.Model
 {
@@ -33,7 +33,7 @@ namespace APIs.Python.Model
             string itemName = PythonValueConverter.ToText(name, "name", false);
             _service.ValidateNewName(itemName, null);
             InitialTemperature initialCondition = new InitialTemperature(
-                itemName, null, RegionTypeEnum.Unknown, 0, _service.GetIsTwoDimensional());
+                itemName, null, RegionTypeEnum.UnknownType, 0, _service.GetIsTwoDimensional());
             PythonModelArgumentCheck.SetEquation(initialCondition.Temperature, temperature, "temperature");
             _service.ApplyRegion(initialCondition, region, NodeTargets);
             if (distribution_name != null)
@@ -56,7 +56,7 @@ namespace APIs.Python.Model
             string itemName = PythonValueConverter.ToText(name, "name", false);
             _service.ValidateNewName(itemName, null);
             InitialTranslationalVelocity initialCondition = new InitialTranslationalVelocity(
-                itemName, null, RegionTypeEnum.Unknown, 0, 0, 0, _service.GetIsTwoDimensional(), false);
+                itemName, null, RegionTypeEnum.UnknownType, 0, 0, 0, _service.GetIsTwoDimensional(), false);
             PythonModelArgumentCheck.SetEquation(initialCondition.V1, v1, "v1");
             PythonModelArgumentCheck.SetEquation(initialCondition.V2, v2, "v2");
             PythonModelArgumentCheck.SetEquation(initialCondition.V3,
@@ -83,7 +83,7 @@ namespace APIs.Python.Model
             EquationString[] point = PythonValueConverter.ToEquationArray(axis_point, "axis_point", 3);
             EquationString[] direction = PythonValueConverter.ToEquationArray(axis_direction, "axis_direction", 3);
             InitialAngularVelocity initialCondition = new InitialAngularVelocity(
-                itemName, null, RegionTypeEnum.Unknown, _service.GetIsTwoDimensional());
+                itemName, null, RegionTypeEnum.UnknownType, _service.GetIsTwoDimensional());
             ApplyAxisPoint(initialCondition, point);
             ApplyAxisDirection(initialCondition, direction);
             PythonModelArgumentCheck.SetEquation(initialCondition.RotationalSpeed,

@@ -116,7 +116,7 @@ namespace APIs.Python.Model
             if (defaults is null)
                 throw new PythonAPIException("The default meshing parameters are not available.");
 
-            double[]? sizes = MeshSetupItemsAPI.ResolveRange(maxSize, minSize, defaults.MaxH, defaults.MinH, "max_size", "min_size", allowZero: true);
+            double[]? sizes = MeshSetupItemsAPI.ResolveRange(maxSize, minSize, defaults.MaxH, defaults.MinH, "max_size", "min_size", isLength: true);
             if (sizes is not null)
                 MeshSetupItemsAPI.SetOrderedRange(sizes[0], sizes[1], defaults.MinH, v => defaults.MaxH = v, v => defaults.MinH = v);
 
@@ -158,7 +158,7 @@ namespace APIs.Python.Model
             if (offset is not null)
                 parameters.Offset = PythonValueConverter.ToFiniteDouble(offset, nameof(offset));
 
-            double[]? sizes = MeshSetupItemsAPI.ResolveRange(maxSize, minSize, parameters.MaxH, parameters.MinH, "max_size", "min_size", allowZero: true);
+            double[]? sizes = MeshSetupItemsAPI.ResolveRange(maxSize, minSize, parameters.MaxH, parameters.MinH, "max_size", "min_size", isLength: true);
             if (sizes is not null)
                 MeshSetupItemsAPI.SetOrderedRange(sizes[0], sizes[1], parameters.MinH, value => parameters.MaxH = value, value => parameters.MinH = value);
             if (hausdorff is not null)

@@ -212,7 +212,7 @@ namespace APIs.Python.Model
         }
 
         /// <summary>Checks the format of a name and that no item of the step has it.</summary>
-        public void ValidateName(string stepName, string name, string allowedExistingName)
+        public void ValidateName(string stepName, string name, string allowedExistingName = null)
         {
             PythonNameComparer.ValidateFormat(name, "name", allowedExistingName);
             if (allowedExistingName != null && PythonNameComparer.AreSame(name, allowedExistingName))

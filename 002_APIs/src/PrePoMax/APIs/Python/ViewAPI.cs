@@ -4,7 +4,6 @@ using System.Globalization;
 using CaeGlobals;
 using CaeModel;
 using CaeResults;
-using PrePoMax;
 
 namespace APIs.Python
 {

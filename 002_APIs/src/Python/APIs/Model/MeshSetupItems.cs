@@ -85,7 +85,7 @@ namespace APIs.Python.Model
                 }
                 else
                 {
-                    ModelItemValueReader.AddArguments(names, "number_of_elements");
+                    names.Add("number_of_elements", new string[] { "num_of_elements" });
                 }
             }
             else if (item is ShellMmg)
@@ -119,7 +119,7 @@ namespace APIs.Python.Model
                 ModelItemValueReader.AddArguments(names, "number_of_global_smooth_steps");
                 names.Add("algorithm_2d", new string[] { "sweep_algorithm_mesh2_d" });
                 AddGmshArguments(names, (SweepMesh)item, "optimize_first_order_shell");
-                names.Add("elements_per_layer", new string[] { "number_of_elements_per_layer" });
+                names.Add("elements_per_layer", new string[] { "num_of_elements_per_layer" });
                 if (((SweepMesh)item).SourceMesher == SweepSourceMesherEnum.QUADWILD)
                 {
                     ModelItemValueReader.AddArguments(names,
@@ -1545,7 +1545,7 @@ namespace APIs.Python.Model
             if (smooth != null) item.Smooth = PythonValueConverter.ToBool(smooth, "smooth");
             if (alpha != null) item.Alpha = PythonValueConverter.ToFiniteDouble(alpha, "alpha");
             if (triangulationMesher != null)
-                item.TriangulationMesher = PythonValueConverter.ToEnum<QuadWildTriangulationMesherEnum>(triangulationMesher, "triangulation_mesher");
+                item.TriangulationMesher = PythonValueConverter.ToEnum<MesherTypeEnum>(triangulationMesher, "triangulation_mesher");
             if (flowProfile != null) item.FlowProfile = PythonValueConverter.ToEnum<QuadWildFlowProfileEnum>(flowProfile, "flow_profile");
             if (keepFilesOnFailure != null) item.KeepFilesOnFailure = PythonValueConverter.ToBool(keepFilesOnFailure, "keep_files_on_failure");
             if (debugVisualization != null) item.DebugVisualization = PythonValueConverter.ToBool(debugVisualization, "debug_visualization");
@@ -1632,7 +1632,7 @@ namespace APIs.Python.Model
             TransfiniteThreeSidedEnum transfiniteThreeSided,
             bool transfiniteFourSided)
         {
-            if (transfiniteAngle == null || transfiniteThreeSided != TransfiniteThreeSidedEnum.NONE ||
+            if (transfiniteAngle == null || transfiniteThreeSided != TransfiniteThreeSidedEnum.No ||
                 transfiniteFourSided)
             {
                 return;

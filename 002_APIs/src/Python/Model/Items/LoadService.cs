@@ -210,7 +210,7 @@ namespace APIs.Python.Model
                     return "At least one pre-tension direction component must not be equal to 0. Give a nonzero 'direction'.";
                 }
 
-                if (preTensionLoad.Type == PreTensionLoadType.Magnitude && preTensionLoad.GetMagnitudeValue() == 0)
+                if (preTensionLoad.Type == PreTensionLoadType.Force && preTensionLoad.GetMagnitudeValue() == 0)
                 {
                     return "Pre-tension magnitude must not be equal to 0. Give a nonzero 'magnitude'.";
                 }

@@ -239,7 +239,7 @@ namespace APIs.Python.Model
             }
 
             step.Direct = step.IncrementationType ==
-                IncrementationTypeEnum.DIRECT;
+                IncrementationTypeEnum.Direct;
         }
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace APIs.Python.Model
             if (argumentName == "max_increments")
             {
                 if (step.IncrementationType !=
-                    IncrementationTypeEnum.DEFAULT)
+                    IncrementationTypeEnum.Default)
                 {
                     return null;
                 }
@@ -366,7 +366,7 @@ namespace APIs.Python.Model
                 argumentName == "initial_time_increment")
             {
                 if (step.IncrementationType !=
-                    IncrementationTypeEnum.DEFAULT)
+                    IncrementationTypeEnum.Default)
                 {
                     return null;
                 }
@@ -379,7 +379,7 @@ namespace APIs.Python.Model
                 argumentName == "max_time_increment")
             {
                 if (step.IncrementationType ==
-                    IncrementationTypeEnum.AUTOMATIC)
+                    IncrementationTypeEnum.Automatic)
                 {
                     return null;
                 }
@@ -452,13 +452,13 @@ namespace APIs.Python.Model
         {
             if (step is ModalDynamicsStep)
             {
-                return IncrementationTypeEnum.AUTOMATIC;
+                return IncrementationTypeEnum.Automatic;
             }
             if (step is StaticStep)
             {
                 return null;
             }
-            return IncrementationTypeEnum.DEFAULT;
+            return IncrementationTypeEnum.Default;
         }
 
         /// <summary>

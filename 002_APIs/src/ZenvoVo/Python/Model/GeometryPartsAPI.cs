@@ -79,7 +79,7 @@ namespace APIs.Python.Model
             var geometrySelection = PythonValueConverter.ToApiObject<SelectionAPI>(selection, "selection");
             var splitTool = PythonValueConverter.ToApiObject<SplitToolAPI>(tool, "tool");
             return _service.SplitGeometry(geometrySelection, splitTool, fuzzy_tolerance,
-                                          SplitTypeEnum.Face);
+                                          SplitTypeEnum.Shell);
         }
 
         [PythonAPI("Renames a sub-part of a compound part made by split_solid, or grouped by group_split_cells, the way renaming it in the tree does. The sub-part is the solid the cells were cut from, which the part lists in split_sub_part_names; its cells are renamed after it, and so is the mesh part it was meshed into. old_name is matched regardless of case.", Arguments = "part_name: str, old_name: str, new_name: str", Returns = "None", Example = "pmx.model.geometry.parts.rename_split_sub_part('Compound_part-1', 'Solid_part-1', 'Web')")]

@@ -34,7 +34,7 @@ namespace APIs.Python
 
         public ResultReferencePointAPI __getitem__(object name)
         {
-            var n = PythonValueConverter.ToText(name, "name", allowNull: false);
+            var n = PythonValueConverter.ToText(name, "name", allowNone: false);
             return this[n];
         }
 
@@ -72,7 +72,7 @@ namespace APIs.Python
             Returns = "bool")]
         public bool contains(object name)
         {
-            var value = PythonValueConverter.ToText(name, "name", allowNull: true);
+            var value = PythonValueConverter.ToText(name, "name", allowNone: true);
             return value != null && PythonNameComparer.Contains(GetNames(), value);
         }
 
@@ -109,7 +109,7 @@ namespace APIs.Python
         public ResultReferencePointAPI add(object name, object coordinates,
             object name_visible = null, object color = null)
         {
-            var pointName = PythonValueConverter.ToText(name, "name", allowNull: false);
+            var pointName = PythonValueConverter.ToText(name, "name", allowNone: false);
             ValidateName(pointName, null);
             var point = new FeReferencePoint(pointName, 0, 0, 0);
             ApplyCoordinates(point, coordinates);
@@ -132,8 +132,8 @@ namespace APIs.Python
         public ResultReferencePointAPI add_from_selection(object name, object created_from,
             object selection, object name_visible = null, object color = null)
         {
-            var pointName = PythonValueConverter.ToText(name, "name", allowNull: false);
-            var mode = PythonValueConverter.ToText(created_from, "created_from", allowNull: false);
+            var pointName = PythonValueConverter.ToText(name, "name", allowNone: false);
+            var mode = PythonValueConverter.ToText(created_from, "created_from", allowNone: false);
             var selectionApi = PythonValueConverter.ToApiObject<SelectionAPI>(selection, "selection", false);
             ValidateName(pointName, null);
             var point = new FeReferencePoint(pointName, 0, 0, 0);
@@ -155,10 +155,10 @@ namespace APIs.Python
         public ResultReferencePointAPI add_from_region(object name, object created_from,
             object region_type, object region_name, object name_visible = null, object color = null)
         {
-            var pointName = PythonValueConverter.ToText(name, "name", allowNull: false);
-            var mode = PythonValueConverter.ToText(created_from, "created_from", allowNull: false);
-            var region = PythonValueConverter.ToText(region_type, "region_type", allowNull: false);
-            var regionLabel = PythonValueConverter.ToText(region_name, "region_name", allowNull: false);
+            var pointName = PythonValueConverter.ToText(name, "name", allowNone: false);
+            var mode = PythonValueConverter.ToText(created_from, "created_from", allowNone: false);
+            var region = PythonValueConverter.ToText(region_type, "region_type", allowNone: false);
+            var regionLabel = PythonValueConverter.ToText(region_name, "region_name", allowNone: false);
             ValidateName(pointName, null);
             var point = new FeReferencePoint(pointName, 0, 0, 0);
             ApplyRegion(point, mode, region, regionLabel);
@@ -179,8 +179,8 @@ namespace APIs.Python
         public ResultReferencePointAPI replace(object old_name, object name = null, object coordinates = null,
             object name_visible = null, object color = null)
         {
-            var oldName = PythonValueConverter.ToText(old_name, "old_name", allowNull: false);
-            var newName = PythonValueConverter.ToText(name, "name", allowNull: true);
+            var oldName = PythonValueConverter.ToText(old_name, "old_name", allowNone: false);
+            var newName = PythonValueConverter.ToText(name, "name", allowNone: true);
             // The coordinates are the whole definition of the point: unlike the display
             // values they are not kept when they are left out, but always given.
             if (coordinates == null)
@@ -206,9 +206,9 @@ namespace APIs.Python
             object created_from = null, object selection = null,
             object name_visible = null, object color = null)
         {
-            var oldName = PythonValueConverter.ToText(old_name, "old_name", allowNull: false);
-            var newName = PythonValueConverter.ToText(name, "name", allowNull: true);
-            var mode = PythonValueConverter.ToText(created_from, "created_from", allowNull: true);
+            var oldName = PythonValueConverter.ToText(old_name, "old_name", allowNone: false);
+            var newName = PythonValueConverter.ToText(name, "name", allowNone: true);
+            var mode = PythonValueConverter.ToText(created_from, "created_from", allowNone: true);
             var selectionApi = PythonValueConverter.ToApiObject<SelectionAPI>(selection, "selection", true);
             if (mode == null || selectionApi == null)
                 throw new PythonAPIException("The arguments 'created_from' and 'selection' must both be given.");
@@ -233,11 +233,11 @@ namespace APIs.Python
             object created_from = null, object region_type = null, object region_name = null,
             object name_visible = null, object color = null)
         {
-            var oldName = PythonValueConverter.ToText(old_name, "old_name", allowNull: false);
-            var newName = PythonValueConverter.ToText(name, "name", allowNull: true);
-            var mode = PythonValueConverter.ToText(created_from, "created_from", allowNull: true);
-            var region = PythonValueConverter.ToText(region_type, "region_type", allowNull: true);
-            var regionLabel = PythonValueConverter.ToText(region_name, "region_name", allowNull: true);
+            var oldName = PythonValueConverter.ToText(old_name, "old_name", allowNone: false);
+            var newName = PythonValueConverter.ToText(name, "name", allowNone: true);
+            var mode = PythonValueConverter.ToText(created_from, "created_from", allowNone: true);
+            var region = PythonValueConverter.ToText(region_type, "region_type", allowNone: true);
+            var regionLabel = PythonValueConverter.ToText(region_name, "region_name", allowNone: true);
             if (mode == null || region == null || regionLabel == null)
                 throw new PythonAPIException("The arguments 'created_from', 'region_type' " +
                     "and 'region_name' must all be given.");
@@ -265,8 +265,8 @@ namespace APIs.Python
             Returns = "None")]
         public void rename(object old_name, object new_name)
         {
-            var oldName = PythonValueConverter.ToText(old_name, "old_name", allowNull: false);
-            var newName = PythonValueConverter.ToText(new_name, "new_name", allowNull: false);
+            var oldName = PythonValueConverter.ToText(old_name, "old_name", allowNone: false);
+            var newName = PythonValueConverter.ToText(new_name, "new_name", allowNone: false);
             var point = ResolveReferencePoint(oldName);
             PythonNameComparer.ValidateFormat(newName, "new_name", point.Name);
             if (string.Equals(point.Name, newName))

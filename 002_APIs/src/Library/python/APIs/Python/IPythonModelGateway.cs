@@ -251,7 +251,7 @@ namespace APIs.Python
         void ShowContactPairs(string[] contactPairNames);
 
         List<MasterSlaveItem> SearchContactPairs(double distance, double angleDeg,
-            ContactSearchNamespace.GeometryFilterEnum filter,
+            CaeMesh.ContactSearchNamespace.GeometryFilterEnum filter,
             GroupContactPairsByEnum groupBy, bool tryToResolve);
 
         string[] AddSearchedContactPairs(List<MasterSlaveItem> masterSlaveItems, bool tie,

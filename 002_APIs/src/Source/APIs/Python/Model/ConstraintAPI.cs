@@ -372,7 +372,7 @@ namespace APIs.Python.Model
             _modelGateway.RenameModelItem(item, newName, null);
         }
 
-        public void ValidateName(string name, string allowedExistingName)
+        public void ValidateName(string name, string allowedExistingName = null)
         {
             PythonNameComparer.ValidateFormat(name, "name", allowedExistingName);
             if (allowedExistingName != null && PythonNameComparer.AreSame(name, allowedExistingName)) return;

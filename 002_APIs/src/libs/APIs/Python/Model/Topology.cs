@@ -57,7 +57,7 @@ namespace APIs.Python.Model
             for (int row = 0; row < edgeCount; row++)
             {
                 ids[row] = row + 1;
-                geometryIds[row] = FeMesh.GetGeometryId(row, (int)GeometryType.SingularCurve, part.PartId);
+                geometryIds[row] = FeMesh.GetGeometryId(row, (int)GeometryType.Edge, part.PartId);
                 lengths[row] = visualization.EdgeLengths != null && row < visualization.EdgeLengths.Length ? visualization.EdgeLengths[row] : 0.0;
                 types[row] = visualization.EdgeTypes != null && row < visualization.EdgeTypes.Length
                     ? visualization.EdgeTypes[row].ToString()
@@ -81,7 +81,7 @@ namespace APIs.Python.Model
             for (int index = 0; index < count; index++)
             {
                 ids[index] = nodeIds[index];
-                geometryIds[index] = FeMesh.GetGeometryId(index, (int)GeometryType.SingularVertex, part.PartId);
+                geometryIds[index] = FeMesh.GetGeometryId(index, (int)GeometryType.Vertex, part.PartId);
                 FeNode node;
                 if (mesh != null && mesh.Nodes.TryGetValue(nodeIds[index], out node))
                 {
@@ -116,7 +116,7 @@ namespace APIs.Python.Model
 
         private static bool HasSelectableSurfaces(BasePart part)
         {
-            return part.PartType == PartType.Part || part.PartType == PartType.Cgns || part.PartType == PartType.StlModel;
+            return part.PartType == PartType.Solid || part.PartType == PartType.SolidAsShell || part.PartType == PartType.Shell;
         }
 
         private static void WriteCentroid(FeMesh mesh, HashSet<int> nodeIds, double[,] centroids, int row)

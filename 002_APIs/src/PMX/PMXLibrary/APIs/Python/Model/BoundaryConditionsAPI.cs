@@ -30,7 +30,7 @@ namespace APIs.Python.Model
 
             _service.ValidateName(StepName, boundaryConditionName);
 
-            FixedBC boundaryCondition = new FixedBC(boundaryConditionName, null, RegionTypeEnum.NodeSet, _service.GetIsTwoDimensional());
+            FixedBC boundaryCondition = new FixedBC(boundaryConditionName, null, RegionTypeEnum.NodeSetName, _service.GetIsTwoDimensional());
             _service.ApplyRegion(boundaryCondition, region, NodeTargets);
             _service.ApplyCommonValues(boundaryCondition, null, color);
             _service.Add(StepName, boundaryCondition);
@@ -86,7 +86,7 @@ namespace APIs.Python.Model
             _service.ValidateName(StepName, boundaryConditionName);
 
             DisplacementRotation boundaryCondition = new DisplacementRotation(boundaryConditionName, null,
-                RegionTypeEnum.NodeSet, _service.GetIsTwoDimensional(), _service.GetIsComplex(StepName), 0);
+                RegionTypeEnum.NodeSetName, _service.GetIsTwoDimensional(), _service.GetIsComplex(StepName), 0);
             _service.ApplyRegion(boundaryCondition, region, NodeTargets);
             ApplyDegreesOfFreedom(boundaryCondition, u1, u2, u3, ur1, ur2, ur3);
             FixDegreesOfFreedom(boundaryCondition, fixed_dofs, null, u1, u2, u3, ur1, ur2, ur3);
@@ -164,7 +164,7 @@ namespace APIs.Python.Model
 
             _service.ValidateName(StepName, boundaryConditionName);
 
-            SubmodelBC boundaryCondition = new SubmodelBC(boundaryConditionName, null, RegionTypeEnum.NodeSet,
+            SubmodelBC boundaryCondition = new SubmodelBC(boundaryConditionName, null, RegionTypeEnum.NodeSetName,
                 _service.GetIsTwoDimensional());
             _service.ApplyRegion(boundaryCondition, region, NodeTargets);
             ApplySubmodelValues(boundaryCondition, step_id, u1, u2, u3, ur1, ur2, ur3);
@@ -210,7 +210,7 @@ namespace APIs.Python.Model
 
             _service.ValidateName(StepName, boundaryConditionName);
 
-            TemperatureBC boundaryCondition = new TemperatureBC(boundaryConditionName, null, RegionTypeEnum.NodeSet, 0,
+            TemperatureBC boundaryCondition = new TemperatureBC(boundaryConditionName, null, RegionTypeEnum.NodeSetName, 0,
                 _service.GetIsTwoDimensional(), false);
             PythonModelArgumentCheck.SetEquation(boundaryCondition.Temperature, temperature, "temperature");
             _service.ApplyRegion(boundaryCondition, region, NodeTargets);

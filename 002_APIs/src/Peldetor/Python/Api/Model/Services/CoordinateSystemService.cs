@@ -1,4 +1,5 @@
 using System;
+using CaeGlobals;
 using System.Linq;
 using Python.Runtime;
 

@@ -363,7 +363,7 @@ namespace APIs.Python.Model
         public bool GetIsTwoDimensional()
         {
             ModelSpaceEnum modelSpace = _modelResolver.GetModel().Properties.ModelSpace;
-            return modelSpace != ModelSpaceEnum._3D && modelSpace != ModelSpaceEnum.Zero;
+            return modelSpace != ModelSpaceEnum.ThreeD && modelSpace != ModelSpaceEnum.Undefined;
         }
 
         /// <summary>
@@ -499,7 +499,7 @@ namespace APIs.Python.Model
             Section section = ResolveSection(name).DeepClone();
             if (section.CreationData != null)
             {
-                section.RegionType = RegionTypeEnum.Geometry;
+                section.RegionType = RegionTypeEnum.Selection;
             }
             return section;
         }
@@ -557,7 +557,7 @@ namespace APIs.Python.Model
 
             bool isTwoD = GetIsTwoDimensional();
             string reason;
-            if (_modelResolver.GetModel().Properties.ModelSpace == ModelSpaceEnum.Zero)
+            if (_modelResolver.GetModel().Properties.ModelSpace == ModelSpaceEnum.Undefined)
             {
                 reason = "The model space is undefined; set pmx.model.properties.model_space first.";
             }
@@ -597,17 +597,17 @@ namespace APIs.Python.Model
             {
                 return false;
             }
-            else if (modelSpace == ModelSpaceEnum._3D)
+            else if (modelSpace == ModelSpaceEnum.ThreeD)
             {
-                if (section.RegionType == RegionTypeEnum.Part)
+                if (section.RegionType == RegionTypeEnum.PartName)
                 {
                     if (!mesh.Parts.TryGetValue(section.RegionName, out BasePart part))
                     {
                         return false;
                     }
-                    return (isSolid && part.PartType == PartType.ThreeD) || (isShell && part.PartType == PartType.TwoD);
+                    return (isSolid && part.PartType == PartType.Solid) || (isShell && part.PartType == PartType.Shell);
                 }
-                else if (section.RegionType == RegionTypeEnum.ElementSet)
+                else if (section.RegionType == RegionTypeEnum.ElementSetName)
                 {
                     if (!mesh.ElementSets.TryGetValue(section.RegionName, out FeElementSet elementSet))
                     {
@@ -616,15 +616,15 @@ namespace APIs.Python.Model
                     return (isSolid && AreAllElementsOfType<FeElement3D>(mesh, elementSet.Labels)) 
                         || (isShell && AreAllElementsOfType<FeElement2D>(mesh, elementSet.Labels));
                 }
-                else if (section.RegionType == RegionTypeEnum.Geometry)
+                else if (section.RegionType == RegionTypeEnum.Selection)
                 {
                     foreach (BasePart part in GetSelectedParts(mesh, section))
                     {
-                        if (isSolid && part.PartType != PartType.ThreeD)
+                        if (isSolid && part.PartType != PartType.Solid)
                         {
                             return false;
                         }
-                        if (isShell && part.PartType != PartType.TwoD)
+                        if (isShell && part.PartType != PartType.Shell)
                         {
                             return false;
                         }
@@ -633,21 +633,21 @@ namespace APIs.Python.Model
                 }
                 else
                 {
-                    return section.RegionType == RegionTypeEnum.NodeSet || section.RegionType == RegionTypeEnum.Surface 
-                        || section.RegionType == RegionTypeEnum.ReferencePoint;
+                    return section.RegionType == RegionTypeEnum.NodeSetName || section.RegionType == RegionTypeEnum.SurfaceName 
+                        || section.RegionType == RegionTypeEnum.ReferencePointName;
                 }
             }
             else if (model.Properties.ModelSpace.IsTwoD())
             {
-                if (section.RegionType == RegionTypeEnum.Part)
+                if (section.RegionType == RegionTypeEnum.PartName)
                 {
                     if (!mesh.Parts.TryGetValue(section.RegionName, out BasePart part))
                     {
                         return false;
                     }
-                    return isSolid && part.PartType == PartType.TwoD;
+                    return isSolid && part.PartType == PartType.Shell;
                 }
-                else if (section.RegionType == RegionTypeEnum.ElementSet)
+                else if (section.RegionType == RegionTypeEnum.ElementSetName)
                 {
                     if (!mesh.ElementSets.TryGetValue(section.RegionName, out FeElementSet elementSet))
                     {
@@ -655,11 +655,11 @@ namespace APIs.Python.Model
                     }
                     return isSolid && AreAllElementsOfType<FeElement2D>(mesh, elementSet.Labels);
                 }
-                else if (section.RegionType == RegionTypeEnum.Geometry)
+                else if (section.RegionType == RegionTypeEnum.Selection)
                 {
                     foreach (BasePart part in GetSelectedParts(mesh, section))
                     {
-                        if (isSolid && part.PartType != PartType.TwoD)
+                        if (isSolid && part.PartType != PartType.Shell)
                         {
                             return false;
                         }
@@ -668,7 +668,7 @@ namespace APIs.Python.Model
                 }
                 else
                 {
-                    return section.RegionType == RegionTypeEnum.Surface;
+                    return section.RegionType == RegionTypeEnum.SurfaceName;
                 }
             }
             return false;
@@ -684,7 +684,7 @@ namespace APIs.Python.Model
         /// <returns>True if the region the section points to is missing.</returns>
         private bool IsMissingRegion(Section section)
         {
-            if (section.RegionType == RegionTypeEnum.Geometry || section.RegionName == null)
+            if (section.RegionType == RegionTypeEnum.Selection || section.RegionName == null)
             {
                 return false;
             }
@@ -695,15 +695,15 @@ namespace APIs.Python.Model
             }
             switch (section.RegionType)
             {
-                case RegionTypeEnum.Part:
+                case RegionTypeEnum.PartName:
                     return !mesh.Parts.ContainsKey(section.RegionName);
-                case RegionTypeEnum.ElementSet:
+                case RegionTypeEnum.ElementSetName:
                     return !mesh.ElementSets.ContainsKey(section.RegionName);
-                case RegionTypeEnum.NodeSet:
+                case RegionTypeEnum.NodeSetName:
                     return !mesh.NodeSets.ContainsKey(section.RegionName);
-                case RegionTypeEnum.Surface:
+                case RegionTypeEnum.SurfaceName:
                     return !mesh.Surfaces.ContainsKey(section.RegionName);
-                case RegionTypeEnum.ReferencePoint:
+                case RegionTypeEnum.ReferencePointName:
                     return !mesh.ReferencePoints.ContainsKey(section.RegionName);
                 default:
                     return false;
@@ -718,7 +718,7 @@ namespace APIs.Python.Model
         private int[] GetElementIds(Section section)
         {
             FeModel model = _modelResolver.GetModel();
-            if (section.RegionType == RegionTypeEnum.Geometry)
+            if (section.RegionType == RegionTypeEnum.Selection)
             {
                 // A part selection applies the section to all elements of the selected parts.
                 if (section.CreationData != null && section.CreationData.SelectItem == vtkSelectItem.Part)
