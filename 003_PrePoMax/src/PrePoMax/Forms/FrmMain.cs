@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace PrePoMax
 {
-    public class FrmMain : Form
+    public partial class FrmMain : Form
     {
         // Variables                                                                                                                
         private readonly Controller _controller;
