@@ -77,8 +77,17 @@ namespace UserControls
             character = '\0';
 
             byte[] keyboardState = new byte[256];
-            if (!GetKeyboardState(keyboardState))
-                return false;
+            try
+            {
+                if (!GetKeyboardState(keyboardState))
+                    return false;
+            }
+            catch (System.DllNotFoundException)
+            {
+                // No user32 (Mono on Linux): '(' is Shift+9 as on a US keyboard
+                character = e.Shift && e.KeyCode == Keys.D9 ? '(' : '\0';
+                return character != '\0';
+            }
 
             if (e.Shift)
                 keyboardState[(int)Keys.ShiftKey] = 0x80;

@@ -1,0 +1,21 @@
+using System;
+
+namespace UserControls
+{
+    [Serializable]
+    public enum XYPlotLegendPositionEnum
+    {
+        TopCenter,
+        Top,
+        TopFlushLeft,
+        BottomCenter,
+        Bottom,
+        BottomFlushLeft,
+        Left,
+        Right,
+        InsideTopLeft,
+        InsideTopRight,
+        InsideBotLeft,
+        InsideBotRight
+    }
+}

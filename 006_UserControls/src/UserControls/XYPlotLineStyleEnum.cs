@@ -1,0 +1,14 @@
+using System;
+
+namespace UserControls
+{
+    [Serializable]
+    public enum XYPlotLineStyleEnum
+    {
+        Solid,
+        Dash,
+        Dot,
+        DashDot,
+        DashDotDot
+    }
+}

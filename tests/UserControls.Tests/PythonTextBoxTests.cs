@@ -1,0 +1,117 @@
+using FastColoredTextBoxNS;
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Forms;
+using UserControls;
+using Xunit;
+
+namespace UserControls.Tests
+{
+    public class PythonTextBoxTests
+    {
+        [Fact]
+        public void OutputTextBoxExtendsItsTextAndLooksForLinksInNewLinesOnly()
+        {
+            using (Form form = new Form())
+            using (OutputTextBox output = new OutputTextBox())
+            {
+                form.Controls.Add(output);
+                form.Show();
+                List<int> searchedLines = new List<int>();
+                output.LinkFinder = (line, text) =>
+                {
+                    searchedLines.Add(line);
+                    int index = text.IndexOf("Bar.inp");
+                    return index < 0 ? null : new[] { new[] { index, 7 } };
+                };
+                //
+                output.SetOutputText("Importing\r\nReading Bar.inp");
+                Assert.Equal("Importing\nReading Bar.inp", output.Text);
+                Assert.Equal(new[] { 0, 1 }, searchedLines);
+                Assert.Empty(output.GetStylesOfChar(new Place(3, 1)));
+                Assert.Single(output.GetStylesOfChar(new Place(8, 1)));
+                //
+                searchedLines.Clear();
+                output.SetOutputText("Importing\nReading Bar.inp\nDone");
+                Assert.Equal("Importing\nReading Bar.inp\nDone", output.Text);
+                Assert.Equal(new[] { 1, 2 }, searchedLines);
+                Assert.Single(output.GetStylesOfChar(new Place(8, 1)));
+                Assert.Empty(output.GetStylesOfChar(new Place(0, 2)));
+            }
+        }
+
+        [Fact]
+        public void PythonPanelPassesAConsoleLineOnAndShowsItsOutput()
+        {
+            using (Form form = new Form())
+            using (PythonPanel panel = new PythonPanel())
+            {
+                form.Controls.Add(panel);
+                form.Show();
+                List<string> commands = new List<string>();
+                panel.ExecuteCommand += (sender, e) =>
+                {
+                    commands.Add(e.Command);
+                    e.Output = "2" + Environment.NewLine;
+                };
+                PythonConsoleTextBox console = Find<PythonConsoleTextBox>(panel);
+                FastColoredTextBox textBox = Find<FastColoredTextBox>(console);
+                //
+                textBox.InsertText("1+1");
+                Assert.Equal("1+1", console.CurrentInput);
+                PressKey(textBox, Keys.Return);
+                //
+                Assert.Equal(new[] { "1+1" }, commands);
+                Assert.EndsWith(">>> 1+1\n2\n>>> ", console.Text);
+                Assert.Equal("", console.CurrentInput);
+            }
+        }
+
+        [Fact]
+        public void PythonEditorCompletesNamesOfTheScriptAndResolvesAliases()
+        {
+            using (Form form = new Form())
+            using (PythonEditorTextBox editor = new PythonEditorTextBox())
+            {
+                form.Controls.Add(editor);
+                form.Show();
+                List<string> expressions = new List<string>();
+                editor.AutocompleteRequested += (sender, e) =>
+                {
+                    expressions.Add(e.Expression);
+                    if (e.Expression == "pmx.Model") e.Completions.Add("Parts");
+                };
+                FastColoredTextBox textBox = Find<FastColoredTextBox>(editor);
+                // A name assigned in the script
+                editor.ScriptText = "import math as m" + Environment.NewLine + "value = 1" + Environment.NewLine + "va";
+                textBox.SelectionStart = textBox.TextLength;
+                PressKey(textBox, Keys.Tab);
+                Assert.EndsWith("\nvalue", editor.ScriptText);
+                // An alias of an expression
+                editor.ScriptText = "model = pmx.Model" + Environment.NewLine + "model.Pa";
+                textBox.SelectionStart = textBox.TextLength;
+                PressKey(textBox, Keys.Tab);
+                Assert.Equal("pmx.Model", expressions[expressions.Count - 1]);
+                Assert.EndsWith("\nmodel.Parts", editor.ScriptText);
+            }
+        }
+
+        private static void PressKey(Control control, Keys key)
+        {
+            MethodInfo onKeyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
+            onKeyDown.Invoke(control, new object[] { new KeyEventArgs(key) });
+        }
+
+        private static T Find<T>(Control parent) where T : Control
+        {
+            foreach (Control control in parent.Controls)
+            {
+                if (control is T found) return found;
+                T child = Find<T>(control);
+                if (child != null) return child;
+            }
+            return null;
+        }
+    }
+}
