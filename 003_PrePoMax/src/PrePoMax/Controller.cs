@@ -14,7 +14,6 @@ using CaeResults;
 using PrePoMax.Commands;
 using CaeJob;
 using PrePoMax.Settings;
-using PrePoMax.Plugins;
 using Python.Runtime;
 
 namespace PrePoMax

@@ -37,7 +37,7 @@ namespace PrePoMax
             //
             StartCancelListener();
             //
-            if (!ShowGui)
+            if (!ShowGui && !StartAutomationServer)
             {
                 Controller controller = new Controller(null);
                 return 0;
@@ -47,8 +47,27 @@ namespace PrePoMax
             Application.SetCompatibleTextRenderingDefault(false);
             using (FrmMain form = new FrmMain())
             {
+                if (!ShowGui) return RunAutomationSession(form);
+                if (StartAutomationServer) form.StartAutomationServer(AutomationReadOnly, false);
                 Application.Run(form);
             }
+            return 0;
+        }
+        // A session without a window that serves the automation server: the window is never shown, it only hosts the
+        // thread the automation calls run on, until exit_session (exit on the pipe) ends its message loop.
+        private static int RunAutomationSession(FrmMain form)
+        {
+            try
+            {
+                form.StartAutomationServer(AutomationReadOnly, true);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("The automation server could not be started: " + ex.Message);
+                return CommandLineErrorExitCode;
+            }
+            Console.WriteLine("PrePoMax automation server: pipe " + form.RpcServer.PipeName + ", " + form.RpcServer.EndpointUrl);
+            Application.Run();
             return 0;
         }
         private static string ReadCommandLine(string[] args)

@@ -10,7 +10,7 @@ namespace CaeModel
     /// The model: the geometry and the mesh with the model items, steps and parameters built on them.
     /// </summary>
     [Serializable]
-    public class FeModel
+    public partial class FeModel
     {
         // Variables                                                                                                                
         private string _name;
@@ -145,6 +145,40 @@ namespace CaeModel
                 if (node.Id != groupId) names.Add(node.Name);
                 AddGroupNames(node.Children, groupId, names);
             }
+        }
+        /// <summary>
+        /// Keeps the part ids from being given to the parts added to the geometry and the mesh until they are
+        /// released.
+        /// </summary>
+        public void HoldPartIds(int[] partIds)
+        {
+            foreach (FeMesh mesh in new FeMesh[] { _geometry, _mesh })
+            {
+                if (mesh == null) continue;
+                if (mesh.HeldPartIds == null) mesh.HeldPartIds = new HashSet<int>();
+                mesh.HeldPartIds.UnionWith(partIds);
+            }
+        }
+        public void ReleaseHeldPartIds()
+        {
+            foreach (FeMesh mesh in new FeMesh[] { _geometry, _mesh })
+            {
+                if (mesh != null) mesh.HeldPartIds = null;
+            }
+        }
+        /// <summary>
+        /// The ids of the parts of the geometry and the mesh, and the held ids.
+        /// </summary>
+        public HashSet<int> GetReservedPartIds()
+        {
+            HashSet<int> partIds = new HashSet<int>();
+            foreach (FeMesh mesh in new FeMesh[] { _geometry, _mesh })
+            {
+                if (mesh == null) continue;
+                partIds.UnionWith(mesh.Parts.Values.Select(part => part.PartId));
+                if (mesh.HeldPartIds != null) partIds.UnionWith(mesh.HeldPartIds);
+            }
+            return partIds;
         }
         /// <summary>
         /// The compound part of the geometry that holds the sub-part, or null.

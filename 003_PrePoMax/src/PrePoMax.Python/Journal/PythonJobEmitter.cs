@@ -11,7 +11,7 @@ namespace PrePoMax.Python.Journal
             List<string> arguments = new List<string>();
             arguments.Add(PythonValueFormatter.Text(job.Name));
 
-            if (job.FEMSolver != AnalysisJob.FemSolverEnum.CalculiX)
+            if (job.FEMSolver != FEMSolverEnum.Calculix)
             {
                 arguments.Add("fem_solver=" + PythonValueFormatter.Text(job.FEMSolver.ToString()));
             }

@@ -8,7 +8,14 @@ namespace PrePoMax
     {
         // Variables                                                                                                                
         private readonly Controller _controller;
-        private readonly TextBox _outputTextBox;
+        private readonly UserControls.OutputTextBox _outputTextBox;
+        private readonly TreeView _modelTree;
+        private readonly Panel _viewport;           // stands in for the VTK viewport (vtkControl)
+        private readonly UserControls.PythonPanel _pythonPanel;
+        private readonly StatusStrip _statusStrip;
+        private readonly ToolStripStatusLabel _stateLabel;
+        private readonly MenuStrip _menuStrip;
+        private Forms.FrmCaptureViewport _frmCaptureViewport;
 
 
         // Properties                                                                                                               
@@ -22,16 +29,54 @@ namespace PrePoMax
             Size = new Size(1200, 800);
             StartPosition = FormStartPosition.CenterScreen;
             //
-            _outputTextBox = new TextBox();
+            _viewport = new Panel();
+            _viewport.Name = "viewport";
+            _viewport.Dock = DockStyle.Fill;
+            _viewport.BackColor = Color.FromArgb(96, 112, 136);
+            _viewport.Paint += Viewport_Paint;
+            Controls.Add(_viewport);
+            //
+            _pythonPanel = new UserControls.PythonPanel();
+            _pythonPanel.Name = "pythonPanel";
+            _pythonPanel.Dock = DockStyle.Right;
+            _pythonPanel.Width = 420;
+            _pythonPanel.ExecuteCommand += PythonPanel_ExecuteCommand;
+            _pythonPanel.ExecuteScript += PythonPanel_ExecuteScript;
+            _pythonPanel.RecordAndExecuteScript += PythonPanel_RecordAndExecuteScript;
+            _pythonPanel.AutocompleteRequested += PythonPanel_AutocompleteRequested;
+            _pythonPanel.CloseButtonPressedEvent += (sender, e) => _pythonPanel.Visible = false;
+            Controls.Add(_pythonPanel);
+            //
+            _modelTree = new TreeView();
+            _modelTree.Name = "modelTree";
+            _modelTree.Dock = DockStyle.Left;
+            _modelTree.Width = 260;
+            Controls.Add(_modelTree);
+            //
+            _outputTextBox = new UserControls.OutputTextBox();
             _outputTextBox.Name = "outputTextBox";
-            _outputTextBox.Multiline = true;
             _outputTextBox.ReadOnly = true;
-            _outputTextBox.ScrollBars = ScrollBars.Vertical;
             _outputTextBox.Dock = DockStyle.Bottom;
             _outputTextBox.Height = 160;
             Controls.Add(_outputTextBox);
             //
+            _menuStrip = new MenuStrip();
+            ToolStripMenuItem viewMenu = new ToolStripMenuItem("View");
+            viewMenu.DropDownItems.Add("Capture Viewport...", null, (sender, e) => ShowCaptureViewport());
+            ToolStripMenuItem pythonMenu = new ToolStripMenuItem("Python Panel", null,
+                                                                 (sender, e) => _pythonPanel.Visible = !_pythonPanel.Visible);
+            viewMenu.DropDownItems.Add(pythonMenu);
+            _menuStrip.Items.Add(viewMenu);
+            Controls.Add(_menuStrip);
+            MainMenuStrip = _menuStrip;
+            //
+            _stateLabel = new ToolStripStatusLabel("Ready");
+            _statusStrip = new StatusStrip();
+            _statusStrip.Items.Add(_stateLabel);
+            Controls.Add(_statusStrip);
+            //
             _controller = new Controller(this);
+            RegenerateTree();
         }
 
 

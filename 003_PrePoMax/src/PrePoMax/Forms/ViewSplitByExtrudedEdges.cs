@@ -87,13 +87,13 @@ namespace PrePoMax.Forms
         public override void UpdateVisibility()
         {
             bool selected = _splitByExtrudedEdges.DirectionType == SplitExtrusionDirectionTypeEnum.Selected;
-            bool custom = _splitByExtrudedEdges.DirectionType == SplitExtrusionDirectionTypeEnum.Custom;
+            bool custom = _splitByExtrudedEdges.DirectionType == SplitExtrusionDirectionTypeEnum.Vector;
 
             _dctd.GetProperty(DirectionSelectionName).SetIsBrowsable(selected);
             _dctd.GetProperty(nameof(Dx)).SetIsBrowsable(selected || custom);
             _dctd.GetProperty(nameof(Dy)).SetIsBrowsable(selected || custom);
             _dctd.GetProperty(nameof(Dz)).SetIsBrowsable(selected || custom);
-            _dctd.GetProperty(nameof(Length)).SetIsBrowsable(_splitByExtrudedEdges.LengthType == SplitExtrusionLengthTypeEnum.Custom);
+            _dctd.GetProperty(nameof(Length)).SetIsBrowsable(_splitByExtrudedEdges.LengthType == SplitExtrusionLengthTypeEnum.Value);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using CaeGlobals;
 using PrePoMax.Python;
 using System.Collections.Generic;

@@ -59,6 +59,8 @@ namespace PrePoMax.Rpc
         private static void EnsureSessionsDirectory()
         {
             string directory = GetSessionsDirectory();
+            // Mono has no directory ACLs (DirectorySecurity throws NotImplementedException).
+            if (Type.GetType("Mono.Runtime") != null) { Directory.CreateDirectory(directory); return; }
             FileSystemAccessRule rule = new FileSystemAccessRule(
                 WindowsIdentity.GetCurrent().User,
                 FileSystemRights.FullControl,

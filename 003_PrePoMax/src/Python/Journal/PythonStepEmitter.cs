@@ -128,10 +128,10 @@ namespace PrePoMax.Python.Journal
 
         private static void AddStaticValues(List<string> arguments, StaticStep step)
         {
-            if (step.IncrementationType == IncrementationTypeEnum.Off) return;
+            if (step.IncrementationType == IncrementationTypeEnum.Default) return;
             arguments.Add("time_period=" + PythonValueFormatter.Number(step.TimePeriod));
             arguments.Add("initial_time_increment=" + PythonValueFormatter.Number(step.InitialTimeIncrement));
-            if (step.IncrementationType != IncrementationTypeEnum.Fixed) return;
+            if (step.IncrementationType != IncrementationTypeEnum.Automatic) return;
             arguments.Add("min_time_increment=" + PythonValueFormatter.Number(step.MinTimeIncrement));
             arguments.Add("max_time_increment=" + PythonValueFormatter.Number(step.MaxTimeIncrement));
         }
@@ -156,7 +156,7 @@ namespace PrePoMax.Python.Journal
         {
             if (step is BoundaryDisplacementStep) return;
             if (step.GetType() != typeof(HeatTransferStep)) arguments.Add("nlgeom=" + PythonValueFormatter.Format(step.Nlgeom));
-            if (step is StaticStep && step.IncrementationType != IncrementationTypeEnum.Off)
+            if (step is StaticStep && step.IncrementationType != IncrementationTypeEnum.Default)
                 arguments.Add("max_increments=" + step.MaxIncrements);
             if (step is StaticStep && !(step is ModalDynamicsStep))
                 arguments.Add("incrementation_type=" + PythonValueFormatter.Text(step.IncrementationType.ToString()));

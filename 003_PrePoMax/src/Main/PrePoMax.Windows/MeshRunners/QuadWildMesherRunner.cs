@@ -414,7 +414,7 @@ namespace PrePoMax
 
         private static string GetFlowProfileName(QuadWildFlowProfileEnum flowProfile)
         {
-            if (flowProfile == QuadWildFlowProfileEnum.Aligned) return "aligned flow";
+            if (flowProfile == QuadWildFlowProfileEnum.Align) return "aligned flow";
             if (flowProfile == QuadWildFlowProfileEnum.NoAlignment) return "no alignment";
             return flowProfile.ToString();
         }

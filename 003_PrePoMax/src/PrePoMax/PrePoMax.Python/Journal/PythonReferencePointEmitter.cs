@@ -38,16 +38,16 @@ namespace PrePoMax.Python.Journal
                         PythonValueFormatter.Equation(referencePoint.Z) + "]");
                     break;
 
-                case FeReferencePointCreatedFrom.Node:
-                case FeReferencePointCreatedFrom.Nodes:
-                case FeReferencePointCreatedFrom.Locations:
+                case FeReferencePointCreatedFrom.OnPoint:
+                case FeReferencePointCreatedFrom.BetweenTwoPoints:
+                case FeReferencePointCreatedFrom.CircleCenter:
                     call = verb + "_from_selection";
                     arguments.Add(PythonValueFormatter.Text(referencePoint.CreatedFrom.ToString()));
                     arguments.Add(PythonSelectionEmitter.Emit(writer, referencePoint.CreationData));
                     break;
 
-                case FeReferencePointCreatedFrom.ReferencePoint:
-                case FeReferencePointCreatedFrom.Rigid:
+                case FeReferencePointCreatedFrom.CenterOfGravity:
+                case FeReferencePointCreatedFrom.BoundingBoxCenter:
                     call = verb + "_from_region";
                     arguments.Add(PythonValueFormatter.Text(referencePoint.CreatedFrom.ToString()));
                     // A replace leaves out a region that an earlier command of the journal removed.

@@ -24,7 +24,7 @@ namespace PrePoMax.Python.Journal
                 throw new NotSupportedException("the item points at the internal region '" + regionName +
                     "' but carries no selection to rebuild it from");
 
-            if (regionType == RegionTypeEnum.Unknown || regionType == RegionTypeEnum.MaskedArea ||
+            if (regionType == RegionTypeEnum.UnknownType || regionType == RegionTypeEnum.None ||
                 string.IsNullOrEmpty(regionName))
                 throw new NotSupportedException("the item carries neither a named region nor a selection");
 

@@ -418,6 +418,9 @@ namespace PrePoMax.Rpc
         /// <summary>The pipe is restricted to the account that owns the window.</summary>
         private NamedPipeServerStream CreateStream()
         {
+            // Mono has no pipe ACLs (PipeSecurity throws NotImplementedException): the pipe is made without them there.
+            if (Type.GetType("Mono.Runtime") != null)
+                return new NamedPipeServerStream(_pipeName, PipeDirection.InOut, MaximumConnections, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             PipeSecurity security = new PipeSecurity();
             SecurityIdentifier owner = WindowsIdentity.GetCurrent().User;
 

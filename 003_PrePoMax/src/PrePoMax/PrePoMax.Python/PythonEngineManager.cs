@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using APIs.Python;
+using PrePoMax.Rpc;
+using Python.Runtime;
+
+namespace PrePoMax.Python
+{
+    // The one Python engine of the application (pythonnet on libpython): the scripts see the API as pmx and
+    // run in one shared namespace, from the console, the editor and the automation server.
+    public static class PythonEngineManager
+    {
+        // Variables                                                                                                                
+        // The library of the engine when PYTHONNET_PYDLL does not name one (Debian's libpython3.11).
+        public const string DefaultPythonLibrary = "libpython3.11.so.1.0";
+        private static readonly object _initializeLock = new object();
+        private static bool _isInitialized;
+        private static PyDict _globals;
+        private static PyObject _run;
+        private static PyObject _complete;
+        private static PyObject _console;
+        // Runs code with its standard output and error captured; an eval also returns the value as repr, str and JSON.
+        private const string HelperSource =
+            "import sys, io, json, traceback, code\n" +
+            "def _to_json(value):\n" +
+            "    if isinstance(value, (str, bytes)):\n" +
+            "        raise TypeError()\n" +
+            "    return list(value)\n" +
+            "def run(source, mode, glb, console):\n" +
+            "    out, err = io.StringIO(), io.StringIO()\n" +
+            "    old = sys.stdout, sys.stderr\n" +
+            "    sys.stdout, sys.stderr = out, err\n" +
+            "    error, more, value, described = '', False, None, None\n" +
+            "    try:\n" +
+            "        if mode == 'console':\n" +
+            "            more = console.push(source)\n" +
+            "        elif mode == 'eval':\n" +
+            "            value = eval(compile(source, '<expression>', 'eval'), glb)\n" +
+            "            try:\n" +
+            "                text = json.dumps(value, default=_to_json)\n" +
+            "            except Exception:\n" +
+            "                text = None\n" +
+            "            described = (repr(value), str(value), type(value).__name__, text)\n" +
+            "        else:\n" +
+            "            exec(compile(source, '<script>', 'exec'), glb)\n" +
+            "    except BaseException:\n" +
+            "        kind, value, trace = sys.exc_info()\n" +
+            "        error = ''.join(traceback.format_exception(kind, value, trace.tb_next))\n" +
+            "    finally:\n" +
+            "        sys.stdout, sys.stderr = old\n" +
+            "    return out.getvalue(), err.getvalue(), error, more, described\n" +
+            "def complete(expression, prefix, glb):\n" +
+            "    try:\n" +
+            "        names = dir(eval(expression, glb)) if expression else list(glb) + dir(glb['__builtins__'])\n" +
+            "    except BaseException:\n" +
+            "        return []\n" +
+            "    return sorted(set(n for n in names if n.startswith(prefix) and not n.startswith('__')))\n";
+
+
+        // Properties                                                                                                               
+        public static bool IsInitialized { get { return _isInitialized; } }
+
+
+        // Methods                                                                                                                  
+        // Starts the engine once, from PYTHONNET_PYDLL or the default library, and gives the scripts the api as pmx.
+        public static void Initialize(PrePoMaxAPI api)
+        {
+            lock (_initializeLock)
+            {
+                if (!_isInitialized)
+                {
+                    string library = Environment.GetEnvironmentVariable("PYTHONNET_PYDLL");
+                    Runtime.PythonDLL = string.IsNullOrEmpty(library) ? DefaultPythonLibrary : library;
+                    PythonEngine.Initialize();
+                    PythonEngine.BeginAllowThreads();
+                    //
+                    using (Py.GIL())
+                    {
+                        PyModule helper = PyModule.FromString("prepomax_engine", HelperSource);
+                        _run = helper.GetAttr("run");
+                        _complete = helper.GetAttr("complete");
+                        _globals = new PyDict();
+                        _globals["__builtins__"] = Py.Import("builtins");
+                        _globals["__name__"] = new PyString("__main__");
+                        using (PyObject codeModule = Py.Import("code"))
+                            _console = codeModule.InvokeMethod("InteractiveConsole", _globals);
+                    }
+                    _isInitialized = true;
+                }
+                SetApi(api);
+            }
+        }
+        // The object the scripts reach as pmx.
+        public static void SetApi(PrePoMaxAPI api)
+        {
+            using (Py.GIL())
+            {
+                _globals["pmx"] = api == null ? PyObject.None : api.ToPython();
+            }
+        }
+        // Runs a whole script, as the editor and the automation server do.
+        public static PythonEngineResult ExecuteScript(string source)
+        {
+            PythonEngineResult result = new PythonEngineResult();
+            Run(source, "exec", result);
+            return result;
+        }
+        // Runs one line of the console; NeedMoreInput is set while the statement is incomplete.
+        public static PythonEngineResult ExecuteLine(string line)
+        {
+            PythonEngineResult result = new PythonEngineResult();
+            Run(line, "console", result);
+            return result;
+        }
+        public static PythonEvalResult Evaluate(string expression)
+        {
+            PythonEvalResult result = new PythonEvalResult();
+            Run(expression, "eval", result);
+            return result;
+        }
+        // The names an expression's value has (the namespace's names for an empty expression) that start with the prefix,
+        // for the autocomplete of the console and the editor; the expression is evaluated, so it should only read.
+        public static List<string> GetCompletions(string expression, string prefix)
+        {
+            List<string> completions = new List<string>();
+            if (!_isInitialized) return completions;
+            using (Py.GIL())
+            {
+                using (PyObject names = _complete.Invoke(new PyString(expression ?? ""), new PyString(prefix ?? ""), _globals))
+                {
+                    for (long i = 0; i < names.Length(); i++) completions.Add(names[(int)i].As<string>());
+                }
+            }
+            return completions;
+        }
+        // The object a name of the namespace holds, such as pmx, for reading; null with the error when there is none.
+        public static object EvaluateToApiObject(string name, out string error)
+        {
+            error = null;
+            AssertInitialized();
+            using (Py.GIL())
+            {
+                PyObject value = _globals.GetItem(name);
+                if (value == null || value.IsNone())
+                {
+                    error = "The name " + name + " is not defined.";
+                    return null;
+                }
+                try { return value.AsManagedObject(typeof(object)); }
+                catch (Exception)
+                {
+                    error = "The name " + name + " is not an object of the API.";
+                    return null;
+                }
+            }
+        }
+        // Asks a running execution to stop: true when it was asked; isDelivered when the interrupt was raised in it
+        // within the wait (an operation that holds Python gets it when it returns).
+        public static bool RequestInterrupt(PythonExecution execution, int waitMilliseconds, out bool isDelivered)
+        {
+            isDelivered = false;
+            if (execution == null || execution.IsFinished) return false;
+            //
+            Task<bool> interrupt = Task.Run(() => execution.Interrupt());
+            isDelivered = interrupt.Wait(waitMilliseconds) && interrupt.Result;
+            return true;
+        }
+        private static void Run(string source, string mode, PythonEngineResult result)
+        {
+            AssertInitialized();
+            using (Py.GIL())
+            {
+                PythonExecution execution = new PythonExecution();
+                RpcRunningCall call = RpcRunningCall.Current;
+                try
+                {
+                    // A call cancelled before its Python started is interrupted at its first statement.
+                    if (call != null && call.AttachExecution(execution)) execution.Interrupt();
+                    //
+                    using (PyObject answer = _run.Invoke(new PyString(source ?? ""), new PyString(mode), _globals, _console))
+                    {
+                        result.Output = answer[0].As<string>();
+                        result.ErrorOutput = answer[1].As<string>();
+                        result.Error = answer[2].As<string>();
+                        result.NeedMoreInput = answer[3].As<bool>();
+                        using (PyObject described = answer[4])
+                        {
+                            if (result is PythonEvalResult evalResult && !described.IsNone())
+                            {
+                                evalResult.Repr = described[0].As<string>();
+                                evalResult.Text = described[1].As<string>();
+                                evalResult.TypeName = described[2].As<string>();
+                                evalResult.Json = described[3].IsNone() ? null : described[3].As<string>();
+                            }
+                        }
+                    }
+                }
+                catch (PythonException ex)
+                {
+                    // An interrupt that arrived between the statements of the helper itself.
+                    result.Error = ex.Format();
+                }
+                finally
+                {
+                    execution.Finish();
+                    if (call != null) call.DetachExecution(execution);
+                }
+            }
+        }
+        private static void AssertInitialized()
+        {
+            if (!_isInitialized) throw new InvalidOperationException("The Python engine is not initialized.");
+        }
+    }
+}

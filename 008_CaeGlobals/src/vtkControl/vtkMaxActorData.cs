@@ -1,0 +1,50 @@
+using System;
+using System.Drawing;
+
+namespace vtkControl
+{
+    // The nodes of an actor: their coordinates and, for oriented symbols, a direction per node
+    public class vtkMaxNodesData
+    {
+        public double[][] Coor;
+        public double[][] Normals;
+    }
+
+    // The geometry of an actor
+    public class vtkMaxActorGeometryData
+    {
+        public vtkMaxNodesData Nodes;
+
+        public vtkMaxActorGeometryData()
+        {
+            Nodes = new vtkMaxNodesData();
+        }
+    }
+
+    // What the viewport needs to draw one actor
+    public class vtkMaxActorData
+    {
+        // Properties                                                                                                               
+        public string Name { get; set; }
+        public Color Color { get; set; }
+        public bool UseSecondaryHighlightColor { get; set; }
+        public vtkRendererLayer Layer { get; set; }
+        public int NodeSize { get; set; }
+        public bool Pickable { get; set; }
+        public bool KeepOwnColor { get; set; }
+        public bool SmoothShaded { get; set; }
+        public vtkMaxActorGeometryData Geometry { get; set; }
+
+
+        // Constructors                                                                                                             
+        public vtkMaxActorData()
+        {
+            Name = null;
+            Color = Color.Gray;
+            Layer = vtkRendererLayer.Base;
+            NodeSize = 1;
+            Pickable = true;
+            Geometry = new vtkMaxActorGeometryData();
+        }
+    }
+}
