@@ -534,7 +534,7 @@ namespace PrePoMax
         }
         public void FlipStlPartSurfacesNormalCommand(string[] partNames)
         {
-            FlipStlPartSurfacesNormal command = new FlipStlPartSurfacesNormal(partNames);
+            CFlipStlPartSurfacesNormal command = new CFlipStlPartSurfacesNormal(partNames);
             _commands.AddAndExecute(command);
         }
         public void DeleteStlPartFacesCommand(GeometrySelection geometrySelection)

@@ -10,10 +10,11 @@ namespace vtkControl
         public double[][] Normals;
     }
 
-    // The geometry of an actor
+    // The geometry of an actor: its nodes and the cells (polygons or lines) over the node indices
     public class vtkMaxActorGeometryData
     {
         public vtkMaxNodesData Nodes;
+        public int[][] Cells;
 
         public vtkMaxActorGeometryData()
         {
@@ -33,6 +34,8 @@ namespace vtkControl
         public bool Pickable { get; set; }
         public bool KeepOwnColor { get; set; }
         public bool SmoothShaded { get; set; }
+        public double Ambient { get; set; }
+        public double Diffuse { get; set; }
         public vtkMaxActorGeometryData Geometry { get; set; }
 
 

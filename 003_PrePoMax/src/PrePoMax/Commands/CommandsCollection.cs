@@ -54,6 +54,14 @@ namespace PrePoMax.Commands
                 _controller.ModelChanged = true;
             }
         }
+        // Records a command whose work is already done
+        public void AddExecuted(Command command)
+        {
+            if (_suppressRecordingCount > 0) return;
+            command.SequenceNumber = ++_lastSequenceNumber;
+            _commands.Add(command);
+            _controller.ModelChanged = true;
+        }
         // Executes the commands of a history again, from a new model
         public void ReplayHistory(List<Command> commands)
         {

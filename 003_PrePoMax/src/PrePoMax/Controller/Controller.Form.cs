@@ -75,6 +75,7 @@ namespace PrePoMax
         public ViewResultsTypeEnum ViewResultsType { get { return _viewResultsType; } set { _viewResultsType = value; } }
         public string[] LastMeshedPartNames { get { return _lastMeshedPartNames; } }
         public string[] LastMeshingErrors { get { return _lastMeshingErrors; } }
+        public Dictionary<string, int> LastGeometryOperationCounts { get { return _lastGeometryOperationCounts; } }
 
 
         // Constructors                                                                                                             

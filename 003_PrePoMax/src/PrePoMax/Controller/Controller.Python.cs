@@ -28,10 +28,11 @@ namespace PrePoMax
 
         #region Python  ############################################################################################################
 
-        // The Selection, Model, Mesh and Job gateways are still missing
         private PrePoMaxAPI CreatePythonApi()
         {
-            return new PrePoMaxAPI(_results, new ControllerPythonCommandGateway(this), null, null, null, null,
+            return new PrePoMaxAPI(_results, new ControllerPythonCommandGateway(this), new ControllerPythonSelectionGateway(this),
+                                   new ControllerPythonModelGateway(this), new ControllerPythonMeshGateway(this),
+                                   new ControllerPythonJobGateway(this),
                                    new ControllerPythonViewGateway(this));
         }
         // Runs the script and records it as one command, so that a regeneration of the history runs it again.

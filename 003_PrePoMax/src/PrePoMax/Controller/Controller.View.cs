@@ -12,7 +12,7 @@ namespace PrePoMax
         // Variables                                                                                                                
         private Dictionary<ViewGeometryModelResults, ExplodedViewParameters> _explodedViewParameters =
             new Dictionary<ViewGeometryModelResults, ExplodedViewParameters>();
-        private HashSet<string> _explodedViewSuppressedPartNames = new HashSet<string>();
+        private Dictionary<string, double[]> _explodedViewSuppressedOffsets = new Dictionary<string, double[]>();
 
 
         // Properties                                                                                                               
@@ -51,7 +51,7 @@ namespace PrePoMax
             {
                 _form.SetCurrentView(_currentView);
                 _form.RegenerateTree();
-                DrawExplodedView();
+                _form.RedrawResults();
             });
         }
         public void HighlightNodes(double[][] coordinates, bool useSecondaryHighlightColor)
@@ -74,49 +74,66 @@ namespace PrePoMax
 
         #region Exploded view  #####################################################################################################
 
+        // The exploded view moves the nodes of each part of the displayed mesh by the offset it keeps in BasePart.Offset
         public bool IsExplodedViewActive()
         {
             return _explodedViewParameters.ContainsKey(_currentView);
         }
         public void ApplyExplodedView(ExplodedViewParameters parameters, string[] partNames, bool update)
         {
+            RemovePartOffsets(DisplayedMesh);
             _explodedViewParameters[_currentView] = parameters.DeepClone();
-            if (update) DrawExplodedView();
+            ApplyPartOffsets(DisplayedMesh, GetExplodedViewOffsets(parameters, partNames));
+            if (update) _form?.RedrawResults();
         }
         public void RemoveExplodedView(bool update, string[] partNames)
         {
+            RemovePartOffsets(DisplayedMesh);
             _explodedViewParameters.Remove(_currentView);
-            if (update) DrawExplodedView();
+            if (update) _form?.RedrawResults();
         }
         // Meshing runs without the exploded view: the parts being meshed are put back for the time being
         public void SuppressExplodedView(string[] partNames)
         {
-            if (partNames != null) _explodedViewSuppressedPartNames.UnionWith(partNames);
-            DrawExplodedView();
+            FeMesh geometry = _model.Geometry;
+            if (geometry == null || partNames == null) return;
+            foreach (string partName in partNames)
+            {
+                BasePart part;
+                if (!geometry.Parts.TryGetValue(partName, out part) || part.Offset == null) continue;
+                TranslatePart(geometry, part, part.Offset, -1);
+                _explodedViewSuppressedOffsets[partName] = part.Offset;
+                part.Offset = null;
+            }
         }
         public void ResumeExplodedViews(bool update)
         {
-            _explodedViewSuppressedPartNames.Clear();
-            if (update) DrawExplodedView();
+            FeMesh geometry = _model.Geometry;
+            foreach (KeyValuePair<string, double[]> entry in _explodedViewSuppressedOffsets)
+            {
+                BasePart part;
+                if (geometry == null || !geometry.Parts.TryGetValue(entry.Key, out part)) continue;
+                part.Offset = entry.Value;
+                TranslatePart(geometry, part, part.Offset, 1);
+            }
+            _explodedViewSuppressedOffsets.Clear();
+            if (update) _form?.RedrawResults();
         }
         // The offset of a part in the exploded view of the current view; null when it is not moved
-        public double[] GetExplodedViewOffsetForGeneratedMeshPart(BasePart part, ExplodedViewParameters parameters)
+        public double[] GetExplodedViewOffsetForGeneratedMeshPart(BasePart part, string[] partNames)
         {
-            if (part == null) return null;
-            Dictionary<string, double[]> offsets = GetExplodedViewOffsets(parameters);
-            double[] offset;
-            if (offsets.TryGetValue(part.Name, out offset)) return offset;
-            return null;
+            if (part == null || !IsExplodedViewActive()) return null;
+            return part.Offset;
         }
-        private Dictionary<string, double[]> GetExplodedViewOffsets(ExplodedViewParameters parameters)
+        private Dictionary<string, double[]> GetExplodedViewOffsets(ExplodedViewParameters parameters, string[] partNames)
         {
             Dictionary<string, double[]> offsets = new Dictionary<string, double[]>();
-            if (parameters == null) _explodedViewParameters.TryGetValue(_currentView, out parameters);
             FeMesh mesh = DisplayedMesh;
-            if (parameters == null || mesh == null) return offsets;
+            if (mesh == null) return offsets;
             //
+            HashSet<string> names = partNames == null ? null : new HashSet<string>(partNames);
             BasePart[] parts = mesh.Parts.Values.Where(part => part.Visible && part.BoundingBox != null &&
-                                                               !_explodedViewSuppressedPartNames.Contains(part.Name))
+                                                               (names == null || names.Contains(part.Name)))
                                                 .ToArray();
             if (parts.Length == 0) return offsets;
             // The center the parts move away from
@@ -146,9 +163,39 @@ namespace PrePoMax
         {
             return new double[] { (box.MinX + box.MaxX) / 2, (box.MinY + box.MaxY) / 2, (box.MinZ + box.MaxZ) / 2 };
         }
-        private void DrawExplodedView()
+        private static void ApplyPartOffsets(FeMesh mesh, Dictionary<string, double[]> offsets)
         {
-            _form?.SetPartOffsets(GetExplodedViewOffsets(null));
+            if (mesh == null) return;
+            foreach (KeyValuePair<string, double[]> entry in offsets)
+            {
+                BasePart part = mesh.Parts[entry.Key];
+                part.Offset = entry.Value;
+                TranslatePart(mesh, part, part.Offset, 1);
+            }
+        }
+        private static void RemovePartOffsets(FeMesh mesh)
+        {
+            if (mesh == null) return;
+            foreach (BasePart part in mesh.Parts.Values.Where(part => part.Offset != null))
+            {
+                TranslatePart(mesh, part, part.Offset, -1);
+                part.Offset = null;
+            }
+        }
+        private static void TranslatePart(FeMesh mesh, BasePart part, double[] offset, double sign)
+        {
+            foreach (int nodeId in part.NodeLabels)
+            {
+                FeNode node;
+                if (!mesh.Nodes.TryGetValue(nodeId, out node)) continue;
+                mesh.Nodes[nodeId] = new FeNode(nodeId, node.X + sign * offset[0], node.Y + sign * offset[1],
+                                                node.Z + sign * offset[2]);
+            }
+            BoundingBox box = part.BoundingBox;
+            if (box == null) return;
+            box.MinX += sign * offset[0]; box.MaxX += sign * offset[0];
+            box.MinY += sign * offset[1]; box.MaxY += sign * offset[1];
+            box.MinZ += sign * offset[2]; box.MaxZ += sign * offset[2];
         }
 
         #endregion  ################################################################################################################

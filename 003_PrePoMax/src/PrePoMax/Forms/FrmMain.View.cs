@@ -17,7 +17,6 @@ namespace PrePoMax
     {
         // Variables                                                                                                                
         private Dictionary<string, vtkMaxActorData> _actors = new Dictionary<string, vtkMaxActorData>();
-        private Dictionary<string, double[]> _partOffsets = new Dictionary<string, double[]>();
         private ArrowAnnotation[] _annotations = new ArrowAnnotation[0];
         private double[] _eyePosition = new double[] { 0, 0, 1 };
         private double[] _targetPosition = new double[] { 0, 0, 0 };
@@ -101,8 +100,9 @@ namespace PrePoMax
             });
             if (!blockRendering) Render();
         }
-        public void UpdateTreeNode(ViewGeometryModelResults view, string oldItemName, NamedClass item, string stepName,
-                                   bool updateSelection = true)
+        // The old item is null when the item changed in place
+        public void UpdateTreeNode(ViewGeometryModelResults view, string oldItemName, NamedClass item, NamedClass old,
+                                   bool setSelected = false)
         {
             RegenerateTree();
         }
@@ -158,11 +158,6 @@ namespace PrePoMax
             }
             data.Geometry.Nodes.Coor = points.ToArray();
             Add3DNodes(data);
-        }
-        public void SetPartOffsets(Dictionary<string, double[]> offsets)
-        {
-            _partOffsets = offsets;
-            Render();
         }
         public void DrawAnnotations(ArrowAnnotation[] annotations)
         {
@@ -244,15 +239,13 @@ namespace PrePoMax
             {
                 foreach (BasePart part in mesh.Parts.Values.Where(part => part.Visible))
                 {
-                    double[] offset;
-                    if (!_partOffsets.TryGetValue(part.Name, out offset)) offset = new double[3];
                     using (Brush brush = new SolidBrush(part.Color))
                     {
                         foreach (int nodeId in part.NodeLabels)
                         {
                             FeNode node;
                             if (!mesh.Nodes.TryGetValue(nodeId, out node)) continue;
-                            PointF point = project(new double[] { node.X + offset[0], node.Y + offset[1], node.Z + offset[2] });
+                            PointF point = project(new double[] { node.X, node.Y, node.Z });
                             e.Graphics.FillRectangle(brush, point.X - 1, point.Y - 1, 2, 2);
                         }
                     }
@@ -263,6 +256,20 @@ namespace PrePoMax
             {
                 if (actor.Geometry.Nodes.Coor == null) continue;
                 int size = Math.Max(actor.NodeSize, 2);
+                if (actor.Geometry.Cells != null)
+                {
+                    // Polygons and lines are drawn by their outlines
+                    using (Pen pen = new Pen(actor.Color))
+                    {
+                        foreach (int[] cell in actor.Geometry.Cells)
+                        {
+                            PointF[] points = cell.Select(index => project(actor.Geometry.Nodes.Coor[index])).ToArray();
+                            if (points.Length > 2) e.Graphics.DrawPolygon(pen, points);
+                            else if (points.Length == 2) e.Graphics.DrawLine(pen, points[0], points[1]);
+                        }
+                    }
+                    continue;
+                }
                 using (Brush brush = new SolidBrush(actor.Color))
                 {
                     foreach (double[] coor in actor.Geometry.Nodes.Coor)

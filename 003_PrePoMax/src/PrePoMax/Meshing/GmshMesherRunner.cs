@@ -10,7 +10,7 @@ namespace PrePoMax
     internal class GmshMesherRunner
     {
         // Variables                                                                                                                
-        private const string GmshExecutable = "gmsh";
+        private static readonly string GmshExecutable = MesherRunnerTools.FindExecutable("gmsh");
         private readonly Controller _controller;
 
 

@@ -54,6 +54,18 @@ namespace PrePoMax
             shellMesh.Parts.Replace(oldName, partName, part);
             return shellMesh;
         }
+        // The full path of a program found on the PATH; the name itself when it is not found
+        public static string FindExecutable(string name)
+        {
+            string path = Environment.GetEnvironmentVariable("PATH") ?? "";
+            foreach (string directory in path.Split(Path.PathSeparator))
+            {
+                if (directory.Length == 0) continue;
+                string fileName = Path.Combine(directory, name);
+                if (File.Exists(fileName)) return fileName;
+            }
+            return name;
+        }
         public static string Format(double value)
         {
             return value.ToString("R", CultureInfo.InvariantCulture);

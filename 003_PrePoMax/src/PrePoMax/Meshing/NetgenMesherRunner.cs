@@ -8,8 +8,8 @@ using CaeMesh;
 namespace PrePoMax
 {
     // Meshes and repairs geometry with the NetGen mesher program (Globals.NetGenMesher beside PrePoMax.exe).
-    // The program takes a keyword and the files it reads and writes: MESH_SHELL / MESH_SOLID "geometry" "mesh.vol" maxH
-    // [secondOrderOnGeometry], MESH_EDGES "geometry" "nodes.vol" maxH and BREP_REPAIR "in.brep" "out" tolerance options preview
+    // The program takes a keyword and the files it reads and writes: MESH_SHELL / MESH_SOLID "geometry" "mesh.vol" maxH,
+    // MESH_EDGES "geometry" "nodes.vol" maxH and BREP_REPAIR "in.brep" "out" tolerance options preview
     internal class NetgenMesherRunner
     {
         // Variables                                                                                                                
@@ -48,14 +48,14 @@ namespace PrePoMax
         }
         // Repairs the CAD geometry of the part; the preview only writes what the repair would change
         // (the edges as polylines, the points as "Point: x y z" lines). Returns the written file or null
-        public string Repair(GeometryPart part, string kernelOptions, double tolerance, bool preview)
+        public string Repair(GeometryPart part, int kernelOptions, double tolerance, bool preview)
         {
             string workDirectory = _controller.Settings.GetWorkDirectory();
             string brepFileName = Path.Combine(workDirectory, Globals.BrepFileName);
             string repairedFileName = Path.Combine(workDirectory, preview ? "repairPreview.txt" : "repaired.brep");
             File.WriteAllText(brepFileName, part.CADFileData);
             string argument = "BREP_REPAIR \"" + brepFileName.ToUTF8() + "\" \"" + repairedFileName.ToUTF8() + "\" " +
-                              MesherRunnerTools.Format(tolerance) + " \"" + (kernelOptions ?? "") + "\" " + (preview ? "1" : "0");
+                              MesherRunnerTools.Format(tolerance) + " " + kernelOptions + " " + (preview ? "1" : "0");
             try
             {
                 MesherRunnerTools.Run(_controller, part, "Geometry repair", Executable, argument, workDirectory, repairedFileName);
@@ -67,27 +67,27 @@ namespace PrePoMax
             }
             return repairedFileName;
         }
-        // Meshes a shell part with triangles and a solid part with tetrahedra; Netgen puts the midside nodes on the
-        // geometry itself, else the mesh is converted to the second order after it is read
+        // Meshes a shell part with triangles and a solid part with tetrahedra; the .vol mesh is first order and is
+        // converted to the second order after it is read
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)
         {
             MeshingParameters meshingParameters = _controller.GetPartMeshingParameters(part.Name, null);
-            bool secondOrderOnGeometry = meshingParameters.SecondOrder && meshingParameters.MidsideNodesOnGeometry;
             string keyword = part.PartType == PartType.Solid ? "MESH_SOLID" : "MESH_SHELL";
-            string meshFileName = WriteMesh(keyword, part, workDirectory, secondOrderOnGeometry);
-            return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName };
+            string meshFileName = WriteMesh(keyword, part, workDirectory);
+            return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName,
+                                             ConvertToSecondOrder = meshingParameters.SecondOrder };
         }
         private FeMesh RunNetgen(string keyword, GeometryPart part, string workDirectory)
         {
-            return FileInOut.Input.VolFileReader.Read(WriteMesh(keyword, part, workDirectory, false), MeshRepresentation.Mesh);
+            return FileInOut.Input.VolFileReader.Read(WriteMesh(keyword, part, workDirectory), MeshRepresentation.Mesh);
         }
-        private string WriteMesh(string keyword, GeometryPart part, string workDirectory, bool secondOrderOnGeometry)
+        private string WriteMesh(string keyword, GeometryPart part, string workDirectory)
         {
             string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
             string meshFileName = Path.Combine(workDirectory, Globals.VolFileName);
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
             string argument = keyword + " \"" + geometryFileName.ToUTF8() + "\" \"" + meshFileName.ToUTF8() + "\" " +
-                              MesherRunnerTools.Format(maxH) + (secondOrderOnGeometry ? " 1" : " 0");
+                              MesherRunnerTools.Format(maxH);
             //
             MesherRunnerTools.Run(_controller, part, "Netgen", Executable, argument, workDirectory, meshFileName);
             return meshFileName;

@@ -13,6 +13,7 @@ namespace PrePoMax
     {
         // Properties                                                                                                               
         public GeneralSettings General { get; set; }
+        public CalculixSettings Calculix { get; set; }
         public PreSettings Pre { get; set; }
         public MeshingSettings Meshing { get; set; }
         public PostSettings Post { get; set; }
@@ -23,6 +24,7 @@ namespace PrePoMax
         public SettingsContainer()
         {
             General = new GeneralSettings();
+            Calculix = new CalculixSettings();
             Pre = new PreSettings();
             Meshing = new MeshingSettings();
             Post = new PostSettings();
@@ -65,6 +67,21 @@ namespace PrePoMax.Settings
     }
     //
     [Serializable]
+    public class CalculixSettings
+    {
+        public string CalculixExe { get; set; }         // Debian's CalculiX (calculix-ccx)
+        public string AbaqusExe { get; set; }
+        public int NumCPUs { get; set; }
+
+        public CalculixSettings()
+        {
+            CalculixExe = "/usr/bin/ccx";
+            AbaqusExe = null;
+            NumCPUs = 1;
+        }
+    }
+    //
+    [Serializable]
     public class PreSettings
     {
         public Color PrimaryHighlightColor { get; set; }
@@ -73,6 +90,8 @@ namespace PrePoMax.Settings
         public int NodeSymbolSize { get; set; }
         public int HighlightNodeSymbolSize { get; set; }
         public int SymbolSize { get; set; }
+        public double AmbientComponent { get; set; }
+        public double DiffuseComponent { get; set; }
 
         public PreSettings()
         {
@@ -82,6 +101,8 @@ namespace PrePoMax.Settings
             NodeSymbolSize = 5;
             HighlightNodeSymbolSize = 8;
             SymbolSize = 50;
+            AmbientComponent = 0.3;
+            DiffuseComponent = 0.7;
         }
     }
     //

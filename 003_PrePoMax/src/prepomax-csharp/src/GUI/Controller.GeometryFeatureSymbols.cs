@@ -26,7 +26,7 @@ namespace PrePoMax
             string kind;
             if (geometryType.IsSurface()) kind = "face";
             else if (geometryType.IsEdge()) kind = "edge";
-            else if (geometryType == GeometryType.Point) kind = "vertex";
+            else if (geometryType == GeometryType.Vertex) kind = "vertex";
             else return null;
 
             return part.GeometryMetadata.GetEntity(kind, GetSplitGeometryKernelId(geometryId));
@@ -45,7 +45,7 @@ namespace PrePoMax
             double[] canonicalPoint;
             double[] values;
 
-            if (geometryType == GeometryType.Point && part != null && part.Visualization != null)
+            if (geometryType == GeometryType.Vertex && part != null && part.Visualization != null)
             {
                 int nodeId = part.Visualization.VertexNodeIds[itemId];
                 FeNode node = _model.Geometry.Nodes[nodeId];
@@ -115,7 +115,7 @@ namespace PrePoMax
             GeomCurveType[] edgeTypes = part.Visualization.EdgeTypes;
             if (edgeTypes == null || itemId < 0 || itemId >= edgeTypes.Length) return false;
 
-            if (edgeTypes[itemId] != GeomCurveType.LINE)
+            if (edgeTypes[itemId] != GeomCurveType.Line)
                 return false;
 
             int[] nodeIds = part.Visualization.GetVertexNodeIdsForEdgeId(itemId);
@@ -184,7 +184,7 @@ namespace PrePoMax
 
         private void UpdateSplitGeometryExtrusionDirection(SplitByExtrudedEdges extrudedEdges)
         {
-            if (extrudedEdges.DirectionType == SplitExtrusionDirectionTypeEnum.Normal)
+            if (extrudedEdges.DirectionType == SplitExtrusionDirectionTypeEnum.Vector)
                 return;
 
             double[] pickedDirection = GetSplitGeometryPickedDirection(extrudedEdges.DirectionIds);
@@ -250,7 +250,7 @@ namespace PrePoMax
             foreach (int id in ids)
             {
                 BasePart part = _model.Geometry.GetPartFromId(FeMesh.GetPartIdFromGeometryId(id));
-                if (part != null && part.PartType == PartType.TriangularSurface)
+                if (part != null && part.PartType == PartType.Shell)
                     return true;
             }
 
@@ -428,7 +428,7 @@ namespace PrePoMax
             double[] center = new double[] { values[0], values[1], values[2] };
             double[] direction = new double[] { values[3], values[4], values[5] };
 
-            if (faceType == GeomFaceType.PLANE)
+            if (faceType == GeomFaceType.Plane)
             {
                 if (offset != 0)
                 {
@@ -445,7 +445,7 @@ namespace PrePoMax
                 return;
             }
 
-            if (faceType == GeomFaceType.CYLINDER)
+            if (faceType == GeomFaceType.Cylinder)
             {
                 if (!entity.TryGetNumbers("radius", out values) || values.Length != 1) return;
 
@@ -456,7 +456,7 @@ namespace PrePoMax
                 return;
             }
 
-            if (faceType == GeomFaceType.CONE)
+            if (faceType == GeomFaceType.Cone)
             {
                 if (!entity.TryGetNumbers("reference_radius", out values) || values.Length != 1) return;
                 double referenceRadius = values[0];
@@ -472,7 +472,7 @@ namespace PrePoMax
                 return;
             }
 
-            if (faceType == GeomFaceType.SPHERE)
+            if (faceType == GeomFaceType.Sphere)
             {
                 if (!entity.TryGetNumbers("radius", out values) || values.Length != 1) return;
 
@@ -483,7 +483,7 @@ namespace PrePoMax
                 return;
             }
 
-            if (faceType == GeomFaceType.TORUS)
+            if (faceType == GeomFaceType.Torus)
             {
                 if (!entity.TryGetNumbers("major_radius", out values) || values.Length != 1) return;
                 double majorRadius = values[0];

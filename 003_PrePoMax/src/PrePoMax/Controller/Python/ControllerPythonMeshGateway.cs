@@ -1,0 +1,376 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using APIs.Python;
+using CaeGlobals;
+using CaeMesh;
+
+namespace PrePoMax.Python
+{
+    // Connects the pmx mesh and part scripting facade to the Controller. The CAD operations need the NetGen CAD kernel,
+    // which the program does not have here (its stand-in meshes and removes faces only): they are refused
+    internal class ControllerPythonMeshGateway : IPythonMeshGateway
+    {
+        private readonly Controller _controller;
+
+        public ControllerPythonMeshGateway(Controller controller)
+        {
+            _controller = controller;
+        }
+
+        // Mesh setup
+        public MeshingParameters GetDefaultMeshingParameters(string name)
+        {
+            return _controller.GetDefaultMeshingParameters(name);
+        }
+        public MeshingParameters GetPartDefaultMeshingParameters(string name, int[] creationIds)
+        {
+            return _controller.GetPartDefaultMeshingParameters(name, creationIds);
+        }
+        public ShellMmg GetPartDefaultShellMmg(string name, int[] creationIds)
+        {
+            return _controller.GetPartDefaultShellMmg(name, creationIds);
+        }
+        public string IsMeshSetupItemProperlyDefined(MeshSetupItem meshSetupItem)
+        {
+            return _controller.IsMeshSetupItemProperlyDefined(meshSetupItem);
+        }
+        public void AddMeshSetupItem(MeshSetupItem meshSetupItem)
+        {
+            _controller.AddMeshSetupItemCommand(meshSetupItem);
+        }
+        public void ReplaceMeshSetupItem(string oldMeshSetupItemName, MeshSetupItem meshSetupItem)
+        {
+            _controller.ReplaceMeshSetupItemCommand(oldMeshSetupItemName, meshSetupItem);
+        }
+        public void DuplicateMeshSetupItems(string[] meshSetupItemNames)
+        {
+            _controller.DuplicateMeshSetupItemsCommand(meshSetupItemNames);
+        }
+        public void RemoveMeshSetupItems(string[] meshSetupItemNames)
+        {
+            _controller.RemoveMeshSetupItemsCommand(meshSetupItemNames);
+        }
+
+        // Mesh
+        public void RenameMeshSetupItem(NamedClass item, string newName)
+        {
+            _controller.RenameMeshSetupItemCommand(item.Name, newName);
+        }
+        public Dictionary<string, string> CreateMeshes(string[] partNames)
+        {
+            return Run(() => _controller.CreateMeshesCommand(partNames));
+        }
+        public void CreateBoundaryLayer(GeometrySelection geometrySelection, double thickness)
+        {
+            throw NotAvailable("A boundary layer");
+        }
+        public void RemeshElements(RemeshingParameters remeshingParameters)
+        {
+            throw NotAvailable("Remeshing elements");
+        }
+        public void ThickenShellMesh(string[] partNames, double thickness, int numberOfLayers, double offset, bool keepModelEdges)
+        {
+            throw NotAvailable("Thickening a shell mesh outside of meshing (use a Thicken Shell Mesh setup item)");
+        }
+        public void SplitPartMeshUsingSurface(SplitPartMeshData splitPartMeshData)
+        {
+            throw NotAvailable("Splitting a part mesh");
+        }
+        public void UpdateNodalCoordinatesFromFile(string fileName)
+        {
+            throw NotAvailable("Updating the nodal coordinates from a file");
+        }
+        public void RenumberNodes(int startId)
+        {
+            Run(() => _controller.RenumberMeshCommand(true, startId));
+        }
+        public void RenumberElements(int startId)
+        {
+            Run(() => _controller.RenumberMeshCommand(false, startId));
+        }
+        public void MergeCoincidentNodes(MergeCoincidentNodes mergeCoincidentNodes)
+        {
+            throw NotAvailable("Merging coincident nodes");
+        }
+        public void CreateElementSetFromElementQuality(string name, string elementQualityMetric, string[] partNames, bool largerThan,
+                                                       double limit)
+        {
+            throw NotAvailable("An element set from the element quality");
+        }
+
+        // Parts geometry
+        public PartProperties GetModelPartProperties(string partName)
+        {
+            return _controller.GetPartsMesh(ViewGeometryModelResults.Model).Parts[partName].GetProperties();
+        }
+        public PartProperties GetGeometryPartProperties(string partName)
+        {
+            return _controller.GetPartsMesh(ViewGeometryModelResults.Geometry).Parts[partName].GetProperties();
+        }
+        public void ReplaceGeometryPartProperties(string oldPartName, PartProperties newPartProperties)
+        {
+            _controller.ReplacePartPropertiesCommand(ViewGeometryModelResults.Geometry, oldPartName, newPartProperties);
+        }
+        public bool IsExplodedViewActive()
+        {
+            return _controller.IsExplodedViewActive();
+        }
+        public void TranslateGeometryParts(string[] partNames, double[] translateVector, int numberOfCopies)
+        {
+            Transform(ViewGeometryModelResults.Geometry, partNames, numberOfCopies > 0, TranslationMatrix(translateVector));
+        }
+        public void RotateGeometryParts(string[] partNames, double[] rotateCenter, double[] rotateAxis, double rotateAngle,
+                                        int numberOfCopies)
+        {
+            Transform(ViewGeometryModelResults.Geometry, partNames, numberOfCopies > 0,
+                      RotationMatrix(rotateCenter, rotateAxis, rotateAngle));
+        }
+        public void MirrorGeometryParts(string[] partNames, double[] mirrorPoint, double[] mirrorDirection, bool copy)
+        {
+            Transform(ViewGeometryModelResults.Geometry, partNames, copy, MirrorMatrix(mirrorPoint, mirrorDirection));
+        }
+        public void ScaleGeometryParts(string[] partNames, double[] scaleCenter, double[] scaleFactors, bool copy)
+        {
+            Transform(ViewGeometryModelResults.Geometry, partNames, copy, ScaleMatrix(scaleCenter, scaleFactors));
+        }
+        public void HideGeometryParts(string[] partNames)
+        {
+            PartsAction(ViewGeometryModelResults.Geometry, PartsActionEnum.Hide, partNames);
+        }
+        public void ShowGeometryParts(string[] partNames)
+        {
+            PartsAction(ViewGeometryModelResults.Geometry, PartsActionEnum.Show, partNames);
+        }
+        public void SetColorForGeometryParts(string[] partNames, Color color)
+        {
+            _controller.PartsActionCommand(ViewGeometryModelResults.Geometry, PartsActionEnum.SetColor, partNames, color, 0);
+        }
+        public void ResetColorForGeometryParts(string[] partNames)
+        {
+            PartsAction(ViewGeometryModelResults.Geometry, PartsActionEnum.ResetColor, partNames);
+        }
+        public void SetTransparencyForGeometryParts(string[] partNames, byte alpha)
+        {
+            _controller.PartsActionCommand(ViewGeometryModelResults.Geometry, PartsActionEnum.SetTransparency, partNames,
+                                           Color.Empty, alpha);
+        }
+        public void RemoveGeometryParts(string[] partNames)
+        {
+            PartsAction(ViewGeometryModelResults.Geometry, PartsActionEnum.Remove, partNames);
+        }
+        public void CreateAndImportCompoundPart(string[] partNames)
+        {
+            throw NotAvailable("A compound part");
+        }
+        public void RegenerateCompoundParts(string[] compoundPartNames)
+        {
+            throw NotAvailable("Regenerating compound parts");
+        }
+        public void SwapPartGeometries(string partName1, string partName2)
+        {
+            throw NotAvailable("Swapping part geometries");
+        }
+        public void ConvertShellToSolid(string[] partNames)
+        {
+            throw NotAvailable("Converting a shell to a solid");
+        }
+        public void ConvertSolidToShell(string[] partNames)
+        {
+            throw NotAvailable("Converting a solid to a shell");
+        }
+        public void FindEdgesByAngleForGeometryParts(string[] partNames, double edgeAngle)
+        {
+            Run(() => _controller.FindEdgesByAngleForGeometryPartsCommand(partNames, edgeAngle));
+        }
+
+        // Parts geometry CAD
+        public Dictionary<string, int> FlipFaceOrientations(GeometrySelection geometrySelection)
+        {
+            throw NotAvailable("Flipping face orientations");
+        }
+        public Dictionary<string, int> SplitGeometry(GeometryFeature geometryFeature)
+        {
+            throw NotAvailable("Splitting geometry");
+        }
+        public void RenameSplitSubPart(string compoundPartName, string oldSubPartName, string newSubPartName)
+        {
+            throw NotAvailable("Renaming a split sub part");
+        }
+        public string GroupSplitCells(string compoundPartName, string[] cellNames, string subPartName)
+        {
+            throw NotAvailable("Grouping split cells");
+        }
+        public string FuseBodies(string compoundPartName, string[] bodyNames)
+        {
+            throw NotAvailable("Fusing bodies");
+        }
+        public Dictionary<string, int> Defeature(GeometrySelection geometrySelection)
+        {
+            throw NotAvailable("Defeaturing");
+        }
+        public string[] OffsetFace(GeometrySelection geometrySelection, double offset)
+        {
+            throw NotAvailable("Offsetting a face");
+        }
+        public Dictionary<string, int> DeleteCadPartFaces(GeometrySelection geometrySelection)
+        {
+            Run(() => _controller.DeleteCadPartFaces(geometrySelection));
+            return _controller.LastGeometryOperationCounts;
+        }
+        public Dictionary<string, int> FuseFaces(GeometrySelection geometrySelection)
+        {
+            throw NotAvailable("Fusing faces");
+        }
+        public Dictionary<string, int> RepairGeometry(string[] partNames, GeometryRepair geometryRepair)
+        {
+            throw NotAvailable("Repairing geometry");
+        }
+        public Dictionary<string, int> SplitPeriodicFaces(string[] partNames, int numOfFaces)
+        {
+            throw NotAvailable("Splitting periodic faces");
+        }
+        public Dictionary<string, GeometryRepairPreview> PreviewRepairGeometry(string[] partNames, GeometryRepair geometryRepair)
+        {
+            return Run(() => _controller.GetRepairGeometryPreview(partNames, geometryRepair));
+        }
+        public void FlipStlPartSurfacesNormal(string[] partNames)
+        {
+            Run(() => _controller.FlipStlPartSurfacesNormalCommand(partNames));
+        }
+        public Dictionary<string, int> DeleteStlPartFaces(GeometrySelection geometrySelection)
+        {
+            Run(() => _controller.DeleteStlPartFacesCommand(geometrySelection));
+            return _controller.LastGeometryOperationCounts;
+        }
+
+        // Parts model
+        public void ReplaceModelPartProperties(string oldPartName, PartProperties newPartProperties)
+        {
+            _controller.ReplacePartPropertiesCommand(ViewGeometryModelResults.Model, oldPartName, newPartProperties);
+        }
+        public void HideModelParts(string[] partNames)
+        {
+            PartsAction(ViewGeometryModelResults.Model, PartsActionEnum.Hide, partNames);
+        }
+        public void ShowModelParts(string[] partNames)
+        {
+            PartsAction(ViewGeometryModelResults.Model, PartsActionEnum.Show, partNames);
+        }
+        public void SetColorForModelParts(string[] partNames, Color color)
+        {
+            _controller.PartsActionCommand(ViewGeometryModelResults.Model, PartsActionEnum.SetColor, partNames, color, 0);
+        }
+        public void ResetColorForModelParts(string[] partNames)
+        {
+            PartsAction(ViewGeometryModelResults.Model, PartsActionEnum.ResetColor, partNames);
+        }
+        public void SetTransparencyForModelParts(string[] partNames, byte alpha)
+        {
+            _controller.PartsActionCommand(ViewGeometryModelResults.Model, PartsActionEnum.SetTransparency, partNames,
+                                           Color.Empty, alpha);
+        }
+        public void TranslateModelParts(string[] partNames, double[] translateVector, int numberOfCopies)
+        {
+            Transform(ViewGeometryModelResults.Model, partNames, numberOfCopies > 0, TranslationMatrix(translateVector));
+        }
+        public void RotateModelParts(string[] partNames, double[] rotateCenter, double[] rotateAxis, double rotateAngle,
+                                     int numberOfCopies)
+        {
+            Transform(ViewGeometryModelResults.Model, partNames, numberOfCopies > 0,
+                      RotationMatrix(rotateCenter, rotateAxis, rotateAngle));
+        }
+        public void MirrorModelParts(string[] partNames, double[] mirrorPoint, double[] mirrorDirection, bool copy)
+        {
+            Transform(ViewGeometryModelResults.Model, partNames, copy, MirrorMatrix(mirrorPoint, mirrorDirection));
+        }
+        public void ScaleModelParts(string[] partNames, double[] scaleCenter, double[] scaleFactors, bool copy)
+        {
+            Transform(ViewGeometryModelResults.Model, partNames, copy, ScaleMatrix(scaleCenter, scaleFactors));
+        }
+        public void MergeModelParts(string[] partNames)
+        {
+            PartsAction(ViewGeometryModelResults.Model, PartsActionEnum.Merge, partNames);
+        }
+        public void RemoveModelParts(string[] partNames)
+        {
+            PartsAction(ViewGeometryModelResults.Model, PartsActionEnum.Remove, partNames);
+        }
+        public void FindEdgesByAngleForModelParts(string[] partNames, double edgeAngle)
+        {
+            throw NotAvailable("Finding the edges of model parts by angle");
+        }
+
+        // Helpers
+        private void PartsAction(ViewGeometryModelResults view, PartsActionEnum action, string[] partNames)
+        {
+            Run(() => _controller.PartsActionCommand(view, action, partNames, Color.Empty, 0));
+        }
+        private void Transform(ViewGeometryModelResults view, string[] partNames, bool copy, double[][] matrix)
+        {
+            if (copy) throw NotAvailable("Copying parts while transforming them");
+            Run(() => _controller.TransformPartsCommand(view, partNames, matrix));
+        }
+        private static T Run<T>(Func<T> action)
+        {
+            try { return action(); }
+            catch (CaeException ex) { throw new PythonAPIException(ex.Message); }
+        }
+        private static void Run(Action action)
+        {
+            Run(() => { action(); return 0; });
+        }
+        private static PythonAPIException NotAvailable(string what)
+        {
+            return new PythonAPIException(what + " needs the NetGen CAD kernel, which this build of the program does not have.");
+        }
+        private static double[][] TranslationMatrix(double[] vector)
+        {
+            return new double[][] { new double[] { 1, 0, 0, vector[0] }, new double[] { 0, 1, 0, vector[1] },
+                                    new double[] { 0, 0, 1, vector[2] } };
+        }
+        // The rotation by the angle in degrees around the axis through the center (Rodrigues)
+        private static double[][] RotationMatrix(double[] center, double[] axis, double angleDeg)
+        {
+            double length = Math.Sqrt(axis[0] * axis[0] + axis[1] * axis[1] + axis[2] * axis[2]);
+            double[] k = new double[] { axis[0] / length, axis[1] / length, axis[2] / length };
+            double a = angleDeg * Math.PI / 180;
+            double c = Math.Cos(a);
+            double s = Math.Sin(a);
+            double[,] r = new double[3, 3];
+            double[,] kx = { { 0, -k[2], k[1] }, { k[2], 0, -k[0] }, { -k[1], k[0], 0 } };
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++)
+                    r[i, j] = (i == j ? c : 0) + s * kx[i, j] + (1 - c) * k[i] * k[j];
+            return Affine(r, center);
+        }
+        // The reflection at the plane through the point with the normal
+        private static double[][] MirrorMatrix(double[] point, double[] normal)
+        {
+            double length = Math.Sqrt(normal[0] * normal[0] + normal[1] * normal[1] + normal[2] * normal[2]);
+            double[] n = new double[] { normal[0] / length, normal[1] / length, normal[2] / length };
+            double[,] r = new double[3, 3];
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++)
+                    r[i, j] = (i == j ? 1 : 0) - 2 * n[i] * n[j];
+            return Affine(r, point);
+        }
+        private static double[][] ScaleMatrix(double[] center, double[] factors)
+        {
+            double[,] r = { { factors[0], 0, 0 }, { 0, factors[1], 0 }, { 0, 0, factors[2] } };
+            return Affine(r, center);
+        }
+        // x' = R (x - c) + c
+        private static double[][] Affine(double[,] r, double[] center)
+        {
+            double[][] matrix = new double[3][];
+            for (int i = 0; i < 3; i++)
+            {
+                double t = center[i];
+                for (int j = 0; j < 3; j++) t -= r[i, j] * center[j];
+                matrix[i] = new double[] { r[i, 0], r[i, 1], r[i, 2], t };
+            }
+            return matrix;
+        }
+    }
+}
