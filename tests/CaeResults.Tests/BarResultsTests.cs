@@ -1,7 +1,7 @@
 using CaeGlobals;
+using CaeJob;
 using CaeResults;
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -30,19 +30,11 @@ namespace CaeResults.Tests
             System.IO.Directory.CreateDirectory(Directory);
             File.WriteAllText(Path.Combine(Directory, "bar.inp"), GetInput());
             //
-            ProcessStartInfo info = new ProcessStartInfo("ccx", "-i bar")
-            {
-                WorkingDirectory = Directory,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            using (Process process = Process.Start(info))
-            {
-                process.StandardOutput.ReadToEnd();
-                process.StandardError.ReadToEnd();
-                process.WaitForExit(60000);
-            }
+            // The analysis runs as the program runs it: through an analysis job
+            AnalysisJob job = new AnalysisJob("bar", "/usr/bin/ccx", AnalysisJob.GetDefaultArgument(FEMSolverEnum.Calculix, "bar"),
+                                              Directory);
+            Assert.Equal(JobStatus.OK, job.Run(60000));
+            Assert.Contains("Job finished", job.GetAllOutputData());
         }
         private static string GetInput()
         {

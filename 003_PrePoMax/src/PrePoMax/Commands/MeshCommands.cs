@@ -196,7 +196,9 @@ namespace PrePoMax.Commands
         }
         public override string GetCommandString()
         {
-            return base.GetCommandString() + _view.ToString() + ", " + _action.ToString() + ", " + GetArrayAsString(_partNames) + ", " + _color.ToString() + ", " + _alpha.ToString();
+            string value = _action == PartsActionEnum.SetColor ? ", " + _color.ToString() :
+                           _action == PartsActionEnum.SetTransparency ? ", " + _alpha.ToString() : "";
+            return base.GetCommandString() + _view.ToString() + ", " + _action.ToString() + ", " + GetArrayAsString(_partNames) + value;
         }
     }
     [Serializable]

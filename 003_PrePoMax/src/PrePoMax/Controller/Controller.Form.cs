@@ -87,6 +87,7 @@ namespace PrePoMax
         {
             _form = form;
             _settings = new SettingsContainer();
+            _settings.General.WorkDirectory = Program.WorkDirectory;       // -w DIR
             _automationSettings = new AutomationSettings();
             _commands = new CommandsCollection(this);
             _jobRunner = new JobRunner();

@@ -277,8 +277,11 @@ namespace PrePoMax
                 case ModelExportTypeEnum.Parameters:
                     ExportParameters(fileName);
                     break;
+                case ModelExportTypeEnum.ThreeMf:
+                    ExportTo3mf(fileName, edgeThicknessRatio);
+                    break;
                 default:
-                    throw new NotImplementedException("The export to " + exportType + " is not written yet.");
+                    throw new NotSupportedException(exportType.ToString());
             }
             WriteDataToOutput("The model was exported to " + fileName + ".");
         }

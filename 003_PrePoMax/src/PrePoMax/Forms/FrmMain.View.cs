@@ -233,22 +233,35 @@ namespace PrePoMax
                 return new PointF((float)(_viewport.Width / 2 + Dot(d, right) * scale),
                                   (float)(_viewport.Height / 2 - Dot(d, up) * scale));
             };
-            // The displayed mesh
+            // The displayed mesh: the cells of the visualization filled with the part color and its model edges
             FeMesh mesh = _controller.DisplayedMesh;
             if (mesh != null)
             {
-                foreach (BasePart part in mesh.Parts.Values.Where(part => part.Visible))
+                foreach (BasePart part in mesh.Parts.Values.Where(part => part.Visible && part.Visualization != null))
                 {
-                    using (Brush brush = new SolidBrush(part.Color))
+                    VisualizationData visualization = part.Visualization;
+                    Func<int, PointF> nodePoint = nodeId => project(mesh.Nodes[nodeId].Coor);
+                    // The cells from the back to the front, lighter the more they face the camera
+                    if (visualization.Cells != null)
                     {
-                        foreach (int nodeId in part.NodeLabels)
+                        var cells = visualization.Cells.Where(cell => cell.Length >= 3)
+                                                       .Select(cell => cell.Take(cell.Length == 6 || cell.Length == 8 ? cell.Length / 2 :
+                                                                                 cell.Length).ToArray())
+                                                       .Select(cell => new { Cell = cell, Depth = cell.Average(id => Dot(mesh.Nodes[id].Coor, view)) })
+                                                       .OrderByDescending(item => item.Depth);
+                        foreach (var item in cells)
                         {
-                            FeNode node;
-                            if (!mesh.Nodes.TryGetValue(nodeId, out node)) continue;
-                            PointF point = project(new double[] { node.X, node.Y, node.Z });
-                            e.Graphics.FillRectangle(brush, point.X - 1, point.Y - 1, 2, 2);
+                            double[] a = mesh.Nodes[item.Cell[0]].Coor;
+                            double[] normal = Normalize(Cross(Subtract(mesh.Nodes[item.Cell[1]].Coor, a), Subtract(mesh.Nodes[item.Cell[2]].Coor, a)));
+                            double light = 0.4 + 0.6 * Math.Abs(Dot(normal, view));
+                            Color color = Color.FromArgb(part.Color.A, (int)(part.Color.R * light), (int)(part.Color.G * light),
+                                                         (int)(part.Color.B * light));
+                            using (Brush brush = new SolidBrush(color)) e.Graphics.FillPolygon(brush, item.Cell.Select(nodePoint).ToArray());
                         }
                     }
+                    if (visualization.EdgeCells != null)
+                        foreach (int[] edgeCell in visualization.EdgeCells)
+                            e.Graphics.DrawLine(Pens.Black, nodePoint(edgeCell[0]), nodePoint(edgeCell[1]));
                 }
             }
             // The actors

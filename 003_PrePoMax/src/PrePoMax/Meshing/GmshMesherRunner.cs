@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CaeGlobals;
@@ -56,6 +57,12 @@ namespace PrePoMax
             string meshFileName = WriteMesh(part, workDirectory, dimension, order);
             return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName, ConvertToSecondOrder = false };
         }
+        private static int GetDimension(FeElement element)
+        {
+            if (element is FeElement3D) return 3;
+            if (element is FeElement2D) return 2;
+            return 1;
+        }
         // Meshes the part up to the dimension and reads the mesh back
         private FeMesh RunGmsh(GeometryPart part, string workDirectory, int dimension)
         {
@@ -68,9 +75,18 @@ namespace PrePoMax
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
             string argument = "\"" + geometryFileName + "\" -" + dimension + " -order " + order + " -clmax " +
                               MesherRunnerTools.Format(maxH) + " -format inp -o \"" + meshFileName + "\"";
-            if (!part.IsCADPart) argument += " -reparam 40";
             //
             MesherRunnerTools.Run(_controller, part, "Gmsh", GmshExecutable, argument, workDirectory, meshFileName);
+            // Gmsh writes the elements of every dimension: only those of the meshed dimension are kept
+            FeMesh mesh = FileInOut.Input.InpFileReader.Read(meshFileName);
+            Dictionary<int, FeElement> elements = mesh.Elements.Values.Where(element => GetDimension(element) == dimension)
+                                                                      .ToDictionary(element => element.Id);
+            HashSet<int> nodeIds = new HashSet<int>(elements.Values.SelectMany(element => element.NodeIds));
+            FeMesh filtered = new FeMesh(mesh.Nodes.Where(entry => nodeIds.Contains(entry.Key))
+                                                   .ToDictionary(entry => entry.Key, entry => entry.Value),
+                                         elements, MeshRepresentation.Mesh, part.Name);
+            FileInOut.Output.MeshFileWriter.Write(meshFileName, filtered, filtered.Parts.Keys.ToArray(),
+                                                  FileInOut.Output.MeshExportFormatEnum.Calculix);
             return meshFileName;
         }
     }

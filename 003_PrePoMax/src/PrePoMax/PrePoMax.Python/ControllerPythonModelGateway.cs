@@ -147,7 +147,7 @@ namespace PrePoMax.Python
         }
         public void ExportTo3mf(string fileName, double edgeThicknessRatio)
         {
-            throw new NotImplementedException("The export to a 3mf file is not written yet.");
+            _controller.ExportModelCommand(ModelExportTypeEnum.ThreeMf, fileName, null, default, default, edgeThicknessRatio);
         }
         public void ExportGeometry(string[] partNames, string fileName, GeometryExportFormatEnum format)
         {

@@ -1,15 +1,8 @@
-using System.Drawing;
-
 namespace PrePoMax.Properties
 {
-    // Hand-written in place of the designer resources: the images of the program are blank placeholder bitmaps
+    // Hand-written in place of the designer resources (FrmCaptureViewport uses this namespace). The files of the first
+    // commit use no images of the program; a missing image would be added here as a blank placeholder bitmap
     internal static class Resources
     {
-        private static Bitmap CreateBlank(int size)
-        {
-            return new Bitmap(size, size);
-        }
-        // The icon of the capture viewport dialog and its menu item
-        internal static Bitmap Capture { get { return CreateBlank(16); } }
     }
 }

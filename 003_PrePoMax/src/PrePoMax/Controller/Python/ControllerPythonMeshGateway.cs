@@ -8,7 +8,8 @@ using CaeMesh;
 namespace PrePoMax.Python
 {
     // Connects the pmx mesh and part scripting facade to the Controller. The CAD operations need the NetGen CAD kernel,
-    // which the program does not have here (its stand-in meshes and removes faces only): they are refused
+    // which the program does not have here (its stand-in meshes and removes faces only), and a few mesh tools are not
+    // written: they are refused
     internal class ControllerPythonMeshGateway : IPythonMeshGateway
     {
         private readonly Controller _controller;
@@ -71,7 +72,7 @@ namespace PrePoMax.Python
         }
         public void ThickenShellMesh(string[] partNames, double thickness, int numberOfLayers, double offset, bool keepModelEdges)
         {
-            throw NotAvailable("Thickening a shell mesh outside of meshing (use a Thicken Shell Mesh setup item)");
+            Run(() => _controller.ThickenShellMeshCommand(partNames, thickness, numberOfLayers, offset, keepModelEdges));
         }
         public void SplitPartMeshUsingSurface(SplitPartMeshData splitPartMeshData)
         {
@@ -79,7 +80,7 @@ namespace PrePoMax.Python
         }
         public void UpdateNodalCoordinatesFromFile(string fileName)
         {
-            throw NotAvailable("Updating the nodal coordinates from a file");
+            Run(() => _controller.UpdateNodalCoordinatesFromFileCommand(fileName));
         }
         public void RenumberNodes(int startId)
         {
@@ -91,7 +92,7 @@ namespace PrePoMax.Python
         }
         public void MergeCoincidentNodes(MergeCoincidentNodes mergeCoincidentNodes)
         {
-            throw NotAvailable("Merging coincident nodes");
+            Run(() => _controller.MergeCoincidentNodesCommand(mergeCoincidentNodes));
         }
         public void CreateElementSetFromElementQuality(string name, string elementQualityMetric, string[] partNames, bool largerThan,
                                                        double limit)
@@ -161,23 +162,23 @@ namespace PrePoMax.Python
         }
         public void CreateAndImportCompoundPart(string[] partNames)
         {
-            throw NotAvailable("A compound part");
+            throw NoCadKernel("A compound part");
         }
         public void RegenerateCompoundParts(string[] compoundPartNames)
         {
-            throw NotAvailable("Regenerating compound parts");
+            throw NoCadKernel("Regenerating compound parts");
         }
         public void SwapPartGeometries(string partName1, string partName2)
         {
-            throw NotAvailable("Swapping part geometries");
+            throw NoCadKernel("Swapping part geometries");
         }
         public void ConvertShellToSolid(string[] partNames)
         {
-            throw NotAvailable("Converting a shell to a solid");
+            throw NoCadKernel("Converting a shell to a solid");
         }
         public void ConvertSolidToShell(string[] partNames)
         {
-            throw NotAvailable("Converting a solid to a shell");
+            throw NoCadKernel("Converting a solid to a shell");
         }
         public void FindEdgesByAngleForGeometryParts(string[] partNames, double edgeAngle)
         {
@@ -187,31 +188,31 @@ namespace PrePoMax.Python
         // Parts geometry CAD
         public Dictionary<string, int> FlipFaceOrientations(GeometrySelection geometrySelection)
         {
-            throw NotAvailable("Flipping face orientations");
+            throw NoCadKernel("Flipping face orientations");
         }
         public Dictionary<string, int> SplitGeometry(GeometryFeature geometryFeature)
         {
-            throw NotAvailable("Splitting geometry");
+            throw NoCadKernel("Splitting geometry");
         }
         public void RenameSplitSubPart(string compoundPartName, string oldSubPartName, string newSubPartName)
         {
-            throw NotAvailable("Renaming a split sub part");
+            throw NoCadKernel("Renaming a split sub part");
         }
         public string GroupSplitCells(string compoundPartName, string[] cellNames, string subPartName)
         {
-            throw NotAvailable("Grouping split cells");
+            throw NoCadKernel("Grouping split cells");
         }
         public string FuseBodies(string compoundPartName, string[] bodyNames)
         {
-            throw NotAvailable("Fusing bodies");
+            throw NoCadKernel("Fusing bodies");
         }
         public Dictionary<string, int> Defeature(GeometrySelection geometrySelection)
         {
-            throw NotAvailable("Defeaturing");
+            throw NoCadKernel("Defeaturing");
         }
         public string[] OffsetFace(GeometrySelection geometrySelection, double offset)
         {
-            throw NotAvailable("Offsetting a face");
+            throw NoCadKernel("Offsetting a face");
         }
         public Dictionary<string, int> DeleteCadPartFaces(GeometrySelection geometrySelection)
         {
@@ -220,15 +221,15 @@ namespace PrePoMax.Python
         }
         public Dictionary<string, int> FuseFaces(GeometrySelection geometrySelection)
         {
-            throw NotAvailable("Fusing faces");
+            throw NoCadKernel("Fusing faces");
         }
         public Dictionary<string, int> RepairGeometry(string[] partNames, GeometryRepair geometryRepair)
         {
-            throw NotAvailable("Repairing geometry");
+            throw NoCadKernel("Repairing geometry");
         }
         public Dictionary<string, int> SplitPeriodicFaces(string[] partNames, int numOfFaces)
         {
-            throw NotAvailable("Splitting periodic faces");
+            throw NoCadKernel("Splitting periodic faces");
         }
         public Dictionary<string, GeometryRepairPreview> PreviewRepairGeometry(string[] partNames, GeometryRepair geometryRepair)
         {
@@ -321,6 +322,10 @@ namespace PrePoMax.Python
             Run(() => { action(); return 0; });
         }
         private static PythonAPIException NotAvailable(string what)
+        {
+            return new PythonAPIException(what + " is not available in this build of the program.");
+        }
+        private static PythonAPIException NoCadKernel(string what)
         {
             return new PythonAPIException(what + " needs the NetGen CAD kernel, which this build of the program does not have.");
         }

@@ -1,0 +1,92 @@
+using System;
+using CaeMesh;
+
+namespace PrePoMax.Commands
+{
+    [Serializable]
+    class CMergeCoincidentNodes : Command
+    {
+        // Variables                                                                                                                
+        private MergeCoincidentNodes _mergeCoincidentNodes;
+
+
+        // Constructors                                                                                                             
+        public CMergeCoincidentNodes(MergeCoincidentNodes mergeCoincidentNodes)
+            : base("Merge coincident nodes")
+        {
+            _mergeCoincidentNodes = mergeCoincidentNodes;
+        }
+
+
+        // Methods                                                                                                                  
+        public override bool Execute(Controller receiver)
+        {
+            receiver.MergeCoincidentNodes(_mergeCoincidentNodes);
+            return true;
+        }
+        public override string GetCommandString()
+        {
+            return base.GetCommandString() + _mergeCoincidentNodes.Tolerance.ToString();
+        }
+    }
+    [Serializable]
+    class CThickenShellMesh : Command
+    {
+        // Variables                                                                                                                
+        private string[] _partNames;
+        private double _thickness;
+        private int _numberOfLayers;
+        private double _offset;
+        private bool _keepModelEdges;
+
+
+        // Constructors                                                                                                             
+        public CThickenShellMesh(string[] partNames, double thickness, int numberOfLayers, double offset, bool keepModelEdges)
+            : base("Thicken shell mesh")
+        {
+            _partNames = partNames;
+            _thickness = thickness;
+            _numberOfLayers = numberOfLayers;
+            _offset = offset;
+            _keepModelEdges = keepModelEdges;
+        }
+
+
+        // Methods                                                                                                                  
+        public override bool Execute(Controller receiver)
+        {
+            receiver.ThickenShellMesh(_partNames, _thickness, _numberOfLayers, _offset, _keepModelEdges);
+            return true;
+        }
+        public override string GetCommandString()
+        {
+            return base.GetCommandString() + GetArrayAsString(_partNames) + ", " + _thickness.ToString() + ", " + _numberOfLayers.ToString() + ", " + _offset.ToString() + ", " + _keepModelEdges.ToString();
+        }
+    }
+    [Serializable]
+    class CUpdateNodalCoordinatesFromFile : Command
+    {
+        // Variables                                                                                                                
+        private string _fileName;
+
+
+        // Constructors                                                                                                             
+        public CUpdateNodalCoordinatesFromFile(string fileName)
+            : base("Update nodal coordinates")
+        {
+            _fileName = fileName;
+        }
+
+
+        // Methods                                                                                                                  
+        public override bool Execute(Controller receiver)
+        {
+            receiver.UpdateNodalCoordinatesFromFile(_fileName);
+            return true;
+        }
+        public override string GetCommandString()
+        {
+            return base.GetCommandString() + _fileName;
+        }
+    }
+}

@@ -1,0 +1,88 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using CaeMesh;
+using PrePoMax;
+using Xunit;
+
+namespace PrePoMax.ControllerTests
+{
+    // The Controller imports a CAD part through gmsh and meshes it with gmsh; run under xvfb-run, with Debian's gmsh installed
+    public class ControllerMeshingTests
+    {
+        private static string WriteBoxBrep()
+        {
+            string directory = Path.Combine(Path.GetTempPath(), "PrePoMax.Controller.Tests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            string geoFileName = Path.Combine(directory, "box.geo");
+            string brepFileName = Path.Combine(directory, "box.brep");
+            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\nBox(1) = {0, 0, 0, 2, 1, 1};\n");
+            using (Process process = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
+                                                                        brepFileName + "\"") { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+            }
+            return brepFileName;
+        }
+
+        [Fact]
+        public void BrepBoxIsImportedWithItsCadFacesAndMeshedByGmsh()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                string[] partNames = controller.ImportCadFile(WriteBoxBrep());
+                //
+                Assert.Equal(new[] { "box" }, partNames);
+                GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts["box"];
+                Assert.True(part.IsCADPart);
+                Assert.Equal(PartType.Solid, part.PartType);
+                Assert.Equal(6, part.Visualization.FaceCount);
+                Assert.Equal(12, part.Visualization.EdgeCount);
+                Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, part.Visualization.FaceKernelIds.OrderBy(id => id).ToArray());
+                Assert.All(part.Visualization.FaceTypes, type => Assert.Equal(GeomFaceType.Plane, type));
+                //
+                TetrahedralGmsh tetrahedralGmsh = new TetrahedralGmsh("Tetrahedral_Gmsh-1");
+                tetrahedralGmsh.CreationIds = new int[] { FeMesh.GetGeometryId(0, (int)GeometryType.Part, part.PartId) };
+                controller.AddMeshSetupItem(tetrahedralGmsh);
+                string[] meshedPartNames;
+                Assert.True(controller.CreateMeshes(partNames, out meshedPartNames), string.Join(" ", controller.LastMeshingErrors));
+                Assert.Equal(new[] { "box" }, meshedPartNames);
+                BasePart meshPart = controller.Model.Mesh.Parts["box"];
+                Assert.Equal(part.PartId, meshPart.PartId);
+                Assert.All(meshPart.Labels, id => Assert.IsType<ParabolicTetraElement>(controller.Model.Mesh.Elements[id]));
+            }
+        }
+
+        [Fact]
+        public void ExplodedViewMovesThePartsAndPutsThemBack()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                controller.ImportCadFile(WriteBoxBrep());
+                controller.CurrentView = ViewGeometryModelResults.Geometry;
+                FeMesh geometry = controller.Model.Geometry;
+                double[][] before = geometry.Nodes.Values.OrderBy(node => node.Id).Select(node => node.Coor).ToArray();
+                //
+                ExplodedViewParameters parameters = new ExplodedViewParameters();
+                parameters.Method = ExplodedViewMethodEnum.CenterPoint;
+                parameters.Center = new double[] { -1, 0.5, 0.5 };
+                parameters.ScaleFactor = 1;
+                parameters.Magnification = 2;
+                controller.ApplyExplodedView(parameters, null, true);
+                //
+                Assert.True(controller.IsExplodedViewActive());
+                for (int j = 0; j < 3; j++) Assert.Equal(j == 0 ? 2 : 0, geometry.Parts["box"].Offset[j], 9);
+                Assert.Equal(before[0][0] + 2, geometry.Nodes.Values.OrderBy(node => node.Id).First().X, 9);
+                //
+                controller.RemoveExplodedView(true, null);
+                Assert.False(controller.IsExplodedViewActive());
+                double[][] after = geometry.Nodes.Values.OrderBy(node => node.Id).Select(node => node.Coor).ToArray();
+                for (int i = 0; i < before.Length; i++)
+                    for (int j = 0; j < 3; j++) Assert.Equal(before[i][j], after[i][j], 9);
+            }
+        }
+    }
+}
