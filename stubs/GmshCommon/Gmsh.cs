@@ -55,38 +55,31 @@ namespace GmshCommon
         }
 
         // The arrays gmsh allocates are copied and freed.
-        internal static double[] TakeDoubles(IntPtr pointer, nint length)
+        private static T[] Take<T>(IntPtr pointer, nint length, Action<IntPtr, T[], int, int> copy)
         {
-            var values = new double[length];
+            var values = new T[length];
             if (length > 0)
             {
-                Marshal.Copy(pointer, values, 0, (int)length);
+                copy(pointer, values, 0, (int)length);
             }
             gmshFree(pointer);
             return values;
         }
 
+        internal static double[] TakeDoubles(IntPtr pointer, nint length)
+        {
+            return Take<double>(pointer, length, Marshal.Copy);
+        }
+
         internal static int[] TakeInts(IntPtr pointer, nint length)
         {
-            var values = new int[length];
-            if (length > 0)
-            {
-                Marshal.Copy(pointer, values, 0, (int)length);
-            }
-            gmshFree(pointer);
-            return values;
+            return Take<int>(pointer, length, Marshal.Copy);
         }
 
         // An array of size_t: tags and lengths.
         internal static IntPtr[] TakeSizes(IntPtr pointer, nint length)
         {
-            var values = new IntPtr[length];
-            if (length > 0)
-            {
-                Marshal.Copy(pointer, values, 0, (int)length);
-            }
-            gmshFree(pointer);
-            return values;
+            return Take<IntPtr>(pointer, length, Marshal.Copy);
         }
 
         // An array of arrays of size_t, each with its length.

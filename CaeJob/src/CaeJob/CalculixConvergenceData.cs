@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CaeJob
 {
@@ -49,31 +50,16 @@ namespace CaeJob
 
         private CalculixConvergenceData(List<double[]> rows)
         {
-            int count = rows.Count;
-            _recordNumbers = new double[count];
-            _steps = new int[count];
-            _increments = new int[count];
-            _attempts = new int[count];
-            _iterations = new int[count];
-            _contactElementCounts = new double[count];
-            _residualForces = new double[count];
-            _displacementCorrections = new double[count];
-            _residualFluxes = new double[count];
-            _temperatureCorrections = new double[count];
-            //
-            for (int i = 0; i < count; i++)
-            {
-                _recordNumbers[i] = i + 1;
-                _steps[i] = (int)rows[i][0];
-                _increments[i] = (int)rows[i][1];
-                _attempts[i] = (int)rows[i][2];
-                _iterations[i] = (int)rows[i][3];
-                _contactElementCounts[i] = rows[i][4];
-                _residualForces[i] = rows[i][5];
-                _displacementCorrections[i] = rows[i][6];
-                _residualFluxes[i] = rows[i][7];
-                _temperatureCorrections[i] = rows[i][8];
-            }
+            _recordNumbers = Enumerable.Range(1, rows.Count).Select(number => (double)number).ToArray();
+            _steps = CalculixFileReader.GetIntColumn(rows, 0);
+            _increments = CalculixFileReader.GetIntColumn(rows, 1);
+            _attempts = CalculixFileReader.GetIntColumn(rows, 2);
+            _iterations = CalculixFileReader.GetIntColumn(rows, 3);
+            _contactElementCounts = CalculixFileReader.GetColumn(rows, 4);
+            _residualForces = CalculixFileReader.GetColumn(rows, 5);
+            _displacementCorrections = CalculixFileReader.GetColumn(rows, 6);
+            _residualFluxes = CalculixFileReader.GetColumn(rows, 7);
+            _temperatureCorrections = CalculixFileReader.GetColumn(rows, 8);
         }
 
         #endregion

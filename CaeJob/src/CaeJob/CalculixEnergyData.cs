@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using System.IO;
 
@@ -62,31 +63,17 @@ namespace CaeJob
 
         private CalculixEnergyData(List<int> steps, List<double> totalTimes, List<double[]> records)
         {
-            int count = records.Count;
             _steps = steps.ToArray();
             _totalTimes = totalTimes.ToArray();
-            _initialEnergies = new double[count];
-            _netWorks = new double[count];
-            _internalEnergies = new double[count];
-            _kineticEnergies = new double[count];
-            _contactEnergies = new double[count];
-            _frictionEnergies = new double[count];
-            _totalEnergies = new double[count];
-            _relativeBalances = new double[count];
-            _massScalingRelativeBalances = new double[count];
-            //
-            for (int i = 0; i < count; i++)
-            {
-                _initialEnergies[i] = records[i][0];
-                _netWorks[i] = records[i][1];
-                _internalEnergies[i] = records[i][2];
-                _kineticEnergies[i] = records[i][3];
-                _contactEnergies[i] = records[i][4];
-                _frictionEnergies[i] = records[i][5];
-                _totalEnergies[i] = records[i][6];
-                _relativeBalances[i] = records[i][7];
-                _massScalingRelativeBalances[i] = records[i][8];
-            }
+            _initialEnergies = CalculixFileReader.GetColumn(records, 0);
+            _netWorks = CalculixFileReader.GetColumn(records, 1);
+            _internalEnergies = CalculixFileReader.GetColumn(records, 2);
+            _kineticEnergies = CalculixFileReader.GetColumn(records, 3);
+            _contactEnergies = CalculixFileReader.GetColumn(records, 4);
+            _frictionEnergies = CalculixFileReader.GetColumn(records, 5);
+            _totalEnergies = CalculixFileReader.GetColumn(records, 6);
+            _relativeBalances = CalculixFileReader.GetColumn(records, 7);
+            _massScalingRelativeBalances = CalculixFileReader.GetColumn(records, 8);
         }
 
         #endregion

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using System.IO;
 
@@ -37,23 +38,12 @@ namespace CaeJob
 
         private CalculixStatusData(List<double[]> rows)
         {
-            int count = rows.Count;
-            _steps = new int[count];
-            _increments = new int[count];
-            _attempts = new int[count];
-            _iterationCounts = new double[count];
-            _totalTimes = new double[count];
-            _incrementTimes = new double[count];
-            //
-            for (int i = 0; i < count; i++)
-            {
-                _steps[i] = (int)rows[i][0];
-                _increments[i] = (int)rows[i][1];
-                _attempts[i] = (int)rows[i][2];
-                _iterationCounts[i] = rows[i][3];
-                _totalTimes[i] = rows[i][4];
-                _incrementTimes[i] = rows[i][6];
-            }
+            _steps = CalculixFileReader.GetIntColumn(rows, 0);
+            _increments = CalculixFileReader.GetIntColumn(rows, 1);
+            _attempts = CalculixFileReader.GetIntColumn(rows, 2);
+            _iterationCounts = CalculixFileReader.GetColumn(rows, 3);
+            _totalTimes = CalculixFileReader.GetColumn(rows, 4);
+            _incrementTimes = CalculixFileReader.GetColumn(rows, 6);
         }
 
         #endregion
@@ -115,6 +105,16 @@ namespace CaeJob
                 if (valid) rows.Add(row);
             }
             return rows;
+        }
+
+        public static double[] GetColumn(List<double[]> rows, int column)
+        {
+            return rows.Select(row => row[column]).ToArray();
+        }
+
+        public static int[] GetIntColumn(List<double[]> rows, int column)
+        {
+            return rows.Select(row => (int)row[column]).ToArray();
         }
     }
 }

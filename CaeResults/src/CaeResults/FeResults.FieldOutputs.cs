@@ -61,17 +61,20 @@ namespace CaeResults
         /// </summary>
         public bool AreResultFieldOutputsInCyclicDependance(string oldName, ResultFieldOutput resultFieldOutput)
         {
+            return IsInCycle(_resultFieldOutputs.Values, oldName, resultFieldOutput, output => output.GetParentNames());
+        }
+        private static bool IsInCycle<T>(IEnumerable<T> outputs, string oldName, T newOutput, Func<T, string[]> getParentNames)
+            where T : NamedClass
+        {
             Dictionary<string, string[]> parents = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-            foreach (ResultFieldOutput output in _resultFieldOutputs.Values)
+            foreach (T output in outputs)
             {
                 if (oldName == null || !string.Equals(output.Name, oldName, StringComparison.OrdinalIgnoreCase))
-                    parents[output.Name] = output.GetParentNames();
+                    parents[output.Name] = getParentNames(output);
             }
-            parents[resultFieldOutput.Name] = resultFieldOutput.GetParentNames();
-            return IsInCycle(resultFieldOutput.Name, parents);
-        }
-        private static bool IsInCycle(string name, Dictionary<string, string[]> parents)
-        {
+            string name = newOutput.Name;
+            parents[name] = getParentNames(newOutput);
+            //
             HashSet<string> visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             Stack<string> toVisit = new Stack<string>(parents[name]);
             while (toVisit.Count > 0)
@@ -112,12 +115,20 @@ namespace CaeResults
             }
             foreach (var entry in components) componentsByFieldName.Add(entry.Key, entry.Value.ToArray());
             //
-            try
+            return GetEvaluationError(equation, () =>
             {
                 string[] references;
                 Expression test = CreateExpression(expression, out references);
                 foreach (string reference in references) test.Parameters[reference] = 1.0;
                 Convert.ToDouble(test.Evaluate());
+            });
+        }
+        // The error of the evaluation of the equation, or null
+        private static string GetEvaluationError(string equation, Action evaluate)
+        {
+            try
+            {
+                evaluate();
             }
             catch (Exception ex)
             {

@@ -85,14 +85,7 @@ namespace CaeResults
         }
         public bool AreResultHistoryOutputsInCyclicDependance(string oldName, ResultHistoryOutput resultHistoryOutput)
         {
-            Dictionary<string, string[]> parents = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-            foreach (ResultHistoryOutput output in _resultHistoryOutputs.Values)
-            {
-                if (oldName == null || !string.Equals(output.Name, oldName, StringComparison.OrdinalIgnoreCase))
-                    parents[output.Name] = output.GetParentNames();
-            }
-            parents[resultHistoryOutput.Name] = resultHistoryOutput.GetParentNames();
-            return IsInCycle(resultHistoryOutput.Name, parents);
+            return IsInCycle(_resultHistoryOutputs.Values, oldName, resultHistoryOutput, output => output.GetParentNames());
         }
         /// <summary>
         /// Checks an equation of history components, written SET.FIELD.COMPONENT (case-sensitive), with the parameters of
@@ -119,15 +112,7 @@ namespace CaeResults
                 componentsBySetName[data.SetName] = (existing ?? new HistoryResultData[0]).Concat(new[] { data }).ToArray();
             }
             if (parentNames.Count == 0) return "The equation must use at least one history component.";
-            try
-            {
-                EvaluateHistoryEquation(equation);
-            }
-            catch (Exception ex)
-            {
-                return "The equation '" + equation + "' cannot be evaluated: " + ex.Message;
-            }
-            return null;
+            return GetEvaluationError(equation, () => EvaluateHistoryEquation(equation));
         }
         /// <summary>
         /// The entries of the equation: an entry for each entry name of the components it uses (a component of a single

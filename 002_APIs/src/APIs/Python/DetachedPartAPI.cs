@@ -45,6 +45,26 @@ namespace APIs.Python
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
+        // The part as its pmx.create call: Name(key=value, ...), the leading entries first
+        protected string ToCallString(params string[] leadingEntries)
+        {
+            return GetTypeName() + "(" + string.Join(", ", leadingEntries.Concat(GetValues().Select(entry => entry.Key + "=" +
+                   FormatValue(entry.Value)))) + ")";
+        }
+
+        public override string ToString()
+        {
+            return ToCallString();
+        }
+
+        // The pmx.create maker name of a part type, from a table of them
+        protected static string FindMakerName(Dictionary<Type, string> makerNames, object part, string partKind)
+        {
+            if (makerNames.TryGetValue(part.GetType(), out string result))
+                return result;
+            throw new PythonAPIException("The " + partKind + " " + part.GetType().Name + " is not made by any pmx.create method.");
+        }
+
         protected override string ToFullString()
         {
             return GetTypeName() + ": " + GetPartDescription() + " made by pmx.create." + GetMakerName() + Environment.NewLine +

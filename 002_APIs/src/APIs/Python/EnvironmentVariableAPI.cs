@@ -68,12 +68,6 @@ namespace APIs.Python
             return "solver environment variable";
         }
 
-        public override string ToString()
-        {
-            return "EnvironmentVariable(name=" + FormatValue(_variable.Name) + ", value=" + FormatValue(_variable.Value) +
-                   ", active=" + FormatValue(_variable.Active) + ")";
-        }
-
         #endregion
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using CaeGlobals;
 using CaeModel;
 
@@ -45,10 +44,7 @@ namespace APIs.Python
 
         internal static string GetPropertyType(MaterialProperty property)
         {
-            if (PropertyTypes.TryGetValue(property.GetType(), out string result))
-                return result;
-            throw new PythonAPIException("The material property " + property.GetType().Name +
-                                         " is not made by any pmx.create method.");
+            return FindMakerName(PropertyTypes, property, "material property");
         }
 
         internal MaterialProperty GetPropertyCopy()
@@ -156,8 +152,7 @@ namespace APIs.Python
 
         public override string ToString()
         {
-            return "MaterialProperty(type=" + GetPropertyType(_property) +
-                   string.Concat(GetValues().Select(entry => ", " + entry.Key + "=" + FormatValue(entry.Value))) + ")";
+            return ToCallString("type=" + GetPropertyType(_property));
         }
 
         #endregion

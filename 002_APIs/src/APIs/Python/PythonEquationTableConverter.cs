@@ -59,9 +59,9 @@ namespace APIs.Python
             return table;
         }
 
-        public static void SetEquation(EquationContainer container, EquationString equation, string argumentName)
+        public static void SetEquation(EquationContainer container, object value, string argumentName)
         {
-            PythonModelArgumentCheck.SetEquation(container, equation, argumentName);
+            PythonModelArgumentCheck.SetEquation(container, ToEquation(value, argumentName), argumentName);
         }
 
         public static void SetTable(EquationContainer[][] table, EquationString[][] equations, string argumentName)

@@ -45,22 +45,18 @@ namespace APIs.Python
         public string GetStoredFieldName(string resultName, int stepId, int incrementId, string fieldName)
         {
             FeResults result = _resolver.ResolveResult(resultName);
-            ValidateIncrement(result, stepId, incrementId);
-            string storedName = ResultFieldNameResolver.GetStoredFieldName(result, fieldName);
-            if (storedName == null || result.GetField(storedName, stepId, incrementId) == null)
-                return null;
-            return storedName;
+            return FindField(result, stepId, incrementId, fieldName, out string storedName) == null ? null : storedName;
         }
 
         public string[] GetComponentNames(string resultName, int stepId, int incrementId, string fieldName)
         {
-            return ResolveField(resultName, stepId, incrementId, fieldName).GetComponentNames();
+            return ResolveField(_resolver.ResolveResult(resultName), stepId, incrementId, fieldName).GetComponentNames();
         }
 
         public FieldMultiComponentDataAPI GetFieldData(string resultName, int stepId, int incrementId, string fieldName)
         {
             FeResults result = _resolver.ResolveResult(resultName);
-            Field field = ResolveField(resultName, stepId, incrementId, fieldName);
+            Field field = ResolveField(result, stepId, incrementId, fieldName);
             string[] componentNames = field.GetComponentNames();
             int[] nodeIds = result.NodeIds;
             float[,] values = new float[nodeIds.Length, componentNames.Length];
@@ -77,7 +73,7 @@ namespace APIs.Python
                                              string componentName)
         {
             FeResults result = _resolver.ResolveResult(resultName);
-            FieldData fieldData = ResolveFieldData(resultName, result, stepId, incrementId, fieldName, componentName);
+            FieldData fieldData = ResolveFieldData(result, stepId, incrementId, fieldName, componentName);
             int[] nodeIds = result.NodeIds;
             return new FieldDataAPI(nodeIds, result.GetValues(fieldData, nodeIds), NodalLocation,
                                     GetUnit(result, fieldData.Name));
@@ -87,7 +83,7 @@ namespace APIs.Python
                                             string componentName)
         {
             FeResults result = _resolver.ResolveResult(resultName);
-            FieldData fieldData = ResolveFieldData(resultName, result, stepId, incrementId, fieldName, componentName);
+            FieldData fieldData = ResolveFieldData(result, stepId, incrementId, fieldName, componentName);
             int[] nodeIds = result.NodeIds;
             float[] values = result.GetValues(fieldData, nodeIds);
             int minIndex = -1;
@@ -109,7 +105,7 @@ namespace APIs.Python
                                    int nodeId)
         {
             FeResults result = _resolver.ResolveResult(resultName);
-            FieldData fieldData = ResolveFieldData(resultName, result, stepId, incrementId, fieldName, componentName);
+            FieldData fieldData = ResolveFieldData(result, stepId, incrementId, fieldName, componentName);
             if (!result.NodeIds.Contains(nodeId))
                 throw new PythonAPIException("The node ID " + nodeId + " does not exist in the result '" + resultName + "'.");
             return result.GetNodalValue(fieldData, nodeId);
@@ -118,28 +114,30 @@ namespace APIs.Python
         public void ValidateComponent(string resultName, FeResults result, int stepId, int incrementId, string fieldName,
                                       string componentName)
         {
-            ResolveFieldData(resultName, result, stepId, incrementId, fieldName, componentName);
+            ResolveFieldData(result, stepId, incrementId, fieldName, componentName);
         }
 
-        private Field ResolveField(string resultName, int stepId, int incrementId, string fieldName)
-        {
-            FeResults result = _resolver.ResolveResult(resultName);
-            string storedName = GetStoredFieldName(resultName, stepId, incrementId, fieldName);
-            if (storedName == null)
-                throw new PythonAPIException("The field '" + fieldName + "' does not exist for step " + stepId +
-                                             ", increment " + incrementId + ".");
-            return result.GetField(storedName, stepId, incrementId);
-        }
-
-        private FieldData ResolveFieldData(string resultName, FeResults result, int stepId, int incrementId, string fieldName,
-                                           string componentName)
+        // Returns null when the increment has no such field
+        private static Field FindField(FeResults result, int stepId, int incrementId, string fieldName, out string storedName)
         {
             ValidateIncrement(result, stepId, incrementId);
-            string storedFieldName = ResultFieldNameResolver.GetStoredFieldName(result, fieldName);
-            Field field = storedFieldName == null ? null : result.GetField(storedFieldName, stepId, incrementId);
+            storedName = ResultFieldNameResolver.GetStoredFieldName(result, fieldName);
+            return storedName == null ? null : result.GetField(storedName, stepId, incrementId);
+        }
+
+        private static Field ResolveField(FeResults result, int stepId, int incrementId, string fieldName)
+        {
+            Field field = FindField(result, stepId, incrementId, fieldName, out _);
             if (field == null)
                 throw new PythonAPIException("The field '" + fieldName + "' does not exist for step " + stepId +
                                              ", increment " + incrementId + ".");
+            return field;
+        }
+
+        private static FieldData ResolveFieldData(FeResults result, int stepId, int incrementId, string fieldName,
+                                                  string componentName)
+        {
+            Field field = ResolveField(result, stepId, incrementId, fieldName);
             string storedComponentName = field.GetComponentNames().FirstOrDefault(name =>
                 string.Equals(name, componentName, System.StringComparison.OrdinalIgnoreCase));
             if (storedComponentName == null)

@@ -60,11 +60,6 @@ namespace APIs.Python
             return _damping.DampingType + " damping";
         }
 
-        public override string ToString()
-        {
-            return "Damping(" + string.Join(", ", GetValues().Select(entry => entry.Key + "=" + FormatValue(entry.Value))) + ")";
-        }
-
         #endregion
     }
 
@@ -128,11 +123,6 @@ namespace APIs.Python
             return _damping.DampingType + " modal damping";
         }
 
-        public override string ToString()
-        {
-            return "ModalDamping(" + string.Join(", ", GetValues().Select(entry => entry.Key + "=" + FormatValue(entry.Value))) + ")";
-        }
-
         #endregion
     }
 
@@ -188,11 +178,6 @@ namespace APIs.Python
             return "damping ratio of the modes " + _ratio.LowestMode + " to " + _ratio.HighestMode;
         }
 
-        public override string ToString()
-        {
-            return "DampingRatio(" + string.Join(", ", GetValues().Select(entry => entry.Key + "=" + FormatValue(entry.Value))) + ")";
-        }
-
         #endregion
     }
 
@@ -228,10 +213,7 @@ namespace APIs.Python
 
         internal static string GetControlType(StepControlParameter parameter)
         {
-            if (ControlTypes.TryGetValue(parameter.GetType(), out string result))
-                return result;
-            throw new PythonAPIException("The step control parameter " + parameter.GetType().Name +
-                                         " is not made by any pmx.create method.");
+            return FindMakerName(ControlTypes, parameter, "step control parameter");
         }
 
         internal StepControlParameter GetParameterCopy()
@@ -314,8 +296,7 @@ namespace APIs.Python
 
         public override string ToString()
         {
-            return "StepControlParameter(type=" + GetControlType(_parameter) +
-                   string.Concat(GetValues().Select(entry => ", " + entry.Key + "=" + FormatValue(entry.Value))) + ")";
+            return ToCallString("type=" + GetControlType(_parameter));
         }
 
         #endregion

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using CaeJob;
 using CaeModel;
@@ -17,16 +18,9 @@ namespace APIs.Python
             Damping damping = new Damping();
             damping.DampingType = dampingType == null ? DampingTypeEnum.Off :
                                   PythonValueConverter.ToEnum<DampingTypeEnum>(dampingType, "damping_type");
-            if (damping.DampingType == DampingTypeEnum.RayleighMass)
-            {
-                if (alpha != null) damping.Alpha = PythonValueConverter.ToFiniteDouble(alpha, "alpha");
-                if (beta != null) damping.Beta = PythonValueConverter.ToFiniteDouble(beta, "beta");
-            }
-            else
-            {
-                RefuseUnused(damping.DampingType.ToString(), alpha, "alpha");
-                RefuseUnused(damping.DampingType.ToString(), beta, "beta");
-            }
+            bool rayleigh = damping.DampingType == DampingTypeEnum.RayleighMass;
+            SetUsed(rayleigh, damping.DampingType.ToString(), alpha, "alpha", value => damping.Alpha = value);
+            SetUsed(rayleigh, damping.DampingType.ToString(), beta, "beta", value => damping.Beta = value);
             return damping;
         }
 
@@ -38,26 +32,11 @@ namespace APIs.Python
                                   PythonValueConverter.ToEnum<ModalDampingTypeEnum>(dampingType, "damping_type");
             string type = damping.DampingType.ToString();
             //
-            if (damping.DampingType == ModalDampingTypeEnum.RayleighMassAndStiffness)
-            {
-                if (alpha != null) damping.Alpha = PythonValueConverter.ToFiniteDouble(alpha, "alpha");
-                if (beta != null) damping.Beta = PythonValueConverter.ToFiniteDouble(beta, "beta");
-            }
-            else
-            {
-                RefuseUnused(type, alpha, "alpha");
-                RefuseUnused(type, beta, "beta");
-            }
-            //
-            if (damping.DampingType == ModalDampingTypeEnum.Viscous)
-            {
-                if (viscousDampingRatio != null)
-                    damping.ViscousDampingRatio = PythonValueConverter.ToFiniteDouble(viscousDampingRatio, "viscous_damping_ratio");
-            }
-            else
-            {
-                RefuseUnused(type, viscousDampingRatio, "viscous_damping_ratio");
-            }
+            bool rayleigh = damping.DampingType == ModalDampingTypeEnum.RayleighMassAndStiffness;
+            SetUsed(rayleigh, type, alpha, "alpha", value => damping.Alpha = value);
+            SetUsed(rayleigh, type, beta, "beta", value => damping.Beta = value);
+            SetUsed(damping.DampingType == ModalDampingTypeEnum.Viscous, type, viscousDampingRatio, "viscous_damping_ratio",
+                    value => damping.ViscousDampingRatio = value);
             //
             if (damping.DampingType == ModalDampingTypeEnum.Direct)
             {
@@ -143,6 +122,15 @@ namespace APIs.Python
         public static StepControlParameter CreateResetControl()
         {
             return new ResetStepControlParameter();
+        }
+
+        // A value the damping type uses is set when given; one it does not use must be left out
+        private static void SetUsed(bool used, string dampingType, object value, string argumentName, Action<double> set)
+        {
+            if (!used)
+                RefuseUnused(dampingType, value, argumentName);
+            else if (value != null)
+                set(PythonValueConverter.ToFiniteDouble(value, argumentName));
         }
 
         private static void RefuseUnused(string dampingType, object value, string argumentName)

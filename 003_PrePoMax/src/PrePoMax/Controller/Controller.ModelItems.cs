@@ -77,6 +77,7 @@ namespace PrePoMax
             if (items.Get(item.Name) != null)
                 throw new CaeException("The item '" + item.Name + "' already exists in the " + collection.Replace('_', ' ') + ".");
             //
+            // The boundary conditions, loads and defined fields of the last step that the new step supports
             if (item is Step step && copyBoundaryConditionsAndLoads && _model.StepCollection.StepsList.Count > 0)
             {
                 Step lastStep = _model.StepCollection.StepsList.Last();
@@ -89,6 +90,11 @@ namespace PrePoMax
                 {
                     if (step.IsLoadSupported(load) && !step.Loads.ContainsKey(load.Name))
                         step.Loads.Add(load.Name, load.DeepClone());
+                }
+                foreach (DefinedField definedField in lastStep.DefinedFields.Values)
+                {
+                    if (step.IsDefinedFieldSupported(definedField) && !step.DefinedFields.ContainsKey(definedField.Name))
+                        step.DefinedFields.Add(definedField.Name, definedField.DeepClone());
                 }
             }
             items.Add(item);

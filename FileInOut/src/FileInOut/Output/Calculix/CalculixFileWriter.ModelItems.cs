@@ -30,34 +30,15 @@ namespace FileInOut.Output.Calculix
             }
             keywords.Add(referencePoints);
             //
-            CalTitle amplitudes = new CalTitle("Amplitudes");
-            foreach (Amplitude amplitude in model.Amplitudes.Values) AddActive(amplitudes, amplitude, GetAmplitude(amplitude));
-            keywords.Add(amplitudes);
-            //
-            CalTitle initialConditions = new CalTitle("Initial conditions");
-            foreach (InitialCondition initialCondition in model.InitialConditions.Values)
-                AddActive(initialConditions, initialCondition, GetInitialCondition(initialCondition, model));
-            keywords.Add(initialConditions);
-            //
-            CalTitle constraints = new CalTitle("Constraints");
+            keywords.Add(GetTitle("Amplitudes", model.Amplitudes.Values, GetAmplitude));
+            keywords.Add(GetTitle("Initial conditions", model.InitialConditions.Values,
+                                  initialCondition => GetInitialCondition(initialCondition, model)));
             int maxElementId = model.Mesh == null || model.Mesh.Elements.Count == 0 ? 0 : model.Mesh.Elements.Keys.Max();
-            foreach (Constraint constraint in model.Constraints.Values)
-            {
-                CalculixKeyword keyword = constraint is SpringConstraint spring ? GetSprings(spring, model, ref maxElementId) :
-                                          GetConstraint(constraint, model, referencePointNodeIds);
-                AddActive(constraints, constraint, keyword);
-            }
-            keywords.Add(constraints);
-            //
-            CalTitle surfaceInteractions = new CalTitle("Surface interactions");
-            foreach (SurfaceInteraction surfaceInteraction in model.SurfaceInteractions.Values)
-                AddActive(surfaceInteractions, surfaceInteraction, GetSurfaceInteraction(surfaceInteraction));
-            keywords.Add(surfaceInteractions);
-            //
-            CalTitle contactPairs = new CalTitle("Contact pairs");
-            foreach (ContactPair contactPair in model.ContactPairs.Values)
-                AddActive(contactPairs, contactPair, GetContactPair(contactPair));
-            keywords.Add(contactPairs);
+            keywords.Add(GetTitle("Constraints", model.Constraints.Values, constraint =>
+                constraint is SpringConstraint spring ? GetSprings(spring, model, ref maxElementId) :
+                GetConstraint(constraint, model, referencePointNodeIds)));
+            keywords.Add(GetTitle("Surface interactions", model.SurfaceInteractions.Values, GetSurfaceInteraction));
+            keywords.Add(GetTitle("Contact pairs", model.ContactPairs.Values, GetContactPair));
         }
         private static CalculixKeyword GetAmplitude(Amplitude amplitude)
         {

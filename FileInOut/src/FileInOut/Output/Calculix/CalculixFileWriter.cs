@@ -196,51 +196,40 @@ namespace FileInOut.Output.Calculix
                 AddActive(nodeSets, nodeSet, GetSet("*Nset, Nset=" + nodeSet.Name, nodeSet.Labels.Select(ToString)));
             keywords.Add(nodeSets);
             //
-            CalTitle elementSets = new CalTitle("Element sets");
-            foreach (FeElementSet elementSet in mesh.ElementSets.Values)
+            keywords.Add(GetTitle("Element sets", mesh.ElementSets.Values, elementSet =>
             {
                 IEnumerable<string> items = elementSet.CreatedFromParts ?
                     elementSet.Labels.Select(partId => mesh.Parts.Values.First(part => part.PartId == partId).Name) :
                     elementSet.Labels.Select(ToString);
-                AddActive(elementSets, elementSet, GetSet("*Elset, Elset=" + elementSet.Name, items));
-            }
-            keywords.Add(elementSets);
-            //
-            CalTitle surfaces = new CalTitle("Surfaces");
-            foreach (FeSurface surface in mesh.Surfaces.Values) AddActive(surfaces, surface, GetSurface(surface));
-            keywords.Add(surfaces);
-            //
-            CalTitle materials = new CalTitle("Materials");
-            foreach (Material material in model.Materials.Values) AddActive(materials, material, GetMaterial(material));
-            keywords.Add(materials);
-            //
-            CalTitle orientations = new CalTitle("Material orientations");
-            foreach (MaterialOrientation orientation in model.MaterialOrientations.Values)
-                AddActive(orientations, orientation, GetOrientation(orientation, mesh));
-            keywords.Add(orientations);
-            //
-            CalTitle sections = new CalTitle("Sections");
-            foreach (Section section in model.Sections.Values)
+                return GetSet("*Elset, Elset=" + elementSet.Name, items);
+            }));
+            keywords.Add(GetTitle("Surfaces", mesh.Surfaces.Values, GetSurface));
+            keywords.Add(GetTitle("Materials", model.Materials.Values, GetMaterial));
+            keywords.Add(GetTitle("Material orientations", model.MaterialOrientations.Values,
+                                  orientation => GetOrientation(orientation, mesh)));
+            keywords.Add(GetTitle("Sections", model.Sections.Values, section =>
             {
                 // The orientation of the elements of a section is given by the section
                 MaterialOrientation orientation = section is MassSection ? null :
                     model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&
                     item.RegionType == section.RegionType && item.RegionName == section.RegionName);
-                AddActive(sections, section, GetSection(section, orientation == null ? "" : ", Orientation=" + orientation.Name));
-            }
-            keywords.Add(sections);
+                return GetSection(section, orientation == null ? "" : ", Orientation=" + orientation.Name);
+            }));
             //
             AddModelItemKeywords(keywords, model);
             //
-            CalTitle steps = new CalTitle("Steps");
             HashSet<string> previousKeywordNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (Step step in model.StepCollection.StepsList)
-            {
-                if (step is BoundaryDisplacementStep) continue;
-                AddActive(steps, step, GetStep(step, model, step.Active ? previousKeywordNames : new HashSet<string>()));
-            }
-            keywords.Add(steps);
+            keywords.Add(GetTitle("Steps", model.StepCollection.StepsList.Where(step => !(step is BoundaryDisplacementStep)),
+                                  step => GetStep(step, model, step.Active ? previousKeywordNames : new HashSet<string>())));
             return keywords;
+        }
+        // A title with the keywords of the items, those of an inactive item commented out
+        private static CalTitle GetTitle<T>(string title, IEnumerable<T> items, Func<T, CalculixKeyword> getKeyword)
+            where T : NamedClass
+        {
+            CalTitle calTitle = new CalTitle(title);
+            foreach (T item in items) AddActive(calTitle, item, getKeyword(item));
+            return calTitle;
         }
         private static void AddActive(CalculixKeyword parent, NamedClass item, CalculixKeyword keyword)
         {
@@ -475,13 +464,10 @@ namespace FileInOut.Output.Calculix
             foreach (StepControlParameter parameter in step.StepControls.Parameters)
                 keyword.Keywords.Add(GetStepControlParameter(parameter));
             //
-            CalTitle boundaryConditions = new CalTitle("Boundary conditions");
-            foreach (BoundaryCondition boundaryCondition in step.BoundaryConditions.Values)
-                AddActive(boundaryConditions, boundaryCondition, GetBoundaryCondition(boundaryCondition, model));
+            CalTitle boundaryConditions = GetTitle("Boundary conditions", step.BoundaryConditions.Values,
+                                                   boundaryCondition => GetBoundaryCondition(boundaryCondition, model));
             keyword.Keywords.Add(boundaryConditions);
-            //
-            CalTitle loads = new CalTitle("Loads");
-            foreach (Load load in step.Loads.Values) AddActive(loads, load, GetLoad(load, model));
+            CalTitle loads = GetTitle("Loads", step.Loads.Values, load => GetLoad(load, model));
             keyword.Keywords.Add(loads);
             //
             foreach (string name in previousKeywordNames.OrderBy(name => name))
@@ -495,20 +481,10 @@ namespace FileInOut.Output.Calculix
                 previousKeywordNames.Add(item.GetKeywordString().Split(new[] { ',', '\r', '\n' })[0]);
             }
             //
-            CalTitle definedFields = new CalTitle("Defined fields");
-            foreach (DefinedField definedField in step.DefinedFields.Values)
-                AddActive(definedFields, definedField, GetDefinedField(definedField));
-            keyword.Keywords.Add(definedFields);
-            //
-            CalTitle fieldOutputs = new CalTitle("Field outputs");
-            foreach (FieldOutput fieldOutput in step.FieldOutputs.Values)
-                AddActive(fieldOutputs, fieldOutput, GetFieldOutput(fieldOutput, step));
-            keyword.Keywords.Add(fieldOutputs);
-            //
-            CalTitle historyOutputs = new CalTitle("History outputs");
-            foreach (HistoryOutput historyOutput in step.HistoryOutputs.Values)
-                AddActive(historyOutputs, historyOutput, GetHistoryOutput(historyOutput, model, step));
-            keyword.Keywords.Add(historyOutputs);
+            keyword.Keywords.Add(GetTitle("Defined fields", step.DefinedFields.Values, GetDefinedField));
+            keyword.Keywords.Add(GetTitle("Field outputs", step.FieldOutputs.Values, fieldOutput => GetFieldOutput(fieldOutput, step)));
+            keyword.Keywords.Add(GetTitle("History outputs", step.HistoryOutputs.Values,
+                                          historyOutput => GetHistoryOutput(historyOutput, model, step)));
             //
             keyword.Keywords.Add(new CalKeyword("*End step" + Environment.NewLine, ""));
             return keyword;
