@@ -24,7 +24,7 @@ namespace APIs.Python.Model
             object shift_time = null, object shift_amplitude = null)
         {
             string newName = PythonValueConverter.ToText(name, "name", false);
-            string span = PythonValueConverter.ToText(time_span, "time_span");
+            string span = PythonValueConverter.ToText(time_span, "time_span", true);
             _service.Add(newName, time_amplitude, span, shift_time, shift_amplitude);
             return this[newName];
         }
@@ -38,8 +38,8 @@ namespace APIs.Python.Model
             object shift_time = null, object shift_amplitude = null)
         {
             string oldName = PythonValueConverter.ToText(old_name, "old_name", false);
-            string newName = PythonValueConverter.ToText(name, "name");
-            string span = PythonValueConverter.ToText(time_span, "time_span");
+            string newName = PythonValueConverter.ToText(name, "name", true);
+            string span = PythonValueConverter.ToText(time_span, "time_span", true);
             _service.Replace(oldName, newName, time_amplitude, span,
                 shift_time, shift_amplitude);
             return this[newName ?? oldName];

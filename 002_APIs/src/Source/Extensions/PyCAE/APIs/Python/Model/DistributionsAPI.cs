@@ -39,7 +39,7 @@ namespace APIs.Python.Model
         {
             string newName = PythonValueConverter.ToText(name, "name", false);
             string fileName = PythonValueConverter.ToText(file_name, "file_name", false);
-            string interpolator = PythonValueConverter.ToText(interpolator_type, "interpolator_type");
+            string interpolator = PythonValueConverter.ToText(interpolator_type, "interpolator_type", true);
             _service.Add(_service.BuildFromFile(newName, fileName, interpolator,
                 interpolator_radius, scale, translate, coordinate_system_name));
             return this[newName];
@@ -54,7 +54,7 @@ namespace APIs.Python.Model
             object equation = null, object coordinate_system_name = null)
         {
             string oldName = PythonValueConverter.ToText(old_name, "old_name", false);
-            string replacementName = PythonValueConverter.ToText(name, "name");
+            string replacementName = PythonValueConverter.ToText(name, "name", true);
             Distribution replacement = _service.BuildReplacementFromEquation(oldName,
                 replacementName, equation, coordinate_system_name);
             _service.Replace(oldName, replacement);
@@ -72,9 +72,9 @@ namespace APIs.Python.Model
             object coordinate_system_name = null)
         {
             string oldName = PythonValueConverter.ToText(old_name, "old_name", false);
-            string replacementName = PythonValueConverter.ToText(name, "name");
-            string fileName = PythonValueConverter.ToText(file_name, "file_name");
-            string interpolator = PythonValueConverter.ToText(interpolator_type, "interpolator_type");
+            string replacementName = PythonValueConverter.ToText(name, "name", true);
+            string fileName = PythonValueConverter.ToText(file_name, "file_name", true);
+            string interpolator = PythonValueConverter.ToText(interpolator_type, "interpolator_type", true);
             Distribution replacement = _service.BuildReplacementFromFile(oldName, replacementName,
                 fileName, interpolator, interpolator_radius, scale, translate,
                 coordinate_system_name);
