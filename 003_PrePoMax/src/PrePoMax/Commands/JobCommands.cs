@@ -10,6 +10,10 @@ namespace PrePoMax.Commands
         private AnalysisJob _job;
 
 
+        // Properties                                                                                                               
+        public AnalysisJob Job { get { return _job; } }
+
+
         // Constructors                                                                                                             
         public CAddJob(AnalysisJob job)
             : base("Add analysis")
@@ -35,6 +39,11 @@ namespace PrePoMax.Commands
         // Variables                                                                                                                
         private string _oldJobName;
         private AnalysisJob _job;
+
+
+        // Properties                                                                                                               
+        public string OldJobName { get { return _oldJobName; } }
+        public AnalysisJob Job { get { return _job; } }
 
 
         // Constructors                                                                                                             
@@ -64,6 +73,10 @@ namespace PrePoMax.Commands
         private string[] _jobNames;
 
 
+        // Properties                                                                                                               
+        public string[] JobNames { get { return _jobNames; } }
+
+
         // Constructors                                                                                                             
         public CDuplicateJobs(string[] jobNames)
             : base("Duplicate analyses")
@@ -88,6 +101,10 @@ namespace PrePoMax.Commands
     {
         // Variables                                                                                                                
         private string[] _jobNames;
+
+
+        // Properties                                                                                                               
+        public string[] JobNames { get { return _jobNames; } }
 
 
         // Constructors                                                                                                             
@@ -115,6 +132,11 @@ namespace PrePoMax.Commands
         // Variables                                                                                                                
         private string _oldJobName;
         private string _newName;
+
+
+        // Properties                                                                                                               
+        public string OldJobName { get { return _oldJobName; } }
+        public string NewName { get { return _newName; } }
 
 
         // Constructors                                                                                                             

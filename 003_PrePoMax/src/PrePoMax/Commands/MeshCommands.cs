@@ -146,6 +146,10 @@ namespace PrePoMax.Commands
         private string[] _partNames;
 
 
+        // Properties                                                                                                               
+        public string[] PartNames { get { return _partNames; } }
+
+
         // Constructors                                                                                                             
         public CCreateMesh(string[] partNames)
             : base("Create mesh")
@@ -174,6 +178,14 @@ namespace PrePoMax.Commands
         private string[] _partNames;
         private Color _color;
         private byte _alpha;
+
+
+        // Properties                                                                                                               
+        public ViewGeometryModelResults View { get { return _view; } }
+        public PartsActionEnum Action { get { return _action; } }
+        public string[] PartNames { get { return _partNames; } }
+        public Color Color { get { return _color; } }
+        public byte Alpha { get { return _alpha; } }
 
 
         // Constructors                                                                                                             
@@ -208,6 +220,12 @@ namespace PrePoMax.Commands
         private ViewGeometryModelResults _view;
         private string _oldPartName;
         private PartProperties _properties;
+
+
+        // Properties                                                                                                               
+        public ViewGeometryModelResults View { get { return _view; } }
+        public string OldPartName { get { return _oldPartName; } }
+        public PartProperties Properties { get { return _properties; } }
 
 
         // Constructors                                                                                                             

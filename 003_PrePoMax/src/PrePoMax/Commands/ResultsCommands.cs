@@ -13,6 +13,10 @@ namespace PrePoMax.Commands
         private string _resultName;
 
 
+        // Properties                                                                                                               
+        public string ResultName { get { return _resultName; } }
+
+
         // Constructors                                                                                                             
         public CSetCurrentResults(string resultName)
             : base("Set current results")

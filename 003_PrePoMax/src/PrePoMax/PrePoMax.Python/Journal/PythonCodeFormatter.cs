@@ -57,6 +57,9 @@ namespace PrePoMax.Python.Journal
                         indents.Push(open[j] > lastBreak ? open[j] - lastBreak - removed + breakIndent : open[j]);
                     line.Clear();
                     line.Append(' ', breakIndent).Append(rest);
+                    // A break right after the comma leaves the spaces that follow it off the new line.
+                    if (rest.Length == 0)
+                        while (i + 1 < statement.Length && statement[i + 1] == ' ') i++;
                     lastBreak = -1;
                 }
             }

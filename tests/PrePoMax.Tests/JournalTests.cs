@@ -1,0 +1,125 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace PrePoMax.Tests
+{
+    // A history of model commands made through the pipe of a session without a window is exported as a Python
+    // journal; the journal run in a fresh session makes a model that exports to the same CalculiX .inp.
+    public class JournalTests
+    {
+        private const string BarInp =
+            "*NODE\n" +
+            "1, 0, 0, 0\n2, 1, 0, 0\n3, 1, 1, 0\n4, 0, 1, 0\n5, 0, 0, 1\n6, 1, 0, 1\n7, 1, 1, 1\n8, 0, 1, 1\n" +
+            "*ELEMENT, TYPE=C3D8, ELSET=Bar\n" +
+            "1, 1, 2, 3, 4, 5, 6, 7, 8\n" +
+            "*NSET, NSET=Fixed\n1, 2, 3, 4\n" +
+            "*NSET, NSET=Tip\n5, 6, 7, 8\n";
+
+        private static string OutputDirectory
+        {
+            get
+            {
+                DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                while (!File.Exists(Path.Combine(directory.FullName, "PrePoMax.sln"))) directory = directory.Parent;
+                return Path.Combine(directory.FullName, "bin");
+            }
+        }
+
+        [Fact]
+        public void ExportedJournalReplaysToTheSameCalculixInput()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "pmx-journal-" + Guid.NewGuid().ToString("N"));
+            string replayFolder = Path.Combine(folder, "replay");
+            Directory.CreateDirectory(replayFolder);
+            string inpFileName = Path.Combine(folder, "bar.inp");
+            string journalFileName = Path.Combine(folder, "journal.py");
+            File.WriteAllText(inpFileName, BarInp);
+            try
+            {
+                string script = string.Join("\n",
+                    "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                    "pmx.import_file(r'" + inpFileName + "')",
+                    "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])",
+                    "pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))",
+                    "pmx.model.steps.add_static('Step-1')",
+                    "step = pmx.model.steps['Step-1']",
+                    "step.field_outputs.add_nodal('NF-Output-1', ['U', 'RF'])",
+                    "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))",
+                    "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Tip'), f3=-1000)",
+                    "pmx.model.materials.rename('Steel', 'S235')",
+                    "pmx.export_to_calculix(r'" + Path.Combine(folder, "model.inp") + "')");
+                string history = RunSession(folder, script,
+                    "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"history\",\"params\":{\"include_journal\":true," +
+                    "\"journal_file\":\"" + journalFileName + "\"}}");
+                Assert.Contains("\"refusedCommandCount\":0", history);
+                // The journal writes model.inp into the work directory of the session that runs it.
+                RunSession(replayFolder, File.ReadAllText(journalFileName), null);
+                Assert.Equal(File.ReadAllText(Path.Combine(folder, "model.inp")),
+                             File.ReadAllText(Path.Combine(replayFolder, "model.inp")));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        // Runs the script in a new session, sends the request after it and returns the answer to the request.
+        private static string RunSession(string workDirectory, string script, string request)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(OutputDirectory, "PrePoMax.exe") +
+                                                                 "\" -g No --rpc -w \"" + workDirectory + "\"");
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            Process process = Process.Start(info);
+            process.OutputDataReceived += (sender, e) => { };
+            process.ErrorDataReceived += (sender, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            try
+            {
+                string sessionFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                                                      "PrePoMax", "sessions", process.Id + ".json");
+                for (int i = 0; i < 600 && !File.Exists(sessionFileName) && !process.HasExited; i++) Thread.Sleep(100);
+                Thread.Sleep(200);
+                string pipeName = Regex.Match(File.ReadAllText(sessionFileName), "\"pipeName\":\"([^\"]*)\"").Groups[1].Value;
+                string answer = null;
+                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+                {
+                    pipe.Connect(10000);
+                    StreamReader reader = new StreamReader(pipe, new UTF8Encoding(false));
+                    StreamWriter writer = new StreamWriter(pipe, new UTF8Encoding(false));
+                    writer.AutoFlush = true;
+                    writer.NewLine = "\n";
+                    //
+                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"exec\",\"params\":{\"source\":\"" +
+                                     script.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n")
+                                           .Replace("\r", "\\r") + "\",\"timeout\":120}}");
+                    string exec = reader.ReadLine();
+                    Assert.Contains("\"failed\":false", exec);
+                    if (request != null)
+                    {
+                        writer.WriteLine(request);
+                        answer = reader.ReadLine();
+                    }
+                    //
+                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"exit\",\"params\":{\"discard_changes\":true}}");
+                    Assert.Contains("\"exiting\":true", reader.ReadLine());
+                }
+                Assert.True(process.WaitForExit(30000), "The session did not exit.");
+                return answer;
+            }
+            finally
+            {
+                if (!process.HasExited) process.Kill();
+                process.Dispose();
+            }
+        }
+    }
+}
