@@ -24,6 +24,9 @@ namespace GmshCommon
 
         [DllImport(_dllName)]
         private static extern void gmshLoggerGetLastError(out IntPtr error, out int ierr);
+
+        [DllImport(_dllName)]
+        private static extern void gmshOpen(string fileName, out int ierr);
         #endregion
 
         #region Methods
@@ -40,6 +43,12 @@ namespace GmshCommon
             Check(ierr);
         }
 #pragma warning restore CS0465
+
+        public static void Open(string fileName)
+        {
+            gmshOpen(fileName, out int ierr);
+            Check(ierr);
+        }
         #endregion
 
         #region Helpers

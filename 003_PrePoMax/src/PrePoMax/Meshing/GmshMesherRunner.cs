@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using CaeGlobals;
 using CaeMesh;
+using GmshCommon;
 
 namespace PrePoMax
 {
@@ -48,14 +49,103 @@ namespace PrePoMax
         {
             return MesherRunnerTools.ToTriangleShellMesh(RunGmsh(part, workDirectory, 2), part.Name);
         }
-        // Meshes a shell part with triangles and a solid part with tetrahedra; the second order is Gmsh's own,
-        // with the midside nodes on the geometry
+        // Sweeps a part with an active sweep mesh item into hexahedra; else meshes a shell part with triangles and a solid
+        // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)
         {
+            SweepMesh sweepMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<SweepMesh>().FirstOrDefault();
+            if (sweepMesh != null)
+                return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSweepMesh(part, sweepMesh, workDirectory) };
+            //
             int dimension = part.PartType == PartType.Solid ? 3 : 2;
             int order = _controller.GetPartMeshingParameters(part.Name, null).SecondOrder ? 2 : 1;
             string meshFileName = WriteMesh(part, workDirectory, dimension, order);
             return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName, ConvertToSecondOrder = false };
+        }
+        // Sweeps the part in an in-process gmsh session: the source surfaces are the surfaces of the item's selection,
+        // the target the surfaces that share no edge with them and the sides the rest; the hexahedra go to an .inp file
+        private string WriteSweepMesh(GeometryPart part, SweepMesh sweepMesh, string workDirectory)
+        {
+            HashSet<int> source = new HashSet<int>(sweepMesh.CreationIds.Select(FeMesh.GetItemTypePartIdsFromGeometryId)
+                                                                        .Where(ids => ids[2] == part.PartId && ((GeometryType)ids[1]).IsSurface())
+                                                                        .Select(ids => GetSurfaceKernelId(part, ids[0])));
+            if (source.Count == 0)
+                throw new CaeException("The sweep mesh " + sweepMesh.Name + " needs the source surfaces of the part " +
+                                       part.Name + " to be selected.");
+            string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
+            string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
+            List<string> output = new List<string>();
+            FeMesh mesh;
+            //
+            Gmsh.Initialize();
+            try
+            {
+                Gmsh.Option.SetNumber("General.Terminal", 0);
+                Gmsh.Open(geometryFileName);
+                Gmsh.Model.GetAdjacencies(2, source.First(), out int[] volumeIds, out _);
+                int volumeId = volumeIds[0];
+                Gmsh.Model.GetAdjacencies(3, volumeId, out _, out int[] surfaceIds);
+                Dictionary<int, int[]> surfaceIdEdgeIds = new Dictionary<int, int[]>();
+                foreach (int surfaceId in surfaceIds.Select(Math.Abs))
+                {
+                    Gmsh.Model.GetAdjacencies(2, surfaceId, out _, out int[] edgeIds);
+                    surfaceIdEdgeIds[surfaceId] = edgeIds.Select(Math.Abs).ToArray();
+                }
+                HashSet<int> sourceEdgeIds = new HashSet<int>(source.SelectMany(id => surfaceIdEdgeIds[id]));
+                HashSet<int> target = new HashSet<int>(surfaceIdEdgeIds.Keys.Where(id => !source.Contains(id) &&
+                                                                                        !surfaceIdEdgeIds[id].Any(sourceEdgeIds.Contains)));
+                HashSet<int> sides = new HashSet<int>(surfaceIdEdgeIds.Keys.Where(id => !source.Contains(id) && !target.Contains(id)));
+                // The source and side surfaces are meshed with quads; the target gets the swept source mesh
+                double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
+                Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
+                Gmsh.Option.SetNumber("Mesh.RecombineAll", 1);
+                Gmsh.Model.Mesh.SetTransfiniteAutomatic();
+                Gmsh.Model.Mesh.Generate(2);
+                Gmsh.Model.Mesh.Clear(target.Select(id => new Tuple<int, int>(2, id)).ToArray());
+                //
+                SweepMethods.CreateSweepMesh(source, sides, target, sweepMesh.NumberOfGlobalSmoothSteps, surfaceIdEdgeIds,
+                                             volumeId, output.Add);
+                //
+                mesh = ReadGmshVolumeMesh(volumeId, part.Name);
+            }
+            finally
+            {
+                Gmsh.Finalize();
+            }
+            foreach (string line in output) _controller.Form?.WriteDataToOutput(line);
+            FileInOut.Output.MeshFileWriter.Write(meshFileName, mesh, mesh.Parts.Keys.ToArray(),
+                                                  FileInOut.Output.MeshExportFormatEnum.Calculix);
+            return meshFileName;
+        }
+        // The gmsh surface tag is the kernel id of the face; a part without kernel ids counts its faces from 1
+        private static int GetSurfaceKernelId(GeometryPart part, int faceId)
+        {
+            int[] faceKernelIds = part.Visualization.FaceKernelIds;
+            return faceKernelIds != null ? faceKernelIds[faceId] : faceId + 1;
+        }
+        // The linear hexahedra and wedges of the gmsh volume with their nodes
+        private static FeMesh ReadGmshVolumeMesh(int volumeId, string partName)
+        {
+            Gmsh.Model.Mesh.GetNodes(out IntPtr[] nodeTags, out double[] coor, -1, -1, false, false);
+            Dictionary<int, FeNode> nodes = new Dictionary<int, FeNode>();
+            for (int i = 0; i < nodeTags.Length; i++)
+                nodes[(int)nodeTags[i]] = new FeNode((int)nodeTags[i], coor[3 * i], coor[3 * i + 1], coor[3 * i + 2]);
+            Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out IntPtr[][] elementNodeTags, 3, volumeId);
+            Dictionary<int, FeElement> elements = new Dictionary<int, FeElement>();
+            for (int i = 0; i < types.Length; i++)
+            {
+                int numOfNodes = types[i] == 5 ? 8 : types[i] == 6 ? 6 : 0;
+                if (numOfNodes == 0) throw new CaeException("The sweep made gmsh elements of the type " + types[i] + ".");
+                for (int j = 0; j < elementTags[i].Length; j++)
+                {
+                    int id = (int)elementTags[i][j];
+                    int[] nodeIds = elementNodeTags[i].Skip(j * numOfNodes).Take(numOfNodes).Select(tag => (int)tag).ToArray();
+                    elements[id] = numOfNodes == 8 ? (FeElement)new LinearHexaElement(id, nodeIds) : new LinearWedgeElement(id, nodeIds);
+                }
+            }
+            HashSet<int> nodeIdsUsed = new HashSet<int>(elements.Values.SelectMany(element => element.NodeIds));
+            return new FeMesh(nodes.Where(entry => nodeIdsUsed.Contains(entry.Key)).ToDictionary(entry => entry.Key, entry => entry.Value),
+                              elements, MeshRepresentation.Mesh, partName);
         }
         private static int GetDimension(FeElement element)
         {
