@@ -39,14 +39,14 @@ namespace PrePoMax
             //
             if (!ShowGui && !StartAutomationServer)
             {
-                Controller controller = new Controller(null);
-                return 0;
+                return OpenCommandLineFile(new Controller(null)) ? 0 : CommandLineErrorExitCode;
             }
             //
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             using (FrmMain form = new FrmMain())
             {
+                if (!OpenCommandLineFile(form.Controller) && !ShowGui) return CommandLineErrorExitCode;
                 if (!ShowGui) return RunAutomationSession(form);
                 if (StartAutomationServer) form.StartAutomationServer(AutomationReadOnly, false);
                 Application.Run(form);
@@ -69,6 +69,21 @@ namespace PrePoMax
             Console.WriteLine("PrePoMax automation server: pipe " + form.RpcServer.PipeName + ", " + form.RpcServer.EndpointUrl);
             Application.Run();
             return 0;
+        }
+        // Opens the file given with -f
+        private static bool OpenCommandLineFile(Controller controller)
+        {
+            if (FileName == null) return true;
+            try
+            {
+                controller.OpenFile(FileName);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                return false;
+            }
         }
         private static string ReadCommandLine(string[] args)
         {
