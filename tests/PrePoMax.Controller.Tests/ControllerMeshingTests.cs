@@ -11,7 +11,8 @@ namespace PrePoMax.ControllerTests
     // The Controller imports a CAD part through gmsh and meshes it with gmsh; run under xvfb-run, with Debian's gmsh installed
     public class ControllerMeshingTests
     {
-        private static string WriteBoxBrep()
+        // A 2 x 1 x 1 box written by gmsh as a .brep file; the sweep mesh tests use it too
+        internal static string WriteBoxBrep()
         {
             string directory = Path.Combine(Path.GetTempPath(), "PrePoMax.Controller.Tests." + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);

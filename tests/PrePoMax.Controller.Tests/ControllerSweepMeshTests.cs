@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using CaeMesh;
 using PrePoMax;
@@ -18,21 +16,10 @@ namespace PrePoMax.ControllerTests
         [Fact]
         public void BrepBoxIsSweptIntoHexahedra()
         {
-            string directory = Path.Combine(Path.GetTempPath(), "PrePoMax.Controller.Tests." + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(directory);
-            string geoFileName = Path.Combine(directory, "box.geo");
-            string brepFileName = Path.Combine(directory, "box.brep");
-            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\nBox(1) = {0, 0, 0, 2, 1, 1};\n");
-            using (Process process = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
-                                                                        brepFileName + "\"") { UseShellExecute = false }))
-            {
-                process.WaitForExit();
-            }
-            //
             using (FrmMain form = new FrmMain())
             {
                 var controller = form.Controller;
-                string[] partNames = controller.ImportCadFile(brepFileName);
+                string[] partNames = controller.ImportCadFile(ControllerMeshingTests.WriteBoxBrep());
                 GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts["box"];
                 // The source is the face x = 0: the kernel's face 1 of the box
                 int faceId = Array.IndexOf(part.Visualization.FaceKernelIds, 1);

@@ -1,11 +1,6 @@
-using System;
-using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace PrePoMax.Tests
@@ -14,116 +9,37 @@ namespace PrePoMax.Tests
     // and drives it through the pipe and through the MCP endpoint.
     public class AutomationServerTests
     {
-        // The shared output folder bin/ at the root of the checkout
-        private static string OutputDirectory
-        {
-            get
-            {
-                DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                while (!File.Exists(Path.Combine(directory.FullName, "PrePoMax.sln"))) directory = directory.Parent;
-                return Path.Combine(directory.FullName, "bin");
-            }
-        }
-
-        private static Process StartSession()
-        {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(OutputDirectory, "PrePoMax.exe") + "\" -g No --rpc");
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            Process process = Process.Start(info);
-            process.ErrorDataReceived += (sender, e) => { };
-            process.BeginErrorReadLine();
-            return process;
-        }
-
-        // The session file the server writes, once it is there: it names the pipe, the URL and the access token.
-        private static string ReadSessionFile(Process process)
-        {
-            string fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                           "PrePoMax", "sessions", process.Id + ".json");
-            for (int i = 0; i < 600 && !process.HasExited; i++)
-            {
-                if (File.Exists(fileName))
-                {
-                    try { return File.ReadAllText(fileName); }
-                    catch (IOException) { }
-                }
-                Thread.Sleep(100);
-            }
-            throw new Exception("The session file " + fileName + " was not written. Exited: " + process.HasExited);
-        }
-
-        private static string GetString(string json, string name)
-        {
-            Match match = Regex.Match(json, "\"" + name + "\":\"([^\"]*)\"");
-            Assert.True(match.Success, name + " is missing in " + json);
-            return match.Groups[1].Value;
-        }
-
-        private static void AssertExits(Process process)
-        {
-            Assert.True(process.WaitForExit(30000), "The session did not exit.");
-            Assert.Equal(0, process.ExitCode);
-        }
-
-        private static void Kill(Process process)
-        {
-            if (!process.HasExited) process.Kill();
-            process.Dispose();
-        }
-
         [Fact]
         public void PipeAnswersPingRunsPythonOnPmxAndExits()
         {
-            Process process = StartSession();
-            try
+            using (Session session = new Session())
             {
-                string pipeName = GetString(ReadSessionFile(process), "pipeName");
-                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
-                {
-                    pipe.Connect(10000);
-                    StreamReader reader = new StreamReader(pipe, new UTF8Encoding(false));
-                    StreamWriter writer = new StreamWriter(pipe, new UTF8Encoding(false));
-                    writer.AutoFlush = true;
-                    writer.NewLine = "\n";
-                    //
-                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"ping\"}");
-                    string ping = reader.ReadLine();
-                    Assert.Contains("\"processId\":" + process.Id, ping);
-                    //
-                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"exec\",\"params\":" +
-                                     "{\"source\":\"print(type(pmx.view).__name__, 6 * 7)\",\"timeout\":120}}");
-                    string exec = reader.ReadLine();
-                    Assert.Contains("\"id\":2", exec);
-                    Assert.Contains("\"output\":\"ViewAPI 42\\n\"", exec);
-                    Assert.Contains("\"failed\":false", exec);
-                    //
-                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"eval\",\"params\":{\"expression\":\"1/0\"}}");
-                    string eval = reader.ReadLine();
-                    Assert.Contains("ZeroDivisionError", eval);
-                    Assert.Contains("\"failed\":true", eval);
-                    //
-                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"exit\"}");
-                    Assert.Contains("\"exiting\":true", reader.ReadLine());
-                }
-                AssertExits(process);
-            }
-            finally
-            {
-                Kill(process);
+                string ping = session.Send("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"ping\"}");
+                Assert.Contains("\"processId\":" + session.ProcessId, ping);
+                //
+                string exec = session.Send("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"exec\",\"params\":" +
+                                           "{\"source\":\"print(type(pmx.view).__name__, 6 * 7)\",\"timeout\":120}}");
+                Assert.Contains("\"id\":2", exec);
+                Assert.Contains("\"output\":\"ViewAPI 42\\n\"", exec);
+                Assert.Contains("\"failed\":false", exec);
+                //
+                string eval = session.Send("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"eval\",\"params\":{\"expression\":\"1/0\"}}");
+                Assert.Contains("ZeroDivisionError", eval);
+                Assert.Contains("\"failed\":true", eval);
+                //
+                Assert.Contains("\"exiting\":true", session.Send("{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"exit\"}"));
+                session.AssertExits();
+                Assert.Equal(0, session.ExitCode);
             }
         }
 
         [Fact]
         public void McpEndpointRunsPythonOnPmxAndExitsSession()
         {
-            Process process = StartSession();
-            try
+            using (Session session = new Session())
             {
-                string session = ReadSessionFile(process);
-                string url = GetString(session, "url");
-                string token = GetString(session, "token");
+                string url = session.GetString("url");
+                string token = session.GetString("token");
                 //
                 string initialize = Post(url, token, "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\"," +
                                                      "\"params\":{\"protocolVersion\":\"2025-06-18\"}}");
@@ -141,11 +57,8 @@ namespace PrePoMax.Tests
                 string exit = Post(url, token, "{\"jsonrpc\":\"2.0\",\"id\":5,\"method\":\"tools/call\",\"params\":" +
                                                "{\"name\":\"exit_session\",\"arguments\":{}}}");
                 Assert.Contains("exiting", exit);
-                AssertExits(process);
-            }
-            finally
-            {
-                Kill(process);
+                session.AssertExits();
+                Assert.Equal(0, session.ExitCode);
             }
         }
 

@@ -1,10 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace PrePoMax.Tests
@@ -20,16 +15,6 @@ namespace PrePoMax.Tests
             "1, 1, 2, 3, 4, 5, 6, 7, 8\n" +
             "*NSET, NSET=Fixed\n1, 2, 3, 4\n" +
             "*NSET, NSET=Tip\n5, 6, 7, 8\n";
-
-        private static string OutputDirectory
-        {
-            get
-            {
-                DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                while (!File.Exists(Path.Combine(directory.FullName, "PrePoMax.sln"))) directory = directory.Parent;
-                return Path.Combine(directory.FullName, "bin");
-            }
-        }
 
         [Fact]
         public void ExportedJournalReplaysToTheSameCalculixInput()
@@ -72,53 +57,13 @@ namespace PrePoMax.Tests
         // Runs the script in a new session, sends the request after it and returns the answer to the request.
         private static string RunSession(string workDirectory, string script, string request)
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(OutputDirectory, "PrePoMax.exe") +
-                                                                 "\" -g No --rpc -w \"" + workDirectory + "\"");
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            Process process = Process.Start(info);
-            process.OutputDataReceived += (sender, e) => { };
-            process.ErrorDataReceived += (sender, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            try
+            using (Session session = new Session(workDirectory))
             {
-                string sessionFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                                      "PrePoMax", "sessions", process.Id + ".json");
-                for (int i = 0; i < 600 && !File.Exists(sessionFileName) && !process.HasExited; i++) Thread.Sleep(100);
-                Thread.Sleep(200);
-                string pipeName = Regex.Match(File.ReadAllText(sessionFileName), "\"pipeName\":\"([^\"]*)\"").Groups[1].Value;
-                string answer = null;
-                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
-                {
-                    pipe.Connect(10000);
-                    StreamReader reader = new StreamReader(pipe, new UTF8Encoding(false));
-                    StreamWriter writer = new StreamWriter(pipe, new UTF8Encoding(false));
-                    writer.AutoFlush = true;
-                    writer.NewLine = "\n";
-                    //
-                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"exec\",\"params\":{\"source\":\"" +
-                                     script.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n")
-                                           .Replace("\r", "\\r") + "\",\"timeout\":120}}");
-                    string exec = reader.ReadLine();
-                    Assert.Contains("\"failed\":false", exec);
-                    if (request != null)
-                    {
-                        writer.WriteLine(request);
-                        answer = reader.ReadLine();
-                    }
-                    //
-                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"exit\",\"params\":{\"discard_changes\":true}}");
-                    Assert.Contains("\"exiting\":true", reader.ReadLine());
-                }
-                Assert.True(process.WaitForExit(30000), "The session did not exit.");
+                Assert.Contains("\"failed\":false", session.Send(Session.Exec(1, script)));
+                string answer = request == null ? null : session.Send(request);
+                //
+                session.Exit(3);
                 return answer;
-            }
-            finally
-            {
-                if (!process.HasExited) process.Kill();
-                process.Dispose();
             }
         }
     }

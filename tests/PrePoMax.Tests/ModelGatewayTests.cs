@@ -1,10 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace PrePoMax.Tests
@@ -22,16 +17,6 @@ namespace PrePoMax.Tests
             "*NSET, NSET=Fixed\n1, 2, 3, 4\n" +
             "*NSET, NSET=Tip\n9, 10, 11, 12\n";
 
-        private static string OutputDirectory
-        {
-            get
-            {
-                DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                while (!File.Exists(Path.Combine(directory.FullName, "PrePoMax.sln"))) directory = directory.Parent;
-                return Path.Combine(directory.FullName, "bin");
-            }
-        }
-
         [Fact]
         public void ImportedBarGetsMaterialSectionStepBoundaryConditionAndLoad()
         {
@@ -40,25 +25,8 @@ namespace PrePoMax.Tests
             string inpFileName = Path.Combine(folder, "bar.inp");
             string exportFileName = Path.Combine(folder, "export.inp");
             File.WriteAllText(inpFileName, BarInp);
-            //
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(OutputDirectory, "PrePoMax.exe") +
-                                                                 "\" -g No --rpc -w \"" + folder + "\"");
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            Process process = Process.Start(info);
-            process.OutputDataReceived += (sender, e) => { };
-            process.ErrorDataReceived += (sender, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
             try
             {
-                string sessionFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                                      "PrePoMax", "sessions", process.Id + ".json");
-                for (int i = 0; i < 600 && !File.Exists(sessionFileName) && !process.HasExited; i++) Thread.Sleep(100);
-                Thread.Sleep(200);
-                string pipeName = Regex.Match(File.ReadAllText(sessionFileName), "\"pipeName\":\"([^\"]*)\"").Groups[1].Value;
-                //
                 string script = string.Join("\n",
                     "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
                     "pmx.import_file(r'" + inpFileName + "')",
@@ -72,25 +40,14 @@ namespace PrePoMax.Tests
                     "pmx.export_to_calculix(r'" + exportFileName + "')",
                     "print(list(pmx.model.materials.get_names()), list(pmx.model.sections.get_names()),",
                     "      list(pmx.model.steps.get_names()), list(step.bcs.get_names()), list(step.loads.get_names()))");
-                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+                using (Session session = new Session(folder))
                 {
-                    pipe.Connect(10000);
-                    StreamReader reader = new StreamReader(pipe, new UTF8Encoding(false));
-                    StreamWriter writer = new StreamWriter(pipe, new UTF8Encoding(false));
-                    writer.AutoFlush = true;
-                    writer.NewLine = "\n";
-                    //
-                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"exec\",\"params\":{\"source\":\"" +
-                                     script.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") +
-                                     "\",\"timeout\":120}}");
-                    string exec = reader.ReadLine();
+                    string exec = session.Send(Session.Exec(1, script));
                     Assert.Contains("\"failed\":false", exec);
                     Assert.Contains("['S235'] ['Sec-1'] ['Step-1'] ['Fix-1'] ['Force-1']", exec);
                     //
-                    writer.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"exit\",\"params\":{\"discard_changes\":true}}");
-                    Assert.Contains("\"exiting\":true", reader.ReadLine());
+                    session.Exit(2);
                 }
-                Assert.True(process.WaitForExit(30000), "The session did not exit.");
                 //
                 string exported = File.ReadAllText(exportFileName).ToUpperInvariant();
                 Assert.Contains("*MATERIAL, NAME=S235", exported);
@@ -98,8 +55,6 @@ namespace PrePoMax.Tests
             }
             finally
             {
-                if (!process.HasExited) process.Kill();
-                process.Dispose();
                 Directory.Delete(folder, true);
             }
         }

@@ -264,13 +264,14 @@ namespace CaeModel
     }
 
     /// <summary>
-    /// A step that solves the temperatures and the displacements together.
+    /// A step that solves the temperatures and the displacements; it takes the thermal and mechanical boundary
+    /// conditions and all loads.
     /// </summary>
     [Serializable]
-    public class CoupledTempDispStep : HeatTransferStep
+    public abstract class TempDispStep : HeatTransferStep
     {
         // Constructors                                                                                                             
-        public CoupledTempDispStep(string name)
+        public TempDispStep(string name)
             : base(name)
         {
         }
@@ -288,26 +289,28 @@ namespace CaeModel
     }
 
     /// <summary>
+    /// A step that solves the temperatures and the displacements together.
+    /// </summary>
+    [Serializable]
+    public class CoupledTempDispStep : TempDispStep
+    {
+        // Constructors                                                                                                             
+        public CoupledTempDispStep(string name)
+            : base(name)
+        {
+        }
+    }
+
+    /// <summary>
     /// A step that solves the temperatures first and the displacements with them.
     /// </summary>
     [Serializable]
-    public class UncoupledTempDispStep : HeatTransferStep
+    public class UncoupledTempDispStep : TempDispStep
     {
         // Constructors                                                                                                             
         public UncoupledTempDispStep(string name)
             : base(name)
         {
-        }
-
-
-        // Methods                                                                                                                  
-        public override bool IsBoundaryConditionSupported(BoundaryCondition boundaryCondition)
-        {
-            return boundaryCondition is TemperatureBC || IsMechanical(boundaryCondition);
-        }
-        public override bool IsLoadSupported(Load load)
-        {
-            return true;
         }
     }
 
@@ -436,13 +439,6 @@ namespace CaeModel
             TimeLower = 0;
             TimeUpper = 1;
             ModalDamping = new ModalDamping();
-        }
-
-
-        // Methods                                                                                                                  
-        public override bool IsLoadSupported(Load load)
-        {
-            return IsMechanical(load) && !(load is PreTensionLoad);
         }
     }
 
