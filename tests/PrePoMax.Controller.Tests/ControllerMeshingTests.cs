@@ -14,11 +14,15 @@ namespace PrePoMax.ControllerTests
         // A 2 x 1 x 1 box written by gmsh as a .brep file; the sweep mesh tests use it too
         internal static string WriteBoxBrep()
         {
+            return WriteBrep("box", "Box(1) = {0, 0, 0, 2, 1, 1};\n");
+        }
+        internal static string WriteBrep(string name, string geometry)
+        {
             string directory = Path.Combine(Path.GetTempPath(), "PrePoMax.Controller.Tests." + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
-            string geoFileName = Path.Combine(directory, "box.geo");
-            string brepFileName = Path.Combine(directory, "box.brep");
-            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\nBox(1) = {0, 0, 0, 2, 1, 1};\n");
+            string geoFileName = Path.Combine(directory, name + ".geo");
+            string brepFileName = Path.Combine(directory, name + ".brep");
+            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\n" + geometry);
             using (Process process = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
                                                                         brepFileName + "\"") { UseShellExecute = false }))
             {
@@ -83,6 +87,36 @@ namespace PrePoMax.ControllerTests
                 double[][] after = geometry.Nodes.Values.OrderBy(node => node.Id).Select(node => node.Coor).ToArray();
                 for (int i = 0; i < before.Length; i++)
                     for (int j = 0; j < 3; j++) Assert.Equal(before[i][j], after[i][j], 9);
+            }
+        }
+
+        [Fact]
+        public void DisassemblyPullsTheStackedBoxesOffOneAfterAnother()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                string[] partNames = controller.ImportCadFile(WriteBrep("stack", "Box(1) = {0, 0, 0, 2, 2, 1};\n" +
+                                                                                 "Box(2) = {0.5, 0.5, 1, 1, 1, 1};\n" +
+                                                                                 "Box(3) = {0.75, 0.75, 2, 0.5, 0.5, 0.5};\n"));
+                controller.CurrentView = ViewGeometryModelResults.Geometry;
+                FeMesh geometry = controller.Model.Geometry;
+                string[] names = partNames.OrderBy(name => geometry.Parts[name].BoundingBox.MinZ).ToArray();
+                // The base stays; the top box leaves the middle one first, then the middle one leaves the base carrying it
+                ExplodedViewParameters parameters = new ExplodedViewParameters();
+                parameters.Sequential = true;
+                parameters.ScaleFactor = 0.5;
+                parameters.Magnification = 2;
+                controller.ApplyExplodedView(parameters, null, true);
+                Assert.Null(geometry.Parts[names[0]].Offset);
+                Assert.Equal(new double[] { 0, 0, 0 }, geometry.Parts[names[1]].Offset.Select(x => Math.Round(x, 6)));
+                Assert.Equal(new double[] { 0, 0, 0.5 }, geometry.Parts[names[2]].Offset.Select(x => Math.Round(x, 6)));
+                //
+                parameters.ScaleFactor = 1;
+                controller.ApplyExplodedView(parameters, null, true);
+                Assert.Equal(new double[] { 0, 0, 1 }, geometry.Parts[names[1]].Offset.Select(x => Math.Round(x, 6)));
+                Assert.Equal(new double[] { 0, 0, 1.5 }, geometry.Parts[names[2]].Offset.Select(x => Math.Round(x, 6)));
+                Assert.Equal(3.5, geometry.Parts[names[2]].BoundingBox.MinZ, 6);
             }
         }
     }

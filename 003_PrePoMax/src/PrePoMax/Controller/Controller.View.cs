@@ -13,6 +13,7 @@ namespace PrePoMax
         private Dictionary<ViewGeometryModelResults, ExplodedViewParameters> _explodedViewParameters =
             new Dictionary<ViewGeometryModelResults, ExplodedViewParameters>();
         private Dictionary<string, double[]> _explodedViewSuppressedOffsets = new Dictionary<string, double[]>();
+        private DisassemblyExplodedViewCache _disassemblyExplodedViewCache;
 
 
         // Properties                                                                                                               
@@ -136,6 +137,7 @@ namespace PrePoMax
                                                                (names == null || names.Contains(part.Name)))
                                                 .ToArray();
             if (parts.Length == 0) return offsets;
+            if (parameters.Method == ExplodedViewMethodEnum.Disassembly) return GetDisassemblyOffsets(mesh, parts, parameters);
             // The center the parts move away from
             double[] center;
             if (parameters.Method == ExplodedViewMethodEnum.CenterPoint) center = parameters.Center;
@@ -158,6 +160,103 @@ namespace PrePoMax
                 offsets.Add(part.Name, offset);
             }
             return offsets;
+        }
+        // The parts are pulled apart in the order of their removal; the offsets of each stage are kept while the parts,
+        // the direction and the tolerance stay the same
+        private Dictionary<string, double[]> GetDisassemblyOffsets(FeMesh mesh, BasePart[] parts, ExplodedViewParameters parameters)
+        {
+            string[] sortedPartNames = parts.Select(part => part.Name).OrderBy(name => name, StringComparer.Ordinal).ToArray();
+            double[] partState = DisassemblyExplodedViewCache.GetPartState(mesh, sortedPartNames);
+            int direction = (int)parameters.Direction;
+            if (_disassemblyExplodedViewCache == null ||
+                !_disassemblyExplodedViewCache.IsValidFor(direction, parameters.Tolerance, sortedPartNames, partState))
+            {
+                _disassemblyExplodedViewCache = new DisassemblyExplodedViewCache(direction, parameters.Tolerance, sortedPartNames,
+                                                                                 partState, GetDisassemblyStagedOffsets(mesh, parts,
+                                                                                                                        parameters));
+            }
+            // The staged offsets move each part by its own size: the magnification scales them
+            Dictionary<string, double[]> offsets = _disassemblyExplodedViewCache.GetPartOffsets(parameters.ScaleFactor,
+                                                                                                parameters.Sequential);
+            foreach (double[] offset in offsets.Values)
+            {
+                for (int i = 0; i < 3; i++) offset[i] *= parameters.Magnification - 1;
+            }
+            return offsets;
+        }
+        // The largest cluster of parts stays; in each stage the clusters that touch the fewest of the remaining ones are
+        // pulled out of their contact, along its direction, by their size, and carry the clusters pulled out of them before
+        private static ExplodedViewStagedOffsets GetDisassemblyStagedOffsets(FeMesh mesh, BasePart[] parts,
+                                                                             ExplodedViewParameters parameters)
+        {
+            List<List<BasePart>> connectedParts = GetConnectedParts(parts);
+            double tolerance = parameters.Tolerance > 0 ? parameters.Tolerance :
+                               DisassemblyContactGraph.GetDefaultTolerance(parts.Select(part => part.BoundingBox));
+            DisassemblyContactGraph graph = DisassemblyContactGraph.Create(mesh, connectedParts, tolerance);
+            ExplodedViewCluster[] clusters = graph.Clusters;
+            string axes = parameters.Direction.ToString();
+            double[] mask = new double[] { axes.Contains("X") ? 1 : 0, axes.Contains("Y") ? 1 : 0, axes.Contains("Z") ? 1 : 0 };
+            //
+            int baseId = clusters.OrderByDescending(cluster => cluster.Volume).First().Id;
+            HashSet<int> remaining = new HashSet<int>(clusters.Select(cluster => cluster.Id));
+            List<int>[] carried = clusters.Select(cluster => new List<int> { cluster.Id }).ToArray();
+            List<Dictionary<string, double[]>> stages = new List<Dictionary<string, double[]>>();
+            while (remaining.Count > 1)
+            {
+                Dictionary<int, ExplodedViewInterface[]> contacts = remaining.Where(id => id != baseId).ToDictionary(
+                    id => id, id => graph.GetInterfaces(id).Where(contact => remaining.Contains(contact.GetOtherClusterId(id)))
+                                                           .OrderByDescending(contact => contact.Area).ToArray());
+                int minDegree = contacts.Values.Min(contact => contact.Length);
+                int[] removed = contacts.Keys.Where(id => contacts[id].Length == minDegree).ToArray();
+                // In a ring of contacts the smallest cluster goes first
+                if (minDegree > 1) removed = new int[] { removed.OrderBy(id => clusters[id].Volume).First() };
+                //
+                Dictionary<string, double[]> stage = new Dictionary<string, double[]>();
+                foreach (int id in removed)
+                {
+                    ExplodedViewInterface contact = contacts[id].FirstOrDefault();
+                    int otherId = contact == null ? baseId : contact.GetOtherClusterId(id);
+                    Vec3D direction;
+                    if (contact != null && contact.HasDirection)
+                        direction = contact.SecondClusterId == id ? new Vec3D(contact.Direction) : -contact.Direction;
+                    else direction = new Vec3D(clusters[id].Center) - new Vec3D(clusters[otherId].Center);
+                    direction = new Vec3D(direction.X * mask[0], direction.Y * mask[1], direction.Z * mask[2]);
+                    if (direction.Normalize() == 0) continue;
+                    BoundingBox box = clusters[id].BoundingBox;
+                    double size = Math.Abs(direction.X) * (box.MaxX - box.MinX) + Math.Abs(direction.Y) * (box.MaxY - box.MinY) +
+                                  Math.Abs(direction.Z) * (box.MaxZ - box.MinZ);
+                    foreach (int carriedId in carried[id])
+                    {
+                        foreach (BasePart part in clusters[carriedId].Parts) stage[part.Name] = (direction * size).Coor;
+                    }
+                    carried[otherId].AddRange(carried[id]);
+                }
+                remaining.ExceptWith(removed);
+                stages.Add(stage);
+            }
+            return new ExplodedViewStagedOffsets(stages.ToArray());
+        }
+        // The parts that share nodes move as one
+        private static List<List<BasePart>> GetConnectedParts(BasePart[] parts)
+        {
+            List<List<BasePart>> connectedParts = new List<List<BasePart>>();
+            Dictionary<int, List<BasePart>> nodeIdParts = new Dictionary<int, List<BasePart>>();
+            foreach (BasePart part in parts)
+            {
+                List<BasePart> group = new List<BasePart> { part };
+                foreach (List<BasePart> other in part.NodeLabels.Where(nodeIdParts.ContainsKey).Select(id => nodeIdParts[id])
+                                                                .Distinct().ToArray())
+                {
+                    group.AddRange(other);
+                    connectedParts.Remove(other);
+                }
+                connectedParts.Add(group);
+                foreach (BasePart groupPart in group)
+                {
+                    foreach (int nodeId in groupPart.NodeLabels) nodeIdParts[nodeId] = group;
+                }
+            }
+            return connectedParts;
         }
         private static double[] GetCenter(BoundingBox box)
         {
