@@ -5,6 +5,17 @@
 //   MESH_SOLID "geometry" "mesh.vol" maxH [secondOrder]   tetrahedra of the solids (.vol: points, volumeelements)
 //   MESH_EDGES "geometry" "nodes.vol" maxH                 the nodes of the edge mesh (.vol: points)
 //   BREP_REMOVE_FACES "in.brep" "out.brep" 1 0 n id1 .. idn  removes the faces (gmsh surface tags); writes out.brep.pieces
+//   BREP_REPAIR "in.brep" "out" tolerance options preview  heals the shape with the OpenCASCADE healing of gmsh, one
+//       option after the other in this order: 1 sew faces (Geometry.OCCSewFaces, only a shape without solids is sewn),
+//       2 fix shape (Geometry.OCCFixDegenerated), 4 remove small faces (Geometry.OCCFixSmallFaces), 8 remove small edges
+//       (Geometry.OCCFixSmallEdges), each with Geometry.Tolerance = tolerance. Gmsh cannot fuse faces (16) nor join
+//       edges (32): the output says so and they are left. A healing that changes the number of solids or gives more
+//       faces, edges or vertices than the shape had (it broke the shape) is refused: nothing is written and the exit
+//       code is 1. The repair (preview 0) writes the healed shape to out (.brep). The preview (preview 1) writes to out
+//       what the repair would change: the edges of the shape that no edge of the healed shape matches (as "Edge: x1 y1
+//       z1 x2 y2 z2 ..." polylines; an edge matches when its points sampled by gmsh lie within the tolerance of the
+//       other's, so of two sewn edges one is left without a match) and the vertices no vertex of the healed shape
+//       matches (as "Point: x y z" lines); each edge or vertex of the healed shape matches one of the shape at most.
 // The mesh is first order; PrePoMax converts it to the second order.
 using System;
 using System.Collections.Generic;
@@ -28,6 +39,7 @@ namespace NetGenMesher
                 else if (keyword == "MESH_SOLID") Mesh(args[1], args[2], Parse(args[3]), 3);
                 else if (keyword == "MESH_EDGES") Mesh(args[1], args[2], Parse(args[3]), 1);
                 else if (keyword == "BREP_REMOVE_FACES") RemoveFaces(args[1], args[2], args.Skip(5).Select(int.Parse).ToArray());
+                else if (keyword == "BREP_REPAIR") Repair(args[1], args[2], Parse(args[3]), int.Parse(args[4]), args[5] == "1");
                 else throw new ArgumentException("The keyword " + keyword + " is not done by the gmsh stand-in of NetGen.");
                 return 0;
             }
@@ -120,7 +132,155 @@ namespace NetGenMesher
             // The faces left stay one piece: no piece falls apart
             File.WriteAllText(outputFileName + ".pieces", "0");
         }
-        static void RunGmsh(string arguments)
+        // The healing options of gmsh run one after the other on the shape, each in its own gmsh run
+        static void Repair(string brepFileName, string outputFileName, double tolerance, int options, bool preview)
+        {
+            string toleranceText = tolerance.ToString("R", CultureInfo.InvariantCulture);
+            string healedFileName = outputFileName + ".healed.brep";
+            string originalFileName = outputFileName + ".original.brep";
+            File.Copy(brepFileName, originalFileName, true);
+            int[] originalCounts = Sample(originalFileName, outputFileName + ".original.msh");
+            //
+            string[] healOptions = new string[] { "OCCSewFaces", "OCCFixDegenerated", "OCCFixSmallFaces", "OCCFixSmallEdges" };
+            string fileName = originalFileName;
+            int[] counts = originalCounts;
+            for (int i = 0; i < healOptions.Length; i++)
+            {
+                if ((options & (1 << i)) == 0) continue;
+                if (i == 0 && originalCounts[3] > 0)
+                {
+                    Console.WriteLine("Sew faces: the shape has solids; only a shape without solids is sewn.");
+                    continue;
+                }
+                string scriptFileName = outputFileName + ".heal.geo";
+                string stepFileName = outputFileName + ".heal" + i + ".brep";
+                File.WriteAllText(scriptFileName,
+                    "SetFactory(\"OpenCASCADE\");\n" +
+                    "Geometry.Tolerance = " + toleranceText + ";\n" +
+                    "Geometry." + healOptions[i] + " = 1;\n" +
+                    "Merge \"" + fileName + "\";\n" +
+                    EntitiesLine +
+                    "Save \"" + stepFileName + "\";\n");
+                counts = ReadEntities(RunGmsh("\"" + scriptFileName + "\" -parse_and_exit"));
+                fileName = stepFileName;
+            }
+            if ((options & 16) != 0) Console.WriteLine("Fuse faces is not done by the gmsh stand-in of NetGen: the faces are left.");
+            if ((options & 32) != 0) Console.WriteLine("Join edges is not done by the gmsh stand-in of NetGen: the edges are left.");
+            File.Copy(fileName, healedFileName, true);
+            // A repair that changes the solids or gives more items than the shape had is refused
+            if (counts[3] != originalCounts[3])
+                throw new Exception("The repair would change the number of solids from " + originalCounts[3] + " to " + counts[3] +
+                                    "; the shape is left as it was.");
+            if (counts[0] > originalCounts[0] || counts[1] > originalCounts[1] || counts[2] > originalCounts[2])
+                throw new Exception("The repair would break the shape (vertices, edges, faces: " +
+                                    string.Join(", ", originalCounts.Take(3)) + " to " + string.Join(", ", counts.Take(3)) +
+                                    "); the shape is left as it was.");
+            Console.WriteLine("Repair: the shape goes from " + originalCounts[2] + " faces, " + originalCounts[1] + " edges and " +
+                              originalCounts[0] + " vertices to " + counts[2] + " faces, " + counts[1] + " edges and " + counts[0] +
+                              " vertices.");
+            if (!preview)
+            {
+                File.Copy(healedFileName, outputFileName, true);
+                return;
+            }
+            // The edges and vertices of the shape without a match in the healed shape
+            Sample(healedFileName, outputFileName + ".healed.msh");
+            List<double[][]> edges;
+            List<double[]> points;
+            ReadSamples(outputFileName + ".original.msh", out edges, out points);
+            List<double[][]> healedEdges;
+            List<double[]> healedPoints;
+            ReadSamples(outputFileName + ".healed.msh", out healedEdges, out healedPoints);
+            StringBuilder sb = new StringBuilder();
+            foreach (double[][] edge in edges)
+            {
+                int index = healedEdges.FindIndex(healedEdge => EdgesMatch(edge, healedEdge, tolerance));
+                if (index >= 0) healedEdges.RemoveAt(index);
+                else sb.AppendLine("Edge: " + string.Join(" ", edge.Select(point => ToText(point))));
+            }
+            foreach (double[] point in points)
+            {
+                int index = healedPoints.FindIndex(healedPoint => Distance(point, healedPoint) <= tolerance);
+                if (index >= 0) healedPoints.RemoveAt(index);
+                else sb.AppendLine("Point: " + ToText(point));
+            }
+            File.WriteAllText(outputFileName, sb.ToString());
+        }
+        // The vertices, edges, faces and solids of the shape the gmsh script prints after it has read the shape
+        const string EntitiesLine = "p() = Point{:}; c() = Curve{:}; s() = Surface{:}; v() = Volume{:};\n" +
+                                    "Printf(\"Entities: %g %g %g %g\", #p(), #c(), #s(), #v());\n";
+        static int[] ReadEntities(string output)
+        {
+            string line = output.Split('\n').Last(l => l.StartsWith("Entities:"));
+            return line.Substring(9).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+        }
+        // Gmsh samples every edge at 11 points evenly along it and writes them with the vertices as a .msh file (version 2.2)
+        static int[] Sample(string brepFileName, string mshFileName)
+        {
+            string scriptFileName = mshFileName + ".geo";
+            File.WriteAllText(scriptFileName,
+                "SetFactory(\"OpenCASCADE\");\n" +
+                "Merge \"" + brepFileName + "\";\n" +
+                EntitiesLine +
+                "Transfinite Curve{:} = 11;\n" +
+                "Mesh 1;\n" +
+                "Mesh.MshFileVersion = 2.2;\n" +
+                "Save \"" + mshFileName + "\";\n");
+            return ReadEntities(RunGmsh("\"" + scriptFileName + "\" -parse_and_exit"));
+        }
+        // The polylines of the line elements of each edge and the points of the vertices
+        static void ReadSamples(string mshFileName, out List<double[][]> edges, out List<double[]> points)
+        {
+            Dictionary<int, double[]> nodes = new Dictionary<int, double[]>();
+            Dictionary<int, List<int>> edgeNodeIds = new Dictionary<int, List<int>>();
+            points = new List<double[]>();
+            string section = null;
+            foreach (string line in File.ReadLines(mshFileName))
+            {
+                if (line.StartsWith("$"))
+                {
+                    section = line.Trim();
+                    continue;
+                }
+                string[] values = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (values.Length < 4) continue;
+                if (section == "$Nodes") nodes[int.Parse(values[0])] = values.Skip(1).Take(3).Select(Parse).ToArray();
+                else if (section == "$Elements")
+                {
+                    int[] numbers = values.Select(int.Parse).ToArray();
+                    int entityTag = numbers[4];
+                    int[] elementNodeIds = numbers.Skip(3 + numbers[2]).ToArray();
+                    if (numbers[1] == 15) points.Add(nodes[elementNodeIds[0]]);
+                    else if (numbers[1] == 1)
+                    {
+                        List<int> nodeIds;
+                        if (!edgeNodeIds.TryGetValue(entityTag, out nodeIds))
+                        {
+                            nodeIds = new List<int>() { elementNodeIds[0] };
+                            edgeNodeIds.Add(entityTag, nodeIds);
+                        }
+                        nodeIds.Add(elementNodeIds[1]);
+                    }
+                }
+            }
+            edges = edgeNodeIds.OrderBy(entry => entry.Key).Select(entry => entry.Value.Select(id => nodes[id]).ToArray()).ToList();
+        }
+        static bool EdgesMatch(double[][] edge1, double[][] edge2, double tolerance)
+        {
+            if (edge1.Length != edge2.Length) return false;
+            int n = edge1.Length;
+            return Enumerable.Range(0, n).All(i => Distance(edge1[i], edge2[i]) <= tolerance) ||
+                   Enumerable.Range(0, n).All(i => Distance(edge1[i], edge2[n - 1 - i]) <= tolerance);
+        }
+        static double Distance(double[] point1, double[] point2)
+        {
+            return Math.Sqrt(Enumerable.Range(0, 3).Sum(i => (point1[i] - point2[i]) * (point1[i] - point2[i])));
+        }
+        static string ToText(double[] point)
+        {
+            return string.Join(" ", point.Select(v => v.ToString("R", CultureInfo.InvariantCulture)));
+        }
+        static string RunGmsh(string arguments)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo("gmsh", arguments);
             startInfo.UseShellExecute = false;
@@ -131,6 +291,7 @@ namespace NetGenMesher
                 process.WaitForExit();
                 Console.WriteLine(output.Split('\n').LastOrDefault(line => line.Trim().Length > 0));
                 if (process.ExitCode != 0) throw new Exception("gmsh failed: " + output);
+                return output;
             }
         }
     }

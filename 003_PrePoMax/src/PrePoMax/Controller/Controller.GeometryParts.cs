@@ -157,6 +157,39 @@ namespace PrePoMax
             }
             return names.ToArray();
         }
+        // Repairs the CAD parts: each repaired part gets the repaired CAD model in place of its own, the way the faces of a
+        // CAD part are deleted; a refused repair leaves the part as it was. The counts are the faces each part lost
+        public void RepairGeometry(string[] partNames, GeometryRepair geometryRepair)
+        {
+            List<string> skippedPartNames;
+            string[] geometryPartNames = GetRepairGeometryPartNames(partNames, geometryRepair, out skippedPartNames);
+            _lastGeometryOperationCounts = new Dictionary<string, int>();
+            foreach (string partName in geometryPartNames)
+            {
+                GeometryPart part = (GeometryPart)_model.Geometry.Parts[partName];
+                int numOfFaces = part.Visualization == null ? 0 : part.Visualization.FaceCount;
+                _lastGeometryOperationCounts[partName] = 0;
+                double tolerance = GetGeometryRepairTolerance(part, geometryRepair);
+                string repairedFileName = _netgenRunner.Repair(part, geometryRepair.KernelOptions, tolerance, false);
+                if (repairedFileName == null)
+                {
+                    WriteDataToOutput("Repair geometry: the part " + partName + " was left as it was.");
+                    continue;
+                }
+                //
+                ReplacePartGeometryFromFile(part, repairedFileName, refreshMesh: true);
+                BasePart repairedPart = _model.Geometry.Parts[partName];
+                _lastGeometryOperationCounts[partName] = numOfFaces -
+                                                         (repairedPart.Visualization == null ? 0 : repairedPart.Visualization.FaceCount);
+            }
+            if (geometryPartNames.Length > 0) WriteGeometryOperationReport("Repair geometry", "faces were removed");
+            if (skippedPartNames.Count > 0)
+            {
+                WriteDataToOutput("Repair geometry: " + string.Join(", ", skippedPartNames) +
+                                  " are not CAD parts and were skipped.");
+            }
+            CheckAndUpdateModelValidity(false);
+        }
         // The polylines of a preview file: "Edge: x1 y1 z1 x2 y2 z2 ..." lines; null when the file cannot be read
         private static double[][][] ReadSplitGeometryPreviewEdges(string previewFileName)
         {

@@ -17,7 +17,11 @@ namespace PrePoMax
 
 
         // Properties                                                                                                               
-        private string Executable { get { return Application.StartupPath + Globals.NetGenMesher; } }
+        // In the folder of the program; Application.StartupPath is the folder of the host when another program runs the Controller
+        private string Executable
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Globals.NetGenMesher; }
+        }
 
 
         // Constructors                                                                                                             

@@ -225,7 +225,8 @@ namespace PrePoMax.Python
         }
         public Dictionary<string, int> RepairGeometry(string[] partNames, GeometryRepair geometryRepair)
         {
-            throw NoCadKernel("Repairing geometry");
+            Run(() => _controller.RepairGeometry(partNames, geometryRepair));
+            return _controller.LastGeometryOperationCounts;
         }
         public Dictionary<string, int> SplitPeriodicFaces(string[] partNames, int numOfFaces)
         {
