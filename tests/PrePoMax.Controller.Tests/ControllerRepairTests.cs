@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using CaeMesh;
 using PrePoMax;
 using Xunit;
@@ -52,6 +53,7 @@ namespace PrePoMax.ControllerTests
                 var removed = controller.PythonApi.model.geometry.parts.repair("step");
                 //
                 Assert.Equal(1, removed["step"]);
+                Assert.Equal("Repair geometry", controller.GetCommands().Last().Name);
                 part = (GeometryPart)controller.Model.Geometry.Parts["step"];
                 Assert.True(part.IsCADPart);
                 Assert.Equal(7, part.Visualization.FaceCount);

@@ -83,4 +83,32 @@ namespace PrePoMax.Commands
             return base.GetCommandString() + _geometrySelection.Name;
         }
     }
+    [Serializable]
+    class CRepairGeometry : Command
+    {
+        // Variables                                                                                                                
+        private string[] _partNames;
+        private GeometryRepair _geometryRepair;
+
+
+        // Constructors                                                                                                             
+        public CRepairGeometry(string[] partNames, GeometryRepair geometryRepair)
+            : base("Repair geometry")
+        {
+            _partNames = partNames;
+            _geometryRepair = geometryRepair;
+        }
+
+
+        // Methods                                                                                                                  
+        public override bool Execute(Controller receiver)
+        {
+            receiver.RepairGeometry(_partNames, _geometryRepair);
+            return true;
+        }
+        public override string GetCommandString()
+        {
+            return base.GetCommandString() + GetArrayAsString(_partNames);
+        }
+    }
 }

@@ -157,6 +157,11 @@ namespace PrePoMax
             }
             return names.ToArray();
         }
+        public void RepairGeometryCommand(string[] partNames, GeometryRepair geometryRepair)
+        {
+            CRepairGeometry command = new CRepairGeometry(partNames, geometryRepair);
+            _commands.AddAndExecute(command);
+        }
         // Repairs the CAD parts: each repaired part gets the repaired CAD model in place of its own, the way the faces of a
         // CAD part are deleted; a refused repair leaves the part as it was. The counts are the faces each part lost
         public void RepairGeometry(string[] partNames, GeometryRepair geometryRepair)

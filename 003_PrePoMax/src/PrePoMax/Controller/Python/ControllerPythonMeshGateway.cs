@@ -225,7 +225,7 @@ namespace PrePoMax.Python
         }
         public Dictionary<string, int> RepairGeometry(string[] partNames, GeometryRepair geometryRepair)
         {
-            Run(() => _controller.RepairGeometry(partNames, geometryRepair));
+            Run(() => _controller.RepairGeometryCommand(partNames, geometryRepair));
             return _controller.LastGeometryOperationCounts;
         }
         public Dictionary<string, int> SplitPeriodicFaces(string[] partNames, int numOfFaces)
