@@ -3,6 +3,8 @@
 // OpenCASCADE kernel). It writes the files PrePoMax reads back:
 //   MESH_SHELL "geometry" "mesh.vol" maxH [secondOrder]   triangles of the surfaces (.vol: points, surfaceelements)
 //   MESH_SOLID "geometry" "mesh.vol" maxH [secondOrder]   tetrahedra of the solids (.vol: points, volumeelements)
+//     [secondOrder "transfinite"]: the edges of the transfinite file get its element counts and its faces, when each
+//     of their sides is one edge, a structured mesh (gmsh picks the corners; a polar corner is not passed on)
 //   MESH_EDGES "geometry" "nodes.vol" maxH                 the nodes of the edge mesh (.vol: points)
 //   BREP_REMOVE_FACES "in.brep" "out.brep" 1 0 n id1 .. idn  removes the faces (gmsh surface tags); writes out.brep.pieces
 //   BREP_REPAIR "in.brep" "out" tolerance options preview  heals the shape with the OpenCASCADE healing of gmsh, one
@@ -35,8 +37,9 @@ namespace NetGenMesher
             {
                 if (args.Length < 3) throw new ArgumentException("Usage: NetGenMesher KEYWORD input output [values]");
                 string keyword = args[0];
-                if (keyword == "MESH_SHELL") Mesh(args[1], args[2], Parse(args[3]), 2);
-                else if (keyword == "MESH_SOLID") Mesh(args[1], args[2], Parse(args[3]), 3);
+                string transfiniteFileName = args.Length > 5 ? args[5] : null;
+                if (keyword == "MESH_SHELL") Mesh(args[1], args[2], Parse(args[3]), 2, transfiniteFileName);
+                else if (keyword == "MESH_SOLID") Mesh(args[1], args[2], Parse(args[3]), 3, transfiniteFileName);
                 else if (keyword == "MESH_EDGES") Mesh(args[1], args[2], Parse(args[3]), 1);
                 else if (keyword == "BREP_REMOVE_FACES") RemoveFaces(args[1], args[2], args.Skip(5).Select(int.Parse).ToArray());
                 else if (keyword == "BREP_REPAIR") Repair(args[1], args[2], Parse(args[3]), int.Parse(args[4]), args[5] == "1");
@@ -54,9 +57,10 @@ namespace NetGenMesher
             return double.Parse(value, CultureInfo.InvariantCulture);
         }
         // Gmsh meshes the geometry up to the dimension into an Abaqus file, which is written again as a NetGen .vol file
-        static void Mesh(string geometryFileName, string volFileName, double maxH, int dimension)
+        static void Mesh(string geometryFileName, string volFileName, double maxH, int dimension, string transfiniteFileName = null)
         {
             string inpFileName = volFileName + ".inp";
+            if (transfiniteFileName != null) geometryFileName = WriteTransfiniteScript(geometryFileName, transfiniteFileName);
             RunGmsh("\"" + geometryFileName + "\" -" + dimension + " -order 1 -clmax " + maxH.ToString("R", CultureInfo.InvariantCulture) +
                     " -format inp -o \"" + inpFileName + "\"");
             //
@@ -115,6 +119,28 @@ namespace NetGenMesher
             foreach (int nodeId in nodeIds)
                 sb.AppendLine(string.Join(" ", nodes[nodeId].Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
             File.WriteAllText(volFileName, sb.ToString());
+        }
+        // A gmsh script that reads the geometry and sets the transfinite curves and surfaces of the transfinite file:
+        // "face id sides [polar i] name", its "side n edge1 .. edgen" lines and "edge id count name" lines
+        static string WriteTransfiniteScript(string geometryFileName, string transfiniteFileName)
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("Merge \"" + geometryFileName + "\";");
+            List<int> faceIds = new List<int>();
+            HashSet<int> compositeFaceIds = new HashSet<int>();
+            foreach (string line in File.ReadLines(transfiniteFileName))
+            {
+                string[] values = line.Split(' ');
+                if (values[0] == "face") faceIds.Add(int.Parse(values[1]));
+                else if (values[0] == "side" && values[1] != "1") compositeFaceIds.Add(faceIds[faceIds.Count - 1]);
+                else if (values[0] == "edge" && int.Parse(values[2]) > 0)
+                    sb.AppendLine("Transfinite Curve{" + values[1] + "} = " + (int.Parse(values[2]) + 1) + ";");
+            }
+            foreach (int faceId in faceIds.Where(id => !compositeFaceIds.Contains(id)))
+                sb.AppendLine("Transfinite Surface{" + faceId + "};");
+            string scriptFileName = transfiniteFileName + ".geo";
+            File.WriteAllText(scriptFileName, sb.ToString());
+            return scriptFileName;
         }
         // The OpenCASCADE kernel of gmsh removes the faces; the rest is written as a shell
         static void RemoveFaces(string brepFileName, string outputFileName, int[] faceIds)

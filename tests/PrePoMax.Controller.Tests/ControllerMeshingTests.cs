@@ -61,6 +61,34 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void NetgenMeshWithTransfiniteFacesGivesAStructuredPlate()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                string[] partNames = controller.ImportCadFile(WriteBrep("plate", "Rectangle(1) = {0, 0, 0, 2, 1};\n"));
+                GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts["plate"];
+                int[] partIds = new int[] { FeMesh.GetGeometryId(0, (int)GeometryType.Part, part.PartId) };
+                MeshingParameters meshingParameters = new MeshingParameters("Meshing_Parameters-1");
+                meshingParameters.RelativeSize = false;
+                meshingParameters.MaxH = 0.25;
+                meshingParameters.SecondOrder = false;
+                meshingParameters.CreationIds = partIds;
+                controller.AddMeshSetupItem(meshingParameters);
+                NetgenMesh netgenMesh = new NetgenMesh("Netgen_Mesh-1");
+                netgenMesh.TransfiniteFourSided = true;
+                netgenMesh.CreationIds = partIds;
+                controller.AddMeshSetupItem(netgenMesh);
+                string[] meshedPartNames;
+                Assert.True(controller.CreateMeshes(partNames, out meshedPartNames), string.Join(" ", controller.LastMeshingErrors));
+                // 8 x 4 squares, each of two triangles
+                BasePart meshPart = controller.Model.Mesh.Parts["plate"];
+                Assert.Equal(64, meshPart.Labels.Length);
+                Assert.Equal(45, meshPart.NodeLabels.Length);
+            }
+        }
+
+        [Fact]
         public void ExplodedViewMovesThePartsAndPutsThemBack()
         {
             using (FrmMain form = new FrmMain())

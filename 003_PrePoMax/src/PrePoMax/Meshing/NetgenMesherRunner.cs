@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -9,7 +10,8 @@ namespace PrePoMax
 {
     // Meshes and repairs geometry with the NetGen mesher program (Globals.NetGenMesher beside PrePoMax.exe).
     // The program takes a keyword and the files it reads and writes: MESH_SHELL / MESH_SOLID "geometry" "mesh.vol" maxH,
-    // MESH_EDGES "geometry" "nodes.vol" maxH and BREP_REPAIR "in.brep" "out" tolerance options preview
+    // MESH_EDGES "geometry" "nodes.vol" maxH and BREP_REPAIR "in.brep" "out" tolerance options preview; a NetgenMesh item
+    // with transfinite faces adds the transfinite file to MESH_SHELL / MESH_SOLID
     internal class NetgenMesherRunner
     {
         // Variables                                                                                                                
@@ -92,9 +94,28 @@ namespace PrePoMax
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
             string argument = keyword + " \"" + geometryFileName.ToUTF8() + "\" \"" + meshFileName.ToUTF8() + "\" " +
                               MesherRunnerTools.Format(maxH);
+            string transfiniteFileName = keyword == "MESH_EDGES" ? null : WriteTransfiniteFile(part, workDirectory, maxH);
+            if (transfiniteFileName != null) argument += " 0 \"" + transfiniteFileName.ToUTF8() + "\"";
             //
             MesherRunnerTools.Run(_controller, part, "Netgen", Executable, argument, workDirectory, meshFileName);
             return meshFileName;
+        }
+        // The three and four sided faces of the part's NetgenMesh item with the element counts of their edges, which
+        // the element size asks for; null when the part has no such item or no CAD kernel ids
+        private string WriteTransfiniteFile(GeometryPart part, string workDirectory, double maxH)
+        {
+            NetgenMesh netgenMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<NetgenMesh>().FirstOrDefault();
+            if (netgenMesh == null || !(netgenMesh.IsTransfiniteThreeSided || netgenMesh.TransfiniteFourSided)) return null;
+            //
+            double[] edgeLengths = part.Visualization.EdgeLengths;
+            Dictionary<int, int> sizedEdgeCounts = new Dictionary<int, int>();
+            for (int edgeId = 0; edgeId < part.Visualization.EdgeCount; edgeId++)
+                sizedEdgeCounts[FeMesh.GmshTopologyId(edgeId, part.PartId)] = Math.Max(1, (int)Math.Round(edgeLengths[edgeId] / maxH));
+            string transfiniteFileName = Path.Combine(workDirectory, "netgen.transfinite");
+            if (!NetgenTransfiniteFile.Write(transfiniteFileName, _controller.Model.Geometry, new BasePart[] { part },
+                                             netgenMesh.TransfiniteThreeSided, netgenMesh.TransfiniteFourSided,
+                                             netgenMesh.TransfiniteAngleDeg, null, sizedEdgeCounts)) return null;
+            return transfiniteFileName;
         }
     }
 }
