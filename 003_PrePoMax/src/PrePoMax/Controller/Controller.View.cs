@@ -148,8 +148,7 @@ namespace PrePoMax
                 center = GetCenter(box);
             }
             // The axes along which the parts move
-            string axes = parameters.Direction.ToString();
-            double[] mask = new double[] { axes.Contains("X") ? 1 : 0, axes.Contains("Y") ? 1 : 0, axes.Contains("Z") ? 1 : 0 };
+            double[] mask = GetExplodedViewAxesMask(parameters);
             double factor = parameters.ScaleFactor * (parameters.Magnification - 1);
             //
             foreach (BasePart part in parts)
@@ -194,8 +193,7 @@ namespace PrePoMax
                                DisassemblyContactGraph.GetDefaultTolerance(parts.Select(part => part.BoundingBox));
             DisassemblyContactGraph graph = DisassemblyContactGraph.Create(mesh, connectedParts, tolerance);
             ExplodedViewCluster[] clusters = graph.Clusters;
-            string axes = parameters.Direction.ToString();
-            double[] mask = new double[] { axes.Contains("X") ? 1 : 0, axes.Contains("Y") ? 1 : 0, axes.Contains("Z") ? 1 : 0 };
+            double[] mask = GetExplodedViewAxesMask(parameters);
             //
             int baseId = clusters.OrderByDescending(cluster => cluster.Volume).First().Id;
             HashSet<int> remaining = new HashSet<int>(clusters.Select(cluster => cluster.Id));
@@ -257,6 +255,12 @@ namespace PrePoMax
                 }
             }
             return connectedParts;
+        }
+        // 1 for the axes along which the parts move, else 0
+        private static double[] GetExplodedViewAxesMask(ExplodedViewParameters parameters)
+        {
+            string axes = parameters.Direction.ToString();
+            return new double[] { axes.Contains("X") ? 1 : 0, axes.Contains("Y") ? 1 : 0, axes.Contains("Z") ? 1 : 0 };
         }
         private static double[] GetCenter(BoundingBox box)
         {
