@@ -23,6 +23,21 @@ namespace GmshCommon
                                                                                 int recombine, out int ierr);
 
                 [DllImport(_dllName)]
+                private static extern void gmshModelMeshSetTransfiniteCurve(int tag, int numNodes, string meshType, double coef,
+                                                                            out int ierr);
+
+                [DllImport(_dllName)]
+                private static extern void gmshModelMeshSetTransfiniteSurface(int tag, string arrangement, int[] cornerTags,
+                                                                              nint cornerTags_n, out int ierr);
+
+                [DllImport(_dllName)]
+                private static extern void gmshModelMeshSetTransfiniteVolume(int tag, int[] cornerTags, nint cornerTags_n,
+                                                                             out int ierr);
+
+                [DllImport(_dllName)]
+                private static extern void gmshModelMeshSetRecombine(int dim, int tag, out int ierr);
+
+                [DllImport(_dllName)]
                 private static extern void gmshModelMeshClear(int[] dimTags, nint dimTags_n, out int ierr);
 
                 [DllImport(_dllName)]
@@ -78,6 +93,32 @@ namespace GmshCommon
                 {
                     int[] values = ToDimTags(dimTags ?? new Tuple<int, int>[0]);
                     gmshModelMeshSetTransfiniteAutomatic(values, values.Length, cornerAngle, recombine ? 1 : 0, out int ierr);
+                    Check(ierr);
+                }
+
+                public static void SetTransfiniteCurve(int tag, int numNodes, string meshType = "Progression", double coef = 1.0)
+                {
+                    gmshModelMeshSetTransfiniteCurve(tag, numNodes, meshType, coef, out int ierr);
+                    Check(ierr);
+                }
+
+                public static void SetTransfiniteSurface(int tag, string arrangement = "Left", int[] cornerTags = null)
+                {
+                    cornerTags = cornerTags ?? new int[0];
+                    gmshModelMeshSetTransfiniteSurface(tag, arrangement, cornerTags, cornerTags.Length, out int ierr);
+                    Check(ierr);
+                }
+
+                public static void SetTransfiniteVolume(int tag, int[] cornerTags = null)
+                {
+                    cornerTags = cornerTags ?? new int[0];
+                    gmshModelMeshSetTransfiniteVolume(tag, cornerTags, cornerTags.Length, out int ierr);
+                    Check(ierr);
+                }
+
+                public static void SetRecombine(int dim, int tag)
+                {
+                    gmshModelMeshSetRecombine(dim, tag, out int ierr);
                     Check(ierr);
                 }
 

@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using CaeMesh;
+using GmshCommon;
 using PrePoMax;
 using Xunit;
 
@@ -13,6 +16,39 @@ namespace PrePoMax.ControllerTests
     // with Debian's gmsh and libgmsh installed
     public class ControllerSweepMeshTests
     {
+        // The part meshed with first order elements of the size 0.5 by the mesher setup item
+        private static FeElement[] Mesh(Controller controller, string[] partNames, MeshSetupItem meshSetupItem)
+        {
+            GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts[partNames[0]];
+            int[] partIds = new int[] { FeMesh.GetGeometryId(0, (int)GeometryType.Part, part.PartId) };
+            controller.AddMeshSetupItem(new MeshingParameters("Meshing_Parameters-1") { MaxH = 0.5, RelativeSize = false,
+                                                                                          SecondOrder = false, CreationIds = partIds });
+            if (meshSetupItem.CreationIds == null) meshSetupItem.CreationIds = partIds;
+            controller.AddMeshSetupItem(meshSetupItem);
+            string[] meshedPartNames;
+            Assert.True(controller.CreateMeshes(partNames, out meshedPartNames), string.Join(" ", controller.LastMeshingErrors));
+            return controller.Model.Mesh.Parts[partNames[0]].Labels.Select(id => controller.Model.Mesh.Elements[id]).ToArray();
+        }
+        private static double[][] GetCoor(Controller controller, FeElement element)
+        {
+            return element.NodeIds.Select(id => controller.Model.Mesh.Nodes[id]).Select(node => new[] { node.X, node.Y, node.Z })
+                                  .ToArray();
+        }
+        private static string WriteBrep(string name, string geo)
+        {
+            string directory = Path.Combine(Path.GetTempPath(), "PrePoMax.Controller.Tests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            string geoFileName = Path.Combine(directory, name + ".geo");
+            string brepFileName = Path.Combine(directory, name + ".brep");
+            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\n" + geo);
+            using (Process process = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
+                                                                        brepFileName + "\"") { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+            }
+            return brepFileName;
+        }
+
         [Fact]
         public void BrepBoxIsSweptIntoHexahedra()
         {
@@ -21,18 +57,67 @@ namespace PrePoMax.ControllerTests
                 var controller = form.Controller;
                 string[] partNames = controller.ImportCadFile(ControllerMeshingTests.WriteBoxBrep());
                 GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts["box"];
-                // The source is the face x = 0: the kernel's face 1 of the box
+                // The source is the face x = 0: the kernel's face 1 of the box; the sweep along x has 5 element layers
                 int faceId = Array.IndexOf(part.Visualization.FaceKernelIds, 1);
                 SweepMesh sweepMesh = new SweepMesh("Sweep_Mesh-1");
                 sweepMesh.CreationIds = new int[] { FeMesh.GetGeometryId(faceId, (int)GeometryType.SolidSurface, part.PartId) };
-                controller.AddMeshSetupItem(sweepMesh);
-                string[] meshedPartNames;
-                Assert.True(controller.CreateMeshes(partNames, out meshedPartNames), string.Join(" ", controller.LastMeshingErrors));
+                sweepMesh.NumOfElementsPerLayer = new int[] { 5 };
+                FeElement[] elements = Mesh(controller, partNames, sweepMesh);
                 //
-                BasePart meshPart = controller.Model.Mesh.Parts["box"];
-                Assert.True(meshPart.Labels.Length > 1);
-                Assert.All(meshPart.Labels, id => Assert.True(controller.Model.Mesh.Elements[id] is LinearHexaElement ||
-                                                              controller.Model.Mesh.Elements[id] is ParabolicHexaElement));
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                int numOfSourceQuads = elements.Count(element => GetCoor(controller, element).Min(coor => coor[0]) < 1e-6);
+                Assert.True(numOfSourceQuads > 1);
+                Assert.Equal(5 * numOfSourceQuads, elements.Length);
+            }
+        }
+
+        [Fact]
+        public void TwoSweepBlocksOfTheItemAreSweptIntoHexahedra()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                // Two boxes side by side that share a face, swept from z = 0 to z = 1 in 3 element layers
+                string brepFileName = WriteBrep("boxes", "Box(1) = {0, 0, 0, 2, 1, 1};\nBox(2) = {2, 0, 0, 1, 1, 1};\n" +
+                                                        "BooleanFragments{ Volume{1}; Delete; }{ Volume{2}; Delete; }\n");
+                string[] partNames = controller.ImportCadFile(brepFileName);
+                // The blocks by gmsh tags: a volume each, as the sweep block detection gives them
+                int[][][] blockSurfaceIds;
+                Gmsh.Initialize();
+                try
+                {
+                    Gmsh.Open(brepFileName);
+                    Gmsh.Model.GetEntities(out Tuple<int, int>[] volumes, 3);
+                    blockSurfaceIds = volumes.Select(volume =>
+                    {
+                        Gmsh.Model.GetAdjacencies(3, volume.Item2, out _, out int[] surfaceIds);
+                        int[] zs = surfaceIds.Select(id =>
+                        {
+                            Gmsh.Model.GetBoundingBox(2, Math.Abs(id), out _, out _, out double zMin, out _, out _, out double zMax);
+                            return zMax < 1e-6 ? 0 : zMin > 1 - 1e-6 ? 2 : 1;
+                        }).ToArray();
+                        return Enumerable.Range(0, 3).Select(i => surfaceIds.Where((id, j) => zs[j] == i).Select(Math.Abs).ToArray())
+                                                     .ToArray();
+                    }).ToArray();
+                }
+                finally
+                {
+                    Gmsh.Finalize();
+                }
+                Assert.Equal(2, blockSurfaceIds.Length);
+                SweepMesh sweepMesh = new SweepMesh("Sweep_Mesh-1");
+                new SweepBlocks(blockSurfaceIds.Select(ids => ids[0]).ToArray(), blockSurfaceIds.Select(ids => ids[1]).ToArray(),
+                                blockSurfaceIds.Select(ids => ids[2]).ToArray(), new int[2][][], new double[2][],
+                                new double[2][]).CopyToSweepMesh(sweepMesh);
+                sweepMesh.NumOfElementsPerLayer = new int[] { 3 };
+                FeElement[] elements = Mesh(controller, partNames, sweepMesh);
+                //
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                double[][][] coor = elements.Select(element => GetCoor(controller, element)).ToArray();
+                int numOfSourceQuads = coor.Count(c => c.Min(xyz => xyz[2]) < 1e-6);
+                Assert.Equal(3 * numOfSourceQuads, elements.Length);
+                Assert.Contains(coor, c => c.Max(xyz => xyz[0]) < 2 + 1e-6);         // the block x < 2
+                Assert.Contains(coor, c => c.Min(xyz => xyz[0]) > 2 - 1e-6);         // the block x > 2
             }
         }
     }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using CaeGlobals;
 using CaeMesh;
+using CaeMesh.Sweep;
 using GmshCommon;
 
 namespace PrePoMax
@@ -62,16 +63,26 @@ namespace PrePoMax
             string meshFileName = WriteMesh(part, workDirectory, dimension, order);
             return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName, ConvertToSecondOrder = false };
         }
-        // Sweeps the part in an in-process gmsh session: the source surfaces are the surfaces of the item's selection,
-        // the target the surfaces that share no edge with them and the sides the rest; the hexahedra go to an .inp file
+        // Sweeps the part in an in-process gmsh session. The sweep blocks of the item give the source, side and target
+        // surfaces by their gmsh tags; an item without blocks sweeps one block: the source surfaces are the surfaces of
+        // the item's selection, the target the surfaces that share no edge with them and the sides the rest. The
+        // hexahedra go to an .inp file
         private string WriteSweepMesh(GeometryPart part, SweepMesh sweepMesh, string workDirectory)
         {
-            HashSet<int> source = new HashSet<int>(sweepMesh.CreationIds.Select(FeMesh.GetItemTypePartIdsFromGeometryId)
-                                                                        .Where(ids => ids[2] == part.PartId && ((GeometryType)ids[1]).IsSurface())
-                                                                        .Select(ids => GetSurfaceKernelId(part, ids[0])));
-            if (source.Count == 0)
-                throw new CaeException("The sweep mesh " + sweepMesh.Name + " needs the source surfaces of the part " +
-                                       part.Name + " to be selected.");
+            bool hasBlocks = sweepMesh.BlockSourceSurfaceIds != null && sweepMesh.BlockSourceSurfaceIds.Length > 0;
+            HashSet<int> source = null;
+            if (!hasBlocks)
+            {
+                source = new HashSet<int>(sweepMesh.CreationIds.Select(FeMesh.GetItemTypePartIdsFromGeometryId)
+                                                               .Where(ids => ids[2] == part.PartId && ((GeometryType)ids[1]).IsSurface())
+                                                               .Select(ids => GetSurfaceKernelId(part, ids[0])));
+                if (source.Count == 0)
+                    throw new CaeException("The sweep mesh " + sweepMesh.Name + " needs the source surfaces of the part " +
+                                           part.Name + " to be selected.");
+            }
+            else if (sweepMesh.BlockRevolveAxes != null && sweepMesh.BlockRevolveAxes.Any(axis => axis != null))
+                throw new CaeException("The sweep mesh " + sweepMesh.Name + " holds revolved sweep blocks, which the Gmsh mesher " +
+                                       "does not build.");
             string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
             string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
             List<string> output = new List<string>();
@@ -82,31 +93,33 @@ namespace PrePoMax
             {
                 Gmsh.Option.SetNumber("General.Terminal", 0);
                 Gmsh.Open(geometryFileName);
-                Gmsh.Model.GetAdjacencies(2, source.First(), out int[] volumeIds, out _);
-                int volumeId = volumeIds[0];
-                Gmsh.Model.GetAdjacencies(3, volumeId, out _, out int[] surfaceIds);
+                Gmsh.Model.GetEntities(out Tuple<int, int>[] surfaceDimTags, 2);
                 Dictionary<int, int[]> surfaceIdEdgeIds = new Dictionary<int, int[]>();
-                foreach (int surfaceId in surfaceIds.Select(Math.Abs))
+                foreach (int surfaceId in surfaceDimTags.Select(dimTag => dimTag.Item2))
                 {
                     Gmsh.Model.GetAdjacencies(2, surfaceId, out _, out int[] edgeIds);
                     surfaceIdEdgeIds[surfaceId] = edgeIds.Select(Math.Abs).ToArray();
                 }
-                HashSet<int> sourceEdgeIds = new HashSet<int>(source.SelectMany(id => surfaceIdEdgeIds[id]));
-                HashSet<int> target = new HashSet<int>(surfaceIdEdgeIds.Keys.Where(id => !source.Contains(id) &&
-                                                                                        !surfaceIdEdgeIds[id].Any(sourceEdgeIds.Contains)));
-                HashSet<int> sides = new HashSet<int>(surfaceIdEdgeIds.Keys.Where(id => !source.Contains(id) && !target.Contains(id)));
-                // The source and side surfaces are meshed with quads; the target gets the swept source mesh
+                List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
+                                                          : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
+                Dictionary<int, int> edgeIdNumOfElements = GetDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds);
+                // The source and side surfaces are meshed with quads by the item's recombination (gmsh's own 2D algorithm:
+                // Debian's gmsh 4.8 crashes with Frontal-Delaunay for quads, the item's default); the direction edges get the numbers of elements of
+                // the layers after the automatic transfinite counts; the targets get the swept source meshes
                 double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
                 Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
                 Gmsh.Option.SetNumber("Mesh.RecombineAll", 1);
+                if (sweepMesh.AlgorithmRecombine != GmshAlgorithmRecombineEnum.NONE)
+                    Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)sweepMesh.AlgorithmRecombine);
                 Gmsh.Model.Mesh.SetTransfiniteAutomatic();
+                foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
                 Gmsh.Model.Mesh.Generate(2);
-                Gmsh.Model.Mesh.Clear(target.Select(id => new Tuple<int, int>(2, id)).ToArray());
+                Gmsh.Model.Mesh.Clear(blocks.SelectMany(block => block.TargetSurfaceIds).Distinct()
+                                            .Select(id => new Tuple<int, int>(2, id)).ToArray());
                 //
-                SweepMethods.CreateSweepMesh(source, sides, target, sweepMesh.NumberOfGlobalSmoothSteps, surfaceIdEdgeIds,
-                                             volumeId, output.Add);
+                SweepMethods.CreateSweepMesh(blocks, sweepMesh.NumberOfGlobalSmoothSteps, surfaceIdEdgeIds, output.Add);
                 //
-                mesh = ReadGmshVolumeMesh(volumeId, part.Name);
+                mesh = ReadGmshVolumeMesh(blocks.Select(block => block.VolumeId).Distinct(), part.Name);
             }
             finally
             {
@@ -117,30 +130,104 @@ namespace PrePoMax
                                                   FileInOut.Output.MeshExportFormatEnum.Calculix);
             return meshFileName;
         }
+        // The one block of an item without blocks: the volume of the source surfaces, its surfaces that share no edge
+        // with the source are the target and the rest the sides
+        private static SweepBlock GetSweepBlock(HashSet<int> source, Dictionary<int, int[]> surfaceIdEdgeIds)
+        {
+            Gmsh.Model.GetAdjacencies(2, source.First(), out int[] volumeIds, out _);
+            int volumeId = volumeIds[0];
+            Gmsh.Model.GetAdjacencies(3, volumeId, out _, out int[] surfaceIds);
+            int[] volumeSurfaceIds = surfaceIds.Select(Math.Abs).ToArray();
+            HashSet<int> sourceEdgeIds = new HashSet<int>(source.SelectMany(id => surfaceIdEdgeIds[id]));
+            HashSet<int> target = new HashSet<int>(volumeSurfaceIds.Where(id => !source.Contains(id) &&
+                                                                               !surfaceIdEdgeIds[id].Any(sourceEdgeIds.Contains)));
+            HashSet<int> sides = new HashSet<int>(volumeSurfaceIds.Where(id => !source.Contains(id) && !target.Contains(id)));
+            return new SweepBlock(source, sides, target) { VolumeId = volumeId };
+        }
+        // The blocks of the item, each in the volume its surfaces bound
+        private static List<SweepBlock> GetSweepBlocks(SweepMesh sweepMesh)
+        {
+            List<SweepBlock> blocks = new List<SweepBlock>();
+            for (int i = 0; i < sweepMesh.BlockSourceSurfaceIds.Length; i++)
+            {
+                SweepBlock block = new SweepBlock(sweepMesh.BlockSourceSurfaceIds[i], sweepMesh.BlockSideSurfaceIds[i],
+                                                              sweepMesh.BlockTargetSurfaceIds[i]);
+                int[] blockSurfaceIds = block.SourceSurfaceIds.Concat(block.WallSurfaceIds).Concat(block.TargetSurfaceIds).ToArray();
+                Gmsh.Model.GetAdjacencies(2, blockSurfaceIds[0], out int[] volumeIds, out _);
+                foreach (int volumeId in volumeIds)
+                {
+                    Gmsh.Model.GetAdjacencies(3, volumeId, out _, out int[] surfaceIds);
+                    if (blockSurfaceIds.All(surfaceIds.Select(Math.Abs).Contains)) block.VolumeId = volumeId;
+                }
+                blocks.Add(block);
+            }
+            return blocks;
+        }
+        // The item's numbers of elements per layer go to the direction edges of the walls: one number for each layer
+        // group of a block, or one number for all the direction edges of a block without layer groups
+        private static Dictionary<int, int> GetDirectionEdgeNumOfElements(SweepMesh sweepMesh, List<SweepBlock> blocks,
+                                                                          Dictionary<int, int[]> surfaceIdEdgeIds)
+        {
+            Dictionary<int, int> edgeIdNumOfElements = new Dictionary<int, int>();
+            int[] numOfElementsPerLayer = sweepMesh.NumOfElementsPerLayer;
+            if (numOfElementsPerLayer == null || numOfElementsPerLayer.Length == 0) return edgeIdNumOfElements;
+            //
+            for (int i = 0; i < blocks.Count; i++)
+            {
+                int[][] layerGroupEdgeIds = sweepMesh.LayerGroupEdgeIds != null && i < sweepMesh.LayerGroupEdgeIds.Length
+                                            ? sweepMesh.LayerGroupEdgeIds[i] : null;
+                if (layerGroupEdgeIds != null && layerGroupEdgeIds.Length > 0)
+                {
+                    if (layerGroupEdgeIds.Length != numOfElementsPerLayer.Length)
+                        throw new CaeException("The sweep mesh " + sweepMesh.Name + " gives " + numOfElementsPerLayer.Length +
+                                               " numbers of elements per layer, but " + blocks[i].GetDescription() +
+                                               " has " + layerGroupEdgeIds.Length + " layers.");
+                    for (int j = 0; j < layerGroupEdgeIds.Length; j++)
+                        foreach (int edgeId in layerGroupEdgeIds[j]) edgeIdNumOfElements[edgeId] = numOfElementsPerLayer[j];
+                }
+                else
+                {
+                    if (numOfElementsPerLayer.Length != 1)
+                        throw new CaeException("The sweep mesh " + sweepMesh.Name + " gives " + numOfElementsPerLayer.Length +
+                                               " numbers of elements per layer, but " + blocks[i].GetDescription() +
+                                               " has one layer.");
+                    foreach (SweepWall wall in SweepWallTopology.Classify(blocks[i].SourceSurfaceIds,
+                                                                                      blocks[i].WallSurfaceIds,
+                                                                                      blocks[i].TargetSurfaceIds,
+                                                                                      surfaceIdEdgeIds))
+                        foreach (int edgeId in wall.DirectionEdgeIds) edgeIdNumOfElements[edgeId] = numOfElementsPerLayer[0];
+                }
+            }
+            return edgeIdNumOfElements;
+        }
         // The gmsh surface tag is the kernel id of the face; a part without kernel ids counts its faces from 1
         private static int GetSurfaceKernelId(GeometryPart part, int faceId)
         {
             int[] faceKernelIds = part.Visualization.FaceKernelIds;
             return faceKernelIds != null ? faceKernelIds[faceId] : faceId + 1;
         }
-        // The linear hexahedra and wedges of the gmsh volume with their nodes
-        private static FeMesh ReadGmshVolumeMesh(int volumeId, string partName)
+        // The linear hexahedra and wedges of the gmsh volumes with their nodes
+        private static FeMesh ReadGmshVolumeMesh(IEnumerable<int> volumeIds, string partName)
         {
             Gmsh.Model.Mesh.GetNodes(out IntPtr[] nodeTags, out double[] coor, -1, -1, false, false);
             Dictionary<int, FeNode> nodes = new Dictionary<int, FeNode>();
             for (int i = 0; i < nodeTags.Length; i++)
                 nodes[(int)nodeTags[i]] = new FeNode((int)nodeTags[i], coor[3 * i], coor[3 * i + 1], coor[3 * i + 2]);
-            Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out IntPtr[][] elementNodeTags, 3, volumeId);
             Dictionary<int, FeElement> elements = new Dictionary<int, FeElement>();
-            for (int i = 0; i < types.Length; i++)
+            foreach (int volumeId in volumeIds)
             {
-                int numOfNodes = types[i] == 5 ? 8 : types[i] == 6 ? 6 : 0;
-                if (numOfNodes == 0) throw new CaeException("The sweep made gmsh elements of the type " + types[i] + ".");
-                for (int j = 0; j < elementTags[i].Length; j++)
+                Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out IntPtr[][] elementNodeTags, 3, volumeId);
+                for (int i = 0; i < types.Length; i++)
                 {
-                    int id = (int)elementTags[i][j];
-                    int[] nodeIds = elementNodeTags[i].Skip(j * numOfNodes).Take(numOfNodes).Select(tag => (int)tag).ToArray();
-                    elements[id] = numOfNodes == 8 ? (FeElement)new LinearHexaElement(id, nodeIds) : new LinearWedgeElement(id, nodeIds);
+                    int numOfNodes = types[i] == 5 ? 8 : types[i] == 6 ? 6 : 0;
+                    if (numOfNodes == 0) throw new CaeException("The sweep made gmsh elements of the type " + types[i] + ".");
+                    for (int j = 0; j < elementTags[i].Length; j++)
+                    {
+                        int id = (int)elementTags[i][j];
+                        int[] nodeIds = elementNodeTags[i].Skip(j * numOfNodes).Take(numOfNodes).Select(tag => (int)tag).ToArray();
+                        elements[id] = numOfNodes == 8 ? (FeElement)new LinearHexaElement(id, nodeIds)
+                                                       : new LinearWedgeElement(id, nodeIds);
+                    }
                 }
             }
             HashSet<int> nodeIdsUsed = new HashSet<int>(elements.Values.SelectMany(element => element.NodeIds));
