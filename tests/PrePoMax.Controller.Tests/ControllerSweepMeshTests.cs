@@ -120,5 +120,41 @@ namespace PrePoMax.ControllerTests
                 Assert.Contains(coor, c => c.Min(xyz => xyz[0]) > 2 - 1e-6);         // the block x > 2
             }
         }
+
+        [Fact]
+        public void BrepBoxIsMeshedByATransfiniteMeshIntoAGridOfHexahedra()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                string[] partNames = controller.ImportCadFile(ControllerMeshingTests.WriteBoxBrep());
+                // The 2 x 1 x 1 box with the element size 0.5: 4 x 2 x 2 hexahedra on a grid of 5 x 3 x 3 nodes
+                FeElement[] elements = Mesh(controller, partNames, new TransfiniteMesh("Transfinite_Mesh-1"));
+                //
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                Assert.Equal(16, elements.Length);
+                double[][] coor = elements.SelectMany(element => GetCoor(controller, element)).ToArray();
+                Assert.Equal(new[] { 5, 3, 3 }, Enumerable.Range(0, 3).Select(i => coor.Select(c => Math.Round(c[i], 6)).Distinct()
+                                                                                          .Count()).ToArray());
+            }
+        }
+
+        [Fact]
+        public void TriangularPrismIsMeshedByATransfiniteMeshWithThreeBlocksOfHexahedra()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                string[] partNames = controller.ImportCadFile(WriteBrep("prism", "Point(1) = {0, 0, 0}; Point(2) = {2, 0, 0}; " +
+                    "Point(3) = {0, 2, 0};\nLine(1) = {1, 2}; Line(2) = {2, 3}; Line(3) = {3, 1};\nCurve Loop(1) = {1, 2, 3}; " +
+                    "Plane Surface(1) = {1};\nExtrude {0, 0, 1} { Surface{1}; }\n"));
+                TransfiniteMesh transfiniteMesh = new TransfiniteMesh("Transfinite_Mesh-1");
+                transfiniteMesh.TransfiniteThreeSided = TransfiniteThreeSidedEnum.Triangular;
+                FeElement[] elements = Mesh(controller, partNames, transfiniteMesh);
+                //
+                Assert.NotEmpty(elements);
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+            }
+        }
     }
 }

@@ -50,13 +50,19 @@ namespace PrePoMax
         {
             return MesherRunnerTools.ToTriangleShellMesh(RunGmsh(part, workDirectory, 2), part.Name);
         }
-        // Sweeps a part with an active sweep mesh item into hexahedra; else meshes a shell part with triangles and a solid
+        // Sweeps a part with an active sweep mesh item into hexahedra, meshes a part with an active transfinite mesh item with
+        // a structured mesh; else meshes a shell part with triangles and a solid
         // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)
         {
             SweepMesh sweepMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<SweepMesh>().FirstOrDefault();
             if (sweepMesh != null)
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSweepMesh(part, sweepMesh, workDirectory) };
+            TransfiniteMesh transfiniteMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<TransfiniteMesh>()
+                                                         .FirstOrDefault();
+            if (transfiniteMesh != null)
+                return new GeneratedMeshData() { GeometryPart = part,
+                                                 MeshFileName = WriteTransfiniteMesh(part, transfiniteMesh, workDirectory) };
             //
             int dimension = part.PartType == PartType.Solid ? 3 : 2;
             int order = _controller.GetPartMeshingParameters(part.Name, null).SecondOrder ? 2 : 1;
@@ -200,13 +206,178 @@ namespace PrePoMax
             }
             return edgeIdNumOfElements;
         }
+        // Meshes the part with a structured mesh in an in-process gmsh session. The structured faces are those the
+        // transfinite face detector finds for the item: every four-sided face and the three-sided faces the item allows;
+        // the element counts of their sides are balanced. The four-sided faces and the polar three-sided faces are gmsh's
+        // transfinite surfaces, the triangular three-sided faces get three blocks of quads; a volume bounded by transfinite
+        // surfaces only is a transfinite volume, a prism between two triangular faces gets layers of hexahedra and the
+        // other volumes are meshed by the item's 3D algorithm. The faces of the structured volumes are recombined as the
+        // item says
+        private string WriteTransfiniteMesh(GeometryPart part, TransfiniteMesh transfiniteMesh, string workDirectory)
+        {
+            bool recombine = transfiniteMesh.AlgorithmRecombine != GmshAlgorithmRecombineEnum.NONE;
+            double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
+            TransfiniteFace[] detectedFaces = TransfiniteFaceDetector.Detect(_controller.Model.Geometry, part,
+                                                                             transfiniteMesh.TransfiniteThreeSided, true,
+                                                                             transfiniteMesh.TransfiniteAngleDeg);
+            int[] polarCornerIndices = detectedFaces.Select(face => transfiniteMesh.TransfiniteThreeSided == TransfiniteThreeSidedEnum.Polar
+                                                                    ? TransfiniteFaceDetector.GetPolarCornerIndex(_controller.Model.Geometry,
+                                                                                                                  part, face)
+                                                                    : -1).ToArray();
+            string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
+            string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
+            FeMesh mesh;
+            //
+            Gmsh.Initialize();
+            try
+            {
+                Gmsh.Option.SetNumber("General.Terminal", 0);
+                Gmsh.Open(geometryFileName);
+                Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
+                Gmsh.Option.SetNumber("Mesh.Algorithm", (int)transfiniteMesh.AlgorithmMesh2D);
+                Gmsh.Option.SetNumber("Mesh.Algorithm3D", (int)transfiniteMesh.AlgorithmMesh3D);
+                // The node tags of the prism caps are kept over the 3D meshing
+                Gmsh.Option.SetNumber("Mesh.Renumber", 0);
+                if (recombine) Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)transfiniteMesh.AlgorithmRecombine);
+                // The faces by gmsh tags, a polar face from its polar corner
+                List<TransfiniteFace> faces = new List<TransfiniteFace>();
+                List<TransfiniteSidePair> pairs = new List<TransfiniteSidePair>();
+                List<TransfiniteSideTriple> triples = new List<TransfiniteSideTriple>();
+                for (int i = 0; i < detectedFaces.Length; i++)
+                {
+                    TransfiniteFace face = GetGmshTransfiniteFace(part, detectedFaces[i]);
+                    if (polarCornerIndices[i] >= 0)
+                    {
+                        int c = polarCornerIndices[i];
+                        face = new TransfiniteFace(face.FaceId, face.GetPolarCornerNodeIds(c),
+                                                   Enumerable.Range(0, 3).Select(j => face.CornerAnglesDeg[(c + j) % 3]).ToArray(),
+                                                   Enumerable.Range(0, 3).Select(j => face.SideEdgeIds[(c + j) % 3]).ToArray());
+                        pairs.Add(face.GetPolarSidePair(0));
+                    }
+                    else if (face.NumberOfSides == 4)
+                    {
+                        pairs.Add(new TransfiniteSidePair(face.FaceId, face.SideEdgeIds[0], face.SideEdgeIds[2]));
+                        pairs.Add(new TransfiniteSidePair(face.FaceId, face.SideEdgeIds[1], face.SideEdgeIds[3]));
+                    }
+                    else triples.Add(new TransfiniteSideTriple(face.FaceId, face.SideEdgeIds));
+                    faces.Add(face);
+                }
+                // The element counts of the sides from the element size, balanced; a face that cannot be balanced is not
+                // structured
+                Dictionary<int, int> edgeIdCount = new Dictionary<int, int>();
+                foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
+                {
+                    Gmsh.Model.OCC.GetMass(1, edgeId, out double length);
+                    edgeIdCount[edgeId] = Math.Max(1, (int)Math.Round(length / maxH));
+                }
+                List<TransfiniteSidePair> unbalancedPairs =
+                    TransfiniteEdgeCountBalancer.Balance(edgeIdCount, new Dictionary<int, int>(edgeIdCount), new HashSet<int>(), pairs,
+                                                         triples, out List<TransfiniteSideTriple> unbalancedTriples);
+                HashSet<int> unbalancedFaceIds = new HashSet<int>(unbalancedPairs.Select(pair => pair.FaceId)
+                                                                                 .Concat(unbalancedTriples.Select(triple => triple.FaceId)));
+                faces = faces.Where(face => !unbalancedFaceIds.Contains(face.FaceId)).ToList();
+                foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
+                    Gmsh.Model.Mesh.SetTransfiniteCurve(edgeId, edgeIdCount[edgeId] + 1);
+                //
+                HashSet<int> transfiniteSurfaceIds = new HashSet<int>();
+                foreach (TransfiniteFace face in faces.Where(face => face.NumberOfSides == 4 ||
+                                                                     transfiniteMesh.TransfiniteThreeSided == TransfiniteThreeSidedEnum.Polar))
+                {
+                    Gmsh.Model.Mesh.SetTransfiniteSurface(face.FaceId, "Left", face.CornerNodeIds);
+                    transfiniteSurfaceIds.Add(face.FaceId);
+                }
+                Dictionary<int, TransfiniteFace> triangularFaces = faces.Where(face => face.NumberOfSides == 3 &&
+                                                                                       !transfiniteSurfaceIds.Contains(face.FaceId))
+                                                                        .ToDictionary(face => face.FaceId);
+                // The volumes: transfinite ones and prisms between triangular faces
+                Gmsh.Model.GetEntities(out Tuple<int, int>[] volumeDimTags, 3);
+                HashSet<int> structuredVolumeIds = new HashSet<int>();
+                List<GmshThreeBlockPrism> prisms = new List<GmshThreeBlockPrism>();
+                foreach (int volumeId in volumeDimTags.Select(dimTag => dimTag.Item2))
+                {
+                    Gmsh.Model.GetAdjacencies(3, volumeId, out _, out int[] surfaceIds);
+                    surfaceIds = surfaceIds.Select(Math.Abs).Distinct().ToArray();
+                    Dictionary<int, int[]> surfaceIdEdgeIds = surfaceIds.ToDictionary(id => id, id => GetBoundaryIds(2, id));
+                    Dictionary<int, int[]> edgeIdVertexIds = surfaceIdEdgeIds.Values.SelectMany(ids => ids).Distinct()
+                                                                             .ToDictionary(id => id, id => GetBoundaryIds(1, id));
+                    int numOfVertices = edgeIdVertexIds.Values.SelectMany(ids => ids).Distinct().Count();
+                    int[] capIds = surfaceIds.Where(triangularFaces.ContainsKey).ToArray();
+                    if (surfaceIds.All(transfiniteSurfaceIds.Contains) && (numOfVertices == 6 || numOfVertices == 8))
+                    {
+                        Gmsh.Model.Mesh.SetTransfiniteVolume(volumeId);
+                        structuredVolumeIds.Add(volumeId);
+                    }
+                    else if (recombine && surfaceIds.Length == 5 && capIds.Length == 2 &&
+                             surfaceIds.Except(capIds).All(transfiniteSurfaceIds.Contains))
+                    {
+                        GmshThreeBlockPrism prism = GmshThreeBlockPrism.Create(volumeId, capIds[0], surfaceIdEdgeIds[capIds[0]],
+                                                                               capIds[1], surfaceIdEdgeIds[capIds[1]],
+                                                                               surfaceIds.Except(capIds)
+                                                                                         .ToDictionary(id => id,
+                                                                                                       id => surfaceIdEdgeIds[id]),
+                                                                               edgeIdVertexIds);
+                        if (prism == null) continue;
+                        prisms.Add(prism);
+                        structuredVolumeIds.Add(volumeId);
+                    }
+                }
+                // The structured faces are recombined when the item says so, unless they bound a volume meshed by the 3D
+                // algorithm, as the mesh holds no pyramids
+                Func<int, bool> isRecombined = surfaceId =>
+                {
+                    Gmsh.Model.GetAdjacencies(2, surfaceId, out int[] volumeIds, out _);
+                    return recombine && volumeIds.All(structuredVolumeIds.Contains);
+                };
+                foreach (int surfaceId in transfiniteSurfaceIds.Where(isRecombined)) Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
+                // The surfaces first: the triangular faces get their three blocks of quads; gmsh keeps the surface meshes
+                // while it meshes the volumes, of which the prisms are cleared and built in layers
+                Gmsh.Model.Mesh.Generate(2);
+                Dictionary<int, IntPtr[]> capNodeTags = new Dictionary<int, IntPtr[]>();
+                Dictionary<int, ThreeBlockGrid> capGrids = new Dictionary<int, ThreeBlockGrid>();
+                foreach (GmshThreeBlockPrism prism in prisms) prism.MeshCaps(capNodeTags, capGrids);
+                foreach (TransfiniteFace face in triangularFaces.Values.Where(face => !capNodeTags.ContainsKey(face.FaceId)))
+                    GmshThreeBlockMesher.Mesh(face, isRecombined(face.FaceId));
+                Gmsh.Model.Mesh.Generate(3);
+                foreach (GmshThreeBlockPrism prism in prisms)
+                {
+                    Gmsh.Model.Mesh.Clear(new[] { new Tuple<int, int>(3, prism.VolumeId) });
+                    prism.Build(capNodeTags, capGrids);
+                }
+                //
+                mesh = ReadGmshVolumeMesh(volumeDimTags.Select(dimTag => dimTag.Item2), part.Name);
+            }
+            finally
+            {
+                Gmsh.Finalize();
+            }
+            FileInOut.Output.MeshFileWriter.Write(meshFileName, mesh, mesh.Parts.Keys.ToArray(),
+                                                  FileInOut.Output.MeshExportFormatEnum.Calculix);
+            return meshFileName;
+        }
+        // The face by gmsh tags: the kernel ids of the face and its side edges, the corners by the gmsh points where the
+        // sides meet
+        private static TransfiniteFace GetGmshTransfiniteFace(GeometryPart part, TransfiniteFace face)
+        {
+            int[] edgeKernelIds = part.Visualization.EdgeKernelIds;
+            int[][] sideEdgeIds = face.SideEdgeIds.Select(side => side.Select(id => edgeKernelIds != null ? edgeKernelIds[id] : id + 1)
+                                                                      .ToArray()).ToArray();
+            int n = sideEdgeIds.Length;
+            int[] cornerIds = Enumerable.Range(0, n).Select(i => GetBoundaryIds(1, sideEdgeIds[(i + n - 1) % n].Last())
+                                                                 .Intersect(GetBoundaryIds(1, sideEdgeIds[i][0])).First()).ToArray();
+            return new TransfiniteFace(GetSurfaceKernelId(part, face.FaceId), cornerIds, face.CornerAnglesDeg, sideEdgeIds);
+        }
+        private static int[] GetBoundaryIds(int dim, int tag)
+        {
+            Gmsh.Model.GetAdjacencies(dim, tag, out _, out int[] ids);
+            return ids.Select(Math.Abs).Distinct().ToArray();
+        }
         // The gmsh surface tag is the kernel id of the face; a part without kernel ids counts its faces from 1
         private static int GetSurfaceKernelId(GeometryPart part, int faceId)
         {
             int[] faceKernelIds = part.Visualization.FaceKernelIds;
             return faceKernelIds != null ? faceKernelIds[faceId] : faceId + 1;
         }
-        // The linear hexahedra and wedges of the gmsh volumes with their nodes
+        // The linear hexahedra, wedges and tetrahedra of the gmsh volumes with their nodes
         private static FeMesh ReadGmshVolumeMesh(IEnumerable<int> volumeIds, string partName)
         {
             Gmsh.Model.Mesh.GetNodes(out IntPtr[] nodeTags, out double[] coor, -1, -1, false, false);
@@ -219,14 +390,15 @@ namespace PrePoMax
                 Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out IntPtr[][] elementNodeTags, 3, volumeId);
                 for (int i = 0; i < types.Length; i++)
                 {
-                    int numOfNodes = types[i] == 5 ? 8 : types[i] == 6 ? 6 : 0;
-                    if (numOfNodes == 0) throw new CaeException("The sweep made gmsh elements of the type " + types[i] + ".");
+                    int numOfNodes = types[i] == 5 ? 8 : types[i] == 6 ? 6 : types[i] == 4 ? 4 : 0;
+                    if (numOfNodes == 0) throw new CaeException("Gmsh made volume elements of the type " + types[i] + ".");
                     for (int j = 0; j < elementTags[i].Length; j++)
                     {
                         int id = (int)elementTags[i][j];
                         int[] nodeIds = elementNodeTags[i].Skip(j * numOfNodes).Take(numOfNodes).Select(tag => (int)tag).ToArray();
-                        elements[id] = numOfNodes == 8 ? (FeElement)new LinearHexaElement(id, nodeIds)
-                                                       : new LinearWedgeElement(id, nodeIds);
+                        elements[id] = numOfNodes == 8 ? new LinearHexaElement(id, nodeIds)
+                                       : numOfNodes == 6 ? (FeElement)new LinearWedgeElement(id, nodeIds)
+                                                         : new LinearTetraElement(id, nodeIds);
                     }
                 }
             }
