@@ -13,8 +13,10 @@
 //       (CreateTopology, CreateGeometry): without them its recombination and subdivision of a merged mesh go wrong.
 //       The result is written as in_rem_p0_1_quadrangulation.obj and, unsmoothed, as the same mesh in
 //       in_rem_p0_1_quadrangulation_smooth.obj.
-// The configuration files are not read: no cross field, flow or smoothing is computed.
-// The paths may come in the extended-length form \\?\path that PrePoMax writes; the prefix is dropped.
+// The configuration files are not read: no cross field, flow or smoothing is computed. The fixed edges of a sweep source
+// (.cnodes) are not kept: their segments are split like all others, so the sweep falls back to gmsh's mesh for such a source.
+// The paths may come in the extended-length form \\?\path that PrePoMax writes; the prefix is dropped, or, where PrePoMax
+// wrote the files under Mono to the literal \\?\path relative to its working directory, they are read and written there.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -44,12 +46,17 @@ namespace QuadWild
                 return 1;
             }
         }
-        // The shell gives \\?\ as \?\
+        // The shell gives \\?\ as \?\. Under Mono a file call of the sweep's QuadWild mesher takes \\?\/path as a path
+        // relative to its working directory, the one of this program's parent process: the files are there when not at /path
         static string GetPath(string path)
         {
-            if (path.StartsWith(@"\\?\")) return path.Substring(4);
-            if (path.StartsWith(@"\?\")) return path.Substring(3);
-            return path;
+            if (path.StartsWith(@"\\?\")) path = path.Substring(4);
+            else if (path.StartsWith(@"\?\")) path = path.Substring(3);
+            else return path;
+            if (Directory.Exists(Path.GetDirectoryName(path))) return path;
+            string stat = File.ReadAllText("/proc/self/stat");
+            string parentId = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
+            return "/proc/" + parentId + "/cwd/" + @"\\?\" + path;
         }
         static string GetPrefix(string objFileName)
         {
@@ -206,15 +213,16 @@ namespace QuadWild
             //
             string scriptFileName = gmshPrefix + ".geo";
             File.WriteAllText(scriptFileName,
-                "Merge \"" + gmshPrefix + "_in.msh\";\n" +
+                "Merge \"" + Path.GetFileName(gmshPrefix) + "_in.msh\";\n" +
                 "CreateTopology;\n" +
                 "CreateGeometry;\n" +
                 "RecombineMesh;\n" +
                 "Mesh.SubdivisionAlgorithm = 1;\n" +
                 "RefineMesh;\n" +
                 "Mesh.MshFileVersion = 2.2;\n" +
-                "Save \"" + gmshPrefix + "_out.msh\";\n");
-            RunGmsh("\"" + scriptFileName + "\" -0 -o \"" + scriptFileName + "_unrolled\"");
+                "Save \"" + Path.GetFileName(gmshPrefix) + "_out.msh\";\n");
+            RunGmsh("\"" + Path.GetFileName(scriptFileName) + "\" -0 -o \"" + Path.GetFileName(scriptFileName) + "_unrolled\"",
+                    Path.GetDirectoryName(scriptFileName));
             // The quadrilaterals (and any triangle left) back as .obj, with the nodes they use
             Dictionary<int, double[]> gmshNodes = new Dictionary<int, double[]>();
             List<int[]> elements = new List<int[]>();
@@ -269,8 +277,11 @@ namespace QuadWild
         {
             return vertexId1 < vertexId2 ? (vertexId1, vertexId2) : (vertexId2, vertexId1);
         }
-        static void RunGmsh(string arguments)
+        // gmsh runs in the folder of its files, which it is given by name: this program goes there, as Mono's
+        // WorkingDirectory does not take a folder name with backslashes
+        static void RunGmsh(string arguments, string workingDirectory)
         {
+            Directory.SetCurrentDirectory(workingDirectory);
             ProcessStartInfo startInfo = new ProcessStartInfo("gmsh", arguments);
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;

@@ -72,6 +72,30 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void BrepBoxIsSweptFromAQuadWildSourceIntoHexahedra()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                string[] partNames = controller.ImportCadFile(ControllerMeshingTests.WriteBoxBrep());
+                GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts["box"];
+                int faceId = Array.IndexOf(part.Visualization.FaceKernelIds, 1);
+                SweepMesh sweepMesh = new SweepMesh("Sweep_Mesh-1");
+                sweepMesh.CreationIds = new int[] { FeMesh.GetGeometryId(faceId, (int)GeometryType.SolidSurface, part.PartId) };
+                sweepMesh.NumOfElementsPerLayer = new int[] { 5 };
+                sweepMesh.SweepAlgorithmMesh2D = SweepAlgorithmMesh2DEnum.QuadWild;
+                sweepMesh.QuadWildFallbackToGmsh = false;
+                FeElement[] elements = Mesh(controller, partNames, sweepMesh);
+                // QuadWild's stand-in splits each of gmsh's 7 segments of a source edge in two
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                double[][] coor = elements.SelectMany(element => GetCoor(controller, element)).ToArray();
+                Assert.Equal(15, coor.Where(c => c[0] < 1e-6 && c[1] < 1e-6).Select(c => Math.Round(c[2], 6)).Distinct().Count());
+                int numOfSourceQuads = elements.Count(element => GetCoor(controller, element).Min(c => c[0]) < 1e-6);
+                Assert.Equal(5 * numOfSourceQuads, elements.Length);
+            }
+        }
+
+        [Fact]
         public void TwoSweepBlocksOfTheItemAreSweptIntoHexahedra()
         {
             using (FrmMain form = new FrmMain())

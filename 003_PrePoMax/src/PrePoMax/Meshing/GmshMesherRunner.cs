@@ -109,17 +109,26 @@ namespace PrePoMax
                 List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
                                                           : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
                 Dictionary<int, int> edgeIdNumOfElements = GetDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds);
+                // The source surfaces of an item meshed by QuadWild are left triangles for QuadWild, the others are recombined
+                List<SweepQuadWildGroup> groups = sweepMesh.SourceMesher == SweepSourceMesherEnum.QUADWILD
+                                                  ? GetQuadWildGroups(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys)
+                                                  : new List<SweepQuadWildGroup>();
+                HashSet<int> quadWildSurfaceIds = new HashSet<int>(groups.SelectMany(group => group.SurfaceIds));
                 // The source and side surfaces are meshed with quads by the item's recombination (gmsh's own 2D algorithm:
                 // Debian's gmsh 4.8 crashes with Frontal-Delaunay for quads, the item's default); the direction edges get the numbers of elements of
                 // the layers after the automatic transfinite counts; the targets get the swept source meshes
                 double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
                 Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
-                Gmsh.Option.SetNumber("Mesh.RecombineAll", 1);
+                Gmsh.Option.SetNumber("Mesh.RecombineAll", groups.Count == 0 ? 1 : 0);
+                if (groups.Count > 0)
+                    foreach (int surfaceId in surfaceIdEdgeIds.Keys.Where(id => !quadWildSurfaceIds.Contains(id)))
+                        Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
                 if (sweepMesh.AlgorithmRecombine != GmshAlgorithmRecombineEnum.NONE)
                     Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)sweepMesh.AlgorithmRecombine);
-                Gmsh.Model.Mesh.SetTransfiniteAutomatic();
+                Gmsh.Model.Mesh.SetTransfiniteAutomatic(recombine: groups.Count == 0);
                 foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
                 Gmsh.Model.Mesh.Generate(2);
+                MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
                 Gmsh.Model.Mesh.Clear(blocks.SelectMany(block => block.TargetSurfaceIds).Distinct()
                                             .Select(id => new Tuple<int, int>(2, id)).ToArray());
                 //
@@ -135,6 +144,73 @@ namespace PrePoMax
             FileInOut.Output.MeshFileWriter.Write(meshFileName, mesh, mesh.Parts.Keys.ToArray(),
                                                   FileInOut.Output.MeshExportFormatEnum.Calculix);
             return meshFileName;
+        }
+        // The groups of source surfaces QuadWild meshes: the connected source surfaces of the blocks with their edges and
+        // points; an edge with the item's number of elements is fixed
+        private static List<SweepQuadWildGroup> GetQuadWildGroups(List<SweepBlock> blocks, Dictionary<int, int[]> surfaceIdEdgeIds,
+                                                                  IEnumerable<int> fixedEdgeIds)
+        {
+            HashSet<int> remainingIds = new HashSet<int>(blocks.SelectMany(block => block.SourceSurfaceIds));
+            List<SweepQuadWildGroup> groups = new List<SweepQuadWildGroup>();
+            while (remainingIds.Count > 0)
+            {
+                HashSet<int> surfaceIds = new HashSet<int>();
+                HashSet<int> edgeIds = new HashSet<int>();
+                // The gmsh tags start at 1
+                for (int surfaceId = remainingIds.First(); surfaceId != 0;
+                     surfaceId = remainingIds.FirstOrDefault(id => surfaceIdEdgeIds[id].Any(edgeIds.Contains)))
+                {
+                    surfaceIds.Add(surfaceId);
+                    remainingIds.Remove(surfaceId);
+                    edgeIds.UnionWith(surfaceIdEdgeIds[surfaceId]);
+                }
+                groups.Add(new SweepQuadWildGroup(groups.Count + 1, surfaceIds.ToArray(), edgeIds.ToArray(),
+                                                  edgeIds.SelectMany(id => GetBoundaryIds(1, id)).Distinct().ToArray(),
+                                                  new HashSet<int>(fixedEdgeIds.Where(edgeIds.Contains))));
+            }
+            return groups;
+        }
+        // QuadWild meshes the groups. An edge whose number of elements QuadWild changed gets QuadWild's, as does the target
+        // edge across each wall, and gmsh meshes again; a group QuadWild cannot mesh keeps gmsh's mesh, recombined, when the
+        // item falls back to gmsh. Then the edge nodes are moved to QuadWild's and the surfaces get QuadWild's meshes
+        private static void MeshQuadWildGroups(List<SweepQuadWildGroup> groups, SweepMesh sweepMesh, List<SweepBlock> blocks,
+                                               Dictionary<int, int[]> surfaceIdEdgeIds, string workDirectory, List<string> output)
+        {
+            Dictionary<int, int> sourceEdgeIdTargetEdgeId = new Dictionary<int, int>();
+            foreach (SweepBlock block in blocks)
+                foreach (SweepWall wall in SweepWallTopology.Classify(block.SourceSurfaceIds, block.WallSurfaceIds,
+                                                                      block.TargetSurfaceIds, surfaceIdEdgeIds))
+                    if (wall.SourceEdgeIds.Length == 1 && wall.TargetEdgeIds.Length == 1)
+                        sourceEdgeIdTargetEdgeId[wall.SourceEdgeIds[0]] = wall.TargetEdgeIds[0];
+            foreach (SweepQuadWildGroup group in groups)
+            {
+                try
+                {
+                    group.Mesh = SweepQuadWildMesher.Mesh(group, sweepMesh, AppDomain.CurrentDomain.BaseDirectory, workDirectory,
+                                                          output.Add, null, null);
+                    if (SweepQuadWildMesher.ApplyEdgeNodes(group, out List<int> changedEdgeIds)) continue;
+                    foreach (int edgeId in changedEdgeIds)
+                    {
+                        int numOfNodes = group.Mesh.GetNumOfElements(edgeId) + 1;
+                        Gmsh.Model.Mesh.SetTransfiniteCurve(edgeId, numOfNodes);
+                        if (sourceEdgeIdTargetEdgeId.TryGetValue(edgeId, out int targetEdgeId))
+                            Gmsh.Model.Mesh.SetTransfiniteCurve(targetEdgeId, numOfNodes);
+                    }
+                }
+                catch (CaeException ex) when (sweepMesh.QuadWildFallbackToGmsh)
+                {
+                    output.Add("Sweep: " + ex.Message + " Gmsh meshes " + group.GetDescription() + ".");
+                    group.Mesh = null;
+                    foreach (int surfaceId in group.SurfaceIds) Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
+                }
+                Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
+                Gmsh.Model.Mesh.Generate(2);
+            }
+            foreach (SweepQuadWildGroup group in groups.Where(group => group.Mesh != null))
+            {
+                SweepQuadWildMesher.ApplyEdgeNodes(group, out _);
+                SweepQuadWildMesher.AddSurfaceMesh(group);
+            }
         }
         // The one block of an item without blocks: the volume of the source surfaces, its surfaces that share no edge
         // with the source are the target and the rest the sides
