@@ -14,7 +14,8 @@
 //       The result is written as in_rem_p0_1_quadrangulation.obj and, unsmoothed, as the same mesh in
 //       in_rem_p0_1_quadrangulation_smooth.obj.
 // The configuration files are not read: no cross field, flow or smoothing is computed. The fixed edges of a sweep source
-// (.cnodes) are not kept: their segments are split like all others, so the sweep falls back to gmsh's mesh for such a source.
+// (.cnodes) are not kept: their segments are split like all others, so PrePoMax rejects the mesh of such a source (and the
+// sweep falls back to gmsh when the item allows it).
 // The paths may come in the extended-length form \\?\path that PrePoMax writes; the prefix is dropped, or, where PrePoMax
 // wrote the files under Mono to the literal \\?\path relative to its working directory, they are read and written there.
 using System;
