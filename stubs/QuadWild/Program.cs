@@ -16,8 +16,6 @@
 // The configuration files are not read: no cross field, flow or smoothing is computed. The fixed edges of a sweep source
 // (.cnodes) are not kept: their segments are split like all others, so PrePoMax rejects the mesh of such a source (and the
 // sweep falls back to gmsh when the item allows it).
-// The paths may come in the extended-length form \\?\path that PrePoMax writes; the prefix is dropped, or, where PrePoMax
-// wrote the files under Mono to the literal \\?\path relative to its working directory, they are read and written there.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -35,8 +33,8 @@ namespace QuadWild
             try
             {
                 if (args.Length < 3) throw new ArgumentException("Usage: quadwild mesh.obj 2 config.txt [mesh.sharp] | mesh_rem_p0.obj 1 config.txt");
-                string objFileName = GetPath(args[0]);
-                if (args[1] == "2") TracePatches(objFileName, args.Length > 3 ? GetPath(args[3]) : null);
+                string objFileName = args[0];
+                if (args[1] == "2") TracePatches(objFileName, args.Length > 3 ? args[3] : null);
                 else if (args[1] == "1") Quadrangulate(objFileName);
                 else throw new ArgumentException("The step " + args[1] + " is not done by the gmsh stand-in of QuadWild.");
                 return 0;
@@ -46,18 +44,6 @@ namespace QuadWild
                 Console.Error.WriteLine("fatal error: " + ex.Message);
                 return 1;
             }
-        }
-        // The shell gives \\?\ as \?\. Under Mono a file call of the sweep's QuadWild mesher takes \\?\/path as a path
-        // relative to its working directory, the one of this program's parent process: the files are there when not at /path
-        static string GetPath(string path)
-        {
-            if (path.StartsWith(@"\\?\")) path = path.Substring(4);
-            else if (path.StartsWith(@"\?\")) path = path.Substring(3);
-            else return path;
-            if (Directory.Exists(Path.GetDirectoryName(path))) return path;
-            string stat = File.ReadAllText("/proc/self/stat");
-            string parentId = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
-            return "/proc/" + parentId + "/cwd/" + @"\\?\" + path;
         }
         static string GetPrefix(string objFileName)
         {
@@ -278,12 +264,11 @@ namespace QuadWild
         {
             return vertexId1 < vertexId2 ? (vertexId1, vertexId2) : (vertexId2, vertexId1);
         }
-        // gmsh runs in the folder of its files, which it is given by name: this program goes there, as Mono's
-        // WorkingDirectory does not take a folder name with backslashes
+        // gmsh runs in the folder of its files, which it is given by name
         static void RunGmsh(string arguments, string workingDirectory)
         {
-            Directory.SetCurrentDirectory(workingDirectory);
             ProcessStartInfo startInfo = new ProcessStartInfo("gmsh", arguments);
+            startInfo.WorkingDirectory = workingDirectory;
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;
             using (Process process = Process.Start(startInfo))

@@ -477,6 +477,7 @@ namespace CaeMesh
 
         public static string GetExtendedLengthPath(string path)
         {
+            if (Path.DirectorySeparatorChar == '/') return Path.GetFullPath(path);
             if (path.StartsWith(@"\\?\", StringComparison.Ordinal)) return path;
             string fullPath = Path.GetFullPath(path);
             if (fullPath.StartsWith(@"\\", StringComparison.Ordinal))
