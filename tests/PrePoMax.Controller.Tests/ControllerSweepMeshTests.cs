@@ -146,6 +146,59 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void RevolvedSweepBlockIsTurnedIntoHexahedra()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                // The rectangle 1 < x < 2, 0 < z < 1 in the plane y = 0 revolved by 90° about the z axis
+                string brepFileName = WriteBrep("ring", "Rectangle(1) = {1, 0, 0, 1, 1};\n" +
+                                                        "Rotate {{1, 0, 0}, {0, 0, 0}, Pi/2} { Surface{1}; }\n" +
+                                                        "Extrude {{0, 0, 1}, {0, 0, 0}, Pi/2} { Surface{1}; }\n");
+                string[] partNames = controller.ImportCadFile(brepFileName);
+                // The block by gmsh tags: the source at y = 0, the target at x = 0 and the walls the rest
+                int[][] blockSurfaceIds;
+                Gmsh.Initialize();
+                try
+                {
+                    Gmsh.Open(brepFileName);
+                    Gmsh.Model.GetEntities(out Tuple<int, int>[] surfaces, 2);
+                    int[] sides = surfaces.Select(surface =>
+                    {
+                        Gmsh.Model.GetBoundingBox(2, surface.Item2, out _, out _, out _, out double xMax, out double yMax, out _);
+                        return Math.Abs(yMax) < 1e-4 ? 0 : Math.Abs(xMax) < 1e-4 ? 2 : 1;
+                    }).ToArray();
+                    blockSurfaceIds = Enumerable.Range(0, 3).Select(i => surfaces.Where((surface, j) => sides[j] == i)
+                                                                                 .Select(surface => surface.Item2).ToArray()).ToArray();
+                }
+                finally
+                {
+                    Gmsh.Finalize();
+                }
+                SweepMesh sweepMesh = new SweepMesh("Sweep_Mesh-1");
+                new SweepBlocks(new[] { blockSurfaceIds[0] }, new[] { blockSurfaceIds[1] }, new[] { blockSurfaceIds[2] },
+                                new int[1][][], new double[1][], new double[1][],
+                                new[] { new double[] { 0, 0, 0, 0, 0, 1, 90 } }).CopyToSweepMesh(sweepMesh);
+                FeElement[] elements = Mesh(controller, partNames, sweepMesh);
+                // The arc at the radius 2 over the element size 0.5: 6 layers; the volume of the hexahedra is that of
+                // the revolved rectangle, 3/4 pi, less the chords of the arcs
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                double[][][] coor = elements.Select(element => GetCoor(controller, element)).ToArray();
+                int numOfSourceQuads = coor.Count(c => c.Count(xyz => Math.Abs(xyz[1]) < 1e-6) == 4);
+                Assert.True(numOfSourceQuads > 1);
+                Assert.Equal(6 * numOfSourceQuads, elements.Length);
+                // The signed volume of each hexahedron by six tetrahedra about its diagonal 0-6: an inverted one counts less
+                Func<double[], double[], double[], double[], double> tetra = (a, b, c, d) =>
+                    ((b[0] - a[0]) * ((c[1] - a[1]) * (d[2] - a[2]) - (c[2] - a[2]) * (d[1] - a[1])) -
+                     (b[1] - a[1]) * ((c[0] - a[0]) * (d[2] - a[2]) - (c[2] - a[2]) * (d[0] - a[0])) +
+                     (b[2] - a[2]) * ((c[0] - a[0]) * (d[1] - a[1]) - (c[1] - a[1]) * (d[0] - a[0]))) / 6;
+                int[] ring = { 1, 2, 3, 7, 4, 5, 1 };
+                double volume = coor.Sum(c => Enumerable.Range(0, 6).Sum(i => tetra(c[0], c[ring[i]], c[ring[i + 1]], c[6])));
+                Assert.InRange(volume, 0.98 * 0.75 * Math.PI, 0.75 * Math.PI);
+            }
+        }
+
+        [Fact]
         public void BrepBoxIsMeshedByATransfiniteMeshIntoAGridOfHexahedra()
         {
             using (FrmMain form = new FrmMain())

@@ -70,9 +70,9 @@ namespace PrePoMax
             return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName, ConvertToSecondOrder = false };
         }
         // Sweeps the part in an in-process gmsh session. The sweep blocks of the item give the source, side and target
-        // surfaces by their gmsh tags; an item without blocks sweeps one block: the source surfaces are the surfaces of
-        // the item's selection, the target the surfaces that share no edge with them and the sides the rest. The
-        // hexahedra go to an .inp file
+        // surfaces by their gmsh tags and the axes of the revolved blocks; an item without blocks sweeps one block: the
+        // source surfaces are the surfaces of the item's selection, the target the surfaces that share no edge with them
+        // and the sides the rest. The hexahedra go to an .inp file
         private string WriteSweepMesh(GeometryPart part, SweepMesh sweepMesh, string workDirectory)
         {
             bool hasBlocks = sweepMesh.BlockSourceSurfaceIds != null && sweepMesh.BlockSourceSurfaceIds.Length > 0;
@@ -86,9 +86,6 @@ namespace PrePoMax
                     throw new CaeException("The sweep mesh " + sweepMesh.Name + " needs the source surfaces of the part " +
                                            part.Name + " to be selected.");
             }
-            else if (sweepMesh.BlockRevolveAxes != null && sweepMesh.BlockRevolveAxes.Any(axis => axis != null))
-                throw new CaeException("The sweep mesh " + sweepMesh.Name + " holds revolved sweep blocks, which the Gmsh mesher " +
-                                       "does not build.");
             string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
             string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
             List<string> output = new List<string>();
@@ -127,12 +124,28 @@ namespace PrePoMax
                     Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)sweepMesh.AlgorithmRecombine);
                 Gmsh.Model.Mesh.SetTransfiniteAutomatic(recombine: groups.Count == 0);
                 foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
+                // The revolved blocks divide the angles between their levels; their arcs and the edges their sources are
+                // turned onto get the numbers of elements the turned source meshes put on them
+                Dictionary<SweepBlock, SweepRevolvedBlock> revolvedBlocks = blocks.Where(block => block.IsRevolved)
+                                                                                  .ToDictionary(block => block,
+                                                                                                block => new SweepRevolvedBlock(block));
+                Dictionary<SweepBlock, int[]> blockIntervalCounts =
+                    revolvedBlocks.ToDictionary(entry => entry.Key, entry => GetIntervalCounts(entry.Value, sweepMesh, maxH));
+                if (revolvedBlocks.Count > 0) SetRevolvedEdgeNumOfElements(revolvedBlocks.Values, blockIntervalCounts);
                 Gmsh.Model.Mesh.Generate(2);
                 MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
                 Gmsh.Model.Mesh.Clear(blocks.SelectMany(block => block.TargetSurfaceIds).Distinct()
                                             .Select(id => new Tuple<int, int>(2, id)).ToArray());
                 //
-                SweepMethods.CreateSweepMesh(blocks, sweepMesh.NumberOfGlobalSmoothSteps, surfaceIdEdgeIds, output.Add);
+                // The revolved blocks turn their source meshes and build their walls and targets; the walls built and
+                // their nodes are shared by the blocks
+                HashSet<int> builtWallIds = new HashSet<int>();
+                Dictionary<Tuple<IntPtr, int>, IntPtr> wallNodeTags = new Dictionary<Tuple<IntPtr, int>, IntPtr>();
+                SweepMethods.CreateSweepMesh(blocks, sweepMesh.NumberOfGlobalSmoothSteps, surfaceIdEdgeIds, output.Add,
+                                             (block, capNodeOrigins) => revolvedBlocks[block].Build(revolvedBlocks[block].Levels,
+                                                                                                    blockIntervalCounts[block],
+                                                                                                    builtWallIds, wallNodeTags,
+                                                                                                    capNodeOrigins));
                 //
                 mesh = ReadGmshVolumeMesh(blocks.Select(block => block.VolumeId).Distinct(), part.Name);
             }
@@ -234,6 +247,7 @@ namespace PrePoMax
             {
                 SweepBlock block = new SweepBlock(sweepMesh.BlockSourceSurfaceIds[i], sweepMesh.BlockSideSurfaceIds[i],
                                                               sweepMesh.BlockTargetSurfaceIds[i]);
+                block.RevolveAxis = sweepMesh.BlockRevolveAxes?[i];
                 int[] blockSurfaceIds = block.SourceSurfaceIds.Concat(block.WallSurfaceIds).Concat(block.TargetSurfaceIds).ToArray();
                 Gmsh.Model.GetAdjacencies(2, blockSurfaceIds[0], out int[] volumeIds, out _);
                 foreach (int volumeId in volumeIds)
@@ -246,7 +260,8 @@ namespace PrePoMax
             return blocks;
         }
         // The item's numbers of elements per layer go to the direction edges of the walls: one number for each layer
-        // group of a block, or one number for all the direction edges of a block without layer groups
+        // group of a block, or one number for all the direction edges of a block without layer groups; a revolved block
+        // counts its elements by its levels
         private static Dictionary<int, int> GetDirectionEdgeNumOfElements(SweepMesh sweepMesh, List<SweepBlock> blocks,
                                                                           Dictionary<int, int[]> surfaceIdEdgeIds)
         {
@@ -256,6 +271,7 @@ namespace PrePoMax
             //
             for (int i = 0; i < blocks.Count; i++)
             {
+                if (blocks[i].IsRevolved) continue;
                 int[][] layerGroupEdgeIds = sweepMesh.LayerGroupEdgeIds != null && i < sweepMesh.LayerGroupEdgeIds.Length
                                             ? sweepMesh.LayerGroupEdgeIds[i] : null;
                 if (layerGroupEdgeIds != null && layerGroupEdgeIds.Length > 0)
@@ -281,6 +297,50 @@ namespace PrePoMax
                 }
             }
             return edgeIdNumOfElements;
+        }
+        // The numbers of elements between the levels of a revolved block: the item's numbers of elements per layer when
+        // it gives one for each interval, else the arc length at the largest radius over the element size, at least 1
+        private static int[] GetIntervalCounts(SweepRevolvedBlock revolvedBlock, SweepMesh sweepMesh, double maxH)
+        {
+            double[] levels = revolvedBlock.Levels;
+            int[] numOfElementsPerLayer = sweepMesh.NumOfElementsPerLayer;
+            if (numOfElementsPerLayer != null && numOfElementsPerLayer.Length == levels.Length - 1) return numOfElementsPerLayer;
+            // The radius of an arc is its length over its angle
+            double maxRadius = revolvedBlock.Arcs.Max(arc =>
+            {
+                Gmsh.Model.OCC.GetMass(1, arc.Item1, out double length);
+                return length / (arc.Item3 - arc.Item2);
+            });
+            return Enumerable.Range(0, levels.Length - 1)
+                             .Select(i => Math.Max(1, (int)Math.Round(maxRadius * (levels[i + 1] - levels[i]) / maxH))).ToArray();
+        }
+        // The arcs of the revolved blocks get the numbers of elements of the intervals they span; the edges the source is
+        // turned onto get the numbers of elements gmsh puts on their source edges
+        private static void SetRevolvedEdgeNumOfElements(IEnumerable<SweepRevolvedBlock> revolvedBlocks,
+                                                         Dictionary<SweepBlock, int[]> blockIntervalCounts)
+        {
+            foreach (SweepRevolvedBlock revolvedBlock in revolvedBlocks)
+            {
+                double[] levels = revolvedBlock.Levels;
+                int[] intervalCounts = blockIntervalCounts[revolvedBlock.Block];
+                foreach (Tuple<int, double, double> arc in revolvedBlock.Arcs)
+                {
+                    int numOfElements = intervalCounts.Where((count, i) => (levels[i] + levels[i + 1]) / 2 > arc.Item2 &&
+                                                                            (levels[i] + levels[i + 1]) / 2 < arc.Item3).Sum();
+                    Gmsh.Model.Mesh.SetTransfiniteCurve(arc.Item1, numOfElements + 1);
+                }
+            }
+            Gmsh.Model.Mesh.Generate(1);
+            foreach (Tuple<int[], int> chain in revolvedBlocks.SelectMany(revolvedBlock => revolvedBlock.TargetEdgeChains))
+            {
+                int numOfElements = chain.Item1.Sum(edgeId =>
+                {
+                    Gmsh.Model.Mesh.GetElements(out _, out IntPtr[][] elementTags, out _, 1, edgeId);
+                    return elementTags.Sum(tags => tags.Length);
+                });
+                Gmsh.Model.Mesh.SetTransfiniteCurve(chain.Item2, numOfElements + 1);
+            }
+            Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
         }
         // Meshes the part with a structured mesh in an in-process gmsh session. The structured faces are those the
         // transfinite face detector finds for the item: every four-sided face and the three-sided faces the item allows;
