@@ -513,7 +513,7 @@ namespace PrePoMax
             int[] faceKernelIds = part.Visualization.FaceKernelIds;
             return faceKernelIds != null ? faceKernelIds[faceId] : faceId + 1;
         }
-        // The linear hexahedra, wedges and tetrahedra of the gmsh volumes with their nodes
+        // The linear hexahedra, wedges, tetrahedra and pyramids of the gmsh volumes with their nodes
         private static FeMesh ReadGmshVolumeMesh(IEnumerable<int> volumeIds, string partName)
         {
             Gmsh.Model.Mesh.GetNodes(out IntPtr[] nodeTags, out double[] coor, -1, -1, false, false);
@@ -526,13 +526,15 @@ namespace PrePoMax
                 Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out IntPtr[][] elementNodeTags, 3, volumeId);
                 for (int i = 0; i < types.Length; i++)
                 {
-                    int numOfNodes = types[i] == 5 ? 8 : types[i] == 6 ? 6 : types[i] == 4 ? 4 : 0;
+                    int numOfNodes = types[i] == 5 ? 8 : types[i] == 6 ? 6 : types[i] == 4 ? 4 : types[i] == 7 ? 5 : 0;
                     if (numOfNodes == 0) throw new CaeException("Gmsh made volume elements of the type " + types[i] + ".");
                     for (int j = 0; j < elementTags[i].Length; j++)
                     {
                         int id = (int)elementTags[i][j];
                         int[] nodeIds = elementNodeTags[i].Skip(j * numOfNodes).Take(numOfNodes).Select(tag => (int)tag).ToArray();
-                        elements[id] = numOfNodes == 8 ? new LinearHexaElement(id, nodeIds)
+                        // A pyramid is a hexahedron whose top face is collapsed to its apex
+                        if (numOfNodes == 5) nodeIds = nodeIds.Concat(Enumerable.Repeat(nodeIds[4], 3)).ToArray();
+                        elements[id] = nodeIds.Length == 8 ? new LinearHexaElement(id, nodeIds)
                                        : numOfNodes == 6 ? (FeElement)new LinearWedgeElement(id, nodeIds)
                                                          : new LinearTetraElement(id, nodeIds);
                     }
