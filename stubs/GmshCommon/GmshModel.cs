@@ -51,6 +51,9 @@ namespace GmshCommon
                                                                 out IntPtr closestCoord, out nint closestCoord_n,
                                                                 out IntPtr parametricCoord, out nint parametricCoord_n,
                                                                 out int ierr);
+
+            [DllImport(_dllName)]
+            private static extern void gmshModelGetType(int dim, int tag, out IntPtr entityType, out int ierr);
             #endregion
 
             #region Methods
@@ -150,6 +153,14 @@ namespace GmshCommon
                 Check(ierr);
                 closestCoord = TakeDoubles(closest, closestLength);
                 parametricCoord = TakeDoubles(parametric, parametricLength);
+            }
+
+            // The type of the entity, e.g. "Plane" or "Line"
+            public static void GetType(int dim, int tag, out string entityType)
+            {
+                gmshModelGetType(dim, tag, out IntPtr pointer, out int ierr);
+                Check(ierr);
+                entityType = TakeString(pointer);
             }
             #endregion
 

@@ -146,6 +146,76 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void BrepBoxSelectedAsAPartIsSweptIntoHexahedra()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                string[] partNames = controller.ImportCadFile(ControllerMeshingTests.WriteBoxBrep());
+                // The item selects the part: the detection finds the source
+                FeElement[] elements = Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1"));
+                //
+                Assert.NotEmpty(elements);
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+            }
+        }
+
+        [Fact]
+        public void TwoBoxesSelectedAsAPartAreBothSweptIntoHexahedra()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                // The two cells of TwoSweepBlocksOfTheItemAreSweptIntoHexahedra: lp_solve picks their directions
+                string[] partNames = controller.ImportCadFile(WriteBrep("boxes", "Box(1) = {0, 0, 0, 2, 1, 1};\n" +
+                                                                                 "Box(2) = {2, 0, 0, 1, 1, 1};\n" +
+                                                                                 "BooleanFragments{ Volume{1}; Delete; }" +
+                                                                                 "{ Volume{2}; Delete; }\n"));
+                FeElement[] elements = Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1"));
+                //
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                double[][][] coor = elements.Select(element => GetCoor(controller, element)).ToArray();
+                Assert.Contains(coor, c => c.Max(xyz => xyz[0]) < 2 + 1e-6);         // the cell x < 2
+                Assert.Contains(coor, c => c.Min(xyz => xyz[0]) > 2 - 1e-6);         // the cell x > 2
+            }
+        }
+
+        [Fact]
+        public void LShapeSelectedAsAPartIsSweptBetweenItsPlaneEnds()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                // The source of a side face would have a bent target of two faces: the L-shaped faces score higher
+                string[] partNames = controller.ImportCadFile(WriteBrep("lshape", "Box(1) = {0, 0, 0, 2, 1, 1};\n" +
+                                                                                  "Box(2) = {0, 0, 0, 1, 2, 1};\n" +
+                                                                                  "BooleanUnion{ Volume{1}; Delete; }" +
+                                                                                  "{ Volume{2}; Delete; }\n"));
+                FeElement[] elements = Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1"));
+                //
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                Assert.All(elements, element => Assert.Equal(2, GetCoor(controller, element).Select(c => Math.Round(c[2], 6))
+                                                                                                   .Distinct().Count()));
+            }
+        }
+
+        [Fact]
+        public void CellTheSweepCannotReachIsRefused()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                // A cone on a box: no source of the cone has a target
+                string[] partNames = controller.ImportCadFile(WriteBrep("boxcone", "Box(1) = {0, 0, 0, 1, 1, 1};\n" +
+                                                                                   "Cone(2) = {1, 0.5, 0.5, 1, 0, 0, 0.3, 0};\n" +
+                                                                                   "BooleanFragments{ Volume{1}; Delete; }" +
+                                                                                   "{ Volume{2}; Delete; }\n"));
+                Assert.Throws<Xunit.Sdk.TrueException>(() => Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1")));
+                Assert.Contains(controller.LastMeshingErrors, error => error.Contains("cannot sweep the volume/s 2"));
+            }
+        }
+
+        [Fact]
         public void RevolvedSweepBlockIsTurnedIntoHexahedra()
         {
             using (FrmMain form = new FrmMain())

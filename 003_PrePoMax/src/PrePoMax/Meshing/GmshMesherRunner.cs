@@ -72,7 +72,8 @@ namespace PrePoMax
         // Sweeps the part in an in-process gmsh session. The sweep blocks of the item give the source, side and target
         // surfaces by their gmsh tags and the axes of the revolved blocks; an item without blocks sweeps one block: the
         // source surfaces are the surfaces of the item's selection, the target the surfaces that share no edge with them
-        // and the sides the rest. The hexahedra go to an .inp file
+        // and the sides the rest; an item without blocks that selects the part as a whole sweeps the blocks the sweep block
+        // detection finds. The hexahedra go to an .inp file
         private string WriteSweepMesh(GeometryPart part, SweepMesh sweepMesh, string workDirectory)
         {
             bool hasBlocks = sweepMesh.BlockSourceSurfaceIds != null && sweepMesh.BlockSourceSurfaceIds.Length > 0;
@@ -82,9 +83,6 @@ namespace PrePoMax
                 source = new HashSet<int>(sweepMesh.CreationIds.Select(FeMesh.GetItemTypePartIdsFromGeometryId)
                                                                .Where(ids => ids[2] == part.PartId && ((GeometryType)ids[1]).IsSurface())
                                                                .Select(ids => GetSurfaceKernelId(part, ids[0])));
-                if (source.Count == 0)
-                    throw new CaeException("The sweep mesh " + sweepMesh.Name + " needs the source surfaces of the part " +
-                                           part.Name + " to be selected.");
             }
             string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
             string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
@@ -102,6 +100,22 @@ namespace PrePoMax
                 {
                     Gmsh.Model.GetAdjacencies(2, surfaceId, out _, out int[] edgeIds);
                     surfaceIdEdgeIds[surfaceId] = edgeIds.Select(Math.Abs).ToArray();
+                }
+                // A part selected as a whole gets the detected blocks in a copy of the item for this part. A volume the
+                // detection cannot sweep is refused: Gmsh 4.8 builds no valid pyramids on the quads a swept volume leaves on
+                // the surface they share, and then fails natively as the session ends
+                if (!hasBlocks && source.Count == 0)
+                {
+                    SweepBlocks detectedBlocks = GmshSweepBlockDetector.Detect(surfaceIdEdgeIds, out int[] unsweptVolumeIds);
+                    if (detectedBlocks == null || unsweptVolumeIds.Length > 0)
+                        throw new CaeException("The sweep mesh " + sweepMesh.Name + " cannot sweep " +
+                                               (unsweptVolumeIds.Length > 0 ? "the volume/s " + string.Join(", ", unsweptVolumeIds)
+                                                                            : "a volume") + " of the part " + part.Name + ".");
+                    SweepMesh partSweepMesh = new SweepMesh(sweepMesh.Name);
+                    partSweepMesh.CopyFrom(sweepMesh);
+                    detectedBlocks.CopyToSweepMesh(partSweepMesh);
+                    sweepMesh = partSweepMesh;
+                    hasBlocks = true;
                 }
                 List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
                                                           : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
