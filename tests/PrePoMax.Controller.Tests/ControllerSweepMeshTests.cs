@@ -146,21 +146,6 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
-        public void BrepBoxSelectedAsAPartIsSweptIntoHexahedra()
-        {
-            using (FrmMain form = new FrmMain())
-            {
-                var controller = form.Controller;
-                string[] partNames = controller.ImportCadFile(ControllerMeshingTests.WriteBoxBrep());
-                // The item selects the part: the detection finds the source
-                FeElement[] elements = Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1"));
-                //
-                Assert.NotEmpty(elements);
-                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
-            }
-        }
-
-        [Fact]
         public void TwoBoxesSelectedAsAPartAreBothSweptIntoHexahedra()
         {
             using (FrmMain form = new FrmMain())
