@@ -61,6 +61,29 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void BodiesOfOneBrepAreImportedAsPartsWithTheirOwnCadDataAndMeshed()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                string[] partNames = controller.ImportCadFile(WriteBrep("bodies", "Box(1) = {0, 0, 0, 1, 1, 1};\n" +
+                                                                                   "Box(2) = {3, 0, 0, 2, 1, 1};\n"));
+                Assert.Equal(2, partNames.Length);
+                string[] meshedPartNames;
+                Assert.True(controller.CreateMeshes(partNames, out meshedPartNames), string.Join(" ", controller.LastMeshingErrors));
+                // Each part is meshed from its own body
+                foreach (string partName in partNames)
+                {
+                    GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts[partName];
+                    BasePart meshPart = controller.Model.Mesh.Parts[partName];
+                    Assert.True(part.IsCADPart);
+                    Assert.Equal(part.BoundingBox.MinX, meshPart.BoundingBox.MinX, 6);
+                    Assert.Equal(part.BoundingBox.MaxX, meshPart.BoundingBox.MaxX, 6);
+                }
+            }
+        }
+
+        [Fact]
         public void NetgenMeshWithTransfiniteFacesGivesAStructuredPlate()
         {
             using (FrmMain form = new FrmMain())

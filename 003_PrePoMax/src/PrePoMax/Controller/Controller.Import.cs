@@ -6,6 +6,7 @@ using System.Linq;
 using CaeGlobals;
 using CaeMesh;
 using CaeModel;
+using GmshCommon;
 
 namespace PrePoMax
 {
@@ -39,7 +40,11 @@ namespace PrePoMax
         private string[] ImportBrepPartFile(string brepFileName, bool silent, string partName)
         {
             FeMesh mesh = TessellateBrepFile(brepFileName, partName);
-            string[] partNames = AddGeometryParts(mesh);
+            string[] bodyFileNames = mesh.Parts.Count > 1 ? WriteBodyBrepFiles(brepFileName, mesh) : null;
+            string[] partNames = bodyFileNames == null ? AddGeometryParts(mesh) :
+                                 bodyFileNames.SelectMany((bodyFileName, i) => AddGeometryParts(TessellateBrepFile(bodyFileName,
+                                                                                                mesh.Parts.Keys.ElementAt(i))))
+                                              .ToArray();
             if (!silent) WriteDataToOutput("Imported the parts " + string.Join(", ", partNames) + " from " + brepFileName + ".");
             return partNames;
         }
@@ -95,6 +100,51 @@ namespace PrePoMax
                 SetCadVisualization(geometry, part, elementIdFaceKernelId, edgeKernelIdEdgeCells);
             }
             return geometry;
+        }
+        // A brep of several bodies: the volumes and free surfaces of each part, found by the CAD faces of the part, are
+        // written by gmsh to a brep of their own, which is the CAD data of the part; null when a part has no CAD faces
+        private string[] WriteBodyBrepFiles(string brepFileName, FeMesh mesh)
+        {
+            BasePart[] parts = mesh.Parts.Values.ToArray();
+            if (parts.Any(part => part.Visualization.FaceKernelIds == null)) return null;
+            List<Tuple<int, int>>[] partDimTags = parts.Select(part => new List<Tuple<int, int>>()).ToArray();
+            Gmsh.Initialize();
+            try
+            {
+                Gmsh.Option.SetNumber("General.Terminal", 0);
+                Gmsh.Open(brepFileName);
+                Gmsh.Model.GetEntities(out Tuple<int, int>[] dimTags, -1);
+                foreach (Tuple<int, int> dimTag in dimTags.Where(dimTag => dimTag.Item1 >= 2))
+                {
+                    Gmsh.Model.GetAdjacencies(dimTag.Item1, dimTag.Item2, out int[] upward, out int[] downward);
+                    if (dimTag.Item1 == 2 && upward.Length > 0) continue;
+                    int faceId = dimTag.Item1 == 2 ? dimTag.Item2 : Math.Abs(downward[0]);
+                    int i = Array.FindIndex(parts, part => part.Visualization.FaceKernelIds.Contains(faceId));
+                    if (i >= 0) partDimTags[i].Add(dimTag);
+                }
+            }
+            finally
+            {
+                Gmsh.Finalize();
+            }
+            //
+            string[] bodyFileNames = new string[parts.Length];
+            for (int i = 0; i < parts.Length; i++)
+            {
+                Tuple<int, int>[] others = partDimTags.Where((dimTags, k) => k != i).SelectMany(dimTags => dimTags).ToArray();
+                string volumeIds = string.Join(", ", others.Where(dimTag => dimTag.Item1 == 3).Select(dimTag => dimTag.Item2));
+                string surfaceIds = string.Join(", ", others.Where(dimTag => dimTag.Item1 == 2).Select(dimTag => dimTag.Item2));
+                string deleted = (volumeIds.Length > 0 ? "Volume{" + volumeIds + "}; " : "") +
+                                 (surfaceIds.Length > 0 ? "Surface{" + surfaceIds + "}; " : "");
+                bodyFileNames[i] = Path.Combine(_settings.GetWorkDirectory(), parts[i].Name + ".brep");
+                string scriptFileName = bodyFileNames[i] + ".geo";
+                File.WriteAllText(scriptFileName, "SetFactory(\"OpenCASCADE\");\nMerge \"" + brepFileName + "\";\n" +
+                                                  "Recursive Delete { " + deleted + " }\n" +
+                                                  "Save \"" + bodyFileNames[i] + "\";\n");
+                RunGeometryTool("Gmsh body", MesherRunnerTools.FindExecutable("gmsh"), "\"" + scriptFileName + "\" -0 -o \"" +
+                                scriptFileName + "_unrolled\"", bodyFileNames[i]);
+            }
+            return bodyFileNames;
         }
         // The faces of the part are bounded by its CAD edges and keep the kernel ids of the CAD faces and edges
         private static void SetCadVisualization(FeMesh geometry, BasePart part, Dictionary<int, int> elementIdFaceKernelId,
