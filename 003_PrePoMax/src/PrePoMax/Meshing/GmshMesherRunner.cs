@@ -57,24 +57,48 @@ namespace PrePoMax
         {
             SweepMesh sweepMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<SweepMesh>().FirstOrDefault();
             if (sweepMesh != null)
-                return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSweepMesh(part, sweepMesh, workDirectory) };
+                return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
+                                                 () => CreateSweepMesh(part, sweepMesh, workDirectory)) };
             TransfiniteMesh transfiniteMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<TransfiniteMesh>()
                                                          .FirstOrDefault();
             if (transfiniteMesh != null)
-                return new GeneratedMeshData() { GeometryPart = part,
-                                                 MeshFileName = WriteTransfiniteMesh(part, transfiniteMesh, workDirectory) };
+                return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
+                                                 () => CreateTransfiniteMesh(part, transfiniteMesh)) };
             //
             int dimension = part.PartType == PartType.Solid ? 3 : 2;
             int order = _controller.GetPartMeshingParameters(part.Name, null).SecondOrder ? 2 : 1;
             string meshFileName = WriteMesh(part, workDirectory, dimension, order);
             return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName, ConvertToSecondOrder = false };
         }
-        // Sweeps the part in an in-process gmsh session. The sweep blocks of the item give the source, side and target
+        // Meshes the part in an in-process gmsh session that has read the geometry of the part; the volume mesh goes to an
+        // .inp file
+        private string WriteSessionMesh(GeometryPart part, string workDirectory, Func<FeMesh> createMesh)
+        {
+            string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
+            string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
+            FeMesh mesh;
+            //
+            Gmsh.Initialize();
+            try
+            {
+                Gmsh.Option.SetNumber("General.Terminal", 0);
+                Gmsh.Open(geometryFileName);
+                mesh = createMesh();
+            }
+            finally
+            {
+                Gmsh.Finalize();
+            }
+            FileInOut.Output.MeshFileWriter.Write(meshFileName, mesh, mesh.Parts.Keys.ToArray(),
+                                                  FileInOut.Output.MeshExportFormatEnum.Calculix);
+            return meshFileName;
+        }
+        // Sweeps the part in the gmsh session. The sweep blocks of the item give the source, side and target
         // surfaces by their gmsh tags and the axes of the revolved blocks; an item without blocks sweeps one block: the
         // source surfaces are the surfaces of the item's selection, the target the surfaces that share no edge with them
         // and the sides the rest; an item without blocks that selects the part as a whole sweeps the blocks the sweep block
-        // detection finds. The hexahedra go to an .inp file
-        private string WriteSweepMesh(GeometryPart part, SweepMesh sweepMesh, string workDirectory)
+        // detection finds
+        private FeMesh CreateSweepMesh(GeometryPart part, SweepMesh sweepMesh, string workDirectory)
         {
             bool hasBlocks = sweepMesh.BlockSourceSurfaceIds != null && sweepMesh.BlockSourceSurfaceIds.Length > 0;
             HashSet<int> source = null;
@@ -84,93 +108,77 @@ namespace PrePoMax
                                                                .Where(ids => ids[2] == part.PartId && ((GeometryType)ids[1]).IsSurface())
                                                                .Select(ids => GetSurfaceKernelId(part, ids[0])));
             }
-            string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
-            string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
             List<string> output = new List<string>();
-            FeMesh mesh;
+            Gmsh.Model.GetEntities(out Tuple<int, int>[] surfaceDimTags, 2);
+            Dictionary<int, int[]> surfaceIdEdgeIds = new Dictionary<int, int[]>();
+            foreach (int surfaceId in surfaceDimTags.Select(dimTag => dimTag.Item2))
+            {
+                Gmsh.Model.GetAdjacencies(2, surfaceId, out _, out int[] edgeIds);
+                surfaceIdEdgeIds[surfaceId] = edgeIds.Select(Math.Abs).ToArray();
+            }
+            // A part selected as a whole gets the detected blocks in a copy of the item for this part. A volume the
+            // detection cannot sweep is refused: Gmsh 4.8 builds no valid pyramids on the quads a swept volume leaves on
+            // the surface they share, and then fails natively as the session ends
+            if (!hasBlocks && source.Count == 0)
+            {
+                SweepBlocks detectedBlocks = GmshSweepBlockDetector.Detect(surfaceIdEdgeIds, out int[] unsweptVolumeIds);
+                if (detectedBlocks == null || unsweptVolumeIds.Length > 0)
+                    throw new CaeException("The sweep mesh " + sweepMesh.Name + " cannot sweep " +
+                                           (unsweptVolumeIds.Length > 0 ? "the volume/s " + string.Join(", ", unsweptVolumeIds)
+                                                                        : "a volume") + " of the part " + part.Name + ".");
+                SweepMesh partSweepMesh = new SweepMesh(sweepMesh.Name);
+                partSweepMesh.CopyFrom(sweepMesh);
+                detectedBlocks.CopyToSweepMesh(partSweepMesh);
+                sweepMesh = partSweepMesh;
+                hasBlocks = true;
+            }
+            List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
+                                                      : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
+            Dictionary<int, int> edgeIdNumOfElements = GetDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds);
+            // The source surfaces of an item meshed by QuadWild are left triangles for QuadWild, the others are recombined
+            List<SweepQuadWildGroup> groups = sweepMesh.SourceMesher == SweepSourceMesherEnum.QUADWILD
+                                              ? GetQuadWildGroups(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys)
+                                              : new List<SweepQuadWildGroup>();
+            HashSet<int> quadWildSurfaceIds = new HashSet<int>(groups.SelectMany(group => group.SurfaceIds));
+            // The source and side surfaces are meshed with quads by the item's recombination (gmsh's own 2D algorithm:
+            // Debian's gmsh 4.8 crashes with Frontal-Delaunay for quads, the item's default); the direction edges get the numbers of elements of
+            // the layers after the automatic transfinite counts; the targets get the swept source meshes
+            double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
+            Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
+            Gmsh.Option.SetNumber("Mesh.RecombineAll", groups.Count == 0 ? 1 : 0);
+            if (groups.Count > 0)
+                foreach (int surfaceId in surfaceIdEdgeIds.Keys.Where(id => !quadWildSurfaceIds.Contains(id)))
+                    Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
+            if (sweepMesh.AlgorithmRecombine != GmshAlgorithmRecombineEnum.NONE)
+                Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)sweepMesh.AlgorithmRecombine);
+            Gmsh.Model.Mesh.SetTransfiniteAutomatic(recombine: groups.Count == 0);
+            foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
+            // The revolved blocks divide the angles between their levels; their arcs and the edges their sources are
+            // turned onto get the numbers of elements the turned source meshes put on them
+            Dictionary<SweepBlock, SweepRevolvedBlock> revolvedBlocks = blocks.Where(block => block.IsRevolved)
+                                                                              .ToDictionary(block => block,
+                                                                                            block => new SweepRevolvedBlock(block));
+            Dictionary<SweepBlock, int[]> blockIntervalCounts =
+                revolvedBlocks.ToDictionary(entry => entry.Key, entry => GetIntervalCounts(entry.Value, sweepMesh, maxH));
+            if (revolvedBlocks.Count > 0) SetRevolvedEdgeNumOfElements(revolvedBlocks.Values, blockIntervalCounts);
+            Gmsh.Model.Mesh.Generate(2);
+            MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
+            Gmsh.Model.Mesh.Clear(blocks.SelectMany(block => block.TargetSurfaceIds).Distinct()
+                                        .Select(id => new Tuple<int, int>(2, id)).ToArray());
             //
-            Gmsh.Initialize();
-            try
-            {
-                Gmsh.Option.SetNumber("General.Terminal", 0);
-                Gmsh.Open(geometryFileName);
-                Gmsh.Model.GetEntities(out Tuple<int, int>[] surfaceDimTags, 2);
-                Dictionary<int, int[]> surfaceIdEdgeIds = new Dictionary<int, int[]>();
-                foreach (int surfaceId in surfaceDimTags.Select(dimTag => dimTag.Item2))
-                {
-                    Gmsh.Model.GetAdjacencies(2, surfaceId, out _, out int[] edgeIds);
-                    surfaceIdEdgeIds[surfaceId] = edgeIds.Select(Math.Abs).ToArray();
-                }
-                // A part selected as a whole gets the detected blocks in a copy of the item for this part. A volume the
-                // detection cannot sweep is refused: Gmsh 4.8 builds no valid pyramids on the quads a swept volume leaves on
-                // the surface they share, and then fails natively as the session ends
-                if (!hasBlocks && source.Count == 0)
-                {
-                    SweepBlocks detectedBlocks = GmshSweepBlockDetector.Detect(surfaceIdEdgeIds, out int[] unsweptVolumeIds);
-                    if (detectedBlocks == null || unsweptVolumeIds.Length > 0)
-                        throw new CaeException("The sweep mesh " + sweepMesh.Name + " cannot sweep " +
-                                               (unsweptVolumeIds.Length > 0 ? "the volume/s " + string.Join(", ", unsweptVolumeIds)
-                                                                            : "a volume") + " of the part " + part.Name + ".");
-                    SweepMesh partSweepMesh = new SweepMesh(sweepMesh.Name);
-                    partSweepMesh.CopyFrom(sweepMesh);
-                    detectedBlocks.CopyToSweepMesh(partSweepMesh);
-                    sweepMesh = partSweepMesh;
-                    hasBlocks = true;
-                }
-                List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
-                                                          : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
-                Dictionary<int, int> edgeIdNumOfElements = GetDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds);
-                // The source surfaces of an item meshed by QuadWild are left triangles for QuadWild, the others are recombined
-                List<SweepQuadWildGroup> groups = sweepMesh.SourceMesher == SweepSourceMesherEnum.QUADWILD
-                                                  ? GetQuadWildGroups(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys)
-                                                  : new List<SweepQuadWildGroup>();
-                HashSet<int> quadWildSurfaceIds = new HashSet<int>(groups.SelectMany(group => group.SurfaceIds));
-                // The source and side surfaces are meshed with quads by the item's recombination (gmsh's own 2D algorithm:
-                // Debian's gmsh 4.8 crashes with Frontal-Delaunay for quads, the item's default); the direction edges get the numbers of elements of
-                // the layers after the automatic transfinite counts; the targets get the swept source meshes
-                double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
-                Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
-                Gmsh.Option.SetNumber("Mesh.RecombineAll", groups.Count == 0 ? 1 : 0);
-                if (groups.Count > 0)
-                    foreach (int surfaceId in surfaceIdEdgeIds.Keys.Where(id => !quadWildSurfaceIds.Contains(id)))
-                        Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
-                if (sweepMesh.AlgorithmRecombine != GmshAlgorithmRecombineEnum.NONE)
-                    Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)sweepMesh.AlgorithmRecombine);
-                Gmsh.Model.Mesh.SetTransfiniteAutomatic(recombine: groups.Count == 0);
-                foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
-                // The revolved blocks divide the angles between their levels; their arcs and the edges their sources are
-                // turned onto get the numbers of elements the turned source meshes put on them
-                Dictionary<SweepBlock, SweepRevolvedBlock> revolvedBlocks = blocks.Where(block => block.IsRevolved)
-                                                                                  .ToDictionary(block => block,
-                                                                                                block => new SweepRevolvedBlock(block));
-                Dictionary<SweepBlock, int[]> blockIntervalCounts =
-                    revolvedBlocks.ToDictionary(entry => entry.Key, entry => GetIntervalCounts(entry.Value, sweepMesh, maxH));
-                if (revolvedBlocks.Count > 0) SetRevolvedEdgeNumOfElements(revolvedBlocks.Values, blockIntervalCounts);
-                Gmsh.Model.Mesh.Generate(2);
-                MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
-                Gmsh.Model.Mesh.Clear(blocks.SelectMany(block => block.TargetSurfaceIds).Distinct()
-                                            .Select(id => new Tuple<int, int>(2, id)).ToArray());
-                //
-                // The revolved blocks turn their source meshes and build their walls and targets; the walls built and
-                // their nodes are shared by the blocks
-                HashSet<int> builtWallIds = new HashSet<int>();
-                Dictionary<Tuple<IntPtr, int>, IntPtr> wallNodeTags = new Dictionary<Tuple<IntPtr, int>, IntPtr>();
-                SweepMethods.CreateSweepMesh(blocks, sweepMesh.NumberOfGlobalSmoothSteps, surfaceIdEdgeIds, output.Add,
-                                             (block, capNodeOrigins) => revolvedBlocks[block].Build(revolvedBlocks[block].Levels,
-                                                                                                    blockIntervalCounts[block],
-                                                                                                    builtWallIds, wallNodeTags,
-                                                                                                    capNodeOrigins));
-                //
-                mesh = ReadGmshVolumeMesh(blocks.Select(block => block.VolumeId).Distinct(), part.Name);
-            }
-            finally
-            {
-                Gmsh.Finalize();
-            }
+            // The revolved blocks turn their source meshes and build their walls and targets; the walls built and
+            // their nodes are shared by the blocks
+            HashSet<int> builtWallIds = new HashSet<int>();
+            Dictionary<Tuple<IntPtr, int>, IntPtr> wallNodeTags = new Dictionary<Tuple<IntPtr, int>, IntPtr>();
+            SweepMethods.CreateSweepMesh(blocks, sweepMesh.NumberOfGlobalSmoothSteps, surfaceIdEdgeIds, output.Add,
+                                         (block, capNodeOrigins) => revolvedBlocks[block].Build(revolvedBlocks[block].Levels,
+                                                                                                blockIntervalCounts[block],
+                                                                                                builtWallIds, wallNodeTags,
+                                                                                                capNodeOrigins));
+            //
+            FeMesh mesh = ReadGmshVolumeMesh(blocks.Select(block => block.VolumeId).Distinct(), part.Name);
             foreach (string line in output) _controller.Form?.WriteDataToOutput(line);
-            FileInOut.Output.MeshFileWriter.Write(meshFileName, mesh, mesh.Parts.Keys.ToArray(),
-                                                  FileInOut.Output.MeshExportFormatEnum.Calculix);
-            return meshFileName;
+            return mesh;
         }
         // The groups of source surfaces QuadWild meshes: the connected source surfaces of the blocks with their edges and
         // points; an edge with the item's number of elements is fixed
@@ -356,14 +364,14 @@ namespace PrePoMax
             }
             Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
         }
-        // Meshes the part with a structured mesh in an in-process gmsh session. The structured faces are those the
+        // Meshes the part with a structured mesh in the gmsh session. The structured faces are those the
         // transfinite face detector finds for the item: every four-sided face and the three-sided faces the item allows;
         // the element counts of their sides are balanced. The four-sided faces and the polar three-sided faces are gmsh's
         // transfinite surfaces, the triangular three-sided faces get three blocks of quads; a volume bounded by transfinite
         // surfaces only is a transfinite volume, a prism between two triangular faces gets layers of hexahedra and the
         // other volumes are meshed by the item's 3D algorithm. The faces of the structured volumes are recombined as the
         // item says
-        private string WriteTransfiniteMesh(GeometryPart part, TransfiniteMesh transfiniteMesh, string workDirectory)
+        private FeMesh CreateTransfiniteMesh(GeometryPart part, TransfiniteMesh transfiniteMesh)
         {
             bool recombine = transfiniteMesh.AlgorithmRecombine != GmshAlgorithmRecombineEnum.NONE;
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
@@ -374,135 +382,119 @@ namespace PrePoMax
                                                                     ? TransfiniteFaceDetector.GetPolarCornerIndex(_controller.Model.Geometry,
                                                                                                                   part, face)
                                                                     : -1).ToArray();
-            string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
-            string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
-            FeMesh mesh;
+            Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
+            Gmsh.Option.SetNumber("Mesh.Algorithm", (int)transfiniteMesh.AlgorithmMesh2D);
+            Gmsh.Option.SetNumber("Mesh.Algorithm3D", (int)transfiniteMesh.AlgorithmMesh3D);
+            // The node tags of the prism caps are kept over the 3D meshing
+            Gmsh.Option.SetNumber("Mesh.Renumber", 0);
+            if (recombine) Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)transfiniteMesh.AlgorithmRecombine);
+            // The faces by gmsh tags, a polar face from its polar corner
+            List<TransfiniteFace> faces = new List<TransfiniteFace>();
+            List<TransfiniteSidePair> pairs = new List<TransfiniteSidePair>();
+            List<TransfiniteSideTriple> triples = new List<TransfiniteSideTriple>();
+            for (int i = 0; i < detectedFaces.Length; i++)
+            {
+                TransfiniteFace face = GetGmshTransfiniteFace(part, detectedFaces[i]);
+                if (polarCornerIndices[i] >= 0)
+                {
+                    int c = polarCornerIndices[i];
+                    face = new TransfiniteFace(face.FaceId, face.GetPolarCornerNodeIds(c),
+                                               Enumerable.Range(0, 3).Select(j => face.CornerAnglesDeg[(c + j) % 3]).ToArray(),
+                                               Enumerable.Range(0, 3).Select(j => face.SideEdgeIds[(c + j) % 3]).ToArray());
+                    pairs.Add(face.GetPolarSidePair(0));
+                }
+                else if (face.NumberOfSides == 4)
+                {
+                    pairs.Add(new TransfiniteSidePair(face.FaceId, face.SideEdgeIds[0], face.SideEdgeIds[2]));
+                    pairs.Add(new TransfiniteSidePair(face.FaceId, face.SideEdgeIds[1], face.SideEdgeIds[3]));
+                }
+                else triples.Add(new TransfiniteSideTriple(face.FaceId, face.SideEdgeIds));
+                faces.Add(face);
+            }
+            // The element counts of the sides from the element size, balanced; a face that cannot be balanced is not
+            // structured
+            Dictionary<int, int> edgeIdCount = new Dictionary<int, int>();
+            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
+            {
+                Gmsh.Model.OCC.GetMass(1, edgeId, out double length);
+                edgeIdCount[edgeId] = Math.Max(1, (int)Math.Round(length / maxH));
+            }
+            List<TransfiniteSidePair> unbalancedPairs =
+                TransfiniteEdgeCountBalancer.Balance(edgeIdCount, new Dictionary<int, int>(edgeIdCount), new HashSet<int>(), pairs,
+                                                     triples, out List<TransfiniteSideTriple> unbalancedTriples);
+            HashSet<int> unbalancedFaceIds = new HashSet<int>(unbalancedPairs.Select(pair => pair.FaceId)
+                                                                             .Concat(unbalancedTriples.Select(triple => triple.FaceId)));
+            faces = faces.Where(face => !unbalancedFaceIds.Contains(face.FaceId)).ToList();
+            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
+                Gmsh.Model.Mesh.SetTransfiniteCurve(edgeId, edgeIdCount[edgeId] + 1);
             //
-            Gmsh.Initialize();
-            try
+            HashSet<int> transfiniteSurfaceIds = new HashSet<int>();
+            foreach (TransfiniteFace face in faces.Where(face => face.NumberOfSides == 4 ||
+                                                                 transfiniteMesh.TransfiniteThreeSided == TransfiniteThreeSidedEnum.Polar))
             {
-                Gmsh.Option.SetNumber("General.Terminal", 0);
-                Gmsh.Open(geometryFileName);
-                Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
-                Gmsh.Option.SetNumber("Mesh.Algorithm", (int)transfiniteMesh.AlgorithmMesh2D);
-                Gmsh.Option.SetNumber("Mesh.Algorithm3D", (int)transfiniteMesh.AlgorithmMesh3D);
-                // The node tags of the prism caps are kept over the 3D meshing
-                Gmsh.Option.SetNumber("Mesh.Renumber", 0);
-                if (recombine) Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)transfiniteMesh.AlgorithmRecombine);
-                // The faces by gmsh tags, a polar face from its polar corner
-                List<TransfiniteFace> faces = new List<TransfiniteFace>();
-                List<TransfiniteSidePair> pairs = new List<TransfiniteSidePair>();
-                List<TransfiniteSideTriple> triples = new List<TransfiniteSideTriple>();
-                for (int i = 0; i < detectedFaces.Length; i++)
-                {
-                    TransfiniteFace face = GetGmshTransfiniteFace(part, detectedFaces[i]);
-                    if (polarCornerIndices[i] >= 0)
-                    {
-                        int c = polarCornerIndices[i];
-                        face = new TransfiniteFace(face.FaceId, face.GetPolarCornerNodeIds(c),
-                                                   Enumerable.Range(0, 3).Select(j => face.CornerAnglesDeg[(c + j) % 3]).ToArray(),
-                                                   Enumerable.Range(0, 3).Select(j => face.SideEdgeIds[(c + j) % 3]).ToArray());
-                        pairs.Add(face.GetPolarSidePair(0));
-                    }
-                    else if (face.NumberOfSides == 4)
-                    {
-                        pairs.Add(new TransfiniteSidePair(face.FaceId, face.SideEdgeIds[0], face.SideEdgeIds[2]));
-                        pairs.Add(new TransfiniteSidePair(face.FaceId, face.SideEdgeIds[1], face.SideEdgeIds[3]));
-                    }
-                    else triples.Add(new TransfiniteSideTriple(face.FaceId, face.SideEdgeIds));
-                    faces.Add(face);
-                }
-                // The element counts of the sides from the element size, balanced; a face that cannot be balanced is not
-                // structured
-                Dictionary<int, int> edgeIdCount = new Dictionary<int, int>();
-                foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
-                {
-                    Gmsh.Model.OCC.GetMass(1, edgeId, out double length);
-                    edgeIdCount[edgeId] = Math.Max(1, (int)Math.Round(length / maxH));
-                }
-                List<TransfiniteSidePair> unbalancedPairs =
-                    TransfiniteEdgeCountBalancer.Balance(edgeIdCount, new Dictionary<int, int>(edgeIdCount), new HashSet<int>(), pairs,
-                                                         triples, out List<TransfiniteSideTriple> unbalancedTriples);
-                HashSet<int> unbalancedFaceIds = new HashSet<int>(unbalancedPairs.Select(pair => pair.FaceId)
-                                                                                 .Concat(unbalancedTriples.Select(triple => triple.FaceId)));
-                faces = faces.Where(face => !unbalancedFaceIds.Contains(face.FaceId)).ToList();
-                foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
-                    Gmsh.Model.Mesh.SetTransfiniteCurve(edgeId, edgeIdCount[edgeId] + 1);
-                //
-                HashSet<int> transfiniteSurfaceIds = new HashSet<int>();
-                foreach (TransfiniteFace face in faces.Where(face => face.NumberOfSides == 4 ||
-                                                                     transfiniteMesh.TransfiniteThreeSided == TransfiniteThreeSidedEnum.Polar))
-                {
-                    Gmsh.Model.Mesh.SetTransfiniteSurface(face.FaceId, "Left", face.CornerNodeIds);
-                    transfiniteSurfaceIds.Add(face.FaceId);
-                }
-                Dictionary<int, TransfiniteFace> triangularFaces = faces.Where(face => face.NumberOfSides == 3 &&
-                                                                                       !transfiniteSurfaceIds.Contains(face.FaceId))
-                                                                        .ToDictionary(face => face.FaceId);
-                // The volumes: transfinite ones and prisms between triangular faces
-                Gmsh.Model.GetEntities(out Tuple<int, int>[] volumeDimTags, 3);
-                HashSet<int> structuredVolumeIds = new HashSet<int>();
-                List<GmshThreeBlockPrism> prisms = new List<GmshThreeBlockPrism>();
-                foreach (int volumeId in volumeDimTags.Select(dimTag => dimTag.Item2))
-                {
-                    Gmsh.Model.GetAdjacencies(3, volumeId, out _, out int[] surfaceIds);
-                    surfaceIds = surfaceIds.Select(Math.Abs).Distinct().ToArray();
-                    Dictionary<int, int[]> surfaceIdEdgeIds = surfaceIds.ToDictionary(id => id, id => GetBoundaryIds(2, id));
-                    Dictionary<int, int[]> edgeIdVertexIds = surfaceIdEdgeIds.Values.SelectMany(ids => ids).Distinct()
-                                                                             .ToDictionary(id => id, id => GetBoundaryIds(1, id));
-                    int numOfVertices = edgeIdVertexIds.Values.SelectMany(ids => ids).Distinct().Count();
-                    int[] capIds = surfaceIds.Where(triangularFaces.ContainsKey).ToArray();
-                    if (surfaceIds.All(transfiniteSurfaceIds.Contains) && (numOfVertices == 6 || numOfVertices == 8))
-                    {
-                        Gmsh.Model.Mesh.SetTransfiniteVolume(volumeId);
-                        structuredVolumeIds.Add(volumeId);
-                    }
-                    else if (recombine && surfaceIds.Length == 5 && capIds.Length == 2 &&
-                             surfaceIds.Except(capIds).All(transfiniteSurfaceIds.Contains))
-                    {
-                        GmshThreeBlockPrism prism = GmshThreeBlockPrism.Create(volumeId, capIds[0], surfaceIdEdgeIds[capIds[0]],
-                                                                               capIds[1], surfaceIdEdgeIds[capIds[1]],
-                                                                               surfaceIds.Except(capIds)
-                                                                                         .ToDictionary(id => id,
-                                                                                                       id => surfaceIdEdgeIds[id]),
-                                                                               edgeIdVertexIds);
-                        if (prism == null) continue;
-                        prisms.Add(prism);
-                        structuredVolumeIds.Add(volumeId);
-                    }
-                }
-                // The structured faces are recombined when the item says so, unless they bound a volume meshed by the 3D
-                // algorithm, as the mesh holds no pyramids
-                Func<int, bool> isRecombined = surfaceId =>
-                {
-                    Gmsh.Model.GetAdjacencies(2, surfaceId, out int[] volumeIds, out _);
-                    return recombine && volumeIds.All(structuredVolumeIds.Contains);
-                };
-                foreach (int surfaceId in transfiniteSurfaceIds.Where(isRecombined)) Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
-                // The surfaces first: the triangular faces get their three blocks of quads; gmsh keeps the surface meshes
-                // while it meshes the volumes, of which the prisms are cleared and built in layers
-                Gmsh.Model.Mesh.Generate(2);
-                Dictionary<int, IntPtr[]> capNodeTags = new Dictionary<int, IntPtr[]>();
-                Dictionary<int, ThreeBlockGrid> capGrids = new Dictionary<int, ThreeBlockGrid>();
-                foreach (GmshThreeBlockPrism prism in prisms) prism.MeshCaps(capNodeTags, capGrids);
-                foreach (TransfiniteFace face in triangularFaces.Values.Where(face => !capNodeTags.ContainsKey(face.FaceId)))
-                    GmshThreeBlockMesher.Mesh(face, isRecombined(face.FaceId));
-                Gmsh.Model.Mesh.Generate(3);
-                foreach (GmshThreeBlockPrism prism in prisms)
-                {
-                    Gmsh.Model.Mesh.Clear(new[] { new Tuple<int, int>(3, prism.VolumeId) });
-                    prism.Build(capNodeTags, capGrids);
-                }
-                //
-                mesh = ReadGmshVolumeMesh(volumeDimTags.Select(dimTag => dimTag.Item2), part.Name);
+                Gmsh.Model.Mesh.SetTransfiniteSurface(face.FaceId, "Left", face.CornerNodeIds);
+                transfiniteSurfaceIds.Add(face.FaceId);
             }
-            finally
+            Dictionary<int, TransfiniteFace> triangularFaces = faces.Where(face => face.NumberOfSides == 3 &&
+                                                                                   !transfiniteSurfaceIds.Contains(face.FaceId))
+                                                                    .ToDictionary(face => face.FaceId);
+            // The volumes: transfinite ones and prisms between triangular faces
+            Gmsh.Model.GetEntities(out Tuple<int, int>[] volumeDimTags, 3);
+            HashSet<int> structuredVolumeIds = new HashSet<int>();
+            List<GmshThreeBlockPrism> prisms = new List<GmshThreeBlockPrism>();
+            foreach (int volumeId in volumeDimTags.Select(dimTag => dimTag.Item2))
             {
-                Gmsh.Finalize();
+                Gmsh.Model.GetAdjacencies(3, volumeId, out _, out int[] surfaceIds);
+                surfaceIds = surfaceIds.Select(Math.Abs).Distinct().ToArray();
+                Dictionary<int, int[]> surfaceIdEdgeIds = surfaceIds.ToDictionary(id => id, id => GetBoundaryIds(2, id));
+                Dictionary<int, int[]> edgeIdVertexIds = surfaceIdEdgeIds.Values.SelectMany(ids => ids).Distinct()
+                                                                         .ToDictionary(id => id, id => GetBoundaryIds(1, id));
+                int numOfVertices = edgeIdVertexIds.Values.SelectMany(ids => ids).Distinct().Count();
+                int[] capIds = surfaceIds.Where(triangularFaces.ContainsKey).ToArray();
+                if (surfaceIds.All(transfiniteSurfaceIds.Contains) && (numOfVertices == 6 || numOfVertices == 8))
+                {
+                    Gmsh.Model.Mesh.SetTransfiniteVolume(volumeId);
+                    structuredVolumeIds.Add(volumeId);
+                }
+                else if (recombine && surfaceIds.Length == 5 && capIds.Length == 2 &&
+                         surfaceIds.Except(capIds).All(transfiniteSurfaceIds.Contains))
+                {
+                    GmshThreeBlockPrism prism = GmshThreeBlockPrism.Create(volumeId, capIds[0], surfaceIdEdgeIds[capIds[0]],
+                                                                           capIds[1], surfaceIdEdgeIds[capIds[1]],
+                                                                           surfaceIds.Except(capIds)
+                                                                                     .ToDictionary(id => id,
+                                                                                                   id => surfaceIdEdgeIds[id]),
+                                                                           edgeIdVertexIds);
+                    if (prism == null) continue;
+                    prisms.Add(prism);
+                    structuredVolumeIds.Add(volumeId);
+                }
             }
-            FileInOut.Output.MeshFileWriter.Write(meshFileName, mesh, mesh.Parts.Keys.ToArray(),
-                                                  FileInOut.Output.MeshExportFormatEnum.Calculix);
-            return meshFileName;
+            // The structured faces are recombined when the item says so, unless they bound a volume meshed by the 3D
+            // algorithm, as the mesh holds no pyramids
+            Func<int, bool> isRecombined = surfaceId =>
+            {
+                Gmsh.Model.GetAdjacencies(2, surfaceId, out int[] volumeIds, out _);
+                return recombine && volumeIds.All(structuredVolumeIds.Contains);
+            };
+            foreach (int surfaceId in transfiniteSurfaceIds.Where(isRecombined)) Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
+            // The surfaces first: the triangular faces get their three blocks of quads; gmsh keeps the surface meshes
+            // while it meshes the volumes, of which the prisms are cleared and built in layers
+            Gmsh.Model.Mesh.Generate(2);
+            Dictionary<int, IntPtr[]> capNodeTags = new Dictionary<int, IntPtr[]>();
+            Dictionary<int, ThreeBlockGrid> capGrids = new Dictionary<int, ThreeBlockGrid>();
+            foreach (GmshThreeBlockPrism prism in prisms) prism.MeshCaps(capNodeTags, capGrids);
+            foreach (TransfiniteFace face in triangularFaces.Values.Where(face => !capNodeTags.ContainsKey(face.FaceId)))
+                GmshThreeBlockMesher.Mesh(face, isRecombined(face.FaceId));
+            Gmsh.Model.Mesh.Generate(3);
+            foreach (GmshThreeBlockPrism prism in prisms)
+            {
+                Gmsh.Model.Mesh.Clear(new[] { new Tuple<int, int>(3, prism.VolumeId) });
+                prism.Build(capNodeTags, capGrids);
+            }
+            //
+            FeMesh mesh = ReadGmshVolumeMesh(volumeDimTags.Select(dimTag => dimTag.Item2), part.Name);
+            return mesh;
         }
         // The face by gmsh tags: the kernel ids of the face and its side edges, the corners by the gmsh points where the
         // sides meet

@@ -37,18 +37,32 @@ namespace PrePoMax.Forms
     }
     //
     [Serializable]
-    public class ViewMeshingParameters : ViewMeshSetupItem
+    public class ViewMeshingParameters : ViewMeshSetupItem<MeshingParameters>
     {
         // Variables                                                                                                                
-        private MeshingParameters _meshingParameters;
         private bool _defaultRelativeSize;       // the relative size of the default meshing parameters (settings)
 
 
         // Constructors                                                                                                             
         public ViewMeshingParameters(MeshingParameters meshingParameters, bool defaultRelativeSize)
+            : base(meshingParameters)
         {
-            _meshingParameters = meshingParameters;
             _defaultRelativeSize = defaultRelativeSize;
+        }
+    }
+    //
+    // The view of a mesh setup item whose properties are those of the item
+    [Serializable]
+    public abstract class ViewMeshSetupItem<T> : ViewMeshSetupItem where T : MeshSetupItem
+    {
+        // Variables                                                                                                                
+        private T _item;
+
+
+        // Constructors                                                                                                             
+        protected ViewMeshSetupItem(T item)
+        {
+            _item = item;
             //
             InstallTypeDescriptor();
         }
@@ -57,214 +71,88 @@ namespace PrePoMax.Forms
         // Methods                                                                                                                  
         public override MeshSetupItem GetBase()
         {
-            return _meshingParameters;
+            return _item;
         }
     }
     //
     [Serializable]
-    public class ViewLocalMeshSize : ViewMeshSetupItem
+    public class ViewLocalMeshSize : ViewMeshSetupItem<LocalMeshSize>
     {
-        // Variables                                                                                                                
-        private LocalMeshSize _localMeshSize;
-
-
-        // Constructors                                                                                                             
-        public ViewLocalMeshSize(LocalMeshSize localMeshSize)
+        public ViewLocalMeshSize(LocalMeshSize item)
+            : base(item)
         {
-            _localMeshSize = localMeshSize;
-            //
-            InstallTypeDescriptor();
-        }
-
-
-        // Methods                                                                                                                  
-        public override MeshSetupItem GetBase()
-        {
-            return _localMeshSize;
         }
     }
     //
     [Serializable]
-    public class ViewShellMmg : ViewMeshSetupItem
+    public class ViewShellMmg : ViewMeshSetupItem<ShellMmg>
     {
-        // Variables                                                                                                                
-        private ShellMmg _shellMmg;
-
-
-        // Constructors                                                                                                             
-        public ViewShellMmg(ShellMmg shellMmg)
+        public ViewShellMmg(ShellMmg item)
+            : base(item)
         {
-            _shellMmg = shellMmg;
-            //
-            InstallTypeDescriptor();
-        }
-
-
-        // Methods                                                                                                                  
-        public override MeshSetupItem GetBase()
-        {
-            return _shellMmg;
         }
     }
     //
     [Serializable]
-    public class ViewShellGmsh : ViewMeshSetupItem
+    public class ViewShellGmsh : ViewMeshSetupItem<ShellGmsh>
     {
-        // Variables                                                                                                                
-        private ShellGmsh _shellGmsh;
-
-
-        // Constructors                                                                                                             
-        public ViewShellGmsh(ShellGmsh shellGmsh)
+        public ViewShellGmsh(ShellGmsh item)
+            : base(item)
         {
-            _shellGmsh = shellGmsh;
-            //
-            InstallTypeDescriptor();
-        }
-
-
-        // Methods                                                                                                                  
-        public override MeshSetupItem GetBase()
-        {
-            return _shellGmsh;
         }
     }
     //
     [Serializable]
-    public class ViewShellQuadWild : ViewMeshSetupItem
+    public class ViewShellQuadWild : ViewMeshSetupItem<ShellQuadWild>
     {
-        // Variables                                                                                                                
-        private ShellQuadWild _shellQuadWild;
-
-
-        // Constructors                                                                                                             
-        public ViewShellQuadWild(ShellQuadWild shellQuadWild)
+        public ViewShellQuadWild(ShellQuadWild item)
+            : base(item)
         {
-            _shellQuadWild = shellQuadWild;
-            //
-            InstallTypeDescriptor();
-        }
-
-
-        // Methods                                                                                                                  
-        public override MeshSetupItem GetBase()
-        {
-            return _shellQuadWild;
         }
     }
     //
     [Serializable]
-    public class ViewThickenShellMesh : ViewMeshSetupItem
+    public class ViewThickenShellMesh : ViewMeshSetupItem<ThickenShellMesh>
     {
-        // Variables                                                                                                                
-        private ThickenShellMesh _thickenShellMesh;
-
-
-        // Constructors                                                                                                             
-        public ViewThickenShellMesh(ThickenShellMesh thickenShellMesh)
+        public ViewThickenShellMesh(ThickenShellMesh item)
+            : base(item)
         {
-            _thickenShellMesh = thickenShellMesh;
-            //
-            InstallTypeDescriptor();
-        }
-
-
-        // Methods                                                                                                                  
-        public override MeshSetupItem GetBase()
-        {
-            return _thickenShellMesh;
         }
     }
     //
     [Serializable]
-    public class ViewNetgenMesh : ViewMeshSetupItem
+    public class ViewNetgenMesh : ViewMeshSetupItem<NetgenMesh>
     {
-        // Variables                                                                                                                
-        private NetgenMesh _netgenMesh;
-
-
-        // Constructors                                                                                                             
-        public ViewNetgenMesh(NetgenMesh netgenMesh)
+        public ViewNetgenMesh(NetgenMesh item)
+            : base(item)
         {
-            _netgenMesh = netgenMesh;
-            //
-            InstallTypeDescriptor();
-        }
-
-
-        // Methods                                                                                                                  
-        public override MeshSetupItem GetBase()
-        {
-            return _netgenMesh;
         }
     }
     //
     [Serializable]
-    public class ViewTetrahedralGmsh : ViewMeshSetupItem
+    public class ViewTetrahedralGmsh : ViewMeshSetupItem<TetrahedralGmsh>
     {
-        // Variables                                                                                                                
-        private TetrahedralGmsh _tetrahedralGmsh;
-
-
-        // Constructors                                                                                                             
-        public ViewTetrahedralGmsh(TetrahedralGmsh tetrahedralGmsh)
+        public ViewTetrahedralGmsh(TetrahedralGmsh item)
+            : base(item)
         {
-            _tetrahedralGmsh = tetrahedralGmsh;
-            //
-            InstallTypeDescriptor();
-        }
-
-
-        // Methods                                                                                                                  
-        public override MeshSetupItem GetBase()
-        {
-            return _tetrahedralGmsh;
         }
     }
     //
     [Serializable]
-    public class ViewTransfiniteMesh : ViewMeshSetupItem
+    public class ViewTransfiniteMesh : ViewMeshSetupItem<TransfiniteMesh>
     {
-        // Variables                                                                                                                
-        private TransfiniteMesh _transfiniteMesh;
-
-
-        // Constructors                                                                                                             
-        public ViewTransfiniteMesh(TransfiniteMesh transfiniteMesh)
+        public ViewTransfiniteMesh(TransfiniteMesh item)
+            : base(item)
         {
-            _transfiniteMesh = transfiniteMesh;
-            //
-            InstallTypeDescriptor();
-        }
-
-
-        // Methods                                                                                                                  
-        public override MeshSetupItem GetBase()
-        {
-            return _transfiniteMesh;
         }
     }
     //
     [Serializable]
-    public class ViewSweepMesh : ViewMeshSetupItem
+    public class ViewSweepMesh : ViewMeshSetupItem<SweepMesh>
     {
-        // Variables                                                                                                                
-        private SweepMesh _sweepMesh;
-
-
-        // Constructors                                                                                                             
-        public ViewSweepMesh(SweepMesh sweepMesh)
+        public ViewSweepMesh(SweepMesh item)
+            : base(item)
         {
-            _sweepMesh = sweepMesh;
-            //
-            InstallTypeDescriptor();
-        }
-
-
-        // Methods                                                                                                                  
-        public override MeshSetupItem GetBase()
-        {
-            return _sweepMesh;
         }
     }
 }
