@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using CaeMesh;
 using PrePoMax;
@@ -14,19 +12,9 @@ namespace PrePoMax.ControllerTests
         // A 2 x 1 x 1 box whose right half is 1e-5 higher: the step is a strip face 1e-5 high
         private static string WriteSteppedBoxBrep()
         {
-            string directory = Path.Combine(Path.GetTempPath(), "PrePoMax.Controller.Tests." + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(directory);
-            string geoFileName = Path.Combine(directory, "step.geo");
-            string brepFileName = Path.Combine(directory, "step.brep");
-            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\nBox(1) = {0, 0, 0, 2, 1, 1};\n" +
-                                           "Box(2) = {1, 0, 0, 1, 1, 1.00001};\n" +
-                                           "BooleanUnion{ Volume{1}; Delete; }{ Volume{2}; Delete; }\n");
-            using (Process process = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
-                                                                        brepFileName + "\"") { UseShellExecute = false }))
-            {
-                process.WaitForExit();
-            }
-            return brepFileName;
+            return ControllerMeshingTests.WriteBrep("step", "Box(1) = {0, 0, 0, 2, 1, 1};\n" +
+                                                            "Box(2) = {1, 0, 0, 1, 1, 1.00001};\n" +
+                                                            "BooleanUnion{ Volume{1}; Delete; }{ Volume{2}; Delete; }\n");
         }
 
         [Fact]

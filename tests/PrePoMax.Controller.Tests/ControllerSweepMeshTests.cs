@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using CaeMesh;
 using GmshCommon;
@@ -36,17 +34,7 @@ namespace PrePoMax.ControllerTests
         }
         private static string WriteBrep(string name, string geo)
         {
-            string directory = Path.Combine(Path.GetTempPath(), "PrePoMax.Controller.Tests." + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(directory);
-            string geoFileName = Path.Combine(directory, name + ".geo");
-            string brepFileName = Path.Combine(directory, name + ".brep");
-            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\n" + geo);
-            using (Process process = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
-                                                                        brepFileName + "\"") { UseShellExecute = false }))
-            {
-                process.WaitForExit();
-            }
-            return brepFileName;
+            return ControllerMeshingTests.WriteBrep(name, geo);
         }
 
         [Fact]
