@@ -104,6 +104,16 @@ namespace CaeModel
             return parameters;
         }
         /// <summary>
+        /// Evaluates the parameters with the property parameters into the parameters the equations of the values are
+        /// evaluated with (MyNCalc), so a value given as an equation of a parameter follows the parameter.
+        /// </summary>
+        public void UpdateNCalcParameters()
+        {
+            List<KeyValuePair<string, string>> nameEquations = _parameters.Values.Select(parameter =>
+                new KeyValuePair<string, string>(parameter.Name, parameter.EquationStr.Equation)).ToList();
+            EquationParameterResolver.Evaluate(nameEquations, GetPropertyParameters(), out _);
+        }
+        /// <summary>
         /// The names of the parts of the geometry, their sub-parts and the parts of the mesh, regardless of case.
         /// </summary>
         public HashSet<string> GetReservedPartNames()

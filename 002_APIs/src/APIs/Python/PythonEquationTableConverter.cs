@@ -18,14 +18,13 @@ namespace APIs.Python
         {
             if (value == null || value is bool)
                 return false;
-            if (value is string || value is IConvertible)
-                return true;
+            // A Python object is IConvertible too: a list is not a scalar
             if (value is PyObject pythonValue)
             {
                 using (Py.GIL())
                     return PyString.IsStringType(pythonValue) || PyFloat.IsFloatType(pythonValue) || PyInt.IsIntType(pythonValue);
             }
-            return false;
+            return value is string || value is IConvertible;
         }
 
         public static EquationString ToEquation(object value, string argumentName)

@@ -117,6 +117,7 @@ namespace PrePoMax
         public void New()
         {
             _model = new FeModel("Model-1");
+            _model.UpdateNCalcParameters();
             _results.Clear();
             _currentFieldData = null;
             _openedFileName = null;

@@ -34,6 +34,8 @@ namespace PrePoMax
         // while their nodes and elements exist
         public void CheckAndUpdateModelValidity(bool emptySelectionsAreOK)
         {
+            _model.UpdateNCalcParameters();
+            //
             HashSet<int> geometryPartIds = new HashSet<int>(_model.Geometry == null ? new int[0] :
                                                             _model.Geometry.Parts.Values.Select(part => part.PartId));
             if (_model.Geometry != null)
