@@ -31,7 +31,7 @@ namespace PrePoMax
             _form?.RegenerateTree();
         }
         // The mesh setup items are valid while the parts they are defined on exist; the sets of the mesh are valid
-        // while their nodes and elements exist
+        // while their nodes and elements exist, the model items while the regions they name exist and are valid
         public void CheckAndUpdateModelValidity(bool emptySelectionsAreOK)
         {
             _model.UpdateNCalcParameters();
@@ -55,6 +55,7 @@ namespace PrePoMax
                 foreach (FeElementSet elementSet in mesh.ElementSets.Values)
                     elementSet.Valid = AreLabelsValid(elementSet.Labels, mesh.Elements.ContainsKey, emptySelectionsAreOK);
             }
+            _model.UpdateRegionItemsValidity();
             _form?.RegenerateTree();
         }
         private static bool AreLabelsValid(int[] labels, Func<int, bool> exists, bool emptySelectionsAreOK)

@@ -201,6 +201,7 @@ namespace PrePoMax
         // The items that follow the mesh are computed from it
         private void UpdateModelItem(NamedClass item)
         {
+            _model.UpdateSelectionRegions(item);
             FeMesh mesh = _model.Mesh;
             if (mesh == null) return;
             if (item is FeNodeSet nodeSet)
@@ -221,6 +222,7 @@ namespace PrePoMax
         private void UpdateAfterModelItemsChanged()
         {
             _modelChanged = true;
+            _model.RemoveUnusedSelectionRegions();
             CheckAndUpdateModelValidity(true);
         }
         // Copies the item into the steps that follow its step and support it, in place of an item of the same name

@@ -228,12 +228,13 @@ namespace FileInOut.Output.Calculix
             where T : NamedClass
         {
             CalTitle calTitle = new CalTitle(title);
-            foreach (T item in items) AddActive(calTitle, item, getKeyword(item));
+            foreach (T item in items.Where(item => item.Valid)) AddActive(calTitle, item, getKeyword(item));
             return calTitle;
         }
+        // An invalid item is not written
         private static void AddActive(CalculixKeyword parent, NamedClass item, CalculixKeyword keyword)
         {
-            if (keyword == null) return;
+            if (keyword == null || !item.Valid) return;
             if (item.Active) parent.Keywords.Add(keyword);
             else
             {
@@ -613,7 +614,8 @@ namespace FileInOut.Output.Calculix
         /// </summary>
         private static string GetNodeRegion(IMultiRegion item, FeModel model)
         {
-            if (item.RegionType == RegionTypeEnum.SurfaceName && model.Mesh != null &&
+            if ((item.RegionType == RegionTypeEnum.SurfaceName || item.RegionType == RegionTypeEnum.Selection) &&
+                item.RegionName != null && model.Mesh != null &&
                 model.Mesh.Surfaces.TryGetValue(item.RegionName, out FeSurface surface) && surface.NodeSetName != null)
                 return surface.NodeSetName;
             return item.RegionName;
