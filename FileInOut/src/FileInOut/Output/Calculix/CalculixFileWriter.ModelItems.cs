@@ -15,7 +15,7 @@ namespace FileInOut.Output.Calculix
         /// <summary>
         /// The amplitudes, initial conditions, constraints, surface interactions and contact pairs of the model.
         /// </summary>
-        private static void AddModelItemKeywords(List<CalculixKeyword> keywords, FeModel model)
+        private static void AddModelItemKeywords(List<CalculixKeyword> keywords, FeModel model, int maxElementId)
         {
             Dictionary<string, int[]> referencePointNodeIds = GetReferencePointNodeIds(model);
             CalTitle referencePoints = new CalTitle("Reference points");
@@ -33,7 +33,6 @@ namespace FileInOut.Output.Calculix
             keywords.Add(GetTitle("Amplitudes", model.Amplitudes.Values, GetAmplitude));
             keywords.Add(GetTitle("Initial conditions", model.InitialConditions.Values,
                                   initialCondition => GetInitialCondition(initialCondition, model)));
-            int maxElementId = model.Mesh == null || model.Mesh.Elements.Count == 0 ? 0 : model.Mesh.Elements.Keys.Max();
             keywords.Add(GetTitle("Constraints", model.Constraints.Values, constraint =>
                 constraint is SpringConstraint spring ? GetSprings(spring, model, ref maxElementId) :
                 GetConstraint(constraint, model, referencePointNodeIds)));
@@ -110,8 +109,8 @@ namespace FileInOut.Output.Calculix
             switch (constraint)
             {
                 case CyclicSymmetry cyclic:
-                    CalKeyword tieKeyword = new CalKeyword("*Tie, Name=" + cyclic.Name + ", Cyclic symmetry, Position tolerance=" +
-                                                           ToString(cyclic.PositionTolerance.Value) + nl,
+                    CalKeyword tieKeyword = new CalKeyword("*Tie, Name=" + cyclic.Name + ", Cyclic symmetry" +
+                                                           GetParameter("Position tolerance", cyclic.PositionTolerance.Value) + nl,
                                                            cyclic.SlaveRegionName + ", " + cyclic.MasterRegionName + nl);
                     double[] axis = cyclic.GetAxisDirection();
                     double[] point = { cyclic.X.Value, cyclic.Y.Value, cyclic.Z.Value };
@@ -138,7 +137,7 @@ namespace FileInOut.Output.Calculix
                                                                 string.Concat(dofs.Select(dof => dof + ", " + dof + nl))));
                     return couplingKeyword;
                 case Tie tie:
-                    return new CalKeyword("*Tie, Name=" + tie.Name + ", Position tolerance=" + ToString(tie.PositionTolerance.Value) +
+                    return new CalKeyword("*Tie, Name=" + tie.Name + GetParameter("Position tolerance", tie.PositionTolerance.Value) +
                                           (tie.Adjust ? "" : ", Adjust=No") + nl,
                                           tie.SlaveRegionName + ", " + tie.MasterRegionName + nl);
                 default:
@@ -218,7 +217,7 @@ namespace FileInOut.Output.Calculix
             string type = contactPair.Method == ContactPairMethod.NodeToSurface ? "Node to surface" :
                           contactPair.Method == ContactPairMethod.SurfaceToSurface ? "Surface to surface" :
                           contactPair.Method.ToString();
-            string adjust = contactPair.Adjust ? ", Adjust=" + ToString(contactPair.AdjustmentSize) : "";
+            string adjust = contactPair.Adjust ? GetParameter("Adjust", contactPair.AdjustmentSize) : "";
             return new CalKeyword("*Contact pair, Interaction=" + contactPair.SurfaceInteractionName + ", Type=" + type +
                                   (contactPair.SmallSliding ? ", Small sliding" : "") + adjust + Environment.NewLine,
                                   contactPair.SlaveRegionName + ", " + contactPair.MasterRegionName + Environment.NewLine);

@@ -207,8 +207,11 @@ namespace FileInOut.Output.Calculix
             keywords.Add(GetTitle("Materials", model.Materials.Values, GetMaterial));
             keywords.Add(GetTitle("Material orientations", model.MaterialOrientations.Values,
                                   orientation => GetOrientation(orientation, mesh)));
+            // The elements the writer adds are numbered after the mesh elements
+            int maxElementId = mesh.Elements.Count == 0 ? 0 : mesh.Elements.Keys.Max();
             keywords.Add(GetTitle("Sections", model.Sections.Values, section =>
             {
+                if (section is PointMassSection pointMass) return GetPointMass(pointMass, model, ref maxElementId);
                 // The orientation of the elements of a section is given by the section
                 MaterialOrientation orientation = section is MassSection ? null :
                     model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&
@@ -216,7 +219,9 @@ namespace FileInOut.Output.Calculix
                 return GetSection(section, orientation == null ? "" : ", Orientation=" + orientation.Name);
             }));
             //
-            AddModelItemKeywords(keywords, model);
+            AddModelItemKeywords(keywords, model, maxElementId);
+            //
+            keywords.Add(GetPhysicalConstants(model.Properties));
             //
             HashSet<string> previousKeywordNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             keywords.Add(GetTitle("Steps", model.StepCollection.StepsList.Where(step => !(step is BoundaryDisplacementStep)),
@@ -244,6 +249,21 @@ namespace FileInOut.Output.Calculix
             }
         }
 
+        /// <summary>
+        /// The physical constants of the model properties that are defined (not infinite).
+        /// </summary>
+        private static CalTitle GetPhysicalConstants(ModelProperties properties)
+        {
+            CalTitle title = new CalTitle("Physical constants");
+            string parameters = "";
+            if (!double.IsInfinity(properties.AbsoluteZero)) parameters += GetParameter("Absolute zero", properties.AbsoluteZero);
+            if (!double.IsInfinity(properties.StefanBoltzmann))
+                parameters += GetParameter("Stefan Boltzmann", properties.StefanBoltzmann);
+            if (!double.IsInfinity(properties.NewtonGravity)) parameters += GetParameter("Newton gravity", properties.NewtonGravity);
+            if (parameters.Length > 0) title.Keywords.Add(new CalKeyword("*Physical constants" + parameters + Environment.NewLine, ""));
+            return title;
+        }
+
         #endregion
 
         #region Mesh
@@ -260,7 +280,17 @@ namespace FileInOut.Output.Calculix
         {
             List<CalculixKeyword> keywords = new List<CalculixKeyword>();
             ModelSpaceEnum modelSpace = model.Properties.ModelSpace;
-            foreach (var group in part.Labels.Select(id => mesh.Elements[id]).GroupBy(element => GetElementType(element, modelSpace)))
+            Dictionary<Type, HashSet<string>> unavailable = modelSpace.GetUnavailableElementTypeNames();
+            // The element type chosen for the part, if the model space offers it
+            Func<FeElement, string> getElementType = element =>
+            {
+                int index = ElementKinds.GetKindIndex(element.GetType());
+                Enum elementType = index < 0 ? null : part.GetElementTypeEnums()[index];
+                if (elementType == null || Convert.ToInt32(elementType) == 0 ||
+                    unavailable[elementType.GetType()].Contains(elementType.ToString())) return GetElementType(element, modelSpace);
+                return elementType.ToString();
+            };
+            foreach (var group in part.Labels.Select(id => mesh.Elements[id]).GroupBy(getElementType))
             {
                 StringBuilder sb = new StringBuilder();
                 foreach (FeElement element in group.OrderBy(element => element.Id))
@@ -390,7 +420,7 @@ namespace FileInOut.Output.Calculix
         }
         private static string GetLine(params EquationContainer[] values)
         {
-            return string.Join(", ", values.Select(value => ToString(value.Value))) + Environment.NewLine;
+            return GetLine(values.Select(value => value.Value).ToArray());
         }
         /// <summary>
         /// A rectangular orientation by the directions of the x and y axes of the coordinate system, a cylindrical one
@@ -432,13 +462,29 @@ namespace FileInOut.Output.Calculix
                         sb.Append(ToString(layer.Thickness.Value)).Append(", , ").Append(layer.MaterialName).Append(Environment.NewLine);
                     return new CalKeyword("*Shell section, Elset=" + elset + ", Composite, Offset=" +
                                           ToString(composite.Offset.Value) + Environment.NewLine, sb.ToString());
-                case PointMassSection pointMass:
-                    return new CalKeyword("*Mass, Elset=" + elset + Environment.NewLine, GetLine(pointMass.Mass));
                 case DistributedMassSection distributedMass:
                     return new CalKeyword("*Mass, Elset=" + elset + Environment.NewLine, GetLine(distributedMass.Mass));
                 default:
                     return null;
             }
+        }
+
+        /// <summary>
+        /// A MASS element at each node of the region, numbered after the elements, and the mass of their element set.
+        /// </summary>
+        private static CalculixKeyword GetPointMass(PointMassSection pointMass, FeModel model, ref int maxElementId)
+        {
+            string nl = Environment.NewLine;
+            int[] nodeIds = GetRegionNodeIds(pointMass, model);
+            if (pointMass.RegionType == RegionTypeEnum.ReferencePointName &&
+                GetReferencePointNodeIds(model).TryGetValue(pointMass.RegionName, out int[] referencePointNodeIds))
+                nodeIds = new[] { referencePointNodeIds[0] };
+            StringBuilder sb = new StringBuilder();
+            foreach (int nodeId in nodeIds.OrderBy(id => id)) sb.Append(++maxElementId).Append(", ").Append(nodeId).Append(nl);
+            string elementSetName = CaeMesh.Globals.InternalName + pointMass.Name;
+            CalKeyword keyword = new CalKeyword("*Element, Type=Mass, Elset=" + elementSetName + nl, sb.ToString());
+            keyword.Keywords.Add(new CalKeyword("*Mass, Elset=" + elementSetName + nl, GetLine(pointMass.Mass)));
+            return keyword;
         }
 
         #endregion
@@ -600,9 +646,23 @@ namespace FileInOut.Output.Calculix
         {
             return double.IsInfinity(step.Deltmx) ? "" : ", Deltmx=" + ToString(step.Deltmx);
         }
+        /// <summary>
+        /// The values separated by commas; an unset value (NaN) is left empty for the solver default, and left out at
+        /// the end of the line.
+        /// </summary>
         private static string GetLine(params double[] values)
         {
-            return string.Join(", ", values.Select(ToString)) + Environment.NewLine;
+            int count = values.Length;
+            while (count > 0 && double.IsNaN(values[count - 1])) count--;
+            return string.Join(", ", values.Take(count).Select(value => double.IsNaN(value) ? "" : ToString(value))) +
+                   Environment.NewLine;
+        }
+        /// <summary>
+        /// A keyword parameter with its value; an unset value (NaN) is left out.
+        /// </summary>
+        private static string GetParameter(string name, double value)
+        {
+            return double.IsNaN(value) ? "" : ", " + name + "=" + ToString(value);
         }
 
         #endregion
