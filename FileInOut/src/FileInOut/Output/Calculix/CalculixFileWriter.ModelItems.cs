@@ -33,8 +33,14 @@ namespace FileInOut.Output.Calculix
             keywords.Add(GetTitle("Amplitudes", model.Amplitudes.Values, GetAmplitude));
             keywords.Add(GetTitle("Initial conditions", model.InitialConditions.Values,
                                   initialCondition => GetInitialCondition(initialCondition, model)));
+            // The nodes the writer adds are numbered after the mesh and reference point nodes
+            int maxNodeId = referencePointNodeIds.Values.SelectMany(ids => ids).DefaultIfEmpty(0).Max();
+            if (model.Mesh != null && model.Mesh.Nodes.Count > 0) maxNodeId = Math.Max(maxNodeId, model.Mesh.Nodes.Keys.Max());
             keywords.Add(GetTitle("Constraints", model.Constraints.Values, constraint =>
                 constraint is SpringConstraint spring ? GetSprings(spring, model, ref maxElementId) :
+                constraint is CompressionOnly compressionOnly ?
+                GetCompressionOnly(compressionOnly, model, ref maxElementId, ref maxNodeId) :
+                constraint is Joint joint ? GetJoint(joint, model, ref maxElementId, ref maxNodeId) :
                 GetConstraint(constraint, model, referencePointNodeIds)));
             keywords.Add(GetTitle("Surface interactions", model.SurfaceInteractions.Values, GetSurfaceInteraction));
             keywords.Add(GetTitle("Contact pairs", model.ContactPairs.Values, GetContactPair));
@@ -179,6 +185,274 @@ namespace FileInOut.Output.Calculix
                 }
             }
             return keyword;
+        }
+        /// <summary>
+        /// A spring (SPRINGA) from each node of the surface to a fixed node outside it along the outward normal, of the
+        /// stiffness per area times the node's share of the area: a nonlinear spring resists only the shortening past
+        /// the clearance (the clearance and the offset), and pulls with at most the tensile force when it lengthens.
+        /// An unset stiffness is ten times the largest Young's modulus over the size of the surface (the square root of
+        /// its area), an unset tensile force a millionth of the force of that stiffness over that size.
+        /// </summary>
+        private static CalculixKeyword GetCompressionOnly(CompressionOnly compressionOnly, FeModel model, ref int maxElementId,
+                                                          ref int maxNodeId)
+        {
+            string nl = Environment.NewLine;
+            Dictionary<int, double[]> nodeIdNormal = GetNodeNormals(compressionOnly.RegionName, model,
+                                                                    out Dictionary<int, double> nodeIdArea);
+            double area = nodeIdArea.Values.Sum();
+            if (area == 0) return null;
+            double size = Math.Sqrt(area);
+            double stiffness = compressionOnly.SpringStiffness.Value;
+            if (double.IsNaN(stiffness)) stiffness = 10 * GetMaxYoungsModulus(model) / size;
+            double tensileForce = compressionOnly.TensileForceAtNegativeInfinity.Value;
+            if (double.IsNaN(tensileForce)) tensileForce = 1E-6 * stiffness * area * size;
+            double gap = compressionOnly.Clearance.Value + compressionOnly.Offset.Value;
+            //
+            CalKeyword keyword = new CalKeyword("** Compression only " + compressionOnly.Name + nl, "");
+            StringBuilder groundNodes = new StringBuilder();
+            foreach (var entry in nodeIdNormal.OrderBy(item => item.Key))
+            {
+                double[] coor = model.Mesh.Nodes[entry.Key].Coor;
+                int groundNodeId = ++maxNodeId;
+                groundNodes.Append(groundNodeId);
+                for (int i = 0; i < 3; i++) groundNodes.Append(", ").Append(ToString(coor[i] + entry.Value[i] * size));
+                groundNodes.Append(nl);
+                //
+                string elementSetName = compressionOnly.Name + "_" + entry.Key;
+                double share = nodeIdArea[entry.Key] / area;
+                double k = stiffness * nodeIdArea[entry.Key];
+                keyword.Keywords.Add(new CalKeyword("*Element, Type=SpringA, Elset=" + elementSetName + nl,
+                                                    ++maxElementId + ", " + entry.Key + ", " + groundNodeId + nl));
+                // The curve turns just after the clearance is closed: a linear step takes the compressive stiffness
+                double turn = 1E-9 * size;
+                double tension = Math.Max(tensileForce * share, 2 * k * turn);
+                if (compressionOnly.NonLinear)
+                    keyword.Keywords.Add(new CalKeyword("*Spring, Elset=" + elementSetName + ", Nonlinear" + nl, nl +
+                        GetLine(-k * 1000 * size, -gap - 1000 * size) + GetLine(k * turn, -gap + turn) +
+                        GetLine(tension, -gap + size) + GetLine(tension, -gap + 1000 * size)));
+                else keyword.Keywords.Add(new CalKeyword("*Spring, Elset=" + elementSetName + nl, nl + GetLine(k)));
+            }
+            keyword.Keywords.Insert(0, new CalKeyword("*Node, Nset=" + compressionOnly.Name + "_ground" + nl, groundNodes.ToString()));
+            keyword.Keywords.Add(new CalKeyword("*Boundary" + nl, compressionOnly.Name + "_ground, 1, 3" + nl));
+            return keyword;
+        }
+        /// <summary>
+        /// Each surface of a joint moves with a center node at the joint center and a rotation node: the surface nodes
+        /// as a rigid body (the RigidBody formulation), or nodes at the surface nodes joined to them by springs in the
+        /// three directions (the Springs formulation, of the stiffness per node given, else ten times the largest Young's
+        /// modulus times the node's area over the size of the surface). Equations tie the translations and the
+        /// rotations of the two centers the joint type locks: a Weld all, a Ball the translations, a Hinge all but the
+        /// rotation about the axis, a Cylindrical joint and a Slider the translations normal to the axis and a Slider
+        /// all rotations. The center and the axis of the master surface are its center of area and the direction its
+        /// faces are least normal to.
+        /// </summary>
+        private static CalculixKeyword GetJoint(Joint joint, FeModel model, ref int maxElementId, ref int maxNodeId)
+        {
+            string nl = Environment.NewLine;
+            List<double[]> masterNormals = GetFaceNormals(joint.MasterRegionName, model, out List<int[]> masterFaces);
+            if (masterNormals.Count == 0) return null;
+            double[] center = new double[3];
+            double[][] directions = new double[3][];
+            if (joint.CenterDefinition == JointCenterDefinitionEnum.Coordinates)
+                center = new[] { joint.X.Value, joint.Y.Value, joint.Z.Value };
+            else
+            {
+                double area = masterNormals.Sum(normal => normal[3]);
+                for (int i = 0; i < masterFaces.Count; i++)
+                {
+                    double[] faceCenter = GetCenter(masterFaces[i], model);
+                    for (int j = 0; j < 3; j++) center[j] += faceCenter[j] * masterNormals[i][3] / area;
+                }
+            }
+            directions[0] = joint.HasUserDefinedAxis ? joint.GetAxisDirection() : GetLeastNormalDirection(masterNormals);
+            double axisLength = Math.Sqrt(directions[0].Sum(value => value * value));
+            if (axisLength == 0) return null;
+            directions[0] = directions[0].Select(value => value / axisLength).ToArray();
+            // Two directions normal to the axis
+            int least = Enumerable.Range(0, 3).OrderBy(i => Math.Abs(directions[0][i])).First();
+            double[] global = new double[3];
+            global[least] = 1;
+            directions[1] = Cross(directions[0], global);
+            double length = Math.Sqrt(directions[1].Sum(value => value * value));
+            directions[1] = directions[1].Select(value => value / length).ToArray();
+            directions[2] = Cross(directions[0], directions[1]);
+            //
+            CalKeyword keyword = new CalKeyword("** Joint " + joint.Name + nl, "");
+            int[][] centerNodeIds = new int[2][];
+            string[] surfaceNames = { joint.MasterRegionName, joint.SlaveRegionName };
+            string[] sides = { "_master", "_slave" };
+            for (int side = 0; side < 2; side++)
+            {
+                Dictionary<int, double[]> nodeIdNormal = GetNodeNormals(surfaceNames[side], model,
+                                                                        out Dictionary<int, double> nodeIdArea);
+                if (nodeIdNormal.Count == 0) return null;
+                centerNodeIds[side] = new[] { ++maxNodeId, ++maxNodeId };
+                string name = joint.Name + sides[side];
+                string coor = ", " + string.Join(", ", center.Select(ToString)) + nl;
+                keyword.Keywords.Add(new CalKeyword("*Node, Nset=" + name + "_center" + nl, centerNodeIds[side][0] + coor +
+                                                    centerNodeIds[side][1] + coor));
+                IEnumerable<int> rigidNodeIds = nodeIdNormal.Keys.OrderBy(id => id);
+                if (joint.HasSprings)
+                {
+                    double area = nodeIdArea.Values.Sum();
+                    double stiffness = joint.HasUserDefinedStiffness ? joint.Stiffness.Value :
+                                       10 * GetMaxYoungsModulus(model) / Math.Sqrt(area);
+                    StringBuilder nodes = new StringBuilder();
+                    List<int> springNodeIds = new List<int>();
+                    foreach (int nodeId in rigidNodeIds)
+                    {
+                        int springNodeId = ++maxNodeId;
+                        springNodeIds.Add(springNodeId);
+                        nodes.Append(springNodeId).Append(", ")
+                             .Append(string.Join(", ", model.Mesh.Nodes[nodeId].Coor.Select(ToString))).Append(nl);
+                        double k = joint.HasUserDefinedStiffness ? stiffness : stiffness * nodeIdArea[nodeId];
+                        for (int dof = 1; dof <= 3; dof++)
+                        {
+                            string elementSetName = name + "_" + dof + "_" + nodeId;
+                            keyword.Keywords.Add(new CalKeyword("*Element, Type=Spring2, Elset=" + elementSetName + nl,
+                                                                ++maxElementId + ", " + nodeId + ", " + springNodeId + nl));
+                            keyword.Keywords.Add(new CalKeyword("*Spring, Elset=" + elementSetName + nl,
+                                                                dof + ", " + dof + nl + ToString(k) + nl));
+                        }
+                    }
+                    keyword.Keywords.Add(new CalKeyword("*Node" + nl, nodes.ToString()));
+                    rigidNodeIds = springNodeIds;
+                }
+                keyword.Keywords.Add(GetSet("*Nset, Nset=" + name, rigidNodeIds.Select(ToString)));
+                keyword.Keywords.Add(new CalKeyword("*Rigid body, Nset=" + name + ", Ref node=" + centerNodeIds[side][0] +
+                                                    ", Rot node=" + centerNodeIds[side][1] + nl, ""));
+            }
+            // The directions of the translations and of the rotations that are tied
+            double[][] axes = { new double[] { 1, 0, 0 }, new double[] { 0, 1, 0 }, new double[] { 0, 0, 1 } };
+            double[][] normalToAxis = { directions[1], directions[2] };
+            JointTypeEnum type = joint.JointType;
+            double[][] translations = type == JointTypeEnum.Cylindrical || type == JointTypeEnum.Slider ? normalToAxis : axes;
+            double[][] rotations = type == JointTypeEnum.Ball ? new double[0][] :
+                                   type == JointTypeEnum.Hinge || type == JointTypeEnum.Cylindrical ? normalToAxis : axes;
+            StringBuilder sb = new StringBuilder();
+            for (int node = 0; node < 2; node++)
+            {
+                HashSet<int> usedDofs = new HashSet<int>();
+                foreach (double[] direction in node == 0 ? translations : rotations)
+                {
+                    // The dependent degree of freedom is the one of the largest component not used yet
+                    int first = Enumerable.Range(0, 3).Where(i => !usedDofs.Contains(i)).OrderByDescending(i => Math.Abs(direction[i])).First();
+                    usedDofs.Add(first);
+                    List<string> terms = new List<string>();
+                    foreach (int i in new[] { first }.Concat(Enumerable.Range(0, 3).Where(i => i != first)))
+                    {
+                        if (Math.Abs(direction[i]) < 1E-12) continue;
+                        terms.Add(centerNodeIds[1][node] + ", " + (i + 1) + ", " + ToString(direction[i]));
+                        terms.Add(centerNodeIds[0][node] + ", " + (i + 1) + ", " + ToString(-direction[i]));
+                    }
+                    sb.Append(terms.Count).Append(nl);
+                    for (int i = 0; i < terms.Count; i += 4) sb.Append(string.Join(", ", terms.Skip(i).Take(4))).Append(nl);
+                }
+            }
+            if (sb.Length > 0) keyword.Keywords.Add(new CalKeyword("*Equation" + nl, sb.ToString()));
+            return keyword;
+        }
+        /// <summary>
+        /// The direction the faces are least normal to: the eigenvector of the smallest eigenvalue of the sum of the
+        /// products of the face normals by their areas, by the power iteration of its complement.
+        /// </summary>
+        private static double[] GetLeastNormalDirection(List<double[]> faceNormals)
+        {
+            double[,] m = new double[3, 3];
+            foreach (double[] normal in faceNormals)
+            {
+                for (int i = 0; i < 3; i++)
+                    for (int j = 0; j < 3; j++) m[i, j] -= normal[i] * normal[j] / normal[3];
+            }
+            double trace = -(m[0, 0] + m[1, 1] + m[2, 2]);
+            for (int i = 0; i < 3; i++) m[i, i] += trace;
+            double[] v = { 0.577, 0.578, 0.579 };
+            for (int iteration = 0; iteration < 500; iteration++)
+            {
+                double[] w = new double[3];
+                for (int i = 0; i < 3; i++)
+                    for (int j = 0; j < 3; j++) w[i] += m[i, j] * v[j];
+                double length = Math.Sqrt(w.Sum(value => value * value));
+                if (length == 0) break;
+                v = w.Select(value => value / length).ToArray();
+            }
+            return v;
+        }
+        private static double[] Cross(double[] a, double[] b)
+        {
+            return new[] { a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0] };
+        }
+        private static double GetMaxYoungsModulus(FeModel model)
+        {
+            double youngsModulus = 0;
+            foreach (MaterialProperty property in model.Materials.Values.SelectMany(material => material.Properties))
+            {
+                if (property is Elastic elastic)
+                    youngsModulus = Math.Max(youngsModulus, elastic.YoungsPoissonsTemp.Max(row => row[0].Value));
+                else if (property is ElasticWithDensity withDensity)
+                    youngsModulus = Math.Max(youngsModulus, withDensity.YoungsModulus.Value);
+            }
+            return youngsModulus;
+        }
+        /// <summary>
+        /// The outward unit normal of each node of a surface, the mean of the normals of its faces by their areas,
+        /// and the share of the face areas of each node.
+        /// </summary>
+        private static Dictionary<int, double[]> GetNodeNormals(string surfaceName, FeModel model,
+                                                                out Dictionary<int, double> nodeIdArea)
+        {
+            nodeIdArea = new Dictionary<int, double>();
+            Dictionary<int, double[]> nodeIdNormal = new Dictionary<int, double[]>();
+            List<double[]> faceNormals = GetFaceNormals(surfaceName, model, out List<int[]> faceNodes);
+            for (int i = 0; i < faceNormals.Count; i++)
+            {
+                foreach (int nodeId in faceNodes[i])
+                {
+                    if (!nodeIdNormal.TryGetValue(nodeId, out double[] normal)) nodeIdNormal.Add(nodeId, normal = new double[3]);
+                    for (int j = 0; j < 3; j++) normal[j] += faceNormals[i][j];
+                    nodeIdArea.TryGetValue(nodeId, out double area);
+                    nodeIdArea[nodeId] = area + faceNormals[i][3] / faceNodes[i].Length;
+                }
+            }
+            foreach (double[] normal in nodeIdNormal.Values)
+            {
+                double length = Math.Sqrt(normal.Sum(value => value * value));
+                for (int j = 0; j < 3; j++) normal[j] /= length;
+            }
+            return nodeIdNormal;
+        }
+        /// <summary>
+        /// The outward normal of each face of a surface times its area, and the area as the fourth value; the node ids
+        /// of each face.
+        /// </summary>
+        private static List<double[]> GetFaceNormals(string surfaceName, FeModel model, out List<int[]> faceNodeIds)
+        {
+            List<double[]> faceNormals = new List<double[]>();
+            faceNodeIds = new List<int[]>();
+            if (model.Mesh == null || surfaceName == null || !model.Mesh.Surfaces.TryGetValue(surfaceName, out FeSurface surface) ||
+                surface.FaceIds == null) return faceNormals;
+            foreach (int faceId in surface.FaceIds)
+            {
+                int elementId = FeSurface.GetElementIdFromFaceId(faceId);
+                int[] nodeIds = model.Mesh.GetElementFaceNodeIds(elementId, FeSurface.GetFaceNameFromFaceId(faceId));
+                double area = model.Mesh.GetCellAreaAndNormal(nodeIds, out double[] normal);
+                // The normal points away from the center of the element
+                double[] elementCenter = GetCenter(model.Mesh.Elements[elementId].NodeIds, model);
+                double[] faceCenter = GetCenter(nodeIds, model);
+                double sign = Enumerable.Range(0, 3).Sum(i => normal[i] * (faceCenter[i] - elementCenter[i])) < 0 ? -1 : 1;
+                faceNormals.Add(new[] { sign * normal[0] * area, sign * normal[1] * area, sign * normal[2] * area, area });
+                faceNodeIds.Add(nodeIds);
+            }
+            return faceNormals;
+        }
+        private static double[] GetCenter(int[] nodeIds, FeModel model)
+        {
+            double[] center = new double[3];
+            foreach (int nodeId in nodeIds)
+            {
+                for (int i = 0; i < 3; i++) center[i] += model.Mesh.Nodes[nodeId].Coor[i] / nodeIds.Length;
+            }
+            return center;
         }
         private static CalculixKeyword GetSurfaceInteraction(SurfaceInteraction surfaceInteraction)
         {
