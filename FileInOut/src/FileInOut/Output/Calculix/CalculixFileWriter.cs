@@ -377,8 +377,12 @@ namespace FileInOut.Output.Calculix
                                                             GetTable(engineering.EngineeringConstantsTemp, temp, 8)));
                         break;
                     case ElasticLamina lamina:
-                        keyword.Keywords.Add(new CalKeyword("*Elastic, Type=Lamina" + Environment.NewLine,
-                                                            GetTable(lamina.LaminaConstantsTemp, temp, 8)));
+                        // The solver takes a lamina as engineering constants: E3 = E2, nu13 = nu12 and nu23 from G23
+                        double[][] constants = lamina.LaminaConstantsTemp.Select(row => row.Select(value => value.Value).ToArray())
+                            .Select(row => new[] { row[0], row[1], row[1], row[2], row[2], row[1] / (2 * row[5]) - 1, row[3], row[4],
+                                                   row[5], row[6] }).ToArray();
+                        keyword.Keywords.Add(new CalKeyword("*Elastic, Type=Engineering constants" + Environment.NewLine,
+                                                            GetTable(constants, temp, 8)));
                         break;
                     case Plastic plastic:
                         keyword.Keywords.Add(new CalKeyword("*Plastic, Hardening=" + plastic.Hardening + Environment.NewLine,
@@ -409,12 +413,17 @@ namespace FileInOut.Output.Calculix
         private static string GetTable(EquationContainer[][] table, bool temperatureDependent, int perLine = 8,
                                        bool allRows = false)
         {
+            return GetTable(table.Select(row => row.Select(value => value.Value).ToArray()).ToArray(), temperatureDependent,
+                            perLine, allRows);
+        }
+        private static string GetTable(double[][] table, bool temperatureDependent, int perLine = 8, bool allRows = false)
+        {
             StringBuilder sb = new StringBuilder();
-            IEnumerable<EquationContainer[]> rows = temperatureDependent || allRows ? table : table.Take(1);
-            foreach (EquationContainer[] row in rows)
+            IEnumerable<double[]> rows = temperatureDependent || allRows ? table : table.Take(1);
+            foreach (double[] row in rows)
             {
-                IEnumerable<EquationContainer> values = temperatureDependent ? row : row.Take(row.Length - 1);
-                AppendLines(sb, values.Select(value => ToString(value.Value)).ToList(), perLine);
+                IEnumerable<double> values = temperatureDependent ? row : row.Take(row.Length - 1);
+                AppendLines(sb, values.Select(ToString).ToList(), perLine);
             }
             return sb.ToString();
         }
