@@ -20,51 +20,58 @@ namespace PrePoMax.Tests
                    (secondBar ? "3, 13, 14, 15, 16, 17, 18, 19, 20\n*NSET, NSET=Top\n17, 18, 19, 20\n" : "") +
                    "*NSET, NSET=Fixed\n1, 2, 3, 4\n*NSET, NSET=Tip\n9, 10, 11, 12\n";
         }
-        private static string Run(string folder, string script)
+        // Runs the script on the bars written to bars.inp in a new folder W and checks the folder and the answer
+        private static void Run(bool secondBar, string script, Action<string, string> check)
         {
-            using (Session session = new Session(folder))
+            string folder = Path.Combine(Path.GetTempPath(), "pmx-writer-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "bars.inp"), GetBarsInp(secondBar));
+            try
             {
-                string exec = session.Send(Session.Exec(1, "import subprocess\nW = r'" + folder + "/'\n" + script));
-                Assert.True(exec.Contains("\"failed\":false"), exec);
-                session.Exit(2);
-                return exec;
+                using (Session session = new Session(folder))
+                {
+                    string exec = session.Send(Session.Exec(1, "import subprocess\nW = r'" + folder + "/'\n" + script));
+                    Assert.True(exec.Contains("\"failed\":false"), exec);
+                    session.Exit(2);
+                    check(folder, exec);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
 
         [Fact]
         public void SelectionsAndParametersSolveAsNamedSetsAndARemovedSetInvalidatesItsItem()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "pmx-writer-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "bar.inp"), GetBarsInp(false));
-            try
+            Run(false, string.Join("\n",
+                "def tip(named):",
+                "    pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                "    pmx.import_file(W + 'bars.inp')",
+                "    pmx.model.parameters.add('Emod', 200000)",
+                "    pmx.model.parameters.add('Pf', '=Emod/1000')",
+                "    pmx.model.materials.add('Steel', [pmx.create.elastic('=Emod', 0.3)])",
+                "    pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))",
+                "    step = pmx.model.steps.add_static('Step-1')",
+                "    ids = lambda name, ids: pmx.create.region('NodeSetName', name) if named else " +
+                "pmx.create.selection_by_ids('femodel', 'nodes', 'nodes', ids)",
+                "    step.bcs.add_fixed('Fix-1', ids('Fixed', [1, 2, 3, 4]))",
+                "    step.loads.add_concentrated_force('Force-1', ids('Tip', [9, 10, 11, 12]), f1='=Pf')",
+                "    step.history_outputs.add_nodal('NH-1', ids('Tip', [9, 10, 11, 12]), 'U')",
+                "    pmx.model.parameters.replace('Emod', value=100000)",
+                "    name = 'named' if named else 'selection'",
+                "    pmx.export_to_calculix(W + name + '.inp')",
+                "    subprocess.run(['ccx', name], cwd=W, capture_output=True)",
+                "    return [line.split() for line in open(W + name + '.dat') if line.split()[:1] == ['12']]",
+                "named = tip(True)",
+                "print(named == tip(False), named[0][1])",
+                "step = pmx.model.steps['Step-1']",
+                "step.bcs.add_fixed('Fix-2', pmx.create.region('NodeSetName', 'Fixed'))",
+                "pmx.model.node_sets.remove(['Fixed'])",
+                "print(step.bcs['Fix-1'].valid, step.bcs['Fix-2'].valid)",
+                "pmx.export_to_calculix(W + 'removed.inp')"), (folder, exec) =>
             {
-                string exec = Run(folder, string.Join("\n",
-                    "def tip(named):",
-                    "    pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
-                    "    pmx.import_file(W + 'bar.inp')",
-                    "    pmx.model.parameters.add('Emod', 200000)",
-                    "    pmx.model.parameters.add('Pf', '=Emod/1000')",
-                    "    pmx.model.materials.add('Steel', [pmx.create.elastic('=Emod', 0.3)])",
-                    "    pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))",
-                    "    step = pmx.model.steps.add_static('Step-1')",
-                    "    ids = lambda name, ids: pmx.create.region('NodeSetName', name) if named else " +
-                    "pmx.create.selection_by_ids('femodel', 'nodes', 'nodes', ids)",
-                    "    step.bcs.add_fixed('Fix-1', ids('Fixed', [1, 2, 3, 4]))",
-                    "    step.loads.add_concentrated_force('Force-1', ids('Tip', [9, 10, 11, 12]), f1='=Pf')",
-                    "    step.history_outputs.add_nodal('NH-1', ids('Tip', [9, 10, 11, 12]), 'U')",
-                    "    pmx.model.parameters.replace('Emod', value=100000)",
-                    "    name = 'named' if named else 'selection'",
-                    "    pmx.export_to_calculix(W + name + '.inp')",
-                    "    subprocess.run(['ccx', name], cwd=W, capture_output=True)",
-                    "    return [line.split() for line in open(W + name + '.dat') if line.split()[:1] == ['12']]",
-                    "named = tip(True)",
-                    "print(named == tip(False), named[0][1])",
-                    "step = pmx.model.steps['Step-1']",
-                    "step.bcs.add_fixed('Fix-2', pmx.create.region('NodeSetName', 'Fixed'))",
-                    "pmx.model.node_sets.remove(['Fixed'])",
-                    "print(step.bcs['Fix-1'].valid, step.bcs['Fix-2'].valid)",
-                    "pmx.export_to_calculix(W + 'removed.inp')"));
                 // The tip of the bar bent by 4 x 100 at E = 100000, as the two ways solve it
                 Assert.Contains("True 9.49", exec);
                 Assert.Contains("True False", exec);
@@ -72,44 +79,36 @@ namespace PrePoMax.Tests
                 Assert.Contains("Internal_Selection_1_Force-1, 1, 100.", selection);
                 Assert.Contains("100000., 0.3", selection);
                 Assert.DoesNotContain("Fixed", File.ReadAllText(Path.Combine(folder, "removed.inp")));
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
+            });
         }
         [Fact]
         public void EveryModelItemIsWrittenAsCalculixTakesItAndSolves()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "pmx-writer-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "bars.inp"), GetBarsInp(true));
-            try
+            Run(true, string.Join("\n",
+                "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                "pmx.import_file(W + 'bars.inp')",
+                "faces = lambda ids: pmx.create.selection_by_ids('femodel', 'surfaces', 'element_faces', ids)",
+                "pmx.model.parts.set_element_type(pmx.model.parts.get_names()[0], 'linear_hexa', 'C3D8R')",
+                "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3), pmx.create.density(7.8e-9)])",
+                "pmx.model.materials.add('Plastic', [pmx.create.elastic([[1, 0.3, 20], [2, 0.3, 100]]),",
+                "    pmx.create.plastic([[250, 0, 0], [300, 0.05, 0]], hardening='Kinematic')], temperature_dependent=True)",
+                "pmx.model.materials.add('Engineering', [pmx.create.elastic_engineering_constants(",
+                "    [[1e5, 1e4, 1e4, 0.3, 0.3, 0.4, 5e3, 5e3, 3571.4, 0]])])",
+                "pmx.model.materials.add('Lamina', [pmx.create.elastic_lamina([[1e5, 1e4, 0.3, 5e3, 5e3, 3571.4, 0]])])",
+                "pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))",
+                "pmx.model.sections.add_point_mass('PM-1', pmx.create.region('NodeSetName', 'Top'), 0.001)",
+                "pmx.model.constraints.add_joint('J-1', faces([21]), faces([30]), joint_type='Weld', center=[0.5, 0.5, 2])",
+                "pmx.model.constraints.add_compression_only('CO-1', faces([10]))",
+                "pmx.model.constraints.add_tie('Tie-1', faces([10]), faces([31]))",
+                "pmx.model.surface_interactions.add('SI-1', [pmx.create.surface_behavior('Linear', k=1e6),",
+                "    pmx.create.friction(0.2)])",
+                "pmx.model.properties.replace(absolute_zero=-273.15, stefan_boltzmann=5.67e-11)",
+                "step = pmx.model.steps.add_static('Step-1')",
+                "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))",
+                "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Top'), f1=100)",
+                "pmx.export_to_calculix(W + 'bars.inp')",
+                "print(subprocess.run(['ccx', 'bars'], cwd=W, capture_output=True, text=True).stdout.count('ERROR'))"), (folder, exec) =>
             {
-                string exec = Run(folder, string.Join("\n",
-                    "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
-                    "pmx.import_file(W + 'bars.inp')",
-                    "faces = lambda ids: pmx.create.selection_by_ids('femodel', 'surfaces', 'element_faces', ids)",
-                    "pmx.model.parts.set_element_type(pmx.model.parts.get_names()[0], 'linear_hexa', 'C3D8R')",
-                    "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3), pmx.create.density(7.8e-9)])",
-                    "pmx.model.materials.add('Plastic', [pmx.create.elastic([[1, 0.3, 20], [2, 0.3, 100]]),",
-                    "    pmx.create.plastic([[250, 0, 0], [300, 0.05, 0]], hardening='Kinematic')], temperature_dependent=True)",
-                    "pmx.model.materials.add('Engineering', [pmx.create.elastic_engineering_constants(",
-                    "    [[1e5, 1e4, 1e4, 0.3, 0.3, 0.4, 5e3, 5e3, 3571.4, 0]])])",
-                    "pmx.model.materials.add('Lamina', [pmx.create.elastic_lamina([[1e5, 1e4, 0.3, 5e3, 5e3, 3571.4, 0]])])",
-                    "pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))",
-                    "pmx.model.sections.add_point_mass('PM-1', pmx.create.region('NodeSetName', 'Top'), 0.001)",
-                    "pmx.model.constraints.add_joint('J-1', faces([21]), faces([30]), joint_type='Weld', center=[0.5, 0.5, 2])",
-                    "pmx.model.constraints.add_compression_only('CO-1', faces([10]))",
-                    "pmx.model.constraints.add_tie('Tie-1', faces([10]), faces([31]))",
-                    "pmx.model.surface_interactions.add('SI-1', [pmx.create.surface_behavior('Linear', k=1e6),",
-                    "    pmx.create.friction(0.2)])",
-                    "pmx.model.properties.replace(absolute_zero=-273.15, stefan_boltzmann=5.67e-11)",
-                    "step = pmx.model.steps.add_static('Step-1')",
-                    "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))",
-                    "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Top'), f1=100)",
-                    "pmx.export_to_calculix(W + 'bars.inp')",
-                    "print(subprocess.run(['ccx', 'bars'], cwd=W, capture_output=True, text=True).stdout.count('ERROR'))"));
                 Assert.Contains("\"output\":\"0\\n\"", exec);
                 string inp = File.ReadAllText(Path.Combine(folder, "bars.inp"));
                 Assert.DoesNotContain("NaN", inp);
@@ -120,11 +119,7 @@ namespace PrePoMax.Tests
                                    "*Spring, Elset=CO-1_1, Nonlinear", "*Tie, Name=Tie-1\r\n", "*Friction\r\n0.2\r\n",
                                    "*Physical constants, Absolute zero=-273.15, Stefan Boltzmann=5.67E-11" };
                 foreach (string line in lines) Assert.Contains(line.Replace("\r\n", Environment.NewLine), inp);
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
+            });
         }
     }
 }
