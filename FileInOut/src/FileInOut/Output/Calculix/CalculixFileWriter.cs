@@ -397,7 +397,7 @@ namespace FileInOut.Output.Calculix
                                                             GetTable(conductivity.ThermalConductivityTemp, temp)));
                         break;
                     case ThermalExpansion expansion:
-                        string zero = expansion.ZeroTemperature == null ? "" : ", Zero=" + ToString(expansion.ZeroTemperature.Value);
+                        string zero = expansion.ZeroTemperature == null ? "" : GetParameter("Zero", expansion.ZeroTemperature.Value);
                         keyword.Keywords.Add(new CalKeyword("*Expansion" + zero + Environment.NewLine,
                                                             GetTable(expansion.ThermalExpansionTemp, temp)));
                         break;
