@@ -26,11 +26,12 @@ namespace CaeModel
         }
         /// <summary>
         /// Makes the regions of an item given a selection: an internal node set, element set or surface of the selected
-        /// ids, which the item's region then names. A geometry selection gives the nodes of the geometry.
+        /// ids, which the item's region then names. A geometry selection gives the nodes of the geometry. A reference
+        /// point keeps its selection.
         /// </summary>
         public void UpdateSelectionRegions(NamedClass item)
         {
-            if (_mesh == null) return;
+            if (_mesh == null || item is FeReferencePoint) return;
             if (item is IMasterSlaveMultiRegion masterSlave)
             {
                 if (masterSlave.MasterRegionType == RegionTypeEnum.Selection)
