@@ -52,8 +52,10 @@ namespace PrePoMax
             {
                 foreach (FeNodeSet nodeSet in mesh.NodeSets.Values)
                     nodeSet.Valid = AreLabelsValid(nodeSet.Labels, mesh.Nodes.ContainsKey, emptySelectionsAreOK);
+                HashSet<int> partIds = new HashSet<int>(mesh.Parts.Values.Select(part => part.PartId));
                 foreach (FeElementSet elementSet in mesh.ElementSets.Values)
-                    elementSet.Valid = AreLabelsValid(elementSet.Labels, mesh.Elements.ContainsKey, emptySelectionsAreOK);
+                    elementSet.Valid = AreLabelsValid(elementSet.Labels, elementSet.CreatedFromParts ? (Func<int, bool>)partIds.Contains :
+                                                      mesh.Elements.ContainsKey, emptySelectionsAreOK);
             }
             _model.UpdateRegionItemsValidity();
             _form?.RegenerateTree();
