@@ -104,7 +104,8 @@ namespace PrePoMax.Tests
                 "    pmx.create.friction(0.2)])",
                 "pmx.model.properties.replace(absolute_zero=-273.15, stefan_boltzmann=5.67e-11)",
                 "step = pmx.model.steps.add_static('Step-1')",
-                "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))",
+                "pmx.model.surfaces.add('Bottom', faces([10]))",
+                "step.bcs.add_fixed('Fix-1', pmx.create.region('SurfaceName', 'Bottom'))",
                 "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Top'), f1=100)",
                 "pmx.export_to_calculix(W + 'bars.inp')",
                 "print(subprocess.run(['ccx', 'bars'], cwd=W, capture_output=True, text=True).stdout.count('ERROR'))"), (folder, exec) =>
@@ -116,7 +117,7 @@ namespace PrePoMax.Tests
                                    "*Plastic, Hardening=Kinematic\r\n250., 0., 0.\r\n300., 0.05, 0.", "2., 0.3, 100.",
                                    "*Elastic, Type=Engineering constants\r\n100000., 10000., 10000., 0.3, 0.3, 0.4, 5000., 5000.,\r\n3571.4\r\n",
                                    "*Material, Name=Lamina\r\n*Elastic, Type=Engineering constants\r\n100000., 10000., 10000., 0.3, 0.3, 0.4", "*Rigid body, Nset=J-1_slave",
-                                   "*Spring, Elset=CO-1_1, Nonlinear", "*Tie, Name=Tie-1\r\n", "*Friction\r\n0.2\r\n",
+                                   "*Spring, Elset=CO-1_1, Nonlinear", "Internal_Bottom_Nodes, 1, 3", "*Tie, Name=Tie-1\r\n", "*Friction\r\n0.2\r\n",
                                    "*Physical constants, Absolute zero=-273.15, Stefan Boltzmann=5.67E-11" };
                 foreach (string line in lines) Assert.Contains(line.Replace("\r\n", Environment.NewLine), inp);
             });

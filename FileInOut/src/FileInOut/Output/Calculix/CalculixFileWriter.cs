@@ -203,7 +203,7 @@ namespace FileInOut.Output.Calculix
                     elementSet.Labels.Select(ToString);
                 return GetSet("*Elset, Elset=" + elementSet.Name, items);
             }));
-            keywords.Add(GetTitle("Surfaces", mesh.Surfaces.Values, GetSurface));
+            keywords.Add(GetTitle("Surfaces", mesh.Surfaces.Values, surface => GetSurface(surface, mesh)));
             keywords.Add(GetTitle("Materials", model.Materials.Values, GetMaterial));
             keywords.Add(GetTitle("Material orientations", model.MaterialOrientations.Values,
                                   orientation => GetOrientation(orientation, mesh)));
@@ -332,7 +332,11 @@ namespace FileInOut.Output.Calculix
             AppendLines(sb, items.ToList(), 10);
             return new CalKeyword(keywordLine + Environment.NewLine, sb.ToString());
         }
-        private static CalKeyword GetSurface(FeSurface surface)
+        /// <summary>
+        /// A surface; an element surface without a node set is followed by the node set of its nodes, which the items
+        /// given the surface for its nodes take.
+        /// </summary>
+        private static CalKeyword GetSurface(FeSurface surface, FeMesh mesh)
         {
             StringBuilder sb = new StringBuilder();
             if (surface.Type == FeSurfaceType.Node)
@@ -345,7 +349,15 @@ namespace FileInOut.Output.Calculix
                 sb.Append(FeSurface.GetElementIdFromFaceId(faceId)).Append(", ")
                   .Append(FeSurface.GetFaceNameFromFaceId(faceId)).Append(Environment.NewLine);
             }
-            return new CalKeyword("*Surface, Name=" + surface.Name + ", Type=Element" + Environment.NewLine, sb.ToString());
+            CalKeyword keyword = new CalKeyword("*Surface, Name=" + surface.Name + ", Type=Element" + Environment.NewLine, sb.ToString());
+            if (surface.NodeSetName == null)
+                keyword.Keywords.Add(GetSet("*Nset, Nset=" + GetSurfaceNodeSetName(surface), mesh.GetSurfaceNodeIds(surface).Select(ToString)));
+            return keyword;
+        }
+        private static string GetSurfaceNodeSetName(FeSurface surface)
+        {
+            if (surface.NodeSetName != null) return surface.NodeSetName;
+            return (surface.Name.StartsWith(CaeMesh.Globals.InternalName) ? "" : CaeMesh.Globals.InternalName) + surface.Name + "_Nodes";
         }
 
         #endregion
@@ -685,8 +697,8 @@ namespace FileInOut.Output.Calculix
         {
             if ((item.RegionType == RegionTypeEnum.SurfaceName || item.RegionType == RegionTypeEnum.Selection) &&
                 item.RegionName != null && model.Mesh != null &&
-                model.Mesh.Surfaces.TryGetValue(item.RegionName, out FeSurface surface) && surface.NodeSetName != null)
-                return surface.NodeSetName;
+                model.Mesh.Surfaces.TryGetValue(item.RegionName, out FeSurface surface))
+                return GetSurfaceNodeSetName(surface);
             return item.RegionName;
         }
         private static string GetAmplitude(string amplitudeName)
@@ -872,6 +884,9 @@ namespace FileInOut.Output.Calculix
         private static int[] GetRegionNodeIds(IMultiRegion item, FeModel model)
         {
             if (model.Mesh == null) return new int[0];
+            if ((item.RegionType == RegionTypeEnum.SurfaceName || item.RegionType == RegionTypeEnum.Selection) &&
+                item.RegionName != null && model.Mesh.Surfaces.TryGetValue(item.RegionName, out FeSurface surface))
+                return model.Mesh.GetSurfaceNodeIds(surface);
             string name = GetNodeRegion(item, model);
             if (model.Mesh.NodeSets.TryGetValue(name, out FeNodeSet nodeSet)) return nodeSet.Labels;
             if (model.Mesh.Parts.TryGetValue(name, out BasePart part)) return part.NodeLabels;
