@@ -113,12 +113,16 @@ namespace PrePoMax.Tests
                 Assert.Contains("\"output\":\"0\\n\"", exec);
                 string inp = File.ReadAllText(Path.Combine(folder, "bars.inp"));
                 Assert.DoesNotContain("NaN", inp);
-                string[] lines = { "*Element, Type=C3D8R, Elset=Part-1", "*Element, Type=Mass, Elset=Internal_PM-1",
-                                   "*Plastic, Hardening=Kinematic\r\n250., 0., 0.\r\n300., 0.05, 0.", "2., 0.3, 100.",
-                                   "*Elastic, Type=Engineering constants\r\n100000., 10000., 10000., 0.3, 0.3, 0.4, 5000., 5000.,\r\n3571.4\r\n",
-                                   "*Material, Name=Lamina\r\n*Elastic, Type=Engineering constants\r\n100000., 10000., 10000., 0.3, 0.3, 0.4", "*Rigid body, Nset=J-1_slave",
-                                   "*Spring, Elset=CO-1_1, Nonlinear", "Internal_Bottom_Nodes, 1, 3", "*Tie, Name=Tie-1\r\n", "*Friction\r\n0.2\r\n",
-                                   "*Physical constants, Absolute zero=-273.15, Stefan Boltzmann=5.67E-11" };
+                string[] lines =
+                {
+                    "*Element, Type=C3D8R, Elset=Part-1", "*Element, Type=Mass, Elset=Internal_PM-1",
+                    "*Plastic, Hardening=Kinematic\r\n250., 0., 0.\r\n300., 0.05, 0.", "2., 0.3, 100.",
+                    "*Elastic, Type=Engineering constants\r\n100000., 10000., 10000., 0.3, 0.3, 0.4, 5000., 5000.,\r\n3571.4\r\n",
+                    "*Material, Name=Lamina\r\n*Elastic, Type=Engineering constants\r\n100000., 10000., 10000., 0.3, 0.3, 0.4",
+                    "*Rigid body, Nset=J-1_slave", "*Spring, Elset=CO-1_1, Nonlinear", "Internal_Bottom_Nodes, 1, 3",
+                    "*Tie, Name=Tie-1\r\n", "*Friction\r\n0.2\r\n",
+                    "*Physical constants, Absolute zero=-273.15, Stefan Boltzmann=5.67E-11"
+                };
                 foreach (string line in lines) Assert.Contains(line.Replace("\r\n", Environment.NewLine), inp);
             });
         }
