@@ -781,12 +781,23 @@ namespace CaeMesh
 
         /// <summary>
         /// Sets the face ids and the area of an element surface from its element sets of each face name (S1, S2, ...),
-        /// or the node set of a surface created from a node set.
+        /// or from the node set of a surface created from a node set: its element faces are the free faces all of
+        /// whose nodes are in the node set.
         /// </summary>
         public void UpdateSurface(FeSurface surface)
         {
             if (surface.CreatedFrom == FeSurfaceCreatedFrom.NodeSet && surface.CreatedFromNodeSetName != null)
+            {
                 surface.NodeSetName = surface.CreatedFromNodeSetName;
+                if (surface.Type == FeSurfaceType.Element)
+                {
+                    HashSet<int> nodeIds = _nodeSets.TryGetValue(surface.CreatedFromNodeSetName, out FeNodeSet nodeSet) ?
+                                           new HashSet<int>(nodeSet.Labels) : new HashSet<int>();
+                    surface.FaceIds = GetFreeFaces(GetElementIdsFromNodeIds(nodeIds))
+                                      .Where(entry => entry.Value.All(nodeIds.Contains))
+                                      .Select(entry => entry.Key).OrderBy(id => id).ToArray();
+                }
+            }
             if (surface.ElementFaces.Count > 0)
             {
                 List<int> faceIds = new List<int>();

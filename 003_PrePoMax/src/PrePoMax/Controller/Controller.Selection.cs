@@ -48,8 +48,7 @@ namespace PrePoMax
                 return nodeIds.SelectAll ? GetAllGeometryIds(mesh, selectItem) : nodeIds.ItemIds;
             if (node is SelectionNodeMouse nodeMouse)
             {
-                if (nodeMouse.PlaneParameters != null)
-                    throw new CaeException("An area selection is picked in the viewport; give the items by their ids.");
+                if (nodeMouse.PlaneParameters != null) return AreaGeometryIds(mesh, selectItem, nodeMouse);
                 int id = PickGeometryId(mesh, selectItem, nodeMouse);
                 return id < 0 ? new int[0] : new int[] { id };
             }
@@ -58,9 +57,13 @@ namespace PrePoMax
         // The geometry ids of the vertices, edges, surfaces or parts the select item picks
         private static int[] GetAllGeometryIds(FeMesh mesh, vtkSelectItem selectItem)
         {
+            if (mesh == null) return new int[0];
+            return GetAllGeometryIds(mesh.Parts.Values, selectItem);
+        }
+        private static int[] GetAllGeometryIds(IEnumerable<BasePart> parts, vtkSelectItem selectItem)
+        {
             List<int> ids = new List<int>();
-            if (mesh == null) return ids.ToArray();
-            foreach (BasePart part in mesh.Parts.Values)
+            foreach (BasePart part in parts)
             {
                 VisualizationData visualization = part.Visualization;
                 if (selectItem == vtkSelectItem.Part || selectItem == vtkSelectItem.Body || visualization == null)

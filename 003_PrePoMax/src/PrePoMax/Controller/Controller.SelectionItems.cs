@@ -68,10 +68,9 @@ namespace PrePoMax
         // A pick at a point: the closest node or element, or the items of the closest vertex, edge, surface or part
         private static int[] PickItemIds(FeMesh mesh, vtkSelectItem selectItem, SelectionNodeMouse node)
         {
-            if (node.PlaneParameters != null)
-                throw new CaeException("An area selection is picked in the viewport; give the items by their ids.");
             HashSet<int> partIds = node.PartIds == null || node.PartIds.Length == 0 ? null : new HashSet<int>(node.PartIds);
             BasePart[] parts = mesh.Parts.Values.Where(p => p.Visible && (partIds == null || partIds.Contains(p.PartId))).ToArray();
+            if (node.PlaneParameters != null) return AreaItemIds(mesh, selectItem, node, parts);
             if (selectItem == vtkSelectItem.Node && (node.SelectBy == vtkSelectBy.Node || node.SelectBy == vtkSelectBy.Pick))
             {
                 int nodeId = parts.SelectMany(part => part.NodeLabels).Distinct()
@@ -87,6 +86,82 @@ namespace PrePoMax
             int geometryId = PickGeometryId(mesh, selectItem, node);
             if (geometryId < 0) return new int[0];
             return mesh.GetIdsFromGeometryIds(new int[] { geometryId }, selectItem, true);
+        }
+        // An area pick: the nodes, elements, element faces or parts of the parts that lie inside the planes (wholly when
+        // completely inside, else with any node), or the items of the geometry that lies inside them
+        private static int[] AreaItemIds(FeMesh mesh, vtkSelectItem selectItem, SelectionNodeMouse node, BasePart[] parts)
+        {
+            bool byGeometry = node.SelectBy.ToString().StartsWith("Geometry") || selectItem == vtkSelectItem.Edge ||
+                              selectItem == vtkSelectItem.Geometry || selectItem == vtkSelectItem.GeometrySurface;
+            if (byGeometry)
+                return mesh.GetIdsFromGeometryIds(AreaGeometryIds(mesh, selectItem, node), selectItem, true);
+            //
+            HashSet<int> insideNodeIds = GetAreaNodeIds(mesh, node, parts);
+            Func<IEnumerable<int>, bool> inside = nodeIds => node.CompletelyInside ? nodeIds.All(insideNodeIds.Contains) :
+                                                                                     nodeIds.Any(insideNodeIds.Contains);
+            switch (selectItem)
+            {
+                case vtkSelectItem.Node: return insideNodeIds.ToArray();
+                case vtkSelectItem.Element:
+                    return parts.SelectMany(part => part.Labels).Where(id => inside(mesh.Elements[id].NodeIds)).ToArray();
+                case vtkSelectItem.Surface:
+                    return parts.SelectMany(part => Enumerable.Range(0, part.Visualization.Cells.Length)
+                                                              .Where(cellId => inside(part.Visualization.Cells[cellId]))
+                                                              .Select(cellId => mesh.GetCellFaceId(part.Visualization, cellId)))
+                                .ToArray();
+                default: return parts.Where(part => inside(part.NodeLabels)).Select(part => part.PartId).ToArray();
+            }
+        }
+        // The geometry ids of the vertices, edges, surfaces or parts of the visible parts that lie inside the planes
+        private static int[] AreaGeometryIds(FeMesh mesh, vtkSelectItem selectItem, SelectionNodeMouse node)
+        {
+            HashSet<int> partIds = node.PartIds == null || node.PartIds.Length == 0 ? null : new HashSet<int>(node.PartIds);
+            BasePart[] parts = mesh.Parts.Values.Where(p => p.Visible && (partIds == null || partIds.Contains(p.PartId))).ToArray();
+            HashSet<int> insideNodeIds = GetAreaNodeIds(mesh, node, parts);
+            vtkSelectItem geometryItem = node.SelectBy == vtkSelectBy.GeometryVertex ? vtkSelectItem.Node :
+                                         node.SelectBy == vtkSelectBy.GeometryEdge ? vtkSelectItem.Edge :
+                                         node.SelectBy == vtkSelectBy.GeometrySurface ? vtkSelectItem.Surface :
+                                         node.SelectBy == vtkSelectBy.GeometryPart ? vtkSelectItem.Part : selectItem;
+            List<int> geometryIds = new List<int>();
+            foreach (BasePart part in parts)
+            {
+                VisualizationData visualization = part.Visualization;
+                if (geometryItem == vtkSelectItem.Node && visualization.VertexNodeIds != null)
+                {
+                    for (int i = 0; i < visualization.VertexNodeIds.Length; i++)
+                        if (insideNodeIds.Contains(visualization.VertexNodeIds[i]))
+                            geometryIds.Add(FeMesh.GetGeometryId(i, (int)GeometryType.Vertex, part.PartId));
+                    continue;
+                }
+                foreach (int geometryId in GetAllGeometryIds(new BasePart[] { part }, geometryItem))
+                {
+                    int[] nodeIds = mesh.GetNodeIdsFromGeometryId(geometryId);
+                    if (node.CompletelyInside ? nodeIds.All(insideNodeIds.Contains) : nodeIds.Any(insideNodeIds.Contains))
+                        geometryIds.Add(geometryId);
+                }
+            }
+            return geometryIds.ToArray();
+        }
+        // The nodes of the parts inside all the planes [ox, oy, oz, nx, ny, nz], whose normals point out; a part is moved by
+        // its offset of the exploded view
+        private static HashSet<int> GetAreaNodeIds(FeMesh mesh, SelectionNodeMouse node, BasePart[] parts)
+        {
+            HashSet<int> nodeIds = new HashSet<int>();
+            foreach (BasePart part in parts)
+            {
+                int index = node.PartIds == null ? -1 : Array.IndexOf(node.PartIds, part.PartId);
+                double[] offset = index >= 0 && node.PartOffsets != null && index < node.PartOffsets.Length &&
+                                  node.PartOffsets[index] != null ? node.PartOffsets[index] : new double[3];
+                foreach (int nodeId in part.NodeLabels)
+                {
+                    double[] coor = mesh.Nodes[nodeId].Coor;
+                    if (node.PlaneParameters.All(plane => (coor[0] + offset[0] - plane[0]) * plane[3] +
+                                                          (coor[1] + offset[1] - plane[1]) * plane[4] +
+                                                          (coor[2] + offset[2] - plane[2]) * plane[5] <= 0))
+                        nodeIds.Add(nodeId);
+                }
+            }
+            return nodeIds;
         }
         private static double[] GetElementCenter(FeMesh mesh, int elementId)
         {
