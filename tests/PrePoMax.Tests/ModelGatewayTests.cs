@@ -8,7 +8,7 @@ namespace PrePoMax.Tests
     // a section, a step, a boundary condition and a load are added, read back and exported to CalculiX.
     public class ModelGatewayTests
     {
-        private const string BarInp =
+        internal const string BarInp =
             "*NODE\n" +
             "1, 0, 0, 0\n2, 1, 0, 0\n3, 1, 1, 0\n4, 0, 1, 0\n5, 0, 0, 1\n6, 1, 0, 1\n7, 1, 1, 1\n8, 0, 1, 1\n" +
             "9, 0, 0, 2\n10, 1, 0, 2\n11, 1, 1, 2\n12, 0, 1, 2\n" +

@@ -868,6 +868,103 @@ namespace CaeMesh
 
         #endregion
 
+        #region Reference points
+
+        /// <summary>
+        /// Computes the coordinates of a reference point given on nodes: on a node, between two nodes, at the center of
+        /// the circle through three nodes, or at the center of gravity or of the bounding box of its region (a node set,
+        /// a surface or selected nodes). The center of gravity of an element surface is that of its face areas.
+        /// </summary>
+        public void UpdateReferencePoint(FeReferencePoint referencePoint)
+        {
+            double[] coor = null;
+            int[] nodeIds = referencePoint.CreationIds;
+            switch (referencePoint.CreatedFrom)
+            {
+                case FeReferencePointCreatedFrom.OnPoint:
+                case FeReferencePointCreatedFrom.BetweenTwoPoints:
+                    int count = referencePoint.CreatedFrom == FeReferencePointCreatedFrom.OnPoint ? 1 : 2;
+                    if (nodeIds != null && nodeIds.Length >= count && nodeIds.Take(count).All(_nodes.ContainsKey))
+                        coor = GetMean(nodeIds.Take(count).Select(id => _nodes[id].Coor));
+                    break;
+                case FeReferencePointCreatedFrom.CircleCenter:
+                    if (nodeIds != null && nodeIds.Length >= 3 && nodeIds.Take(3).All(_nodes.ContainsKey))
+                        coor = GetCircleCenter(_nodes[nodeIds[0]].Coor, _nodes[nodeIds[1]].Coor, _nodes[nodeIds[2]].Coor);
+                    break;
+                case FeReferencePointCreatedFrom.CenterOfGravity:
+                case FeReferencePointCreatedFrom.BoundingBoxCenter:
+                    FeSurface surface = null;
+                    if (referencePoint.RegionType == RegionTypeEnum.NodeSetName && referencePoint.RegionName != null &&
+                        _nodeSets.TryGetValue(referencePoint.RegionName, out FeNodeSet nodeSet)) nodeIds = nodeSet.Labels;
+                    else if (referencePoint.RegionType == RegionTypeEnum.SurfaceName && referencePoint.RegionName != null &&
+                             _surfaces.TryGetValue(referencePoint.RegionName, out surface)) nodeIds = GetSurfaceNodeIds(surface);
+                    else if (referencePoint.RegionType != RegionTypeEnum.Selection) nodeIds = null;
+                    if (nodeIds == null) break;
+                    nodeIds = nodeIds.Where(_nodes.ContainsKey).ToArray();
+                    if (nodeIds.Length == 0) break;
+                    if (referencePoint.CreatedFrom == FeReferencePointCreatedFrom.BoundingBoxCenter)
+                    {
+                        BoundingBox box = GetBoundingBox(nodeIds);
+                        coor = new double[] { (box.MinX + box.MaxX) / 2, (box.MinY + box.MaxY) / 2, (box.MinZ + box.MaxZ) / 2 };
+                    }
+                    else if (surface != null && surface.FaceIds != null && surface.FaceIds.Length > 0)
+                        coor = GetSurfaceCenterOfGravity(surface);
+                    else coor = GetMean(nodeIds.Select(id => _nodes[id].Coor));
+                    break;
+            }
+            if (coor == null) return;
+            referencePoint.X.SetEquationFromValue(coor[0], false);
+            referencePoint.Y.SetEquationFromValue(coor[1], false);
+            referencePoint.Z.SetEquationFromValue(coor[2], false);
+        }
+        private static double[] GetMean(IEnumerable<double[]> coors)
+        {
+            double[] mean = new double[3];
+            int count = 0;
+            foreach (double[] coor in coors)
+            {
+                for (int i = 0; i < 3; i++) mean[i] += coor[i];
+                count++;
+            }
+            for (int i = 0; i < 3; i++) mean[i] /= count;
+            return mean;
+        }
+        // The centers of the faces weighted by their areas
+        private double[] GetSurfaceCenterOfGravity(FeSurface surface)
+        {
+            double[] center = new double[3];
+            double area = 0;
+            foreach (int faceId in surface.FaceIds)
+            {
+                int[] faceNodeIds = GetElementFaceNodeIds(FeSurface.GetElementIdFromFaceId(faceId),
+                                                          FeSurface.GetFaceNameFromFaceId(faceId));
+                double faceArea = GetCellAreaAndNormal(faceNodeIds, out _);
+                double[] faceCenter = GetMean(faceNodeIds.Select(id => _nodes[id].Coor));
+                for (int i = 0; i < 3; i++) center[i] += faceArea * faceCenter[i];
+                area += faceArea;
+            }
+            if (area == 0) return GetMean(GetSurfaceNodeIds(surface).Select(id => _nodes[id].Coor));
+            for (int i = 0; i < 3; i++) center[i] /= area;
+            return center;
+        }
+        // The center of the circle through three points: c = a + (|u|^2 (v x w) + |v|^2 (w x u)) / (2 |w|^2) with
+        // u = b - a, v = c - a, w = u x v
+        private static double[] GetCircleCenter(double[] a, double[] b, double[] c)
+        {
+            double[] u = new double[] { b[0] - a[0], b[1] - a[1], b[2] - a[2] };
+            double[] v = new double[] { c[0] - a[0], c[1] - a[1], c[2] - a[2] };
+            double[] w = Cross(u, v);
+            double w2 = Dot(w, w);
+            if (w2 == 0) return null;
+            double[] vw = Cross(v, w);
+            double[] wu = Cross(w, u);
+            double u2 = Dot(u, u);
+            double v2 = Dot(v, v);
+            return new double[] { a[0] + (u2 * vw[0] + v2 * wu[0]) / (2 * w2), a[1] + (u2 * vw[1] + v2 * wu[1]) / (2 * w2),
+                                  a[2] + (u2 * vw[2] + v2 * wu[2]) / (2 * w2) };
+        }
+        #endregion
+
         #region Geometry ids
 
         /// <summary>

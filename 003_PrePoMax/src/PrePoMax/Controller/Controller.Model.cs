@@ -22,6 +22,7 @@ namespace PrePoMax
         private void UpdateAfterPartsChanged()
         {
             _modelChanged = true;
+            UpdateMeshBasedItems();
             _form?.RegenerateTree();
         }
         // The items that are defined on the geometry follow the geometry: they are checked again

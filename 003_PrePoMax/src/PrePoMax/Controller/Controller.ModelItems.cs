@@ -217,6 +217,19 @@ namespace PrePoMax
             {
                 mesh.UpdateCoordinateSystem(coordinateSystem);
             }
+            else if (item is FeReferencePoint referencePoint)
+            {
+                mesh.UpdateReferencePoint(referencePoint);
+            }
+        }
+        // When the mesh changes, the items computed from it are computed again
+        private void UpdateMeshBasedItems()
+        {
+            FeMesh mesh = _model.Mesh;
+            if (mesh == null) return;
+            foreach (NamedClass item in mesh.NodeSets.Values.Cast<NamedClass>().Concat(mesh.Surfaces.Values)
+                                            .Concat(mesh.CoordinateSystems.Values).Concat(mesh.ReferencePoints.Values))
+                UpdateModelItem(item);
         }
         private void UpdateAfterModelItemsChanged()
         {

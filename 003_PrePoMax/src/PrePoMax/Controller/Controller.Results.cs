@@ -302,11 +302,13 @@ namespace PrePoMax
         public void AddResultReferencePoint(FeReferencePoint referencePoint)
         {
             GetCurrentResultOrThrow().Mesh.ReferencePoints.Add(referencePoint.Name, referencePoint);
+            GetCurrentResultOrThrow().Mesh.UpdateReferencePoint(referencePoint);
             UpdateAfterResultsChanged();
         }
         public void ReplaceResultReferencePoint(string oldReferencePointName, FeReferencePoint referencePoint)
         {
             GetCurrentResultOrThrow().Mesh.ReferencePoints.Replace(oldReferencePointName, referencePoint.Name, referencePoint);
+            GetCurrentResultOrThrow().Mesh.UpdateReferencePoint(referencePoint);
             UpdateAfterResultsChanged();
         }
         public void HideResultReferencePoints(string[] referencePointNames)
