@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Runtime.Serialization.Formatters.Binary;
 using CaeGlobals;
 using CaeMesh;
@@ -271,8 +272,10 @@ namespace PrePoMax
                         MeshFileWriter.Write(fileName, GetModelMesh(true), partNames, MeshExportFormatEnum.STL);
                     else if (geometryFormat == GeometryExportFormatEnum.MMG)
                         MeshFileWriter.Write(fileName, GetModelMesh(true), partNames, MeshExportFormatEnum.MMG);
+                    else if (geometryFormat == GeometryExportFormatEnum.BREP || geometryFormat == GeometryExportFormatEnum.STP)
+                        ExportCadGeometry(fileName, partNames, geometryFormat);
                     else throw new CaeException("The geometry cannot be exported to " + geometryFormat +
-                                                ": the CAD writer is not available.");
+                                                ": gmsh, which writes the CAD geometry, writes STEP and BREP only.");
                     break;
                 case ModelExportTypeEnum.Parameters:
                     ExportParameters(fileName);
@@ -286,6 +289,29 @@ namespace PrePoMax
             WriteDataToOutput("The model was exported to " + fileName + ".");
         }
 
+        // A CAD part holds its BREP: a single part is written as it is, several parts and STEP by gmsh from their BREPs
+        private void ExportCadGeometry(string fileName, string[] partNames, GeometryExportFormatEnum format)
+        {
+            GeometryPart[] parts = partNames.Select(GetGeometryPart).ToArray();
+            if (format == GeometryExportFormatEnum.BREP && parts.Length == 1)
+            {
+                File.WriteAllText(fileName, parts[0].CADFileData);
+                return;
+            }
+            //
+            StringBuilder script = new StringBuilder("SetFactory(\"OpenCASCADE\");\n");
+            foreach (GeometryPart part in parts)
+            {
+                string brepFileName = Path.Combine(_settings.GetWorkDirectory(), part.Name + ".brep");
+                File.WriteAllText(brepFileName, part.CADFileData);
+                script.Append("Merge \"" + brepFileName + "\";\n");
+            }
+            string scriptFileName = Path.Combine(_settings.GetWorkDirectory(), Path.GetFileName(fileName) + ".geo");
+            File.WriteAllText(scriptFileName, script.ToString());
+            string argument = "\"" + scriptFileName + "\" -0 -format " + (format == GeometryExportFormatEnum.STP ? "step" : "brep") +
+                              " -o \"" + fileName + "\"";
+            RunGeometryTool("Gmsh export", MesherRunnerTools.FindExecutable("gmsh"), argument, fileName);
+        }
         // The parts of the result in their deformed shape: the displacements times the factor are added to the nodes
         public void ExportResults(string[] partNames, string fileName, ResultsExportFormatEnum format, string resultName,
                                   int stepId, int incrementId, float deformationFactor)

@@ -159,7 +159,6 @@ namespace APIs.Python.Model
                 case FileInOut.Output.GeometryExportFormatEnum.STP:
                 case FileInOut.Output.GeometryExportFormatEnum.BREP:
                 case FileInOut.Output.GeometryExportFormatEnum.IGES:
-                case FileInOut.Output.GeometryExportFormatEnum.STL:
                     EnsureCadPartNames(names, exportFormat);
                     break;
             }
