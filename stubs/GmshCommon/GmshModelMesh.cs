@@ -12,7 +12,7 @@ namespace GmshCommon
     {
         public static partial class Model
         {
-            public static class Mesh
+            public static partial class Mesh
             {
                 #region Native
                 [DllImport(_dllName)]

@@ -45,7 +45,7 @@ namespace CaeMesh
         /// Finds the faces and edges of a surface part anew: the cells are split into faces at the edges sharper than
         /// the edge angle; the faces of a CAD part are kept and only its edges found again.
         /// </summary>
-        public void ExtractShellPartVisualization(GeometryPart part, bool isCADPart, double edgeAngle)
+        public void ExtractShellPartVisualization(BasePart part, bool isCADPart, double edgeAngle)
         {
             VisualizationData visualization = part.Visualization;
             int[] cellFaceIds;

@@ -32,6 +32,34 @@ namespace PrePoMax.Commands
         }
     }
     [Serializable]
+    class CFindEdgesByAngleForModelParts : Command
+    {
+        // Variables                                                                                                                
+        private string[] _partNames;
+        private double _edgeAngle;
+
+
+        // Constructors                                                                                                             
+        public CFindEdgesByAngleForModelParts(string[] partNames, double edgeAngle)
+            : base("Find edges by angle")
+        {
+            _partNames = partNames;
+            _edgeAngle = edgeAngle;
+        }
+
+
+        // Methods                                                                                                                  
+        public override bool Execute(Controller receiver)
+        {
+            receiver.FindEdgesByAngleForModelParts(_partNames, _edgeAngle);
+            return true;
+        }
+        public override string GetCommandString()
+        {
+            return base.GetCommandString() + GetArrayAsString(_partNames) + ", " + _edgeAngle.ToString();
+        }
+    }
+    [Serializable]
     class CFlipStlPartSurfacesNormal : Command
     {
         // Variables                                                                                                                

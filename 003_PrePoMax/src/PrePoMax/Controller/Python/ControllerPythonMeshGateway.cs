@@ -97,7 +97,8 @@ namespace PrePoMax.Python
         public void CreateElementSetFromElementQuality(string name, string elementQualityMetric, string[] partNames, bool largerThan,
                                                        double limit)
         {
-            throw NotAvailable("An element set from the element quality");
+            Run(() => _controller.AddModelItemCommand("element_sets", null, new FeElementSet(name,
+                _controller.GetElementIdsFromElementQuality(elementQualityMetric, partNames, largerThan, limit), false), false));
         }
 
         // Parts geometry
@@ -300,7 +301,7 @@ namespace PrePoMax.Python
         }
         public void FindEdgesByAngleForModelParts(string[] partNames, double edgeAngle)
         {
-            throw NotAvailable("Finding the edges of model parts by angle");
+            Run(() => _controller.FindEdgesByAngleForModelPartsCommand(partNames, edgeAngle));
         }
 
         // Helpers
