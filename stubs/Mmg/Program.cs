@@ -2,15 +2,15 @@
 // the command line PrePoMax writes
 //   -in in.mesh -out out.mesh [-hmax h] [-hmin h] [-hausd d] [-hgrad g] [-ar angle] [-nr] [-v n]
 // reads the Medit .mesh of a surface triangulation (the Vertices and the Triangles with their references; the Edges,
-// Ridges, Corners and Required entities are read and passed over), and has Debian's gmsh remesh it: gmsh classifies the
+// Ridges, Corners and the other Required entities are read and passed over), and has Debian's gmsh remesh it: gmsh classifies the
 // triangles into surfaces bounded by the ridges (edges whose faces turn by more than the ridge angle, 45 degrees as in Mmg;
 // -nr keeps only the open boundary) and by the references, rebuilds a geometry on them (ClassifySurfaces, CreateGeometry)
 // and meshes it with triangles no larger than hmax and no smaller than hmin. The Hausdorff distance d (0.01 as in Mmg when
 // it is not given) bounds the size where the surface is curved: at each vertex the size is sqrt(8 R d), R being the
 // smallest radius of curvature of its edges, handed to gmsh as a background size field. The remeshed triangulation is
 // written as the Medit .mesh (Vertices, Edges, Triangles) PrePoMax reads back. The gradation -hgrad and the verbosity -v
-// are taken and not followed; an input of quadrilaterals or tetrahedra, which mmgs does not remesh, and any other option
-// are refused.
+// are taken and not followed; an input of quadrilaterals or tetrahedra, which mmgs does not remesh, required edges, which
+// gmsh remeshes with the curves it rebuilds, and any other option are refused.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -152,6 +152,9 @@ namespace Mmg
                     default: throw new Exception("The .mesh keyword " + keyword + " is not read by the gmsh stand-in of Mmg.");
                 }
                 int count = int.Parse(tokens[position++]);
+                if (keyword == "RequiredEdges" && count > 0)
+                    throw new Exception("The gmsh stand-in of Mmg cannot keep required edges: gmsh remeshes the boundary curves of " +
+                                        "the surfaces it rebuilds.");
                 for (int i = 0; i < count; i++, position += numOfValues)
                 {
                     if (keyword == "Vertices") vertices.Add(new[] { Parse(tokens[position]), Parse(tokens[position + 1]), Parse(tokens[position + 2]) });

@@ -30,6 +30,32 @@ namespace PrePoMax.Commands
         }
     }
     [Serializable]
+    class CRemeshElements : Command
+    {
+        // Variables                                                                                                                
+        private RemeshingParameters _remeshingParameters;
+
+
+        // Constructors                                                                                                             
+        public CRemeshElements(RemeshingParameters remeshingParameters)
+            : base("Remesh elements")
+        {
+            _remeshingParameters = remeshingParameters;
+        }
+
+
+        // Methods                                                                                                                  
+        public override bool Execute(Controller receiver)
+        {
+            receiver.RemeshElements(_remeshingParameters);
+            return true;
+        }
+        public override string GetCommandString()
+        {
+            return base.GetCommandString() + _remeshingParameters.MaxH.ToString() + ", " + _remeshingParameters.Hausdorff.ToString();
+        }
+    }
+    [Serializable]
     class CThickenShellMesh : Command
     {
         // Variables                                                                                                                

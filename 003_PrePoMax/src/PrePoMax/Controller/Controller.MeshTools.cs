@@ -70,6 +70,67 @@ namespace PrePoMax
             CheckAndUpdateModelValidity(emptySelectionsAreOK: false);
             FeModelUpdate(UpdateType.DrawModel);
         }
+        public void RemeshElementsCommand(RemeshingParameters remeshingParameters)
+        {
+            _commands.AddAndExecute(new CRemeshElements(remeshingParameters));
+        }
+        // Mmg remeshes the shell elements of the region, part by part; the new triangles take the place of the elements and
+        // are of the second order when the part's elements were
+        public void RemeshElements(RemeshingParameters remeshingParameters)
+        {
+            FeMesh mesh = GetPartsMesh(ViewGeometryModelResults.Model);
+            int[] elementIds = GetRegionElementIds(mesh, remeshingParameters).Where(id => mesh.Elements[id].Dimension == 2).ToArray();
+            if (elementIds.Length == 0) throw new CaeException("No element was remeshed: the region holds no shell elements.");
+            string workDirectory = _settings.GetWorkDirectory();
+            foreach (var partElementIds in elementIds.GroupBy(id => mesh.Elements[id].PartId))
+            {
+                BasePart part = mesh.GetPartFromId(partElementIds.Key);
+                FeMesh remeshed = _mmgRunner.RemeshElements(mesh, part, partElementIds.ToArray(), remeshingParameters, workDirectory);
+                if (part.ElementTypes.Any(type => type == typeof(ParabolicTriangleElement) || type == typeof(ParabolicQuadrilateralElement)))
+                    CaeModel.FeModel.ConvertToSecondOrder(remeshed);
+                // The new nodes and elements follow the largest ids
+                mesh.UpdateMaxNodeAndElementIds();
+                int maxNodeId = mesh.GetMaxNodeIdWithReferencePoints();
+                int maxElementId = mesh.MaxElementId;
+                foreach (FeNode node in remeshed.Nodes.Values) mesh.Nodes.Add(maxNodeId + node.Id, new FeNode(maxNodeId + node.Id, node.Coor));
+                List<int> newElementIds = new List<int>();
+                foreach (FeElement element in remeshed.Elements.Values)
+                {
+                    int id = maxElementId + element.Id;
+                    int[] nodeIds = element.NodeIds.Select(nodeId => maxNodeId + nodeId).ToArray();
+                    mesh.Elements.Add(id, element is ParabolicTriangleElement ? new ParabolicTriangleElement(id, part.PartId, nodeIds) :
+                                          (FeElement)new LinearTriangleElement(id, part.PartId, nodeIds));
+                    newElementIds.Add(id);
+                }
+                HashSet<int> removedElementIds = new HashSet<int>(partElementIds);
+                foreach (int elementId in removedElementIds) mesh.Elements.Remove(elementId);
+                mesh.UpdatePartElements(part, part.Labels.Where(id => !removedElementIds.Contains(id)).Concat(newElementIds).ToArray());
+                HashSet<int> usedNodeIds = new HashSet<int>(mesh.Elements.Values.SelectMany(element => element.NodeIds));
+                foreach (int nodeId in mesh.Nodes.Keys.Where(id => !usedNodeIds.Contains(id)).ToArray()) mesh.Nodes.Remove(nodeId);
+                WriteDataToOutput("Remeshing: " + removedElementIds.Count + " elements of the part " + part.Name + " were remeshed into " +
+                                  newElementIds.Count + " elements.");
+            }
+            mesh.UpdateMaxNodeAndElementIds();
+            _model.UpdateMeshPartsElementTypes(false);
+            UpdateAfterPartsChanged();
+            CheckAndUpdateModelValidity(true);
+            FeModelUpdate(UpdateType.DrawModel);
+        }
+        // The elements of an element set region, or of a selection of elements or geometry
+        private int[] GetRegionElementIds(FeMesh mesh, IMultiRegion region)
+        {
+            if (region.RegionType == RegionTypeEnum.ElementSetName)
+            {
+                if (!mesh.ElementSets.TryGetValue(region.RegionName, out FeElementSet elementSet))
+                    throw new CaeException("The element set " + region.RegionName + " does not exist.");
+                return elementSet.CreatedFromParts ? elementSet.Labels.SelectMany(partId => mesh.GetPartFromId(partId).Labels).ToArray()
+                                                   : elementSet.Labels;
+            }
+            Selection selection = region.CreationData.DeepCopy(true);
+            selection.CurrentView = (int)ViewGeometryModelResults.Model;
+            selection.SelectItem = vtkSelectItem.Element;
+            return ResolveSelectionItemIds(selection);
+        }
         // The gmsh type of the first order element of the corner nodes
         private static int GetGmshElementType(FeElement element)
         {

@@ -71,7 +71,7 @@ namespace PrePoMax
             return value.ToString("R", CultureInfo.InvariantCulture);
         }
         // Runs the mesher; a mesher that did not finish or did not write its file is an error
-        public static void Run(Controller controller, GeometryPart part, string mesherName, string executable, string argument,
+        public static void Run(Controller controller, BasePart part, string mesherName, string executable, string argument,
                                string workDirectory, string outputFileName)
         {
             if (File.Exists(outputFileName)) File.Delete(outputFileName);

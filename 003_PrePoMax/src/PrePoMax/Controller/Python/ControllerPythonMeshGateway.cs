@@ -68,7 +68,7 @@ namespace PrePoMax.Python
         }
         public void RemeshElements(RemeshingParameters remeshingParameters)
         {
-            throw NotAvailable("Remeshing elements");
+            Run(() => _controller.RemeshElementsCommand(remeshingParameters));
         }
         public void ThickenShellMesh(string[] partNames, double thickness, int numberOfLayers, double offset, bool keepModelEdges)
         {

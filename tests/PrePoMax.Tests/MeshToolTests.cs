@@ -1,0 +1,59 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace PrePoMax.Tests
+{
+    // The mesh tools of pmx on meshed gmsh parts: an element set from gmsh's element qualities and the faces of a model part
+    // found by angle on a cylinder, and the remeshing of a plate's shell elements by the Mmg stand-in
+    public class MeshToolTests
+    {
+        [Fact]
+        public void QualitySetEdgesByAngleAndRemeshingChangeTheModelMesh()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "pmx-mesh-tools-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string geometry in new[] { "Cylinder(1) = {0, 0, 0, 0, 0, 20, 5};", "Rectangle(1) = {0, 0, 30, 20, 10};" })
+            {
+                string name = geometry.Substring(0, 4);
+                File.WriteAllText(Path.Combine(folder, name + ".geo"), "SetFactory(\"OpenCASCADE\");\n" + geometry + "\n");
+                using (Process gmsh = Process.Start(new ProcessStartInfo("gmsh", "\"" + Path.Combine(folder, name + ".geo") + "\" -0 -format brep -o \"" +
+                                                                         Path.Combine(folder, name + ".brep") + "\"") { UseShellExecute = false }))
+                {
+                    gmsh.WaitForExit();
+                }
+            }
+            try
+            {
+                string script = string.Join("\n",
+                    "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                    "pmx.import_file(r'" + Path.Combine(folder, "Cyli.brep") + "')",
+                    "pmx.import_file(r'" + Path.Combine(folder, "Rect.brep") + "')",
+                    "names = ['Cyli', 'Rect']",
+                    "pmx.model.mesh.generate(names)",
+                    "sets = pmx.model.element_sets",
+                    "print(sets.add_from_quality('All', 'minSICN', names[0], True, -1).count == sets.add('Solid', " +
+                    "pmx.create.selection_by_ids('femodel', 'elements', 'parts', [1])).count, sets.add_from_quality('Bad', 'gamma', names[0], False, 0.5).count > 0)",
+                    "pmx.model.parts.find_edges_by_angle(names[0], 5)",
+                    "print(pmx.model.parts[names[0]].get_face_data().count > 3)",
+                    "pmx.model.parts.find_edges_by_angle(names[0], 60)",
+                    "print(pmx.model.parts[names[0]].get_face_data().count)",
+                    "plate = sets.add('Plate', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count",
+                    "pmx.model.mesh.remesh_elements(pmx.create.region('ElementSetName', 'Plate'), max_size=0.5)",
+                    "print(sets.add('Remeshed', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count > 4 * plate, " +
+                    "round(pmx.model.parts[names[1]].surface_area, 6))");
+                using (Session session = new Session(folder))
+                {
+                    string exec = session.Send(Session.Exec(1, script));
+                    Assert.Contains("True True\\nTrue\\n3\\nTrue 200.0", exec);
+                    session.Exit(2);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
