@@ -43,6 +43,8 @@ namespace NetGenMesher
                 else if (keyword == "MESH_EDGES") Mesh(args[1], args[2], Parse(args[3]), 1);
                 else if (keyword == "BREP_REMOVE_FACES") RemoveFaces(args[1], args[2], args.Skip(5).Select(int.Parse).ToArray());
                 else if (keyword == "BREP_REPAIR") Repair(args[1], args[2], Parse(args[3]), int.Parse(args[4]), args[5] == "1");
+                else if (keyword == "MESH_BOUNDARY_LAYER") MeshEdits.CreateBoundaryLayer(args[1]);
+                else if (keyword == "MESH_SPLIT") MeshEdits.Split(args[1]);
                 else throw new ArgumentException("The keyword " + keyword + " is not done by the gmsh stand-in of NetGen.");
                 return 0;
             }

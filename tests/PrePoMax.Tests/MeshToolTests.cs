@@ -42,11 +42,18 @@ namespace PrePoMax.Tests
                     "plate = sets.add('Plate', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count",
                     "pmx.model.mesh.remesh_elements(pmx.create.region('ElementSetName', 'Plate'), max_size=0.5)",
                     "print(sets.add('Remeshed', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count > 4 * plate, " +
-                    "round(pmx.model.parts[names[1]].surface_area, 6))");
+                    "round(pmx.model.parts[names[1]].surface_area, 6))",
+                    "end = pmx.create.selection_by_box('femodel', 'geometry', [-6, -6, 19], [6, 6, 21], 'GeometrySurface')",
+                    "pmx.model.surfaces.add('End', pmx.create.selection_by_box('femodel', 'surfaces', [-6, -6, 9], [6, 6, 11], 'Surface'))",
+                    "for edit in (lambda: pmx.model.mesh.generate_boundary_layer(end, 0.5), lambda: pmx.model.mesh.split_part_mesh_using_surface(" +
+                    "pmx.create.region('PartName', names[0]), pmx.create.region('SurfaceName', 'End'))):",
+                    "    try: edit()",
+                    "    except Exception as e: print(str(e).split('.')[1])");
                 using (Session session = new Session(folder))
                 {
                     string exec = session.Send(Session.Exec(1, script));
-                    Assert.Contains("True True\\nTrue\\n3\\nTrue 200.0", exec);
+                    Assert.Contains("True True\\nTrue\\n3\\nTrue 200.0\\n fatal error: A boundary layer is not grown by the gmsh stand-in of NetGen: " +
+                                    "gmsh cannot insert prism layers into an existing tetrahedral mesh\\n fatal error: A part mesh is not split", exec);
                     session.Exit(2);
                 }
             }

@@ -56,6 +56,60 @@ namespace PrePoMax.Commands
         }
     }
     [Serializable]
+    class CCreateBoundaryLayer : Command
+    {
+        // Variables                                                                                                                
+        private GeometrySelection _geometrySelection;
+        private double _thickness;
+
+
+        // Constructors                                                                                                             
+        public CCreateBoundaryLayer(GeometrySelection geometrySelection, double thickness)
+            : base("Create boundary layer")
+        {
+            _geometrySelection = geometrySelection;
+            _thickness = thickness;
+        }
+
+
+        // Methods                                                                                                                  
+        public override bool Execute(Controller receiver)
+        {
+            receiver.CreateBoundaryLayer(_geometrySelection, _thickness);
+            return true;
+        }
+        public override string GetCommandString()
+        {
+            return base.GetCommandString() + _thickness.ToString();
+        }
+    }
+    [Serializable]
+    class CSplitPartMeshUsingSurface : Command
+    {
+        // Variables                                                                                                                
+        private SplitPartMeshData _splitPartMeshData;
+
+
+        // Constructors                                                                                                             
+        public CSplitPartMeshUsingSurface(SplitPartMeshData splitPartMeshData)
+            : base("Split part mesh using surface")
+        {
+            _splitPartMeshData = splitPartMeshData;
+        }
+
+
+        // Methods                                                                                                                  
+        public override bool Execute(Controller receiver)
+        {
+            receiver.SplitPartMeshUsingSurface(_splitPartMeshData);
+            return true;
+        }
+        public override string GetCommandString()
+        {
+            return base.GetCommandString() + _splitPartMeshData.MasterRegionName + ", " + _splitPartMeshData.SlaveRegionName;
+        }
+    }
+    [Serializable]
     class CThickenShellMesh : Command
     {
         // Variables                                                                                                                

@@ -88,29 +88,87 @@ namespace PrePoMax
                 FeMesh remeshed = _mmgRunner.RemeshElements(mesh, part, partElementIds.ToArray(), remeshingParameters, workDirectory);
                 if (part.ElementTypes.Any(type => type == typeof(ParabolicTriangleElement) || type == typeof(ParabolicQuadrilateralElement)))
                     CaeModel.FeModel.ConvertToSecondOrder(remeshed);
-                // The new nodes and elements follow the largest ids
-                mesh.UpdateMaxNodeAndElementIds();
-                int maxNodeId = mesh.GetMaxNodeIdWithReferencePoints();
-                int maxElementId = mesh.MaxElementId;
-                foreach (FeNode node in remeshed.Nodes.Values) mesh.Nodes.Add(maxNodeId + node.Id, new FeNode(maxNodeId + node.Id, node.Coor));
-                List<int> newElementIds = new List<int>();
-                foreach (FeElement element in remeshed.Elements.Values)
-                {
-                    int id = maxElementId + element.Id;
-                    int[] nodeIds = element.NodeIds.Select(nodeId => maxNodeId + nodeId).ToArray();
-                    mesh.Elements.Add(id, element is ParabolicTriangleElement ? new ParabolicTriangleElement(id, part.PartId, nodeIds) :
-                                          (FeElement)new LinearTriangleElement(id, part.PartId, nodeIds));
-                    newElementIds.Add(id);
-                }
-                HashSet<int> removedElementIds = new HashSet<int>(partElementIds);
-                foreach (int elementId in removedElementIds) mesh.Elements.Remove(elementId);
-                mesh.UpdatePartElements(part, part.Labels.Where(id => !removedElementIds.Contains(id)).Concat(newElementIds).ToArray());
-                HashSet<int> usedNodeIds = new HashSet<int>(mesh.Elements.Values.SelectMany(element => element.NodeIds));
-                foreach (int nodeId in mesh.Nodes.Keys.Where(id => !usedNodeIds.Contains(id)).ToArray()) mesh.Nodes.Remove(nodeId);
-                WriteDataToOutput("Remeshing: " + removedElementIds.Count + " elements of the part " + part.Name + " were remeshed into " +
-                                  newElementIds.Count + " elements.");
+                int count = ReplacePartElements(mesh, part, partElementIds.ToArray(), remeshed);
+                WriteDataToOutput("Remeshing: " + partElementIds.Count() + " elements of the part " + part.Name + " were remeshed into " +
+                                  count + " elements.");
             }
+            UpdateAfterMeshToolChanged();
+        }
+        public void CreateBoundaryLayerCommand(GeometrySelection geometrySelection, double thickness)
+        {
+            _commands.AddAndExecute(new CCreateBoundaryLayer(geometrySelection, thickness));
+        }
+        // NetGen grows a boundary layer from the selected surfaces into the tetrahedra of each of their parts
+        public void CreateBoundaryLayer(GeometrySelection geometrySelection, double thickness)
+        {
+            FeMesh mesh = GetPartsMesh(ViewGeometryModelResults.Model);
+            int[] faceIds = mesh.GetIdsFromGeometryIds(geometrySelection.GeometryIds, vtkSelectItem.Surface, false);
+            string workDirectory = _settings.GetWorkDirectory();
+            foreach (var partFaceIds in faceIds.GroupBy(id => mesh.Elements[FeSurface.GetElementIdFromFaceId(id)].PartId))
+            {
+                BasePart part = mesh.GetPartFromId(partFaceIds.Key);
+                FeMesh layered = _netgenRunner.CreateBoundaryLayer(mesh, part, partFaceIds.ToArray(), thickness, workDirectory);
+                ReplacePartElements(mesh, part, part.Labels, layered);
+            }
+            UpdateAfterMeshToolChanged();
+        }
+        public void SplitPartMeshUsingSurfaceCommand(SplitPartMeshData splitPartMeshData)
+        {
+            _commands.AddAndExecute(new CSplitPartMeshUsingSurface(splitPartMeshData));
+        }
+        // NetGen splits the tetrahedra of the base part by the triangles of the splitter surface
+        public void SplitPartMeshUsingSurface(SplitPartMeshData splitPartMeshData)
+        {
+            FeMesh mesh = GetPartsMesh(ViewGeometryModelResults.Model);
+            BasePart part;
+            if (splitPartMeshData.MasterRegionType == RegionTypeEnum.PartName) part = mesh.Parts[splitPartMeshData.MasterRegionName];
+            else part = mesh.GetPartFromId(ResolveRegionSelection(splitPartMeshData.MasterCreationData, vtkSelectItem.Part).First());
+            int[] faceIds;
+            if (splitPartMeshData.SlaveRegionType == RegionTypeEnum.SurfaceName) faceIds = mesh.Surfaces[splitPartMeshData.SlaveRegionName].FaceIds;
+            else faceIds = ResolveRegionSelection(splitPartMeshData.SlaveCreationData, vtkSelectItem.Surface);
+            int[][] triangles = faceIds.Select(faceId => mesh.GetCellFromFaceId(faceId, out _, out _))
+                                       .SelectMany(cell => cell.Length == 4 || cell.Length == 8 ?
+                                                   new int[][] { new int[] { cell[0], cell[1], cell[2] }, new int[] { cell[0], cell[2], cell[3] } } :
+                                                   new int[][] { new int[] { cell[0], cell[1], cell[2] } }).ToArray();
+            FeMesh split = _netgenRunner.SplitPartMesh(mesh, part, triangles, splitPartMeshData, _settings.GetWorkDirectory());
+            ReplacePartElements(mesh, part, part.Labels, split);
+            UpdateAfterMeshToolChanged();
+        }
+        // The items of a selection of the model
+        private int[] ResolveRegionSelection(Selection creationData, vtkSelectItem selectItem)
+        {
+            Selection selection = creationData.DeepCopy(true);
+            selection.CurrentView = (int)ViewGeometryModelResults.Model;
+            selection.SelectItem = selectItem;
+            return ResolveSelectionItemIds(selection);
+        }
+        // The elements of the mesh take the place of the part's elements; their nodes and elements follow the largest ids
+        private static int ReplacePartElements(FeMesh mesh, BasePart part, int[] elementIds, FeMesh newMesh)
+        {
             mesh.UpdateMaxNodeAndElementIds();
+            int maxNodeId = mesh.GetMaxNodeIdWithReferencePoints();
+            int maxElementId = mesh.MaxElementId;
+            foreach (FeNode node in newMesh.Nodes.Values) mesh.Nodes.Add(maxNodeId + node.Id, new FeNode(maxNodeId + node.Id, node.Coor));
+            List<int> newElementIds = new List<int>();
+            foreach (FeElement element in newMesh.Elements.Values)
+            {
+                FeElement newElement = element.DeepCopy();
+                newElement.Id = maxElementId + element.Id;
+                newElement.PartId = part.PartId;
+                newElement.NodeIds = element.NodeIds.Select(nodeId => maxNodeId + nodeId).ToArray();
+                mesh.Elements.Add(newElement.Id, newElement);
+                newElementIds.Add(newElement.Id);
+            }
+            HashSet<int> removedElementIds = new HashSet<int>(elementIds);
+            foreach (int elementId in removedElementIds) mesh.Elements.Remove(elementId);
+            mesh.UpdatePartElements(part, part.Labels.Where(id => !removedElementIds.Contains(id)).Concat(newElementIds).ToArray());
+            HashSet<int> usedNodeIds = new HashSet<int>(mesh.Elements.Values.SelectMany(element => element.NodeIds));
+            foreach (int nodeId in mesh.Nodes.Keys.Where(id => !usedNodeIds.Contains(id)).ToArray()) mesh.Nodes.Remove(nodeId);
+            mesh.UpdateMaxNodeAndElementIds();
+            return newElementIds.Count;
+        }
+        private void UpdateAfterMeshToolChanged()
+        {
             _model.UpdateMeshPartsElementTypes(false);
             UpdateAfterPartsChanged();
             CheckAndUpdateModelValidity(true);
@@ -126,10 +184,7 @@ namespace PrePoMax
                 return elementSet.CreatedFromParts ? elementSet.Labels.SelectMany(partId => mesh.GetPartFromId(partId).Labels).ToArray()
                                                    : elementSet.Labels;
             }
-            Selection selection = region.CreationData.DeepCopy(true);
-            selection.CurrentView = (int)ViewGeometryModelResults.Model;
-            selection.SelectItem = vtkSelectItem.Element;
-            return ResolveSelectionItemIds(selection);
+            return ResolveRegionSelection(region.CreationData, vtkSelectItem.Element);
         }
         // The gmsh type of the first order element of the corner nodes
         private static int GetGmshElementType(FeElement element)

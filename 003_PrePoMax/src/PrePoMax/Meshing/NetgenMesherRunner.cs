@@ -117,5 +117,42 @@ namespace PrePoMax
                                              netgenMesh.TransfiniteAngleDeg, null, sizedEdgeCounts)) return null;
             return transfiniteFileName;
         }
+        // NetGen grows a boundary layer of the thickness from the element faces (lines of element id and face name) into
+        // the part, given as a CalculiX mesh; the part's mesh with the layer is read back from the .vol file
+        public FeMesh CreateBoundaryLayer(FeMesh mesh, BasePart part, int[] faceIds, double thickness, string workDirectory)
+        {
+            string inputFileName = Path.Combine(workDirectory, "boundaryLayer.inp");
+            string facesFileName = Path.Combine(workDirectory, "boundaryLayer.faces");
+            string meshFileName = Path.Combine(workDirectory, Globals.VolFileName);
+            FileInOut.Output.MeshFileWriter.Write(inputFileName, mesh, new string[] { part.Name },
+                                                  FileInOut.Output.MeshExportFormatEnum.Calculix);
+            File.WriteAllLines(facesFileName, faceIds.Select(id => FeSurface.GetElementIdFromFaceId(id) + " " +
+                                                                   FeSurface.GetFaceNameFromFaceId(id)));
+            string argument = "MESH_BOUNDARY_LAYER \"" + inputFileName.ToUTF8() + "\" \"" + meshFileName.ToUTF8() + "\" " +
+                              MesherRunnerTools.Format(thickness) + " \"" + facesFileName.ToUTF8() + "\"";
+            MesherRunnerTools.Run(_controller, part, "Netgen", Executable, argument, workDirectory, meshFileName);
+            return FileInOut.Input.VolFileReader.Read(meshFileName, MeshRepresentation.Mesh);
+        }
+        // NetGen splits the tetrahedra of the part, given as a CalculiX mesh, by the splitter triangles offset along their
+        // normals, remeshing the cut within the sizes and the Hausdorff distance or keeping it exact; the part's split mesh
+        // is read back from the .vol file
+        public FeMesh SplitPartMesh(FeMesh mesh, BasePart part, int[][] splitterTriangles, SplitPartMeshData splitPartMeshData,
+                                    string workDirectory)
+        {
+            string inputFileName = Path.Combine(workDirectory, "splitPart.inp");
+            string splitterFileName = Path.Combine(workDirectory, "splitPart.splitter");
+            string meshFileName = Path.Combine(workDirectory, Globals.VolFileName);
+            FileInOut.Output.MeshFileWriter.Write(inputFileName, mesh, new string[] { part.Name },
+                                                  FileInOut.Output.MeshExportFormatEnum.Calculix);
+            File.WriteAllLines(splitterFileName, splitterTriangles.Select(triangle =>
+                string.Join(" ", triangle.SelectMany(nodeId => mesh.Nodes[nodeId].Coor).Select(MesherRunnerTools.Format))));
+            string argument = "MESH_SPLIT \"" + inputFileName.ToUTF8() + "\" \"" + meshFileName.ToUTF8() + "\" \"" +
+                              splitterFileName.ToUTF8() + "\" " +
+                              string.Join(" ", new double[] { splitPartMeshData.Offset, splitPartMeshData.MaxH, splitPartMeshData.MinH,
+                                                              splitPartMeshData.Hausdorff }.Select(MesherRunnerTools.Format)) +
+                              (splitPartMeshData.Exact ? " 1" : " 0");
+            MesherRunnerTools.Run(_controller, part, "Netgen", Executable, argument, workDirectory, meshFileName);
+            return FileInOut.Input.VolFileReader.Read(meshFileName, MeshRepresentation.Mesh);
+        }
     }
 }

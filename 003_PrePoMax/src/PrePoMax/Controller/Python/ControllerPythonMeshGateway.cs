@@ -64,7 +64,7 @@ namespace PrePoMax.Python
         }
         public void CreateBoundaryLayer(GeometrySelection geometrySelection, double thickness)
         {
-            throw NotAvailable("A boundary layer");
+            Run(() => _controller.CreateBoundaryLayerCommand(geometrySelection, thickness));
         }
         public void RemeshElements(RemeshingParameters remeshingParameters)
         {
@@ -76,7 +76,7 @@ namespace PrePoMax.Python
         }
         public void SplitPartMeshUsingSurface(SplitPartMeshData splitPartMeshData)
         {
-            throw NotAvailable("Splitting a part mesh");
+            Run(() => _controller.SplitPartMeshUsingSurfaceCommand(splitPartMeshData));
         }
         public void UpdateNodalCoordinatesFromFile(string fileName)
         {
