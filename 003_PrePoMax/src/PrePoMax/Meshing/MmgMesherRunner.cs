@@ -107,6 +107,15 @@ namespace PrePoMax
                                                   FileInOut.Output.MeshExportFormatEnum.MMG);
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
             string argument = "-in \"" + inputFileName + "\" -out \"" + outputFileName + "\" -hmax " + MesherRunnerTools.Format(maxH);
+            // The Hausdorff distance of the part's ShellMmg item
+            ShellMmg shellMmg = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<ShellMmg>().FirstOrDefault();
+            if (shellMmg != null)
+            {
+                double diagonal = part.BoundingBox == null ? 1 : part.BoundingBox.GetDiagonal();
+                argument += " -hausd " + MesherRunnerTools.Format(shellMmg.RelativeSize ? shellMmg.RelativeHausdorff * diagonal :
+                                                                                          shellMmg.Hausdorff);
+                if (!shellMmg.KeepModelEdges) argument += " -nr";
+            }
             //
             MesherRunnerTools.Run(_controller, part, "Mmg", Application.StartupPath + Globals.MmgsMesher, argument,
                                   workDirectory, outputFileName);
