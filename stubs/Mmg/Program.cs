@@ -2,15 +2,16 @@
 // the command line PrePoMax writes
 //   -in in.mesh -out out.mesh [-hmax h] [-hmin h] [-hausd d] [-hgrad g] [-ar angle] [-nr] [-v n]
 // reads the Medit .mesh of a surface triangulation (the Vertices and the Triangles with their references; the Edges,
-// Ridges, Corners and the other Required entities are read and passed over), and has Debian's gmsh remesh it: gmsh classifies the
+// Ridges, Corners and Required entities are read and passed over), and has Debian's gmsh remesh it: gmsh classifies the
 // triangles into surfaces bounded by the ridges (edges whose faces turn by more than the ridge angle, 45 degrees as in Mmg;
 // -nr keeps only the open boundary) and by the references, rebuilds a geometry on them (ClassifySurfaces, CreateGeometry)
 // and meshes it with triangles no larger than hmax and no smaller than hmin. The Hausdorff distance d (0.01 as in Mmg when
 // it is not given) bounds the size where the surface is curved: at each vertex the size is sqrt(8 R d), R being the
 // smallest radius of curvature of its edges, handed to gmsh as a background size field. The remeshed triangulation is
-// written as the Medit .mesh (Vertices, Edges, Triangles) PrePoMax reads back. The gradation -hgrad and the verbosity -v
-// are taken and not followed; an input of quadrilaterals or tetrahedra, which mmgs does not remesh, required edges, which
-// gmsh remeshes with the curves it rebuilds, and any other option are refused.
+// written as the Medit .mesh (Vertices, Edges, Triangles) PrePoMax reads back. When the input has required edges (the
+// edges a remeshed region shares with the rest of a mesh) its whole boundary is kept as it is: its curves are not split
+// at corners nor meshed again. The gradation -hgrad and the verbosity -v are taken and not followed; an input of
+// quadrilaterals or tetrahedra, which mmgs does not remesh, and any other option are refused.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -66,7 +67,7 @@ namespace Mmg
         }
         static void Remesh(string inFileName, string outFileName, double hmax, double hmin, double hausd, double ridgeAngle)
         {
-            ReadMesh(inFileName, out List<double[]> vertices, out List<int[]> triangles);
+            ReadMesh(inFileName, out List<double[]> vertices, out List<int[]> triangles, out bool requiredEdges);
             if (triangles.Count == 0) throw new Exception("The file " + inFileName + " holds no triangles.");
             if (hmax <= 0) hmax = GetDiagonal(vertices);
             if (hmin > hmax) throw new Exception("The minimal size hmin " + hmin + " is larger than the maximal size hmax " + hmax + ".");
@@ -102,12 +103,15 @@ namespace Mmg
                 File.WriteAllText(prefix + "_gmsh_size.pos", view.ToString());
             }
             //
+            // Required edges keep the boundary: the curves are not split at corners and their segments are not meshed again
+            // (MeshOnlyEmpty); gmsh's Delaunay mesher recovers them in the rebuilt surfaces
             string angle = ToText(new[] { ridgeAngle * Math.PI / 180 });
             string scriptFileName = prefix + "_gmsh.geo";
             File.WriteAllText(scriptFileName,
                 "Merge \"" + prefix + "_gmsh_in.msh\";\n" +
-                "ClassifySurfaces{" + angle + ", 1, 1, " + angle + "};\n" +
+                "ClassifySurfaces{" + angle + ", 1, 1, " + (requiredEdges ? "Pi" : angle) + "};\n" +
                 "CreateGeometry;\n" +
+                (requiredEdges ? "Mesh.MeshOnlyEmpty = 1;\nMesh.Algorithm = 5;\n" : "") +
                 (sizeField ? "Merge \"" + prefix + "_gmsh_size.pos\";\nBackground Mesh View[0];\n" +
                              "Mesh.MeshSizeExtendFromBoundary = 0;\n" : "") +
                 "Mesh.MeshSizeFromPoints = 0;\n" +
@@ -118,9 +122,11 @@ namespace Mmg
             RunGmsh("\"" + scriptFileName + "\" -0 -format msh22");
             WriteMesh(prefix + "_gmsh_out.msh", outFileName);
         }
-        // The Vertices and the Triangles (three vertex numbers and the reference) of a Medit .mesh file
-        static void ReadMesh(string fileName, out List<double[]> vertices, out List<int[]> triangles)
+        // The Vertices and the Triangles (three vertex numbers and the reference) of a Medit .mesh file, and whether it has
+        // required edges
+        static void ReadMesh(string fileName, out List<double[]> vertices, out List<int[]> triangles, out bool requiredEdges)
         {
+            requiredEdges = false;
             vertices = new List<double[]>();
             triangles = new List<int[]>();
             string[] tokens = File.ReadAllText(fileName).Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -152,9 +158,7 @@ namespace Mmg
                     default: throw new Exception("The .mesh keyword " + keyword + " is not read by the gmsh stand-in of Mmg.");
                 }
                 int count = int.Parse(tokens[position++]);
-                if (keyword == "RequiredEdges" && count > 0)
-                    throw new Exception("The gmsh stand-in of Mmg cannot keep required edges: gmsh remeshes the boundary curves of " +
-                                        "the surfaces it rebuilds.");
+                if (keyword == "RequiredEdges" && count > 0) requiredEdges = true;
                 for (int i = 0; i < count; i++, position += numOfValues)
                 {
                     if (keyword == "Vertices") vertices.Add(new[] { Parse(tokens[position]), Parse(tokens[position + 1]), Parse(tokens[position + 2]) });

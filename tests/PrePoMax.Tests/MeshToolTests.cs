@@ -6,7 +6,8 @@ using Xunit;
 namespace PrePoMax.Tests
 {
     // The mesh tools of pmx on meshed gmsh parts: an element set from gmsh's element qualities and the faces of a model part
-    // found by angle on a cylinder, and the remeshing of a plate's shell elements by the Mmg stand-in
+    // found by angle on a cylinder, the remeshing of half a plate's shell elements by the Mmg stand-in, which keeps them
+    // joined to the other half, and the boundary layer and the split the NetGen stand-in refuses
     public class MeshToolTests
     {
         [Fact]
@@ -40,9 +41,11 @@ namespace PrePoMax.Tests
                     "pmx.model.parts.find_edges_by_angle(names[0], 60)",
                     "print(pmx.model.parts[names[0]].get_face_data().count)",
                     "plate = sets.add('Plate', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count",
-                    "pmx.model.mesh.remesh_elements(pmx.create.region('ElementSetName', 'Plate'), max_size=0.5)",
+                    "edges = pmx.model.parts[names[1]].get_edge_data().count",
+                    "pmx.model.mesh.remesh_elements(pmx.create.selection_by_box('femodel', 'elements', [-1, -1, 29], [10, 11, 31], 'Element', " +
+                    "completely_inside=True), max_size=0.3)",
                     "print(sets.add('Remeshed', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count > 4 * plate, " +
-                    "round(pmx.model.parts[names[1]].surface_area, 6))",
+                    "round(pmx.model.parts[names[1]].surface_area, 6), pmx.model.parts[names[1]].get_edge_data().count == edges)",
                     "end = pmx.create.selection_by_box('femodel', 'geometry', [-6, -6, 19], [6, 6, 21], 'GeometrySurface')",
                     "pmx.model.surfaces.add('End', pmx.create.selection_by_box('femodel', 'surfaces', [-6, -6, 9], [6, 6, 11], 'Surface'))",
                     "for edit in (lambda: pmx.model.mesh.generate_boundary_layer(end, 0.5), lambda: pmx.model.mesh.split_part_mesh_using_surface(" +
@@ -52,7 +55,7 @@ namespace PrePoMax.Tests
                 using (Session session = new Session(folder))
                 {
                     string exec = session.Send(Session.Exec(1, script));
-                    Assert.Contains("True True\\nTrue\\n3\\nTrue 200.0\\n fatal error: A boundary layer is not grown by the gmsh stand-in of NetGen: " +
+                    Assert.Contains("True True\\nTrue\\n3\\nTrue 200.0 True\\n fatal error: A boundary layer is not grown by the gmsh stand-in of NetGen: " +
                                     "gmsh cannot insert prism layers into an existing tetrahedral mesh\\n fatal error: A part mesh is not split", exec);
                     session.Exit(2);
                 }

@@ -88,7 +88,8 @@ namespace PrePoMax
                 FeMesh remeshed = _mmgRunner.RemeshElements(mesh, part, partElementIds.ToArray(), remeshingParameters, workDirectory);
                 if (part.ElementTypes.Any(type => type == typeof(ParabolicTriangleElement) || type == typeof(ParabolicQuadrilateralElement)))
                     CaeModel.FeModel.ConvertToSecondOrder(remeshed);
-                int count = ReplacePartElements(mesh, part, partElementIds.ToArray(), remeshed);
+                int count = ReplacePartElements(mesh, part, partElementIds.ToArray(), remeshed,
+                                                GetSharedNodeIds(mesh, partElementIds.ToArray(), remeshed));
                 WriteDataToOutput("Remeshing: " + partElementIds.Count() + " elements of the part " + part.Name + " were remeshed into " +
                                   count + " elements.");
             }
@@ -108,7 +109,7 @@ namespace PrePoMax
             {
                 BasePart part = mesh.GetPartFromId(partFaceIds.Key);
                 FeMesh layered = _netgenRunner.CreateBoundaryLayer(mesh, part, partFaceIds.ToArray(), thickness, workDirectory);
-                ReplacePartElements(mesh, part, part.Labels, layered);
+                ReplacePartElements(mesh, part, part.Labels, layered, null);
             }
             UpdateAfterMeshToolChanged();
         }
@@ -131,7 +132,7 @@ namespace PrePoMax
                                                    new int[][] { new int[] { cell[0], cell[1], cell[2] }, new int[] { cell[0], cell[2], cell[3] } } :
                                                    new int[][] { new int[] { cell[0], cell[1], cell[2] } }).ToArray();
             FeMesh split = _netgenRunner.SplitPartMesh(mesh, part, triangles, splitPartMeshData, _settings.GetWorkDirectory());
-            ReplacePartElements(mesh, part, part.Labels, split);
+            ReplacePartElements(mesh, part, part.Labels, split, null);
             UpdateAfterMeshToolChanged();
         }
         // The items of a selection of the model
@@ -142,20 +143,49 @@ namespace PrePoMax
             selection.SelectItem = selectItem;
             return ResolveSelectionItemIds(selection);
         }
-        // The elements of the mesh take the place of the part's elements; their nodes and elements follow the largest ids
-        private static int ReplacePartElements(FeMesh mesh, BasePart part, int[] elementIds, FeMesh newMesh)
+        // The nodes of the new mesh at the places of the nodes the elements share with the other elements of the mesh, with
+        // the ids of these
+        private static Dictionary<int, int> GetSharedNodeIds(FeMesh mesh, int[] elementIds, FeMesh newMesh)
+        {
+            HashSet<int> regionElementIds = new HashSet<int>(elementIds);
+            int[] nodeIds = mesh.GetNodeIdsFromElementIds(elementIds);
+            HashSet<int> otherNodeIds = new HashSet<int>(mesh.GetElementIdsFromNodeIds(nodeIds).Where(id => !regionElementIds.Contains(id))
+                                                             .SelectMany(id => mesh.Elements[id].NodeIds));
+            int[] sharedNodeIds = nodeIds.Where(otherNodeIds.Contains).ToArray();
+            double tolerance = 1E-6 * mesh.GetBoundingBox(nodeIds).GetDiagonal();
+            Dictionary<int, int> newNodeIdNodeId = new Dictionary<int, int>();
+            foreach (FeNode node in newMesh.Nodes.Values)
+            {
+                int nodeId = sharedNodeIds.FirstOrDefault(id => Distance(mesh.Nodes[id].Coor, node.Coor) < tolerance);
+                if (nodeId != 0) newNodeIdNodeId[node.Id] = nodeId;
+            }
+            return newNodeIdNodeId;
+        }
+        // The elements of the mesh take the place of the part's elements; their nodes and elements follow the largest ids, but
+        // for the kept nodes, which take the ids of the mesh's nodes
+        private static int ReplacePartElements(FeMesh mesh, BasePart part, int[] elementIds, FeMesh newMesh,
+                                               Dictionary<int, int> keptNodeIds)
         {
             mesh.UpdateMaxNodeAndElementIds();
             int maxNodeId = mesh.GetMaxNodeIdWithReferencePoints();
             int maxElementId = mesh.MaxElementId;
-            foreach (FeNode node in newMesh.Nodes.Values) mesh.Nodes.Add(maxNodeId + node.Id, new FeNode(maxNodeId + node.Id, node.Coor));
+            Dictionary<int, int> newNodeIds = new Dictionary<int, int>();
+            foreach (FeNode node in newMesh.Nodes.Values)
+            {
+                if (keptNodeIds != null && keptNodeIds.TryGetValue(node.Id, out int nodeId)) newNodeIds.Add(node.Id, nodeId);
+                else
+                {
+                    newNodeIds.Add(node.Id, maxNodeId + node.Id);
+                    mesh.Nodes.Add(maxNodeId + node.Id, new FeNode(maxNodeId + node.Id, node.Coor));
+                }
+            }
             List<int> newElementIds = new List<int>();
             foreach (FeElement element in newMesh.Elements.Values)
             {
                 FeElement newElement = element.DeepCopy();
                 newElement.Id = maxElementId + element.Id;
                 newElement.PartId = part.PartId;
-                newElement.NodeIds = element.NodeIds.Select(nodeId => maxNodeId + nodeId).ToArray();
+                newElement.NodeIds = element.NodeIds.Select(nodeId => newNodeIds[nodeId]).ToArray();
                 mesh.Elements.Add(newElement.Id, newElement);
                 newElementIds.Add(newElement.Id);
             }
