@@ -19,20 +19,23 @@ namespace PrePoMax
             FeMesh mesh = GetPartsMesh(ViewGeometryModelResults.Model);
             FeElement[] elements = mesh.GetElementIdsFromPartNames(partNames).Select(id => mesh.Elements[id])
                                        .Where(element => element.Dimension >= 2).ToArray();
-            if (elements.Length == 0) throw new CaeException("The parts " + string.Join(", ", partNames) + " hold no shell or solid elements.");
+            if (elements.Length == 0)
+                throw new CaeException("The parts " + string.Join(", ", partNames) + " hold no shell or solid elements.");
             double[] qualities;
             Gmsh.Initialize();
             try
             {
                 Gmsh.Model.Add("Quality");
                 int[] nodeIds = elements.SelectMany(element => element.GetCornerNodeIds()).Distinct().ToArray();
-                int nodeTag = 0;
+                bool nodesAdded = false;
                 foreach (var dimension in elements.GroupBy(element => element.Dimension).OrderByDescending(group => group.Key))
                 {
                     int tag = Gmsh.Model.AddDiscreteEntity(dimension.Key);
-                    if (nodeTag++ == 0)
+                    // The nodes are held by the entity of the highest dimension
+                    if (!nodesAdded)
                         Gmsh.Model.Mesh.AddNodes(dimension.Key, tag, nodeIds.Select(id => (IntPtr)id).ToArray(),
                                                  nodeIds.SelectMany(id => mesh.Nodes[id].Coor).ToArray());
+                    nodesAdded = true;
                     var types = dimension.GroupBy(element => GetGmshElementType(element)).ToArray();
                     Gmsh.Model.Mesh.AddElements(dimension.Key, tag, types.Select(type => type.Key).ToArray(),
                                                 types.Select(type => type.Select(element => (IntPtr)element.Id).ToArray()).ToArray(),
