@@ -16,6 +16,14 @@ namespace PrePoMax
         private readonly Controller _controller;
 
 
+        // Properties                                                                                                               
+        // In the folder of the program; Application.StartupPath is the folder of the host when another program runs the Controller
+        private string Executable
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Globals.MmgsMesher; }
+        }
+
+
         // Constructors                                                                                                             
         public MmgMesherRunner(Controller controller)
         {
@@ -81,7 +89,7 @@ namespace PrePoMax
             double minH = parameters.RelativeSize ? parameters.FactorMin * diagonal : parameters.MinH;
             string argument = "-in \"" + inputFileName + "\" -out \"" + outputFileName + "\" -hmax " + MesherRunnerTools.Format(maxH) +
                               " -hmin " + MesherRunnerTools.Format(minH) + " -hausd " + MesherRunnerTools.Format(parameters.Hausdorff);
-            MesherRunnerTools.Run(_controller, part, "Mmg", Application.StartupPath + Globals.MmgsMesher, argument,
+            MesherRunnerTools.Run(_controller, part, "Mmg", Executable, argument,
                                   workDirectory, outputFileName);
             return FileInOut.Input.MmgFileReader.Read(outputFileName, MeshRepresentation.Mesh);
         }
@@ -117,7 +125,7 @@ namespace PrePoMax
                 if (!shellMmg.KeepModelEdges) argument += " -nr";
             }
             //
-            MesherRunnerTools.Run(_controller, part, "Mmg", Application.StartupPath + Globals.MmgsMesher, argument,
+            MesherRunnerTools.Run(_controller, part, "Mmg", Executable, argument,
                                   workDirectory, outputFileName);
             return outputFileName;
         }
