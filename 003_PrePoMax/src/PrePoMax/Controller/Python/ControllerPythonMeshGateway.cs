@@ -64,11 +64,11 @@ namespace PrePoMax.Python
         }
         public void CreateBoundaryLayer(GeometrySelection geometrySelection, double thickness)
         {
-            throw NotAvailable("A boundary layer");
+            Run(() => _controller.CreateBoundaryLayerCommand(geometrySelection, thickness));
         }
         public void RemeshElements(RemeshingParameters remeshingParameters)
         {
-            throw NotAvailable("Remeshing elements");
+            Run(() => _controller.RemeshElementsCommand(remeshingParameters));
         }
         public void ThickenShellMesh(string[] partNames, double thickness, int numberOfLayers, double offset, bool keepModelEdges)
         {
@@ -76,7 +76,7 @@ namespace PrePoMax.Python
         }
         public void SplitPartMeshUsingSurface(SplitPartMeshData splitPartMeshData)
         {
-            throw NotAvailable("Splitting a part mesh");
+            Run(() => _controller.SplitPartMeshUsingSurfaceCommand(splitPartMeshData));
         }
         public void UpdateNodalCoordinatesFromFile(string fileName)
         {
@@ -97,7 +97,8 @@ namespace PrePoMax.Python
         public void CreateElementSetFromElementQuality(string name, string elementQualityMetric, string[] partNames, bool largerThan,
                                                        double limit)
         {
-            throw NotAvailable("An element set from the element quality");
+            Run(() => _controller.AddModelItemCommand("element_sets", null, new FeElementSet(name,
+                _controller.GetElementIdsFromElementQuality(elementQualityMetric, partNames, largerThan, limit), false), false));
         }
 
         // Parts geometry
@@ -300,7 +301,7 @@ namespace PrePoMax.Python
         }
         public void FindEdgesByAngleForModelParts(string[] partNames, double edgeAngle)
         {
-            throw NotAvailable("Finding the edges of model parts by angle");
+            Run(() => _controller.FindEdgesByAngleForModelPartsCommand(partNames, edgeAngle));
         }
 
         // Helpers
