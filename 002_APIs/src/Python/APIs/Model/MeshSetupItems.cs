@@ -85,7 +85,7 @@ namespace APIs.Python.Model
                 }
                 else
                 {
-                    names.Add("number_of_elements", new string[] { "num_of_elements" });
+                    ModelItemValueReader.AddArguments(names, "number_of_elements");
                 }
             }
             else if (item is ShellMmg)
@@ -119,7 +119,7 @@ namespace APIs.Python.Model
                 ModelItemValueReader.AddArguments(names, "number_of_global_smooth_steps");
                 names.Add("algorithm_2d", new string[] { "sweep_algorithm_mesh2_d" });
                 AddGmshArguments(names, (SweepMesh)item, "optimize_first_order_shell");
-                names.Add("elements_per_layer", new string[] { "num_of_elements_per_layer" });
+                names.Add("elements_per_layer", new string[] { "number_of_elements_per_layer" });
                 if (((SweepMesh)item).SourceMesher == SweepSourceMesherEnum.QUADWILD)
                 {
                     ModelItemValueReader.AddArguments(names,
