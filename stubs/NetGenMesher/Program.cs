@@ -1,11 +1,17 @@
 // Stand-in for the NetGen mesher and CAD program (NetGenMesher.exe) that PrePoMax runs: the NetGen program is not to be
 // had, so this one takes the same command lines and hands the meshing and the CAD work to Debian's gmsh (with its
 // OpenCASCADE kernel). It writes the files PrePoMax reads back:
-//   MESH_SHELL "geometry" "mesh.vol" maxH [secondOrder]   triangles of the surfaces (.vol: points, surfaceelements)
-//   MESH_SOLID "geometry" "mesh.vol" maxH [secondOrder]   tetrahedra of the solids (.vol: points, volumeelements)
-//     [secondOrder "transfinite"]: the edges of the transfinite file get its element counts and its faces, when each
-//     of their sides is one edge, a structured mesh (gmsh picks the corners; a polar corner is not passed on)
-//   MESH_EDGES "geometry" "nodes.vol" maxH                 the nodes of the edge mesh (.vol: points)
+//   MESH_SHELL "geometry" "mesh.vol" maxH [options]   triangles (or quadrilaterals) of the surfaces (.vol: points, surfaceelements)
+//   MESH_SOLID "geometry" "mesh.vol" maxH [options]   tetrahedra of the solids (.vol: points, volumeelements); the
+//     closed surface of an .stl geometry bounds the solid
+//   MESH_EDGES "geometry" "nodes.vol" maxH [options]   the nodes of the edge mesh (.vol: points)
+//     options: secondOrder "transfinite" minH optimizeSteps2D optimizeSteps3D quadDominated "sizes", "-" for no file.
+//     Gmsh meshes with the sizes maxH and minH only (not those of the geometry points). "transfinite": the edges of the
+//     transfinite file get its element counts and its faces, when each of their sides is one edge, a structured mesh
+//     (gmsh picks the corners; a polar corner is not passed on). optimizeSteps2D are gmsh's smoothing steps of the
+//     surface mesh, optimizeSteps3D larger than 0 turns on gmsh's tetrahedra optimization (Debian's gmsh has no Netgen), and
+//     quadDominated 1 has gmsh recombine the surface triangles into quadrilaterals (Blossom; a shell only). "sizes":
+//     "face id size edge1 .. edgen" lines, the element size of a face (gmsh tags) and its edges
 //   BREP_REMOVE_FACES "in.brep" "out.brep" 1 0 n id1 .. idn  removes the faces (gmsh surface tags); writes out.brep.pieces
 //   BREP_REPAIR "in.brep" "out" tolerance options preview  heals the shape with the OpenCASCADE healing of gmsh, one
 //       option after the other in this order: 1 sew faces (Geometry.OCCSewFaces, only a shape without solids is sewn),
@@ -37,10 +43,11 @@ namespace NetGenMesher
             {
                 if (args.Length < 3) throw new ArgumentException("Usage: NetGenMesher KEYWORD input output [values]");
                 string keyword = args[0];
-                string transfiniteFileName = args.Length > 5 ? args[5] : null;
-                if (keyword == "MESH_SHELL") Mesh(args[1], args[2], Parse(args[3]), 2, transfiniteFileName);
-                else if (keyword == "MESH_SOLID") Mesh(args[1], args[2], Parse(args[3]), 3, transfiniteFileName);
-                else if (keyword == "MESH_EDGES") Mesh(args[1], args[2], Parse(args[3]), 1);
+                string[] options = args.Skip(4).Concat(new string[] { "0", "-", "0", "0", "0", "0", "-" }.Skip(Math.Max(0, args.Length - 4)))
+                                       .ToArray();
+                if (keyword == "MESH_SHELL") Mesh(args[1], args[2], Parse(args[3]), 2, options);
+                else if (keyword == "MESH_SOLID") Mesh(args[1], args[2], Parse(args[3]), 3, options);
+                else if (keyword == "MESH_EDGES") Mesh(args[1], args[2], Parse(args[3]), 1, options);
                 else if (keyword == "BREP_REMOVE_FACES") RemoveFaces(args[1], args[2], args.Skip(5).Select(int.Parse).ToArray());
                 else if (keyword == "BREP_REPAIR") Repair(args[1], args[2], Parse(args[3]), int.Parse(args[4]), args[5] == "1");
                 else throw new ArgumentException("The keyword " + keyword + " is not done by the gmsh stand-in of NetGen.");
@@ -57,12 +64,24 @@ namespace NetGenMesher
             return double.Parse(value, CultureInfo.InvariantCulture);
         }
         // Gmsh meshes the geometry up to the dimension into an Abaqus file, which is written again as a NetGen .vol file
-        static void Mesh(string geometryFileName, string volFileName, double maxH, int dimension, string transfiniteFileName = null)
+        static void Mesh(string geometryFileName, string volFileName, double maxH, int dimension, string[] options)
         {
             string inpFileName = volFileName + ".inp";
-            if (transfiniteFileName != null) geometryFileName = WriteTransfiniteScript(geometryFileName, transfiniteFileName);
-            RunGmsh("\"" + geometryFileName + "\" -" + dimension + " -order 1 -clmax " + maxH.ToString("R", CultureInfo.InvariantCulture) +
-                    " -format inp -o \"" + inpFileName + "\"");
+            string scriptFileName = volFileName + ".geo";
+            StringBuilder script = new StringBuilder();
+            script.AppendLine("Merge \"" + geometryFileName + "\";");
+            if (Path.GetExtension(geometryFileName).ToLowerInvariant() == ".stl" && dimension == 3)
+                script.AppendLine("Surface Loop(1) = Surface{:};\nVolume(1) = {1};");
+            script.AppendLine("Mesh.MeshSizeFromPoints = 0;");
+            script.AppendLine("Mesh.MeshSizeMax = " + maxH.ToString("R", CultureInfo.InvariantCulture) + ";");
+            script.AppendLine("Mesh.MeshSizeMin = " + Parse(options[2]).ToString("R", CultureInfo.InvariantCulture) + ";");
+            script.AppendLine("Mesh.Smoothing = " + int.Parse(options[3]) + ";");
+            script.AppendLine("Mesh.Optimize = " + (int.Parse(options[4]) > 0 ? 1 : 0) + ";");
+            if (options[5] == "1" && dimension == 2) script.AppendLine("Mesh.RecombineAll = 1;");
+            if (options[1] != "-") AppendTransfinite(script, options[1]);
+            if (options[6] != "-") AppendSizes(script, options[6]);
+            File.WriteAllText(scriptFileName, script.ToString());
+            RunGmsh("\"" + scriptFileName + "\" -" + dimension + " -order 1 -format inp -o \"" + inpFileName + "\"");
             //
             Dictionary<int, double[]> nodes = new Dictionary<int, double[]>();
             List<int[]> triangles = new List<int[]>();
@@ -76,7 +95,8 @@ namespace NetGenMesher
                 {
                     string upper = line.ToUpperInvariant();
                     section = upper.StartsWith("*NODE") ? "NODE" :
-                              upper.Contains("TYPE=CPS3") || upper.Contains("TYPE=S3") ? "TRIANGLE" :
+                              upper.Contains("TYPE=CPS3") || upper.Contains("TYPE=S3") || upper.Contains("TYPE=CPS4") ||
+                              upper.Contains("TYPE=S4") ? "TRIANGLE" :
                               upper.Contains("TYPE=C3D4") ? "TETRA" : null;
                     if (section == "TRIANGLE") surfaceNumber++;
                     continue;
@@ -86,7 +106,7 @@ namespace NetGenMesher
                 if (section == "NODE") nodes[int.Parse(values[0])] = values.Skip(1).Take(3).Select(Parse).ToArray();
                 else if (section == "TRIANGLE")
                 {
-                    triangles.Add(values.Skip(1).Take(3).Select(int.Parse).ToArray());
+                    triangles.Add(values.Skip(1).Select(int.Parse).ToArray());
                     surfaceNumbers.Add(surfaceNumber);
                 }
                 else tetrahedra.Add(values.Skip(1).Take(4).Select(int.Parse).ToArray());
@@ -106,7 +126,8 @@ namespace NetGenMesher
                 sb.AppendLine("surfaceelements");
                 sb.AppendLine(triangles.Count.ToString());
                 for (int i = 0; i < triangles.Count; i++)
-                    sb.AppendLine(surfaceNumbers[i] + " 1 1 0 3 " + string.Join(" ", triangles[i].Select(id => pointNumbers[id])));
+                    sb.AppendLine(surfaceNumbers[i] + " 1 1 0 " + triangles[i].Length + " " +
+                                  string.Join(" ", triangles[i].Select(id => pointNumbers[id])));
             }
             if (dimension == 3)
             {
@@ -120,12 +141,10 @@ namespace NetGenMesher
                 sb.AppendLine(string.Join(" ", nodes[nodeId].Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
             File.WriteAllText(volFileName, sb.ToString());
         }
-        // A gmsh script that reads the geometry and sets the transfinite curves and surfaces of the transfinite file:
+        // The gmsh script lines that set the transfinite curves and surfaces of the transfinite file:
         // "face id sides [polar i] name", its "side n edge1 .. edgen" lines and "edge id count name" lines
-        static string WriteTransfiniteScript(string geometryFileName, string transfiniteFileName)
+        static void AppendTransfinite(StringBuilder sb, string transfiniteFileName)
         {
-            StringBuilder sb = new StringBuilder();
-            sb.AppendLine("Merge \"" + geometryFileName + "\";");
             List<int> faceIds = new List<int>();
             HashSet<int> compositeFaceIds = new HashSet<int>();
             foreach (string line in File.ReadLines(transfiniteFileName))
@@ -138,9 +157,23 @@ namespace NetGenMesher
             }
             foreach (int faceId in faceIds.Where(id => !compositeFaceIds.Contains(id)))
                 sb.AppendLine("Transfinite Surface{" + faceId + "};");
-            string scriptFileName = transfiniteFileName + ".geo";
-            File.WriteAllText(scriptFileName, sb.ToString());
-            return scriptFileName;
+        }
+        // The gmsh script lines of the face sizes: a size field restricted to each face and its edges, the smallest one sizes
+        static void AppendSizes(StringBuilder sb, string sizesFileName)
+        {
+            List<int> restrictFieldIds = new List<int>();
+            foreach (string[] values in File.ReadLines(sizesFileName).Select(line => line.Split(' ')).Where(values => values[0] == "face"))
+            {
+                int fieldId = 2 * restrictFieldIds.Count + 1;
+                sb.AppendLine("Field[" + fieldId + "] = MathEval;\nField[" + fieldId + "].F = \"" + values[2] + "\";");
+                sb.AppendLine("Field[" + (fieldId + 1) + "] = Restrict;\nField[" + (fieldId + 1) + "].IField = " + fieldId + ";");
+                sb.AppendLine("Field[" + (fieldId + 1) + "].FacesList = {" + values[1] + "};");
+                sb.AppendLine("Field[" + (fieldId + 1) + "].EdgesList = {" + string.Join(", ", values.Skip(3)) + "};");
+                restrictFieldIds.Add(fieldId + 1);
+            }
+            int minFieldId = 2 * restrictFieldIds.Count + 1;
+            sb.AppendLine("Field[" + minFieldId + "] = Min;\nField[" + minFieldId + "].FieldsList = {" + string.Join(", ", restrictFieldIds) + "};");
+            sb.AppendLine("Background Field = " + minFieldId + ";");
         }
         // The OpenCASCADE kernel of gmsh removes the faces; the rest is written as a shell
         static void RemoveFaces(string brepFileName, string outputFileName, int[] faceIds)

@@ -82,12 +82,14 @@ namespace PrePoMax
             }
             return meshablePartNames.Distinct().ToArray();
         }
-        // The meshing parameters of the part: its last active meshing parameters item, else the default ones
+        // The meshing parameters of the part: its last active meshing parameters item, else the default ones sized for the part
         public MeshingParameters GetPartMeshingParameters(string partName, OrderedDictionary<string, MeshSetupItem> meshSetupItems)
         {
             MeshingParameters[] items = GetActiveValidMeshSetupItems<MeshingParameters>(partName, meshSetupItems);
             if (items.Length > 0) return items[items.Length - 1];
-            return GetDefaultMeshingParameters(partName);
+            if (!_model.Geometry.Parts.TryGetValue(partName, out BasePart part)) return GetDefaultMeshingParameters(partName);
+            return GetPartDefaultMeshingParameters(partName, new int[] { FeMesh.GetGeometryId(0, (int)GeometryType.Part, part.PartId) }) ??
+                   GetDefaultMeshingParameters(partName);
         }
         // The active and valid mesh setup items of the type that are applied to the part (or to one of its sub parts)
         public T[] GetActiveValidMeshSetupItems<T>(string partName, OrderedDictionary<string, MeshSetupItem> meshSetupItems)

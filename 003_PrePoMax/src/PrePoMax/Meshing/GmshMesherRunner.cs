@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using CaeGlobals;
 using CaeMesh;
 using CaeMesh.Sweep;
@@ -83,6 +84,9 @@ namespace PrePoMax
             {
                 Gmsh.Option.SetNumber("General.Terminal", 0);
                 Gmsh.Open(geometryFileName);
+                // The element sizes of the part only, not those of the geometry points
+                Gmsh.Option.SetNumber("Mesh.MeshSizeFromPoints", 0);
+                Gmsh.Option.SetNumber("Mesh.MeshSizeMin", MesherRunnerTools.GetMinElementSize(_controller, part));
                 mesh = createMesh();
             }
             finally
@@ -556,6 +560,52 @@ namespace PrePoMax
             if (element is FeElement2D) return 2;
             return 1;
         }
+        // The gmsh script that meshes the part up to the dimension with the element sizes of the part only, not those of the
+        // geometry points, the local mesh sizes and the settings of the part's Gmsh item, and saves the mesh. A closed stl
+        // surface of a solid part bounds a volume
+        private string GetScript(GeometryPart part, string geometryFileName, string meshFileName, int dimension, int order)
+        {
+            GmshSetupItem gmshSetupItem = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<GmshSetupItem>()
+                                                     .FirstOrDefault();
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("Merge \"" + geometryFileName + "\";");
+            if (!part.IsCADPart && dimension == 3) sb.AppendLine("Surface Loop(1) = Surface{:};\nVolume(1) = {1};");
+            sb.AppendLine("Mesh.MeshSizeFromPoints = 0;");
+            sb.AppendLine("Mesh.MeshSizeMax = " + MesherRunnerTools.Format(MesherRunnerTools.GetMaxElementSize(_controller, part)) + ";");
+            sb.AppendLine("Mesh.MeshSizeMin = " + MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + ";");
+            if (part.IsCADPart)
+            {
+                MesherRunnerTools.GetLocalMeshSizes(_controller, part, out Dictionary<int, int> edgeKernelIdNumOfElements,
+                                                    out Dictionary<int, double> faceKernelIdMeshSize,
+                                                    out Dictionary<int, int[]> faceKernelIdEdgeKernelIds);
+                sb.Append(MesherRunnerTools.GetGmshLocalMeshSizeLines(edgeKernelIdNumOfElements, faceKernelIdMeshSize,
+                                                                      faceKernelIdEdgeKernelIds));
+            }
+            // The item's algorithms, recombination and optimizations
+            string optimizeMesh = null;
+            if (gmshSetupItem != null)
+            {
+                sb.AppendLine("Mesh.Algorithm = " + (int)gmshSetupItem.AlgorithmMesh2D + ";");
+                sb.AppendLine("Mesh.Algorithm3D = " + (int)gmshSetupItem.AlgorithmMesh3D + ";");
+                if (gmshSetupItem.AlgorithmRecombine != GmshAlgorithmRecombineEnum.NONE)
+                    sb.AppendLine("Mesh.RecombineAll = 1;\nMesh.RecombinationAlgorithm = " + (int)gmshSetupItem.AlgorithmRecombine + ";");
+                if (dimension == 3)
+                {
+                    sb.AppendLine("Mesh.Optimize = " + (gmshSetupItem.OptimizeFirstOrderSolid == GmshOptimizeFirstOrderSolidEnum.Gmsh ? 1 : 0) + ";");
+                    sb.AppendLine("Mesh.OptimizeNetgen = " + (gmshSetupItem.OptimizeFirstOrderSolid == GmshOptimizeFirstOrderSolidEnum.Netgen ? 1 : 0) + ";");
+                    if (gmshSetupItem.OptimizeFirstOrderSolid == GmshOptimizeFirstOrderSolidEnum.Relocate3D) optimizeMesh = "Relocate3D";
+                }
+                else if (gmshSetupItem.OptimizeFirstOrderShell != GmshOptimizeFirstOrderShellEnum.None)
+                    optimizeMesh = gmshSetupItem.OptimizeFirstOrderShell.ToString();
+                int[] highOrderOptimize = new int[] { 0, 1, 2, 4 };
+                sb.AppendLine("Mesh.HighOrderOptimize = " + highOrderOptimize[(int)gmshSetupItem.OptimizeHighOrder] + ";");
+            }
+            sb.AppendLine("Mesh " + dimension + ";");
+            if (optimizeMesh != null) sb.AppendLine("OptimizeMesh \"" + optimizeMesh + "\";");
+            if (order > 1) sb.AppendLine("SetOrder " + order + ";");
+            sb.AppendLine("Save \"" + meshFileName + "\";");
+            return sb.ToString();
+        }
         // Meshes the part up to the dimension and reads the mesh back
         private FeMesh RunGmsh(GeometryPart part, string workDirectory, int dimension)
         {
@@ -565,9 +615,9 @@ namespace PrePoMax
         {
             string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
             string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
-            double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
-            string argument = "\"" + geometryFileName + "\" -" + dimension + " -order " + order + " -clmax " +
-                              MesherRunnerTools.Format(maxH) + " -format inp -o \"" + meshFileName + "\"";
+            string scriptFileName = Path.Combine(workDirectory, "gmshMesh.geo");
+            File.WriteAllText(scriptFileName, GetScript(part, geometryFileName, meshFileName, dimension, order));
+            string argument = "\"" + scriptFileName + "\" -parse_and_exit";
             //
             MesherRunnerTools.Run(_controller, part, "Gmsh", GmshExecutable, argument, workDirectory, meshFileName);
             // Gmsh writes the elements of every dimension: only those of the meshed dimension are kept

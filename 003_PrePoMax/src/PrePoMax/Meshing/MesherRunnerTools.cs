@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using CaeGlobals;
 using CaeJob;
 using CaeMesh;
@@ -35,6 +36,84 @@ namespace PrePoMax
             if (!meshingParameters.RelativeSize) return meshingParameters.MaxH;
             double diagonal = part.BoundingBox == null ? 1 : part.BoundingBox.GetDiagonal();
             return meshingParameters.FactorMax * diagonal;
+        }
+        // The smallest element size of the part: the meshing parameters, relative to the part size when they say so
+        public static double GetMinElementSize(Controller controller, GeometryPart part)
+        {
+            MeshingParameters meshingParameters = controller.GetPartMeshingParameters(part.Name, null);
+            if (!meshingParameters.RelativeSize) return meshingParameters.MinH;
+            double diagonal = part.BoundingBox == null ? 1 : part.BoundingBox.GetDiagonal();
+            return meshingParameters.FactorMin * diagonal;
+        }
+        // The local mesh sizes of the part by the kernel ids of the edges and faces the items select: an edge gets the
+        // item's number of elements or its length over the item's element size, a face the element size (the smallest
+        // of the items) and its edges the number of elements; a part selection selects all its faces. The faces sized
+        // come with the kernel ids of their edges
+        public static void GetLocalMeshSizes(Controller controller, GeometryPart part, out Dictionary<int, int> edgeKernelIdNumOfElements,
+                                             out Dictionary<int, double> faceKernelIdMeshSize,
+                                             out Dictionary<int, int[]> faceKernelIdEdgeKernelIds)
+        {
+            edgeKernelIdNumOfElements = new Dictionary<int, int>();
+            faceKernelIdMeshSize = new Dictionary<int, double>();
+            faceKernelIdEdgeKernelIds = new Dictionary<int, int[]>();
+            VisualizationData visualization = part.Visualization;
+            foreach (LocalMeshSize localMeshSize in controller.GetActiveValidMeshSetupItems<LocalMeshSize>(part.Name, null))
+            {
+                foreach (int[] ids in localMeshSize.CreationIds.Select(FeMesh.GetItemTypePartIdsFromGeometryId)
+                                                               .Where(ids => ids[2] == part.PartId))
+                {
+                    GeometryType type = (GeometryType)ids[1];
+                    int[] faceIds = type == GeometryType.Part ? Enumerable.Range(0, visualization.FaceCount).ToArray()
+                                    : type.IsSurface() ? new int[] { ids[0] } : new int[0];
+                    int[] edgeIds = type.IsEdge() ? new int[] { ids[0] } : new int[0];
+                    bool numOfElements = localMeshSize.Type == LocalMeshSizeTypeEnum.NUM_OF_ELEMENTS;
+                    if (numOfElements) edgeIds = edgeIds.Concat(faceIds.SelectMany(id => visualization.FaceEdgeIds[id])).ToArray();
+                    foreach (int edgeId in edgeIds)
+                    {
+                        edgeKernelIdNumOfElements[GetKernelId(visualization.EdgeKernelIds, edgeId)] =
+                            numOfElements ? localMeshSize.NumOfElements
+                                          : Math.Max(1, (int)Math.Round(visualization.EdgeLengths[edgeId] / localMeshSize.MeshSize));
+                    }
+                    if (numOfElements) continue;
+                    //
+                    foreach (int faceId in faceIds)
+                    {
+                        int faceKernelId = GetKernelId(visualization.FaceKernelIds, faceId);
+                        if (faceKernelIdMeshSize.TryGetValue(faceKernelId, out double meshSize) && meshSize < localMeshSize.MeshSize) continue;
+                        faceKernelIdMeshSize[faceKernelId] = localMeshSize.MeshSize;
+                        faceKernelIdEdgeKernelIds[faceKernelId] = visualization.FaceEdgeIds[faceId]
+                                                                  .Select(id => GetKernelId(visualization.EdgeKernelIds, id)).ToArray();
+                    }
+                }
+            }
+        }
+        // The kernel id of an edge or face; a part without kernel ids counts them from 1
+        public static int GetKernelId(int[] kernelIds, int id)
+        {
+            return kernelIds != null ? kernelIds[id] : id + 1;
+        }
+        // The gmsh script lines of the local mesh sizes: the edges are transfinite curves with their numbers of elements,
+        // each face a size field restricted to the face and its edges; the smallest field sizes the mesh
+        public static string GetGmshLocalMeshSizeLines(Dictionary<int, int> edgeKernelIdNumOfElements,
+                                                       Dictionary<int, double> faceKernelIdMeshSize, Dictionary<int, int[]> faceKernelIdEdgeKernelIds)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (var entry in edgeKernelIdNumOfElements) sb.AppendLine("Transfinite Curve{" + entry.Key + "} = " + (entry.Value + 1) + ";");
+            int fieldId = 0;
+            foreach (var entry in faceKernelIdMeshSize)
+            {
+                sb.AppendLine("Field[" + (++fieldId) + "] = MathEval;");
+                sb.AppendLine("Field[" + fieldId + "].F = \"" + Format(entry.Value) + "\";");
+                sb.AppendLine("Field[" + (++fieldId) + "] = Restrict;");
+                sb.AppendLine("Field[" + fieldId + "].IField = " + (fieldId - 1) + ";");
+                sb.AppendLine("Field[" + fieldId + "].FacesList = {" + entry.Key + "};");
+                sb.AppendLine("Field[" + fieldId + "].EdgesList = {" + string.Join(", ", faceKernelIdEdgeKernelIds[entry.Key]) + "};");
+            }
+            if (fieldId == 0) return sb.ToString();
+            sb.AppendLine("Field[" + (++fieldId) + "] = Min;");
+            sb.AppendLine("Field[" + fieldId + "].FieldsList = {" + string.Join(", ", Enumerable.Range(1, fieldId / 2).Select(i => 2 * i)) + "};");
+            sb.AppendLine("Background Field = " + fieldId + ";");
+            return sb.ToString();
         }
         // Keeps only the triangles of the mesh, as one part with the name of the geometry part
         public static FeMesh ToTriangleShellMesh(FeMesh mesh, string partName)

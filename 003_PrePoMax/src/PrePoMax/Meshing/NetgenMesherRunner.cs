@@ -10,8 +10,10 @@ namespace PrePoMax
 {
     // Meshes and repairs geometry with the NetGen mesher program (Globals.NetGenMesher beside PrePoMax.exe).
     // The program takes a keyword and the files it reads and writes: MESH_SHELL / MESH_SOLID "geometry" "mesh.vol" maxH,
-    // MESH_EDGES "geometry" "nodes.vol" maxH and BREP_REPAIR "in.brep" "out" tolerance options preview; a NetgenMesh item
-    // with transfinite faces adds the transfinite file to MESH_SHELL / MESH_SOLID
+    // MESH_EDGES "geometry" "nodes.vol" maxH, each followed by: secondOrder "transfinite" minH optimizeSteps2D
+    // optimizeSteps3D quadDominated "sizes" ("-" for a file not written; the values of the part's NetgenMesh item), and
+    // BREP_REPAIR "in.brep" "out" tolerance options preview. The transfinite file holds the transfinite faces of the
+    // NetgenMesh item and the edges with local numbers of elements, the sizes file the faces with local element sizes
     internal class NetgenMesherRunner
     {
         // Variables                                                                                                                
@@ -92,29 +94,54 @@ namespace PrePoMax
             string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
             string meshFileName = Path.Combine(workDirectory, Globals.VolFileName);
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
+            NetgenMesh netgenMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<NetgenMesh>().FirstOrDefault() ??
+                                    new NetgenMesh("Default");
+            Dictionary<int, int> edgeKernelIdNumOfElements = new Dictionary<int, int>();
+            Dictionary<int, double> faceKernelIdMeshSize = new Dictionary<int, double>();
+            Dictionary<int, int[]> faceKernelIdEdgeKernelIds = null;
+            if (part.IsCADPart) MesherRunnerTools.GetLocalMeshSizes(_controller, part, out edgeKernelIdNumOfElements,
+                                                                    out faceKernelIdMeshSize, out faceKernelIdEdgeKernelIds);
+            string transfiniteFileName = WriteTransfiniteFile(part, netgenMesh, workDirectory, maxH, edgeKernelIdNumOfElements);
+            string sizesFileName = null;
+            if (faceKernelIdMeshSize.Count > 0)
+            {
+                sizesFileName = Path.Combine(workDirectory, "netgen.sizes");
+                File.WriteAllLines(sizesFileName, faceKernelIdMeshSize.Select(entry => "face " + entry.Key + " " +
+                                                                                       MesherRunnerTools.Format(entry.Value) + " " +
+                                                                                       string.Join(" ", faceKernelIdEdgeKernelIds[entry.Key])));
+            }
             string argument = keyword + " \"" + geometryFileName.ToUTF8() + "\" \"" + meshFileName.ToUTF8() + "\" " +
-                              MesherRunnerTools.Format(maxH);
-            string transfiniteFileName = keyword == "MESH_EDGES" ? null : WriteTransfiniteFile(part, workDirectory, maxH);
-            if (transfiniteFileName != null) argument += " 0 \"" + transfiniteFileName.ToUTF8() + "\"";
+                              MesherRunnerTools.Format(maxH) + " 0 \"" + (transfiniteFileName?.ToUTF8() ?? "-") + "\" " +
+                              MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + " " +
+                              netgenMesh.OptimizeSteps2D + " " + netgenMesh.OptimizeSteps3D + " " + (netgenMesh.QuadDominated ? 1 : 0) +
+                              " \"" + (sizesFileName?.ToUTF8() ?? "-") + "\"";
             //
             MesherRunnerTools.Run(_controller, part, "Netgen", Executable, argument, workDirectory, meshFileName);
             return meshFileName;
         }
         // The three and four sided faces of the part's NetgenMesh item with the element counts of their edges, which
-        // the element size asks for; null when the part has no such item or no CAD kernel ids
-        private string WriteTransfiniteFile(GeometryPart part, string workDirectory, double maxH)
+        // the element size asks for, and the edges with local numbers of elements, whose counts are kept; null when
+        // there are neither or the part has no CAD kernel ids
+        private string WriteTransfiniteFile(GeometryPart part, NetgenMesh netgenMesh, string workDirectory, double maxH,
+                                            Dictionary<int, int> edgeKernelIdNumOfElements)
         {
-            NetgenMesh netgenMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<NetgenMesh>().FirstOrDefault();
-            if (netgenMesh == null || !(netgenMesh.IsTransfiniteThreeSided || netgenMesh.TransfiniteFourSided)) return null;
+            if (!(netgenMesh.IsTransfiniteThreeSided || netgenMesh.TransfiniteFourSided) && edgeKernelIdNumOfElements.Count == 0)
+                return null;
             //
             double[] edgeLengths = part.Visualization.EdgeLengths;
             Dictionary<int, int> sizedEdgeCounts = new Dictionary<int, int>();
+            Dictionary<int, int> pinnedEdgeCounts = new Dictionary<int, int>();
             for (int edgeId = 0; edgeId < part.Visualization.EdgeCount; edgeId++)
-                sizedEdgeCounts[FeMesh.GmshTopologyId(edgeId, part.PartId)] = Math.Max(1, (int)Math.Round(edgeLengths[edgeId] / maxH));
+            {
+                int partTopologyId = FeMesh.GmshTopologyId(edgeId, part.PartId);
+                sizedEdgeCounts[partTopologyId] = Math.Max(1, (int)Math.Round(edgeLengths[edgeId] / maxH));
+                int edgeKernelId = MesherRunnerTools.GetKernelId(part.Visualization.EdgeKernelIds, edgeId);
+                if (edgeKernelIdNumOfElements.TryGetValue(edgeKernelId, out int numOfElements)) pinnedEdgeCounts[partTopologyId] = numOfElements;
+            }
             string transfiniteFileName = Path.Combine(workDirectory, "netgen.transfinite");
             if (!NetgenTransfiniteFile.Write(transfiniteFileName, _controller.Model.Geometry, new BasePart[] { part },
                                              netgenMesh.TransfiniteThreeSided, netgenMesh.TransfiniteFourSided,
-                                             netgenMesh.TransfiniteAngleDeg, null, sizedEdgeCounts)) return null;
+                                             netgenMesh.TransfiniteAngleDeg, pinnedEdgeCounts, sizedEdgeCounts)) return null;
             return transfiniteFileName;
         }
     }

@@ -8,7 +8,7 @@ using System.Linq;
 namespace FileInOut.Input
 {
     /// <summary>
-    /// Reads a Netgen .vol file: the points and the linear surface elements and tetrahedra. With volume elements the
+    /// Reads a Netgen .vol file: the points and the linear surface elements (triangles and quadrilaterals) and tetrahedra. With volume elements the
     /// surface elements are left out.
     /// </summary>
     public static class VolFileReader
@@ -43,7 +43,8 @@ namespace FileInOut.Input
                     else
                     {
                         // surfnr bcnr domin domout np p1 ...
-                        if (values[4] == "3") triangles.Add(values.Skip(5).Take(3).Select(int.Parse).ToArray());
+                        if (values[4] == "3" || values[4] == "4")
+                            triangles.Add(values.Skip(5).Take(int.Parse(values[4])).Select(int.Parse).ToArray());
                     }
                 }
             }
@@ -56,7 +57,8 @@ namespace FileInOut.Input
             else
             {
                 foreach (int[] nodeIds in triangles)
-                    elements.Add(elements.Count + 1, new LinearTriangleElement(elements.Count + 1, nodeIds));
+                    elements.Add(elements.Count + 1, nodeIds.Length == 4 ? (FeElement)new LinearQuadrilateralElement(elements.Count + 1, nodeIds)
+                                                                         : new LinearTriangleElement(elements.Count + 1, nodeIds));
             }
             return new FeMesh(nodes, elements, representation, Path.GetFileNameWithoutExtension(fileName));
         }
