@@ -139,6 +139,7 @@ namespace PrePoMax
             List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
                                                       : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
             Dictionary<int, int> edgeIdNumOfElements = GetDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds);
+            AddLocalEdgeNumOfElements(part, blocks, surfaceIdEdgeIds, edgeIdNumOfElements);
             // The source surfaces of an item meshed by QuadWild are left triangles for QuadWild, the others are recombined
             List<SweepQuadWildGroup> groups = sweepMesh.SourceMesher == SweepSourceMesherEnum.QUADWILD
                                               ? GetQuadWildGroups(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys)
@@ -324,6 +325,38 @@ namespace PrePoMax
             }
             return edgeIdNumOfElements;
         }
+        // The local numbers of elements of the edges of the blocks that the item's numbers of elements per layer leave:
+        // a direction edge gives its number to all direction edges of its block, a source or target edge to the edge across
+        // its wall; the edges of a face with a local element size get their lengths over the size
+        private void AddLocalEdgeNumOfElements(GeometryPart part, List<SweepBlock> blocks, Dictionary<int, int[]> surfaceIdEdgeIds,
+                                               Dictionary<int, int> edgeIdNumOfElements)
+        {
+            MesherRunnerTools.GetLocalMeshSizes(_controller, part, out Dictionary<int, int> localEdgeIdNumOfElements,
+                                                out Dictionary<int, double> faceKernelIdMeshSize,
+                                                out Dictionary<int, int[]> faceKernelIdEdgeKernelIds);
+            foreach (var entry in faceKernelIdMeshSize)
+                foreach (int edgeId in faceKernelIdEdgeKernelIds[entry.Key].Where(id => !localEdgeIdNumOfElements.ContainsKey(id)))
+                {
+                    Gmsh.Model.OCC.GetMass(1, edgeId, out double length);
+                    localEdgeIdNumOfElements[edgeId] = Math.Max(1, (int)Math.Round(length / entry.Value));
+                }
+            foreach (SweepBlock block in blocks.Where(block => !block.IsRevolved))
+            {
+                SweepWall[] walls = SweepWallTopology.Classify(block.SourceSurfaceIds, block.WallSurfaceIds, block.TargetSurfaceIds,
+                                                               surfaceIdEdgeIds).ToArray();
+                int[] directionEdgeIds = walls.SelectMany(wall => wall.DirectionEdgeIds).Distinct().ToArray();
+                int localDirectionEdgeId = directionEdgeIds.FirstOrDefault(localEdgeIdNumOfElements.ContainsKey);
+                if (localDirectionEdgeId != 0 && !directionEdgeIds.Any(edgeIdNumOfElements.ContainsKey))
+                    foreach (int edgeId in directionEdgeIds) edgeIdNumOfElements[edgeId] = localEdgeIdNumOfElements[localDirectionEdgeId];
+                foreach (SweepWall wall in walls.Where(wall => wall.SourceEdgeIds.Length == 1 && wall.TargetEdgeIds.Length == 1))
+                {
+                    int localEdgeId = new int[] { wall.SourceEdgeIds[0], wall.TargetEdgeIds[0] }.FirstOrDefault(localEdgeIdNumOfElements.ContainsKey);
+                    if (localEdgeId == 0 || edgeIdNumOfElements.ContainsKey(wall.SourceEdgeIds[0])) continue;
+                    edgeIdNumOfElements[wall.SourceEdgeIds[0]] = localEdgeIdNumOfElements[localEdgeId];
+                    edgeIdNumOfElements[wall.TargetEdgeIds[0]] = localEdgeIdNumOfElements[localEdgeId];
+                }
+            }
+        }
         // The numbers of elements between the levels of a revolved block: the item's numbers of elements per layer when
         // it gives one for each interval, else the arc length at the largest radius over the element size, at least 1
         private static int[] GetIntervalCounts(SweepRevolvedBlock revolvedBlock, SweepMesh sweepMesh, double maxH)
@@ -415,21 +448,29 @@ namespace PrePoMax
                 else triples.Add(new TransfiniteSideTriple(face.FaceId, face.SideEdgeIds));
                 faces.Add(face);
             }
-            // The element counts of the sides from the element size, balanced; a face that cannot be balanced is not
-            // structured
-            Dictionary<int, int> edgeIdCount = new Dictionary<int, int>();
-            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
+            // The element counts of the sides from the element size, or the local size of the edge or its faces, balanced;
+            // the local numbers of elements of the edges are kept. A face that cannot be balanced is not structured
+            MesherRunnerTools.GetLocalMeshSizes(_controller, part, out Dictionary<int, int> edgeKernelIdNumOfElements,
+                                                out Dictionary<int, double> faceKernelIdMeshSize,
+                                                out Dictionary<int, int[]> faceKernelIdEdgeKernelIds);
+            Dictionary<int, int> edgeIdCount = new Dictionary<int, int>(edgeKernelIdNumOfElements);
+            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct()
+                                        .Where(id => !edgeIdCount.ContainsKey(id)))
             {
                 Gmsh.Model.OCC.GetMass(1, edgeId, out double length);
-                edgeIdCount[edgeId] = Math.Max(1, (int)Math.Round(length / maxH));
+                double edgeMaxH = faceKernelIdMeshSize.Where(entry => faceKernelIdEdgeKernelIds[entry.Key].Contains(edgeId))
+                                                      .Select(entry => entry.Value).Concat(new double[] { maxH }).Min();
+                edgeIdCount[edgeId] = Math.Max(1, (int)Math.Round(length / edgeMaxH));
             }
             List<TransfiniteSidePair> unbalancedPairs =
-                TransfiniteEdgeCountBalancer.Balance(edgeIdCount, new Dictionary<int, int>(edgeIdCount), new HashSet<int>(), pairs,
+                TransfiniteEdgeCountBalancer.Balance(edgeIdCount, new Dictionary<int, int>(edgeIdCount),
+                                                     new HashSet<int>(edgeKernelIdNumOfElements.Keys), pairs,
                                                      triples, out List<TransfiniteSideTriple> unbalancedTriples);
             HashSet<int> unbalancedFaceIds = new HashSet<int>(unbalancedPairs.Select(pair => pair.FaceId)
                                                                              .Concat(unbalancedTriples.Select(triple => triple.FaceId)));
             faces = faces.Where(face => !unbalancedFaceIds.Contains(face.FaceId)).ToList();
-            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
+            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Concat(edgeKernelIdNumOfElements.Keys)
+                                        .Distinct())
                 Gmsh.Model.Mesh.SetTransfiniteCurve(edgeId, edgeIdCount[edgeId] + 1);
             //
             HashSet<int> transfiniteSurfaceIds = new HashSet<int>();
@@ -602,7 +643,8 @@ namespace PrePoMax
             }
             sb.AppendLine("Mesh " + dimension + ";");
             if (optimizeMesh != null) sb.AppendLine("OptimizeMesh \"" + optimizeMesh + "\";");
-            if (order > 1) sb.AppendLine("SetOrder " + order + ";");
+            // The second order quadrilaterals have eight nodes
+            if (order > 1) sb.AppendLine("Mesh.SecondOrderIncomplete = 1;\nSetOrder " + order + ";");
             sb.AppendLine("Save \"" + meshFileName + "\";");
             return sb.ToString();
         }
