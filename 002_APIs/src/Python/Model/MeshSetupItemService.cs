@@ -246,6 +246,12 @@ namespace APIs.Python.Model
             _meshGateway.RenameMeshSetupItem(item, newName);
         }
 
+        public bool PreviewEdgeMesh(string name)
+        {
+            EnsureCommandsAvailable();
+            return _meshGateway.PreviewEdgeMesh(ResolveItem(name));
+        }
+
         public Dictionary<string, string> CreateMeshes(string[] partNames)
         {
             EnsureCommandsAvailable();

@@ -37,6 +37,34 @@ namespace PrePoMax
             else if (mesherType == MesherTypeEnum.Mmg) return _mmgRunner.CreateMesh(part, workDirectory);
             else return _netgenRunner.CreateMesh(part, workDirectory);
         }
+        // Shows the edge mesh of each part the item is applied to as the mesher of the part makes it with the mesh setup
+        // items: QuadWild the nodes of its triangulation mesher, Gmsh and Netgen the nodes of their edge meshes. True when
+        // the edge mesh of every part is shown
+        public bool PreviewEdgeMesh(MeshSetupItem meshSetupItem)
+        {
+            OrderedDictionary<string, MeshSetupItem> meshSetupItems = _model.Geometry.MeshSetupItems;
+            string[] partNames = GetMeshablePartNames(meshSetupItem.CreationIds.Select(_model.Geometry.GetPartFromGeometryId)
+                                                                                 .Where(part => part != null)
+                                                                                 .Select(part => part.Name).Distinct().ToArray());
+            bool previewed = partNames.Length > 0;
+            foreach (GeometryPart part in partNames.Select(name => _model.Geometry.Parts[name]).OfType<GeometryPart>())
+            {
+                MeshSetupItem[] mesherSetupItems = GetActiveValidMesherSetupItems(part.Name, meshSetupItems);
+                MesherTypeEnum mesherType = mesherSetupItems.Length == 0 ? MesherTypeEnum.Netgen : mesherSetupItems[0].MesherType;
+                if (mesherType == MesherTypeEnum.QuadWild)
+                {
+                    IMesherRunner quadWildRunner = new QuadWildMesherRunner(this, _netgenRunner, _mmgRunner, _gmshRunner);
+                    previewed &= part.IsCADPart ? quadWildRunner.PreviewEdgeMeshFromBrep(part, mesherSetupItems, meshSetupItems,
+                                                                                         meshSetupItem is SweepMesh)
+                                                : quadWildRunner.PreviewEdgeMeshFromStl(part, mesherSetupItems, meshSetupItems);
+                }
+                else if (mesherType == MesherTypeEnum.Gmsh) previewed &= _gmshRunner.PreviewEdgeNodesForQuadWild(part, meshSetupItems);
+                else if (mesherType == MesherTypeEnum.Mmg)
+                    throw new CaeException("Mmg keeps the nodes of the edges of the part " + part.Name + ": its edge mesh has no preview.");
+                else previewed &= _netgenRunner.PreviewEdgeNodesForQuadWild(part, meshSetupItems);
+            }
+            return previewed;
+        }
         // The local mesh sizes of the part must be positive; a size given by a number of elements needs at least one
         private void CheckLocalMeshSizes(string partName, OrderedDictionary<string, MeshSetupItem> meshSetupItems)
         {

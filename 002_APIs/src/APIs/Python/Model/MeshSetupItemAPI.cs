@@ -71,6 +71,9 @@ namespace APIs.Python.Model
         [PythonAPI("Returns the stored user meshing settings, including Gmsh and QuadWild options, keyed by the name of the replace_* argument that sets each, for example max_size or algorithm_2d, in the form that argument takes: a transfinite mesh reports recombine as a bool, and a local mesh size only the one of element_size and number_of_elements it uses. Nothing else is returned, so the settings go back into the replace_* method of the item.", Returns="dict[str, Any]")]
         public Dictionary<string, object?> get_settings() => MeshSetupItemsAPI.GetSettings(_service.ResolveItem(_itemName));
 
+        [PythonAPI("Shows the edge mesh of the parts the item is applied to, as their mesher makes it with the mesh setup items: the nodes Netgen or Gmsh put on the model edges, or those of the triangulation mesher of a QuadWild item. Returns True when the edge mesh of every part is shown.", Returns="bool")]
+        public bool preview_edge_mesh() => _service.PreviewEdgeMesh(_itemName);
+
         public override string ToString()
         {
             MeshSetupItem item = _service.ResolveItem(_itemName);

@@ -52,6 +52,10 @@ namespace PrePoMax.Python
         {
             _controller.RemoveMeshSetupItemsCommand(meshSetupItemNames);
         }
+        public bool PreviewEdgeMesh(MeshSetupItem meshSetupItem)
+        {
+            return Run(() => _controller.PreviewEdgeMesh(meshSetupItem));
+        }
 
         // Mesh
         public void RenameMeshSetupItem(NamedClass item, string newName)

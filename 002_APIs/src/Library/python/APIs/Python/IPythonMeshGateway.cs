@@ -25,6 +25,8 @@ namespace APIs.Python
 
         void RemoveMeshSetupItems(string[] meshSetupItemNames);
 
+        bool PreviewEdgeMesh(MeshSetupItem meshSetupItem);
+
         #endregion
 
         #region Mesh
