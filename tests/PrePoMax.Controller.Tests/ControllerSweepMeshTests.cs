@@ -74,10 +74,10 @@ namespace PrePoMax.ControllerTests
                 sweepMesh.SweepAlgorithmMesh2D = SweepAlgorithmMesh2DEnum.QuadWild;
                 sweepMesh.QuadWildFallbackToGmsh = false;
                 FeElement[] elements = Mesh(controller, partNames, sweepMesh);
-                // QuadWild's stand-in splits each of gmsh's 7 segments of a source edge in two
+                // QuadWild's stand-in splits each of gmsh's 3 segments of a source edge 1 long in two
                 Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
                 double[][] coor = elements.SelectMany(element => GetCoor(controller, element)).ToArray();
-                Assert.Equal(15, coor.Where(c => c[0] < 1e-6 && c[1] < 1e-6).Select(c => Math.Round(c[2], 6)).Distinct().Count());
+                Assert.Equal(7, coor.Where(c => c[0] < 1e-6 && c[1] < 1e-6).Select(c => Math.Round(c[2], 6)).Distinct().Count());
                 int numOfSourceQuads = elements.Count(element => GetCoor(controller, element).Min(c => c[0]) < 1e-6);
                 Assert.Equal(5 * numOfSourceQuads, elements.Length);
             }
