@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -13,14 +12,7 @@ namespace PrePoMax.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "pmx-mesh-settings-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            string geoFileName = Path.Combine(folder, "box.geo");
-            string brepFileName = Path.Combine(folder, "box.brep");
-            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\nBox(1) = {0, 0, 0, 10, 20, 30};\n");
-            using (Process gmsh = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
-                                                                     brepFileName + "\"") { UseShellExecute = false }))
-            {
-                gmsh.WaitForExit();
-            }
+            string brepFileName = Session.WriteBrep(folder, "box", "Box(1) = {0, 0, 0, 10, 20, 30};\n");
             try
             {
                 string script = string.Join("\n",

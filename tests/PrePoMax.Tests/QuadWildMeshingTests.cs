@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -14,14 +13,7 @@ namespace PrePoMax.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "pmx-quadwild-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            string geoFileName = Path.Combine(folder, "rect.geo");
-            string brepFileName = Path.Combine(folder, "rect.brep");
-            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\nRectangle(1) = {0, 0, 0, 2, 1};\n");
-            using (Process gmsh = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
-                                                                     brepFileName + "\"") { UseShellExecute = false }))
-            {
-                gmsh.WaitForExit();
-            }
+            string brepFileName = Session.WriteBrep(folder, "rect", "Rectangle(1) = {0, 0, 0, 2, 1};\n");
             try
             {
                 string script = string.Join("\n",
