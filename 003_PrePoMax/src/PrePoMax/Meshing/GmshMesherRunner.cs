@@ -621,6 +621,13 @@ namespace PrePoMax
                                                     out Dictionary<int, int[]> faceKernelIdEdgeKernelIds);
                 sb.Append(MesherRunnerTools.GetGmshLocalMeshSizeLines(edgeKernelIdNumOfElements, faceKernelIdMeshSize,
                                                                       faceKernelIdEdgeKernelIds));
+                // The three and four sided faces the item structures are transfinite surfaces, when each side is one edge
+                string transfiniteFileName = gmshSetupItem == null ? null :
+                    MesherRunnerTools.WriteTransfiniteFile(_controller, part, gmshSetupItem.TransfiniteThreeSided,
+                                                           gmshSetupItem.TransfiniteFourSided, gmshSetupItem.TransfiniteAngleDeg,
+                                                           Path.ChangeExtension(meshFileName, ".transfinite"),
+                                                           MesherRunnerTools.GetMaxElementSize(_controller, part), edgeKernelIdNumOfElements);
+                if (transfiniteFileName != null) sb.Append(GetTransfiniteLines(File.ReadAllLines(transfiniteFileName)));
             }
             // The item's algorithms, recombination and optimizations
             string optimizeMesh = null;
@@ -646,6 +653,22 @@ namespace PrePoMax
             // The second order quadrilaterals have eight nodes
             if (order > 1) sb.AppendLine("Mesh.SecondOrderIncomplete = 1;\nSetOrder " + order + ";");
             sb.AppendLine("Save \"" + meshFileName + "\";");
+            return sb.ToString();
+        }
+        // The transfinite curves and surfaces of the lines of a transfinite file: "face id sides [polar i] name" lines, each
+        // followed by its "side n edge1 .. edgen" lines, and "edge id count name" lines
+        private static string GetTransfiniteLines(string[] lines)
+        {
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < lines.Length; i++)
+            {
+                string[] values = lines[i].Split(' ');
+                int numOfSides = values[0] == "face" ? int.Parse(values[2]) : 0;
+                if (numOfSides > 0 && lines.Skip(i + 1).Take(numOfSides).All(line => line.StartsWith("side 1 ")))
+                    sb.AppendLine("Transfinite Surface{" + values[1] + "};");
+                else if (values[0] == "edge" && values[2] != "0")
+                    sb.AppendLine("Transfinite Curve{" + values[1] + "} = " + (int.Parse(values[2]) + 1) + ";");
+            }
             return sb.ToString();
         }
         // Meshes the part up to the dimension and reads the mesh back

@@ -87,6 +87,29 @@ namespace PrePoMax
                 }
             }
         }
+        // The transfinite file of the three and four sided faces the item structures with the element counts of their
+        // edges, which the element size asks for, and the edges with local numbers of elements, whose counts are kept;
+        // null when there are neither or the part has no CAD kernel ids
+        public static string WriteTransfiniteFile(Controller controller, GeometryPart part, TransfiniteThreeSidedEnum threeSided,
+                                                  bool fourSided, double transfiniteAngleDeg, string transfiniteFileName, double maxH,
+                                                  Dictionary<int, int> edgeKernelIdNumOfElements)
+        {
+            if (threeSided == TransfiniteThreeSidedEnum.No && !fourSided && edgeKernelIdNumOfElements.Count == 0) return null;
+            //
+            double[] edgeLengths = part.Visualization.EdgeLengths;
+            Dictionary<int, int> sizedEdgeCounts = new Dictionary<int, int>();
+            Dictionary<int, int> pinnedEdgeCounts = new Dictionary<int, int>();
+            for (int edgeId = 0; edgeId < part.Visualization.EdgeCount; edgeId++)
+            {
+                int partTopologyId = FeMesh.GmshTopologyId(edgeId, part.PartId);
+                sizedEdgeCounts[partTopologyId] = Math.Max(1, (int)Math.Round(edgeLengths[edgeId] / maxH));
+                int edgeKernelId = GetKernelId(part.Visualization.EdgeKernelIds, edgeId);
+                if (edgeKernelIdNumOfElements.TryGetValue(edgeKernelId, out int numOfElements)) pinnedEdgeCounts[partTopologyId] = numOfElements;
+            }
+            if (!NetgenTransfiniteFile.Write(transfiniteFileName, controller.Model.Geometry, new BasePart[] { part }, threeSided,
+                                             fourSided, transfiniteAngleDeg, pinnedEdgeCounts, sizedEdgeCounts)) return null;
+            return transfiniteFileName;
+        }
         // The kernel id of an edge or face; a part without kernel ids counts them from 1
         public static int GetKernelId(int[] kernelIds, int id)
         {

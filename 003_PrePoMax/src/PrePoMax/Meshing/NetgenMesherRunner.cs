@@ -101,7 +101,10 @@ namespace PrePoMax
             Dictionary<int, int[]> faceKernelIdEdgeKernelIds = null;
             if (part.IsCADPart) MesherRunnerTools.GetLocalMeshSizes(_controller, part, out edgeKernelIdNumOfElements,
                                                                     out faceKernelIdMeshSize, out faceKernelIdEdgeKernelIds);
-            string transfiniteFileName = WriteTransfiniteFile(part, netgenMesh, workDirectory, maxH, edgeKernelIdNumOfElements);
+            string transfiniteFileName = MesherRunnerTools.WriteTransfiniteFile(_controller, part, netgenMesh.TransfiniteThreeSided,
+                                                                                netgenMesh.TransfiniteFourSided, netgenMesh.TransfiniteAngleDeg,
+                                                                                Path.Combine(workDirectory, "netgen.transfinite"), maxH,
+                                                                                edgeKernelIdNumOfElements);
             string sizesFileName = null;
             if (faceKernelIdMeshSize.Count > 0)
             {
@@ -118,31 +121,6 @@ namespace PrePoMax
             //
             MesherRunnerTools.Run(_controller, part, "Netgen", Executable, argument, workDirectory, meshFileName);
             return meshFileName;
-        }
-        // The three and four sided faces of the part's NetgenMesh item with the element counts of their edges, which
-        // the element size asks for, and the edges with local numbers of elements, whose counts are kept; null when
-        // there are neither or the part has no CAD kernel ids
-        private string WriteTransfiniteFile(GeometryPart part, NetgenMesh netgenMesh, string workDirectory, double maxH,
-                                            Dictionary<int, int> edgeKernelIdNumOfElements)
-        {
-            if (!(netgenMesh.IsTransfiniteThreeSided || netgenMesh.TransfiniteFourSided) && edgeKernelIdNumOfElements.Count == 0)
-                return null;
-            //
-            double[] edgeLengths = part.Visualization.EdgeLengths;
-            Dictionary<int, int> sizedEdgeCounts = new Dictionary<int, int>();
-            Dictionary<int, int> pinnedEdgeCounts = new Dictionary<int, int>();
-            for (int edgeId = 0; edgeId < part.Visualization.EdgeCount; edgeId++)
-            {
-                int partTopologyId = FeMesh.GmshTopologyId(edgeId, part.PartId);
-                sizedEdgeCounts[partTopologyId] = Math.Max(1, (int)Math.Round(edgeLengths[edgeId] / maxH));
-                int edgeKernelId = MesherRunnerTools.GetKernelId(part.Visualization.EdgeKernelIds, edgeId);
-                if (edgeKernelIdNumOfElements.TryGetValue(edgeKernelId, out int numOfElements)) pinnedEdgeCounts[partTopologyId] = numOfElements;
-            }
-            string transfiniteFileName = Path.Combine(workDirectory, "netgen.transfinite");
-            if (!NetgenTransfiniteFile.Write(transfiniteFileName, _controller.Model.Geometry, new BasePart[] { part },
-                                             netgenMesh.TransfiniteThreeSided, netgenMesh.TransfiniteFourSided,
-                                             netgenMesh.TransfiniteAngleDeg, pinnedEdgeCounts, sizedEdgeCounts)) return null;
-            return transfiniteFileName;
         }
     }
 }
