@@ -63,9 +63,11 @@ namespace PrePoMax
                                                                .Where(ids => ids[2] == part.PartId))
                 {
                     GeometryType type = (GeometryType)ids[1];
+                    // The edge surface of a shell is the edge
+                    bool edge = type.IsEdge() || type == GeometryType.ShellEdgeSurface;
                     int[] faceIds = type == GeometryType.Part ? Enumerable.Range(0, visualization.FaceCount).ToArray()
-                                    : type.IsSurface() ? new int[] { ids[0] } : new int[0];
-                    int[] edgeIds = type.IsEdge() ? new int[] { ids[0] } : new int[0];
+                                    : type.IsSurface() && !edge ? new int[] { ids[0] } : new int[0];
+                    int[] edgeIds = edge ? new int[] { ids[0] } : new int[0];
                     bool numOfElements = localMeshSize.Type == LocalMeshSizeTypeEnum.NUM_OF_ELEMENTS;
                     if (numOfElements) edgeIds = edgeIds.Concat(faceIds.SelectMany(id => visualization.FaceEdgeIds[id])).ToArray();
                     foreach (int edgeId in edgeIds)
