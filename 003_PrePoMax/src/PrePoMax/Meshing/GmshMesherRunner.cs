@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using CaeGlobals;
 using CaeMesh;
 using CaeMesh.Sweep;
@@ -83,6 +84,9 @@ namespace PrePoMax
             {
                 Gmsh.Option.SetNumber("General.Terminal", 0);
                 Gmsh.Open(geometryFileName);
+                // The element sizes of the part only, not those of the geometry points
+                Gmsh.Option.SetNumber("Mesh.MeshSizeFromPoints", 0);
+                Gmsh.Option.SetNumber("Mesh.MeshSizeMin", MesherRunnerTools.GetMinElementSize(_controller, part));
                 mesh = createMesh();
             }
             finally
@@ -135,6 +139,7 @@ namespace PrePoMax
             List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
                                                       : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
             Dictionary<int, int> edgeIdNumOfElements = GetDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds);
+            AddLocalEdgeNumOfElements(part, blocks, surfaceIdEdgeIds, edgeIdNumOfElements);
             // The source surfaces of an item meshed by QuadWild are left triangles for QuadWild, the others are recombined
             List<SweepQuadWildGroup> groups = sweepMesh.SourceMesher == SweepSourceMesherEnum.QUADWILD
                                               ? GetQuadWildGroups(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys)
@@ -320,6 +325,38 @@ namespace PrePoMax
             }
             return edgeIdNumOfElements;
         }
+        // The local numbers of elements of the edges of the blocks that the item's numbers of elements per layer leave:
+        // a direction edge gives its number to all direction edges of its block, a source or target edge to the edge across
+        // its wall; the edges of a face with a local element size get their lengths over the size
+        private void AddLocalEdgeNumOfElements(GeometryPart part, List<SweepBlock> blocks, Dictionary<int, int[]> surfaceIdEdgeIds,
+                                               Dictionary<int, int> edgeIdNumOfElements)
+        {
+            MesherRunnerTools.GetLocalMeshSizes(_controller, part, out Dictionary<int, int> localEdgeIdNumOfElements,
+                                                out Dictionary<int, double> faceKernelIdMeshSize,
+                                                out Dictionary<int, int[]> faceKernelIdEdgeKernelIds);
+            foreach (var entry in faceKernelIdMeshSize)
+                foreach (int edgeId in faceKernelIdEdgeKernelIds[entry.Key].Where(id => !localEdgeIdNumOfElements.ContainsKey(id)))
+                {
+                    Gmsh.Model.OCC.GetMass(1, edgeId, out double length);
+                    localEdgeIdNumOfElements[edgeId] = Math.Max(1, (int)Math.Round(length / entry.Value));
+                }
+            foreach (SweepBlock block in blocks.Where(block => !block.IsRevolved))
+            {
+                SweepWall[] walls = SweepWallTopology.Classify(block.SourceSurfaceIds, block.WallSurfaceIds, block.TargetSurfaceIds,
+                                                               surfaceIdEdgeIds).ToArray();
+                int[] directionEdgeIds = walls.SelectMany(wall => wall.DirectionEdgeIds).Distinct().ToArray();
+                int localDirectionEdgeId = directionEdgeIds.FirstOrDefault(localEdgeIdNumOfElements.ContainsKey);
+                if (localDirectionEdgeId != 0 && !directionEdgeIds.Any(edgeIdNumOfElements.ContainsKey))
+                    foreach (int edgeId in directionEdgeIds) edgeIdNumOfElements[edgeId] = localEdgeIdNumOfElements[localDirectionEdgeId];
+                foreach (SweepWall wall in walls.Where(wall => wall.SourceEdgeIds.Length == 1 && wall.TargetEdgeIds.Length == 1))
+                {
+                    int localEdgeId = new int[] { wall.SourceEdgeIds[0], wall.TargetEdgeIds[0] }.FirstOrDefault(localEdgeIdNumOfElements.ContainsKey);
+                    if (localEdgeId == 0 || edgeIdNumOfElements.ContainsKey(wall.SourceEdgeIds[0])) continue;
+                    edgeIdNumOfElements[wall.SourceEdgeIds[0]] = localEdgeIdNumOfElements[localEdgeId];
+                    edgeIdNumOfElements[wall.TargetEdgeIds[0]] = localEdgeIdNumOfElements[localEdgeId];
+                }
+            }
+        }
         // The numbers of elements between the levels of a revolved block: the item's numbers of elements per layer when
         // it gives one for each interval, else the arc length at the largest radius over the element size, at least 1
         private static int[] GetIntervalCounts(SweepRevolvedBlock revolvedBlock, SweepMesh sweepMesh, double maxH)
@@ -411,21 +448,29 @@ namespace PrePoMax
                 else triples.Add(new TransfiniteSideTriple(face.FaceId, face.SideEdgeIds));
                 faces.Add(face);
             }
-            // The element counts of the sides from the element size, balanced; a face that cannot be balanced is not
-            // structured
-            Dictionary<int, int> edgeIdCount = new Dictionary<int, int>();
-            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
+            // The element counts of the sides from the element size, or the local size of the edge or its faces, balanced;
+            // the local numbers of elements of the edges are kept. A face that cannot be balanced is not structured
+            MesherRunnerTools.GetLocalMeshSizes(_controller, part, out Dictionary<int, int> edgeKernelIdNumOfElements,
+                                                out Dictionary<int, double> faceKernelIdMeshSize,
+                                                out Dictionary<int, int[]> faceKernelIdEdgeKernelIds);
+            Dictionary<int, int> edgeIdCount = new Dictionary<int, int>(edgeKernelIdNumOfElements);
+            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct()
+                                        .Where(id => !edgeIdCount.ContainsKey(id)))
             {
                 Gmsh.Model.OCC.GetMass(1, edgeId, out double length);
-                edgeIdCount[edgeId] = Math.Max(1, (int)Math.Round(length / maxH));
+                double edgeMaxH = faceKernelIdMeshSize.Where(entry => faceKernelIdEdgeKernelIds[entry.Key].Contains(edgeId))
+                                                      .Select(entry => entry.Value).Concat(new double[] { maxH }).Min();
+                edgeIdCount[edgeId] = Math.Max(1, (int)Math.Round(length / edgeMaxH));
             }
             List<TransfiniteSidePair> unbalancedPairs =
-                TransfiniteEdgeCountBalancer.Balance(edgeIdCount, new Dictionary<int, int>(edgeIdCount), new HashSet<int>(), pairs,
+                TransfiniteEdgeCountBalancer.Balance(edgeIdCount, new Dictionary<int, int>(edgeIdCount),
+                                                     new HashSet<int>(edgeKernelIdNumOfElements.Keys), pairs,
                                                      triples, out List<TransfiniteSideTriple> unbalancedTriples);
             HashSet<int> unbalancedFaceIds = new HashSet<int>(unbalancedPairs.Select(pair => pair.FaceId)
                                                                              .Concat(unbalancedTriples.Select(triple => triple.FaceId)));
             faces = faces.Where(face => !unbalancedFaceIds.Contains(face.FaceId)).ToList();
-            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Distinct())
+            foreach (int edgeId in faces.SelectMany(face => face.SideEdgeIds.SelectMany(side => side)).Concat(edgeKernelIdNumOfElements.Keys)
+                                        .Distinct())
                 Gmsh.Model.Mesh.SetTransfiniteCurve(edgeId, edgeIdCount[edgeId] + 1);
             //
             HashSet<int> transfiniteSurfaceIds = new HashSet<int>();
@@ -556,6 +601,76 @@ namespace PrePoMax
             if (element is FeElement2D) return 2;
             return 1;
         }
+        // The gmsh script that meshes the part up to the dimension with the element sizes of the part only, not those of the
+        // geometry points, the local mesh sizes and the settings of the part's Gmsh item, and saves the mesh. A closed stl
+        // surface of a solid part bounds a volume
+        private string GetScript(GeometryPart part, string geometryFileName, string meshFileName, int dimension, int order)
+        {
+            GmshSetupItem gmshSetupItem = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<GmshSetupItem>()
+                                                     .FirstOrDefault();
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("Merge \"" + geometryFileName + "\";");
+            if (!part.IsCADPart && dimension == 3) sb.AppendLine("Surface Loop(1) = Surface{:};\nVolume(1) = {1};");
+            sb.AppendLine("Mesh.MeshSizeFromPoints = 0;");
+            sb.AppendLine("Mesh.MeshSizeMax = " + MesherRunnerTools.Format(MesherRunnerTools.GetMaxElementSize(_controller, part)) + ";");
+            sb.AppendLine("Mesh.MeshSizeMin = " + MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + ";");
+            if (part.IsCADPart)
+            {
+                MesherRunnerTools.GetLocalMeshSizes(_controller, part, out Dictionary<int, int> edgeKernelIdNumOfElements,
+                                                    out Dictionary<int, double> faceKernelIdMeshSize,
+                                                    out Dictionary<int, int[]> faceKernelIdEdgeKernelIds);
+                sb.Append(MesherRunnerTools.GetGmshLocalMeshSizeLines(edgeKernelIdNumOfElements, faceKernelIdMeshSize,
+                                                                      faceKernelIdEdgeKernelIds));
+                // The three and four sided faces the item structures are transfinite surfaces, when each side is one edge
+                string transfiniteFileName = gmshSetupItem == null ? null :
+                    MesherRunnerTools.WriteTransfiniteFile(_controller, part, gmshSetupItem.TransfiniteThreeSided,
+                                                           gmshSetupItem.TransfiniteFourSided, gmshSetupItem.TransfiniteAngleDeg,
+                                                           Path.ChangeExtension(meshFileName, ".transfinite"),
+                                                           MesherRunnerTools.GetMaxElementSize(_controller, part), edgeKernelIdNumOfElements);
+                if (transfiniteFileName != null) sb.Append(GetTransfiniteLines(File.ReadAllLines(transfiniteFileName)));
+            }
+            // The item's algorithms, recombination and optimizations
+            string optimizeMesh = null;
+            if (gmshSetupItem != null)
+            {
+                sb.AppendLine("Mesh.Algorithm = " + (int)gmshSetupItem.AlgorithmMesh2D + ";");
+                sb.AppendLine("Mesh.Algorithm3D = " + (int)gmshSetupItem.AlgorithmMesh3D + ";");
+                if (gmshSetupItem.AlgorithmRecombine != GmshAlgorithmRecombineEnum.NONE)
+                    sb.AppendLine("Mesh.RecombineAll = 1;\nMesh.RecombinationAlgorithm = " + (int)gmshSetupItem.AlgorithmRecombine + ";");
+                if (dimension == 3)
+                {
+                    sb.AppendLine("Mesh.Optimize = " + (gmshSetupItem.OptimizeFirstOrderSolid == GmshOptimizeFirstOrderSolidEnum.Gmsh ? 1 : 0) + ";");
+                    sb.AppendLine("Mesh.OptimizeNetgen = " + (gmshSetupItem.OptimizeFirstOrderSolid == GmshOptimizeFirstOrderSolidEnum.Netgen ? 1 : 0) + ";");
+                    if (gmshSetupItem.OptimizeFirstOrderSolid == GmshOptimizeFirstOrderSolidEnum.Relocate3D) optimizeMesh = "Relocate3D";
+                }
+                else if (gmshSetupItem.OptimizeFirstOrderShell != GmshOptimizeFirstOrderShellEnum.None)
+                    optimizeMesh = gmshSetupItem.OptimizeFirstOrderShell.ToString();
+                int[] highOrderOptimize = new int[] { 0, 1, 2, 4 };
+                sb.AppendLine("Mesh.HighOrderOptimize = " + highOrderOptimize[(int)gmshSetupItem.OptimizeHighOrder] + ";");
+            }
+            sb.AppendLine("Mesh " + dimension + ";");
+            if (optimizeMesh != null) sb.AppendLine("OptimizeMesh \"" + optimizeMesh + "\";");
+            // The second order quadrilaterals have eight nodes
+            if (order > 1) sb.AppendLine("Mesh.SecondOrderIncomplete = 1;\nSetOrder " + order + ";");
+            sb.AppendLine("Save \"" + meshFileName + "\";");
+            return sb.ToString();
+        }
+        // The transfinite curves and surfaces of the lines of a transfinite file: "face id sides [polar i] name" lines, each
+        // followed by its "side n edge1 .. edgen" lines, and "edge id count name" lines
+        private static string GetTransfiniteLines(string[] lines)
+        {
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < lines.Length; i++)
+            {
+                string[] values = lines[i].Split(' ');
+                int numOfSides = values[0] == "face" ? int.Parse(values[2]) : 0;
+                if (numOfSides > 0 && lines.Skip(i + 1).Take(numOfSides).All(line => line.StartsWith("side 1 ")))
+                    sb.AppendLine("Transfinite Surface{" + values[1] + "};");
+                else if (values[0] == "edge" && values[2] != "0")
+                    sb.AppendLine("Transfinite Curve{" + values[1] + "} = " + (int.Parse(values[2]) + 1) + ";");
+            }
+            return sb.ToString();
+        }
         // Meshes the part up to the dimension and reads the mesh back
         private FeMesh RunGmsh(GeometryPart part, string workDirectory, int dimension)
         {
@@ -565,9 +680,9 @@ namespace PrePoMax
         {
             string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
             string meshFileName = Path.Combine(workDirectory, "gmshMesh.inp");
-            double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
-            string argument = "\"" + geometryFileName + "\" -" + dimension + " -order " + order + " -clmax " +
-                              MesherRunnerTools.Format(maxH) + " -format inp -o \"" + meshFileName + "\"";
+            string scriptFileName = Path.Combine(workDirectory, "gmshMesh.geo");
+            File.WriteAllText(scriptFileName, GetScript(part, geometryFileName, meshFileName, dimension, order));
+            string argument = "\"" + scriptFileName + "\" -parse_and_exit";
             //
             MesherRunnerTools.Run(_controller, part, "Gmsh", GmshExecutable, argument, workDirectory, meshFileName);
             // Gmsh writes the elements of every dimension: only those of the meshed dimension are kept
