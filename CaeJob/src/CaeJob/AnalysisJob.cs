@@ -40,6 +40,7 @@ namespace CaeJob
         [NonSerialized] private StringBuilder _errorData;
         [NonSerialized] private bool _killed;
         [NonSerialized] private bool _timedOut;
+        [NonSerialized] private bool _dataCheck;
 
         #endregion
 
@@ -155,6 +156,48 @@ namespace CaeJob
         /// </summary>
         public void Submit(int timeoutMilliseconds = 0)
         {
+            Submit(_argument, false, timeoutMilliseconds);
+        }
+
+        /// <summary>
+        /// Runs the solver's data check on the input file of the job and returns when it has finished: CalculiX reads a
+        /// copy of the input whose steps do no analysis. The status is Failed when the solver reports an error, else OK.
+        /// </summary>
+        public JobStatus CheckModel(int timeoutMilliseconds = 0)
+        {
+            string argument;
+            if (_femSolver == FEMSolverEnum.Abaqus) argument = "job=" + Name + " datacheck interactive";
+            else
+            {
+                argument = Name + "_DataCheck";
+                string[] lines = File.ReadAllLines(Path.Combine(_workDirectory, Name + ".inp"));
+                File.WriteAllLines(Path.Combine(_workDirectory, argument + ".inp"), GetDataCheckLines(lines));
+            }
+            //
+            Submit(argument, true, timeoutMilliseconds);
+            WaitForExit();
+            return _jobStatus;
+        }
+
+        /// <summary>
+        /// The errors the solver reported, each with the lines that follow it up to an empty line.
+        /// </summary>
+        public string GetSolverErrors()
+        {
+            List<string> errors = new List<string>();
+            string[] lines = GetAllOutputData().Split(new[] { '\n' }).Select(line => line.Trim()).ToArray();
+            for (int i = 0; i < lines.Length; i++)
+            {
+                if (!lines[i].StartsWith("*ERROR")) continue;
+                List<string> error = new List<string>();
+                for (; i < lines.Length && lines[i].Length > 0; i++) error.Add(lines[i]);
+                errors.Add(string.Join(" ", error));
+            }
+            return string.Join(Environment.NewLine, errors);
+        }
+
+        private void Submit(string argument, bool dataCheck, int timeoutMilliseconds)
+        {
             if (_jobStatus == JobStatus.Running) throw new CaeException("The job '" + Name + "' is already running.");
             //
             _outputData = new StringBuilder();
@@ -162,6 +205,7 @@ namespace CaeJob
             _finished = new ManualResetEvent(false);
             _killed = false;
             _timedOut = false;
+            _dataCheck = dataCheck;
             _startTimeUtc = DateTime.UtcNow;
             _endTimeUtc = default(DateTime);
             //
@@ -178,7 +222,7 @@ namespace CaeJob
             }
             //
             _process = new Process();
-            _process.StartInfo = GetStartInfo();
+            _process.StartInfo = GetStartInfo(argument);
             _process.OutputDataReceived += (sender, e) => { if (e.Data != null) AppendLine(e.Data, false); };
             _process.ErrorDataReceived += (sender, e) => { if (e.Data != null) AppendLine(e.Data, true); };
             try
@@ -249,20 +293,42 @@ namespace CaeJob
             return CalculixEnergyData.ReadFromOutput(GetAllOutputData());
         }
 
-        private ProcessStartInfo GetStartInfo()
+        // The steps of the input read by CalculiX's data check: each analysis procedure and its data lines become
+        // *NO ANALYSIS
+        private static IEnumerable<string> GetDataCheckLines(string[] lines)
+        {
+            string[] procedures = { "*STATIC", "*FREQUENCY", "*BUCKLE", "*DYNAMIC", "*MODAL DYNAMIC",
+                                    "*STEADY STATE DYNAMICS", "*HEAT TRANSFER", "*COUPLED TEMPERATURE-DISPLACEMENT",
+                                    "*UNCOUPLED TEMPERATURE-DISPLACEMENT", "*VISCO", "*COMPLEX FREQUENCY",
+                                    "*ELECTROMAGNETICS", "*GREEN", "*SENSITIVITY", "*CFD" };
+            bool procedureData = false;
+            foreach (string line in lines)
+            {
+                string keyword = line.Split(',')[0].Trim().ToUpperInvariant();
+                if (keyword.StartsWith("*") && !keyword.StartsWith("**"))
+                {
+                    procedureData = procedures.Contains(keyword);
+                    if (procedureData) yield return "*NO ANALYSIS";
+                    else yield return line;
+                }
+                else if (!procedureData) yield return line;
+            }
+        }
+
+        private ProcessStartInfo GetStartInfo(string argument)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo();
             if (_compatibilityMode)
             {
                 bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
                 startInfo.FileName = windows ? "cmd.exe" : "/bin/sh";
-                startInfo.Arguments = windows ? "/c \"\"" + _executable + "\" " + _argument + "\"" :
-                                                "-c \"exec '" + _executable + "' " + _argument + "\"";
+                startInfo.Arguments = windows ? "/c \"\"" + _executable + "\" " + argument + "\"" :
+                                                "-c \"exec '" + _executable + "' " + argument + "\"";
             }
             else
             {
                 startInfo.FileName = _executable;
-                startInfo.Arguments = _argument;
+                startInfo.Arguments = argument;
             }
             startInfo.WorkingDirectory = _workDirectory;
             startInfo.UseShellExecute = false;
@@ -293,6 +359,7 @@ namespace CaeJob
             JobStatus status;
             if (_timedOut) status = JobStatus.TimedOut;
             else if (_killed) status = JobStatus.Killed;
+            else if (_dataCheck) status = GetSolverErrors().Length > 0 ? JobStatus.Failed : JobStatus.OK;
             else if (process.ExitCode == 0) status = JobStatus.OK;
             else if (File.Exists(ResultsFileName) && File.GetLastWriteTimeUtc(ResultsFileName) >= _startTimeUtc)
                 status = JobStatus.FailedWithResults;

@@ -219,7 +219,7 @@ namespace APIs.Python
             return _service.Run(_jobName, false, wait, timeout);
         }
 
-        [PythonAPI("Writes the solver input file and only checks the model, without solving it. It returns the job status. A work directory or a solver executable that does not exist is refused.", Arguments = "wait: bool = True, timeout: float = None", Returns = "str")]
+        [PythonAPI("Writes the solver input file and only checks the model, without solving it: the solver reads the input without an analysis. It returns the job status, OK, or Failed followed by the errors the solver reported. A work directory or a solver executable that does not exist is refused.", Arguments = "wait: bool = True, timeout: float = None", Returns = "str")]
         public string check_model(object wait = null, object timeout = null)
         {
             return _service.Run(_jobName, true, wait, timeout);
@@ -539,6 +539,9 @@ namespace APIs.Python
                 throw new PythonAPIException("The analysis was not started because model preparation was refused." + detail);
             }
 
+            if (onlyCheckModel && job.JobStatus == JobStatus.Failed)
+                return job.JobStatus.ToString() + ": " + job.GetSolverErrors();
+
             return job.JobStatus.ToString();
         }
 
@@ -580,7 +583,12 @@ namespace APIs.Python
         public void Kill(string name)
         {
             EnsureCommandsAvailable();
-            string jobName = ResolveJob(name).Name;
+            AnalysisJob job = ResolveJob(name);
+
+            if (!IsRunning(job))
+                throw new PythonAPIException("The analysis '" + job.Name + "' is not running.");
+
+            string jobName = job.Name;
             _jobGateway.KillJob(jobName, "The analysis was killed from the Python API.");
         }
 

@@ -81,8 +81,8 @@ namespace PrePoMax
             _jobs.Replace(oldJobName, newName, job);
             _form?.RegenerateTree();
         }
-        // Writes the input file of the model to the work directory of the job and runs the solver on it; only the
-        // input file is written to check the model. False when the model cannot be written
+        // Writes the input file of the model to the work directory of the job and runs the solver on it, or only the
+        // solver's data check to check the model, which is waited for. False when the model cannot be written
         public bool PrepareAndRunJob(string jobName, bool onlyCheckModel, bool runSynchronous, int timeoutMilliseconds)
         {
             AnalysisJob job = _jobs[jobName];
@@ -106,12 +106,12 @@ namespace PrePoMax
                 return false;
             }
             WriteDataToOutput("The input file " + inputFileName + " was written.");
-            if (onlyCheckModel) return true;
             //
             if (!job.NumCPUsOverridden) job.NumCPUs = _settings.Calculix.NumCPUs;
             job.DataOutputEvent -= WriteDataToOutput;
             job.DataOutputEvent += WriteDataToOutput;
-            if (runSynchronous) job.Run(timeoutMilliseconds);
+            if (onlyCheckModel) job.CheckModel(timeoutMilliseconds);
+            else if (runSynchronous) job.Run(timeoutMilliseconds);
             else job.Submit(timeoutMilliseconds);
             return true;
         }
@@ -119,11 +119,15 @@ namespace PrePoMax
         {
             _jobs[jobName].Kill(message);
         }
-        // Opens the results file of the job as the current results and shows them
+        // Opens the results file of the job with the history outputs of its .dat file as the current results and shows
+        // them; the result items of the history are made again on them, but not inside a recorded script, which makes
+        // them itself
         public void OpenResults(string jobName)
         {
             AnalysisJob job = _jobs[jobName];
             FeResults results = FrdFileReader.Read(job.ResultsFileName);
+            string datFileName = Path.ChangeExtension(job.ResultsFileName, ".dat");
+            if (File.Exists(datFileName)) results.SetHistory(DatFileReader.Read(datFileName));
             _results.Add(job.Name, results);
             //
             _currentFieldData = null;
@@ -138,8 +142,36 @@ namespace PrePoMax
                 if (componentName != null)
                     _currentFieldData = results.GetFieldData(fieldName, componentName, stepId, incrementId, true);
             }
+            if (!_commands.IsRecordingSuppressed) RunHistoryPostprocessing(job.Name);
             CurrentView = ViewGeometryModelResults.Results;
             WriteDataToOutput("The results " + job.ResultsFileName + " were opened.");
+        }
+        // Executes again the commands of the result items, parts and their properties recorded while these results, or
+        // results opened without a command, were current; exports are not repeated
+        private void RunHistoryPostprocessing(string resultName)
+        {
+            string currentResultName = null;
+            foreach (Command command in _commands.GetCommands())
+            {
+                string typeName = command.GetType().Name;
+                if (command is CSetCurrentResults setCurrentResults) currentResultName = setCurrentResults.ResultName;
+                else if (command is COpenResultFile openResultFile)
+                    currentResultName = Path.GetFileNameWithoutExtension(openResultFile.FileName);
+                else if (command is CRemoveCurrentResults || command is CClearResults || command is CExportResults ||
+                         !typeName.Contains("Result") || typeName.Contains("Export")) continue;
+                else if (currentResultName == null ||
+                         string.Equals(currentResultName, resultName, StringComparison.OrdinalIgnoreCase))
+                {
+                    try
+                    {
+                        command.Execute(this);
+                    }
+                    catch (Exception ex)
+                    {
+                        WriteDataToOutput("Warning: " + command.Name + " was not made again on the results: " + ex.Message);
+                    }
+                }
+            }
         }
 
         #endregion  ################################################################################################################
