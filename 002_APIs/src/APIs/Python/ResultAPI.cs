@@ -96,6 +96,8 @@ namespace APIs.Python
             return GetIds().Length;
         }
 
+        public ResultStepAPI this[int stepId] => __getitem__(stepId);
+
         public ResultStepAPI __getitem__(object step_id)
         {
             int stepId = PythonValueConverter.ToInt(step_id, "step_id");
@@ -210,6 +212,8 @@ namespace APIs.Python
         {
             return GetIds().Length;
         }
+
+        public ResultIncrementAPI this[int incrementId] => __getitem__(incrementId);
 
         public ResultIncrementAPI __getitem__(object increment_id)
         {
