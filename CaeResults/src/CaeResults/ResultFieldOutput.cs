@@ -139,7 +139,8 @@ namespace CaeResults
     }
 
     /// <summary>
-    /// The largest and the smallest value of a field component over all increments of all steps, at every increment.
+    /// The largest, the smallest and the average value of a field component over all increments of all steps, at every
+    /// increment.
     /// </summary>
     [Serializable]
     public class ResultFieldOutputEnvelope : ResultFieldOutput
@@ -172,22 +173,27 @@ namespace CaeResults
         {
             float[] max = null;
             float[] min = null;
+            double[] sum = null;
+            int count = 0;
             foreach (var stepIncrements in results.GetAllExistingIncrementIds())
             {
                 foreach (int id in stepIncrements.Value)
                 {
                     float[] values = GetSourceValues(results, _fieldName, _componentName, stepIncrements.Key, id);
                     if (values == null) continue;
+                    count++;
                     if (max == null)
                     {
                         max = values.ToArray();
                         min = values.ToArray();
+                        sum = values.Select(value => (double)value).ToArray();
                         continue;
                     }
                     for (int i = 0; i < values.Length; i++)
                     {
                         if (values[i] > max[i]) max[i] = values[i];
                         if (values[i] < min[i]) min[i] = values[i];
+                        sum[i] += values[i];
                     }
                 }
             }
@@ -196,6 +202,7 @@ namespace CaeResults
             Field field = new Field(Name);
             field.AddComponent("MAX", max);
             field.AddComponent("MIN", min);
+            field.AddComponent("AVERAGE", sum.Select(value => (float)(value / count)).ToArray());
             return field;
         }
     }
