@@ -276,7 +276,7 @@ namespace CaeMesh
             });
             return circle ? GeomCurveType.Circle : GeomCurveType.OtherCurve;
         }
-        private static bool GetCircumcenter(double[] a, double[] b, double[] c, out double[] center, out double[] normal)
+        public static bool GetCircumcenter(double[] a, double[] b, double[] c, out double[] center, out double[] normal)
         {
             double[] ab = Subtract(b, a);
             double[] ac = Subtract(c, a);

@@ -440,8 +440,60 @@ namespace CaeResults
             return false;
         }
         /// <summary>
+        /// The point on one node of the result mesh, between two nodes or at the center of the circle through three nodes,
+        /// undeformed, or moved by the vector field of the increment (node coordinates plus the displacements).
+        /// </summary>
+        public double[] GetPointFromNodes(int[] nodeIds, string fieldName, int stepId, int incrementId)
+        {
+            double[][] points = nodeIds.Select(nodeId => GetNodeCoor(nodeId, fieldName, stepId, incrementId)).ToArray();
+            if (points.Length == 1) return points[0];
+            if (points.Length == 2) return new double[] { 0.5 * (points[0][0] + points[1][0]),
+                                                          0.5 * (points[0][1] + points[1][1]),
+                                                          0.5 * (points[0][2] + points[1][2]) };
+            if (points.Length == 3 && FeMesh.GetCircumcenter(points[0], points[1], points[2], out double[] center, out _))
+                return center;
+            throw new CaeException("No point can be made from the nodes " + string.Join(", ", nodeIds) + ".");
+        }
+        /// <summary>
+        /// The center of gravity (the mean of the coordinates) or the bounding box center of the undeformed nodes.
+        /// </summary>
+        public double[] GetCenterOfNodes(IEnumerable<int> nodeIds, bool boundingBoxCenter)
+        {
+            double[][] points = nodeIds.Select(nodeId => GetNodeCoor(nodeId, null, 0, 0)).ToArray();
+            if (points.Length == 0) throw new CaeException("There are no nodes to make a point from.");
+            double[] center = new double[3];
+            for (int i = 0; i < 3; i++)
+            {
+                center[i] = boundingBoxCenter ? 0.5 * (points.Min(point => point[i]) + points.Max(point => point[i])) :
+                                                points.Average(point => point[i]);
+            }
+            return center;
+        }
+        public static bool IsMadeFromNodes(FeReferencePoint point)
+        {
+            return point.CreationIds != null && (point.CreatedFrom == FeReferencePointCreatedFrom.OnPoint ||
+                                                 point.CreatedFrom == FeReferencePointCreatedFrom.BetweenTwoPoints ||
+                                                 point.CreatedFrom == FeReferencePointCreatedFrom.CircleCenter);
+        }
+        private double[] GetNodeCoor(int nodeId, string fieldName, int stepId, int incrementId)
+        {
+            FeNode node;
+            if (!_undeformedNodes.TryGetValue(nodeId, out node))
+                throw new CaeException("The node " + nodeId + " does not exist in the results.");
+            double[] coor = node.Coor.ToArray();
+            Field field = fieldName != null ? GetField(fieldName, stepId, incrementId) : null;
+            string[] names = fieldName != null ? GetTensorComponentNames(fieldName) : null;
+            if (field != null && names != null && names.Length == 3)
+            {
+                int index = _nodeIdsLookUp[nodeId];
+                for (int i = 0; i < 3; i++) coor[i] += field.GetComponentValues(names[i])[index];
+            }
+            return coor;
+        }
+        /// <summary>
         /// The displacement of a reference point is the one of its reference node, which the results hold when they were
-        /// solved from the model that uses the point (a rigid body or a coupling); without it the point stays undeformed.
+        /// solved from the model that uses the point (a rigid body or a coupling); a point made from nodes of the result
+        /// mesh moves with them; any other point stays undeformed.
         /// </summary>
         public bool TryGetReferencePointDisplacement(FeReferencePoint point, string fieldName, int stepId, int incrementId,
                                                      out double[] displacement, out bool[] computed)
@@ -451,8 +503,19 @@ namespace CaeResults
             Field field = GetField(fieldName, stepId, incrementId);
             string[] names = GetTensorComponentNames(fieldName);
             int index;
-            if (field == null || names == null || names.Length != 3 || !_nodeIdsLookUp.TryGetValue(point.RefNodeId, out index))
-                return false;
+            if (field == null || names == null || names.Length != 3) return false;
+            if (IsMadeFromNodes(point))
+            {
+                double[] undeformed = GetPointFromNodes(point.CreationIds, null, stepId, incrementId);
+                double[] deformed = GetPointFromNodes(point.CreationIds, fieldName, stepId, incrementId);
+                for (int i = 0; i < 3; i++)
+                {
+                    displacement[i] = deformed[i] - undeformed[i];
+                    computed[i] = true;
+                }
+                return true;
+            }
+            if (!_nodeIdsLookUp.TryGetValue(point.RefNodeId, out index)) return false;
             //
             for (int i = 0; i < 3; i++)
             {

@@ -301,13 +301,36 @@ namespace PrePoMax
         // Reference points
         public void AddResultReferencePoint(FeReferencePoint referencePoint)
         {
+            UpdateResultReferencePoint(GetCurrentResultOrThrow(), referencePoint);
             GetCurrentResultOrThrow().Mesh.ReferencePoints.Add(referencePoint.Name, referencePoint);
             UpdateAfterResultsChanged();
         }
         public void ReplaceResultReferencePoint(string oldReferencePointName, FeReferencePoint referencePoint)
         {
+            UpdateResultReferencePoint(GetCurrentResultOrThrow(), referencePoint);
             GetCurrentResultOrThrow().Mesh.ReferencePoints.Replace(oldReferencePointName, referencePoint.Name, referencePoint);
             UpdateAfterResultsChanged();
+        }
+        // A reference point made from nodes, a node set or a surface takes its coordinates from the nodes of the result mesh
+        private static void UpdateResultReferencePoint(FeResults results, FeReferencePoint referencePoint)
+        {
+            double[] coor;
+            FeReferencePointCreatedFrom createdFrom = referencePoint.CreatedFrom;
+            if (FeResults.IsMadeFromNodes(referencePoint))
+                coor = results.GetPointFromNodes(referencePoint.CreationIds, null, 0, 0);
+            else if (createdFrom == FeReferencePointCreatedFrom.CenterOfGravity ||
+                     createdFrom == FeReferencePointCreatedFrom.BoundingBoxCenter)
+            {
+                string nodeSetName = referencePoint.RegionType == RegionTypeEnum.SurfaceName ?
+                                     results.Mesh.Surfaces[referencePoint.RegionName].NodeSetName : referencePoint.RegionName;
+                coor = results.GetCenterOfNodes(results.Mesh.NodeSets[nodeSetName].Labels,
+                                                createdFrom == FeReferencePointCreatedFrom.BoundingBoxCenter);
+            }
+            else return;
+            //
+            referencePoint.X.SetEquationFromValue(coor[0], false);
+            referencePoint.Y.SetEquationFromValue(coor[1], false);
+            referencePoint.Z.SetEquationFromValue(coor[2], false);
         }
         public void HideResultReferencePoints(string[] referencePointNames)
         {
@@ -328,14 +351,29 @@ namespace PrePoMax
         // Coordinate systems
         public void AddResultCoordinateSystem(CoordinateSystem coordinateSystem)
         {
+            UpdateResultCoordinateSystem(GetCurrentResultOrThrow(), coordinateSystem);
             GetCurrentResultOrThrow().Mesh.CoordinateSystems.Add(coordinateSystem.Name, coordinateSystem);
             UpdateAfterResultsChanged();
         }
         public void ReplaceResultCoordinateSystem(string oldCoordinateSystemName, CoordinateSystem coordinateSystem)
         {
+            UpdateResultCoordinateSystem(GetCurrentResultOrThrow(), coordinateSystem);
             GetCurrentResultOrThrow().Mesh.CoordinateSystems.Replace(oldCoordinateSystemName, coordinateSystem.Name,
                                                                      coordinateSystem);
             UpdateAfterResultsChanged();
+        }
+        // The points of a coordinate system made from nodes take their coordinates from the nodes of the result mesh
+        private static void UpdateResultCoordinateSystem(FeResults results, CoordinateSystem coordinateSystem)
+        {
+            CsPointCreatedFromEnum[] createdFrom = { coordinateSystem.CenterCreatedFrom, coordinateSystem.PointXCreatedFrom,
+                                                     coordinateSystem.PointXYCreatedFrom };
+            int[][] creationIds = { coordinateSystem.CenterCreationIds, coordinateSystem.PointXCreationIds,
+                                    coordinateSystem.PointXYCreationIds };
+            for (int i = 0; i < 3; i++)
+            {
+                if (createdFrom[i] != CsPointCreatedFromEnum.Coordinates && creationIds[i] != null)
+                    coordinateSystem.SetPoint(i + 1, results.GetPointFromNodes(creationIds[i], null, 0, 0));
+            }
         }
         public void HideResultCoordinateSystems(string[] coordinateSystemNames)
         {
