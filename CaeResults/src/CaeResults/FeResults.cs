@@ -28,6 +28,7 @@ namespace CaeResults
         private OrderedDictionary<string, ResultFieldOutput> _resultFieldOutputs;
         private HistoryResults _history;
         private OrderedDictionary<string, ResultHistoryOutput> _resultHistoryOutputs;
+        private Dictionary<int, ShellElementData> _shellElementData;
 
 
         // Properties                                                                                                               
@@ -38,6 +39,14 @@ namespace CaeResults
         /// The node ids in the order of the values of every field component.
         /// </summary>
         public int[] NodeIds { get { return _nodeIds; } }
+        /// <summary>
+        /// The shell elements of the model the results were solved from, by the ids of their expanded elements.
+        /// </summary>
+        public Dictionary<int, ShellElementData> ShellElementData
+        {
+            get { return _shellElementData; }
+            set { _shellElementData = value; }
+        }
 
 
         // Constructors                                                                                                             
@@ -437,7 +446,11 @@ namespace CaeResults
         /// </summary>
         public bool HasShellResultData()
         {
-            return false;
+            return _shellElementData != null && _shellElementData.Count > 0;
+        }
+        public int GetNodeIndex(int nodeId)
+        {
+            return _nodeIdsLookUp.TryGetValue(nodeId, out int index) ? index : -1;
         }
         /// <summary>
         /// The point on one node of the result mesh, between two nodes or at the center of the circle through three nodes,

@@ -329,7 +329,7 @@ namespace CaeResults
         /// <summary>
         /// The radial, circumferential and axial directions at the point.
         /// </summary>
-        private static double[][] GetCylindricalAxes(double[][] axes, double[] center, double[] coor)
+        public static double[][] GetCylindricalAxes(double[][] axes, double[] center, double[] coor)
         {
             double[] z = axes[2];
             double[] d = { coor[0] - center[0], coor[1] - center[1], coor[2] - center[2] };
@@ -374,13 +374,118 @@ namespace CaeResults
         {
             return new string[] { _fieldName };
         }
+        /// <summary>
+        /// At each node of the expanded shell elements the tensor of the field in the material axes of the layer the node
+        /// is in gives the values of the output; a node on several elements takes their average, or the values of the
+        /// element where the first one is the largest. A node that is not on a shell reads NaN.
+        /// </summary>
         protected override Field Compute(FeResults results, int stepId, int incrementId)
         {
             if (!results.HasShellResultData()) return null;
-            throw new NotSupportedException();
+            Field source = results.GetField(_fieldName, stepId, incrementId);
+            string[] names = results.GetTensorComponentNames(_fieldName);
+            if (source == null || names == null || names.Length != 6) return null;
+            //
+            float[][] values = names.Select(source.GetComponentValues).ToArray();
+            string[] outputNames = GetComponentNames(names);
+            double[][] sums = outputNames.Select(name => new double[values[0].Length]).ToArray();
+            int[] counts = new int[values[0].Length];
+            foreach (KeyValuePair<int, ShellElementData> entry in results.ShellElementData)
+            {
+                FeElement element;
+                if (!results.Mesh.Elements.TryGetValue(entry.Key, out element)) continue;
+                ShellElementData data = entry.Value;
+                // The distance of each node from the bottom of the shell along its normal
+                int[] indices = element.NodeIds.Select(results.GetNodeIndex).ToArray();
+                double[] heights = element.NodeIds.Select(nodeId => Dot(results.UndeformedNodes[nodeId].Coor,
+                                                                         data.Axes[2])).ToArray();
+                double bottom = heights.Min();
+                double scale = data.Layers.Sum(layer => layer.Thickness) / Math.Max(heights.Max() - bottom, 1E-300);
+                double[][] nodeValues = new double[indices.Length][];
+                int[] layerIndices = new int[indices.Length];
+                for (int i = 0; i < indices.Length; i++)
+                {
+                    layerIndices[i] = data.GetLayerIndex((heights[i] - bottom) * scale);
+                    double[] tensor = ToAxes(values.Select(component => (double)component[indices[i]]).ToArray(),
+                                             data.GetLayerAxes(layerIndices[i]));
+                    nodeValues[i] = ComputeAtNode(tensor, data.Layers[layerIndices[i]]);
+                }
+                SetElementValues(nodeValues, layerIndices);
+                //
+                for (int i = 0; i < indices.Length; i++)
+                {
+                    int index = indices[i];
+                    if (TakesLargestFirstValue && counts[index] > 0)
+                    {
+                        if (!(nodeValues[i][0] > sums[0][index])) continue;
+                        counts[index] = 0;
+                        for (int j = 0; j < sums.Length; j++) sums[j][index] = 0;
+                    }
+                    for (int j = 0; j < sums.Length; j++) sums[j][index] += nodeValues[i][j];
+                    counts[index]++;
+                }
+            }
+            //
+            Field field = new Field(Name, GetDataType());
+            for (int j = 0; j < outputNames.Length; j++)
+            {
+                field.AddComponent(outputNames[j], sums[j].Select((sum, index) => counts[index] == 0 ? float.NaN :
+                                                                  (float)(sum / counts[index])).ToArray());
+            }
+            return field;
+        }
+        protected abstract string[] GetComponentNames(string[] sourceNames);
+        protected virtual DataTypeEnum GetDataType()
+        {
+            return DataTypeEnum.Scalar;
+        }
+        /// <summary>
+        /// The values of the output from the tensor 11, 22, 33, 12, 23, 13 in the material axes of the layer.
+        /// </summary>
+        protected abstract double[] ComputeAtNode(double[] tensor, ShellLayerData layer);
+        protected virtual bool TakesLargestFirstValue { get { return false; } }
+        protected virtual void SetElementValues(double[][] nodeValues, int[] layerIndices)
+        {
+        }
+        /// <summary>
+        /// The in-plane tensor 11, 22, 12 of the quantity: the stresses or the strains of the field, or the plane stresses
+        /// of the strains by the plane stress constants of the layer (NaN without them).
+        /// </summary>
+        protected double[] GetInPlaneState(double[] tensor, ShellLayerData layer)
+        {
+            if (_quantity != ShellInPlaneQuantityEnum.PlaneStressFromStrain)
+                return new double[] { tensor[0], tensor[1], tensor[3] };
+            double[] q = layer.PlaneStressConstants;
+            if (q == null) return new double[] { double.NaN, double.NaN, double.NaN };
+            // E1, E2, nu12, G12 with the engineering shear strain twice the tensor one
+            double nu21 = q[2] * q[1] / q[0];
+            double d = 1 - q[2] * nu21;
+            return new double[] { (q[0] * tensor[0] + q[2] * q[1] * tensor[1]) / d,
+                                  (q[2] * q[1] * tensor[0] + q[1] * tensor[1]) / d,
+                                  2 * q[3] * tensor[3] };
+        }
+        // s' = R s R^T with the rows of R the axes and the tensor of the components 11, 22, 33, 12, 23, 13
+        private static double[] ToAxes(double[] t, double[][] r)
+        {
+            double[,] s = { { t[0], t[3], t[5] }, { t[3], t[1], t[4] }, { t[5], t[4], t[2] } };
+            int[][] pairs = { new[] { 0, 0 }, new[] { 1, 1 }, new[] { 2, 2 }, new[] { 0, 1 }, new[] { 1, 2 }, new[] { 0, 2 } };
+            double[] result = new double[6];
+            for (int c = 0; c < 6; c++)
+            {
+                for (int k = 0; k < 3; k++)
+                    for (int l = 0; l < 3; l++) result[c] += r[pairs[c][0]][k] * s[k, l] * r[pairs[c][1]][l];
+            }
+            return result;
+        }
+        private static double Dot(double[] a, double[] b)
+        {
+            return a[0] * b[0] + a[1] * b[1] + a[2] * b[2];
         }
     }
 
+    /// <summary>
+    /// The tensor field in the material axes of the shell elements.
+    /// </summary>
     [Serializable]
     public class ResultFieldOutputMaterialAxes : ResultFieldOutputShell
     {
@@ -388,8 +493,27 @@ namespace CaeResults
             : base(name, fieldName)
         {
         }
+
+
+        // Methods                                                                                                                  
+        protected override string[] GetComponentNames(string[] sourceNames)
+        {
+            return sourceNames;
+        }
+        protected override DataTypeEnum GetDataType()
+        {
+            return DataTypeEnum.Tensor;
+        }
+        protected override double[] ComputeAtNode(double[] tensor, ShellLayerData layer)
+        {
+            return tensor;
+        }
     }
 
+    /// <summary>
+    /// The in-plane components of the stress or the strain in the material axes of the shell layers, their principal
+    /// values, the largest shear and the angle of the largest principal value from axis 1 in degrees.
+    /// </summary>
     [Serializable]
     public class ResultFieldOutputShellPlaneStress : ResultFieldOutputShell
     {
@@ -397,8 +521,29 @@ namespace CaeResults
             : base(name, fieldName)
         {
         }
+
+
+        // Methods                                                                                                                  
+        protected override string[] GetComponentNames(string[] sourceNames)
+        {
+            string prefix = Quantity == ShellInPlaneQuantityEnum.Strain ? "E" : "S";
+            return new string[] { prefix + "11", prefix + "22", prefix + "12", "PRINCIPAL_MAX", "PRINCIPAL_MIN", "SHEAR_MAX",
+                                  "ANGLE" };
+        }
+        protected override double[] ComputeAtNode(double[] tensor, ShellLayerData layer)
+        {
+            double[] s = GetInPlaneState(tensor, layer);
+            double center = 0.5 * (s[0] + s[1]);
+            double radius = Math.Sqrt(0.25 * (s[0] - s[1]) * (s[0] - s[1]) + s[2] * s[2]);
+            double angle = 0.5 * Math.Atan2(2 * s[2], s[0] - s[1]) * 180 / Math.PI;
+            return new double[] { s[0], s[1], s[2], center + radius, center - radius, radius, angle };
+        }
     }
 
+    /// <summary>
+    /// The failure index, the reserve factor and the failure mode of a criterion of the plies of composite shells from
+    /// their in-plane stresses and composite strengths; the largest index of each element and the layer it is reached in.
+    /// </summary>
     [Serializable]
     public class ResultFieldOutputCompositeFailure : ResultFieldOutputShell
     {
@@ -408,6 +553,7 @@ namespace CaeResults
 
         // Properties                                                                                                               
         public CompositeFailureCriterionEnum Criterion { get { return _criterion; } set { _criterion = value; } }
+        protected override bool TakesLargestFirstValue { get { return true; } }
 
 
         // Constructors                                                                                                             
@@ -415,6 +561,80 @@ namespace CaeResults
             : base(name, fieldName)
         {
             _criterion = criterion;
+        }
+
+
+        // Methods                                                                                                                  
+        protected override string[] GetComponentNames(string[] sourceNames)
+        {
+            return new string[] { "FAILURE_INDEX", "RESERVE_FACTOR", "MODE", "MAX_FAILURE_INDEX", "CRITICAL_LAYER" };
+        }
+        /// <summary>
+        /// The modes: 0 for a criterion without modes, 1 fiber tension, 2 fiber compression, 3 matrix tension, 4 matrix
+        /// compression and 5 in-plane shear.
+        /// </summary>
+        protected override double[] ComputeAtNode(double[] tensor, ShellLayerData layer)
+        {
+            double[] nan = { double.NaN, double.NaN, double.NaN, double.NaN, double.NaN };
+            if (layer.Strengths == null) return nan;
+            double[] s = GetInPlaneState(tensor, layer);
+            double s1 = s[0], s2 = s[1], t12 = s[2];
+            double xt = layer.Strengths[0], xc = Math.Abs(layer.Strengths[1]), yt = layer.Strengths[2];
+            double yc = Math.Abs(layer.Strengths[3]), s12 = layer.Strengths[4], s23 = layer.Strengths[5];
+            double index, reserve, mode = 0;
+            if (_criterion == CompositeFailureCriterionEnum.MaxStress)
+            {
+                double[] ratios = { s1 >= 0 ? s1 / xt : 0, s1 < 0 ? -s1 / xc : 0, s2 >= 0 ? s2 / yt : 0, s2 < 0 ? -s2 / yc : 0,
+                                    Math.Abs(t12) / s12 };
+                index = ratios.Max();
+                mode = Array.IndexOf(ratios, index) + 1;
+                reserve = 1 / index;
+            }
+            else if (_criterion == CompositeFailureCriterionEnum.TsaiHill)
+            {
+                double x = s1 >= 0 ? xt : xc;
+                double y = s2 >= 0 ? yt : yc;
+                index = s1 * s1 / (x * x) - s1 * s2 / (x * x) + s2 * s2 / (y * y) + t12 * t12 / (s12 * s12);
+                reserve = 1 / Math.Sqrt(index);
+            }
+            else if (_criterion == CompositeFailureCriterionEnum.TsaiWu)
+            {
+                double f1 = 1 / xt - 1 / xc;
+                double f2 = 1 / yt - 1 / yc;
+                double f11 = 1 / (xt * xc);
+                double f22 = 1 / (yt * yc);
+                double f12 = layer.Strengths[6] * Math.Sqrt(f11 * f22);
+                double a = f11 * s1 * s1 + f22 * s2 * s2 + t12 * t12 / (s12 * s12) + 2 * f12 * s1 * s2;
+                double b = f1 * s1 + f2 * s2;
+                index = a + b;
+                // a R^2 + b R = 1
+                reserve = a > 0 ? (-b + Math.Sqrt(b * b + 4 * a)) / (2 * a) : 1 / b;
+            }
+            else
+            {
+                // Hashin in plane stress
+                double shear = t12 * t12 / (s12 * s12);
+                double fiber = s1 >= 0 ? s1 * s1 / (xt * xt) + shear : s1 * s1 / (xc * xc);
+                double matrix = s2 >= 0 ? s2 * s2 / (yt * yt) + shear :
+                                s2 * s2 / (4 * s23 * s23) + (yc * yc / (4 * s23 * s23) - 1) * s2 / yc + shear;
+                index = Math.Max(fiber, matrix);
+                mode = fiber >= matrix ? (s1 >= 0 ? 1 : 2) : (s2 >= 0 ? 3 : 4);
+                reserve = 1 / Math.Sqrt(index);
+            }
+            return new double[] { index, reserve, mode, index, 0 };
+        }
+        protected override void SetElementValues(double[][] nodeValues, int[] layerIndices)
+        {
+            int critical = 0;
+            for (int i = 1; i < nodeValues.Length; i++)
+            {
+                if (nodeValues[i][0] > nodeValues[critical][0]) critical = i;
+            }
+            foreach (double[] values in nodeValues)
+            {
+                values[3] = nodeValues[critical][0];
+                values[4] = layerIndices[critical] + 1;
+            }
         }
     }
 

@@ -119,8 +119,8 @@ namespace PrePoMax
         {
             _jobs[jobName].Kill(message);
         }
-        // Opens the results file of the job with the history outputs of its .dat file as the current results and shows
-        // them; the result items of the history are made again on them, but not inside a recorded script, which makes
+        // Opens the results file of the job with the history outputs of its .dat file and the shell data of the model as
+        // the current results and shows them; the result items of the history are made again on them, but not inside a recorded script, which makes
         // them itself
         public void OpenResults(string jobName)
         {
@@ -128,6 +128,7 @@ namespace PrePoMax
             FeResults results = FrdFileReader.Read(job.ResultsFileName);
             string datFileName = Path.ChangeExtension(job.ResultsFileName, ".dat");
             if (File.Exists(datFileName)) results.SetHistory(DatFileReader.Read(datFileName));
+            results.ShellElementData = GetShellElementData();
             _results.Add(job.Name, results);
             //
             _currentFieldData = null;

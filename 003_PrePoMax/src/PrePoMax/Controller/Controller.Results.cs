@@ -476,6 +476,74 @@ namespace PrePoMax
             GetCurrentResultOrThrow().RemoveResultHistoryComponents(historyOutputName, fieldName, componentNames);
             UpdateAfterResultsChanged();
         }
+        // The shell elements of the model with the material axes and the layers of their sections, which CalculiX expands
+        // into elements of the same ids
+        private Dictionary<int, ShellElementData> GetShellElementData()
+        {
+            Dictionary<int, ShellElementData> shellElementData = new Dictionary<int, ShellElementData>();
+            if (_model.Mesh == null) return shellElementData;
+            foreach (Section section in _model.Sections.Values.Where(item => item.Active))
+            {
+                List<ShellLayerData> layers = new List<ShellLayerData>();
+                if (section is ShellSection)
+                    layers.Add(GetShellLayerData(section.MaterialName, section.Thickness.Value, 0));
+                else if (section is CompositeShellSection composite)
+                {
+                    List<CompositeLayer> compositeLayers = composite.Layers.ToList();
+                    if (composite.Symmetric) compositeLayers.AddRange(composite.Layers.AsEnumerable().Reverse());
+                    foreach (CompositeLayer layer in compositeLayers)
+                        layers.Add(GetShellLayerData(layer.MaterialName, layer.Thickness.Value, layer.Angle.Value));
+                }
+                else continue;
+                //
+                MaterialOrientation orientation = _model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&
+                    item.RegionType == section.RegionType && item.RegionName == section.RegionName);
+                foreach (int elementId in _model.GetElementIdsOfRegion(section))
+                {
+                    FeElement element = _model.Mesh.Elements[elementId];
+                    if (!MaterialOrientationCalculator.IsShellElement(element)) continue;
+                    shellElementData[elementId] = new ShellElementData
+                    {
+                        Axes = MaterialOrientationCalculator.GetShellMaterialAxes(_model.Mesh, element, orientation),
+                        Layers = layers.ToArray()
+                    };
+                }
+            }
+            return shellElementData;
+        }
+        // The plane stress constants E1, E2, nu12, G12 and the composite strengths of the material
+        private ShellLayerData GetShellLayerData(string materialName, double thickness, double angle)
+        {
+            ShellLayerData layer = new ShellLayerData { Thickness = thickness, Angle = angle };
+            Material material;
+            if (materialName == null || !_model.Materials.TryGetValue(materialName, out material)) return layer;
+            foreach (MaterialProperty property in material.Properties)
+            {
+                if (property is Elastic elastic)
+                {
+                    double e = elastic.YoungsPoissonsTemp[0][0].Value;
+                    double nu = elastic.YoungsPoissonsTemp[0][1].Value;
+                    layer.PlaneStressConstants = new double[] { e, e, nu, e / (2 * (1 + nu)) };
+                }
+                else if (property is ElasticWithDensity elasticWithDensity)
+                {
+                    double e = elasticWithDensity.YoungsModulus.Value;
+                    double nu = elasticWithDensity.PoissonsRatio.Value;
+                    layer.PlaneStressConstants = new double[] { e, e, nu, e / (2 * (1 + nu)) };
+                }
+                else if (property is ElasticLamina lamina)
+                    layer.PlaneStressConstants = lamina.LaminaConstantsTemp[0].Take(4).Select(value => value.Value).ToArray();
+                else if (property is ElasticEngineeringConstants constants)
+                    layer.PlaneStressConstants = new[] { 0, 1, 3, 6 }.Select(i => constants.EngineeringConstantsTemp[0][i].Value)
+                                                                      .ToArray();
+                else if (property is CompositeStrength strength)
+                    layer.Strengths = new[] { strength.TensileStrength1, strength.CompressiveStrength1, strength.TensileStrength2,
+                                              strength.CompressiveStrength2, strength.ShearStrength12,
+                                              strength.ShearStrength23, strength.TsaiWuCoefficient }
+                                      .Select(value => value.Value).ToArray();
+            }
+            return layer;
+        }
         // Integration
         public IntegrationScaleType GetDefaultResultIntegrationCrossSection()
         {
