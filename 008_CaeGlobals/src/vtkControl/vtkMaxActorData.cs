@@ -3,11 +3,13 @@ using System.Drawing;
 
 namespace vtkControl
 {
-    // The nodes of an actor: their coordinates and, for oriented symbols, a direction per node
+    // The nodes of an actor: their coordinates, for oriented symbols a direction per node and, for a result plot, the
+    // plotted value per node
     public class vtkMaxNodesData
     {
         public double[][] Coor;
         public double[][] Normals;
+        public float[] Values;
     }
 
     // The geometry of an actor: its nodes and the cells (polygons or lines) over the node indices
@@ -37,6 +39,13 @@ namespace vtkControl
         public double Ambient { get; set; }
         public double Diffuse { get; set; }
         public vtkMaxActorGeometryData Geometry { get; set; }
+        // The range of the legend the values are colored in, its number of colors and the nodes of the min/max marks
+        // (-1 for none)
+        public float MinValue { get; set; }
+        public float MaxValue { get; set; }
+        public int NumberOfColors { get; set; }
+        public int MinNodeIndex { get; set; }
+        public int MaxNodeIndex { get; set; }
 
 
         // Constructors                                                                                                             
@@ -48,6 +57,9 @@ namespace vtkControl
             NodeSize = 1;
             Pickable = true;
             Geometry = new vtkMaxActorGeometryData();
+            NumberOfColors = 9;
+            MinNodeIndex = -1;
+            MaxNodeIndex = -1;
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CaeGlobals;
 using CaeMesh;
+using CaeResults;
 
 namespace PrePoMax
 {
@@ -81,6 +82,15 @@ namespace PrePoMax
                           "x: " + node.X.ToString("G6") + Environment.NewLine +
                           "y: " + node.Y.ToString("G6") + Environment.NewLine +
                           "z: " + node.Z.ToString("G6");
+            // In the results the plotted value too
+            FieldData fieldData = _controller.CurrentFieldData;
+            if (_controller.CurrentView == ViewGeometryModelResults.Results && fieldData != null)
+            {
+                Field field = _controller.CurrentResult.GetField(fieldData);
+                if (field != null && field.ContainsComponent(fieldData.Component))
+                    text += Environment.NewLine + fieldData.Name + "." + fieldData.Component + ": " +
+                            _controller.CurrentResult.GetNodalValue(fieldData, nodeId).ToString("G6");
+            }
             ArrowAnnotation annotation = new ArrowAnnotation(GetNewName("Node_" + nodeId), text,
                                                              new double[] { node.X, node.Y, node.Z }, partName);
             Add(annotation);

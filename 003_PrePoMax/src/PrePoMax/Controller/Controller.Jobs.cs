@@ -145,6 +145,7 @@ namespace PrePoMax
             }
             if (!_commands.IsRecordingSuppressed) RunHistoryPostprocessing(job.Name);
             CurrentView = ViewGeometryModelResults.Results;
+            _form?.SetZoomToFit(false);
             WriteDataToOutput("The results " + job.ResultsFileName + " were opened.");
         }
         // Executes again the commands of the result items, parts and their properties recorded while these results, or

@@ -135,6 +135,7 @@ namespace PrePoMax
                 _results.SetCurrentResult(name);
                 _currentFieldData = null;
                 CurrentView = ViewGeometryModelResults.Results;
+                _form?.SetZoomToFit(false);
             }
             else if (extension == ".dat")
             {

@@ -476,6 +476,94 @@ namespace PrePoMax
             GetCurrentResultOrThrow().RemoveResultHistoryComponents(historyOutputName, fieldName, componentNames);
             UpdateAfterResultsChanged();
         }
+        // The result display handed to the viewport: the nodes of the result mesh moved by the displacements times the
+        // scale factor of the deformation, the values of the plotted component at the nodes with the range of the legend
+        // and the nodes of the min/max marks, and the cells of the visible parts over the node indices
+        public vtkControl.vtkMaxActorData GetResultActorData(DeformationScaleFactorTypeEnum deformationType,
+                                                             float deformationFactor)
+        {
+            FeResults results = CurrentResult;
+            if (results == null) return null;
+            FieldData fieldData = _currentFieldData;
+            int stepId;
+            int incrementId;
+            if (fieldData != null)
+            {
+                stepId = fieldData.StepId;
+                incrementId = fieldData.StepIncrementId;
+            }
+            else
+            {
+                Dictionary<int, int[]> increments = results.GetAllExistingIncrementIds();
+                if (increments.Count == 0) return null;
+                stepId = increments.Keys.Max();
+                incrementId = increments[stepId].Max();
+            }
+            // The deformed nodes
+            int[] nodeIds = results.NodeIds;
+            double[][] coor = nodeIds.Select(nodeId => results.UndeformedNodes[nodeId].Coor.ToArray()).ToArray();
+            Field displacements = results.GetField("DISP", stepId, incrementId);
+            string[] names = results.GetTensorComponentNames("DISP");
+            if (_viewResultsType != ViewResultsTypeEnum.Undeformed && displacements != null && names != null)
+            {
+                float[][] u = names.Select(displacements.GetComponentValues).ToArray();
+                double scale = GetDeformationScale(results, u, deformationType, deformationFactor);
+                for (int i = 0; i < coor.Length; i++)
+                    for (int j = 0; j < 3; j++) coor[i][j] += scale * u[j][i];
+            }
+            //
+            vtkControl.vtkMaxActorData data = new vtkControl.vtkMaxActorData();
+            data.Name = "Results";
+            data.Geometry.Nodes.Coor = coor;
+            data.Geometry.Cells = results.Mesh.Parts.Values.Where(part => part.Visible && part.Visualization?.Cells != null)
+                                         .SelectMany(part => part.Visualization.Cells)
+                                         .Select(cell => cell.Select(results.GetNodeIndex).ToArray()).ToArray();
+            // The plotted values
+            Field field = fieldData == null ? null : results.GetField(fieldData.Name, stepId, incrementId);
+            if (_viewResultsType == ViewResultsTypeEnum.Undeformed || _viewResultsType == ViewResultsTypeEnum.Deformed ||
+                field == null || !field.ContainsComponent(fieldData.Component)) return data;
+            float[] values = field.GetComponentValues(fieldData.Component);
+            data.Geometry.Nodes.Values = values;
+            vtkControl.vtkMaxColorSpectrum spectrum = _settings.Legend.ColorSpectrum;
+            IEnumerable<float> rangeValues = values;
+            if (spectrum.MinMaxType == vtkControl.vtkColorSpectrumMinMaxType.AllIncrements)
+            {
+                rangeValues = results.GetAllExistingIncrementIds()
+                                     .SelectMany(entry => entry.Value.Select(id => results.GetField(fieldData.Name, entry.Key, id)))
+                                     .Where(item => item != null).SelectMany(item => item.GetComponentValues(fieldData.Component));
+            }
+            rangeValues = rangeValues.Where(value => !float.IsNaN(value));
+            bool user = spectrum.MinMaxType == vtkControl.vtkColorSpectrumMinMaxType.User;
+            data.MinValue = user ? (float)spectrum.MinUserValue : rangeValues.DefaultIfEmpty().Min();
+            data.MaxValue = user ? (float)spectrum.MaxUserValue : rangeValues.DefaultIfEmpty().Max();
+            data.NumberOfColors = spectrum.NumberOfColors;
+            if (_settings.Post.ShowMinValueLocation) data.MinNodeIndex = Array.IndexOf(values, values.Min());
+            if (_settings.Post.ShowMaxValueLocation) data.MaxNodeIndex = Array.IndexOf(values, values.Max());
+            return data;
+        }
+        // True scale 1, automatic: the largest displacement is drawn as 5 % of the size of the result mesh (times the
+        // factor of the type)
+        private static double GetDeformationScale(FeResults results, float[][] u, DeformationScaleFactorTypeEnum deformationType,
+                                                  float deformationFactor)
+        {
+            switch (deformationType)
+            {
+                case DeformationScaleFactorTypeEnum.Undeformed: return 0;
+                case DeformationScaleFactorTypeEnum.TrueScale: return 1;
+                case DeformationScaleFactorTypeEnum.UserDefined: return deformationFactor;
+            }
+            double maxDisplacement = 0;
+            for (int i = 0; i < u[0].Length; i++)
+                maxDisplacement = Math.Max(maxDisplacement, Math.Sqrt(u[0][i] * u[0][i] + u[1][i] * u[1][i] + u[2][i] * u[2][i]));
+            if (maxDisplacement == 0) return 0;
+            BoundingBox box = new BoundingBox();
+            foreach (FeNode node in results.UndeformedNodes.Values) box.IncludeCoor(node.Coor);
+            double factor = deformationType == DeformationScaleFactorTypeEnum.Automatic025 ? 0.25 :
+                            deformationType == DeformationScaleFactorTypeEnum.Automatic05 ? 0.5 :
+                            deformationType == DeformationScaleFactorTypeEnum.Automatic2 ? 2 :
+                            deformationType == DeformationScaleFactorTypeEnum.Automatic5 ? 5 : 1;
+            return factor * 0.05 * box.GetDiagonal() / maxDisplacement;
+        }
         // The shell elements of the model with the material axes and the layers of their sections, which CalculiX expands
         // into elements of the same ids
         private Dictionary<int, ShellElementData> GetShellElementData()

@@ -26,6 +26,7 @@ namespace PrePoMax
         private float _deformationFactor = 1;
         private string _selectedFieldName;
         private string _selectedComponentName;
+        private vtkMaxActorData _resultData;
         private bool _screenUpdating = true;
         private bool _renderingOn = true;
         private string _workingText;
@@ -214,10 +215,16 @@ namespace PrePoMax
             sb.AppendLine("endsolid " + partName);
             System.IO.File.WriteAllText(fileName, sb.ToString());
         }
+        // The result display is computed by the controller for the deformation and the plotted component of the view
         private void Render()
         {
             if (!_renderingOn || !IsHandleCreated) return;
-            InvokeIfRequired(() => _viewport.Invalidate());
+            InvokeIfRequired(() =>
+            {
+                _resultData = _controller?.CurrentView == ViewGeometryModelResults.Results ?
+                              _controller.GetResultActorData(_deformationType, _deformationFactor) : null;
+                _viewport.Invalidate();
+            });
         }
         private void Viewport_Paint(object sender, PaintEventArgs e)
         {
@@ -233,9 +240,11 @@ namespace PrePoMax
                 return new PointF((float)(_viewport.Width / 2 + Dot(d, right) * scale),
                                   (float)(_viewport.Height / 2 - Dot(d, up) * scale));
             };
+            // The result display: the deformed cells colored by the plotted values and the min/max marks
+            if (_resultData != null) PaintResults(e.Graphics, project, view);
             // The displayed mesh: the cells of the visualization filled with the part color and its model edges
             FeMesh mesh = _controller.DisplayedMesh;
-            if (mesh != null)
+            if (mesh != null && _resultData == null)
             {
                 foreach (BasePart part in mesh.Parts.Values.Where(part => part.Visible && part.Visualization != null))
                 {
@@ -301,6 +310,48 @@ namespace PrePoMax
             }
         }
 
+        private void PaintResults(Graphics graphics, Func<double[], PointF> project, double[] view)
+        {
+            double[][] coor = _resultData.Geometry.Nodes.Coor;
+            float[] values = _resultData.Geometry.Nodes.Values;
+            var cells = _resultData.Geometry.Cells.Where(cell => cell.Length >= 3)
+                                   .Select(cell => cell.Take(cell.Length == 6 || cell.Length == 8 ? cell.Length / 2 : cell.Length)
+                                                       .ToArray())
+                                   .OrderByDescending(cell => cell.Average(index => Dot(coor[index], view)));
+            foreach (int[] cell in cells)
+            {
+                Color color = values == null ? Color.White : GetSpectrumColor(cell.Average(index => values[index]));
+                using (Brush brush = new SolidBrush(color))
+                    graphics.FillPolygon(brush, cell.Select(index => project(coor[index])).ToArray());
+                graphics.DrawPolygon(Pens.Black, cell.Select(index => project(coor[index])).ToArray());
+            }
+            //
+            int[] marks = { _resultData.MinNodeIndex, _resultData.MaxNodeIndex };
+            string[] texts = { "Min: ", "Max: " };
+            for (int i = 0; i < 2; i++)
+            {
+                if (marks[i] < 0) continue;
+                PointF point = project(coor[marks[i]]);
+                graphics.FillEllipse(Brushes.Black, point.X - 4, point.Y - 4, 8, 8);
+                graphics.DrawString(texts[i] + values[marks[i]].ToString("G4"), Font, Brushes.Black, point.X + 6, point.Y + 6);
+            }
+        }
+        // The color of the band of the legend the value is in, from blue at the minimum to red at the maximum
+        private Color GetSpectrumColor(double value)
+        {
+            int numberOfColors = Math.Max(_resultData.NumberOfColors, 2);
+            double range = _resultData.MaxValue - _resultData.MinValue;
+            double position = range > 0 ? (value - _resultData.MinValue) / range : 0.5;
+            int band = (int)Math.Floor(Math.Max(0, Math.Min(0.999999, position)) * numberOfColors);
+            double hue = 240 * (1 - (double)band / (numberOfColors - 1));
+            // Fully saturated hue to RGB
+            double h = hue / 60;
+            double x = 1 - Math.Abs(h % 2 - 1);
+            double[] rgb = h < 1 ? new[] { 1, x, 0 } : h < 2 ? new[] { x, 1, 0 } : h < 3 ? new[] { 0, 1, x } :
+                           h < 4 ? new[] { 0, x, 1 } : new[] { x, 0, 1 };
+            return Color.FromArgb((int)(255 * rgb[0]), (int)(255 * rgb[1]), (int)(255 * rgb[2]));
+        }
+
         #endregion  ################################################################################################################
 
         #region Camera  ############################################################################################################
@@ -336,7 +387,13 @@ namespace PrePoMax
         {
             FeMesh mesh = _controller.DisplayedMesh;
             BoundingBox box = null;
-            if (mesh != null)
+            if (_resultData != null)
+            {
+                // The deformed result display
+                box = new BoundingBox();
+                foreach (double[] coor in _resultData.Geometry.Nodes.Coor) box.IncludeCoor(coor);
+            }
+            else if (mesh != null)
             {
                 foreach (BasePart part in mesh.Parts.Values.Where(part => part.Visible && part.BoundingBox != null))
                 {
