@@ -131,6 +131,15 @@ namespace PrePoMax
             results.ShellElementData = GetShellElementData();
             _results.Add(job.Name, results);
             //
+            SetDefaultFieldData(results);
+            if (!_commands.IsRecordingSuppressed) RunHistoryPostprocessing(job.Name);
+            CurrentView = ViewGeometryModelResults.Results;
+            _form?.SetZoomToFit(false);
+            WriteDataToOutput("The results " + job.ResultsFileName + " were opened.");
+        }
+        // The first component of the first field at the last increment is plotted
+        private void SetDefaultFieldData(FeResults results)
+        {
             _currentFieldData = null;
             string[] fieldNames = results.GetAllFieldNames();
             Dictionary<int, int[]> increments = results.GetAllExistingIncrementIds();
@@ -143,10 +152,6 @@ namespace PrePoMax
                 if (componentName != null)
                     _currentFieldData = results.GetFieldData(fieldName, componentName, stepId, incrementId, true);
             }
-            if (!_commands.IsRecordingSuppressed) RunHistoryPostprocessing(job.Name);
-            CurrentView = ViewGeometryModelResults.Results;
-            _form?.SetZoomToFit(false);
-            WriteDataToOutput("The results " + job.ResultsFileName + " were opened.");
         }
         // Executes again the commands of the result items, parts and their properties recorded while these results, or
         // results opened without a command, were current; exports are not repeated

@@ -133,7 +133,7 @@ namespace PrePoMax
                 string name = Path.GetFileNameWithoutExtension(fileName);
                 _results.Add(name, results);
                 _results.SetCurrentResult(name);
-                _currentFieldData = null;
+                SetDefaultFieldData(results);
                 CurrentView = ViewGeometryModelResults.Results;
                 _form?.SetZoomToFit(false);
             }

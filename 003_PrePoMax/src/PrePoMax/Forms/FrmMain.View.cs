@@ -218,13 +218,11 @@ namespace PrePoMax
         // The result display is computed by the controller for the deformation and the plotted component of the view
         private void Render()
         {
-            if (!_renderingOn || !IsHandleCreated) return;
-            InvokeIfRequired(() =>
-            {
-                _resultData = _controller?.CurrentView == ViewGeometryModelResults.Results ?
-                              _controller.GetResultActorData(_deformationType, _deformationFactor) : null;
-                _viewport.Invalidate();
-            });
+            if (!_renderingOn) return;
+            _resultData = _controller?.CurrentView == ViewGeometryModelResults.Results ?
+                          _controller.GetResultActorData(_deformationType, _deformationFactor) : null;
+            if (!IsHandleCreated) return;
+            InvokeIfRequired(() => _viewport.Invalidate());
         }
         private void Viewport_Paint(object sender, PaintEventArgs e)
         {
