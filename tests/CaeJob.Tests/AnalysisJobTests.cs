@@ -42,6 +42,20 @@ namespace CaeJob.Tests
         }
 
         [Fact]
+        public void DataCheckIsOkForTheBarAndFailsWithTheSolverErrorForAMaterialWithADensityOnly()
+        {
+            string directory = WriteBar("Check", false);
+            AnalysisJob job = new AnalysisJob("Check", FindOnPath("ccx"), "Check", directory);
+            Assert.Equal(JobStatus.OK, job.CheckModel());
+            //
+            string inputFileName = Path.Combine(directory, "Check.inp");
+            File.WriteAllText(inputFileName, File.ReadAllText(inputFileName).Replace("*ELASTIC", "**").Replace("210000, 0.3", "**"));
+            Assert.Equal(JobStatus.Failed, job.CheckModel());
+            Assert.Contains("*ERROR in calinput: no elastic constants", job.GetSolverErrors());
+            Assert.False(File.Exists(Path.Combine(directory, "Check.frd")));
+        }
+
+        [Fact]
         public void JobWithAMissingExecutableIsRefused()
         {
             string executable = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "ccx");
