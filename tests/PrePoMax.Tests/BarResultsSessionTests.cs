@@ -105,14 +105,16 @@ namespace PrePoMax.Tests
         }
 
         [Fact]
-        public void ReferencePointBetweenTwoNodesIsMadeAtTheirMiddle()
+        public void ReferencePointsAndCoordinateSystemsMadeFromNodesAreOnTheResultMesh()
         {
-            Assert.Contains("[4.0, 0.5, 0.5] [4.0, 1.0, 0.0]", _bar.Exec(
+            Assert.Contains("[4.0, 0.5, 0.5] [4.0, 1.0, 0.0] [4.0, 0.0, 1.0]", _bar.Exec(
                 "points = r.mesh.reference_points",
                 "nodes = lambda ids: pmx.create.selection_by_ids('results', 'nodes', 'nodes', ids)",
                 "points.add_from_selection('RP-1', 'BetweenTwoPoints', nodes([17, 19]))",
                 "points.add_from_selection('RP-2', 'OnPoint', nodes([18]))",
-                "print(points['RP-1'].get_coordinates(), points['RP-2'].get_coordinates())"));
+                "cs = r.mesh.coordinate_systems.add_from_selections('CS-1', origin_created_from='OnPoint', " +
+                "origin_selection=nodes([20]), point_on_x=[5, 0, 1], point_in_xy=[4, 1, 1])",
+                "print(points['RP-1'].get_coordinates(), points['RP-2'].get_coordinates(), cs.get_origin())"));
         }
 
         [Fact]
