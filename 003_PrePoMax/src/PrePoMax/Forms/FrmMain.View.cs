@@ -331,7 +331,11 @@ namespace PrePoMax
                 if (marks[i] < 0) continue;
                 PointF point = project(coor[marks[i]]);
                 graphics.FillEllipse(Brushes.Black, point.X - 4, point.Y - 4, 8, 8);
-                graphics.DrawString(texts[i] + values[marks[i]].ToString("G4"), Font, Brushes.Black, point.X + 6, point.Y + 6);
+                string text = texts[i] + values[marks[i]].ToString("G4");
+                // Left of the mark where the text would leave the viewport
+                float width = graphics.MeasureString(text, Font).Width;
+                float x = point.X + 6 + width > _viewport.Width ? point.X - 6 - width : point.X + 6;
+                graphics.DrawString(text, Font, Brushes.Black, x, point.Y + 6);
             }
         }
         // The color of the band of the legend the value is in, from blue at the minimum to red at the maximum
