@@ -134,8 +134,9 @@ namespace PrePoMax
                 string name = Path.GetFileNameWithoutExtension(fileName);
                 _results.Add(name, results);
                 _results.SetCurrentResult(name);
-                _currentFieldData = null;
+                SetDefaultFieldData(results);
                 CurrentView = ViewGeometryModelResults.Results;
+                _form?.SetZoomToFit(false);
             }
             else if (extension == ".dat")
             {
