@@ -27,9 +27,9 @@ namespace PrePoMax.Mcp
                 "_limit = " + limit.ToString(CultureInfo.InvariantCulture) + "\n" +
                 "_budget = " + rowBudget.ToString(CultureInfo.InvariantCulture) + "\n" +
                 "def _rows(values):\n" +
-                "    return [[float(x) for x in row] for row in values] if values is not None else []\n" +
+                "    return [[float(x) for x in row] for row in values.tolist()] if values is not None else []\n" +
                 "def _numbers(values):\n" +
-                "    return [float(x) for x in values] if values is not None else []\n" +
+                "    return [float(x) for x in values.tolist()] if values is not None else []\n" +
                 "_parts = (list(pmx.model.geometry.parts) or list(pmx.model.parts)) if pmx.model.is_open() else []\n" +
                 "_answer = {'parts': [], 'unmatched_part_names': []}\n" +
                 "if not pmx.model.is_open():\n" +
