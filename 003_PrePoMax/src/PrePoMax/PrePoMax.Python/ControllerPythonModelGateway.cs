@@ -62,6 +62,14 @@ namespace PrePoMax.Python
             }
             throw new NotSupportedException("the model tree has no item type for " + itemType.Name);
         }
+        public static Type GetTreeItemType(string itemTypeName)
+        {
+            foreach (Tuple<Type, string> entry in _treeItemTypeNames)
+            {
+                if (entry.Item2 == itemTypeName) return entry.Item1;
+            }
+            throw new NotSupportedException("the model tree has no item type " + itemTypeName);
+        }
 
 
         // Methods                                                                                                                  

@@ -560,7 +560,7 @@ namespace PrePoMax.Python
             return "results";
         }
 
-        static ViewGeometryModelResults ToView(String view)
+        internal static ViewGeometryModelResults ToView(String view)
         {
             if (view == "geometry") return ViewGeometryModelResults.Geometry;
             if (view == "femodel") return ViewGeometryModelResults.Model;

@@ -163,6 +163,12 @@ namespace PrePoMax.Python.Journal
                 case CRenameJob renameJob:
                     EmitRename(writer, "pmx.jobs", renameJob.OldJobName, renameJob.NewName);
                     return;
+                case CSetTreeLayout setTreeLayout:
+                    PythonTreeLayoutEmitter.Emit(writer, ControllerPythonViewGateway.ToView(setTreeLayout.View),
+                                                 ControllerPythonModelGateway.GetTreeItemType(setTreeLayout.ItemType),
+                                                 setTreeLayout.ParentName, setTreeLayout.Layout, null);
+                    writer.CountEmittedCommand();
+                    return;
             }
             throw new NotSupportedException("the command has no Python form in the journal");
         }
