@@ -72,6 +72,9 @@ namespace PrePoMax.Rpc
                 using (Process current = Process.GetCurrentProcess())
                 {
                     if (process.HasExited) return false;
+                    // Under Mono another process is named after the runtime (mono-sgen): its command line names the program.
+                    if (Type.GetType("Mono.Runtime") != null)
+                        return File.ReadAllText("/proc/" + processId + "/cmdline").Contains(current.ProcessName + ".exe");
                     return string.Equals(process.ProcessName, current.ProcessName, StringComparison.OrdinalIgnoreCase);
                 }
             }
