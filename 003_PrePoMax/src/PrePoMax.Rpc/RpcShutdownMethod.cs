@@ -7,7 +7,7 @@ namespace PrePoMax.Rpc
     {
         public static string Execute(RpcRequest request, RpcServer server)
         {
-            server.RequestStop();
+            // The session stops the server once this answer is written, because stopping closes its pipe.
             JsonWriter result = new JsonWriter();
             result.BeginObject();
             result.WriteValue("stopping", true);

@@ -5,12 +5,14 @@ namespace PrePoMax.Rpc
     {
         // Properties                                                                                                               
         public string Line { get; }
+        public bool IsError { get; }
 
 
         // Constructors                                                                                                             
-        private RpcResponse(string line)
+        private RpcResponse(string line, bool isError)
         {
             Line = line;
+            IsError = isError;
         }
 
 
@@ -24,7 +26,7 @@ namespace PrePoMax.Rpc
             writer.WriteRawValue("id", id);
             writer.WriteRawValue("result", string.IsNullOrEmpty(result) ? "{}" : result);
             writer.EndObject();
-            return new RpcResponse(writer.ToString());
+            return new RpcResponse(writer.ToString(), false);
         }
         public static RpcResponse FromError(string id, int code, string message)
         {
@@ -37,7 +39,7 @@ namespace PrePoMax.Rpc
             writer.WriteValue("message", message ?? "");
             writer.EndObject();
             writer.EndObject();
-            return new RpcResponse(writer.ToString());
+            return new RpcResponse(writer.ToString(), true);
         }
     }
 }

@@ -288,8 +288,13 @@ namespace PrePoMax.Rpc
                 return;
             }
 
-            // The session answers the shutdown request first, because stopping closes its own pipe.
-            _form.BeginInvoke((MethodInvoker)Stop);
+            // The session answers the shutdown request first, because stopping closes its own pipe. A session without a
+            // window has nothing left to serve and ends.
+            _form.BeginInvoke((MethodInvoker)delegate
+            {
+                Stop();
+                if (_form.IsWindowHidden) Application.ExitThread();
+            });
         }
 
         /// <summary>

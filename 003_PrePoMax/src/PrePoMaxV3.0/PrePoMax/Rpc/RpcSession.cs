@@ -65,6 +65,10 @@ namespace PrePoMax.Rpc
                         if (!request.IsNotification && response != null)
                             writer.WriteLine(response.Line);
                         completedNormally = true;
+
+                        // Answered first, then stopped, as exit is.
+                        if (request.Method == "shutdown" && response != null && !response.IsError)
+                            _server.RequestStop();
                     }
                     finally
                     {
