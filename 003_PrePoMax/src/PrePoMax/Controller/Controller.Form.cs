@@ -86,9 +86,10 @@ namespace PrePoMax
         public Controller(FrmMain form)
         {
             _form = form;
-            _settings = new SettingsContainer();
-            _settings.General.WorkDirectory = Program.WorkDirectory;       // -w DIR
-            _automationSettings = new AutomationSettings();
+            SettingsFile settingsFile = SettingsFile.Load();
+            _settings = settingsFile.Settings;
+            if (Program.WorkDirectory != null) _settings.General.WorkDirectory = Program.WorkDirectory;       // -w DIR
+            _automationSettings = settingsFile.Automation;
             _commands = new CommandsCollection(this);
             _jobRunner = new JobRunner();
             _jobs = new OrderedDictionary<string, AnalysisJob>("Jobs", StringComparer.OrdinalIgnoreCase);
@@ -107,6 +108,7 @@ namespace PrePoMax
             _lastMeshingErrors = new string[0];
             _lastInvertedElementPartNames = new string[0];
             _lastGeometryOperationCounts = new Dictionary<string, int>();
+            ApplySettings();
             //
             New();
         }

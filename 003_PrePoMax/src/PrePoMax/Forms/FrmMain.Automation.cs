@@ -35,6 +35,7 @@ namespace PrePoMax
             //
             _rpcServer = new RpcServer(this, _controller);
             _rpcServer.IsReadOnlyRequested = readOnly;
+            _rpcServer.RequestedPort = _controller.AutomationSettings.Port;
             _rpcServer.Start();
             // A closed window takes its server and session file with it.
             FormClosed += (sender, e) => _rpcServer.Stop();
