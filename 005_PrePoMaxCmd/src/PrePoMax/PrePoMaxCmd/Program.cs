@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace PrePoMaxCmd
@@ -15,6 +16,8 @@ namespace PrePoMaxCmd
         private const int CancelledExitCode = 7;
         // The exit code of an analysis that was terminated by PrePoMaxCmd.
         private const int KilledExitCode = -1;
+        // Under Mono the killed exit code reads 255, and a terminated process exits with 128 + SIGKILL.
+        private static readonly int[] KilledExitCodes = { KilledExitCode, KilledExitCode & 0xFF, 128 + 9 };
 
         // The event name prefix followed by the PID of the GUI process.
         private const string CancelEventNamePrefix = "PrePoMax.Cancel.";
@@ -55,7 +58,7 @@ namespace PrePoMaxCmd
 
                     // A cancelled or killed analysis that exits with the killed exit code
                     // is reported with the cancelled exit code. Any other exit code is kept.
-                    return (_isKilled || Volatile.Read(ref _numberOfCancels) > 0) && exitCode == KilledExitCode
+                    return (_isKilled || Volatile.Read(ref _numberOfCancels) > 0) && Array.IndexOf(KilledExitCodes, exitCode) >= 0
                         ? CancelledExitCode
                         : exitCode;
                 }
@@ -114,8 +117,9 @@ namespace PrePoMaxCmd
 
                 if (!EventWaitHandle.TryOpenExisting(eventName, out cancelEvent))
                 {
-                    // The event is not registered - the process cannot be cancelled gracefully.
-                    return false;
+                    // The event is not registered - the process cannot be cancelled gracefully. Under Mono, where named
+                    // events are not shared between processes, PrePoMax cancels on the SIGINT it is sent.
+                    return Type.GetType("Mono.Runtime") != null && kill(guiProcess.Id, SigInt) == 0;
                 }
 
                 using (cancelEvent)
@@ -130,6 +134,10 @@ namespace PrePoMaxCmd
                 return false;
             }
         }
+
+        private const int SigInt = 2;
+        [DllImport("libc")]
+        private static extern int kill(int pid, int signal);
 
         private static void Kill(Process guiProcess)
         {
