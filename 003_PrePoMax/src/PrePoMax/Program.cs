@@ -129,6 +129,13 @@ namespace PrePoMax
                 return;
             }
             //
+            // A Ctrl+C of the terminal reaches this process too (under Mono, where the event is not shared, PrePoMaxCmd
+            // sends one): it cancels as the event does.
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                _cancelEvent.Set();
+            };
             Thread listener = new Thread(() =>
             {
                 _cancelEvent.WaitOne();
