@@ -37,18 +37,28 @@ namespace PrePoMax
             //
             StartCancelListener();
             //
-            if (!ShowGui && !StartAutomationServer)
+            if (!ShowGui && !StartAutomationServer && !Regenerate)
             {
-                return OpenCommandLineFile(new Controller(null)) ? 0 : CommandLineErrorExitCode;
+                return OpenCommandLineFile(new Controller(null)) == null ? 0 : CommandLineErrorExitCode;
             }
             //
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // Without a window no dialog waits for a user
+            if (!ShowGui) CaeGlobals.MessageBoxes.IsNonInteractiveThread = true;
             using (FrmMain form = new FrmMain())
             {
-                if (!OpenCommandLineFile(form.Controller) && !ShowGui) return CommandLineErrorExitCode;
-                if (!ShowGui) return RunAutomationSession(form);
+                string openError = OpenCommandLineFile(form.Controller);
+                if (!ShowGui)
+                {
+                    if (openError != null) return CommandLineErrorExitCode;
+                    // A batch regeneration without the automation server ends once the history ran again
+                    if (!StartAutomationServer) return 0;
+                    return RunAutomationSession(form);
+                }
                 if (StartAutomationServer) form.StartAutomationServer(AutomationReadOnly, false);
+                // The window shows the file it could not open
+                if (openError != null) form.Shown += (sender, e) => CaeGlobals.MessageBoxes.ShowError(openError);
                 Application.Run(form);
             }
             return 0;
@@ -70,19 +80,20 @@ namespace PrePoMax
             Application.Run();
             return 0;
         }
-        // Opens the file given with -f
-        private static bool OpenCommandLineFile(Controller controller)
+        // Opens the file given with -f, or runs its history again with -r; the error, or null when it opened
+        private static string OpenCommandLineFile(Controller controller)
         {
-            if (FileName == null) return true;
+            if (FileName == null) return null;
             try
             {
-                controller.OpenFile(FileName);
-                return true;
+                if (Regenerate) controller.RegenerateFile(FileName);
+                else controller.OpenFile(FileName);
+                return null;
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex.Message);
-                return false;
+                return ex.Message;
             }
         }
         private static string ReadCommandLine(string[] args)

@@ -42,17 +42,19 @@ namespace PrePoMax.Commands
 
 
         // Methods                                                                                                                  
-        public void AddAndExecute(Command command)
+        // False when the command failed, as a recorded script that raised
+        public bool AddAndExecute(Command command)
         {
             if (_blockReason != null) throw new CaeException(_blockReason);
             //
-            command.Execute(_controller);
+            bool executed = command.Execute(_controller);
             if (_suppressRecordingCount == 0)
             {
                 command.SequenceNumber = ++_lastSequenceNumber;
                 _commands.Add(command);
                 _controller.ModelChanged = true;
             }
+            return executed;
         }
         // Records a command whose work is already done
         public void AddExecuted(Command command)
@@ -62,19 +64,32 @@ namespace PrePoMax.Commands
             _commands.Add(command);
             _controller.ModelChanged = true;
         }
-        // Executes the commands of a history again, from a new model
-        public void ReplayHistory(List<Command> commands)
+        // Executes the commands of a history again, from a new model; returns the commands that failed
+        public List<Command> ReplayHistory(List<Command> commands)
         {
             Clear();
+            List<Command> failed = new List<Command>();
             _isReplayingHistory = true;
             try
             {
-                foreach (Command command in commands) AddAndExecute(command);
+                foreach (Command command in commands)
+                {
+                    if (!AddAndExecute(command)) failed.Add(command);
+                }
+                return failed;
             }
             finally
             {
                 _isReplayingHistory = false;
             }
+        }
+        // Takes the history of an opened model file, whose model its commands made: they are not run, and they were
+        // recorded by the session that saved the file
+        public void SetHistory(List<Command> commands)
+        {
+            Clear();
+            foreach (Command command in commands) command.SequenceNumber = 0;
+            _commands.AddRange(commands);
         }
         public void Clear()
         {

@@ -103,8 +103,9 @@ namespace PrePoMax
             _model.Properties.ModelSpace = modelSpace;
             _model.UnitSystem = new UnitSystem(unitSystemType);
             _form?.RegenerateTree();
+            UpdateAutomationState();
         }
-        // A .pmx model starts a new history from the opened file; a .pmh history is run again on a new model;
+        // A .pmx model is opened with its history; a .pmh history is run again on a new model;
         // a result file is opened beside the model
         public void OpenFile(string fileName)
         {
@@ -113,7 +114,12 @@ namespace PrePoMax
             {
                 FeModel model = PmxFileReader.Read(fileName, out object history);
                 New();
-                _model = model;
+                if (_batchRegenerationMode) ReplayHistory((List<Command>)history);
+                else
+                {
+                    _model = model;
+                    _commands.SetHistory((List<Command>)history);
+                }
                 _openedFileName = fileName;
                 CheckAndUpdateModelValidity(true);
             }
@@ -123,7 +129,7 @@ namespace PrePoMax
                 using (FileStream stream = File.OpenRead(fileName))
                     history = (List<Command>)new BinaryFormatter().Deserialize(stream);
                 New();
-                _commands.ReplayHistory(history);
+                ReplayHistory(history);
                 _openedFileName = null;
                 _modelChanged = false;
             }
@@ -152,7 +158,38 @@ namespace PrePoMax
             }
             else throw new CaeException("The file '" + fileName + "' cannot be opened: the " + extension +
                                         " files are not read.");
+            UpdateAutomationState();
             WriteDataToOutput("The file " + fileName + " was opened.");
+        }
+        // A batch regeneration (-r): the history of the .pmx or .pmh file runs again on a new model, and the first command
+        // that fails, or a meshing error, ends it with its error
+        public void RegenerateFile(string fileName)
+        {
+            _batchRegenerationMode = true;
+            try
+            {
+                OpenFile(fileName);
+            }
+            finally
+            {
+                _batchRegenerationMode = false;
+            }
+        }
+        private void ReplayHistory(List<Command> history)
+        {
+            List<Command> failed = _commands.ReplayHistory(history);
+            if (_batchRegenerationMode && failed.Count > 0)
+            {
+                string error = failed[0] is CRunPythonScript script && script.Result != null ? " " + script.Result.Error : "";
+                throw new CaeException("The command '" + failed[0].GetCommandString() + "' failed." + error);
+            }
+        }
+        // The session file of the automation server names the model file, and the window's indicator shows the state
+        private void UpdateAutomationState()
+        {
+            if (_form == null || _form.RpcServer == null) return;
+            _form.RpcServer.UpdateSessionFile();
+            _form.RpcServer.NotifyStateChanged();
         }
         // Geometry files go to the geometry, mesh files to the mesh; an .inp file brings its model items along
         public void ImportFile(string fileName, bool onlyMaterials)
@@ -249,6 +286,7 @@ namespace PrePoMax
             PmxFileWriter.Write(fileName, _model, _commands.GetCommands());
             _openedFileName = fileName;
             _modelChanged = false;
+            UpdateAutomationState();
             WriteDataToOutput("The model was saved to " + fileName + ".");
         }
         public void ExportModel(ModelExportTypeEnum exportType, string fileName, string[] partNames,

@@ -45,6 +45,8 @@ namespace PrePoMax
         }
         public PythonEngineResult RunPythonScript(string source)
         {
+            // A history that runs again, as a batch regeneration, may start the engine
+            PythonEngineManager.Initialize(PythonApi);
             _commands.SuppressRecording();
             try
             {
