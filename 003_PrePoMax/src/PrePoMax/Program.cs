@@ -58,7 +58,7 @@ namespace PrePoMax
                 }
                 if (StartAutomationServer) form.StartAutomationServer(AutomationReadOnly, false);
                 // The window shows the file it could not open
-                if (openError != null) form.Shown += (sender, e) => CaeGlobals.MessageBoxes.ShowError(openError);
+                if (openError != null) form.WriteErrorToOutput(openError);
                 Application.Run(form);
             }
             return 0;
