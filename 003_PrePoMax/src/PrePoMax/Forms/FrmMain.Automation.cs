@@ -15,6 +15,7 @@ namespace PrePoMax
         // How long the window waits after an exit call, so the call's answer is sent before the process ends.
         private const int AutomationExitDelay = 500;     // milliseconds
         private RpcServer _rpcServer;
+        private ToolStripStatusLabel _automationLabel;
         private bool _isWindowHidden;
 
 
@@ -36,9 +37,26 @@ namespace PrePoMax
             _rpcServer = new RpcServer(this, _controller);
             _rpcServer.IsReadOnlyRequested = readOnly;
             _rpcServer.RequestedPort = _controller.AutomationSettings.Port;
+            _automationLabel = new ToolStripStatusLabel();
+            _statusStrip.Items.Add(_automationLabel);
+            _rpcServer.StateChanged += RpcServer_StateChanged;
             _rpcServer.Start();
             // A closed window takes its server and session file with it.
             FormClosed += (sender, e) => _rpcServer.Stop();
+        }
+        // The status bar shows the server's state and the model file it names
+        private void RpcServer_StateChanged()
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke((MethodInvoker)RpcServer_StateChanged);
+                return;
+            }
+            string model = string.IsNullOrEmpty(_rpcServer.ModelFileName) ? "" :
+                           " - " + System.IO.Path.GetFileName(_rpcServer.ModelFileName);
+            _automationLabel.Text = !_rpcServer.IsRunning ? "Automation stopped" :
+                                    "Automation: " + _rpcServer.ConnectionCount + " connection(s)" +
+                                    (_rpcServer.IsReadOnly ? ", read only" : "") + model;
         }
         // Why an automation call cannot be served now, or null when the window is idle; called on the window's thread.
         public string GetAutomationBusyReason()
