@@ -62,6 +62,47 @@ namespace PrePoMax.Tests
             }
         }
 
+        [Fact]
+        public void SessionsSeeEachOtherAndShutdownAnswersAndEndsEach()
+        {
+            using (Session first = new Session())
+            using (Session second = new Session())
+            {
+                Assert.Contains("\\\"processId\\\":" + second.ProcessId + ",", Post(first.GetString("url"), first.GetString("token"),
+                    "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"list_sessions\",\"arguments\":{}}}"));
+                foreach (Session session in new[] { first, second })
+                {
+                    Assert.Contains("\"stopping\":true", session.Send("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"shutdown\"}"));
+                    session.AssertExits();
+                    Assert.Equal(0, session.ExitCode);
+                }
+            }
+        }
+
+        [Fact]
+        public void McpReadTopologyListsTheFacesOfABox()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "pmx-topology-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                using (Session session = new Session(folder))
+                {
+                    Assert.Contains("\"failed\":false", session.Send(Session.Exec(1, "pmx.new_model('ThreeD', 'MM_TON_S_C')\npmx.import_file(r'" +
+                        Session.WriteBrep(folder, "box", "Box(1) = {0, 0, 0, 2, 1, 1};") + "')")));
+                    string topology = Post(session.GetString("url"), session.GetString("token"),
+                        "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/call\",\"params\":{\"name\":\"read_topology\",\"arguments\":{}}}");
+                    Assert.Contains("\\\"face_count\\\": 6", topology);
+                    Assert.Contains("\"isError\":false", topology);
+                    session.Exit(3);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
         private static string Post(string url, string token, string body)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);

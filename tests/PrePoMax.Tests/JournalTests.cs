@@ -38,13 +38,16 @@ namespace PrePoMax.Tests
                     "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))",
                     "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Tip'), f3=-1000)",
                     "pmx.model.materials.rename('Steel', 'S235')",
+                    "pmx.model.tree.set_layout('femodel', 'node_sets', [{'group_name': 'Ends', 'items': ['Fixed', 'Tip']}])",
                     "pmx.export_to_calculix(r'" + Path.Combine(folder, "model.inp") + "')");
                 string history = RunSession(folder, script,
                     "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"history\",\"params\":{\"include_journal\":true," +
                     "\"journal_file\":\"" + journalFileName + "\"}}");
                 Assert.Contains("\"refusedCommandCount\":0", history);
                 // The journal writes model.inp into the work directory of the session that runs it.
-                RunSession(replayFolder, File.ReadAllText(journalFileName), null);
+                string layout = RunSession(replayFolder, File.ReadAllText(journalFileName), "{\"jsonrpc\":\"2.0\",\"id\":2," +
+                    "\"method\":\"eval\",\"params\":{\"expression\":\"pmx.model.tree.get_layout('femodel', 'node_sets')\"}}");
+                Assert.Contains("'group_name': 'Ends'", layout);
                 Assert.Equal(File.ReadAllText(Path.Combine(folder, "model.inp")),
                              File.ReadAllText(Path.Combine(replayFolder, "model.inp")));
             }

@@ -20,16 +20,33 @@ namespace PrePoMax.Tests
         private StreamWriter _writer;
 
         public int ProcessId { get { return _process.Id; } }
+        // bin/PrePoMax.exe in the shared output folder at the root of the checkout
+        public static string ExeFileName
+        {
+            get
+            {
+                DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                while (!File.Exists(Path.Combine(directory.FullName, "PrePoMax.sln"))) directory = directory.Parent;
+                return Path.Combine(directory.FullName, "bin", "PrePoMax.exe");
+            }
+        }
+        public string SessionFileName
+        {
+            get
+            {
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                                    "PrePoMax", "sessions", _process.Id + ".json");
+            }
+        }
         public int ExitCode { get { return _process.ExitCode; } }
 
-        public Session(string workDirectory = null)
+        // The switches after -w; the settings file is read from configDirectory/PrePoMax when it is given
+        public Session(string workDirectory = null, string switches = "-g No --rpc", string configDirectory = null)
         {
-            // The shared output folder bin/ at the root of the checkout
-            DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(directory.FullName, "PrePoMax.sln"))) directory = directory.Parent;
-            string arguments = "\"" + Path.Combine(directory.FullName, "bin", "PrePoMax.exe") + "\" -g No --rpc";
+            string arguments = "\"" + ExeFileName + "\" " + switches;
             if (workDirectory != null) arguments += " -w \"" + workDirectory + "\"";
             ProcessStartInfo info = new ProcessStartInfo("mono", arguments);
+            if (configDirectory != null) info.EnvironmentVariables["XDG_CONFIG_HOME"] = configDirectory;
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
@@ -39,8 +56,7 @@ namespace PrePoMax.Tests
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             // The session file the server writes names the pipe, the URL and the access token
-            string fileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                           "PrePoMax", "sessions", _process.Id + ".json");
+            string fileName = SessionFileName;
             for (int i = 0; i < 600 && !File.Exists(fileName) && !_process.HasExited; i++) Thread.Sleep(100);
             if (!File.Exists(fileName))
             {
@@ -51,6 +67,30 @@ namespace PrePoMax.Tests
             _sessionJson = File.ReadAllText(fileName);
         }
 
+        // Runs bin/PrePoMax.exe to its end and returns its exit code
+        public static int Run(string arguments, out string error)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo("mono", "\"" + ExeFileName + "\" " + arguments)
+                                                   { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+        // Writes the OpenCASCADE shape of the gmsh lines to a .brep file with Debian's gmsh
+        public static string WriteBrep(string folder, string name, string shape)
+        {
+            string geoFileName = Path.Combine(folder, name + ".geo");
+            string brepFileName = Path.Combine(folder, name + ".brep");
+            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\n" + shape + "\n");
+            using (Process gmsh = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
+                                                                     brepFileName + "\"") { UseShellExecute = false }))
+            {
+                gmsh.WaitForExit();
+            }
+            return brepFileName;
+        }
         public string GetString(string name)
         {
             Match match = Regex.Match(_sessionJson, "\"" + name + "\":\"([^\"]*)\"");

@@ -44,6 +44,28 @@ namespace PrePoMaxCmd.Tests
         }
 
         [Fact]
+        public void CtrlCInTerminalCancelsPrePoMaxAndReturnsSeven()
+        {
+            // script gives the command a terminal of its own, whose Ctrl+C reaches its whole process group
+            ProcessStartInfo info = new ProcessStartInfo("script", "-qfec \"mono '" +
+                Path.Combine(OutputDirectory, "PrePoMaxCmd.exe") + "' -g No --rpc\" /dev/null");
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            using (Process script = Process.Start(info))
+            {
+                string output = "";
+                while (!output.Contains("automation server")) output += (char)script.StandardOutput.Read();
+                string cmd = File.ReadAllText("/proc/" + script.Id + "/task/" + script.Id + "/children").Trim();
+                using (Process kill = Process.Start("kill", "-INT -- -" + cmd)) kill.WaitForExit();
+                output += script.StandardOutput.ReadToEnd();
+                script.WaitForExit();
+                Assert.Contains("Cancelling", output);
+                Assert.Equal(7, script.ExitCode);
+            }
+        }
+
+        [Fact]
         public void ReturnsSixWithoutPrePoMaxBesideIt()
         {
             string directory = Path.Combine(Path.GetTempPath(), "PrePoMaxCmd." + Guid.NewGuid().ToString("N"));
