@@ -140,13 +140,23 @@ namespace PrePoMax
                 return;
             }
             //
-            // A Ctrl+C of the terminal reaches this process too (under Mono, where the event is not shared, PrePoMaxCmd
-            // sends one): it cancels as the event does.
-            Console.CancelKeyPress += (sender, e) =>
+            // Under Mono, where the event is not shared, PrePoMaxCmd sends a SIGINT, as a Ctrl+C of the terminal does: it
+            // cancels as the event does. Mono.Posix's UnixSignal is taken by name (the reference assemblies lack it), as
+            // Console.CancelKeyPress would stop a session run in the background of a terminal.
+            Type unixSignal = Type.GetType("Mono.Unix.UnixSignal, Mono.Posix, Version=4.0.0.0, Culture=neutral, " +
+                                           "PublicKeyToken=0738eb9f132ed756");
+            if (unixSignal != null)
             {
-                e.Cancel = true;
-                _cancelEvent.Set();
-            };
+                WaitHandle sigint = (WaitHandle)Activator.CreateInstance(unixSignal,
+                    Enum.Parse(unixSignal.Assembly.GetType("Mono.Unix.Native.Signum"), "SIGINT"));
+                Thread interrupt = new Thread(() =>
+                {
+                    sigint.WaitOne();
+                    _cancelEvent.Set();
+                });
+                interrupt.IsBackground = true;
+                interrupt.Start();
+            }
             Thread listener = new Thread(() =>
             {
                 _cancelEvent.WaitOne();
