@@ -57,7 +57,7 @@ namespace PrePoMaxCmd.Tests
                 string output = "";
                 while (!output.Contains("automation server")) output += (char)script.StandardOutput.Read();
                 string cmd = File.ReadAllText("/proc/" + script.Id + "/task/" + script.Id + "/children").Trim();
-                using (Process kill = Process.Start("kill", "-INT -- -" + cmd)) kill.WaitForExit();
+                using (Process kill = Process.Start("sh", "-c \"kill -INT -" + cmd + "\"")) kill.WaitForExit();
                 output += script.StandardOutput.ReadToEnd();
                 script.WaitForExit();
                 Assert.Contains("Cancelling", output);
