@@ -14,13 +14,15 @@ namespace PrePoMax.ControllerTests
     // with Debian's gmsh and libgmsh installed
     public class ControllerSweepMeshTests
     {
-        // The part meshed with first order elements of the size 0.5 by the mesher setup item
-        private static FeElement[] Mesh(Controller controller, string[] partNames, MeshSetupItem meshSetupItem)
+        // The part meshed with elements of the size 0.5, first order unless asked, by the mesher setup item
+        private static FeElement[] Mesh(Controller controller, string[] partNames, MeshSetupItem meshSetupItem,
+                                        bool secondOrder = false)
         {
             GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts[partNames[0]];
             int[] partIds = new int[] { FeMesh.GetGeometryId(0, (int)GeometryType.Part, part.PartId) };
             controller.AddMeshSetupItem(new MeshingParameters("Meshing_Parameters-1") { MaxH = 0.5, RelativeSize = false,
-                                                                                          SecondOrder = false, CreationIds = partIds });
+                                                                                          SecondOrder = secondOrder,
+                                                                                          CreationIds = partIds });
             if (meshSetupItem.CreationIds == null) meshSetupItem.CreationIds = partIds;
             controller.AddMeshSetupItem(meshSetupItem);
             string[] meshedPartNames;
@@ -56,6 +58,23 @@ namespace PrePoMax.ControllerTests
                 int numOfSourceQuads = elements.Count(element => GetCoor(controller, element).Min(coor => coor[0]) < 1e-6);
                 Assert.True(numOfSourceQuads > 1);
                 Assert.Equal(5 * numOfSourceQuads, elements.Length);
+            }
+        }
+
+        [Fact]
+        public void SweptAndStructuredMeshesAreSecondOrderWhenAsked()
+        {
+            foreach (MeshSetupItem meshSetupItem in new MeshSetupItem[] { new SweepMesh("Sweep_Mesh-1"),
+                                                                          new TransfiniteMesh("Transfinite_Mesh-1") })
+            {
+                using (FrmMain form = new FrmMain())
+                {
+                    string[] partNames = form.Controller.ImportCadFile(ControllerMeshingTests.WriteBoxBrep());
+                    FeElement[] elements = Mesh(form.Controller, partNames, meshSetupItem, true);
+                    //
+                    Assert.NotEmpty(elements);
+                    Assert.All(elements, element => Assert.IsType<ParabolicHexaElement>(element));
+                }
             }
         }
 

@@ -52,18 +52,23 @@ namespace PrePoMax
         }
         // Sweeps a part with an active sweep mesh item into hexahedra, meshes a part with an active transfinite mesh item with
         // a structured mesh; else meshes a shell part with triangles and a solid
-        // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry
+        // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry, but the swept and
+        // structured meshes are read first order and converted
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)
         {
             SweepMesh sweepMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<SweepMesh>().FirstOrDefault();
             if (sweepMesh != null)
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
-                                                 () => CreateSweepMesh(part, sweepMesh, workDirectory)) };
+                                                 () => CreateSweepMesh(part, sweepMesh, workDirectory)),
+                                                 ConvertToSecondOrder = _controller.GetPartMeshingParameters(part.Name, null)
+                                                                                   .SecondOrder };
             TransfiniteMesh transfiniteMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<TransfiniteMesh>()
                                                          .FirstOrDefault();
             if (transfiniteMesh != null)
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
-                                                 () => CreateTransfiniteMesh(part, transfiniteMesh)) };
+                                                 () => CreateTransfiniteMesh(part, transfiniteMesh)),
+                                                 ConvertToSecondOrder = _controller.GetPartMeshingParameters(part.Name, null)
+                                                                                   .SecondOrder };
             //
             int dimension = part.PartType == PartType.Solid ? 3 : 2;
             int order = _controller.GetPartMeshingParameters(part.Name, null).SecondOrder ? 2 : 1;
