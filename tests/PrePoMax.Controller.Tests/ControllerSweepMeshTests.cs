@@ -103,6 +103,24 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void CylinderIsSweptAroundTheSeamOfItsSideIntoHexahedra()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                // The side of the cylinder r 1, h 1 is one face closed about its seam; QuadWild's stand-in splits gmsh's
+                // 13 segments of the circles in two, so the hexahedra miss less than 1 % of the volume pi
+                string[] partNames = controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 1};\n"));
+                SweepMesh sweepMesh = new SweepMesh("Sweep_Mesh-1");
+                sweepMesh.SweepAlgorithmMesh2D = SweepAlgorithmMesh2DEnum.QuadWild;
+                FeElement[] elements = Mesh(controller, partNames, sweepMesh);
+                //
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                Assert.InRange(controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 0.99 * Math.PI, Math.PI);
+            }
+        }
+
+        [Fact]
         public void TwoSweepBlocksOfTheItemAreSweptIntoHexahedra()
         {
             using (FrmMain form = new FrmMain())

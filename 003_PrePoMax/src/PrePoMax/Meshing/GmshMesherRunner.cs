@@ -168,6 +168,13 @@ namespace PrePoMax
             if (revolvedBlocks.Count > 0) SetRevolvedEdgeNumOfElements(revolvedBlocks.Values, blockIntervalCounts);
             Gmsh.Model.Mesh.Generate(2);
             MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
+            // A wall closed on itself about a seam, as the side of a cylinder, is filled with a structured mesh around the
+            // seam: gmsh's mesh of it does not keep the layers
+            foreach (SweepBlock block in blocks.Where(block => !block.IsRevolved))
+                foreach (SweepWall wall in SweepWallTopology.Classify(block.SourceSurfaceIds, block.WallSurfaceIds,
+                                                                      block.TargetSurfaceIds, surfaceIdEdgeIds)
+                                                            .Where(SweepSeamWallMesher.IsSeamWall))
+                    SweepSeamWallMesher.Mesh(wall, edgeIdNumOfElements.TryGetValue(wall.DirectionEdgeIds[0], out int count) ? count : 1);
             Gmsh.Model.Mesh.Clear(blocks.SelectMany(block => block.TargetSurfaceIds).Distinct()
                                         .Select(id => new Tuple<int, int>(2, id)).ToArray());
             //
