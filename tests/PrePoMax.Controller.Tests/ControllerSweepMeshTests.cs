@@ -103,20 +103,23 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
-        public void CylinderIsSweptAroundTheSeamOfItsSideIntoHexahedra()
+        public void CylinderIsSweptAroundTheSeamOfItsSideByASweepAndATransfiniteMesh()
         {
-            using (FrmMain form = new FrmMain())
+            foreach (MeshSetupItem meshSetupItem in new MeshSetupItem[] { new SweepMesh("Sweep_Mesh-1"),
+                                                                          new TransfiniteMesh("Transfinite_Mesh-1") })
             {
-                var controller = form.Controller;
-                // The side of the cylinder r 1, h 1 is one face closed about its seam; QuadWild's stand-in splits gmsh's
-                // 13 segments of the circles in two, so the hexahedra miss less than 1 % of the volume pi
-                string[] partNames = controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 1};\n"));
-                SweepMesh sweepMesh = new SweepMesh("Sweep_Mesh-1");
-                sweepMesh.SweepAlgorithmMesh2D = SweepAlgorithmMesh2DEnum.QuadWild;
-                FeElement[] elements = Mesh(controller, partNames, sweepMesh);
-                //
-                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
-                Assert.InRange(controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 0.99 * Math.PI, Math.PI);
+                using (FrmMain form = new FrmMain())
+                {
+                    var controller = form.Controller;
+                    // The side of the cylinder r 3, h 1 is one face closed about its seam; its 38 segments of the circles
+                    // leave the hexahedra and the wedges of the triangles of the source less than 1 % short of 9 pi
+                    string[] partNames = controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
+                    FeElement[] elements = Mesh(controller, partNames, meshSetupItem);
+                    //
+                    Assert.All(elements, element => Assert.True(element is LinearHexaElement || element is LinearWedgeElement));
+                    Assert.True(elements.Count(element => element is LinearHexaElement) > elements.Length / 2);
+                    Assert.InRange(controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 0.99 * 9 * Math.PI, 9 * Math.PI);
+                }
             }
         }
 

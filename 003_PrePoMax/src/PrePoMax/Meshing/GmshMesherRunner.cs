@@ -431,9 +431,11 @@ namespace PrePoMax
                 Gmsh.Model.OCC.GetMass(1, edgeId, out double length);
                 edgeIdCount[edgeId] = Math.Max(1, (int)Math.Round(length / maxH));
             }
-            List<TransfiniteSidePair> unbalancedPairs =
+            // With no structured faces there is nothing to balance
+            List<TransfiniteSideTriple> unbalancedTriples = new List<TransfiniteSideTriple>();
+            List<TransfiniteSidePair> unbalancedPairs = faces.Count == 0 ? new List<TransfiniteSidePair>() :
                 TransfiniteEdgeCountBalancer.Balance(edgeIdCount, new Dictionary<int, int>(edgeIdCount), new HashSet<int>(), pairs,
-                                                     triples, out List<TransfiniteSideTriple> unbalancedTriples);
+                                                     triples, out unbalancedTriples);
             HashSet<int> unbalancedFaceIds = new HashSet<int>(unbalancedPairs.Select(pair => pair.FaceId)
                                                                              .Concat(unbalancedTriples.Select(triple => triple.FaceId)));
             faces = faces.Where(face => !unbalancedFaceIds.Contains(face.FaceId)).ToList();
@@ -450,10 +452,13 @@ namespace PrePoMax
             Dictionary<int, TransfiniteFace> triangularFaces = faces.Where(face => face.NumberOfSides == 3 &&
                                                                                    !transfiniteSurfaceIds.Contains(face.FaceId))
                                                                     .ToDictionary(face => face.FaceId);
-            // The volumes: transfinite ones and prisms between triangular faces
+            // The volumes: transfinite ones, prisms between triangular faces and cylinders: a wall closed about a seam
+            // between two caps, which is swept from cap to cap
             Gmsh.Model.GetEntities(out Tuple<int, int>[] volumeDimTags, 3);
             HashSet<int> structuredVolumeIds = new HashSet<int>();
             List<GmshThreeBlockPrism> prisms = new List<GmshThreeBlockPrism>();
+            Dictionary<SweepBlock, SweepWall> seamWallBlocks = new Dictionary<SweepBlock, SweepWall>();
+            Dictionary<int, int[]> blockSurfaceIdEdgeIds = new Dictionary<int, int[]>();
             foreach (int volumeId in volumeDimTags.Select(dimTag => dimTag.Item2))
             {
                 Gmsh.Model.GetAdjacencies(3, volumeId, out _, out int[] surfaceIds);
@@ -481,6 +486,22 @@ namespace PrePoMax
                     prisms.Add(prism);
                     structuredVolumeIds.Add(volumeId);
                 }
+                else if (surfaceIds.Length == 3)
+                {
+                    foreach (int wallId in surfaceIds)
+                    {
+                        int[] endIds = surfaceIds.Where(id => id != wallId).ToArray();
+                        SweepWall wall = SweepWallTopology.Classify(new[] { endIds[0] }, new[] { wallId }, new[] { endIds[1] },
+                                                                    surfaceIdEdgeIds)[0];
+                        if (!SweepSeamWallMesher.IsSeamWall(wall)) continue;
+                        seamWallBlocks.Add(new SweepBlock(new HashSet<int>() { endIds[0] }, new HashSet<int>() { wallId },
+                                                          new HashSet<int>() { endIds[1] }) { VolumeId = volumeId }, wall);
+                        foreach (var entry in surfaceIdEdgeIds) blockSurfaceIdEdgeIds[entry.Key] = entry.Value;
+                        if (recombine) foreach (int surfaceId in surfaceIds) Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
+                        structuredVolumeIds.Add(volumeId);
+                        break;
+                    }
+                }
             }
             // The structured faces are recombined when the item says so, unless they bound a volume meshed by the 3D
             // algorithm, as the mesh holds no pyramids
@@ -498,6 +519,15 @@ namespace PrePoMax
             foreach (GmshThreeBlockPrism prism in prisms) prism.MeshCaps(capNodeTags, capGrids);
             foreach (TransfiniteFace face in triangularFaces.Values.Where(face => !capNodeTags.ContainsKey(face.FaceId)))
                 GmshThreeBlockMesher.Mesh(face, isRecombined(face.FaceId));
+            // The cylinders are swept before gmsh meshes the other volumes, which it leaves as they are: Gmsh 4.8 builds
+            // no valid pyramids on the quads of their faces
+            foreach (var entry in seamWallBlocks)
+            {
+                SweepSeamWallMesher.Mesh(entry.Value, 1);
+                Gmsh.Model.Mesh.Clear(new[] { new Tuple<int, int>(2, entry.Key.TargetSurfaceIds.First()) });
+                SweepMethods.CreateSweepMesh(new[] { entry.Key }, 0, blockSurfaceIdEdgeIds, null);
+            }
+            Gmsh.Option.SetNumber("Mesh.MeshOnlyEmpty", 1);
             Gmsh.Model.Mesh.Generate(3);
             foreach (GmshThreeBlockPrism prism in prisms)
             {
