@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using CaeMesh;
 using GmshCommon;
@@ -27,7 +28,7 @@ namespace PrePoMax.ControllerTests
             controller.AddMeshSetupItem(meshSetupItem);
             string[] meshedPartNames;
             Assert.True(controller.CreateMeshes(partNames, out meshedPartNames), string.Join(" ", controller.LastMeshingErrors));
-            return controller.Model.Mesh.Parts[partNames[0]].Labels.Select(id => controller.Model.Mesh.Elements[id]).ToArray();
+            return controller.Model.Mesh.Elements.Values.ToArray();
         }
         private static double[][] GetCoor(Controller controller, FeElement element)
         {
@@ -120,6 +121,43 @@ namespace PrePoMax.ControllerTests
                     Assert.True(elements.Count(element => element is LinearHexaElement) > elements.Length / 2);
                     Assert.InRange(controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 0.99 * 9 * Math.PI, 9 * Math.PI);
                 }
+            }
+        }
+
+        [Fact]
+        public void CompoundOfMirrorImagesIsSweptOneCellAndMirrored()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                // Two pentagonal prisms, mirror images across x = 0, are the cells of a compound made from their fragments
+                string prism = "Point(1) = {0, 0, 0}; Point(2) = {1.2, 0, 0}; Point(3) = {1.6, 0.6, 0}; Point(4) = {1, 1.4, 0}; " +
+                               "Point(5) = {0, 1.4, 0};\nLine(1) = {1, 2}; Line(2) = {2, 3}; Line(3) = {3, 4}; Line(4) = {4, 5}; " +
+                               "Line(5) = {5, 1};\nCurve Loop(1) = {1, 2, 3, 4, 5}; Plane Surface(1) = {1};\n" +
+                               "Extrude {0, 0, 1} { Surface{1}; }\n";
+                string[] cellNames = controller.ImportCadFile(WriteBrep("right", prism))
+                                               .Concat(controller.ImportCadFile(WriteBrep("left", prism +
+                                                                                 "Symmetry {1, 0, 0, 0} { Volume{1}; }\n")))
+                                               .ToArray();
+                GeometryPart whole = (GeometryPart)controller.Model.Geometry.Parts[controller.ImportCadFile(WriteBrep("prisms",
+                    prism + "Symmetry {1, 0, 0, 0} { Duplicata { Volume{1}; } }\n" +
+                    "BooleanFragments{ Volume{1}; Delete; }{ Volume{2}; Delete; }\n"))[0]];
+                CompoundGeometryPart compound = new CompoundGeometryPart(whole.Name, whole.PartId, whole.NodeLabels, whole.Labels,
+                                                                         whole.ElementTypes, cellNames)
+                {
+                    Visualization = whole.Visualization, BoundingBox = whole.BoundingBox, CADFileData = whole.CADFileData
+                };
+                controller.Model.Geometry.Parts.Replace(whole.Name, whole.Name, compound);
+                FeElement[] elements = Mesh(controller, new[] { whole.Name }, new SweepMesh("Sweep_Mesh-1"));
+                // The right cell is swept, the left one gets its mirror image; they meet at shared nodes
+                Assert.Equal(cellNames, controller.Model.Mesh.Parts.Keys.OrderByDescending(name => name).ToArray());
+                Assert.Equal(elements.Length, 2 * controller.Model.Mesh.Parts[cellNames[0]].Labels.Length);
+                Func<double, double, double, string> key = (x, y, z) => (Math.Round(x, 6) + 0.0) + " " + Math.Round(y, 6) + " " +
+                                                                        Math.Round(z, 6);
+                double[][] coor = elements.SelectMany(element => GetCoor(controller, element)).ToArray();
+                HashSet<string> keys = new HashSet<string>(coor.Select(c => key(c[0], c[1], c[2])));
+                Assert.All(coor, c => Assert.Contains(key(-c[0], c[1], c[2]), keys));
+                Assert.Equal(keys.Count, elements.SelectMany(element => element.NodeIds).Distinct().Count());
             }
         }
 

@@ -139,6 +139,12 @@ namespace PrePoMax
             }
             List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
                                                       : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
+            // With the item's symmetry the cells of a compound that are mirror images of its master cells are not swept: the
+            // meshes of the master cells are mirrored onto them
+            SweepSymmetry symmetry = sweepMesh.HasSymmetry ? FindSweepSymmetry(part, sweepMesh, output) : null;
+            HashSet<int> mirroredVolumeIds = new HashSet<int>(symmetry?.PartIds.Select(ids => GetCellVolumeId(part, ids[0])) ??
+                                                              new int[0]);
+            blocks = blocks.Where(block => !mirroredVolumeIds.Contains(block.VolumeId)).ToList();
             Dictionary<int, int> edgeIdNumOfElements = GetDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds);
             // The source surfaces of an item meshed by QuadWild are left triangles for QuadWild, the others are recombined
             List<SweepQuadWildGroup> groups = sweepMesh.SourceMesher == SweepSourceMesherEnum.QUADWILD
@@ -187,10 +193,86 @@ namespace PrePoMax
                                                                                                 blockIntervalCounts[block],
                                                                                                 builtWallIds, wallNodeTags,
                                                                                                 capNodeOrigins));
+            if (symmetry != null) MirrorCellMeshes(part, symmetry);
             //
-            FeMesh mesh = ReadGmshVolumeMesh(blocks.Select(block => block.VolumeId).Distinct(), part.Name);
+            FeMesh mesh = ReadGmshVolumeMesh(blocks.Select(block => block.VolumeId).Concat(mirroredVolumeIds).Distinct(), part.Name);
             foreach (string line in output) _controller.Form?.WriteDataToOutput(line);
             return mesh;
+        }
+        // The mirror symmetry of the cells of a compound part: the cells are its sub parts; none for another part or for cells
+        // that are not symmetric, which the output says why
+        private SweepSymmetry FindSweepSymmetry(GeometryPart part, SweepMesh sweepMesh, List<string> output)
+        {
+            CompoundGeometryPart compoundPart = part as CompoundGeometryPart;
+            if (compoundPart == null || compoundPart.SubPartNames == null) return null;
+            GeometryPart[] cells = compoundPart.SubPartNames.Select(name => (GeometryPart)_controller.Model.Geometry.Parts[name])
+                                                            .ToArray();
+            SweepSymmetry symmetry = SweepSymmetry.Find(_controller.Model.Geometry, cells,
+                                                        _controller.GetActiveValidMeshSetupItems<MeshSetupItem>(part.Name, null),
+                                                        sweepMesh.CreationIds, out string reason);
+            if (symmetry != null)
+                output.Add("Sweep symmetry: the meshes of " + symmetry.MasterParts.Length + " cell/s are mirrored onto " +
+                           symmetry.PartIds.Length + " cell/s across " + symmetry.Planes.Length + " plane/s.");
+            else if (reason != null) output.Add("Sweep symmetry: every cell is swept, as " + reason + ".");
+            return symmetry;
+        }
+        // The gmsh volume of the cell of the compound part: the cells are the solids of the compound in their order
+        private int GetCellVolumeId(GeometryPart part, int cellPartId)
+        {
+            string[] subPartNames = ((CompoundGeometryPart)part).SubPartNames;
+            return Array.FindIndex(subPartNames, name => _controller.Model.Geometry.Parts[name].PartId == cellPartId) + 1;
+        }
+        // Each mirrored cell gets the mirror image of the volume mesh of its master cell in new nodes, which are joined to the
+        // others where they meet as the mesh is read; an odd number of mirrors turns the elements inside out, so their nodes
+        // are taken in the other turn
+        private void MirrorCellMeshes(GeometryPart part, SweepSymmetry symmetry)
+        {
+            Gmsh.Model.Mesh.GetNodes(out IntPtr[] nodeTags, out double[] coor, -1, -1, false, false);
+            Dictionary<IntPtr, double[]> nodeTagCoor = new Dictionary<IntPtr, double[]>();
+            for (int i = 0; i < nodeTags.Length; i++) nodeTagCoor[nodeTags[i]] = new[] { coor[3 * i], coor[3 * i + 1], coor[3 * i + 2] };
+            Dictionary<int, int[]> typeTurnedOrder = new Dictionary<int, int[]>()
+            {
+                { 4, new[] { 0, 2, 1, 3 } }, { 5, new[] { 0, 3, 2, 1, 4, 7, 6, 5 } }, { 6, new[] { 0, 2, 1, 3, 5, 4 } },
+                { 7, new[] { 0, 3, 2, 1, 4 } }
+            };
+            foreach (int[] ids in symmetry.PartIds)
+            {
+                int bits = ids[2];
+                bool turned = Enumerable.Range(0, symmetry.Planes.Length).Count(i => (bits & (1 << i)) != 0) % 2 == 1;
+                Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out IntPtr[][] elementNodeTags, 3,
+                                            GetCellVolumeId(part, ids[1]));
+                Gmsh.Model.Mesh.GetMaxNodeTag(out IntPtr maxNodeTag);
+                Gmsh.Model.Mesh.GetMaxElementTag(out IntPtr maxElementTag);
+                long nextNodeTag = maxNodeTag.ToInt64();
+                long nextElementTag = maxElementTag.ToInt64();
+                Dictionary<IntPtr, IntPtr> mirroredNodeTags = new Dictionary<IntPtr, IntPtr>();
+                List<IntPtr> newNodeTags = new List<IntPtr>();
+                List<double> mirroredCoor = new List<double>();
+                IntPtr[][] mirroredElementTags = new IntPtr[types.Length][];
+                IntPtr[][] mirroredElementNodeTags = new IntPtr[types.Length][];
+                for (int i = 0; i < types.Length; i++)
+                {
+                    int[] order = typeTurnedOrder[types[i]];
+                    int numOfNodes = order.Length;
+                    mirroredElementTags[i] = elementTags[i].Select(tag => new IntPtr(++nextElementTag)).ToArray();
+                    mirroredElementNodeTags[i] = new IntPtr[elementNodeTags[i].Length];
+                    for (int j = 0; j < elementNodeTags[i].Length; j++)
+                    {
+                        IntPtr nodeTag = elementNodeTags[i][j - j % numOfNodes + (turned ? order[j % numOfNodes] : j % numOfNodes)];
+                        if (!mirroredNodeTags.TryGetValue(nodeTag, out IntPtr mirroredNodeTag))
+                        {
+                            mirroredNodeTag = new IntPtr(++nextNodeTag);
+                            mirroredNodeTags.Add(nodeTag, mirroredNodeTag);
+                            newNodeTags.Add(mirroredNodeTag);
+                            mirroredCoor.AddRange(SweepSymmetry.Transform(nodeTagCoor[nodeTag], symmetry.Planes, bits));
+                        }
+                        mirroredElementNodeTags[i][j] = mirroredNodeTag;
+                    }
+                }
+                int volumeId = GetCellVolumeId(part, ids[0]);
+                Gmsh.Model.Mesh.AddNodes(3, volumeId, newNodeTags.ToArray(), mirroredCoor.ToArray());
+                Gmsh.Model.Mesh.AddElements(3, volumeId, types, mirroredElementTags, mirroredElementNodeTags);
+            }
         }
         // The groups of source surfaces QuadWild meshes: the connected source surfaces of the blocks with their edges and
         // points; an edge with the item's number of elements is fixed
