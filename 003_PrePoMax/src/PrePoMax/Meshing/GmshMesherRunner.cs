@@ -181,6 +181,8 @@ namespace PrePoMax
                                                                       block.TargetSurfaceIds, surfaceIdEdgeIds)
                                                             .Where(SweepSeamWallMesher.IsSeamWall))
                     SweepSeamWallMesher.Mesh(wall, edgeIdNumOfElements.TryGetValue(wall.DirectionEdgeIds[0], out int count) ? count : 1);
+            // A non-convex quadrilateral of a source would sweep into inverted hexahedra: it is split into two triangles
+            SweepSourceRepair.SplitNonConvexQuadrilaterals(blocks.SelectMany(block => block.SourceSurfaceIds).Distinct(), output.Add);
             Gmsh.Model.Mesh.Clear(blocks.SelectMany(block => block.TargetSurfaceIds).Distinct()
                                         .Select(id => new Tuple<int, int>(2, id)).ToArray());
             //
