@@ -22,6 +22,7 @@ namespace PrePoMax
         private void UpdateAfterPartsChanged()
         {
             _modelChanged = true;
+            UpdateMeshBasedItems();
             _form?.RegenerateTree();
         }
         // The items that are defined on the geometry follow the geometry: they are checked again
@@ -31,9 +32,11 @@ namespace PrePoMax
             _form?.RegenerateTree();
         }
         // The mesh setup items are valid while the parts they are defined on exist; the sets of the mesh are valid
-        // while their nodes and elements exist
+        // while their nodes and elements exist, the model items while the regions they name exist and are valid
         public void CheckAndUpdateModelValidity(bool emptySelectionsAreOK)
         {
+            _model.UpdateNCalcParameters();
+            //
             HashSet<int> geometryPartIds = new HashSet<int>(_model.Geometry == null ? new int[0] :
                                                             _model.Geometry.Parts.Values.Select(part => part.PartId));
             if (_model.Geometry != null)
@@ -50,9 +53,12 @@ namespace PrePoMax
             {
                 foreach (FeNodeSet nodeSet in mesh.NodeSets.Values)
                     nodeSet.Valid = AreLabelsValid(nodeSet.Labels, mesh.Nodes.ContainsKey, emptySelectionsAreOK);
+                HashSet<int> partIds = new HashSet<int>(mesh.Parts.Values.Select(part => part.PartId));
                 foreach (FeElementSet elementSet in mesh.ElementSets.Values)
-                    elementSet.Valid = AreLabelsValid(elementSet.Labels, mesh.Elements.ContainsKey, emptySelectionsAreOK);
+                    elementSet.Valid = AreLabelsValid(elementSet.Labels, elementSet.CreatedFromParts ? (Func<int, bool>)partIds.Contains :
+                                                      mesh.Elements.ContainsKey, emptySelectionsAreOK);
             }
+            _model.UpdateRegionItemsValidity();
             _form?.RegenerateTree();
         }
         private static bool AreLabelsValid(int[] labels, Func<int, bool> exists, bool emptySelectionsAreOK)

@@ -201,6 +201,7 @@ namespace PrePoMax
         // The items that follow the mesh are computed from it
         private void UpdateModelItem(NamedClass item)
         {
+            _model.UpdateSelectionRegions(item);
             FeMesh mesh = _model.Mesh;
             if (mesh == null) return;
             if (item is FeNodeSet nodeSet)
@@ -217,10 +218,24 @@ namespace PrePoMax
             {
                 mesh.UpdateCoordinateSystem(coordinateSystem);
             }
+            else if (item is FeReferencePoint referencePoint)
+            {
+                mesh.UpdateReferencePoint(referencePoint);
+            }
+        }
+        // When the mesh changes, the items computed from it are computed again
+        private void UpdateMeshBasedItems()
+        {
+            FeMesh mesh = _model.Mesh;
+            if (mesh == null) return;
+            foreach (NamedClass item in mesh.NodeSets.Values.Cast<NamedClass>().Concat(mesh.Surfaces.Values)
+                                            .Concat(mesh.CoordinateSystems.Values).Concat(mesh.ReferencePoints.Values))
+                UpdateModelItem(item);
         }
         private void UpdateAfterModelItemsChanged()
         {
             _modelChanged = true;
+            _model.RemoveUnusedSelectionRegions();
             CheckAndUpdateModelValidity(true);
         }
         // Copies the item into the steps that follow its step and support it, in place of an item of the same name

@@ -301,13 +301,38 @@ namespace PrePoMax
         // Reference points
         public void AddResultReferencePoint(FeReferencePoint referencePoint)
         {
+            UpdateResultReferencePoint(GetCurrentResultOrThrow(), referencePoint);
             GetCurrentResultOrThrow().Mesh.ReferencePoints.Add(referencePoint.Name, referencePoint);
+            GetCurrentResultOrThrow().Mesh.UpdateReferencePoint(referencePoint);
             UpdateAfterResultsChanged();
         }
         public void ReplaceResultReferencePoint(string oldReferencePointName, FeReferencePoint referencePoint)
         {
+            UpdateResultReferencePoint(GetCurrentResultOrThrow(), referencePoint);
             GetCurrentResultOrThrow().Mesh.ReferencePoints.Replace(oldReferencePointName, referencePoint.Name, referencePoint);
+            GetCurrentResultOrThrow().Mesh.UpdateReferencePoint(referencePoint);
             UpdateAfterResultsChanged();
+        }
+        // A reference point made from nodes, a node set or a surface takes its coordinates from the nodes of the result mesh
+        private static void UpdateResultReferencePoint(FeResults results, FeReferencePoint referencePoint)
+        {
+            double[] coor;
+            FeReferencePointCreatedFrom createdFrom = referencePoint.CreatedFrom;
+            if (FeResults.IsMadeFromNodes(referencePoint))
+                coor = results.GetPointFromNodes(referencePoint.CreationIds, null, 0, 0);
+            else if (createdFrom == FeReferencePointCreatedFrom.CenterOfGravity ||
+                     createdFrom == FeReferencePointCreatedFrom.BoundingBoxCenter)
+            {
+                string nodeSetName = referencePoint.RegionType == RegionTypeEnum.SurfaceName ?
+                                     results.Mesh.Surfaces[referencePoint.RegionName].NodeSetName : referencePoint.RegionName;
+                coor = results.GetCenterOfNodes(results.Mesh.NodeSets[nodeSetName].Labels,
+                                                createdFrom == FeReferencePointCreatedFrom.BoundingBoxCenter);
+            }
+            else return;
+            //
+            referencePoint.X.SetEquationFromValue(coor[0], false);
+            referencePoint.Y.SetEquationFromValue(coor[1], false);
+            referencePoint.Z.SetEquationFromValue(coor[2], false);
         }
         public void HideResultReferencePoints(string[] referencePointNames)
         {
@@ -328,14 +353,29 @@ namespace PrePoMax
         // Coordinate systems
         public void AddResultCoordinateSystem(CoordinateSystem coordinateSystem)
         {
+            UpdateResultCoordinateSystem(GetCurrentResultOrThrow(), coordinateSystem);
             GetCurrentResultOrThrow().Mesh.CoordinateSystems.Add(coordinateSystem.Name, coordinateSystem);
             UpdateAfterResultsChanged();
         }
         public void ReplaceResultCoordinateSystem(string oldCoordinateSystemName, CoordinateSystem coordinateSystem)
         {
+            UpdateResultCoordinateSystem(GetCurrentResultOrThrow(), coordinateSystem);
             GetCurrentResultOrThrow().Mesh.CoordinateSystems.Replace(oldCoordinateSystemName, coordinateSystem.Name,
                                                                      coordinateSystem);
             UpdateAfterResultsChanged();
+        }
+        // The points of a coordinate system made from nodes take their coordinates from the nodes of the result mesh
+        private static void UpdateResultCoordinateSystem(FeResults results, CoordinateSystem coordinateSystem)
+        {
+            CsPointCreatedFromEnum[] createdFrom = { coordinateSystem.CenterCreatedFrom, coordinateSystem.PointXCreatedFrom,
+                                                     coordinateSystem.PointXYCreatedFrom };
+            int[][] creationIds = { coordinateSystem.CenterCreationIds, coordinateSystem.PointXCreationIds,
+                                    coordinateSystem.PointXYCreationIds };
+            for (int i = 0; i < 3; i++)
+            {
+                if (createdFrom[i] != CsPointCreatedFromEnum.Coordinates && creationIds[i] != null)
+                    coordinateSystem.SetPoint(i + 1, results.GetPointFromNodes(creationIds[i], null, 0, 0));
+            }
         }
         public void HideResultCoordinateSystems(string[] coordinateSystemNames)
         {
@@ -437,6 +477,162 @@ namespace PrePoMax
         {
             GetCurrentResultOrThrow().RemoveResultHistoryComponents(historyOutputName, fieldName, componentNames);
             UpdateAfterResultsChanged();
+        }
+        // The result display handed to the viewport: the nodes of the result mesh moved by the displacements times the
+        // scale factor of the deformation, the values of the plotted component at the nodes with the range of the legend
+        // and the nodes of the min/max marks, and the cells of the visible parts over the node indices
+        public vtkControl.vtkMaxActorData GetResultActorData(DeformationScaleFactorTypeEnum deformationType,
+                                                             float deformationFactor)
+        {
+            FeResults results = CurrentResult;
+            if (results == null) return null;
+            FieldData fieldData = _currentFieldData;
+            int stepId;
+            int incrementId;
+            if (fieldData != null)
+            {
+                stepId = fieldData.StepId;
+                incrementId = fieldData.StepIncrementId;
+            }
+            else
+            {
+                Dictionary<int, int[]> increments = results.GetAllExistingIncrementIds();
+                if (increments.Count == 0) return null;
+                stepId = increments.Keys.Max();
+                incrementId = increments[stepId].Max();
+            }
+            // The deformed nodes
+            int[] nodeIds = results.NodeIds;
+            double[][] coor = nodeIds.Select(nodeId => results.UndeformedNodes[nodeId].Coor.ToArray()).ToArray();
+            Field displacements = results.GetField("DISP", stepId, incrementId);
+            string[] names = results.GetTensorComponentNames("DISP");
+            if (_viewResultsType != ViewResultsTypeEnum.Undeformed && displacements != null && names != null)
+            {
+                float[][] u = names.Select(displacements.GetComponentValues).ToArray();
+                double scale = GetDeformationScale(results, u, deformationType, deformationFactor);
+                for (int i = 0; i < coor.Length; i++)
+                    for (int j = 0; j < 3; j++) coor[i][j] += scale * u[j][i];
+            }
+            //
+            vtkControl.vtkMaxActorData data = new vtkControl.vtkMaxActorData();
+            data.Name = "Results";
+            data.Geometry.Nodes.Coor = coor;
+            data.Geometry.Cells = results.Mesh.Parts.Values.Where(part => part.Visible && part.Visualization?.Cells != null)
+                                         .SelectMany(part => part.Visualization.Cells)
+                                         .Select(cell => cell.Select(results.GetNodeIndex).ToArray()).ToArray();
+            // The plotted values
+            Field field = fieldData == null ? null : results.GetField(fieldData.Name, stepId, incrementId);
+            if (_viewResultsType == ViewResultsTypeEnum.Undeformed || _viewResultsType == ViewResultsTypeEnum.Deformed ||
+                field == null || !field.ContainsComponent(fieldData.Component)) return data;
+            float[] values = field.GetComponentValues(fieldData.Component);
+            data.Geometry.Nodes.Values = values;
+            vtkControl.vtkMaxColorSpectrum spectrum = _settings.Legend.ColorSpectrum;
+            IEnumerable<float> rangeValues = values;
+            if (spectrum.MinMaxType == vtkControl.vtkColorSpectrumMinMaxType.AllIncrements)
+            {
+                rangeValues = results.GetAllExistingIncrementIds()
+                                     .SelectMany(entry => entry.Value.Select(id => results.GetField(fieldData.Name, entry.Key, id)))
+                                     .Where(item => item != null).SelectMany(item => item.GetComponentValues(fieldData.Component));
+            }
+            rangeValues = rangeValues.Where(value => !float.IsNaN(value));
+            bool user = spectrum.MinMaxType == vtkControl.vtkColorSpectrumMinMaxType.User;
+            data.MinValue = user ? (float)spectrum.MinUserValue : rangeValues.DefaultIfEmpty().Min();
+            data.MaxValue = user ? (float)spectrum.MaxUserValue : rangeValues.DefaultIfEmpty().Max();
+            data.NumberOfColors = spectrum.NumberOfColors;
+            if (_settings.Post.ShowMinValueLocation) data.MinNodeIndex = Array.IndexOf(values, values.Min());
+            if (_settings.Post.ShowMaxValueLocation) data.MaxNodeIndex = Array.IndexOf(values, values.Max());
+            return data;
+        }
+        // True scale 1, automatic: the largest displacement is drawn as 5 % of the size of the result mesh (times the
+        // factor of the type)
+        private static double GetDeformationScale(FeResults results, float[][] u, DeformationScaleFactorTypeEnum deformationType,
+                                                  float deformationFactor)
+        {
+            switch (deformationType)
+            {
+                case DeformationScaleFactorTypeEnum.Undeformed: return 0;
+                case DeformationScaleFactorTypeEnum.TrueScale: return 1;
+                case DeformationScaleFactorTypeEnum.UserDefined: return deformationFactor;
+            }
+            double maxDisplacement = 0;
+            for (int i = 0; i < u[0].Length; i++)
+                maxDisplacement = Math.Max(maxDisplacement, Math.Sqrt(u[0][i] * u[0][i] + u[1][i] * u[1][i] + u[2][i] * u[2][i]));
+            if (maxDisplacement == 0) return 0;
+            BoundingBox box = new BoundingBox();
+            foreach (FeNode node in results.UndeformedNodes.Values) box.IncludeCoor(node.Coor);
+            double factor = deformationType == DeformationScaleFactorTypeEnum.Automatic025 ? 0.25 :
+                            deformationType == DeformationScaleFactorTypeEnum.Automatic05 ? 0.5 :
+                            deformationType == DeformationScaleFactorTypeEnum.Automatic2 ? 2 :
+                            deformationType == DeformationScaleFactorTypeEnum.Automatic5 ? 5 : 1;
+            return factor * 0.05 * box.GetDiagonal() / maxDisplacement;
+        }
+        // The shell elements of the model with the material axes and the layers of their sections, which CalculiX expands
+        // into elements of the same ids
+        private Dictionary<int, ShellElementData> GetShellElementData()
+        {
+            Dictionary<int, ShellElementData> shellElementData = new Dictionary<int, ShellElementData>();
+            if (_model.Mesh == null) return shellElementData;
+            foreach (Section section in _model.Sections.Values.Where(item => item.Active))
+            {
+                List<ShellLayerData> layers = new List<ShellLayerData>();
+                if (section is ShellSection)
+                    layers.Add(GetShellLayerData(section.MaterialName, section.Thickness.Value, 0));
+                else if (section is CompositeShellSection composite)
+                {
+                    List<CompositeLayer> compositeLayers = composite.Layers.ToList();
+                    if (composite.Symmetric) compositeLayers.AddRange(composite.Layers.AsEnumerable().Reverse());
+                    foreach (CompositeLayer layer in compositeLayers)
+                        layers.Add(GetShellLayerData(layer.MaterialName, layer.Thickness.Value, layer.Angle.Value));
+                }
+                else continue;
+                //
+                MaterialOrientation orientation = _model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&
+                    item.RegionType == section.RegionType && item.RegionName == section.RegionName);
+                foreach (int elementId in _model.GetElementIdsOfRegion(section))
+                {
+                    FeElement element = _model.Mesh.Elements[elementId];
+                    if (!MaterialOrientationCalculator.IsShellElement(element)) continue;
+                    shellElementData[elementId] = new ShellElementData
+                    {
+                        Axes = MaterialOrientationCalculator.GetShellMaterialAxes(_model.Mesh, element, orientation),
+                        Layers = layers.ToArray()
+                    };
+                }
+            }
+            return shellElementData;
+        }
+        // The plane stress constants E1, E2, nu12, G12 and the composite strengths of the material
+        private ShellLayerData GetShellLayerData(string materialName, double thickness, double angle)
+        {
+            ShellLayerData layer = new ShellLayerData { Thickness = thickness, Angle = angle };
+            Material material;
+            if (materialName == null || !_model.Materials.TryGetValue(materialName, out material)) return layer;
+            foreach (MaterialProperty property in material.Properties)
+            {
+                if (property is Elastic elastic)
+                {
+                    double e = elastic.YoungsPoissonsTemp[0][0].Value;
+                    double nu = elastic.YoungsPoissonsTemp[0][1].Value;
+                    layer.PlaneStressConstants = new double[] { e, e, nu, e / (2 * (1 + nu)) };
+                }
+                else if (property is ElasticWithDensity elasticWithDensity)
+                {
+                    double e = elasticWithDensity.YoungsModulus.Value;
+                    double nu = elasticWithDensity.PoissonsRatio.Value;
+                    layer.PlaneStressConstants = new double[] { e, e, nu, e / (2 * (1 + nu)) };
+                }
+                else if (property is ElasticLamina lamina)
+                    layer.PlaneStressConstants = lamina.LaminaConstantsTemp[0].Take(4).Select(value => value.Value).ToArray();
+                else if (property is ElasticEngineeringConstants constants)
+                    layer.PlaneStressConstants = new[] { 0, 1, 3, 6 }.Select(i => constants.EngineeringConstantsTemp[0][i].Value)
+                                                                      .ToArray();
+                else if (property is CompositeStrength strength)
+                    layer.Strengths = new[] { strength.TensileStrength1, strength.CompressiveStrength1, strength.TensileStrength2,
+                                              strength.CompressiveStrength2, strength.ShearStrength12,
+                                              strength.ShearStrength23, strength.TsaiWuCoefficient }
+                                      .Select(value => value.Value).ToArray();
+            }
+            return layer;
         }
         // Integration
         public IntegrationScaleType GetDefaultResultIntegrationCrossSection()

@@ -203,12 +203,15 @@ namespace FileInOut.Output.Calculix
                     elementSet.Labels.Select(ToString);
                 return GetSet("*Elset, Elset=" + elementSet.Name, items);
             }));
-            keywords.Add(GetTitle("Surfaces", mesh.Surfaces.Values, GetSurface));
+            keywords.Add(GetTitle("Surfaces", mesh.Surfaces.Values, surface => GetSurface(surface, mesh)));
             keywords.Add(GetTitle("Materials", model.Materials.Values, GetMaterial));
             keywords.Add(GetTitle("Material orientations", model.MaterialOrientations.Values,
                                   orientation => GetOrientation(orientation, mesh)));
+            // The elements the writer adds are numbered after the mesh elements
+            int maxElementId = mesh.Elements.Count == 0 ? 0 : mesh.Elements.Keys.Max();
             keywords.Add(GetTitle("Sections", model.Sections.Values, section =>
             {
+                if (section is PointMassSection pointMass) return GetPointMass(pointMass, model, ref maxElementId);
                 // The orientation of the elements of a section is given by the section
                 MaterialOrientation orientation = section is MassSection ? null :
                     model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&
@@ -216,7 +219,9 @@ namespace FileInOut.Output.Calculix
                 return GetSection(section, orientation == null ? "" : ", Orientation=" + orientation.Name);
             }));
             //
-            AddModelItemKeywords(keywords, model);
+            AddModelItemKeywords(keywords, model, maxElementId);
+            //
+            keywords.Add(GetPhysicalConstants(model.Properties));
             //
             HashSet<string> previousKeywordNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             keywords.Add(GetTitle("Steps", model.StepCollection.StepsList.Where(step => !(step is BoundaryDisplacementStep)),
@@ -228,12 +233,13 @@ namespace FileInOut.Output.Calculix
             where T : NamedClass
         {
             CalTitle calTitle = new CalTitle(title);
-            foreach (T item in items) AddActive(calTitle, item, getKeyword(item));
+            foreach (T item in items.Where(item => item.Valid)) AddActive(calTitle, item, getKeyword(item));
             return calTitle;
         }
+        // An invalid item is not written
         private static void AddActive(CalculixKeyword parent, NamedClass item, CalculixKeyword keyword)
         {
-            if (keyword == null) return;
+            if (keyword == null || !item.Valid) return;
             if (item.Active) parent.Keywords.Add(keyword);
             else
             {
@@ -241,6 +247,21 @@ namespace FileInOut.Output.Calculix
                 deactivated.Keywords.Add(keyword);
                 parent.Keywords.Add(deactivated);
             }
+        }
+
+        /// <summary>
+        /// The physical constants of the model properties that are defined (not infinite).
+        /// </summary>
+        private static CalTitle GetPhysicalConstants(ModelProperties properties)
+        {
+            CalTitle title = new CalTitle("Physical constants");
+            string parameters = "";
+            if (!double.IsInfinity(properties.AbsoluteZero)) parameters += GetParameter("Absolute zero", properties.AbsoluteZero);
+            if (!double.IsInfinity(properties.StefanBoltzmann))
+                parameters += GetParameter("Stefan Boltzmann", properties.StefanBoltzmann);
+            if (!double.IsInfinity(properties.NewtonGravity)) parameters += GetParameter("Newton gravity", properties.NewtonGravity);
+            if (parameters.Length > 0) title.Keywords.Add(new CalKeyword("*Physical constants" + parameters + Environment.NewLine, ""));
+            return title;
         }
 
         #endregion
@@ -259,7 +280,17 @@ namespace FileInOut.Output.Calculix
         {
             List<CalculixKeyword> keywords = new List<CalculixKeyword>();
             ModelSpaceEnum modelSpace = model.Properties.ModelSpace;
-            foreach (var group in part.Labels.Select(id => mesh.Elements[id]).GroupBy(element => GetElementType(element, modelSpace)))
+            Dictionary<Type, HashSet<string>> unavailable = modelSpace.GetUnavailableElementTypeNames();
+            // The element type chosen for the part, if the model space offers it
+            Func<FeElement, string> getElementType = element =>
+            {
+                int index = ElementKinds.GetKindIndex(element.GetType());
+                Enum elementType = index < 0 ? null : part.GetElementTypeEnums()[index];
+                if (elementType == null || Convert.ToInt32(elementType) == 0 ||
+                    unavailable[elementType.GetType()].Contains(elementType.ToString())) return GetElementType(element, modelSpace);
+                return elementType.ToString();
+            };
+            foreach (var group in part.Labels.Select(id => mesh.Elements[id]).GroupBy(getElementType))
             {
                 StringBuilder sb = new StringBuilder();
                 foreach (FeElement element in group.OrderBy(element => element.Id))
@@ -301,7 +332,11 @@ namespace FileInOut.Output.Calculix
             AppendLines(sb, items.ToList(), 10);
             return new CalKeyword(keywordLine + Environment.NewLine, sb.ToString());
         }
-        private static CalKeyword GetSurface(FeSurface surface)
+        /// <summary>
+        /// A surface; an element surface without a node set is followed by the node set of its nodes, which the items
+        /// given the surface for its nodes take.
+        /// </summary>
+        private static CalKeyword GetSurface(FeSurface surface, FeMesh mesh)
         {
             StringBuilder sb = new StringBuilder();
             if (surface.Type == FeSurfaceType.Node)
@@ -314,7 +349,15 @@ namespace FileInOut.Output.Calculix
                 sb.Append(FeSurface.GetElementIdFromFaceId(faceId)).Append(", ")
                   .Append(FeSurface.GetFaceNameFromFaceId(faceId)).Append(Environment.NewLine);
             }
-            return new CalKeyword("*Surface, Name=" + surface.Name + ", Type=Element" + Environment.NewLine, sb.ToString());
+            CalKeyword keyword = new CalKeyword("*Surface, Name=" + surface.Name + ", Type=Element" + Environment.NewLine, sb.ToString());
+            if (surface.NodeSetName == null)
+                keyword.Keywords.Add(GetSet("*Nset, Nset=" + GetSurfaceNodeSetName(surface), mesh.GetSurfaceNodeIds(surface).Select(ToString)));
+            return keyword;
+        }
+        private static string GetSurfaceNodeSetName(FeSurface surface)
+        {
+            if (surface.NodeSetName != null) return surface.NodeSetName;
+            return (surface.Name.StartsWith(CaeMesh.Globals.InternalName) ? "" : CaeMesh.Globals.InternalName) + surface.Name + "_Nodes";
         }
 
         #endregion
@@ -346,8 +389,12 @@ namespace FileInOut.Output.Calculix
                                                             GetTable(engineering.EngineeringConstantsTemp, temp, 8)));
                         break;
                     case ElasticLamina lamina:
-                        keyword.Keywords.Add(new CalKeyword("*Elastic, Type=Lamina" + Environment.NewLine,
-                                                            GetTable(lamina.LaminaConstantsTemp, temp, 8)));
+                        // The solver takes a lamina as engineering constants: E3 = E2, nu13 = nu12 and nu23 from G23
+                        double[][] constants = lamina.LaminaConstantsTemp.Select(row => row.Select(value => value.Value).ToArray())
+                            .Select(row => new[] { row[0], row[1], row[1], row[2], row[2], row[1] / (2 * row[5]) - 1, row[3], row[4],
+                                                   row[5], row[6] }).ToArray();
+                        keyword.Keywords.Add(new CalKeyword("*Elastic, Type=Engineering constants" + Environment.NewLine,
+                                                            GetTable(constants, temp, 8)));
                         break;
                     case Plastic plastic:
                         keyword.Keywords.Add(new CalKeyword("*Plastic, Hardening=" + plastic.Hardening + Environment.NewLine,
@@ -362,7 +409,7 @@ namespace FileInOut.Output.Calculix
                                                             GetTable(conductivity.ThermalConductivityTemp, temp)));
                         break;
                     case ThermalExpansion expansion:
-                        string zero = expansion.ZeroTemperature == null ? "" : ", Zero=" + ToString(expansion.ZeroTemperature.Value);
+                        string zero = expansion.ZeroTemperature == null ? "" : GetParameter("Zero", expansion.ZeroTemperature.Value);
                         keyword.Keywords.Add(new CalKeyword("*Expansion" + zero + Environment.NewLine,
                                                             GetTable(expansion.ThermalExpansionTemp, temp)));
                         break;
@@ -378,18 +425,23 @@ namespace FileInOut.Output.Calculix
         private static string GetTable(EquationContainer[][] table, bool temperatureDependent, int perLine = 8,
                                        bool allRows = false)
         {
+            return GetTable(table.Select(row => row.Select(value => value.Value).ToArray()).ToArray(), temperatureDependent,
+                            perLine, allRows);
+        }
+        private static string GetTable(double[][] table, bool temperatureDependent, int perLine = 8, bool allRows = false)
+        {
             StringBuilder sb = new StringBuilder();
-            IEnumerable<EquationContainer[]> rows = temperatureDependent || allRows ? table : table.Take(1);
-            foreach (EquationContainer[] row in rows)
+            IEnumerable<double[]> rows = temperatureDependent || allRows ? table : table.Take(1);
+            foreach (double[] row in rows)
             {
-                IEnumerable<EquationContainer> values = temperatureDependent ? row : row.Take(row.Length - 1);
-                AppendLines(sb, values.Select(value => ToString(value.Value)).ToList(), perLine);
+                IEnumerable<double> values = temperatureDependent ? row : row.Take(row.Length - 1);
+                AppendLines(sb, values.Select(ToString).ToList(), perLine);
             }
             return sb.ToString();
         }
         private static string GetLine(params EquationContainer[] values)
         {
-            return string.Join(", ", values.Select(value => ToString(value.Value))) + Environment.NewLine;
+            return GetLine(values.Select(value => value.Value).ToArray());
         }
         /// <summary>
         /// A rectangular orientation by the directions of the x and y axes of the coordinate system, a cylindrical one
@@ -431,13 +483,29 @@ namespace FileInOut.Output.Calculix
                         sb.Append(ToString(layer.Thickness.Value)).Append(", , ").Append(layer.MaterialName).Append(Environment.NewLine);
                     return new CalKeyword("*Shell section, Elset=" + elset + ", Composite, Offset=" +
                                           ToString(composite.Offset.Value) + Environment.NewLine, sb.ToString());
-                case PointMassSection pointMass:
-                    return new CalKeyword("*Mass, Elset=" + elset + Environment.NewLine, GetLine(pointMass.Mass));
                 case DistributedMassSection distributedMass:
                     return new CalKeyword("*Mass, Elset=" + elset + Environment.NewLine, GetLine(distributedMass.Mass));
                 default:
                     return null;
             }
+        }
+
+        /// <summary>
+        /// A MASS element at each node of the region, numbered after the elements, and the mass of their element set.
+        /// </summary>
+        private static CalculixKeyword GetPointMass(PointMassSection pointMass, FeModel model, ref int maxElementId)
+        {
+            string nl = Environment.NewLine;
+            int[] nodeIds = GetRegionNodeIds(pointMass, model);
+            if (pointMass.RegionType == RegionTypeEnum.ReferencePointName &&
+                GetReferencePointNodeIds(model).TryGetValue(pointMass.RegionName, out int[] referencePointNodeIds))
+                nodeIds = new[] { referencePointNodeIds[0] };
+            StringBuilder sb = new StringBuilder();
+            foreach (int nodeId in nodeIds.OrderBy(id => id)) sb.Append(++maxElementId).Append(", ").Append(nodeId).Append(nl);
+            string elementSetName = CaeMesh.Globals.InternalName + pointMass.Name;
+            CalKeyword keyword = new CalKeyword("*Element, Type=Mass, Elset=" + elementSetName + nl, sb.ToString());
+            keyword.Keywords.Add(new CalKeyword("*Mass, Elset=" + elementSetName + nl, GetLine(pointMass.Mass)));
+            return keyword;
         }
 
         #endregion
@@ -599,9 +667,23 @@ namespace FileInOut.Output.Calculix
         {
             return double.IsInfinity(step.Deltmx) ? "" : ", Deltmx=" + ToString(step.Deltmx);
         }
+        /// <summary>
+        /// The values separated by commas; an unset value (NaN) is left empty for the solver default, and left out at
+        /// the end of the line.
+        /// </summary>
         private static string GetLine(params double[] values)
         {
-            return string.Join(", ", values.Select(ToString)) + Environment.NewLine;
+            int count = values.Length;
+            while (count > 0 && double.IsNaN(values[count - 1])) count--;
+            return string.Join(", ", values.Take(count).Select(value => double.IsNaN(value) ? "" : ToString(value))) +
+                   Environment.NewLine;
+        }
+        /// <summary>
+        /// A keyword parameter with its value; an unset value (NaN) is left out.
+        /// </summary>
+        private static string GetParameter(string name, double value)
+        {
+            return double.IsNaN(value) ? "" : ", " + name + "=" + ToString(value);
         }
 
         #endregion
@@ -613,9 +695,10 @@ namespace FileInOut.Output.Calculix
         /// </summary>
         private static string GetNodeRegion(IMultiRegion item, FeModel model)
         {
-            if (item.RegionType == RegionTypeEnum.SurfaceName && model.Mesh != null &&
-                model.Mesh.Surfaces.TryGetValue(item.RegionName, out FeSurface surface) && surface.NodeSetName != null)
-                return surface.NodeSetName;
+            if ((item.RegionType == RegionTypeEnum.SurfaceName || item.RegionType == RegionTypeEnum.Selection) &&
+                item.RegionName != null && model.Mesh != null &&
+                model.Mesh.Surfaces.TryGetValue(item.RegionName, out FeSurface surface))
+                return GetSurfaceNodeSetName(surface);
             return item.RegionName;
         }
         private static string GetAmplitude(string amplitudeName)
@@ -801,6 +884,9 @@ namespace FileInOut.Output.Calculix
         private static int[] GetRegionNodeIds(IMultiRegion item, FeModel model)
         {
             if (model.Mesh == null) return new int[0];
+            if ((item.RegionType == RegionTypeEnum.SurfaceName || item.RegionType == RegionTypeEnum.Selection) &&
+                item.RegionName != null && model.Mesh.Surfaces.TryGetValue(item.RegionName, out FeSurface surface))
+                return model.Mesh.GetSurfaceNodeIds(surface);
             string name = GetNodeRegion(item, model);
             if (model.Mesh.NodeSets.TryGetValue(name, out FeNodeSet nodeSet)) return nodeSet.Labels;
             if (model.Mesh.Parts.TryGetValue(name, out BasePart part)) return part.NodeLabels;

@@ -1,0 +1,69 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace PrePoMax.Tests
+{
+    // The mesh tools of pmx on meshed gmsh parts: an element set from gmsh's element qualities and the faces of a model part
+    // found by angle on a cylinder, the remeshing of half a plate's shell elements by the Mmg stand-in, which keeps them
+    // joined to the other half, and the boundary layer and the split the NetGen stand-in refuses
+    public class MeshToolTests
+    {
+        [Fact]
+        public void QualitySetEdgesByAngleAndRemeshingChangeTheModelMesh()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "pmx-mesh-tools-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string geometry in new[] { "Cylinder(1) = {0, 0, 0, 0, 0, 20, 5};", "Rectangle(1) = {0, 0, 30, 20, 10};" })
+            {
+                string name = geometry.Substring(0, 4);
+                File.WriteAllText(Path.Combine(folder, name + ".geo"), "SetFactory(\"OpenCASCADE\");\n" + geometry + "\n");
+                using (Process gmsh = Process.Start(new ProcessStartInfo("gmsh", "\"" + Path.Combine(folder, name + ".geo") + "\" -0 -format brep -o \"" +
+                                                                         Path.Combine(folder, name + ".brep") + "\"") { UseShellExecute = false }))
+                {
+                    gmsh.WaitForExit();
+                }
+            }
+            try
+            {
+                string script = string.Join("\n",
+                    "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                    "pmx.import_file(r'" + Path.Combine(folder, "Cyli.brep") + "')",
+                    "pmx.import_file(r'" + Path.Combine(folder, "Rect.brep") + "')",
+                    "names = ['Cyli', 'Rect']",
+                    "pmx.model.mesh.generate(names)",
+                    "sets = pmx.model.element_sets",
+                    "print(sets.add_from_quality('All', 'minSICN', names[0], True, -1).count == sets.add('Solid', " +
+                    "pmx.create.selection_by_ids('femodel', 'elements', 'parts', [1])).count, sets.add_from_quality('Bad', 'gamma', names[0], False, 0.5).count > 0)",
+                    "pmx.model.parts.find_edges_by_angle(names[0], 5)",
+                    "print(pmx.model.parts[names[0]].get_face_data().count > 3)",
+                    "pmx.model.parts.find_edges_by_angle(names[0], 60)",
+                    "print(pmx.model.parts[names[0]].get_face_data().count)",
+                    "plate = sets.add('Plate', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count",
+                    "edges = pmx.model.parts[names[1]].get_edge_data().count",
+                    "pmx.model.mesh.remesh_elements(pmx.create.selection_by_box('femodel', 'elements', [-1, -1, 29], [10, 11, 31], 'Element', " +
+                    "completely_inside=True), max_size=0.3)",
+                    "print(sets.add('Remeshed', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count > 4 * plate, " +
+                    "round(pmx.model.parts[names[1]].surface_area, 6), pmx.model.parts[names[1]].get_edge_data().count == edges)",
+                    "end = pmx.create.selection_by_box('femodel', 'geometry', [-6, -6, 19], [6, 6, 21], 'GeometrySurface')",
+                    "pmx.model.surfaces.add('End', pmx.create.selection_by_box('femodel', 'surfaces', [-6, -6, 9], [6, 6, 11], 'Surface'))",
+                    "for edit in (lambda: pmx.model.mesh.generate_boundary_layer(end, 0.5), lambda: pmx.model.mesh.split_part_mesh_using_surface(" +
+                    "pmx.create.region('PartName', names[0]), pmx.create.region('SurfaceName', 'End'))):",
+                    "    try: edit()",
+                    "    except Exception as e: print(str(e).split('.')[1])");
+                using (Session session = new Session(folder))
+                {
+                    string exec = session.Send(Session.Exec(1, script));
+                    Assert.Contains("True True\\nTrue\\n3\\nTrue 200.0 True\\n fatal error: A boundary layer is not grown by the gmsh stand-in of NetGen: " +
+                                    "gmsh cannot insert prism layers into an existing tetrahedral mesh\\n fatal error: A part mesh is not split", exec);
+                    session.Exit(2);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
