@@ -53,18 +53,23 @@ namespace PrePoMax
         }
         // Sweeps a part with an active sweep mesh item into hexahedra, meshes a part with an active transfinite mesh item with
         // a structured mesh; else meshes a shell part with triangles and a solid
-        // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry
+        // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry, but the swept and
+        // structured meshes are read first order and converted
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)
         {
             SweepMesh sweepMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<SweepMesh>().FirstOrDefault();
             if (sweepMesh != null)
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
-                                                 () => CreateSweepMesh(part, sweepMesh, workDirectory)) };
+                                                 () => CreateSweepMesh(part, sweepMesh, workDirectory)),
+                                                 ConvertToSecondOrder = _controller.GetPartMeshingParameters(part.Name, null)
+                                                                                   .SecondOrder };
             TransfiniteMesh transfiniteMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<TransfiniteMesh>()
                                                          .FirstOrDefault();
             if (transfiniteMesh != null)
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
-                                                 () => CreateTransfiniteMesh(part, transfiniteMesh)) };
+                                                 () => CreateTransfiniteMesh(part, transfiniteMesh)),
+                                                 ConvertToSecondOrder = _controller.GetPartMeshingParameters(part.Name, null)
+                                                                                   .SecondOrder };
             //
             int dimension = part.PartType == PartType.Solid ? 3 : 2;
             int order = _controller.GetPartMeshingParameters(part.Name, null).SecondOrder ? 2 : 1;
@@ -138,6 +143,12 @@ namespace PrePoMax
             }
             List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
                                                       : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
+            // With the item's symmetry the cells of a compound that are mirror images of its master cells are not swept: the
+            // meshes of the master cells are mirrored onto them
+            SweepSymmetry symmetry = sweepMesh.HasSymmetry ? FindSweepSymmetry(part, sweepMesh, output) : null;
+            HashSet<int> mirroredVolumeIds = new HashSet<int>(symmetry?.PartIds.Select(ids => GetCellVolumeId(part, ids[0])) ??
+                                                              new int[0]);
+            blocks = blocks.Where(block => !mirroredVolumeIds.Contains(block.VolumeId)).ToList();
             Dictionary<int, int> edgeIdNumOfElements = GetDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds);
             AddLocalEdgeNumOfElements(part, blocks, surfaceIdEdgeIds, edgeIdNumOfElements);
             // The source surfaces of an item meshed by QuadWild are left triangles for QuadWild, the others are recombined
@@ -168,6 +179,15 @@ namespace PrePoMax
             if (revolvedBlocks.Count > 0) SetRevolvedEdgeNumOfElements(revolvedBlocks.Values, blockIntervalCounts);
             Gmsh.Model.Mesh.Generate(2);
             MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
+            // A wall closed on itself about a seam, as the side of a cylinder, is filled with a structured mesh around the
+            // seam: gmsh's mesh of it does not keep the layers
+            foreach (SweepBlock block in blocks.Where(block => !block.IsRevolved))
+                foreach (SweepWall wall in SweepWallTopology.Classify(block.SourceSurfaceIds, block.WallSurfaceIds,
+                                                                      block.TargetSurfaceIds, surfaceIdEdgeIds)
+                                                            .Where(SweepSeamWallMesher.IsSeamWall))
+                    SweepSeamWallMesher.Mesh(wall, edgeIdNumOfElements.TryGetValue(wall.DirectionEdgeIds[0], out int count) ? count : 1);
+            // A non-convex quadrilateral of a source would sweep into inverted hexahedra: it is split into two triangles
+            SweepSourceRepair.SplitNonConvexQuadrilaterals(blocks.SelectMany(block => block.SourceSurfaceIds).Distinct(), output.Add);
             Gmsh.Model.Mesh.Clear(blocks.SelectMany(block => block.TargetSurfaceIds).Distinct()
                                         .Select(id => new Tuple<int, int>(2, id)).ToArray());
             //
@@ -180,10 +200,86 @@ namespace PrePoMax
                                                                                                 blockIntervalCounts[block],
                                                                                                 builtWallIds, wallNodeTags,
                                                                                                 capNodeOrigins));
+            if (symmetry != null) MirrorCellMeshes(part, symmetry);
             //
-            FeMesh mesh = ReadGmshVolumeMesh(blocks.Select(block => block.VolumeId).Distinct(), part.Name);
+            FeMesh mesh = ReadGmshVolumeMesh(blocks.Select(block => block.VolumeId).Concat(mirroredVolumeIds).Distinct(), part.Name);
             foreach (string line in output) _controller.Form?.WriteDataToOutput(line);
             return mesh;
+        }
+        // The mirror symmetry of the cells of a compound part: the cells are its sub parts; none for another part or for cells
+        // that are not symmetric, which the output says why
+        private SweepSymmetry FindSweepSymmetry(GeometryPart part, SweepMesh sweepMesh, List<string> output)
+        {
+            CompoundGeometryPart compoundPart = part as CompoundGeometryPart;
+            if (compoundPart == null || compoundPart.SubPartNames == null) return null;
+            GeometryPart[] cells = compoundPart.SubPartNames.Select(name => (GeometryPart)_controller.Model.Geometry.Parts[name])
+                                                            .ToArray();
+            SweepSymmetry symmetry = SweepSymmetry.Find(_controller.Model.Geometry, cells,
+                                                        _controller.GetActiveValidMeshSetupItems<MeshSetupItem>(part.Name, null),
+                                                        sweepMesh.CreationIds, out string reason);
+            if (symmetry != null)
+                output.Add("Sweep symmetry: the meshes of " + symmetry.MasterParts.Length + " cell/s are mirrored onto " +
+                           symmetry.PartIds.Length + " cell/s across " + symmetry.Planes.Length + " plane/s.");
+            else if (reason != null) output.Add("Sweep symmetry: every cell is swept, as " + reason + ".");
+            return symmetry;
+        }
+        // The gmsh volume of the cell of the compound part: the cells are the solids of the compound in their order
+        private int GetCellVolumeId(GeometryPart part, int cellPartId)
+        {
+            string[] subPartNames = ((CompoundGeometryPart)part).SubPartNames;
+            return Array.FindIndex(subPartNames, name => _controller.Model.Geometry.Parts[name].PartId == cellPartId) + 1;
+        }
+        // Each mirrored cell gets the mirror image of the volume mesh of its master cell in new nodes, which are joined to the
+        // others where they meet as the mesh is read; an odd number of mirrors turns the elements inside out, so their nodes
+        // are taken in the other turn
+        private void MirrorCellMeshes(GeometryPart part, SweepSymmetry symmetry)
+        {
+            Gmsh.Model.Mesh.GetNodes(out IntPtr[] nodeTags, out double[] coor, -1, -1, false, false);
+            Dictionary<IntPtr, double[]> nodeTagCoor = new Dictionary<IntPtr, double[]>();
+            for (int i = 0; i < nodeTags.Length; i++) nodeTagCoor[nodeTags[i]] = new[] { coor[3 * i], coor[3 * i + 1], coor[3 * i + 2] };
+            Dictionary<int, int[]> typeTurnedOrder = new Dictionary<int, int[]>()
+            {
+                { 4, new[] { 0, 2, 1, 3 } }, { 5, new[] { 0, 3, 2, 1, 4, 7, 6, 5 } }, { 6, new[] { 0, 2, 1, 3, 5, 4 } },
+                { 7, new[] { 0, 3, 2, 1, 4 } }
+            };
+            foreach (int[] ids in symmetry.PartIds)
+            {
+                int bits = ids[2];
+                bool turned = Enumerable.Range(0, symmetry.Planes.Length).Count(i => (bits & (1 << i)) != 0) % 2 == 1;
+                Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out IntPtr[][] elementNodeTags, 3,
+                                            GetCellVolumeId(part, ids[1]));
+                Gmsh.Model.Mesh.GetMaxNodeTag(out IntPtr maxNodeTag);
+                Gmsh.Model.Mesh.GetMaxElementTag(out IntPtr maxElementTag);
+                long nextNodeTag = maxNodeTag.ToInt64();
+                long nextElementTag = maxElementTag.ToInt64();
+                Dictionary<IntPtr, IntPtr> mirroredNodeTags = new Dictionary<IntPtr, IntPtr>();
+                List<IntPtr> newNodeTags = new List<IntPtr>();
+                List<double> mirroredCoor = new List<double>();
+                IntPtr[][] mirroredElementTags = new IntPtr[types.Length][];
+                IntPtr[][] mirroredElementNodeTags = new IntPtr[types.Length][];
+                for (int i = 0; i < types.Length; i++)
+                {
+                    int[] order = typeTurnedOrder[types[i]];
+                    int numOfNodes = order.Length;
+                    mirroredElementTags[i] = elementTags[i].Select(tag => new IntPtr(++nextElementTag)).ToArray();
+                    mirroredElementNodeTags[i] = new IntPtr[elementNodeTags[i].Length];
+                    for (int j = 0; j < elementNodeTags[i].Length; j++)
+                    {
+                        IntPtr nodeTag = elementNodeTags[i][j - j % numOfNodes + (turned ? order[j % numOfNodes] : j % numOfNodes)];
+                        if (!mirroredNodeTags.TryGetValue(nodeTag, out IntPtr mirroredNodeTag))
+                        {
+                            mirroredNodeTag = new IntPtr(++nextNodeTag);
+                            mirroredNodeTags.Add(nodeTag, mirroredNodeTag);
+                            newNodeTags.Add(mirroredNodeTag);
+                            mirroredCoor.AddRange(SweepSymmetry.Transform(nodeTagCoor[nodeTag], symmetry.Planes, bits));
+                        }
+                        mirroredElementNodeTags[i][j] = mirroredNodeTag;
+                    }
+                }
+                int volumeId = GetCellVolumeId(part, ids[0]);
+                Gmsh.Model.Mesh.AddNodes(3, volumeId, newNodeTags.ToArray(), mirroredCoor.ToArray());
+                Gmsh.Model.Mesh.AddElements(3, volumeId, types, mirroredElementTags, mirroredElementNodeTags);
+            }
         }
         // The groups of source surfaces QuadWild meshes: the connected source surfaces of the blocks with their edges and
         // points; an edge with the item's number of elements is fixed
@@ -462,10 +558,12 @@ namespace PrePoMax
                                                       .Select(entry => entry.Value).Concat(new double[] { maxH }).Min();
                 edgeIdCount[edgeId] = Math.Max(1, (int)Math.Round(length / edgeMaxH));
             }
-            List<TransfiniteSidePair> unbalancedPairs =
+            // With no structured faces there is nothing to balance
+            List<TransfiniteSideTriple> unbalancedTriples = new List<TransfiniteSideTriple>();
+            List<TransfiniteSidePair> unbalancedPairs = faces.Count == 0 ? new List<TransfiniteSidePair>() :
                 TransfiniteEdgeCountBalancer.Balance(edgeIdCount, new Dictionary<int, int>(edgeIdCount),
                                                      new HashSet<int>(edgeKernelIdNumOfElements.Keys), pairs,
-                                                     triples, out List<TransfiniteSideTriple> unbalancedTriples);
+                                                     triples, out unbalancedTriples);
             HashSet<int> unbalancedFaceIds = new HashSet<int>(unbalancedPairs.Select(pair => pair.FaceId)
                                                                              .Concat(unbalancedTriples.Select(triple => triple.FaceId)));
             faces = faces.Where(face => !unbalancedFaceIds.Contains(face.FaceId)).ToList();
@@ -483,10 +581,13 @@ namespace PrePoMax
             Dictionary<int, TransfiniteFace> triangularFaces = faces.Where(face => face.NumberOfSides == 3 &&
                                                                                    !transfiniteSurfaceIds.Contains(face.FaceId))
                                                                     .ToDictionary(face => face.FaceId);
-            // The volumes: transfinite ones and prisms between triangular faces
+            // The volumes: transfinite ones, prisms between triangular faces and cylinders: a wall closed about a seam
+            // between two caps, which is swept from cap to cap
             Gmsh.Model.GetEntities(out Tuple<int, int>[] volumeDimTags, 3);
             HashSet<int> structuredVolumeIds = new HashSet<int>();
             List<GmshThreeBlockPrism> prisms = new List<GmshThreeBlockPrism>();
+            Dictionary<SweepBlock, SweepWall> seamWallBlocks = new Dictionary<SweepBlock, SweepWall>();
+            Dictionary<int, int[]> blockSurfaceIdEdgeIds = new Dictionary<int, int[]>();
             foreach (int volumeId in volumeDimTags.Select(dimTag => dimTag.Item2))
             {
                 Gmsh.Model.GetAdjacencies(3, volumeId, out _, out int[] surfaceIds);
@@ -514,6 +615,22 @@ namespace PrePoMax
                     prisms.Add(prism);
                     structuredVolumeIds.Add(volumeId);
                 }
+                else if (surfaceIds.Length == 3)
+                {
+                    foreach (int wallId in surfaceIds)
+                    {
+                        int[] endIds = surfaceIds.Where(id => id != wallId).ToArray();
+                        SweepWall wall = SweepWallTopology.Classify(new[] { endIds[0] }, new[] { wallId }, new[] { endIds[1] },
+                                                                    surfaceIdEdgeIds)[0];
+                        if (!SweepSeamWallMesher.IsSeamWall(wall)) continue;
+                        seamWallBlocks.Add(new SweepBlock(new HashSet<int>() { endIds[0] }, new HashSet<int>() { wallId },
+                                                          new HashSet<int>() { endIds[1] }) { VolumeId = volumeId }, wall);
+                        foreach (var entry in surfaceIdEdgeIds) blockSurfaceIdEdgeIds[entry.Key] = entry.Value;
+                        if (recombine) foreach (int surfaceId in surfaceIds) Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
+                        structuredVolumeIds.Add(volumeId);
+                        break;
+                    }
+                }
             }
             // The structured faces are recombined when the item says so, unless they bound a volume meshed by the 3D
             // algorithm, as the mesh holds no pyramids
@@ -531,6 +648,15 @@ namespace PrePoMax
             foreach (GmshThreeBlockPrism prism in prisms) prism.MeshCaps(capNodeTags, capGrids);
             foreach (TransfiniteFace face in triangularFaces.Values.Where(face => !capNodeTags.ContainsKey(face.FaceId)))
                 GmshThreeBlockMesher.Mesh(face, isRecombined(face.FaceId));
+            // The cylinders are swept before gmsh meshes the other volumes, which it leaves as they are: Gmsh 4.8 builds
+            // no valid pyramids on the quads of their faces
+            foreach (var entry in seamWallBlocks)
+            {
+                SweepSeamWallMesher.Mesh(entry.Value, 1);
+                Gmsh.Model.Mesh.Clear(new[] { new Tuple<int, int>(2, entry.Key.TargetSurfaceIds.First()) });
+                SweepMethods.CreateSweepMesh(new[] { entry.Key }, 0, blockSurfaceIdEdgeIds, null);
+            }
+            Gmsh.Option.SetNumber("Mesh.MeshOnlyEmpty", 1);
             Gmsh.Model.Mesh.Generate(3);
             foreach (GmshThreeBlockPrism prism in prisms)
             {
