@@ -120,19 +120,6 @@ namespace PrePoMax.Tests
                    script.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r") +
                    "\",\"timeout\":120}}";
         }
-        // The OpenCASCADE geometry written by gmsh as NAME.brep in the folder
-        public static string WriteBrep(string folder, string name, string geometry)
-        {
-            string geoFileName = Path.Combine(folder, name + ".geo");
-            string brepFileName = Path.Combine(folder, name + ".brep");
-            File.WriteAllText(geoFileName, "SetFactory(\"OpenCASCADE\");\n" + geometry);
-            using (Process gmsh = Process.Start(new ProcessStartInfo("gmsh", "\"" + geoFileName + "\" -0 -format brep -o \"" +
-                                                                     brepFileName + "\"") { UseShellExecute = false }))
-            {
-                gmsh.WaitForExit();
-            }
-            return brepFileName;
-        }
         // Ends the session through the pipe, discarding the model changes
         public void Exit(int id)
         {
