@@ -449,15 +449,18 @@ namespace FileInOut.Output.Calculix
         /// </summary>
         private static CalculixKeyword GetOrientation(MaterialOrientation orientation, FeMesh mesh)
         {
-            if (!mesh.CoordinateSystems.TryGetValue(orientation.CoordinateSystemName ?? "", out CoordinateSystem coordinateSystem))
-                return null;
-            double[][] axes = coordinateSystem.GetAxes();
-            double[] center = coordinateSystem.Center();
-            string data = coordinateSystem.Type == CoordinateSystemTypeEnum.Cylindrical ?
+            // The default coordinate system "Global" is not one of the mesh's: its axes are the global ones
+            bool global = orientation.CoordinateSystemName == "Global";
+            if (!mesh.CoordinateSystems.TryGetValue(orientation.CoordinateSystemName ?? "", out CoordinateSystem coordinateSystem) &&
+                !global) return null;
+            double[][] axes = global ? new double[][] { new double[] { 1, 0, 0 }, new double[] { 0, 1, 0 } } : coordinateSystem.GetAxes();
+            double[] center = global ? null : coordinateSystem.Center();
+            string data = !global && coordinateSystem.Type == CoordinateSystemTypeEnum.Cylindrical ?
                 GetLine(center[0], center[1], center[2], center[0] + axes[2][0], center[1] + axes[2][1], center[2] + axes[2][2]) :
                 GetLine(axes[0][0], axes[0][1], axes[0][2], axes[1][0], axes[1][1], axes[1][2]);
             data += ((int)orientation.ReferenceAxis + 1) + ", " + ToString(orientation.RotationAngle.Value) + Environment.NewLine;
-            return new CalKeyword("*Orientation, Name=" + orientation.Name + ", System=" + coordinateSystem.Type + Environment.NewLine,
+            return new CalKeyword("*Orientation, Name=" + orientation.Name + ", System=" +
+                                  (global ? CoordinateSystemTypeEnum.Rectangular : coordinateSystem.Type) + Environment.NewLine,
                                   data);
         }
         private static CalculixKeyword GetSection(Section section, string orientation)
