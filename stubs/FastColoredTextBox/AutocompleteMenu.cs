@@ -1,5 +1,7 @@
 // A replacement for FastColoredTextBox (FastColoredTextBoxNS), written from the calls in UserControls:
-// the completion list shown under the caret of a text box (a drop-down holding an owner-drawn ListBox).
+// the completion list shown under the caret of a text box (an owner-drawn ListBox laid on the text box's form).
+// The focus stays in the text box: typing goes on there, and the text box's arrows, Return, Tab and Escape
+// move in the list, insert the focussed item and close it.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -8,12 +10,11 @@ using System.Windows.Forms;
 
 namespace FastColoredTextBoxNS
 {
-    public class AutocompleteMenu : ToolStripDropDown
+    public class AutocompleteMenu : Control
     {
         private readonly FastColoredTextBox _tb;
-        private readonly ToolStripControlHost _host;
 
-        public new AutocompleteListView Items { get; }
+        public AutocompleteListView Items { get; }
         public string SearchPattern { get; set; } = @"[\w\.]";
         public int MinFragmentLength { get; set; } = 2;
         public bool AllowTabKey { get; set; }
@@ -45,19 +46,19 @@ namespace FastColoredTextBoxNS
         public AutocompleteMenu(FastColoredTextBox tb)
         {
             _tb = tb;
-            AutoClose = false;
-            AutoSize = false;
-            Margin = Padding.Empty;
-            Padding = Padding.Empty;
+            Visible = false;
+            TabStop = false;
             Items = new AutocompleteListView(this);
-            _host = new ToolStripControlHost(Items) { AutoSize = false, Margin = Padding.Empty, Padding = Padding.Empty };
-            base.Items.Add(_host);
+            Items.Dock = DockStyle.Fill;
+            Controls.Add(Items);
             _tb.KeyDown += TextBox_KeyDown;
+            _tb.LostFocus += TextBox_LostFocus;
         }
 
         public void Show(bool forced)
         {
-            if (Items.Count == 0 || (!forced && GetFragment().Text.Length < MinFragmentLength))
+            Form form = _tb.FindForm();
+            if (Items.Count == 0 || form == null || (!forced && GetFragment().Text.Length < MinFragmentLength))
             {
                 Close();
                 return;
@@ -69,13 +70,22 @@ namespace FastColoredTextBoxNS
             if (MaximumSize.Width > 0) width = Math.Min(width, MaximumSize.Width);
             int height = Items.ItemHeight * Items.Count + 4;
             if (MaximumSize.Height > 0) height = Math.Min(height, MaximumSize.Height);
+            // Under the caret, or above it when the form ends below
+            Point caret = form.PointToClient(_tb.PointToScreen(_tb.PlaceToPoint(_tb.Selection.Start)));
+            Point point = new Point(caret.X, caret.Y + _tb.CharHeight);
+            if (point.Y + height > form.ClientSize.Height) point.Y = Math.Max(0, caret.Y - height);
+            if (point.X + width > form.ClientSize.Width) point.X = Math.Max(0, form.ClientSize.Width - width);
             //
-            _host.Size = new Size(width, height);
-            Size = new Size(width, height);
-            Point point = _tb.PlaceToPoint(_tb.Selection.Start);
-            point.Offset(0, _tb.CharHeight);
-            Show(_tb, point);
+            if (Parent != form) form.Controls.Add(this);
+            Bounds = new Rectangle(point, new Size(width, height));
+            BringToFront();
+            Visible = true;
             Items.FocussedItemIndex = 0;
+        }
+
+        public void Close()
+        {
+            Visible = false;
         }
 
         // Puts the focussed item in place of the word before the caret
@@ -88,6 +98,7 @@ namespace FastColoredTextBoxNS
                 _tb.InsertText(item.Text);
             }
             Close();
+            _tb.Focus();
         }
 
         private Range GetFragment()
@@ -121,9 +132,19 @@ namespace FastColoredTextBoxNS
             e.Handled = e.SuppressKeyPress = true;
         }
 
+        // The list closes when the focus leaves the text box for anything but the list itself
+        private void TextBox_LostFocus(object sender, EventArgs e)
+        {
+            if (!Items.Focused) Close();
+        }
+
         protected override void Dispose(bool disposing)
         {
-            if (disposing) _tb.KeyDown -= TextBox_KeyDown;
+            if (disposing)
+            {
+                _tb.KeyDown -= TextBox_KeyDown;
+                _tb.LostFocus -= TextBox_LostFocus;
+            }
             base.Dispose(disposing);
         }
     }
@@ -171,6 +192,8 @@ namespace FastColoredTextBoxNS
             DrawMode = DrawMode.OwnerDrawFixed;
             BorderStyle = BorderStyle.None;
             IntegralHeight = false;
+            TabStop = false;
+            SetStyle(ControlStyles.Selectable, false);
         }
 
         public void SetAutocompleteItems(IEnumerable<AutocompleteItem> items)

@@ -632,6 +632,24 @@ namespace FastColoredTextBoxNS
             if (!Bookmarks.Contains(iLine)) Bookmarks.Add(iLine);
             Invalidate();
         }
+
+        // A bookmarked line is framed in the bookmark colour over what the RichTextBox drew
+        protected override void WndProc(ref Message m)
+        {
+            base.WndProc(ref m);
+            if (m.Msg != 0x000F || Bookmarks.Count == 0 || !IsHandleCreated) return;     // WM_PAINT
+            //
+            using (Graphics graphics = CreateGraphics())
+            using (Pen pen = new Pen(BookmarkColor, 2))
+            {
+                foreach (int iLine in Bookmarks)
+                {
+                    if (iLine < 0 || iLine >= LinesCount) continue;
+                    Point point = PlaceToPoint(new Place(0, iLine));
+                    graphics.DrawRectangle(pen, 1, point.Y, ClientSize.Width - 3, CharHeight);
+                }
+            }
+        }
         #endregion
 
         #region Keys

@@ -1,6 +1,7 @@
 using FastColoredTextBoxNS;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using UserControls;
@@ -65,6 +66,40 @@ namespace UserControls.Tests
                 Assert.Equal(new[] { "1+1" }, commands);
                 Assert.EndsWith(">>> 1+1\n2\n>>> ", console.Text);
                 Assert.Equal("", console.CurrentInput);
+            }
+        }
+
+        [Fact]
+        public void PythonConsoleCompletionListTakesEscapeArrowsReturnAndParenthesisFromTheConsole()
+        {
+            using (Form form = new Form())
+            using (PythonPanel panel = new PythonPanel())
+            {
+                form.Controls.Add(panel);
+                form.Show();
+                panel.AutocompleteRequested += (sender, e) =>
+                {
+                    if (e.Expression == "pmx.model")
+                        e.Completions.AddRange(new[] { "materials", "material_orientations" }.Where(name => name.StartsWith(e.Prefix)));
+                };
+                PythonConsoleTextBox console = Find<PythonConsoleTextBox>(panel);
+                FastColoredTextBox textBox = Find<FastColoredTextBox>(console);
+                textBox.InsertText("pmx.model.mat");
+                PressKey(textBox, Keys.Control | Keys.Space);
+                AutocompleteMenu menu = Find<AutocompleteMenu>(form);
+                Assert.True(menu.Visible);
+                PressKey(textBox, Keys.Escape);
+                Assert.False(menu.Visible);
+                //
+                PressKey(textBox, Keys.Control | Keys.Space);
+                PressKey(textBox, Keys.Down);
+                PressKey(textBox, Keys.Return);
+                Assert.False(menu.Visible);
+                Assert.Equal("pmx.model.material_orientations", console.CurrentInput);
+                // '(' inserts the item and goes on typing
+                PressKey(textBox, Keys.Control | Keys.Space);
+                PressKey(textBox, Keys.Shift | Keys.D9);
+                Assert.Equal("pmx.model.material_orientations(", console.CurrentInput);
             }
         }
 

@@ -82,7 +82,7 @@ namespace UserControls
                 if (!GetKeyboardState(keyboardState))
                     return false;
             }
-            catch (System.DllNotFoundException)
+            catch (System.Exception ex) when (ex is System.DllNotFoundException || ex is System.EntryPointNotFoundException)
             {
                 // No user32 (Mono on Linux): '(' is Shift+9 as on a US keyboard
                 character = e.Shift && e.KeyCode == Keys.D9 ? '(' : '\0';

@@ -43,7 +43,7 @@ namespace PrePoMax.Python
             "                text = None\n" +
             "            described = (repr(value), str(value), type(value).__name__, text)\n" +
             "        else:\n" +
-            "            exec(compile(source, '<script>', 'exec'), glb)\n" +
+            "            exec(compile(source, '<string>', 'exec'), glb)\n" +
             "    except BaseException:\n" +
             "        kind, value, trace = sys.exc_info()\n" +
             "        error = ''.join(traceback.format_exception(kind, value, trace.tb_next))\n" +
