@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using FastColoredTextBoxNS;
 using PrePoMax;
@@ -20,6 +24,41 @@ namespace PrePoMax.ControllerTests
                 panel.ProcessShortcutKey(Keys.F5);
                 //
                 Assert.Equal(new[] { 1 }, Find<FastColoredTextBox>(panel, "fctbPythonEditor").Bookmarks);
+            }
+        }
+
+        [Fact]
+        public void CaptureDialogHidesTheFileSettingsWithSaveToFileAndWarnsWhenNothingIsToBeDone()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                form.Show();
+                ((ToolStripMenuItem)form.MainMenuStrip.Items[0]).DropDownItems[0].PerformClick();
+                FrmProperties dialog = form.OwnedForms.OfType<FrmProperties>().Single();
+                PropertyGrid grid = dialog.Controls.OfType<GroupBox>().Single().Controls.OfType<PropertyGrid>().Single();
+                TypeDescriptor.GetProperties(grid.SelectedObject)["SaveToFile"].SetValue(grid.SelectedObject, false);
+                typeof(PropertyGrid).GetMethod("OnPropertyValueChanged", BindingFlags.Instance | BindingFlags.NonPublic)
+                                    .Invoke(grid, new object[] { new PropertyValueChangedEventArgs(grid.SelectedGridItem, true) });
+                GridItem root = grid.SelectedGridItem;
+                while (root.Parent != null) root = root.Parent;
+                Assert.DoesNotContain(root.GridItems.Cast<GridItem>().SelectMany(item => item.GridItems.Cast<GridItem>()),
+                                      item => item.Label.Contains("Folder"));
+                // The warning is a dialog of the window: a timer reads and closes it
+                List<string> messages = new List<string>();
+                Timer timer = new Timer() { Interval = 200 };
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form && f != dialog).ToArray())
+                    {
+                        messages.Add(string.Join(" ", box.Controls.Cast<Control>().Select(control => control.Text)) + box.Text);
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                dialog.Controls.OfType<Button>().First(button => button.Text == "OK").PerformClick();
+                timer.Dispose();
+                Assert.Single(messages);
+                Assert.Contains("Warning", messages[0]);
             }
         }
 

@@ -6,7 +6,7 @@ namespace CaeGlobals
 {
     /// <summary>
     /// Shows the program's messages. Every shown message is also reported: it is kept until the reported messages are
-    /// cleared and written to the output when WriteDataToOutput is set. A thread marked non-interactive shows no dialog.
+    /// cleared and written to the output when WriteDataToOutput is set. A thread marked non-interactive, or a session without a window, shows no dialog.
     /// </summary>
     public static class MessageBoxes
     {
@@ -67,8 +67,17 @@ namespace CaeGlobals
             lock (_lock) _reportedMessages.Add(message);
             WriteDataToOutput?.Invoke(message);
             //
-            if (_isNonInteractiveThread || !Environment.UserInteractive) return nonInteractiveResult;
+            if (_isNonInteractiveThread || !IsWindowShown()) return nonInteractiveResult;
             return MessageBox.Show(text, caption, buttons, icon);
+        }
+        // False in a session without a window: no form of the program is shown
+        private static bool IsWindowShown()
+        {
+            foreach (Form form in Application.OpenForms)
+            {
+                if (form.Visible) return true;
+            }
+            return false;
         }
     }
 }

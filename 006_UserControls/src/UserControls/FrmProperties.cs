@@ -42,7 +42,12 @@ namespace UserControls
             propertyGrid.ToolbarVisible = false;
             propertyGrid.HelpVisible = true;
             propertyGrid.PropertySort = PropertySort.Categorized;
-            propertyGrid.PropertyValueChanged += (sender, e) => _propertyItemChanged = true;
+            propertyGrid.PropertyValueChanged += (sender, e) =>
+            {
+                _propertyItemChanged = true;
+                // A changed value can show or hide other properties
+                propertyGrid.Refresh();
+            };
             //
             btnOK.Text = "OK";
             btnApply.Text = "Apply";
