@@ -123,10 +123,14 @@ namespace ZedGraph
                 }
                 //
                 float labelSize = 0;
-                foreach (double value in Scale.GetMajorTics())
+                List<double> tics = Scale.GetMajorTics();
+                int labelStep = GetLabelStep(g, font, tics);
+                for (int i = 0; i < tics.Count; i++)
                 {
+                    double value = tics[i];
                     float pix = Scale.Transform(value);
                     DrawTic(g, pen, chart, pix, _majorTicSize);
+                    if (i % labelStep != 0) continue;
                     //
                     string text = Scale.FormatValue(value);
                     SizeF size = g.MeasureString(text, font);
@@ -155,6 +159,21 @@ namespace ZedGraph
                 else if (Kind == AxisKind.Y) Title.FontSpec.Draw(g, Title.Text, chart.Left - offset, chart.Top + chart.Height / 2, -90);
                 else Title.FontSpec.Draw(g, Title.Text, chart.Right + offset, chart.Top + chart.Height / 2, 90);
             }
+        }
+        // Every how many major tics a label is drawn, so that the labels do not overlap
+        private int GetLabelStep(Graphics g, Font font, List<double> tics)
+        {
+            if (tics.Count < 2) return 1;
+            //
+            float extent = 0;
+            foreach (double value in tics)
+            {
+                SizeF size = g.MeasureString(Scale.FormatValue(value), font);
+                extent = Math.Max(extent, Kind == AxisKind.X ? size.Width : size.Height);
+            }
+            float spacing = Math.Abs(Scale.Transform(tics[1]) - Scale.Transform(tics[0]));
+            if (!(spacing > 0)) return tics.Count;
+            return Math.Max(1, (int)Math.Ceiling((extent + _gap) / spacing));
         }
         private void DrawLineAt(Graphics g, Pen pen, RectangleF chart, float pix, float width, float height)
         {

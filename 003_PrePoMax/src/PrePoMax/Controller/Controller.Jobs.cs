@@ -111,6 +111,7 @@ namespace PrePoMax
             if (!job.NumCPUsOverridden) job.NumCPUs = _settings.Calculix.NumCPUs;
             job.DataOutputEvent -= WriteDataToOutput;
             job.DataOutputEvent += WriteDataToOutput;
+            _form?.ShowAnalysisMonitor(job);
             if (runSynchronous) job.Run(timeoutMilliseconds);
             else job.Submit(timeoutMilliseconds);
             return true;

@@ -85,16 +85,7 @@ namespace PrePoMax
             {
                 _modelTree.BeginUpdate();
                 _modelTree.Nodes.Clear();
-                AddTreeNode("Geometry", _controller.Model.Geometry);
-                AddTreeNode("FE Model", _controller.Model.Mesh);
-                TreeNode results = _modelTree.Nodes.Add("Results");
-                FeResults currentResult = _controller.CurrentResult;
-                if (currentResult != null)
-                {
-                    foreach (string partName in currentResult.Mesh.Parts.Keys) results.Nodes.Add(partName);
-                    TreeNode fieldOutputs = results.Nodes.Add("Field Outputs");
-                    foreach (string fieldName in currentResult.GetAllFieldNames()) fieldOutputs.Nodes.Add(fieldName);
-                }
+                AddTreeNodes();
                 _modelTree.ExpandAll();
                 _modelTree.EndUpdate();
             });
@@ -109,16 +100,6 @@ namespace PrePoMax
         public void UpdateTreeNodeLayout(ViewGeometryModelResults view, string itemName, NamedClass item, string parentName)
         {
             RegenerateTree();
-        }
-        private void AddTreeNode(string text, FeMesh mesh)
-        {
-            TreeNode node = _modelTree.Nodes.Add(text);
-            if (mesh == null) return;
-            foreach (KeyValuePair<string, BasePart> entry in mesh.Parts)
-            {
-                TreeNode partNode = node.Nodes.Add(entry.Key);
-                if (!entry.Value.Visible) partNode.ForeColor = Color.Gray;
-            }
         }
 
         #endregion  ################################################################################################################

@@ -12,6 +12,7 @@ namespace PrePoMax
         private readonly TreeView _modelTree;
         private readonly Panel _viewport;           // stands in for the VTK viewport (vtkControl)
         private readonly UserControls.PythonPanel _pythonPanel;
+        private readonly UserControls.XYPlot _xyPlot;
         private readonly StatusStrip _statusStrip;
         private readonly ToolStripStatusLabel _stateLabel;
         private readonly MenuStrip _menuStrip;
@@ -36,6 +37,13 @@ namespace PrePoMax
             _viewport.Paint += Viewport_Paint;
             Controls.Add(_viewport);
             //
+            _xyPlot = new UserControls.XYPlot();
+            _xyPlot.Name = "xyPlot";
+            _xyPlot.Dock = DockStyle.Fill;
+            _xyPlot.Visible = false;
+            _xyPlot.CloseButtonPressedEvent += plot => plot.Visible = false;
+            _viewport.Controls.Add(_xyPlot);
+            //
             _pythonPanel = new UserControls.PythonPanel();
             _pythonPanel.Name = "pythonPanel";
             _pythonPanel.Dock = DockStyle.Right;
@@ -51,6 +59,7 @@ namespace PrePoMax
             _modelTree.Name = "modelTree";
             _modelTree.Dock = DockStyle.Left;
             _modelTree.Width = 260;
+            _modelTree.AfterSelect += ModelTree_AfterSelect;
             Controls.Add(_modelTree);
             //
             _outputTextBox = new UserControls.OutputTextBox();
@@ -58,6 +67,8 @@ namespace PrePoMax
             _outputTextBox.ReadOnly = true;
             _outputTextBox.Dock = DockStyle.Bottom;
             _outputTextBox.Height = 160;
+            _outputTextBox.LinkFinder = FindOutputLinks;
+            _outputTextBox.LinkClicked += OutputTextBox_LinkClicked;
             Controls.Add(_outputTextBox);
             //
             _menuStrip = new MenuStrip();
@@ -81,9 +92,11 @@ namespace PrePoMax
 
 
         // Methods                                                                                                                  
+        // From another thread the text is posted: the window's thread may be waiting for that thread, as for a job's output
         public void WriteDataToOutput(string data)
         {
-            InvokeIfRequired(() => _outputTextBox.AppendText((data ?? "") + Environment.NewLine));
+            if (InvokeRequired) BeginInvoke(new Action(() => AppendOutputText((data ?? "") + Environment.NewLine)));
+            else AppendOutputText((data ?? "") + Environment.NewLine);
         }
         public void WriteErrorToOutput(string data)
         {

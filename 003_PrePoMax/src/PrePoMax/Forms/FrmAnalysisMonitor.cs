@@ -1,0 +1,77 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using CaeJob;
+using UserControls;
+
+namespace PrePoMax.Forms
+{
+    // The monitor of a running analysis: the status, convergence and energy data of the job and the solver output,
+    // read again as they grow; it closes when the job has ended, and the window's output keeps the solver output
+    class FrmAnalysisMonitor : Form
+    {
+        // Variables                                                                                                                
+        private readonly AnalysisJob _job;
+        private readonly AnalysisProgressView _progressView;
+        private readonly OutputTextBox _outputTextBox;
+        private readonly Timer _timer;
+
+
+        // Properties                                                                                                               
+        public AnalysisJob Job { get { return _job; } }
+
+
+        // Constructors                                                                                                             
+        public FrmAnalysisMonitor(AnalysisJob job)
+        {
+            _job = job;
+            Size = new Size(700, 640);
+            StartPosition = FormStartPosition.Manual;
+            ShowInTaskbar = false;
+            //
+            _outputTextBox = new OutputTextBox();
+            _outputTextBox.Name = "outputTextBox";
+            _outputTextBox.Dock = DockStyle.Bottom;
+            _outputTextBox.Height = 200;
+            Controls.Add(_outputTextBox);
+            //
+            _progressView = new AnalysisProgressView();
+            _progressView.Name = "progressView";
+            _progressView.Dock = DockStyle.Fill;
+            Controls.Add(_progressView);
+            _progressView.BringToFront();
+            //
+            _timer = new Timer();
+            _timer.Interval = 500;
+            _timer.Tick += (sender, e) => UpdateProgress();
+            _timer.Start();
+            _job.JobStatusChangedEvent += Job_JobStatusChanged;
+            UpdateProgress();
+        }
+
+
+        // Methods                                                                                                                  
+        public void UpdateProgress()
+        {
+            Text = "Monitor - " + _job.Name + " - " + _job.JobStatus;
+            _progressView.SetStatusData(_job.GetStatusData());
+            _progressView.SetConvergenceData(_job.GetConvergenceData());
+            _progressView.SetEnergyData(_job.GetEnergyData());
+            _outputTextBox.SetOutputText(_job.GetAllOutputData());
+        }
+        private void Job_JobStatusChanged(AnalysisJob job)
+        {
+            if (job.JobStatus == JobStatus.Running || job.JobStatus == JobStatus.InQueue || !IsHandleCreated) return;
+            BeginInvoke(new Action(Close));
+        }
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _job.JobStatusChangedEvent -= Job_JobStatusChanged;
+                _timer.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+    }
+}
