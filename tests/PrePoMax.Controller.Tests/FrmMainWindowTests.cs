@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
@@ -19,11 +22,9 @@ namespace PrePoMax.ControllerTests
             using (FrmMain form = new FrmMain())
             {
                 form.Show();
-                PythonPanel panel = Find<PythonPanel>(form, "pythonPanel");
-                Find<PythonEditorTextBox>(panel, "petbPythonEditor").ScriptText = "a = 1\nb = undefined_name\nc = 3\n";
-                panel.ProcessShortcutKey(Keys.F5);
+                RunEditorScript(form, "a = 1\nb = undefined_name\nc = 3\n");
                 //
-                Assert.Equal(new[] { 1 }, Find<FastColoredTextBox>(panel, "fctbPythonEditor").Bookmarks);
+                Assert.Equal(new[] { 1 }, Find<FastColoredTextBox>(form, "fctbPythonEditor").Bookmarks);
             }
         }
 
@@ -62,6 +63,97 @@ namespace PrePoMax.ControllerTests
             }
         }
 
+        [Fact]
+        public void OutputMarksTheFilesItNamesAndOpensAClickedModel()
+        {
+            string fileName = Path.Combine(Path.GetTempPath(), "FrmMainWindowTests" + Guid.NewGuid().ToString("N") + ".pmx");
+            using (FrmMain form = new FrmMain())
+            {
+                form.Show();
+                form.Controller.SaveToPmx(fileName);
+                Application.DoEvents();
+                OutputTextBox output = Find<OutputTextBox>(form, "outputTextBox");
+                Place link = new Place(output.GetLineText(0).IndexOf(fileName) + 1, 0);
+                Assert.Single(output.GetStylesOfChar(link));
+                //
+                Point point = output.PlaceToPoint(link);
+                typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic)
+                               .Invoke(output, new object[] { new MouseEventArgs(MouseButtons.Left, 1, point.X + 2, point.Y + 2, 0) });
+                Assert.Equal("The file " + fileName + " was opened.", output.GetLineText(1));
+            }
+            File.Delete(fileName);
+        }
+
+        [Fact]
+        public void TreeShowsTheModelItemsByKindInTheGroupsOfTheirLayout()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                form.Show();
+                RunEditorScript(form, "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\n" +
+                                      "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])\n" +
+                                      "pmx.model.materials.add('Aluminium', [pmx.create.elastic(70000, 0.3)])\n" +
+                                      "pmx.model.tree.add_group('femodel', 'materials', 'Metals', item_names=['Steel'])\n" +
+                                      "pmx.model.steps.add_static('Step-1')\n");
+                TreeNode model = Find<TreeView>(form, "modelTree").Nodes[1];
+                TreeNode materials = model.Nodes.Cast<TreeNode>().Single(node => node.Text == "Materials");
+                Assert.Equal(new[] { "Aluminium", "Metals" }, materials.Nodes.Cast<TreeNode>().Select(node => node.Text).OrderBy(name => name));
+                Assert.Equal("Steel", materials.Nodes.Cast<TreeNode>().Single(node => node.Text == "Metals").Nodes[0].Text);
+                TreeNode step = model.Nodes.Cast<TreeNode>().Single(node => node.Text == "Steps").Nodes[0];
+                Assert.Equal("Step-1", step.Text);
+                Assert.Contains("BCs", step.Nodes.Cast<TreeNode>().Select(node => node.Text));
+            }
+        }
+
+        [Fact]
+        public void BarRunFromTheEditorShowsItsMonitorAndItsHistoryOutputIsPlotted()
+        {
+            string directory = Path.Combine(Path.GetTempPath(), "FrmMainWindowTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            File.WriteAllText(Path.Combine(directory, "bar.inp"), "*NODE\n" + string.Concat(Enumerable.Range(0, 12).Select(i =>
+                (i + 1) + ", " + (i % 4 == 1 || i % 4 == 2 ? 1 : 0) + ", " + (i % 4 >= 2 ? 1 : 0) + ", " + i / 4 + "\n")) +
+                "*ELEMENT, TYPE=C3D8, ELSET=Bar\n1, 1, 2, 3, 4, 5, 6, 7, 8\n2, 5, 6, 7, 8, 9, 10, 11, 12\n" +
+                "*NSET, NSET=Fixed\n1, 2, 3, 4\n*NSET, NSET=Tip\n9, 10, 11, 12\n");
+            using (FrmMain form = new FrmMain())
+            {
+                form.Show();
+                RunEditorScript(form, "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\n" +
+                    "pmx.import_file(r'" + directory + "/bar.inp')\n" +
+                    "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])\n" +
+                    "pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))\n" +
+                    "step = pmx.model.steps.add_static('Step-1')\n" +
+                    "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))\n" +
+                    "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Tip'), f3=-1000)\n" +
+                    "step.history_outputs.add_nodal('H-Tip', pmx.create.region('NodeSetName', 'Tip'), ['U'])\n" +
+                    "pmx.jobs.add('Bar', work_directory=r'" + directory + "').run(wait=False)\n");
+                // The monitor is fed with the solver output and closes when the job has ended
+                Form monitor = form.OwnedForms.Single();
+                string shownOutput = null;
+                monitor.FormClosing += (sender, e) => shownOutput = Find<OutputTextBox>(monitor, "outputTextBox").Text;
+                for (int i = 0; i < 600 && !monitor.IsDisposed; i++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.Contains("Job finished", shownOutput);
+                // The history output selected in the tree is plotted
+                form.Controller.OpenFile(Path.Combine(directory, "Bar.dat"));
+                TreeView tree = Find<TreeView>(form, "modelTree");
+                tree.SelectedNode = tree.Nodes[2].Nodes.Cast<TreeNode>().Single(node => node.Text == "History Outputs").Nodes[0].Nodes[0];
+                XYPlot plot = Find<XYPlot>(form, "xyPlot");
+                Assert.True(plot.Visible);
+                Assert.Equal("Time", plot.XAxisTitle);
+                Assert.Equal("U1 9", plot.Pane.CurveList[0].Label.Text);
+            }
+            Directory.Delete(directory, true);
+        }
+
+        private static void RunEditorScript(FrmMain form, string script)
+        {
+            PythonPanel panel = Find<PythonPanel>(form, "pythonPanel");
+            Find<PythonEditorTextBox>(panel, "petbPythonEditor").ScriptText = script;
+            panel.ProcessShortcutKey(Keys.F5);
+        }
         // A control of the window by the name its host gives it
         private static T Find<T>(Control parent, string name) where T : Control
         {

@@ -62,7 +62,11 @@ namespace PrePoMax.Forms
         private void Job_JobStatusChanged(AnalysisJob job)
         {
             if (job.JobStatus == JobStatus.Running || job.JobStatus == JobStatus.InQueue || !IsHandleCreated) return;
-            BeginInvoke(new Action(Close));
+            BeginInvoke(new Action(() =>
+            {
+                UpdateProgress();
+                Close();
+            }));
         }
         protected override void Dispose(bool disposing)
         {

@@ -52,13 +52,14 @@ namespace PrePoMax
             _controller.UpdateDeferredScriptView();
             return result;
         }
-        // Starts the engine at its first use; false when the Python library cannot be loaded
+        // Starts the engine at its first use and gives it the API of this window; false when the Python library cannot be loaded
         private bool StartPythonEngine()
         {
-            if (PythonEngineManager.IsInitialized) return true;
+            if (_pythonEngineStarted) return true;
             try
             {
                 PythonEngineManager.Initialize(_controller.PythonApi);
+                _pythonEngineStarted = true;
                 return true;
             }
             catch (Exception ex)

@@ -30,6 +30,7 @@ namespace PrePoMax
         private bool _renderingOn = true;
         private string _workingText;
         private string _pythonEngineError;
+        private bool _pythonEngineStarted;
 
 
         // Properties                                                                                                               
