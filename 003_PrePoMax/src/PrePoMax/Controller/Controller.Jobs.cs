@@ -110,6 +110,7 @@ namespace PrePoMax
             if (!job.NumCPUsOverridden) job.NumCPUs = _settings.Calculix.NumCPUs;
             job.DataOutputEvent -= WriteDataToOutput;
             job.DataOutputEvent += WriteDataToOutput;
+            if (!onlyCheckModel) _form?.ShowAnalysisMonitor(job);
             if (onlyCheckModel) job.CheckModel(timeoutMilliseconds);
             else if (runSynchronous) job.Run(timeoutMilliseconds);
             else job.Submit(timeoutMilliseconds);
