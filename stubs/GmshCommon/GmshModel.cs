@@ -164,7 +164,7 @@ namespace GmshCommon
             }
             #endregion
 
-            public static class OCC
+            public static partial class OCC
             {
                 #region Native
                 [DllImport(_dllName)]

@@ -28,6 +28,7 @@ namespace PrePoMax
         {
             FeMesh mesh = FileInOut.Input.StlFileReader.Read(fileName);
             string[] partNames = AddGeometryParts(ToGeometryMesh(mesh, Path.GetFileNameWithoutExtension(fileName)));
+            foreach (string partName in partNames) _model.Geometry.DetectPartFaceTypes(_model.Geometry.Parts[partName], true);
             UpdateAfterImport(".stl");
             return partNames;
         }
@@ -96,8 +97,10 @@ namespace PrePoMax
             }
             foreach (GeometryPart part in geometry.Parts.Values.OfType<GeometryPart>())
             {
-                if (geometry.Parts.Count == 1) part.CADFileData = cadFileData;
                 SetCadVisualization(geometry, part, elementIdFaceKernelId, edgeKernelIdEdgeCells);
+                if (geometry.Parts.Count != 1) continue;
+                part.CADFileData = cadFileData;
+                SetCadPartData(part, brepFileName);
             }
             return geometry;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using CaeGlobals;
 using CaeMesh;
@@ -226,6 +227,8 @@ namespace PrePoMax
         public void TransformParts(ViewGeometryModelResults view, string[] partNames, double[][] matrix)
         {
             FeMesh mesh = GetPartsMesh(view);
+            partNames = partNames.Concat(partNames.SelectMany(name => (mesh.Parts[name] as CompoundGeometryPart)?.SubPartNames ??
+                                                                      new string[0])).ToArray();
             HashSet<int> nodeIds = new HashSet<int>(partNames.SelectMany(name => mesh.Parts[name].NodeLabels));
             foreach (int nodeId in nodeIds)
             {
@@ -236,6 +239,13 @@ namespace PrePoMax
                 mesh.Nodes[nodeId] = new FeNode(nodeId, q[0], q[1], q[2]);
             }
             foreach (string partName in partNames) mesh.UpdatePartVisualization(mesh.Parts[partName]);
+            // The CAD data is moved by the CAD kernel
+            foreach (GeometryPart part in partNames.Select(name => mesh.Parts[name]).OfType<GeometryPart>().Where(part => part.IsCADPart))
+            {
+                string transformedFileName = TransformCadFile(part, matrix);
+                part.CADFileData = File.ReadAllText(transformedFileName);
+                SetCadPartData(part, transformedFileName);
+            }
             mesh.ComputeBoundingBox();
             UpdateAfterPartsChanged();
         }

@@ -73,6 +73,15 @@ namespace PrePoMax
             }
             return repairedFileName;
         }
+        // Runs a CAD edit of the kernel on the part: the keyword with the quoted files and the values; the output file is checked
+        public void RunCadKernel(GeometryPart part, string operationName, string keyword, string[] fileNames, string values,
+                                 string outputFileName)
+        {
+            string argument = keyword + string.Concat(fileNames.Select(fileName => " \"" + fileName.ToUTF8() + "\"")) +
+                              (values.Length > 0 ? " " + values : "");
+            MesherRunnerTools.Run(_controller, part, operationName, Executable, argument, _controller.Settings.GetWorkDirectory(),
+                                  outputFileName);
+        }
         // Meshes a shell part with triangles and a solid part with tetrahedra; the .vol mesh is first order and is
         // converted to the second order after it is read
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)

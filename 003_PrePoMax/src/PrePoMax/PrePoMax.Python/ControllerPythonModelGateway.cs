@@ -115,11 +115,7 @@ namespace PrePoMax.Python
             BasePart part;
             if (_controller.Model.Geometry == null || !_controller.Model.Geometry.Parts.TryGetValue(partName, out part))
                 return "Unknown";
-            if (part.PartType == PartType.Shell) return "Free";
-            if (part.PartType == PartType.Solid && part is GeometryPart geometryPart && !geometryPart.IsCADPart)
-                return "Tetrahedral";
-            if (part.PartType == PartType.Wire) return "Other";
-            return "Unknown";
+            return _controller.GetRecognizedMeshType(part);
         }
         public void NewModel(ModelSpaceEnum modelSpace, UnitSystemType unitSystemType)
         {

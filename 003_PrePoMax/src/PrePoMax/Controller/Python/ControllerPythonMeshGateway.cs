@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using APIs.Python;
 using CaeGlobals;
 using CaeMesh;
 
 namespace PrePoMax.Python
 {
-    // Connects the pmx mesh and part scripting facade to the Controller. The CAD operations need the NetGen CAD kernel,
-    // which the program does not have here (its stand-in meshes and removes faces only), and a few mesh tools are not
-    // written: they are refused
+    // Connects the pmx mesh and part scripting facade to the Controller; the CAD operations go to the NetGen CAD kernel.
+    // A few mesh tools are not written: they are refused
     internal class ControllerPythonMeshGateway : IPythonMeshGateway
     {
         private readonly Controller _controller;
@@ -119,21 +119,21 @@ namespace PrePoMax.Python
         }
         public void TranslateGeometryParts(string[] partNames, double[] translateVector, int numberOfCopies)
         {
-            Transform(ViewGeometryModelResults.Geometry, partNames, numberOfCopies > 0, TranslationMatrix(translateVector));
+            Transform(ViewGeometryModelResults.Geometry, partNames, numberOfCopies, TranslationMatrix(translateVector));
         }
         public void RotateGeometryParts(string[] partNames, double[] rotateCenter, double[] rotateAxis, double rotateAngle,
                                         int numberOfCopies)
         {
-            Transform(ViewGeometryModelResults.Geometry, partNames, numberOfCopies > 0,
+            Transform(ViewGeometryModelResults.Geometry, partNames, numberOfCopies,
                       RotationMatrix(rotateCenter, rotateAxis, rotateAngle));
         }
         public void MirrorGeometryParts(string[] partNames, double[] mirrorPoint, double[] mirrorDirection, bool copy)
         {
-            Transform(ViewGeometryModelResults.Geometry, partNames, copy, MirrorMatrix(mirrorPoint, mirrorDirection));
+            Transform(ViewGeometryModelResults.Geometry, partNames, copy ? 1 : 0, MirrorMatrix(mirrorPoint, mirrorDirection));
         }
         public void ScaleGeometryParts(string[] partNames, double[] scaleCenter, double[] scaleFactors, bool copy)
         {
-            Transform(ViewGeometryModelResults.Geometry, partNames, copy, ScaleMatrix(scaleCenter, scaleFactors));
+            Transform(ViewGeometryModelResults.Geometry, partNames, copy ? 1 : 0, ScaleMatrix(scaleCenter, scaleFactors));
         }
         public void HideGeometryParts(string[] partNames)
         {
@@ -162,23 +162,23 @@ namespace PrePoMax.Python
         }
         public void CreateAndImportCompoundPart(string[] partNames)
         {
-            throw NoCadKernel("A compound part");
+            Run(() => _controller.CreateAndImportCompoundPartCommand(partNames));
         }
         public void RegenerateCompoundParts(string[] compoundPartNames)
         {
-            throw NoCadKernel("Regenerating compound parts");
+            Run(() => _controller.RegenerateCompoundPartsCommand(compoundPartNames));
         }
         public void SwapPartGeometries(string partName1, string partName2)
         {
-            throw NoCadKernel("Swapping part geometries");
+            Run(() => _controller.SwapPartGeometriesCommand(partName1, partName2));
         }
         public void ConvertShellToSolid(string[] partNames)
         {
-            throw NoCadKernel("Converting a shell to a solid");
+            Run(() => _controller.ConvertShellToSolidCommand(partNames));
         }
         public void ConvertSolidToShell(string[] partNames)
         {
-            throw NoCadKernel("Converting a solid to a shell");
+            Run(() => _controller.ConvertSolidToShellCommand(partNames));
         }
         public void FindEdgesByAngleForGeometryParts(string[] partNames, double edgeAngle)
         {
@@ -188,31 +188,32 @@ namespace PrePoMax.Python
         // Parts geometry CAD
         public Dictionary<string, int> FlipFaceOrientations(GeometrySelection geometrySelection)
         {
-            throw NoCadKernel("Flipping face orientations");
+            return CadFacesOperation("Flip face orientations", geometrySelection, 0);
         }
         public Dictionary<string, int> SplitGeometry(GeometryFeature geometryFeature)
         {
-            throw NoCadKernel("Splitting geometry");
+            Run(() => _controller.SplitGeometryCommand(geometryFeature));
+            return _controller.LastGeometryOperationCounts;
         }
         public void RenameSplitSubPart(string compoundPartName, string oldSubPartName, string newSubPartName)
         {
-            throw NoCadKernel("Renaming a split sub part");
+            Run(() => _controller.RenameSplitSubPartCommand(compoundPartName, oldSubPartName, newSubPartName));
         }
         public string GroupSplitCells(string compoundPartName, string[] cellNames, string subPartName)
         {
-            throw NoCadKernel("Grouping split cells");
+            return Run(() => _controller.GroupSplitCellsCommand(compoundPartName, cellNames, subPartName));
         }
         public string FuseBodies(string compoundPartName, string[] bodyNames)
         {
-            throw NoCadKernel("Fusing bodies");
+            return Run(() => _controller.FuseBodiesCommand(compoundPartName, bodyNames));
         }
         public Dictionary<string, int> Defeature(GeometrySelection geometrySelection)
         {
-            throw NoCadKernel("Defeaturing");
+            return CadFacesOperation("Defeature", geometrySelection, 0);
         }
         public string[] OffsetFace(GeometrySelection geometrySelection, double offset)
         {
-            throw NoCadKernel("Offsetting a face");
+            return CadFacesOperation("Offset face", geometrySelection, offset).Keys.ToArray();
         }
         public Dictionary<string, int> DeleteCadPartFaces(GeometrySelection geometrySelection)
         {
@@ -221,7 +222,7 @@ namespace PrePoMax.Python
         }
         public Dictionary<string, int> FuseFaces(GeometrySelection geometrySelection)
         {
-            throw NoCadKernel("Fusing faces");
+            return CadFacesOperation("Fuse faces", geometrySelection, 0);
         }
         public Dictionary<string, int> RepairGeometry(string[] partNames, GeometryRepair geometryRepair)
         {
@@ -230,7 +231,8 @@ namespace PrePoMax.Python
         }
         public Dictionary<string, int> SplitPeriodicFaces(string[] partNames, int numOfFaces)
         {
-            throw NoCadKernel("Splitting periodic faces");
+            Run(() => _controller.SplitPeriodicFacesCommand(partNames, numOfFaces));
+            return _controller.LastGeometryOperationCounts;
         }
         public Dictionary<string, GeometryRepairPreview> PreviewRepairGeometry(string[] partNames, GeometryRepair geometryRepair)
         {
@@ -274,21 +276,21 @@ namespace PrePoMax.Python
         }
         public void TranslateModelParts(string[] partNames, double[] translateVector, int numberOfCopies)
         {
-            Transform(ViewGeometryModelResults.Model, partNames, numberOfCopies > 0, TranslationMatrix(translateVector));
+            Transform(ViewGeometryModelResults.Model, partNames, numberOfCopies, TranslationMatrix(translateVector));
         }
         public void RotateModelParts(string[] partNames, double[] rotateCenter, double[] rotateAxis, double rotateAngle,
                                      int numberOfCopies)
         {
-            Transform(ViewGeometryModelResults.Model, partNames, numberOfCopies > 0,
+            Transform(ViewGeometryModelResults.Model, partNames, numberOfCopies,
                       RotationMatrix(rotateCenter, rotateAxis, rotateAngle));
         }
         public void MirrorModelParts(string[] partNames, double[] mirrorPoint, double[] mirrorDirection, bool copy)
         {
-            Transform(ViewGeometryModelResults.Model, partNames, copy, MirrorMatrix(mirrorPoint, mirrorDirection));
+            Transform(ViewGeometryModelResults.Model, partNames, copy ? 1 : 0, MirrorMatrix(mirrorPoint, mirrorDirection));
         }
         public void ScaleModelParts(string[] partNames, double[] scaleCenter, double[] scaleFactors, bool copy)
         {
-            Transform(ViewGeometryModelResults.Model, partNames, copy, ScaleMatrix(scaleCenter, scaleFactors));
+            Transform(ViewGeometryModelResults.Model, partNames, copy ? 1 : 0, ScaleMatrix(scaleCenter, scaleFactors));
         }
         public void MergeModelParts(string[] partNames)
         {
@@ -308,10 +310,15 @@ namespace PrePoMax.Python
         {
             Run(() => _controller.PartsActionCommand(view, action, partNames, Color.Empty, 0));
         }
-        private void Transform(ViewGeometryModelResults view, string[] partNames, bool copy, double[][] matrix)
+        private void Transform(ViewGeometryModelResults view, string[] partNames, int numberOfCopies, double[][] matrix)
         {
-            if (copy) throw NotAvailable("Copying parts while transforming them");
-            Run(() => _controller.TransformPartsCommand(view, partNames, matrix));
+            if (numberOfCopies > 0) Run(() => _controller.CopyAndTransformPartsCommand(view, partNames, matrix, numberOfCopies));
+            else Run(() => _controller.TransformPartsCommand(view, partNames, matrix));
+        }
+        private Dictionary<string, int> CadFacesOperation(string operationName, GeometrySelection geometrySelection, double value)
+        {
+            Run(() => _controller.CadFacesOperationCommand(operationName, geometrySelection, value));
+            return _controller.LastGeometryOperationCounts;
         }
         private static T Run<T>(Func<T> action)
         {
@@ -326,21 +333,16 @@ namespace PrePoMax.Python
         {
             return new PythonAPIException(what + " is not available in this build of the program.");
         }
-        private static PythonAPIException NoCadKernel(string what)
-        {
-            return new PythonAPIException(what + " needs the NetGen CAD kernel, which this build of the program does not have.");
-        }
         private static double[][] TranslationMatrix(double[] vector)
         {
             return new double[][] { new double[] { 1, 0, 0, vector[0] }, new double[] { 0, 1, 0, vector[1] },
                                     new double[] { 0, 0, 1, vector[2] } };
         }
-        // The rotation by the angle in degrees around the axis through the center (Rodrigues)
-        private static double[][] RotationMatrix(double[] center, double[] axis, double angleDeg)
+        // The rotation by the angle in radians around the axis through the center (Rodrigues)
+        private static double[][] RotationMatrix(double[] center, double[] axis, double a)
         {
             double length = Math.Sqrt(axis[0] * axis[0] + axis[1] * axis[1] + axis[2] * axis[2]);
             double[] k = new double[] { axis[0] / length, axis[1] / length, axis[2] / length };
-            double a = angleDeg * Math.PI / 180;
             double c = Math.Cos(a);
             double s = Math.Sin(a);
             double[,] r = new double[3, 3];
