@@ -410,8 +410,8 @@ namespace NetGenMesher
             double[][] points = new double[4][];
             double[][] normals = new double[4][];
             // Three points around the middle row of the face and one along the first column
-            double[][] uvs = new double[][] { new double[] { 0.25, 0.5 }, new double[] { 0.5, 0.5 }, new double[] { 0.75, 0.5 },
-                                              new double[] { 0.25, 0.8 } };
+            double[][] uvs = new double[][] { new double[] { 0.1, 0.5 }, new double[] { 0.3, 0.5 }, new double[] { 0.55, 0.5 },
+                                              new double[] { 0.1, 0.8 } };
             for (int i = 0; i < 4; i++)
             {
                 double[] uv = new double[] { min[0] + uvs[i][0] * (max[0] - min[0]), min[1] + uvs[i][1] * (max[1] - min[1]) };
@@ -463,6 +463,9 @@ namespace NetGenMesher
                 int second = Gmsh.Model.OCC.AddCone(apex[0], apex[1], apex[2], -2 * size * p[3], -2 * size * p[4], -2 * size * p[5], 0, radius);
                 return LateralFaces(first).Concat(LateralFaces(second)).ToArray();
             }
+            // The seam of the surface is turned away from where the faces of a box would lie
+            Gmsh.Model.OCC.Rotate(new Tuple<int, int>[] { new Tuple<int, int>(3, volume) }, p[0], p[1], p[2],
+                                  type == "Sphere" ? 0 : p[3], type == "Sphere" ? 0 : p[4], type == "Sphere" ? 1 : p[5], 0.7);
             return LateralFaces(volume);
         }
         // The curved faces of a primitive solid without the solid and its planar caps
@@ -499,11 +502,16 @@ namespace NetGenMesher
                 Gmsh.Model.GetBoundary(new Tuple<int, int>[] { face }, out Tuple<int, int>[] edges, false, true, false);
                 if (edges.Select(edge => Math.Abs(edge.Item2)).Distinct().Count() == edges.Length) continue;
                 double[] p = GetSurfaceParameters(type, face.Item2);
-                double[] axis = type == "Sphere" ? new double[] { 0, 0, 1 } : p.Skip(3).Take(3).ToArray();
-                GetPlaneDirections(axis, out double[] first, out double[] second);
+                double[] axis = type == "Sphere" ? new double[] { 0, 0, 1 } : Normalize(p.Skip(3).Take(3).ToArray());
+                // The first half plane goes through the seam
+                Gmsh.Model.GetParametrizationBounds(2, face.Item2, out double[] min, out double[] max);
+                Gmsh.Model.GetValue(2, face.Item2, new double[] { min[0], (min[1] + max[1]) / 2 }, out double[] seamPoint);
+                double[] radius = Subtract(seamPoint, p);
+                double[] first = Normalize(Subtract(radius, Scale(axis, Dot(radius, axis))));
+                double[] second = Cross(axis, first);
                 for (int i = 0; i < numOfFaces; i++)
                 {
-                    double angle = 2 * Math.PI * (i + 0.5) / numOfFaces;
+                    double angle = 2 * Math.PI * i / numOfFaces;
                     double[] radial = Enumerable.Range(0, 3).Select(k => Math.Cos(angle) * first[k] + Math.Sin(angle) * second[k]).ToArray();
                     // The half plane from the axis outwards
                     int[] points = new double[][] { Add(p, axis, -2 * size, null), Add(p, axis, 2 * size, null),
@@ -561,12 +569,6 @@ namespace NetGenMesher
         {
             double length = Math.Sqrt(Dot(v, v));
             return v.Select(value => value / length).ToArray();
-        }
-        static void GetPlaneDirections(double[] normal, out double[] first, out double[] second)
-        {
-            double[] n = Normalize(normal);
-            first = Normalize(Cross(n, Math.Abs(n[0]) < 0.9 ? new double[] { 1, 0, 0 } : new double[] { 0, 1, 0 }));
-            second = Cross(n, first);
         }
         // The point of the first line closest to the second line
         static double[] ClosestPointOfLines(double[] p1, double[] d1, double[] p2, double[] d2)

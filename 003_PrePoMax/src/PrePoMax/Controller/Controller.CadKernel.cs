@@ -77,6 +77,12 @@ namespace PrePoMax
                 Gmsh.Finalize();
             }
             part.GeometryMetadata = metadata;
+            // A closed shell without a solid is a shell part
+            if (volume == 0 && part.PartType == PartType.Solid)
+            {
+                part.PartType = PartType.Shell;
+                if (part.MassProperties != null) part.MassProperties.Volume = 0;
+            }
             if (volume > 0 && part.MassProperties != null)
             {
                 part.MassProperties.Volume = volume;
@@ -440,9 +446,8 @@ namespace PrePoMax
                 string splitFileName = Path.Combine(_settings.GetWorkDirectory(), "splitResult.brep");
                 string values = FormatValues(new double[] { geometryFeature.FuzzyValue }) + " " + entry.Value.Count +
                                 string.Concat(entry.Value.Select(id => " " + id));
-                List<string> fileNames = new List<string>() { brepFileName, splitFileName };
-                values += " " + GetSplitToolArguments(geometryFeature, part, brepFileName, fileNames);
-                RunCadKernel(part, "Split", "BREP_SPLIT", fileNames.ToArray(), values, splitFileName);
+                values += " " + GetSplitToolArguments(geometryFeature, part, brepFileName);
+                RunCadKernel(part, "Split", "BREP_SPLIT", new string[] { brepFileName, splitFileName }, values, splitFileName);
                 //
                 string[] bodyFileNames = GetCadBodyFileNames(splitFileName);
                 int numOfFacesAfter;
@@ -472,9 +477,8 @@ namespace PrePoMax
             WriteGeometryOperationReport("Split", "faces were added");
             UpdateAfterImport(".brep");
         }
-        // The tool as the kernel takes it; the files of the parts the tool is taken from are added to the file names
-        private string GetSplitToolArguments(GeometryFeature geometryFeature, GeometryPart part, string brepFileName,
-                                             List<string> fileNames)
+        // The tool as the kernel takes it
+        private string GetSplitToolArguments(GeometryFeature geometryFeature, GeometryPart part, string brepFileName)
         {
             BoundingBox box = part.BoundingBox;
             double[] extent = new double[] { box.MinX, box.MaxX, box.MinY, box.MaxY, box.MinZ, box.MaxZ };
@@ -516,7 +520,6 @@ namespace PrePoMax
             GeometryPart toolPart = splitterIds.Length == 0 ? part :
                                     (GeometryPart)_model.Geometry.GetPartFromId(FeMesh.GetPartIdFromGeometryId(splitterIds[0]));
             string toolFileName = toolPart == part ? brepFileName : WriteCadFile(toolPart, "splitTool.brep");
-            fileNames.Add(toolFileName);
             string ids = splitterIds.Length + string.Concat(splitterIds.Select(id => " " + GetSplitGeometryKernelId(id)));
             if (geometryFeature is SplitByExtrudedEdges extrudedEdges)
             {
