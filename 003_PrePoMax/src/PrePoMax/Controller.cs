@@ -464,7 +464,7 @@ namespace PrePoMax
                 MessageBoxes.ShowWorkDirectoryError();
                 return null;
             }
-            string netgenExeFileName = Application.StartupPath + Globals.NetGenMesher;
+            string netgenExeFileName = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Globals.NetGenMesher;
             string brepFileName = Path.Combine(workDirectory, Globals.BrepFileName);
             // Hidden file names for communication with Netgen
             string faceFileName = brepFileName;
@@ -506,7 +506,7 @@ namespace PrePoMax
                 MessageBoxes.ShowWorkDirectoryError();
                 return null;
             }
-            string netgenExeFileName = Application.StartupPath + Globals.NetGenMesher;
+            string netgenExeFileName = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Globals.NetGenMesher;
             string brepFileName = Path.Combine(workDirectory, Globals.BrepFileName);
             // Hidden file names for communication with Netgen
             string faceFileName = brepFileName;
