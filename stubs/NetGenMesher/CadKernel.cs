@@ -9,7 +9,9 @@
 //       to out_0001.brep, ... as shells, and out.removed the solids that lost all their faces
 //   BREP_COMPOUND "out" n "in1" .. "inn"    fragments the shapes of the inputs into one compound with shared faces;
 //       out.brep.origins gives the input (from 1) of each body
-//   BREP_SPLIT "in" "out" fuzzy n id1 .. idn TOOL   splits the solids (n = 0) or the faces id1 .. idn by the tool:
+//   BREP_SPLIT "in" "out" fuzzy SOLIDS|FACES n id1 .. idn TOOL   splits the solids id1 .. idn (all for n = 0; the others
+//       share their faces with the pieces again) or the faces id1 .. idn by the tool; out.brep.origins gives the solid each
+//       body was cut from:
 //       PLANE ox oy oz nx ny nz          the plane through the point with the normal
 //       LINE x1 y1 z1 x2 y2 z2           the plane through the two points along the normal of the faces (faces only)
 //       EXTRUDE "edges" sx sy sz dx dy dz m e1 .. em   the edges of the brep moved by s and extruded by d
@@ -21,9 +23,11 @@
 //   BREP_TRANSFORM "in" "out" a11 .. a34   the shape moved by the affine transformation (3 rows of 4)
 //   BREP_SPLIT_PERIODIC "in" "out" n       each closed cylinder, cone or sphere face split into n faces by planes through
 //       its axis
-// Gmsh 4.8 cannot reverse the orientation of a face (BREP_FLIP_FACES), remove features (BREP_DEFEATURE), offset a face
-// (BREP_OFFSET_FACE) nor fuse faces (BREP_FUSE_FACES), nor extend a torus or a spline face: these are refused with a
-// plain message and exit code 1.
+//   BREP_OFFSET_FACE "in" "out" offset n id1 .. idn   the faces moved along their normals (outwards when positive) as
+//       the walls of a thick solid of their solid (open at one other face); out holds the moved faces only
+// Gmsh 4.8 cannot reverse the orientation of a face (BREP_FLIP_FACES), remove features (BREP_DEFEATURE) nor fuse faces
+// (BREP_FUSE_FACES), nor extend a torus or a spline face, nor offset the faces of a shape without solids: these are
+// refused with a plain message and exit code 1.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -42,12 +46,10 @@ namespace NetGenMesher
 
         static void RunCadCommand(string keyword, string[] args)
         {
-            if (keyword == "BREP_FLIP_FACES" || keyword == "BREP_DEFEATURE" || keyword == "BREP_OFFSET_FACE" ||
-                keyword == "BREP_FUSE_FACES")
+            if (keyword == "BREP_FLIP_FACES" || keyword == "BREP_DEFEATURE" || keyword == "BREP_FUSE_FACES")
                 throw new NotSupportedException("The gmsh stand-in of NetGen cannot do " + keyword + ": gmsh 4.8 has no " +
                                                 (keyword == "BREP_FLIP_FACES" ? "reversal of a face" :
-                                                 keyword == "BREP_DEFEATURE" ? "defeaturing" :
-                                                 keyword == "BREP_OFFSET_FACE" ? "offset of a single face" : "fusing of faces") + ".");
+                                                 keyword == "BREP_DEFEATURE" ? "defeaturing" : "fusing of faces") + ".");
             Gmsh.Initialize();
             try
             {
@@ -60,6 +62,8 @@ namespace NetGenMesher
                 else if (keyword == "BREP_FUSE") FuseSolids(args[1], args[2], args.Skip(4).Select(int.Parse).ToArray());
                 else if (keyword == "BREP_TRANSFORM") Transform(args[1], args[2], args.Skip(3).Take(12).Select(Parse).ToArray());
                 else if (keyword == "BREP_SPLIT_PERIODIC") SplitPeriodic(args[1], args[2], int.Parse(args[3]));
+                else if (keyword == "BREP_OFFSET_FACE") OffsetFaces(args[1], args[2], Parse(args[3]),
+                                                                    args.Skip(5).Take(int.Parse(args[4])).Select(int.Parse).ToArray());
             }
             finally
             {
@@ -190,6 +194,11 @@ namespace NetGenMesher
                 }
                 centers = SaveWithBodies(outputFileName, faceGroups);
             }
+            WriteOrigins(outputFileName, inputCenters, centers);
+        }
+        // The input (from 1) whose pieces hold the center of each body; 0 for a body of none
+        static void WriteOrigins(string outputFileName, List<double[][]> inputCenters, List<double[]> centers)
+        {
             Load(outputFileName);
             double tolerance = 1e-6 * Size();
             File.WriteAllLines(outputFileName + ".origins", centers.Select(center =>
@@ -264,6 +273,37 @@ namespace NetGenMesher
             Gmsh.Model.OCC.Remove(Entities(3), false);
             Save(outputFileName);
         }
+        // The thick solid whose walls are the faces: its faces as far from the faces as the offset are the moved faces
+        static void OffsetFaces(string brepFileName, string outputFileName, double offset, int[] faceIds)
+        {
+            Load(brepFileName);
+            double size = Size();
+            Tuple<int, int>[] faces = DimTags(2, faceIds);
+            Tuple<int, int>[] moved = faces;
+            if (offset != 0)
+            {
+                int volume = Entities(3).Select(dimTag => dimTag.Item2).FirstOrDefault(tag => Boundary(3, tag).Contains(faceIds[0]));
+                if (volume == 0) throw new NotSupportedException("The gmsh stand-in of NetGen offsets the faces of solids only.");
+                // One other face is left open, so that the walls of the thick solid hold the faces
+                Gmsh.Model.OCC.AddThickSolid(volume, Boundary(3, volume).Except(faceIds).Take(1).ToArray(), offset,
+                                             out Tuple<int, int>[] thick);
+                Gmsh.Model.OCC.Synchronize();
+                moved = thick.Where(dimTag => dimTag.Item1 == 3).SelectMany(dimTag => Boundary(3, dimTag.Item2))
+                             .Where(face => faceIds.Min(id =>
+                             {
+                                 Gmsh.Model.GetParametrizationBounds(2, face, out double[] min, out double[] max);
+                                 Gmsh.Model.GetValue(2, face, new double[] { (min[0] + max[0]) / 2, (min[1] + max[1]) / 2 },
+                                                     out double[] point);
+                                 Gmsh.Model.GetClosestPoint(2, id, point, out double[] closest, out _);
+                                 return Math.Abs(Distance(point, closest) - Math.Abs(offset));
+                             }) < 1e-6 * size).Select(face => new Tuple<int, int>(2, face)).ToArray();
+            }
+            Gmsh.Model.OCC.Copy(moved, out Tuple<int, int>[] copies);
+            Gmsh.Model.OCC.Remove(Entities(3), true);
+            Gmsh.Model.OCC.Remove(Entities(2).Where(face => !copies.Contains(face)).ToArray(), true);
+            Console.WriteLine("Offset faces: " + copies.Length + " faces.");
+            Save(outputFileName);
+        }
         static void Transform(string brepFileName, string outputFileName, double[] matrix)
         {
             Tuple<int, int>[] dimTags = Load(brepFileName);
@@ -277,9 +317,11 @@ namespace NetGenMesher
         {
             string inputFileName = brepFileName + ".split.brep";
             File.Copy(brepFileName, inputFileName, true);
-            int numOfFaces = int.Parse(args[0]);
-            int[] faceIds = args.Skip(1).Take(numOfFaces).Select(int.Parse).ToArray();
-            string[] tool = args.Skip(1 + numOfFaces).ToArray();
+            bool solids = args[0] == "SOLIDS";
+            int numOfIds = int.Parse(args[1]);
+            int[] ids = args.Skip(2).Take(numOfIds).Select(int.Parse).ToArray();
+            int[] faceIds = solids ? new int[0] : ids;
+            string[] tool = args.Skip(2 + numOfIds).ToArray();
             // The surfaces of extended faces are read before the shape
             List<Tuple<string, double[]>> surfaces = tool[0] == "SURFACE" ?
                 ReadSurfaces(tool[1], tool.Skip(4).Take(int.Parse(tool[3])).Select(int.Parse).ToArray()) : null;
@@ -289,14 +331,25 @@ namespace NetGenMesher
             Tuple<int, int>[] shape = Entities(dim);
             double size = Size();
             Tuple<int, int>[] toolDimTags = CreateTool(brepFileName, tool, faceIds, size, surfaces);
-            if (numOfFaces == 0)
+            // The pieces of each solid by their centers of mass
+            List<double[][]> solidCenters = shape.Select(solid => new double[][] { CenterOfMass(dim, new int[] { solid.Item2 }) }).ToList();
+            if (solids)
             {
                 // The solids (the faces of a shell) are cut by the tool, whose pieces outside them are left out
-                Gmsh.Model.OCC.Fragment(shape, toolDimTags, out _, out Tuple<int, int>[][] map);
+                Tuple<int, int>[] cut = ids.Length == 0 ? shape : ids.Select(number => shape[number - 1]).ToArray();
+                Gmsh.Model.OCC.Fragment(cut, toolDimTags, out _, out Tuple<int, int>[][] map);
                 if (dim == 3) RemoveFree(2);
-                else Gmsh.Model.OCC.Remove(map.Skip(shape.Length).SelectMany(pieces => pieces)
-                                              .Where(piece => !map.Take(shape.Length).Any(p => p.Contains(piece))).ToArray(), true);
+                else Gmsh.Model.OCC.Remove(map.Skip(cut.Length).SelectMany(pieces => pieces)
+                                              .Where(piece => !map.Take(cut.Length).Any(p => p.Contains(piece))).ToArray(), true);
                 RemoveFree(1);
+                for (int i = 0; i < cut.Length; i++)
+                    solidCenters[Array.IndexOf(shape, cut[i])] = map[i].Select(piece => CenterOfMass(dim, new int[] { piece.Item2 })).ToArray();
+                // The other solids share their faces with the pieces again
+                if (dim == 3 && cut.Length < shape.Length)
+                {
+                    Tuple<int, int>[] all = Entities(3);
+                    Gmsh.Model.OCC.Fragment(all, new Tuple<int, int>[0], out _, out _);
+                }
             }
             else
             {
@@ -314,7 +367,7 @@ namespace NetGenMesher
                 RemoveFree(1);
                 RemoveFree(0);
             }
-            SaveWithBodies(outputFileName);
+            WriteOrigins(outputFileName, solidCenters, SaveWithBodies(outputFileName));
         }
         // The edges of the face pieces that lie on the tool
         static int[] GetSectionCurves(Tuple<int, int>[] facePieces, Tuple<int, int>[] toolPieces, double size)

@@ -433,9 +433,12 @@ namespace PrePoMax
             {
                 BasePart part = _model.Geometry.GetPartFromId(FeMesh.GetPartIdFromGeometryId(geometryId));
                 if (part == null) continue;
-                string partName = _model.GetCompoundPartOfSubPart(part.Name)?.Name ?? part.Name;
+                // A sub part names its solid of the compound, the compound all of them
+                CompoundGeometryPart compound = _model.GetCompoundPartOfSubPart(part.Name);
+                string partName = compound?.Name ?? part.Name;
                 if (!partFaceIds.ContainsKey(partName)) partFaceIds.Add(partName, new List<int>());
                 if (!solid) partFaceIds[partName].Add(GetSplitGeometryKernelId(geometryId));
+                else if (compound != null) partFaceIds[partName].Add(Array.IndexOf(compound.SubPartNames, part.Name) + 1);
             }
             _lastGeometryOperationCounts = new Dictionary<string, int>();
             foreach (KeyValuePair<string, List<int>> entry in partFaceIds)
@@ -444,14 +447,15 @@ namespace PrePoMax
                 int numOfFaces = part.Visualization.FaceCount;
                 string brepFileName = WriteCadFile(part, "split.brep");
                 string splitFileName = Path.Combine(_settings.GetWorkDirectory(), "splitResult.brep");
-                string values = FormatValues(new double[] { geometryFeature.FuzzyValue }) + " " + entry.Value.Count +
-                                string.Concat(entry.Value.Select(id => " " + id));
+                string values = FormatValues(new double[] { geometryFeature.FuzzyValue }) + (solid ? " SOLIDS " : " FACES ") +
+                                entry.Value.Count + string.Concat(entry.Value.Select(id => " " + id));
                 values += " " + GetSplitToolArguments(geometryFeature, part, brepFileName);
                 RunCadKernel(part, "Split", "BREP_SPLIT", new string[] { brepFileName, splitFileName }, values, splitFileName);
                 //
                 string[] bodyFileNames = GetCadBodyFileNames(splitFileName);
+                CompoundGeometryPart oldCompound = part as CompoundGeometryPart;
                 int numOfFacesAfter;
-                if (!solid || bodyFileNames.Length == 1)
+                if (!solid || (bodyFileNames.Length == 1 && oldCompound == null))
                 {
                     if (part is CompoundGeometryPart) throw new CaeException("Split: faces of a compound part are split as the compound is.");
                     ReplacePartGeometryFromFile(part, splitFileName, refreshMesh: true);
@@ -459,15 +463,37 @@ namespace PrePoMax
                 }
                 else
                 {
-                    // The cells of the split part
-                    CompoundGeometryPart oldCompound = part as CompoundGeometryPart;
-                    string subPartName = oldCompound == null ? part.Name : oldCompound.Name;
-                    RemoveGeometryParts(new string[] { part.Name }, softDelete: false, validInvalid: false);
+                    // The cells of the split part: a solid cut into pieces gives new cells of its sub part, an uncut one stays
+                    string[] oldCells = oldCompound == null ? new string[] { part.Name } : oldCompound.SubPartNames;
+                    string[] oldSubParts = oldCompound == null ? oldCells : oldCompound.CellSubPartNames ?? oldCells;
+                    Color[] oldColors = oldCells.Select(name => _model.Geometry.Parts[name].Color).ToArray();
+                    int[] origins = File.ReadAllLines(splitFileName + ".origins").Select(line => Math.Max(int.Parse(line), 1)).ToArray();
+                    string compoundName = oldCompound?.Name ?? GetNewPartName("Compound");
+                    int[] partIds = oldCompound == null ? new int[0] : oldCells.Select(name => _model.Geometry.Parts[name].PartId)
+                                                                                .Concat(new int[] { oldCompound.PartId }).ToArray();
+                    _model.HoldPartIds(partIds);
+                    CompoundGeometryPart compoundPart;
                     string[] cellNames = new string[bodyFileNames.Length];
-                    for (int i = 0; i < cellNames.Length; i++) cellNames[i] = GetNewPartName(subPartName + "-Cell-" + (i + 1));
-                    CompoundGeometryPart compoundPart = AddCompoundPart(splitFileName, GetNewPartName("Compound"), cellNames,
-                                                                        cellNames.Select(name => part.Color).ToArray());
-                    compoundPart.CellSubPartNames = cellNames.Select(name => subPartName).ToArray();
+                    try
+                    {
+                        RemoveGeometryParts(new string[] { part.Name }, softDelete: false, validInvalid: false);
+                        HashSet<string> usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                        for (int i = 0; i < cellNames.Length; i++)
+                        {
+                            string name = origins.Count(origin => origin == origins[i]) == 1 && oldCompound != null ?
+                                          oldCells[origins[i] - 1] : oldSubParts[origins[i] - 1] + "-Cell-1";
+                            for (int k = 2; usedNames.Contains(name) || _model.GetReservedPartNames().Contains(name); k++)
+                                name = oldSubParts[origins[i] - 1] + "-Cell-" + k;
+                            usedNames.Add(name);
+                            cellNames[i] = name;
+                        }
+                        compoundPart = AddCompoundPart(splitFileName, compoundName, cellNames,
+                                                       origins.Select(origin => oldColors[origin - 1]).ToArray());
+                    }
+                    finally { _model.ReleaseHeldPartIds(); }
+                    if (oldCompound != null) _model.Geometry.ChangePartId(compoundName, oldCompound.PartId);
+                    compoundPart.CellSubPartNames = origins.Select(origin => oldSubParts[origin - 1]).ToArray();
+                    compoundPart.CreatedFromPartNames = oldCompound?.CreatedFromPartNames;
                     numOfFacesAfter = compoundPart.Visualization.FaceCount;
                     WriteDataToOutput("Split: the part " + part.Name + " was cut into " + cellNames.Length + " cells of the compound part " +
                                       compoundPart.Name + ".");
@@ -535,10 +561,21 @@ namespace PrePoMax
         {
             _commands.AddAndExecute(new CRenameSplitSubPart(compoundPartName, oldSubPartName, newSubPartName));
         }
-        // The sub part and the mesh part meshed from it get the new name
+        // The sub part, its cells named after it and the mesh part meshed from it get the new name
         public void RenameSplitSubPart(string compoundPartName, string oldSubPartName, string newSubPartName)
         {
             CompoundGeometryPart compoundPart = (CompoundGeometryPart)_model.Geometry.Parts[compoundPartName];
+            string[] cellNames = compoundPart.SubPartNames.ToArray();
+            for (int i = 0; i < cellNames.Length; i++)
+            {
+                if (compoundPart.CellSubPartNames[i] != oldSubPartName || !cellNames[i].StartsWith(oldSubPartName + "-Cell-")) continue;
+                string newCellName = newSubPartName + cellNames[i].Substring(oldSubPartName.Length);
+                BasePart cell = _model.Geometry.Parts[cellNames[i]];
+                cell.Name = newCellName;
+                _model.Geometry.Parts.Replace(cellNames[i], newCellName, cell);
+                cellNames[i] = newCellName;
+            }
+            compoundPart.SubPartNames = cellNames;
             compoundPart.CellSubPartNames = compoundPart.CellSubPartNames.Select(name => name == oldSubPartName ? newSubPartName : name)
                                                                          .ToArray();
             if (_model.Mesh != null && _model.Mesh.Parts.TryGetValue(oldSubPartName, out BasePart meshPart))
@@ -664,7 +701,8 @@ namespace PrePoMax
         {
             _commands.AddAndExecute(new CCadFacesOperation(operationName, geometrySelection, value));
         }
-        // Flipping, defeaturing, offsetting and fusing faces are handed to the kernel with the kernel ids of the faces
+        // Flipping, defeaturing, offsetting and fusing faces are handed to the kernel with the kernel ids of the faces; the
+        // offset faces of a part are a new shell part, counted under its name
         public void CadFacesOperation(string operationName, GeometrySelection geometrySelection, double value)
         {
             _selection = geometrySelection.CreationData.DeepCopy(true);
@@ -673,7 +711,8 @@ namespace PrePoMax
             string keyword = operationName == "Flip face orientations" ? "BREP_FLIP_FACES" : operationName == "Defeature" ?
                              "BREP_DEFEATURE" : operationName == "Offset face" ? "BREP_OFFSET_FACE" : "BREP_FUSE_FACES";
             _lastGeometryOperationCounts = new Dictionary<string, int>();
-            foreach (IGrouping<int, int> partIds in geometrySelection.GeometryIds.GroupBy(FeMesh.GetPartIdFromGeometryId))
+            foreach (IGrouping<int, int> partIds in geometrySelection.GeometryIds.Where(id =>
+                         ((GeometryType)FeMesh.GetItemTypePartIdsFromGeometryId(id)[1]).IsSurface()).GroupBy(FeMesh.GetPartIdFromGeometryId))
             {
                 GeometryPart part = (GeometryPart)_model.Geometry.GetPartFromId(partIds.Key);
                 string brepFileName = WriteCadFile(part, "faces.brep");
@@ -682,9 +721,16 @@ namespace PrePoMax
                              FormatValues(new double[] { value }) + " " + partIds.Count() +
                              string.Concat(partIds.Select(id => " " + GetSplitGeometryKernelId(id))), outputFileName);
                 int count = part.Visualization.FaceCount;
+                if (keyword == "BREP_OFFSET_FACE")
+                {
+                    GeometryPart offsetPart = AddCadPart(outputFileName, GetNewPartName(part.Name + "-Offset"), part.Color);
+                    _lastGeometryOperationCounts[offsetPart.Name] = offsetPart.Visualization.FaceCount;
+                    continue;
+                }
                 ReplacePartGeometryFromFile(part, outputFileName, refreshMesh: true);
                 _lastGeometryOperationCounts[part.Name] = count - _model.Geometry.Parts[part.Name].Visualization.FaceCount;
             }
+            UpdateAfterImport(".brep");
         }
 
         #endregion  ################################################################################################################
