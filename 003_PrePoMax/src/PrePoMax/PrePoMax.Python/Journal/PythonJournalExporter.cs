@@ -164,6 +164,7 @@ namespace PrePoMax.Python.Journal
                     EmitRename(writer, "pmx.jobs", renameJob.OldJobName, renameJob.NewName);
                     return;
             }
+            if (PythonCadEmitter.Emit(writer, command)) return;
             throw new NotSupportedException("the command has no Python form in the journal");
         }
         // The pmx collection of a command's collection name; the items of a step are reached through their step.
