@@ -242,7 +242,12 @@ namespace PrePoMax
                         double[] q = Transform(copyMatrix, mesh.Nodes[nodeId].Coor);
                         partMesh.Nodes.Add(nodeId, new FeNode(nodeId, q[0], q[1], q[2]));
                     }
-                    foreach (int elementId in part.Labels) partMesh.Elements.Add(elementId, mesh.Elements[elementId].DeepCopy());
+                    foreach (int elementId in part.Labels)
+                    {
+                        FeElement element = mesh.Elements[elementId].DeepCopy();
+                        if (Determinant(copyMatrix) < 0) ReflectElementNodes(element);
+                        partMesh.Elements.Add(elementId, element);
+                    }
                     partMesh.UpdateMaxNodeAndElementIds();
                     partMesh.AddPartFromElements(copyName, part.Labels);
                     string addedName = mesh.AddMesh(partMesh)[0];
@@ -264,6 +269,27 @@ namespace PrePoMax
             RunCadKernel(part, "Transform", "BREP_TRANSFORM", new string[] { brepFileName, transformedFileName },
                          FormatValues(matrix.SelectMany(row => row)), transformedFileName);
             return transformedFileName;
+        }
+        private static double Determinant(double[][] m)
+        {
+            return m[0][0] * (m[1][1] * m[2][2] - m[1][2] * m[2][1]) - m[0][1] * (m[1][0] * m[2][2] - m[1][2] * m[2][0]) +
+                   m[0][2] * (m[1][0] * m[2][1] - m[1][1] * m[2][0]);
+        }
+        // The node order of a solid element moved by a reflection, so that it is not turned inside out: the corners of the
+        // tetrahedra, wedges and hexahedra and their mid nodes in the .inp order
+        private static readonly Dictionary<int, int[]> _reflectedNodeOrders = new Dictionary<int, int[]>()
+        {
+            { 4, new int[] { 0, 2, 1, 3 } },
+            { 10, new int[] { 0, 2, 1, 3, 6, 5, 4, 7, 9, 8 } },
+            { 6, new int[] { 0, 2, 1, 3, 5, 4 } },
+            { 15, new int[] { 0, 2, 1, 3, 5, 4, 8, 7, 6, 11, 10, 9, 12, 14, 13 } },
+            { 8, new int[] { 0, 3, 2, 1, 4, 7, 6, 5 } },
+            { 20, new int[] { 0, 3, 2, 1, 4, 7, 6, 5, 11, 10, 9, 8, 15, 14, 13, 12, 16, 19, 18, 17 } },
+        };
+        private static void ReflectElementNodes(FeElement element)
+        {
+            if (element is FeElement3D && _reflectedNodeOrders.TryGetValue(element.NodeIds.Length, out int[] order))
+                element.NodeIds = order.Select(i => element.NodeIds[i]).ToArray();
         }
         private static double[] Transform(double[][] matrix, double[] p)
         {

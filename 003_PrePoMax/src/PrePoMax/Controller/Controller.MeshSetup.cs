@@ -238,6 +238,9 @@ namespace PrePoMax
                 for (int i = 0; i < 3; i++) q[i] = matrix[i][0] * p[0] + matrix[i][1] * p[1] + matrix[i][2] * p[2] + matrix[i][3];
                 mesh.Nodes[nodeId] = new FeNode(nodeId, q[0], q[1], q[2]);
             }
+            // A reflection would turn the solid elements inside out
+            if (Determinant(matrix) < 0)
+                foreach (int elementId in partNames.SelectMany(name => mesh.Parts[name].Labels)) ReflectElementNodes(mesh.Elements[elementId]);
             foreach (string partName in partNames) mesh.UpdatePartVisualization(mesh.Parts[partName]);
             // The CAD data is moved by the CAD kernel
             foreach (GeometryPart part in partNames.Select(name => mesh.Parts[name]).OfType<GeometryPart>().Where(part => part.IsCADPart))
