@@ -58,6 +58,7 @@ namespace PrePoMax
                         Gmsh.Model.GetValue(1, tag, new double[] { (min[0] + max[0]) / 2 }, out double[] midpoint);
                         entity.Properties.Add("midpoint", new GeometryMetadataProperty(midpoint));
                     }
+                    if (dim < 3) AddAnalyticMetadata(entity, dim, tag, type);
                     metadata.AddEntity(entity);
                     //
                     if (dim == 2 && upward.Length == 0) area += mass;
@@ -89,6 +90,81 @@ namespace PrePoMax
                 part.MassProperties.Area = area;
                 part.MassProperties.CenterOfMass = center.Select(value => value / volume).ToArray();
             }
+        }
+        // The axis (a point and a direction), the center and the radii of the lines, circles, planes, cylinders, cones and
+        // spheres: from the circles through points of the entity gmsh samples along its first parameter
+        private static void AddAnalyticMetadata(GeometryMetadataEntity entity, int dim, int tag, string type)
+        {
+            Gmsh.Model.GetParametrizationBounds(dim, tag, out double[] min, out double[] max);
+            Func<double, double, double[]> point = (u, v) =>
+            {
+                double[] parameters = dim == 1 ? new double[] { min[0] + u * (max[0] - min[0]) } :
+                                                 new double[] { min[0] + u * (max[0] - min[0]), min[1] + v * (max[1] - min[1]) };
+                Gmsh.Model.GetValue(dim, tag, parameters, out double[] coor);
+                return coor;
+            };
+            Action<string, double[]> add = (name, values) => entity.Properties.Add(name, new GeometryMetadataProperty(values));
+            if (type == "Line")
+            {
+                double[] start = point(0, 0);
+                add("axis", start.Concat(Normalize(Subtract(point(1, 0), start))).ToArray());
+            }
+            else if (type == "Plane")
+            {
+                Gmsh.Model.GetNormal(tag, new double[] { (min[0] + max[0]) / 2, (min[1] + max[1]) / 2 }, out double[] normal);
+                add("axis", point(0.5, 0.5).Concat(Normalize(normal)).ToArray());
+            }
+            else if (type == "Circle" || type == "Cylinder" || type == "Cone" || type == "Sphere")
+            {
+                GetCircle(point(0.1, 0.5), point(0.3, 0.5), point(0.55, 0.5), out double[] center, out double[] axis, out double radius);
+                if (type == "Circle" || type == "Cylinder")
+                {
+                    add("axis", center.Concat(axis).ToArray());
+                    add("radius", new double[] { radius });
+                    if (type == "Circle") add("center", center);
+                }
+                else if (type == "Cone")
+                {
+                    GetCircle(point(0.1, 0.9), point(0.3, 0.9), point(0.55, 0.9), out double[] center2, out _, out double radius2);
+                    double height = Math.Sqrt(Dot(Subtract(center2, center), Subtract(center2, center)));
+                    add("axis", center.Concat(Normalize(Subtract(center2, center))).ToArray());
+                    add("reference_radius", new double[] { radius });
+                    add("semi_angle_rad", new double[] { Math.Atan2(radius2 - radius, height) });
+                }
+                else
+                {
+                    // The sphere center lies on the axis of the circle as far from it as a point of another circle is
+                    double[] d = Subtract(point(0.1, 0.8), center);
+                    double t = (Dot(d, d) - radius * radius) / (2 * Dot(d, axis));
+                    double[] sphereCenter = center.Select((value, i) => value + t * axis[i]).ToArray();
+                    add("axis", sphereCenter.Concat(axis).ToArray());
+                    add("center", sphereCenter);
+                    add("radius", new double[] { Math.Sqrt(radius * radius + t * t) });
+                }
+            }
+        }
+        // The circle through three points: its center, the normal of its plane and its radius
+        private static void GetCircle(double[] p1, double[] p2, double[] p3, out double[] center, out double[] normal,
+                                      out double radius)
+        {
+            double[] a = Subtract(p2, p1);
+            double[] b = Subtract(p3, p1);
+            double[] n = Cross(a, b);
+            double nn = Dot(n, n);
+            double[] c = Cross(n, a).Select(value => value * Dot(b, b)).Zip(Cross(b, n).Select(value => value * Dot(a, a)),
+                                                                            (x, y) => (x + y) / (2 * nn)).ToArray();
+            center = p1.Select((value, i) => value + c[i]).ToArray();
+            normal = Normalize(n);
+            radius = Math.Sqrt(Dot(c, c));
+        }
+        private static double[] Subtract(double[] a, double[] b)
+        {
+            return new double[] { a[0] - b[0], a[1] - b[1], a[2] - b[2] };
+        }
+        private static double[] Normalize(double[] v)
+        {
+            double length = Math.Sqrt(Dot(v, v));
+            return v.Select(value => value / length).ToArray();
         }
         // The most structured mesh the faces of the part allow: a solid of six four-sided faces is transfinite, one with two
         // parallel planar faces and walls of planes and cylinders along them sweeps, one of surfaces of revolution revolves
@@ -135,11 +211,7 @@ namespace PrePoMax
         {
             int[] cell = visualization.Cells[visualization.CellIdsByFace[faceId][0]];
             double[][] p = cell.Take(3).Select(nodeId => _model.Geometry.Nodes[nodeId].Coor).ToArray();
-            double[] a = new double[] { p[1][0] - p[0][0], p[1][1] - p[0][1], p[1][2] - p[0][2] };
-            double[] b = new double[] { p[2][0] - p[0][0], p[2][1] - p[0][1], p[2][2] - p[0][2] };
-            double[] n = new double[] { a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0] };
-            double length = Math.Sqrt(Dot(n, n));
-            return n.Select(value => value / length).ToArray();
+            return Normalize(Cross(Subtract(p[1], p[0]), Subtract(p[2], p[0])));
         }
         private static double Dot(double[] a, double[] b)
         {
