@@ -2,7 +2,8 @@
 // had, so this one takes the same command lines and hands the meshing and the CAD work to Debian's gmsh (with its
 // OpenCASCADE kernel). It writes the files PrePoMax reads back:
 //   MESH_SHELL "geometry" "mesh.vol" maxH [secondOrder]   triangles of the surfaces (.vol: points, surfaceelements)
-//   MESH_SOLID "geometry" "mesh.vol" maxH [secondOrder]   tetrahedra of the solids (.vol: points, volumeelements)
+//   MESH_SOLID "geometry" "mesh.vol" maxH [secondOrder]   tetrahedra of the solids (.vol: points, volumeelements, each
+//     with the number of its solid)
 //     [secondOrder "transfinite"]: the edges of the transfinite file get its element counts and its faces, when each
 //     of their sides is one edge, a structured mesh (gmsh picks the corners; a polar corner is not passed on)
 //   MESH_EDGES "geometry" "nodes.vol" maxH                 the nodes of the edge mesh (.vol: points)
@@ -70,6 +71,8 @@ namespace NetGenMesher
             List<int[]> triangles = new List<int[]>();
             List<int[]> tetrahedra = new List<int[]>();
             List<int> surfaceNumbers = new List<int>();
+            List<int> volumeNumbers = new List<int>();
+            int volumeNumber = 0;
             string section = null;
             int surfaceNumber = 0;
             foreach (string line in File.ReadLines(inpFileName))
@@ -81,6 +84,7 @@ namespace NetGenMesher
                               upper.Contains("TYPE=CPS3") || upper.Contains("TYPE=S3") ? "TRIANGLE" :
                               upper.Contains("TYPE=C3D4") ? "TETRA" : null;
                     if (section == "TRIANGLE") surfaceNumber++;
+                    if (section == "TETRA") volumeNumber++;
                     continue;
                 }
                 if (section == null || line.Trim().Length == 0) continue;
@@ -91,7 +95,11 @@ namespace NetGenMesher
                     triangles.Add(values.Skip(1).Take(3).Select(int.Parse).ToArray());
                     surfaceNumbers.Add(surfaceNumber);
                 }
-                else tetrahedra.Add(values.Skip(1).Take(4).Select(int.Parse).ToArray());
+                else
+                {
+                    tetrahedra.Add(values.Skip(1).Take(4).Select(int.Parse).ToArray());
+                    volumeNumbers.Add(volumeNumber);
+                }
             }
             // The points are numbered from 1 in the .vol file
             int[] nodeIds = dimension == 1 ? nodes.Keys.OrderBy(id => id).ToArray()
@@ -114,7 +122,8 @@ namespace NetGenMesher
             {
                 sb.AppendLine("volumeelements");
                 sb.AppendLine(tetrahedra.Count.ToString());
-                foreach (int[] tetra in tetrahedra) sb.AppendLine("1 4 " + string.Join(" ", tetra.Select(id => pointNumbers[id])));
+                for (int i = 0; i < tetrahedra.Count; i++)
+                    sb.AppendLine(volumeNumbers[i] + " 4 " + string.Join(" ", tetrahedra[i].Select(id => pointNumbers[id])));
             }
             sb.AppendLine("points");
             sb.AppendLine(nodeIds.Length.ToString());

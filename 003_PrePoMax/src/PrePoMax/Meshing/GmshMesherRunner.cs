@@ -65,7 +65,7 @@ namespace PrePoMax
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
                                                  () => CreateTransfiniteMesh(part, transfiniteMesh)) };
             //
-            int dimension = part.PartType == PartType.Solid ? 3 : 2;
+            int dimension = MesherRunnerTools.IsSolid(part) ? 3 : 2;
             int order = _controller.GetPartMeshingParameters(part.Name, null).SecondOrder ? 2 : 1;
             string meshFileName = WriteMesh(part, workDirectory, dimension, order);
             return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName, ConvertToSecondOrder = false };

@@ -28,6 +28,11 @@ namespace PrePoMax
                                                   FileInOut.Output.MeshExportFormatEnum.STL);
             return stlFileName;
         }
+        // A solid part, or a compound part of solids, is meshed with solid elements
+        public static bool IsSolid(GeometryPart part)
+        {
+            return part.PartType == PartType.Solid || (part.PartType == PartType.Compound && part.MassProperties.Volume > 0);
+        }
         // The largest element size of the part: the meshing parameters, relative to the part size when they say so
         public static double GetMaxElementSize(Controller controller, GeometryPart part)
         {

@@ -87,7 +87,7 @@ namespace PrePoMax
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)
         {
             MeshingParameters meshingParameters = _controller.GetPartMeshingParameters(part.Name, null);
-            string keyword = part.PartType == PartType.Solid ? "MESH_SOLID" : "MESH_SHELL";
+            string keyword = MesherRunnerTools.IsSolid(part) ? "MESH_SOLID" : "MESH_SHELL";
             string meshFileName = WriteMesh(keyword, part, workDirectory);
             return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName,
                                              ConvertToSecondOrder = meshingParameters.SecondOrder };

@@ -21,6 +21,7 @@ namespace FileInOut.Input
             Dictionary<int, FeNode> nodes = new Dictionary<int, FeNode>();
             List<int[]> triangles = new List<int[]>();
             List<int[]> tetrahedra = new List<int[]>();
+            List<int> domains = new List<int>();
             for (int i = 0; i < lines.Length; i++)
             {
                 string section = lines[i].Trim();
@@ -38,7 +39,9 @@ namespace FileInOut.Input
                     else if (section == "volumeelements")
                     {
                         // matnr np p1 ...
-                        if (values[1] == "4") tetrahedra.Add(values.Skip(2).Take(4).Select(int.Parse).ToArray());
+                        if (values[1] != "4") continue;
+                        tetrahedra.Add(values.Skip(2).Take(4).Select(int.Parse).ToArray());
+                        domains.Add(int.Parse(values[0]));
                     }
                     else
                     {
@@ -58,7 +61,16 @@ namespace FileInOut.Input
                 foreach (int[] nodeIds in triangles)
                     elements.Add(elements.Count + 1, new LinearTriangleElement(elements.Count + 1, nodeIds));
             }
-            return new FeMesh(nodes, elements, representation, Path.GetFileNameWithoutExtension(fileName));
+            string partName = Path.GetFileNameWithoutExtension(fileName);
+            FeMesh mesh = new FeMesh(nodes, elements, representation, partName);
+            // The tetrahedra of several domains (the solids of a compound) are a part for each domain
+            if (domains.Distinct().Count() > 1)
+            {
+                mesh.Parts.Clear();
+                foreach (IGrouping<int, int> domain in Enumerable.Range(1, domains.Count).GroupBy(id => domains[id - 1]).OrderBy(g => g.Key))
+                    mesh.AddPartFromElements(partName + "-" + domain.Key, domain.ToArray());
+            }
+            return mesh;
         }
         /// <summary>
         /// The corner nodes in the .inp order: the fourth node on the side the normal of the first three points to.
