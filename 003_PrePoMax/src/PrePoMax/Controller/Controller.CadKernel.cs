@@ -531,9 +531,9 @@ namespace PrePoMax
             {
                 BasePart part = _model.Geometry.GetPartFromId(FeMesh.GetPartIdFromGeometryId(geometryId));
                 if (part == null) continue;
-                // A sub part names its solid of the compound, the compound all of them
+                // A sub part names its solid of the compound, the compound all of them; faces are split on their sub parts
                 CompoundGeometryPart compound = _model.GetCompoundPartOfSubPart(part.Name);
-                string partName = compound?.Name ?? part.Name;
+                string partName = solid ? compound?.Name ?? part.Name : part.Name;
                 if (!partFaceIds.ContainsKey(partName)) partFaceIds.Add(partName, new List<int>());
                 if (!solid) partFaceIds[partName].Add(GetSplitGeometryKernelId(geometryId));
                 else if (compound != null) partFaceIds[partName].Add(Array.IndexOf(compound.SubPartNames, part.Name) + 1);
@@ -555,8 +555,8 @@ namespace PrePoMax
                 int numOfFacesAfter;
                 if (!solid || (bodyFileNames.Length == 1 && oldCompound == null))
                 {
-                    if (part is CompoundGeometryPart) throw new CaeException("Split: faces of a compound part are split as the compound is.");
                     ReplacePartGeometryFromFile(part, splitFileName, refreshMesh: true);
+                    RegenerateCompoundOfSubPart(entry.Key);
                     numOfFacesAfter = _model.Geometry.Parts[entry.Key].Visualization.FaceCount;
                 }
                 else
@@ -780,7 +780,8 @@ namespace PrePoMax
         public void SplitPeriodicFaces(string[] partNames, int numOfFaces)
         {
             _lastGeometryOperationCounts = new Dictionary<string, int>();
-            foreach (string partName in partNames.Select(name => _model.GetCompoundPartOfSubPart(name)?.Name ?? name).Distinct())
+            foreach (string partName in partNames.SelectMany(name => (_model.Geometry.Parts[name] as CompoundGeometryPart)?.SubPartNames ??
+                                                                     new string[] { name }).Distinct())
             {
                 GeometryPart part = (GeometryPart)_model.Geometry.Parts[partName];
                 int count = part.Visualization.FaceCount;
@@ -788,12 +789,18 @@ namespace PrePoMax
                 string splitFileName = Path.Combine(_settings.GetWorkDirectory(), "periodicSplit.brep");
                 RunCadKernel(part, "Split periodic faces", "BREP_SPLIT_PERIODIC", new string[] { brepFileName, splitFileName },
                              numOfFaces.ToString(), splitFileName);
-                if (part is CompoundGeometryPart) throw new CaeException("Split periodic faces: compound parts are not split.");
                 ReplacePartGeometryFromFile(part, splitFileName, refreshMesh: true);
+                RegenerateCompoundOfSubPart(partName);
                 _lastGeometryOperationCounts[partName] = _model.Geometry.Parts[partName].Visualization.FaceCount - count;
             }
             WriteGeometryOperationReport("Split periodic faces", "faces were added");
             CheckAndUpdateModelValidity(false);
+        }
+        // The compound of a sub part whose CAD data changed shares the faces of its solids again
+        private void RegenerateCompoundOfSubPart(string subPartName)
+        {
+            CompoundGeometryPart compoundPart = _model.GetCompoundPartOfSubPart(subPartName);
+            if (compoundPart != null) RegenerateCompoundParts(new string[] { compoundPart.Name });
         }
         public void CadFacesOperationCommand(string operationName, GeometrySelection geometrySelection, double value)
         {
