@@ -238,6 +238,9 @@ namespace PrePoMax
         private string GetNewPartName(string name)
         {
             HashSet<string> reservedNames = _model.GetReservedPartNames();
+            // The sub parts of splits are the names of mesh parts too
+            foreach (CompoundGeometryPart compoundPart in _model.Geometry.Parts.Values.OfType<CompoundGeometryPart>())
+                reservedNames.UnionWith(compoundPart.CellSubPartNames ?? new string[0]);
             string newName = name;
             for (int i = 1; reservedNames.Contains(newName); i++) newName = name + "-" + i;
             return newName;
@@ -302,6 +305,11 @@ namespace PrePoMax
                 {
                     BasePart part = mesh.Parts[partName];
                     string copyName = GetNewPartName(partName);
+                    if (view == ViewGeometryModelResults.Geometry && part is CompoundGeometryPart compoundPart)
+                    {
+                        CopyCompoundPart(compoundPart, copyName, copyMatrix);
+                        continue;
+                    }
                     if (view == ViewGeometryModelResults.Geometry && part is GeometryPart geometryPart && geometryPart.IsCADPart)
                     {
                         string transformedFileName = TransformCadFile(geometryPart, copyMatrix);
@@ -332,6 +340,19 @@ namespace PrePoMax
             if (view == ViewGeometryModelResults.Model) _model.UpdateMeshPartsElementTypes(false);
             mesh.ComputeBoundingBox();
             UpdateAfterPartsChanged();
+        }
+        // The copy of a compound part is a compound of copies of its sub parts
+        private void CopyCompoundPart(CompoundGeometryPart compoundPart, string copyName, double[][] matrix)
+        {
+            string transformedFileName = TransformCadFile(compoundPart, matrix);
+            string copyFileName = Path.Combine(_settings.GetWorkDirectory(), "compoundCopy.brep");
+            RunCadKernel(compoundPart, "Copy", "BREP_COMPOUND", new string[] { copyFileName, "1", transformedFileName }, "",
+                         copyFileName);
+            Dictionary<string, string> newNames = compoundPart.SubPartNames.Concat(compoundPart.CellSubPartNames ?? new string[0])
+                                                              .Distinct().ToDictionary(name => name, GetNewPartName);
+            CompoundGeometryPart copy = AddCompoundPart(copyFileName, copyName, compoundPart.SubPartNames.Select(name => newNames[name]).ToArray(),
+                                                        compoundPart.SubPartNames.Select(name => _model.Geometry.Parts[name].Color).ToArray());
+            copy.CellSubPartNames = compoundPart.CellSubPartNames?.Select(name => newNames[name]).ToArray();
         }
         // The CAD data of the part moved by the kernel; the file of the moved CAD model
         private string TransformCadFile(GeometryPart part, double[][] matrix)
