@@ -15,19 +15,19 @@
 //       PLANE ox oy oz nx ny nz          the plane through the point with the normal
 //       LINE x1 y1 z1 x2 y2 z2           the plane through the two points along the normal of the faces (faces only)
 //       EXTRUDE "edges" sx sy sz dx dy dz m e1 .. em   the edges of the brep moved by s and extruded by d
-//       SURFACE "faces" offset m f1 .. fm   the plane, cylinder, cone or sphere of the faces of the brep, extended past
-//           their boundaries and moved by the offset along the normal (a curved one grows its radius)
+//       SURFACE "faces" offset m f1 .. fm   the plane, cylinder, cone, sphere or torus of the faces of the brep, extended
+//           past their boundaries and moved by the offset along the normal (a curved one grows its radius)
 //   BREP_SHELL_TO_SOLID "in" "out"         the faces sewn into a closed shell and filled as a solid
 //   BREP_SOLID_TO_SHELL "in" "out"         the faces of the solids without the solids
 //   BREP_FUSE "in" "out" m s1 .. sm        the solids fused into one; the other solids are kept
 //   BREP_TRANSFORM "in" "out" a11 .. a34   the shape moved by the affine transformation (3 rows of 4)
-//   BREP_SPLIT_PERIODIC "in" "out" n       each closed cylinder, cone or sphere face split into n faces by planes through
-//       its axis
+//   BREP_SPLIT_PERIODIC "in" "out" n       each closed cylinder, cone, sphere or torus face split into n faces by planes
+//       through its axis
 //   BREP_OFFSET_FACE "in" "out" offset n id1 .. idn   the faces moved along their normals (outwards when positive) as
 //       the walls of a thick solid of their solid (open at one other face); out holds the moved faces only
 // Gmsh 4.8 cannot reverse the orientation of a face (BREP_FLIP_FACES), remove features (BREP_DEFEATURE) nor fuse faces
-// (BREP_FUSE_FACES), nor extend a torus or a spline face, nor offset the faces of a shape without solids: these are
-// refused with a plain message and exit code 1.
+// (BREP_FUSE_FACES), nor extend a spline face, nor offset the faces of a shape without solids: these are refused with a
+// plain message and exit code 1.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -434,11 +434,18 @@ namespace NetGenMesher
             double[] n = Normalize(normal);
             int disk = Gmsh.Model.OCC.AddDisk(0, 0, 0, 2 * size, 2 * size);
             Tuple<int, int>[] dimTags = new Tuple<int, int>[] { new Tuple<int, int>(2, disk) };
+            AlignWithZ(dimTags, n);
+            Gmsh.Model.OCC.Translate(dimTags, point[0], point[1], point[2]);
+            return dimTags[0];
+        }
+        // Turns the entities about the origin so that the z axis goes along the direction
+        static void AlignWithZ(Tuple<int, int>[] dimTags, double[] direction)
+        {
+            double[] n = Normalize(direction);
             double[] axis = Cross(new double[] { 0, 0, 1 }, n);
             double sin = Math.Sqrt(Dot(axis, axis));
             if (sin > 1e-12) Gmsh.Model.OCC.Rotate(dimTags, 0, 0, 0, axis[0], axis[1], axis[2], Math.Atan2(sin, n[2]));
-            Gmsh.Model.OCC.Translate(dimTags, point[0], point[1], point[2]);
-            return dimTags[0];
+            else if (n[2] < 0) Gmsh.Model.OCC.Rotate(dimTags, 0, 0, 0, 1, 0, 0, Math.PI);
         }
         // The type and the parameters of the faces of the brep: Plane (point, normal), Cylinder (point, axis, radius),
         // Cone (apex, axis, semi-angle), Sphere (center, radius); read in a model of their own
@@ -451,7 +458,7 @@ namespace NetGenMesher
                 Gmsh.Model.GetType(2, faceId, out string type);
                 double[] parameters = GetSurfaceParameters(type, faceId);
                 if (parameters == null)
-                    throw new NotSupportedException("The gmsh stand-in of NetGen extends plane, cylinder, cone and sphere faces; " +
+                    throw new NotSupportedException("The gmsh stand-in of NetGen extends plane, cylinder, cone, sphere and torus faces; " +
                                                     "the face " + faceId + " is a " + type + ".");
                 surfaces.Add(new Tuple<string, double[]>(type, parameters));
             }
@@ -473,12 +480,20 @@ namespace NetGenMesher
                 normals[i] = Normalize(normal);
             }
             if (type == "Plane") return points[1].Concat(normals[1]).ToArray();
-            if (type == "Sphere" || type == "Cylinder" || type == "Cone")
+            if (type == "Sphere" || type == "Cylinder" || type == "Cone" || type == "Torus")
             {
                 // The normals of a row meet on the axis
                 double[] center = ClosestPointOfLines(points[0], normals[0], points[2], normals[2]);
                 if (type == "Sphere") return center.Concat(new double[] { Distance(center, points[0]) }).ToArray();
                 double[] axis = Normalize(Cross(Subtract(normals[0], normals[1]), Subtract(normals[0], normals[2])));
+                if (type == "Torus")
+                {
+                    // The normals of a column meet in the center of the tube
+                    double[] tube = ClosestPointOfLines(points[0], normals[0], points[3], normals[3]);
+                    double[] torusCenter = Add(center, axis, Dot(Subtract(tube, center), axis), null);
+                    return torusCenter.Concat(axis).Concat(new double[] { Distance(torusCenter, tube), Distance(tube, points[0]) })
+                                      .ToArray();
+                }
                 if (type == "Cylinder")
                 {
                     double[] onAxis = ClosestPointOfLines(center, axis, points[0], normals[0]);
@@ -503,6 +518,13 @@ namespace NetGenMesher
             }
             int volume;
             if (type == "Sphere") volume = Gmsh.Model.OCC.AddSphere(p[0], p[1], p[2], p[3] + offset);
+            else if (type == "Torus")
+            {
+                volume = Gmsh.Model.OCC.AddTorus(0, 0, 0, p[6], p[7] + offset);
+                Tuple<int, int>[] torus = new Tuple<int, int>[] { new Tuple<int, int>(3, volume) };
+                AlignWithZ(torus, p.Skip(3).Take(3).ToArray());
+                Gmsh.Model.OCC.Translate(torus, p[0], p[1], p[2]);
+            }
             else if (type == "Cylinder")
                 volume = Gmsh.Model.OCC.AddCylinder(p[0] - 2 * size * p[3], p[1] - 2 * size * p[4], p[2] - 2 * size * p[5],
                                                     4 * size * p[3], 4 * size * p[4], 4 * size * p[5], p[6] + offset);
@@ -550,7 +572,7 @@ namespace NetGenMesher
             foreach (Tuple<int, int> face in Entities(2))
             {
                 Gmsh.Model.GetType(2, face.Item2, out string type);
-                if (type != "Cylinder" && type != "Cone" && type != "Sphere") continue;
+                if (type != "Cylinder" && type != "Cone" && type != "Sphere" && type != "Torus") continue;
                 // A closed face has one seam: its boundary holds one edge twice
                 Gmsh.Model.GetBoundary(new Tuple<int, int>[] { face }, out Tuple<int, int>[] edges, false, true, false);
                 if (edges.Select(edge => Math.Abs(edge.Item2)).Distinct().Count() == edges.Length) continue;

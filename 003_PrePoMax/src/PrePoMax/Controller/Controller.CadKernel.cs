@@ -78,6 +78,14 @@ namespace PrePoMax
                 Gmsh.Finalize();
             }
             part.GeometryMetadata = metadata;
+            // The faces and edges have the types of their CAD surfaces and curves
+            VisualizationData visualization = part.Visualization;
+            if (visualization?.FaceKernelIds != null)
+                visualization.FaceTypes = visualization.FaceKernelIds.Select(id => ParseCadType(metadata, "face", id, GeomFaceType.OtherSurface))
+                                                                     .ToArray();
+            if (visualization?.EdgeKernelIds != null)
+                visualization.EdgeTypes = visualization.EdgeKernelIds.Select(id => ParseCadType(metadata, "edge", id, GeomCurveType.OtherCurve))
+                                                                     .ToArray();
             // A closed shell without a solid is a shell part
             if (volume == 0 && part.PartType == PartType.Solid)
             {
@@ -91,8 +99,15 @@ namespace PrePoMax
                 part.MassProperties.CenterOfMass = center.Select(value => value / volume).ToArray();
             }
         }
-        // The axis (a point and a direction), the center and the radii of the lines, circles, planes, cylinders, cones and
-        // spheres: from the circles through points of the entity gmsh samples along its first parameter
+        private static T ParseCadType<T>(GeometryMetadata metadata, string kind, int id, T other) where T : struct
+        {
+            GeometryMetadataEntity entity = metadata.GetEntity(kind, id);
+            if (entity != null && entity.TryGetCanonicalText("type", out string[] type) && Enum.TryParse(type[0], out T value))
+                return value;
+            return other;
+        }
+        // The axis (a point and a direction), the center and the radii of the lines, circles, planes, cylinders, cones, spheres
+        // and tori: from the circles through points of the entity gmsh samples along its parameters
         private static void AddAnalyticMetadata(GeometryMetadataEntity entity, int dim, int tag, string type)
         {
             Gmsh.Model.GetParametrizationBounds(dim, tag, out double[] min, out double[] max);
@@ -114,10 +129,21 @@ namespace PrePoMax
                 Gmsh.Model.GetNormal(tag, new double[] { (min[0] + max[0]) / 2, (min[1] + max[1]) / 2 }, out double[] normal);
                 add("axis", point(0.5, 0.5).Concat(Normalize(normal)).ToArray());
             }
-            else if (type == "Circle" || type == "Cylinder" || type == "Cone" || type == "Sphere")
+            else if (type == "Circle" || type == "Cylinder" || type == "Cone" || type == "Sphere" || type == "Torus")
             {
                 GetCircle(point(0.1, 0.5), point(0.3, 0.5), point(0.55, 0.5), out double[] center, out double[] axis, out double radius);
-                if (type == "Circle" || type == "Cylinder")
+                if (type == "Torus")
+                {
+                    // The circle of a column is the section of the tube
+                    GetCircle(point(0.1, 0.2), point(0.1, 0.5), point(0.1, 0.8), out double[] tube, out _, out double minorRadius);
+                    double[] d = Subtract(tube, center);
+                    double height = Dot(d, axis);
+                    double[] torusCenter = center.Select((value, i) => value + height * axis[i]).ToArray();
+                    add("axis", torusCenter.Concat(axis).ToArray());
+                    add("major_radius", new double[] { Math.Sqrt(Dot(d, d) - height * height) });
+                    add("minor_radius", new double[] { minorRadius });
+                }
+                else if (type == "Circle" || type == "Cylinder")
                 {
                     add("axis", center.Concat(axis).ToArray());
                     add("radius", new double[] { radius });
