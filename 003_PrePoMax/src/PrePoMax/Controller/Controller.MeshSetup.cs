@@ -241,12 +241,20 @@ namespace PrePoMax
             // A reflection would turn the solid elements inside out
             if (Determinant(matrix) < 0)
                 foreach (int elementId in partNames.SelectMany(name => mesh.Parts[name].Labels)) ReflectElementNodes(mesh.Elements[elementId]);
-            foreach (string partName in partNames) mesh.UpdatePartVisualization(mesh.Parts[partName]);
-            // The CAD data is moved by the CAD kernel
-            foreach (GeometryPart part in partNames.Select(name => mesh.Parts[name]).OfType<GeometryPart>().Where(part => part.IsCADPart))
+            foreach (string partName in partNames)
             {
-                string transformedFileName = TransformCadFile(part, matrix);
-                part.CADFileData = File.ReadAllText(transformedFileName);
+                BasePart part = mesh.Parts[partName];
+                if (!(part is GeometryPart cadPart) || !cadPart.IsCADPart)
+                {
+                    mesh.UpdatePartVisualization(part);
+                    continue;
+                }
+                // A CAD part keeps its CAD faces and edges; the CAD data is moved by the CAD kernel
+                mesh.ComputeAreasAndLengths(part.Visualization);
+                part.BoundingBox = mesh.GetBoundingBox(part.NodeLabels);
+                part.MassProperties = mesh.ComputeMassProperties(part);
+                string transformedFileName = TransformCadFile(cadPart, matrix);
+                cadPart.CADFileData = File.ReadAllText(transformedFileName);
                 SetCadPartData(part, transformedFileName);
             }
             mesh.ComputeBoundingBox();
