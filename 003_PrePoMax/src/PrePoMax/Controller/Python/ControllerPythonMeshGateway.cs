@@ -339,12 +339,12 @@ namespace PrePoMax.Python
                                     new double[] { 0, 0, 1, vector[2] } };
         }
         // The rotation by the angle in radians around the axis through the center (Rodrigues)
-        private static double[][] RotationMatrix(double[] center, double[] axis, double a)
+        private static double[][] RotationMatrix(double[] center, double[] axis, double angle)
         {
             double length = Math.Sqrt(axis[0] * axis[0] + axis[1] * axis[1] + axis[2] * axis[2]);
             double[] k = new double[] { axis[0] / length, axis[1] / length, axis[2] / length };
-            double c = Math.Cos(a);
-            double s = Math.Sin(a);
+            double c = Math.Cos(angle);
+            double s = Math.Sin(angle);
             double[,] r = new double[3, 3];
             double[,] kx = { { 0, -k[2], k[1] }, { k[2], 0, -k[0] }, { -k[1], k[0], 0 } };
             for (int i = 0; i < 3; i++)
