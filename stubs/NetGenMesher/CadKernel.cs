@@ -17,7 +17,7 @@
 //       EXTRUDE "edges" sx sy sz dx dy dz m e1 .. em   the edges of the brep moved by s and extruded by d
 //       SURFACE "faces" offset m f1 .. fm   the plane, cylinder, cone, sphere or torus of the faces of the brep, extended
 //           past their boundaries and moved by the offset along the normal (a curved one grows its radius)
-//   BREP_SHELL_TO_SOLID "in" "out"         the faces sewn into a closed shell and filled as a solid
+//   BREP_SHELL_TO_SOLID "in" "out"         the spaces the faces close filled as solids
 //   BREP_SOLID_TO_SHELL "in" "out"         the faces of the solids without the solids
 //   BREP_FUSE "in" "out" m s1 .. sm        the solids fused into one; the other solids are kept
 //   BREP_TRANSFORM "in" "out" a11 .. a34   the shape moved by the affine transformation (3 rows of 4)
@@ -259,12 +259,24 @@ namespace NetGenMesher
         #endregion
 
         #region Shells and solids
+        // A box around the faces is cut by them: its pieces the faces close are the solids, the rest of the box is left out
         static void ShellToSolid(string brepFileName, string outputFileName)
         {
             Load(brepFileName);
-            int[] faces = Entities(2).Select(dimTag => dimTag.Item2).ToArray();
-            int loop = Gmsh.Model.OCC.AddSurfaceLoop(faces, -1, true);
-            Gmsh.Model.OCC.AddVolume(new int[] { loop });
+            Tuple<int, int>[] faces = Entities(2);
+            double pad = Size();
+            Gmsh.Model.GetBoundingBox(-1, -1, out double x0, out double y0, out double z0, out double x1, out double y1, out double z1);
+            int box = Gmsh.Model.OCC.AddBox(x0 - pad, y0 - pad, z0 - pad, x1 - x0 + 2 * pad, y1 - y0 + 2 * pad, z1 - z0 + 2 * pad);
+            Gmsh.Model.OCC.Fragment(new Tuple<int, int>[] { new Tuple<int, int>(3, box) }, faces, out _, out _);
+            foreach (Tuple<int, int> volume in Entities(3))
+            {
+                Gmsh.Model.GetBoundingBox(3, volume.Item2, out double vx0, out _, out _, out _, out _, out _);
+                if (vx0 < x0 - pad / 2) Gmsh.Model.OCC.Remove(new Tuple<int, int>[] { volume }, true);
+            }
+            if (Entities(3).Length == 0) throw new Exception("The faces do not close a solid.");
+            RemoveFree(2);
+            RemoveFree(1);
+            RemoveFree(0);
             Save(outputFileName);
         }
         static void SolidToShell(string brepFileName, string outputFileName)
