@@ -1,7 +1,7 @@
 // A stand-in for the GmshCommon wrapper of gmsh: P/Invoke onto the C API of Debian's libgmsh
 // (gmshc.h of libgmsh-dev), only the functions PrePoMax and its NetGen stand-in call. The work is gmsh's.
-// The CAD operations of the OpenCASCADE kernel (shapes read and written, booleans, transforms, healing, primitives) and
-// the mass properties; Gmsh.Write, Gmsh.Clear and Gmsh.Model.GetBoundary.
+// The CAD operations of the OpenCASCADE kernel (shapes read and written, booleans, transforms, primitives) and
+// the mass and the center of mass; Gmsh.Write, Gmsh.Clear and Gmsh.Model.GetBoundary.
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -79,13 +79,6 @@ namespace GmshCommon
                                                                 int removeTool, out int ierr);
 
                 [DllImport(_dllName)]
-                private static extern void gmshModelOccCut(int[] objectDimTags, nint objectDimTags_n, int[] toolDimTags,
-                                                           nint toolDimTags_n, out IntPtr outDimTags, out nint outDimTags_n,
-                                                           out IntPtr outDimTagsMap, out IntPtr outDimTagsMap_n,
-                                                           out nint outDimTagsMap_nn, int tag, int removeObject, int removeTool,
-                                                           out int ierr);
-
-                [DllImport(_dllName)]
                 private static extern void gmshModelOccFuse(int[] objectDimTags, nint objectDimTags_n, int[] toolDimTags,
                                                             nint toolDimTags_n, out IntPtr outDimTags, out nint outDimTags_n,
                                                             out IntPtr outDimTagsMap, out IntPtr outDimTagsMap_n,
@@ -95,9 +88,6 @@ namespace GmshCommon
                 [DllImport(_dllName)]
                 private static extern void gmshModelOccImportShapes(string fileName, out IntPtr outDimTags, out nint outDimTags_n,
                                                                     int highestDimOnly, string format, out int ierr);
-
-                [DllImport(_dllName)]
-                private static extern void gmshModelOccGetEntities(out IntPtr dimTags, out nint dimTags_n, int dim, out int ierr);
 
                 [DllImport(_dllName)]
                 private static extern void gmshModelOccRemove(int[] dimTags, nint dimTags_n, int recursive, out int ierr);
@@ -123,19 +113,6 @@ namespace GmshCommon
                                                                out IntPtr outDimTags, out nint outDimTags_n, int[] numElements,
                                                                nint numElements_n, double[] heights, nint heights_n,
                                                                int recombine, out int ierr);
-
-                [DllImport(_dllName)]
-                private static extern void gmshModelOccHealShapes(out IntPtr outDimTags, out nint outDimTags_n, int[] dimTags,
-                                                                  nint dimTags_n, double tolerance, int fixDegenerated,
-                                                                  int fixSmallEdges, int fixSmallFaces, int sewFaces,
-                                                                  int makeSolids, out int ierr);
-
-                [DllImport(_dllName)]
-                private static extern int gmshModelOccAddSurfaceLoop(int[] surfaceTags, nint surfaceTags_n, int tag, int sewing,
-                                                                     out int ierr);
-
-                [DllImport(_dllName)]
-                private static extern int gmshModelOccAddVolume(int[] shellTags, nint shellTags_n, int tag, out int ierr);
 
                 [DllImport(_dllName)]
                 private static extern int gmshModelOccAddPoint(double x, double y, double z, double meshSize, int tag, out int ierr);
@@ -179,9 +156,6 @@ namespace GmshCommon
                 private static extern void gmshModelOccGetCenterOfMass(int dim, int tag, out double x, out double y, out double z,
                                                                        out int ierr);
 
-                [DllImport(_dllName)]
-                private static extern void gmshModelOccGetMatrixOfInertia(int dim, int tag, out IntPtr mat, out nint mat_n,
-                                                                          out int ierr);
                 #endregion
 
                 #region Methods
@@ -190,14 +164,6 @@ namespace GmshCommon
                                             int tag = -1, bool removeObject = true, bool removeTool = true)
                 {
                     Boolean(gmshModelOccFragment, objectDimTags, toolDimTags, out outDimTags, out outDimTagsMap, tag,
-                            removeObject, removeTool);
-                }
-
-                public static void Cut(Tuple<int, int>[] objectDimTags, Tuple<int, int>[] toolDimTags,
-                                       out Tuple<int, int>[] outDimTags, out Tuple<int, int>[][] outDimTagsMap,
-                                       int tag = -1, bool removeObject = true, bool removeTool = true)
-                {
-                    Boolean(gmshModelOccCut, objectDimTags, toolDimTags, out outDimTags, out outDimTagsMap, tag,
                             removeObject, removeTool);
                 }
 
@@ -216,13 +182,6 @@ namespace GmshCommon
                                              out int ierr);
                     Check(ierr);
                     outDimTags = TakeDimTags(pointer, length);
-                }
-
-                public static void GetEntities(out Tuple<int, int>[] dimTags, int dim = -1)
-                {
-                    gmshModelOccGetEntities(out IntPtr pointer, out nint length, dim, out int ierr);
-                    Check(ierr);
-                    dimTags = TakeDimTags(pointer, length);
                 }
 
                 public static void Remove(Tuple<int, int>[] dimTags, bool recursive = false)
@@ -271,32 +230,6 @@ namespace GmshCommon
                                         new double[0], 0, 0, out int ierr);
                     Check(ierr);
                     outDimTags = TakeDimTags(pointer, length);
-                }
-
-                public static void HealShapes(out Tuple<int, int>[] outDimTags, Tuple<int, int>[] dimTags = null,
-                                              double tolerance = 1e-8, bool fixDegenerated = true, bool fixSmallEdges = true,
-                                              bool fixSmallFaces = true, bool sewFaces = true, bool makeSolids = true)
-                {
-                    int[] values = ToDimTags(dimTags ?? new Tuple<int, int>[0]);
-                    gmshModelOccHealShapes(out IntPtr pointer, out nint length, values, values.Length, tolerance,
-                                           fixDegenerated ? 1 : 0, fixSmallEdges ? 1 : 0, fixSmallFaces ? 1 : 0, sewFaces ? 1 : 0,
-                                           makeSolids ? 1 : 0, out int ierr);
-                    Check(ierr);
-                    outDimTags = TakeDimTags(pointer, length);
-                }
-
-                public static int AddSurfaceLoop(int[] surfaceTags, int tag = -1, bool sewing = false)
-                {
-                    int loopTag = gmshModelOccAddSurfaceLoop(surfaceTags, surfaceTags.Length, tag, sewing ? 1 : 0, out int ierr);
-                    Check(ierr);
-                    return loopTag;
-                }
-
-                public static int AddVolume(int[] shellTags, int tag = -1)
-                {
-                    int volumeTag = gmshModelOccAddVolume(shellTags, shellTags.Length, tag, out int ierr);
-                    Check(ierr);
-                    return volumeTag;
                 }
 
                 public static int AddPoint(double x, double y, double z, double meshSize = 0, int tag = -1)
@@ -379,13 +312,6 @@ namespace GmshCommon
                 {
                     gmshModelOccGetCenterOfMass(dim, tag, out x, out y, out z, out int ierr);
                     Check(ierr);
-                }
-
-                public static void GetMatrixOfInertia(int dim, int tag, out double[] mat)
-                {
-                    gmshModelOccGetMatrixOfInertia(dim, tag, out IntPtr pointer, out nint length, out int ierr);
-                    Check(ierr);
-                    mat = TakeDoubles(pointer, length);
                 }
 
                 private static void Boolean(BooleanOperation operation, Tuple<int, int>[] objectDimTags,
