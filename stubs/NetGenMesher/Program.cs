@@ -2,7 +2,8 @@
 // had, so this one takes the same command lines and hands the meshing and the CAD work to Debian's gmsh (with its
 // OpenCASCADE kernel). It writes the files PrePoMax reads back:
 //   MESH_SHELL "geometry" "mesh.vol" maxH [options]   triangles (or quadrilaterals) of the surfaces (.vol: points, surfaceelements)
-//   MESH_SOLID "geometry" "mesh.vol" maxH [options]   tetrahedra of the solids (.vol: points, volumeelements); the
+//   MESH_SOLID "geometry" "mesh.vol" maxH [options]   tetrahedra of the solids (.vol: points, volumeelements, each
+//     with the number of its solid); the
 //     closed surface of an .stl geometry bounds the solid
 //   MESH_EDGES "geometry" "nodes.vol" maxH [options]   the nodes of the edge mesh (.vol: points)
 //     options: secondOrder "transfinite" minH optimizeSteps2D optimizeSteps3D quadDominated "sizes", "-" for no file.
@@ -24,6 +25,7 @@
 //       z1 x2 y2 z2 ..." polylines; an edge matches when its points sampled by gmsh lie within the tolerance of the
 //       other's, so of two sewn edges one is left without a match) and the vertices no vertex of the healed shape
 //       matches (as "Point: x y z" lines); each edge or vertex of the healed shape matches one of the shape at most.
+//   the CAD edits of CadKernel.cs (compounds, splits, shells and solids, transforms)
 // The mesh is first order; PrePoMax converts it to the second order.
 using System;
 using System.Collections.Generic;
@@ -35,7 +37,7 @@ using System.Text;
 
 namespace NetGenMesher
 {
-    static class Program
+    static partial class Program
     {
         static int Main(string[] args)
         {
@@ -48,10 +50,11 @@ namespace NetGenMesher
                 if (keyword == "MESH_SHELL") Mesh(args[1], args[2], Parse(args[3]), 2, options);
                 else if (keyword == "MESH_SOLID") Mesh(args[1], args[2], Parse(args[3]), 3, options);
                 else if (keyword == "MESH_EDGES") Mesh(args[1], args[2], Parse(args[3]), 1, options);
-                else if (keyword == "BREP_REMOVE_FACES") RemoveFaces(args[1], args[2], args.Skip(5).Select(int.Parse).ToArray());
+                else if (keyword == "BREP_REMOVE_FACES") RemoveFaces(args[1], args[2], args.Skip(6).Select(int.Parse).ToArray());
                 else if (keyword == "BREP_REPAIR") Repair(args[1], args[2], Parse(args[3]), int.Parse(args[4]), args[5] == "1");
                 else if (keyword == "MESH_BOUNDARY_LAYER") MeshEdits.CreateBoundaryLayer(args[1]);
                 else if (keyword == "MESH_SPLIT") MeshEdits.Split(args[1]);
+                else if (CadKeywords.Contains(keyword)) RunCadCommand(keyword, args);
                 else throw new ArgumentException("The keyword " + keyword + " is not done by the gmsh stand-in of NetGen.");
                 return 0;
             }
@@ -89,6 +92,8 @@ namespace NetGenMesher
             List<int[]> triangles = new List<int[]>();
             List<int[]> tetrahedra = new List<int[]>();
             List<int> surfaceNumbers = new List<int>();
+            List<int> volumeNumbers = new List<int>();
+            int volumeNumber = 0;
             string section = null;
             int surfaceNumber = 0;
             foreach (string line in File.ReadLines(inpFileName))
@@ -101,6 +106,7 @@ namespace NetGenMesher
                               upper.Contains("TYPE=S4") ? "TRIANGLE" :
                               upper.Contains("TYPE=C3D4") ? "TETRA" : null;
                     if (section == "TRIANGLE") surfaceNumber++;
+                    if (section == "TETRA") volumeNumber++;
                     continue;
                 }
                 if (section == null || line.Trim().Length == 0) continue;
@@ -111,7 +117,11 @@ namespace NetGenMesher
                     triangles.Add(values.Skip(1).Select(int.Parse).ToArray());
                     surfaceNumbers.Add(surfaceNumber);
                 }
-                else tetrahedra.Add(values.Skip(1).Take(4).Select(int.Parse).ToArray());
+                else
+                {
+                    tetrahedra.Add(values.Skip(1).Take(4).Select(int.Parse).ToArray());
+                    volumeNumbers.Add(volumeNumber);
+                }
             }
             // The points are numbered from 1 in the .vol file
             int[] nodeIds = dimension == 1 ? nodes.Keys.OrderBy(id => id).ToArray()
@@ -135,7 +145,8 @@ namespace NetGenMesher
             {
                 sb.AppendLine("volumeelements");
                 sb.AppendLine(tetrahedra.Count.ToString());
-                foreach (int[] tetra in tetrahedra) sb.AppendLine("1 4 " + string.Join(" ", tetra.Select(id => pointNumbers[id])));
+                for (int i = 0; i < tetrahedra.Count; i++)
+                    sb.AppendLine(volumeNumbers[i] + " 4 " + string.Join(" ", tetrahedra[i].Select(id => pointNumbers[id])));
             }
             sb.AppendLine("points");
             sb.AppendLine(nodeIds.Length.ToString());

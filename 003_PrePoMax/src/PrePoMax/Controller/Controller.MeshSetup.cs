@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using CaeGlobals;
 using CaeMesh;
@@ -226,6 +227,8 @@ namespace PrePoMax
         public void TransformParts(ViewGeometryModelResults view, string[] partNames, double[][] matrix)
         {
             FeMesh mesh = GetPartsMesh(view);
+            partNames = partNames.Concat(partNames.SelectMany(name => (mesh.Parts[name] as CompoundGeometryPart)?.SubPartNames ??
+                                                                      new string[0])).ToArray();
             HashSet<int> nodeIds = new HashSet<int>(partNames.SelectMany(name => mesh.Parts[name].NodeLabels));
             foreach (int nodeId in nodeIds)
             {
@@ -235,7 +238,25 @@ namespace PrePoMax
                 for (int i = 0; i < 3; i++) q[i] = matrix[i][0] * p[0] + matrix[i][1] * p[1] + matrix[i][2] * p[2] + matrix[i][3];
                 mesh.Nodes[nodeId] = new FeNode(nodeId, q[0], q[1], q[2]);
             }
-            foreach (string partName in partNames) mesh.UpdatePartVisualization(mesh.Parts[partName]);
+            // A reflection would turn the solid elements inside out
+            if (Determinant(matrix) < 0)
+                foreach (int elementId in partNames.SelectMany(name => mesh.Parts[name].Labels)) ReflectElementNodes(mesh.Elements[elementId]);
+            foreach (string partName in partNames)
+            {
+                BasePart part = mesh.Parts[partName];
+                if (!(part is GeometryPart cadPart) || !cadPart.IsCADPart)
+                {
+                    mesh.UpdatePartVisualization(part);
+                    continue;
+                }
+                // A CAD part keeps its CAD faces and edges; the CAD data is moved by the CAD kernel
+                mesh.ComputeAreasAndLengths(part.Visualization);
+                part.BoundingBox = mesh.GetBoundingBox(part.NodeLabels);
+                part.MassProperties = mesh.ComputeMassProperties(part);
+                string transformedFileName = TransformCadFile(cadPart, matrix);
+                cadPart.CADFileData = File.ReadAllText(transformedFileName);
+                SetCadPartData(part, transformedFileName);
+            }
             mesh.ComputeBoundingBox();
             UpdateAfterPartsChanged();
         }

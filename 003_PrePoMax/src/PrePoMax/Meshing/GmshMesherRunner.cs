@@ -71,7 +71,7 @@ namespace PrePoMax
                                                  ConvertToSecondOrder = _controller.GetPartMeshingParameters(part.Name, null)
                                                                                    .SecondOrder };
             //
-            int dimension = part.PartType == PartType.Solid ? 3 : 2;
+            int dimension = MesherRunnerTools.IsSolid(part) ? 3 : 2;
             int order = _controller.GetPartMeshingParameters(part.Name, null).SecondOrder ? 2 : 1;
             string meshFileName = WriteMesh(part, workDirectory, dimension, order);
             return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName, ConvertToSecondOrder = false };

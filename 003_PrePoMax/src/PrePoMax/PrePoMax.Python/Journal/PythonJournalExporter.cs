@@ -170,6 +170,7 @@ namespace PrePoMax.Python.Journal
                     writer.CountEmittedCommand();
                     return;
             }
+            if (PythonCadEmitter.Emit(writer, command)) return;
             throw new NotSupportedException("the command has no Python form in the journal");
         }
         // The pmx collection of a command's collection name; the items of a step are reached through their step.
