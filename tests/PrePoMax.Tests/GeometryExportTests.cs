@@ -32,6 +32,7 @@ namespace PrePoMax.Tests
                     "pmx.import_file(r'" + Path.Combine(folder, "box.brep") + "')",
                     "pmx.export_geometry('box', r'" + Path.Combine(folder, "out.brep") + "')",
                     "pmx.export_geometry('box', r'" + Path.Combine(folder, "out.step") + "')",
+                    "pmx.export_geometry('box', r'" + Path.Combine(folder, "out.txt") + "', format='stp')",
                     "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
                     "pmx.import_file(r'" + Path.Combine(folder, "out.brep") + "')",
                     "pmx.import_file(r'" + Path.Combine(folder, "out.step") + "')",
@@ -44,6 +45,7 @@ namespace PrePoMax.Tests
                 {
                     string exec = session.Send(Session.Exec(1, script));
                     Assert.Contains("[6000.0, 6000.0] [2200.0, 2200.0]", exec);
+                    Assert.StartsWith("ISO-10303-21", File.ReadAllText(Path.Combine(folder, "out.txt")));
                     session.Exit(2);
                 }
             }

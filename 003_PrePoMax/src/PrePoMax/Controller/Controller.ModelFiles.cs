@@ -347,9 +347,12 @@ namespace PrePoMax
             }
             string scriptFileName = Path.Combine(_settings.GetWorkDirectory(), Path.GetFileName(fileName) + ".geo");
             File.WriteAllText(scriptFileName, script.ToString());
+            // gmsh takes the format from the extension of its output file: it writes one of the format's extension
+            string gmshFileName = scriptFileName + (format == GeometryExportFormatEnum.STP ? ".step" : ".brep");
             string argument = "\"" + scriptFileName + "\" -0 -format " + (format == GeometryExportFormatEnum.STP ? "step" : "brep") +
-                              " -o \"" + fileName + "\"";
-            RunGeometryTool("Gmsh export", MesherRunnerTools.FindExecutable("gmsh"), argument, fileName);
+                              " -o \"" + gmshFileName + "\"";
+            RunGeometryTool("Gmsh export", MesherRunnerTools.FindExecutable("gmsh"), argument, gmshFileName);
+            File.Copy(gmshFileName, fileName, true);
         }
         // The parts of the result in their deformed shape: the displacements times the factor are added to the nodes
         public void ExportResults(string[] partNames, string fileName, ResultsExportFormatEnum format, string resultName,
