@@ -82,6 +82,29 @@ namespace PrePoMax.Tests
             });
         }
         [Fact]
+        public void LoadOnTheReferencePointOfADistributingCouplingReachesTheBar()
+        {
+            Run(false, string.Join("\n",
+                "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                "pmx.import_file(W + 'bars.inp')",
+                "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0)])",
+                "pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))",
+                "pmx.model.reference_points.add('RP-1', [0.5, 0.5, 2])",
+                "pmx.model.constraints.add_distributing_coupling('DC-1', 'RP-1', " +
+                "pmx.create.selection_by_ids('femodel', 'surfaces', 'element_faces', [21]))",
+                "step = pmx.model.steps.add_static('Step-1')",
+                "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))",
+                "step.loads.add_concentrated_force('F-1', pmx.create.region('ReferencePointName', 'RP-1'), f3=1000)",
+                "step.history_outputs.add_nodal('NH-1', pmx.create.region('NodeSetName', 'Tip'), 'U')",
+                "pmx.export_to_calculix(W + 'rp.inp')",
+                "subprocess.run(['ccx', 'rp'], cwd=W, capture_output=True)",
+                "print([line.split()[3] for line in open(W + 'rp.dat') if line.split()[:1] == ['12']])"), (folder, exec) =>
+            {
+                // The tip of the bar pulled by 1000 at E = 210000
+                Assert.Contains("['9.523810E-03']", exec);
+            });
+        }
+        [Fact]
         public void EveryModelItemIsWrittenAsCalculixTakesItAndSolves()
         {
             Run(true, string.Join("\n",

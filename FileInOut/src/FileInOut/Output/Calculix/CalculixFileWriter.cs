@@ -758,7 +758,13 @@ namespace FileInOut.Output.Calculix
             switch (load)
             {
                 case CLoad cLoad:
-                    AppendComponents(sb, GetNodeRegion(load, model), 1, cLoad.F1, cLoad.F2, cLoad.F3);
+                    // CalculiX drops a load given by a set on the reference node of a distributing coupling: a reference
+                    // point is loaded on its node id
+                    string nodeRegion = GetNodeRegion(load, model);
+                    if (load.RegionType == RegionTypeEnum.ReferencePointName &&
+                        GetReferencePointNodeIds(model).TryGetValue(load.RegionName, out int[] referencePointNodeIds))
+                        nodeRegion = referencePointNodeIds[0].ToString();
+                    AppendComponents(sb, nodeRegion, 1, cLoad.F1, cLoad.F2, cLoad.F3);
                     return new CalKeyword("*Cload" + amplitude + nl, sb.ToString());
                 case MomentLoad moment:
                     if (load.RegionType == RegionTypeEnum.ReferencePointName)
