@@ -74,6 +74,8 @@ namespace NetGenMesher
             script.AppendLine("Merge \"" + geometryFileName + "\";");
             if (Path.GetExtension(geometryFileName).ToLowerInvariant() == ".stl" && dimension == 3)
                 script.AppendLine("Surface Loop(1) = Surface{:};\nVolume(1) = {1};");
+            else if (Path.GetExtension(geometryFileName).ToLowerInvariant() == ".stl" && dimension == 1)
+                script.AppendLine("ClassifySurfaces{Pi / 4, 1, 0};");
             script.AppendLine("Mesh.MeshSizeFromPoints = 0;");
             script.AppendLine("Mesh.MeshSizeMax = " + maxH.ToString("R", CultureInfo.InvariantCulture) + ";");
             script.AppendLine("Mesh.MeshSizeMin = " + Parse(options[2]).ToString("R", CultureInfo.InvariantCulture) + ";");
@@ -89,6 +91,7 @@ namespace NetGenMesher
             List<int[]> triangles = new List<int[]>();
             List<int[]> tetrahedra = new List<int[]>();
             List<int> surfaceNumbers = new List<int>();
+            HashSet<int> lineNodeIds = new HashSet<int>();
             string section = null;
             int surfaceNumber = 0;
             foreach (string line in File.ReadLines(inpFileName))
@@ -99,7 +102,7 @@ namespace NetGenMesher
                     section = upper.StartsWith("*NODE") ? "NODE" :
                               upper.Contains("TYPE=CPS3") || upper.Contains("TYPE=S3") || upper.Contains("TYPE=CPS4") ||
                               upper.Contains("TYPE=S4") ? "TRIANGLE" :
-                              upper.Contains("TYPE=C3D4") ? "TETRA" : null;
+                              upper.Contains("TYPE=C3D4") ? "TETRA" : upper.Contains("TYPE=T3D2") ? "LINE" : null;
                     if (section == "TRIANGLE") surfaceNumber++;
                     continue;
                 }
@@ -111,10 +114,11 @@ namespace NetGenMesher
                     triangles.Add(values.Skip(1).Select(int.Parse).ToArray());
                     surfaceNumbers.Add(surfaceNumber);
                 }
+                else if (section == "LINE") lineNodeIds.UnionWith(values.Skip(1).Select(int.Parse));
                 else tetrahedra.Add(values.Skip(1).Take(4).Select(int.Parse).ToArray());
             }
             // The points are numbered from 1 in the .vol file
-            int[] nodeIds = dimension == 1 ? nodes.Keys.OrderBy(id => id).ToArray()
+            int[] nodeIds = dimension == 1 ? lineNodeIds.OrderBy(id => id).ToArray()
                                            : triangles.Concat(tetrahedra).SelectMany(cell => cell).Distinct().OrderBy(id => id).ToArray();
             Dictionary<int, int> pointNumbers = new Dictionary<int, int>();
             for (int i = 0; i < nodeIds.Length; i++) pointNumbers.Add(nodeIds[i], i + 1);

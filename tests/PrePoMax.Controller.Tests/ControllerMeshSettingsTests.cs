@@ -159,9 +159,11 @@ namespace PrePoMax.ControllerTests
                 controller.ImportStlFile(stlFileName);
                 GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts["box"];
                 Assert.All(Mesh(controller, part), element => Assert.IsType<ParabolicTetraElement>(element));
-                Add(controller, part, new TetrahedralGmsh("Tetrahedral_Gmsh-1"));
+                TetrahedralGmsh tetrahedralGmsh = Add(controller, part, new TetrahedralGmsh("Tetrahedral_Gmsh-1"));
                 Assert.All(Mesh(controller, part), element => Assert.IsType<ParabolicTetraElement>(element));
                 Assert.Equal(6000, controller.Model.Mesh.Parts["box"].MassProperties.Volume, 3);
+                // The edges of the stl triangles are their ridges
+                Assert.True(controller.PreviewEdgeMesh(tetrahedralGmsh));
             }
         }
     }

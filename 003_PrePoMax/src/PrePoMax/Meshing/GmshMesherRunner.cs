@@ -737,6 +737,8 @@ namespace PrePoMax
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("Merge \"" + geometryFileName + "\";");
             if (!part.IsCADPart && dimension == 3) sb.AppendLine("Surface Loop(1) = Surface{:};\nVolume(1) = {1};");
+            // The edges of stl triangles are the curves of the surfaces split at their ridges
+            if (!part.IsCADPart && dimension == 1) sb.AppendLine("ClassifySurfaces{Pi / 4, 1, 0};");
             sb.AppendLine("Mesh.MeshSizeFromPoints = 0;");
             sb.AppendLine("Mesh.MeshSizeMax = " + MesherRunnerTools.Format(MesherRunnerTools.GetMaxElementSize(_controller, part)) + ";");
             sb.AppendLine("Mesh.MeshSizeMin = " + MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + ";");
