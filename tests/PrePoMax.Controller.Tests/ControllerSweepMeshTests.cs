@@ -264,6 +264,13 @@ namespace PrePoMax.ControllerTests
                 Assert.Throws<Xunit.Sdk.TrueException>(() => Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1")));
                 Assert.Contains(controller.LastMeshingErrors, error => error.Contains("cannot sweep the volume/s 2"));
             }
+            // gmsh's error of a full-quad recombination of the side of a cylinder ends the meshing, not the program
+            using (FrmMain form = new FrmMain())
+            {
+                string[] partNames = form.Controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
+                Assert.Throws<Xunit.Sdk.TrueException>(() => Mesh(form.Controller, partNames, new SweepMesh("Sweep_Mesh-1")
+                    { AlgorithmRecombine = GmshAlgorithmRecombineEnum.BLOSSOM_FULL_QUAD }));
+            }
         }
 
         [Fact]
