@@ -92,6 +92,9 @@ namespace PrePoMax
                 // The element sizes of the part only, not those of the geometry points
                 Gmsh.Option.SetNumber("Mesh.MeshSizeFromPoints", 0);
                 Gmsh.Option.SetNumber("Mesh.MeshSizeMin", MesherRunnerTools.GetMinElementSize(_controller, part));
+                // Debian's gmsh 4.8 throws the error of a surface it cannot mesh (a full-quad recombination of the side of a
+                // cylinder, BAMG) out of its meshing threads, which ends the program: the error is only written
+                Gmsh.Option.SetNumber("General.AbortOnError", 0);
                 mesh = createMesh();
             }
             finally
@@ -177,11 +180,7 @@ namespace PrePoMax
             Dictionary<SweepBlock, int[]> blockIntervalCounts =
                 revolvedBlocks.ToDictionary(entry => entry.Key, entry => GetIntervalCounts(entry.Value, sweepMesh, maxH));
             if (revolvedBlocks.Count > 0) SetRevolvedEdgeNumOfElements(revolvedBlocks.Values, blockIntervalCounts);
-            // Debian's gmsh 4.8 throws the error of a full-quad recombination of a closed wall, which the seam wall mesher
-            // meshes again, out of its meshing threads, which ends the program: the error is only written
-            Gmsh.Option.SetNumber("General.AbortOnError", 0);
             Gmsh.Model.Mesh.Generate(2);
-            Gmsh.Option.SetNumber("General.AbortOnError", 2);
             MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
             // A wall closed on itself about a seam, as the side of a cylinder, is filled with a structured mesh around the
             // seam: gmsh's mesh of it does not keep the layers
