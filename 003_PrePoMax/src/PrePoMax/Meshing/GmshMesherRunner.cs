@@ -92,6 +92,9 @@ namespace PrePoMax
                 // The element sizes of the part only, not those of the geometry points
                 Gmsh.Option.SetNumber("Mesh.MeshSizeFromPoints", 0);
                 Gmsh.Option.SetNumber("Mesh.MeshSizeMin", MesherRunnerTools.GetMinElementSize(_controller, part));
+                // Debian's gmsh 4.8 throws the error of a surface it cannot mesh (a full-quad recombination of the side of a
+                // cylinder, BAMG) out of its meshing threads, which ends the program: the error is only written
+                Gmsh.Option.SetNumber("General.AbortOnError", 0);
                 mesh = createMesh();
             }
             finally
@@ -737,6 +740,8 @@ namespace PrePoMax
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("Merge \"" + geometryFileName + "\";");
             if (!part.IsCADPart && dimension == 3) sb.AppendLine("Surface Loop(1) = Surface{:};\nVolume(1) = {1};");
+            // The edges of stl triangles are the curves of the surfaces split at their ridges
+            if (!part.IsCADPart && dimension == 1) sb.AppendLine("ClassifySurfaces{Pi / 4, 1, 0};");
             sb.AppendLine("Mesh.MeshSizeFromPoints = 0;");
             sb.AppendLine("Mesh.MeshSizeMax = " + MesherRunnerTools.Format(MesherRunnerTools.GetMaxElementSize(_controller, part)) + ";");
             sb.AppendLine("Mesh.MeshSizeMin = " + MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + ";");
