@@ -124,6 +124,7 @@ namespace PrePoMax.ControllerTests
                     "step = pmx.model.steps.add_static('Step-1')\n" +
                     "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))\n" +
                     "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Tip'), f3=-1000)\n" +
+                    "step.field_outputs.add_nodal('NF-Output-1', ['U'])\n" +
                     "step.history_outputs.add_nodal('H-Tip', pmx.create.region('NodeSetName', 'Tip'), ['U'])\n" +
                     "pmx.jobs.add('Bar', work_directory=r'" + directory + "').run(wait=False)\n");
                 // The monitor is fed with the solver output and closes when the job has ended
@@ -136,9 +137,12 @@ namespace PrePoMax.ControllerTests
                     System.Threading.Thread.Sleep(100);
                 }
                 Assert.Contains("Job finished", shownOutput);
-                // The history output selected in the tree is plotted
-                form.Controller.OpenFile(Path.Combine(directory, "Bar.dat"));
+                // The results list their field outputs, and the history output of the .dat beside them selected in the tree
+                // is plotted
+                form.Controller.OpenFile(Path.Combine(directory, "Bar.frd"));
                 TreeView tree = Find<TreeView>(form, "modelTree");
+                Assert.Equal(new[] { "DISP" }, tree.Nodes[2].Nodes.Cast<TreeNode>().Single(node => node.Text == "Field Outputs")
+                                                   .Nodes.Cast<TreeNode>().Select(node => node.Text));
                 tree.SelectedNode = tree.Nodes[2].Nodes.Cast<TreeNode>().Single(node => node.Text == "History Outputs").Nodes[0].Nodes[0];
                 XYPlot plot = Find<XYPlot>(form, "xyPlot");
                 Assert.True(plot.Visible);

@@ -137,6 +137,8 @@ namespace PrePoMax
             else if (extension == ".frd")
             {
                 FeResults results = FrdFileReader.Read(fileName);
+                string datFileName = Path.ChangeExtension(fileName, ".dat");
+                if (File.Exists(datFileName)) results.SetHistory(DatFileReader.Read(datFileName));
                 string name = Path.GetFileNameWithoutExtension(fileName);
                 _results.Add(name, results);
                 _results.SetCurrentResult(name);
