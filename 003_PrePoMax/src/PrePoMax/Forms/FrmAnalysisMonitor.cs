@@ -43,7 +43,12 @@ namespace PrePoMax.Forms
             //
             _timer = new Timer();
             _timer.Interval = 500;
-            _timer.Tick += (sender, e) => UpdateProgress();
+            // A job that ended before the monitor was shown closes it at the next update
+            _timer.Tick += (sender, e) =>
+            {
+                UpdateProgress();
+                if (_job.JobStatus > JobStatus.Running) Close();
+            };
             _timer.Start();
             _job.JobStatusChangedEvent += Job_JobStatusChanged;
             UpdateProgress();
