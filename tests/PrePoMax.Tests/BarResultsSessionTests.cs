@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Text;
@@ -151,6 +152,34 @@ namespace PrePoMax.Tests
                 "pmx.results.open(r'" + Path.Combine(_bar.Folder, "Copy.frd") + "')",
                 "print([round(value, 3) for value in pmx.view.get_parameters()[3:6]])",
                 "pmx.results.current = 'Bar'"));
+        }
+
+        // A killed job of 50000 increments ends at once though its output lines come faster than the window shows them
+        [Fact]
+        public void KilledLongJobEndsWithinSecondsAndTheSessionExits()
+        {
+            using (Session session = new Session(_bar.Folder))
+            {
+                Assert.Contains("Running", session.Send(Session.Exec(1, string.Join("\n",
+                    "import time",
+                    "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                    "pmx.import_file(r'" + Path.Combine(_bar.Folder, "bar.inp") + "')",
+                    "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0)])",
+                    "pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))",
+                    "step = pmx.model.steps.add_static('Step-1', initial_time_increment=2e-5, max_increments=50000, " +
+                    "incrementation_type='Direct', nlgeom=True)",
+                    "step.bcs.add_fixed('Fix', pmx.create.region('NodeSetName', 'Fixed'))",
+                    "step.loads.add_concentrated_force('F', pmx.create.region('NodeSetName', 'Tip'), f1=250)",
+                    "job = pmx.jobs.add('Long')",
+                    "print(job.run(wait=False))",
+                    "time.sleep(3)",
+                    "job.kill()"))));
+                Stopwatch watch = Stopwatch.StartNew();
+                Assert.Contains("Killed", session.Send(Session.Exec(2, "import time\nwhile pmx.jobs['Long'].status == 'Running': time.sleep(0.1)\n" +
+                                                                       "print(pmx.jobs['Long'].status)")));
+                Assert.True(watch.ElapsedMilliseconds < 10000, "The killed job ended after " + watch.ElapsedMilliseconds + " ms.");
+                session.Exit(3);
+            }
         }
     }
 }

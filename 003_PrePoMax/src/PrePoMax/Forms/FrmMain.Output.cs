@@ -13,6 +13,7 @@ namespace PrePoMax
     {
         // Variables                                                                                                                
         private readonly StringBuilder _outputText = new StringBuilder();
+        private bool _outputPosted;
         private static readonly Regex FilePathRegex = new Regex(@"(?:[A-Za-z]:)?[\\/][^\s""'<>|*?]*[^\s""'<>|*?.,;:)]");
         private static readonly string[] OpenedExtensions = new string[] { ".pmx", ".pmh", ".frd", ".dat" };
 
@@ -21,8 +22,25 @@ namespace PrePoMax
 
         private void AppendOutputText(string text)
         {
-            _outputText.Append(text);
-            _outputTextBox.SetOutputText(_outputText.ToString());
+            string outputText;
+            lock (_outputText)
+            {
+                _outputText.Append(text);
+                _outputPosted = false;
+                outputText = _outputText.ToString();
+            }
+            _outputTextBox.SetOutputText(outputText);
+        }
+        // Text of another thread waits for one post: the pane takes all the lines written meanwhile at once
+        private void PostOutputText(string text)
+        {
+            lock (_outputText)
+            {
+                _outputText.Append(text);
+                if (_outputPosted) return;
+                _outputPosted = true;
+            }
+            BeginInvoke(new Action(() => AppendOutputText("")));
         }
         // The paths of the existing files a line names: their start and length
         private static int[][] FindOutputLinks(int line, string text)

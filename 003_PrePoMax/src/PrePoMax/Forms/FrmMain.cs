@@ -95,7 +95,7 @@ namespace PrePoMax
         // From another thread the text is posted: the window's thread may be waiting for that thread, as for a job's output
         public void WriteDataToOutput(string data)
         {
-            if (InvokeRequired) BeginInvoke(new Action(() => AppendOutputText((data ?? "") + Environment.NewLine)));
+            if (InvokeRequired) PostOutputText((data ?? "") + Environment.NewLine);
             else AppendOutputText((data ?? "") + Environment.NewLine);
         }
         public void WriteErrorToOutput(string data)
