@@ -381,9 +381,9 @@ namespace FastColoredTextBoxNS
             //
             _charStyles.RemoveRange(prefix, oldLength);
             _charStyles.InsertRange(prefix, new int[newLength]);
-            // A new text is shown plain, inserted characters look as their neighbours do
+            // A new text is shown plain, inserted characters look as the one before them does: only a look other than that is set
             int[] shown = new int[newLength];
-            if (!_replacing) for (int i = 0; i < newLength; i++) shown[i] = -1;
+            if (!_replacing) for (int i = 0; i < newLength; i++) shown[i] = prefix > 0 ? _shownStyles[prefix - 1] : -1;
             _shownStyles.RemoveRange(prefix, oldLength);
             _shownStyles.InsertRange(prefix, shown);
             if (!_undoing) PushUndo(_text, prefix + oldLength);
