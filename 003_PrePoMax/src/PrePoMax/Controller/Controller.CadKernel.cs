@@ -173,14 +173,8 @@ namespace PrePoMax
         private static void GetCircle(double[] p1, double[] p2, double[] p3, out double[] center, out double[] normal,
                                       out double radius)
         {
-            double[] a = Subtract(p2, p1);
-            double[] b = Subtract(p3, p1);
-            double[] n = Cross(a, b);
-            double nn = Dot(n, n);
-            double[] c = Cross(n, a).Select(value => value * Dot(b, b)).Zip(Cross(b, n).Select(value => value * Dot(a, a)),
-                                                                            (x, y) => (x + y) / (2 * nn)).ToArray();
-            center = p1.Select((value, i) => value + c[i]).ToArray();
-            normal = Normalize(n);
+            FeMesh.GetCircumcenter(p1, p2, p3, out center, out normal);
+            double[] c = Subtract(p1, center);
             radius = Math.Sqrt(Dot(c, c));
         }
         private static double[] Subtract(double[] a, double[] b)

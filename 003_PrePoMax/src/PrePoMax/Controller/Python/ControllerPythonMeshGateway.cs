@@ -8,8 +8,7 @@ using CaeMesh;
 
 namespace PrePoMax.Python
 {
-    // Connects the pmx mesh and part scripting facade to the Controller; the CAD operations go to the NetGen CAD kernel.
-    // A few mesh tools are not written: they are refused
+    // Connects the pmx mesh and part scripting facade to the Controller; the CAD operations go to the NetGen CAD kernel
     internal class ControllerPythonMeshGateway : IPythonMeshGateway
     {
         private readonly Controller _controller;
@@ -333,10 +332,6 @@ namespace PrePoMax.Python
         private static void Run(Action action)
         {
             Run(() => { action(); return 0; });
-        }
-        private static PythonAPIException NotAvailable(string what)
-        {
-            return new PythonAPIException(what + " is not available in this build of the program.");
         }
         private static double[][] TranslationMatrix(double[] vector)
         {
