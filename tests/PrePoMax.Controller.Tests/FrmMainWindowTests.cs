@@ -117,6 +117,18 @@ namespace PrePoMax.ControllerTests
             using (FrmMain form = new FrmMain())
             {
                 form.Show();
+                // The job is waited for on the window's thread, which goes on showing the solver output: the monitor is fed
+                // with it and closes when the job has ended
+                string shownOutput = null;
+                bool scriptReturned = false;
+                Find<OutputTextBox>(form, "outputTextBox").TextChanged += (sender, e) =>
+                {
+                    foreach (Form monitor in form.OwnedForms.Where(owned => owned.Tag == null && !scriptReturned))
+                    {
+                        monitor.Tag = "watched";
+                        monitor.FormClosing += (s, a) => shownOutput = Find<OutputTextBox>(monitor, "outputTextBox").Text;
+                    }
+                };
                 RunEditorScript(form, "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\n" +
                     "pmx.import_file(r'" + directory + "/bar.inp')\n" +
                     "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])\n" +
@@ -126,12 +138,9 @@ namespace PrePoMax.ControllerTests
                     "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Tip'), f3=-1000)\n" +
                     "step.field_outputs.add_nodal('NF-Output-1', ['U'])\n" +
                     "step.history_outputs.add_nodal('H-Tip', pmx.create.region('NodeSetName', 'Tip'), ['U'])\n" +
-                    "pmx.jobs.add('Bar', work_directory=r'" + directory + "').run(wait=False)\n");
-                // The monitor is fed with the solver output and closes when the job has ended
-                Form monitor = form.OwnedForms.Single();
-                string shownOutput = null;
-                monitor.FormClosing += (sender, e) => shownOutput = Find<OutputTextBox>(monitor, "outputTextBox").Text;
-                for (int i = 0; i < 600 && !monitor.IsDisposed; i++)
+                    "pmx.jobs.add('Bar', work_directory=r'" + directory + "').run()\n");
+                scriptReturned = true;
+                for (int i = 0; i < 600 && shownOutput == null; i++)
                 {
                     Application.DoEvents();
                     System.Threading.Thread.Sleep(100);

@@ -112,7 +112,10 @@ namespace PrePoMax
             job.DataOutputEvent += WriteDataToOutput;
             if (!onlyCheckModel) _form?.ShowAnalysisMonitor(job);
             if (onlyCheckModel) job.CheckModel(timeoutMilliseconds);
-            else if (runSynchronous) job.Run(timeoutMilliseconds);
+            else if (runSynchronous)
+            {
+                if (_form == null || !_form.RunJobWhileShown(job, timeoutMilliseconds)) job.Run(timeoutMilliseconds);
+            }
             else job.Submit(timeoutMilliseconds);
             return true;
         }

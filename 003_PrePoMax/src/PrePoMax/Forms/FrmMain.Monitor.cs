@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows.Forms;
 using CaeJob;
 using PrePoMax.Forms;
@@ -22,6 +23,22 @@ namespace PrePoMax
             };
             if (InvokeRequired) BeginInvoke(show);
             else show();
+        }
+        // A job waited for on the window's thread runs while the window, and the monitor with it, goes on drawing; false
+        // when the window is not shown or the call comes from another thread, which may simply wait
+        public bool RunJobWhileShown(AnalysisJob job, int timeoutMilliseconds)
+        {
+            if (!Visible || InvokeRequired) return false;
+            job.Submit(timeoutMilliseconds);
+            while (job.JobStatus == JobStatus.Running)
+            {
+                // Under Mono an idle DoEvents fires no timer: the monitor is updated here
+                Application.DoEvents();
+                foreach (FrmAnalysisMonitor monitor in OwnedForms.OfType<FrmAnalysisMonitor>()) monitor.UpdateProgress();
+                System.Threading.Thread.Sleep(100);
+            }
+            job.WaitForExit();
+            return true;
         }
 
         #endregion  ################################################################################################################
