@@ -32,12 +32,15 @@ namespace PrePoMax
             job.Submit(timeoutMilliseconds);
             while (job.JobStatus == JobStatus.Running)
             {
-                // Under Mono an idle DoEvents fires no timer: the monitor is updated here
+                // Under Mono an idle DoEvents fires no timer: the monitor and the output are updated here
                 Application.DoEvents();
                 foreach (FrmAnalysisMonitor monitor in OwnedForms.OfType<FrmAnalysisMonitor>()) monitor.UpdateProgress();
+                AppendOutputText("");
                 System.Threading.Thread.Sleep(100);
             }
             job.WaitForExit();
+            // The output shows the job's last lines when the call returns
+            AppendOutputText("");
             return true;
         }
 
