@@ -5,7 +5,7 @@ using Xunit;
 namespace PrePoMax.Tests
 {
     // Regions made from the mesh of the imported bar: a surface from a node set, a box selection and reference points
-    // computed from nodes, again after the mesh is moved
+    // computed from nodes, again after the mesh is moved, and a translated copy of the part
     public class RegionTests
     {
         [Fact]
@@ -25,11 +25,13 @@ namespace PrePoMax.Tests
                     "rp = pmx.model.reference_points.add_from_region('RP-1', 'CenterOfGravity', 'NodeSetName', 'Tip')",
                     "print('cog', rp.get_coordinates())",
                     "pmx.model.parts.translate(pmx.model.parts.get_names(), [0, 0, 10])",
-                    "print('moved', rp.get_coordinates())");
+                    "print('moved', rp.get_coordinates())",
+                    "pmx.model.parts.translate(['Part-1'], [2, 0, 0], number_of_copies=1)",
+                    "print('copy', pmx.model.parts['Part-1-1'].get_bounding_box())");
                 using (Session session = new Session(folder))
                 {
                     string exec = session.Send(Session.Exec(1, script));
-                    Assert.Contains("area 1.0\\nbox [5, 6, 7, 8]\\ncog [0.5, 0.5, 2.0]\\nmoved [0.5, 0.5, 12.0]", exec);
+                    Assert.Contains("area 1.0\\nbox [5, 6, 7, 8]\\ncog [0.5, 0.5, 2.0]\\nmoved [0.5, 0.5, 12.0]\\ncopy [2.0, 3.0, 0.0, 1.0, 10.0, 12.0]", exec);
                     session.Exit(2);
                 }
             }

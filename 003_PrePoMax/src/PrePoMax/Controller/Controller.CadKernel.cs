@@ -259,8 +259,11 @@ namespace PrePoMax
         {
             HashSet<string> reservedNames = _model.GetReservedPartNames();
             // The sub parts of splits are the names of mesh parts too
-            foreach (CompoundGeometryPart compoundPart in _model.Geometry.Parts.Values.OfType<CompoundGeometryPart>())
-                reservedNames.UnionWith(compoundPart.CellSubPartNames ?? new string[0]);
+            if (_model.Geometry != null)
+            {
+                foreach (CompoundGeometryPart compoundPart in _model.Geometry.Parts.Values.OfType<CompoundGeometryPart>())
+                    reservedNames.UnionWith(compoundPart.CellSubPartNames ?? new string[0]);
+            }
             string newName = name;
             for (int i = 1; reservedNames.Contains(newName); i++) newName = name + "-" + i;
             return newName;
