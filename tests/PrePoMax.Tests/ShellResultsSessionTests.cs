@@ -4,8 +4,9 @@ using Xunit;
 
 namespace PrePoMax.Tests
 {
-    // A plate of two S4 shells 2 x 1, 0.1 thick, pulled by 10 N along x (100 MPa), built through pmx in a session of the
-    // program and solved by ccx, which expands the shells; the shell outputs come from its results opened with the model.
+    // A plate of two S4 shells 2 x 1, 0.1 thick, its material axis 1 along y, pulled by 10 N along x (100 MPa), built through
+    // pmx in a session of the program and solved by ccx, which expands the shells; the shell outputs come from its results
+    // opened with the model.
     public class ShellResultsSessionTests
     {
         [Fact]
@@ -23,6 +24,7 @@ namespace PrePoMax.Tests
                 "pmx.model.materials.add('Ply', [pmx.create.elastic(210000, 0), " +
                 "pmx.create.composite_strength(1000, 800, 50, 100, 40, 30, -0.5)])",
                 "pmx.model.sections.add_shell('Sec-1', 'Ply', pmx.create.region('ElementSetName', 'Plate'), thickness=0.1)",
+                "pmx.model.material_orientations.add('Ori-1', pmx.create.region('ElementSetName', 'Plate'), reference_axis='Y')",
                 "pmx.model.steps.add_static('Step-1')",
                 "step = pmx.model.steps['Step-1']",
                 "region = lambda name: pmx.create.region('NodeSetName', name)",
@@ -38,13 +40,13 @@ namespace PrePoMax.Tests
                 "outputs.add_composite_failure('CF', 'STRESS', 'MaxStress')",
                 "fields = pmx.results.current.steps[1].increments[1].fields",
                 "value = lambda field, component: round(fields[field].components[component].get_value(10), 1)",
-                "print(value('MA', 'S11'), value('IP', 'S11'), value('IP', 'PRINCIPAL_MAX'),",
+                "print(value('MA', 'S22'), value('IP', 'S22'), value('IP', 'PRINCIPAL_MAX'),",
                 "      value('CF', 'FAILURE_INDEX'), value('CF', 'MODE'))");
             try
             {
                 using (Session session = new Session(folder))
                 {
-                    Assert.Contains("\"output\":\"100.0 100.0 100.0 0.1 1.0\\n\"", session.Send(Session.Exec(1, script)));
+                    Assert.Contains("\"output\":\"100.0 100.0 100.0 2.0 3.0\\n\"", session.Send(Session.Exec(1, script)));
                 }
             }
             finally

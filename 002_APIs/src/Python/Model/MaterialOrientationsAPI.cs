@@ -93,7 +93,10 @@ namespace APIs.Python.Model
             if (referenceAxis == null)
                 return;
             string axis = PythonValueConverter.ToText(referenceAxis, "reference_axis", false);
-            materialOrientation.ReferenceAxis = PythonValueConverter.ToEnum<MaterialOrientationAxisEnum>(axis, "reference_axis");
+            // The axes X, Y and Z of the coordinate system are its orientation vectors 1, 2 and 3
+            int index = Array.IndexOf(new[] { "X", "Y", "Z" }, axis.ToUpperInvariant());
+            if (index >= 0) materialOrientation.ReferenceAxis = (MaterialOrientationAxisEnum)index;
+            else materialOrientation.ReferenceAxis = PythonValueConverter.ToEnum<MaterialOrientationAxisEnum>(axis, "reference_axis");
         }
 
         private static void ApplyRotationAngle(MaterialOrientation materialOrientation, object rotationAngleDeg)
