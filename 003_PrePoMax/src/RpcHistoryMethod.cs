@@ -1,4 +1,5 @@
 using CaeGlobals;
+using CaeModel;
 using PrePoMax.Commands;
 using PrePoMax.Python.Journal;
 using System;
@@ -64,7 +65,7 @@ namespace PrePoMax.Rpc
             if (includeJournal)
             {
                 WriteJournal(writer, journalFile, commands, controller.OpenedFileName, controller.Settings.General.NumOfSplitFaces,
-                    controller.Settings.GetWorkDirectory());
+                    controller.Settings.GetWorkDirectory(), controller.Model);
             }
 
             writer.EndObject();
@@ -98,11 +99,11 @@ namespace PrePoMax.Rpc
         }
 
         private static void WriteJournal(JsonWriter writer, string requestedFile, List<Command> commands, string openedFileName,
-            int numOfLegacySplitFaces, string workDirectory)
+            int numOfLegacySplitFaces, string workDirectory, FeModel model)
         {
             string file = requestedFile == null ? GetTemporaryFileName() : GetRequestedFileName(requestedFile);
             PythonJournalReport report = PythonJournalExporter.Export(commands, file, openedFileName, numOfLegacySplitFaces,
-                workDirectory);
+                workDirectory, model);
 
             writer.BeginObject("journal");
             writer.WriteValue("emittedCommandCount", report.EmittedCommandCount);

@@ -5,7 +5,7 @@ using Xunit;
 namespace PrePoMax.Tests
 {
     // A history of model commands made through the pipe of a session without a window is exported as a Python
-    // journal; the journal run in a fresh session makes a model that exports to the same CalculiX .inp.
+    // journal; the journal run in a fresh session makes a model that exports to the same CalculiX .inp and tree.
     public class JournalTests
     {
         private const string BarInp =
@@ -39,6 +39,14 @@ namespace PrePoMax.Tests
                     "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Tip'), f3=-1000)",
                     "pmx.model.materials.rename('Steel', 'S235')",
                     "pmx.model.tree.set_layout('femodel', 'node_sets', [{'group_name': 'Ends', 'items': ['Fixed', 'Tip']}])",
+                    // The group of a compound part's mesh parts gets a new id in the replay
+                    "pmx.import_file(r'" + Session.WriteBrep(folder, "a", "Box(1) = {0, 2, 0, 1, 1, 1};") + "')",
+                    "pmx.import_file(r'" + Session.WriteBrep(folder, "b", "Box(1) = {1, 2, 0, 1, 1, 1};") + "')",
+                    "pmx.model.geometry.parts.add_compound(['a', 'b'])",
+                    "pmx.model.mesh.generate(['Compound'])",
+                    "layout = pmx.model.tree.get_layout('femodel', 'parts')",
+                    "layout[-1]['items'].reverse()",
+                    "pmx.model.tree.set_layout('femodel', 'parts', layout)",
                     "pmx.export_to_calculix(r'" + Path.Combine(folder, "model.inp") + "')");
                 string history = RunSession(folder, script,
                     "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"history\",\"params\":{\"include_journal\":true," +
@@ -46,8 +54,11 @@ namespace PrePoMax.Tests
                 Assert.Contains("\"refusedCommandCount\":0", history);
                 // The journal writes model.inp into the work directory of the session that runs it.
                 string layout = RunSession(replayFolder, File.ReadAllText(journalFileName), "{\"jsonrpc\":\"2.0\",\"id\":2," +
-                    "\"method\":\"eval\",\"params\":{\"expression\":\"pmx.model.tree.get_layout('femodel', 'node_sets')\"}}");
+                    "\"method\":\"eval\",\"params\":{\"expression\":\"(pmx.model.tree.get_layout('femodel', 'node_sets'), " +
+                    "pmx.model.tree.get_layout('femodel', 'parts'))\"}}");
                 Assert.Contains("'group_name': 'Ends'", layout);
+                Assert.Contains("'group_name': 'Compound'", layout);
+                Assert.Contains("'items': ['b', 'a']", layout);
                 Assert.Equal(File.ReadAllText(Path.Combine(folder, "model.inp")),
                              File.ReadAllText(Path.Combine(replayFolder, "model.inp")));
             }

@@ -517,7 +517,10 @@ namespace PrePoMax
                 parentGroupId = EnsureModelPartGroup(sourceGroup.Id, sourceGroup.Name, parentGroupId);
 
             if (geometryPart is CompoundGeometryPart compoundGeomPart && meshPartNames.Length > 1)
+            {
                 parentGroupId = EnsureModelPartGroup(compoundGeomPart.LinkedGroupId, compoundGeomPart.Name, parentGroupId);
+                compoundGeomPart.LinkedGroupId = parentGroupId.Value;
+            }
 
             MoveOrderedDictionaryItemsToGroup(_model.Mesh.Parts, newMeshPartNames, parentGroupId);
         }

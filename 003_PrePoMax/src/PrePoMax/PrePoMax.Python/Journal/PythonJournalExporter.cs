@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using CaeGlobals;
 using CaeJob;
@@ -15,8 +16,12 @@ namespace PrePoMax.Python.Journal
     {
         // Methods                                                                                                                  
         public static PythonJournalReport Export(List<Command> commands, string fileName, string openedFileName,
-                                                 int numOfLegacySplitFaces, string workDirectory)
+                                                 int numOfLegacySplitFaces, string workDirectory, FeModel model = null)
         {
+            // The group of a compound part's mesh parts is named by its compound part, whose group gets a new id in the replay
+            Dictionary<Guid, string> compoundPartGroupNames = model?.Geometry?.Parts?.Values.OfType<CompoundGeometryPart>()
+                .Where(part => part.LinkedGroupId != Guid.Empty).ToDictionary(part => part.LinkedGroupId, part => part.Name);
+            //
             PythonJournalWriter writer = new PythonJournalWriter();
             writer.NumOfLegacySplitFaces = numOfLegacySplitFaces;
             writer.WorkDirectory = workDirectory;
@@ -33,7 +38,7 @@ namespace PrePoMax.Python.Journal
                 writer.BeginCommand(i);
                 try
                 {
-                    Emit(writer, commands[i]);
+                    Emit(writer, commands[i], compoundPartGroupNames);
                 }
                 catch (NotSupportedException ex)
                 {
@@ -63,7 +68,7 @@ namespace PrePoMax.Python.Journal
             return new PythonJournalReport(fileName, writer.EmittedCommandCount, writer.Refusals);
         }
         // Writes one command; a command without a Python form throws NotSupportedException with the reason.
-        private static void Emit(PythonJournalWriter writer, Command command)
+        private static void Emit(PythonJournalWriter writer, Command command, Dictionary<Guid, string> compoundPartGroupNames)
         {
             // A recorded script is written as it was run.
             if (command is CRunPythonScript script)
@@ -166,7 +171,7 @@ namespace PrePoMax.Python.Journal
                 case CSetTreeLayout setTreeLayout:
                     PythonTreeLayoutEmitter.Emit(writer, ControllerPythonViewGateway.ToView(setTreeLayout.View),
                                                  ControllerPythonModelGateway.GetTreeItemType(setTreeLayout.ItemType),
-                                                 setTreeLayout.ParentName, setTreeLayout.Layout, null);
+                                                 setTreeLayout.ParentName, setTreeLayout.Layout, compoundPartGroupNames);
                     writer.CountEmittedCommand();
                     return;
             }
