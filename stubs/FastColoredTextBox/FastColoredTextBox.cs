@@ -343,6 +343,18 @@ namespace FastColoredTextBoxNS
             _fonts.Clear();
             base.OnFontChanged(e);
             // The new font is set on every character: show the styles again
+            ShowStylesAgain();
+        }
+
+        // Mono's RichTextBox drops the look its characters were given before its handle was made
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            ShowStylesAgain();
+        }
+
+        private void ShowStylesAgain()
+        {
             for (int i = 0; i < _shownStyles.Count; i++) _shownStyles[i] = -1;
             if (_shownStyles.Count > 0) ShowStyles();
         }

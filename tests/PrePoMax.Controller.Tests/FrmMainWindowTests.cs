@@ -69,12 +69,16 @@ namespace PrePoMax.ControllerTests
             string fileName = Path.Combine(Path.GetTempPath(), "FrmMainWindowTests" + Guid.NewGuid().ToString("N") + ".pmx");
             using (FrmMain form = new FrmMain())
             {
-                form.Show();
+                // A line written before the window is shown is drawn with its links too
                 form.Controller.SaveToPmx(fileName);
+                form.Show();
                 Application.DoEvents();
                 OutputTextBox output = Find<OutputTextBox>(form, "outputTextBox");
                 Place link = new Place(output.GetLineText(0).IndexOf(fileName) + 1, 0);
                 Assert.Single(output.GetStylesOfChar(link));
+                output.Select(output.PlaceToPosition(link), 1);
+                Assert.Equal(Color.Blue.ToArgb(), ((RichTextBox)output).SelectionColor.ToArgb());
+                output.Select(0, 0);
                 //
                 Point point = output.PlaceToPoint(link);
                 typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic)
