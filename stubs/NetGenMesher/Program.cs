@@ -25,6 +25,7 @@
 //       z1 x2 y2 z2 ..." polylines; an edge matches when its points sampled by gmsh lie within the tolerance of the
 //       other's, so of two sewn edges one is left without a match) and the vertices no vertex of the healed shape
 //       matches (as "Point: x y z" lines); each edge or vertex of the healed shape matches one of the shape at most.
+//   MESH_BOUNDARY_LAYER "mesh.inp" "mesh.vol" thickness "faces"   the prism layer of BoundaryLayer.cs
 //   the CAD edits of CadKernel.cs (compounds, splits, shells and solids, transforms)
 // The mesh is first order; PrePoMax converts it to the second order.
 using System;
@@ -52,7 +53,7 @@ namespace NetGenMesher
                 else if (keyword == "MESH_EDGES") Mesh(args[1], args[2], Parse(args[3]), 1, options);
                 else if (keyword == "BREP_REMOVE_FACES") RemoveFaces(args[1], args[2], args.Skip(6).Select(int.Parse).ToArray());
                 else if (keyword == "BREP_REPAIR") Repair(args[1], args[2], Parse(args[3]), int.Parse(args[4]), args[5] == "1");
-                else if (keyword == "MESH_BOUNDARY_LAYER") MeshEdits.CreateBoundaryLayer(args[1]);
+                else if (keyword == "MESH_BOUNDARY_LAYER") CreateBoundaryLayer(args[1], args[2], Parse(args[3]), args[4]);
                 else if (keyword == "MESH_SPLIT") MeshEdits.Split(args[1]);
                 else if (CadKeywords.Contains(keyword)) RunCadCommand(keyword, args);
                 else throw new ArgumentException("The keyword " + keyword + " is not done by the gmsh stand-in of NetGen.");

@@ -8,8 +8,8 @@ using System.Linq;
 namespace FileInOut.Input
 {
     /// <summary>
-    /// Reads a Netgen .vol file: the points and the linear surface elements (triangles and quadrilaterals) and tetrahedra. With volume elements the
-    /// surface elements are left out.
+    /// Reads a Netgen .vol file: the points and the linear surface elements (triangles and quadrilaterals), tetrahedra and prisms. With volume
+    /// elements the surface elements are left out.
     /// </summary>
     public static class VolFileReader
     {
@@ -39,8 +39,8 @@ namespace FileInOut.Input
                     else if (section == "volumeelements")
                     {
                         // matnr np p1 ...
-                        if (values[1] != "4") continue;
-                        tetrahedra.Add(values.Skip(2).Take(4).Select(int.Parse).ToArray());
+                        if (values[1] != "4" && values[1] != "6") continue;
+                        tetrahedra.Add(values.Skip(2).Take(int.Parse(values[1])).Select(int.Parse).ToArray());
                         domains.Add(int.Parse(values[0]));
                     }
                     else
@@ -55,7 +55,8 @@ namespace FileInOut.Input
             if (tetrahedra.Count > 0)
             {
                 foreach (int[] nodeIds in tetrahedra)
-                    elements.Add(elements.Count + 1, new LinearTetraElement(elements.Count + 1, OrientTetra(nodeIds, nodes)));
+                    elements.Add(elements.Count + 1, nodeIds.Length == 6 ? (FeElement)new LinearWedgeElement(elements.Count + 1, OrientWedge(nodeIds, nodes))
+                                                                         : new LinearTetraElement(elements.Count + 1, OrientTetra(nodeIds, nodes)));
             }
             else
             {
@@ -79,12 +80,23 @@ namespace FileInOut.Input
         /// </summary>
         public static int[] OrientTetra(int[] nodeIds, Dictionary<int, FeNode> nodes)
         {
+            return IsPositive(nodeIds, nodes) ? nodeIds : new[] { nodeIds[0], nodeIds[2], nodeIds[1], nodeIds[3] };
+        }
+        /// <summary>
+        /// The corner nodes of a prism in the .inp order: the second triangle on the side the normal of the first points to.
+        /// </summary>
+        private static int[] OrientWedge(int[] nodeIds, Dictionary<int, FeNode> nodes)
+        {
+            return IsPositive(nodeIds, nodes) ? nodeIds : new[] { nodeIds[0], nodeIds[2], nodeIds[1], nodeIds[3], nodeIds[5], nodeIds[4] };
+        }
+        private static bool IsPositive(int[] nodeIds, Dictionary<int, FeNode> nodes)
+        {
             double[][] p = nodeIds.Take(4).Select(id => nodes[id].Coor).ToArray();
             double[] a = { p[1][0] - p[0][0], p[1][1] - p[0][1], p[1][2] - p[0][2] };
             double[] b = { p[2][0] - p[0][0], p[2][1] - p[0][1], p[2][2] - p[0][2] };
             double[] c = { p[3][0] - p[0][0], p[3][1] - p[0][1], p[3][2] - p[0][2] };
             double volume = a[0] * (b[1] * c[2] - b[2] * c[1]) - a[1] * (b[0] * c[2] - b[2] * c[0]) + a[2] * (b[0] * c[1] - b[1] * c[0]);
-            return volume >= 0 ? nodeIds : new[] { nodeIds[0], nodeIds[2], nodeIds[1], nodeIds[3] };
+            return volume >= 0;
         }
         private static double Parse(string value)
         {
