@@ -7,7 +7,8 @@ namespace PrePoMax.Tests
 {
     // The mesh tools of pmx on meshed gmsh parts: an element set from gmsh's element qualities and the faces of a model part
     // found by angle on a cylinder, the remeshing of half a plate's shell elements by the Mmg stand-in, which keeps them
-    // joined to the other half, and the boundary layer and the split the NetGen stand-in refuses
+    // joined to the other half, and the split the NetGen stand-in refuses; the prism boundary layer the NetGen stand-in
+    // grows from a face of a bar of tetrahedra, which it refuses to grow again into the prisms
     public class MeshToolTests
     {
         [Fact]
@@ -46,17 +47,46 @@ namespace PrePoMax.Tests
                     "completely_inside=True), max_size=0.3)",
                     "print(sets.add('Remeshed', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count > 4 * plate, " +
                     "round(pmx.model.parts[names[1]].surface_area, 6), pmx.model.parts[names[1]].get_edge_data().count == edges)",
-                    "end = pmx.create.selection_by_box('femodel', 'geometry', [-6, -6, 19], [6, 6, 21], 'GeometrySurface')",
                     "pmx.model.surfaces.add('End', pmx.create.selection_by_box('femodel', 'surfaces', [-6, -6, 9], [6, 6, 11], 'Surface'))",
-                    "for edit in (lambda: pmx.model.mesh.generate_boundary_layer(end, 0.5), lambda: pmx.model.mesh.split_part_mesh_using_surface(" +
-                    "pmx.create.region('PartName', names[0]), pmx.create.region('SurfaceName', 'End'))):",
-                    "    try: edit()",
-                    "    except Exception as e: print(str(e).split('.')[1])");
+                    "try: pmx.model.mesh.split_part_mesh_using_surface(pmx.create.region('PartName', names[0]), pmx.create.region('SurfaceName', 'End'))",
+                    "except Exception as e: print(str(e).split('.')[1])");
                 using (Session session = new Session(folder))
                 {
                     string exec = session.Send(Session.Exec(1, script));
-                    Assert.Contains("True True\\nTrue\\n3\\nTrue 200.0 True\\n fatal error: A boundary layer is not grown by the gmsh stand-in of NetGen: " +
-                                    "gmsh cannot insert prism layers into an existing tetrahedral mesh\\n fatal error: A part mesh is not split", exec);
+                    Assert.Contains("True True\\nTrue\\n3\\nTrue 200.0 True\\n fatal error: A part mesh is not split", exec);
+                    session.Exit(2);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+        [Fact]
+        public void BoundaryLayerGrowsPrismsFromAFace()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "pmx-boundary-layer-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string brepFileName = Session.WriteBrep(folder, "Bar", "Box(1) = {0, 0, 0, 10, 2, 2};");
+            try
+            {
+                string script = string.Join("\n",
+                    "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                    "pmx.import_file(r'" + brepFileName + "')",
+                    "pmx.model.mesh.generate(['Bar'])",
+                    "box = lambda target, by, x0: pmx.create.selection_by_box('femodel', target, [x0, -1, -1], [10.1, 3, 3], by, completely_inside=True)",
+                    "end = box('geometry', 'GeometrySurface', 9.9)",
+                    "pmx.model.mesh.generate_boundary_layer(end, 0.5)",
+                    "faces = len(pmx.model.surfaces.add('End', box('surfaces', 'Surface', 9.9)).get_face_ids())",
+                    "print(sorted(pmx.model.parts.get_element_types('Bar').values()), round(pmx.model.parts['Bar'].volume, 6), " +
+                    "pmx.model.element_sets.add('Layer', box('elements', 'Element', 9.4)).count == faces > 0)",
+                    "try: pmx.model.mesh.generate_boundary_layer(end, 0.5)",
+                    "except Exception as e: print(str(e).split('.')[1])");
+                using (Session session = new Session(folder))
+                {
+                    string exec = session.Send(Session.Exec(1, script));
+                    Assert.Contains("['C3D4', 'C3D6'] 40.0 True\\n fatal error: A boundary layer is grown into tetrahedra only by the gmsh stand-in " +
+                                    "of NetGen: the part has C3D6 elements", exec);
                     session.Exit(2);
                 }
             }
