@@ -7,7 +7,8 @@
 // nodes within three thicknesses of the border move with its nearest node, the less the further they are. Debian's gmsh
 // meshes the tetrahedra of the rest of the part again inside the copied faces and the other boundary faces, which it
 // keeps as they are (discrete surfaces), with the sizes of the input's edges. The .vol file holds the points and the
-// tetrahedra and prisms (volumeelements); the mesh is first order. A mesh of other elements is refused.
+// tetrahedra and prisms (volumeelements); the mesh is first order. A mesh of other elements is refused, and so are faces
+// that meet the other boundary faces at a tangent or a concave edge, where the layer cannot slide along them.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -58,20 +59,30 @@ namespace NetGenMesher
             HashSet<string> faceKeys = new HashSet<string>(faces.Select(FaceKey));
             List<int[]> otherFaces = tetrahedra.Values.SelectMany(tetra => TetraFaces.Select(indices => indices.Select(i => tetra[i]).ToArray()))
                                                .Where(face => faceCounts[FaceKey(face)] == 1 && !faceKeys.Contains(FaceKey(face))).ToList();
-            // The copies of the face nodes go inwards; on the border they slide along the other boundary faces
+            // The copies of the face nodes go inwards; on the border they slide along the other boundary faces, which must go
+            // on from the border the way the layer goes (a convex border)
             Dictionary<int, double[]> normals = GetNodeNormals(faces, nodes);
             Dictionary<int, double[]> otherNormals = GetNodeNormals(otherFaces, nodes);
+            Dictionary<int, double[]> otherSides = new Dictionary<int, double[]>();
+            foreach (int[] face in otherFaces)
+            {
+                double[] center = Scale(face.Select(id => nodes[id]).Aggregate((a, b) => Add(a, b, 1, null)), 1.0 / 3);
+                foreach (int nodeId in face.Where(normals.ContainsKey))
+                    otherSides[nodeId] = Add(Subtract(center, nodes[nodeId]), otherSides.TryGetValue(nodeId, out double[] side) ? side :
+                                                                                                                                new double[3], 1, null);
+            }
             Dictionary<int, double[]> moves = new Dictionary<int, double[]>();
             foreach (KeyValuePair<int, double[]> entry in normals)
             {
                 double[] direction = Scale(entry.Value, -1);
-                if (otherNormals.TryGetValue(entry.Key, out double[] otherNormal))
-                {
-                    direction = Subtract(direction, Scale(otherNormal, Dot(direction, otherNormal)));
-                }
+                bool border = otherNormals.TryGetValue(entry.Key, out double[] otherNormal);
+                if (border) direction = Subtract(direction, Scale(otherNormal, Dot(direction, otherNormal)));
                 double length2 = Dot(direction, direction);
                 if (length2 < 0.01) throw new Exception("The selected faces meet the other boundary faces at a tangent: the layer " +
                                                         "cannot slide along them.");
+                if (border && Dot(direction, otherSides[entry.Key]) <= 0)
+                    throw new Exception("The selected faces meet the other boundary faces at a concave edge: the gmsh stand-in of " +
+                                        "NetGen grows a boundary layer only from faces whose border is convex.");
                 moves.Add(entry.Key, Scale(direction, thickness / length2));
             }
             int maxNodeId = nodes.Keys.Max();
