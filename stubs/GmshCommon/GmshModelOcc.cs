@@ -127,6 +127,13 @@ namespace GmshCommon
                 private static extern int gmshModelOccAddPlaneSurface(int[] wireTags, nint wireTags_n, int tag, out int ierr);
 
                 [DllImport(_dllName)]
+                private static extern int gmshModelOccAddSurfaceLoop(int[] surfaceTags, nint surfaceTags_n, int tag, int sewing,
+                                                                     out int ierr);
+
+                [DllImport(_dllName)]
+                private static extern int gmshModelOccAddVolume(int[] shellTags, nint shellTags_n, int tag, out int ierr);
+
+                [DllImport(_dllName)]
                 private static extern int gmshModelOccAddDisk(double xc, double yc, double zc, double rx, double ry, int tag,
                                                               out int ierr);
 
@@ -258,6 +265,20 @@ namespace GmshCommon
                     int surfaceTag = gmshModelOccAddPlaneSurface(wireTags, wireTags.Length, tag, out int ierr);
                     Check(ierr);
                     return surfaceTag;
+                }
+
+                public static int AddSurfaceLoop(int[] surfaceTags, int tag = -1, bool sewing = false)
+                {
+                    int loopTag = gmshModelOccAddSurfaceLoop(surfaceTags, surfaceTags.Length, tag, sewing ? 1 : 0, out int ierr);
+                    Check(ierr);
+                    return loopTag;
+                }
+
+                public static int AddVolume(int[] shellTags, int tag = -1)
+                {
+                    int volumeTag = gmshModelOccAddVolume(shellTags, shellTags.Length, tag, out int ierr);
+                    Check(ierr);
+                    return volumeTag;
                 }
 
                 public static int AddDisk(double xc, double yc, double zc, double rx, double ry, int tag = -1)

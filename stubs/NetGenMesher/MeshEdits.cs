@@ -18,11 +18,6 @@ namespace NetGenMesher
             Refuse(meshFileName, "A boundary layer is not grown by the gmsh stand-in of NetGen: gmsh cannot insert prism layers " +
                                  "into an existing tetrahedral mesh.");
         }
-        public static void Split(string meshFileName)
-        {
-            Refuse(meshFileName, "A part mesh is not split by the gmsh stand-in of NetGen: gmsh cannot cut an existing tetrahedral " +
-                                 "mesh by a surface.");
-        }
         static void Refuse(string meshFileName, string message)
         {
             if (!File.Exists(meshFileName)) throw new FileNotFoundException("The mesh file " + meshFileName + " does not exist.");

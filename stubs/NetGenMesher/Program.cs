@@ -26,6 +26,7 @@
 //       other's, so of two sewn edges one is left without a match) and the vertices no vertex of the healed shape
 //       matches (as "Point: x y z" lines); each edge or vertex of the healed shape matches one of the shape at most.
 //   the CAD edits of CadKernel.cs (compounds, splits, shells and solids, transforms)
+//   MESH_SPLIT of MeshSplit.cs (the tetrahedra of a part meshed again in the pieces a surface cuts it into)
 // The mesh is first order; PrePoMax converts it to the second order.
 using System;
 using System.Collections.Generic;
@@ -53,7 +54,8 @@ namespace NetGenMesher
                 else if (keyword == "BREP_REMOVE_FACES") RemoveFaces(args[1], args[2], args.Skip(6).Select(int.Parse).ToArray());
                 else if (keyword == "BREP_REPAIR") Repair(args[1], args[2], Parse(args[3]), int.Parse(args[4]), args[5] == "1");
                 else if (keyword == "MESH_BOUNDARY_LAYER") MeshEdits.CreateBoundaryLayer(args[1]);
-                else if (keyword == "MESH_SPLIT") MeshEdits.Split(args[1]);
+                else if (keyword == "MESH_SPLIT") SplitPartMesh(args[1], args[2], args[3], Parse(args[4]), Parse(args[5]), Parse(args[6]),
+                                                                 args[8] == "1");
                 else if (CadKeywords.Contains(keyword)) RunCadCommand(keyword, args);
                 else throw new ArgumentException("The keyword " + keyword + " is not done by the gmsh stand-in of NetGen.");
                 return 0;

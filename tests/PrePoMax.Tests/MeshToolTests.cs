@@ -7,7 +7,8 @@ namespace PrePoMax.Tests
 {
     // The mesh tools of pmx on meshed gmsh parts: an element set from gmsh's element qualities and the faces of a model part
     // found by angle on a cylinder, the remeshing of half a plate's shell elements by the Mmg stand-in, which keeps them
-    // joined to the other half, and the boundary layer and the split the NetGen stand-in refuses
+    // joined to the other half, the split of the cylinder by the plate through its middle into two parts by the NetGen
+    // stand-in and the boundary layer it refuses
     public class MeshToolTests
     {
         [Fact]
@@ -15,7 +16,7 @@ namespace PrePoMax.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "pmx-mesh-tools-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            foreach (string geometry in new[] { "Cylinder(1) = {0, 0, 0, 0, 0, 20, 5};", "Rectangle(1) = {0, 0, 30, 20, 10};" })
+            foreach (string geometry in new[] { "Cylinder(1) = {0, 0, 0, 0, 0, 20, 5};", "Rectangle(1) = {-6, -6, 10, 20, 12};" })
             {
                 string name = geometry.Substring(0, 4);
                 File.WriteAllText(Path.Combine(folder, name + ".geo"), "SetFactory(\"OpenCASCADE\");\n" + geometry + "\n");
@@ -42,21 +43,24 @@ namespace PrePoMax.Tests
                     "print(pmx.model.parts[names[0]].get_face_data().count)",
                     "plate = sets.add('Plate', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count",
                     "edges = pmx.model.parts[names[1]].get_edge_data().count",
-                    "pmx.model.mesh.remesh_elements(pmx.create.selection_by_box('femodel', 'elements', [-1, -1, 29], [10, 11, 31], 'Element', " +
+                    "pmx.model.mesh.remesh_elements(pmx.create.selection_by_box('femodel', 'elements', [-7, -7, 9], [4, 7, 11], 'Element', " +
                     "completely_inside=True), max_size=0.3)",
                     "print(sets.add('Remeshed', pmx.create.selection_by_ids('femodel', 'elements', 'parts', [2])).count > 4 * plate, " +
                     "round(pmx.model.parts[names[1]].surface_area, 6), pmx.model.parts[names[1]].get_edge_data().count == edges)",
                     "end = pmx.create.selection_by_box('femodel', 'geometry', [-6, -6, 19], [6, 6, 21], 'GeometrySurface')",
-                    "pmx.model.surfaces.add('End', pmx.create.selection_by_box('femodel', 'surfaces', [-6, -6, 9], [6, 6, 11], 'Surface'))",
-                    "for edit in (lambda: pmx.model.mesh.generate_boundary_layer(end, 0.5), lambda: pmx.model.mesh.split_part_mesh_using_surface(" +
-                    "pmx.create.region('PartName', names[0]), pmx.create.region('SurfaceName', 'End'))):",
+                    "for edit in (lambda: pmx.model.mesh.generate_boundary_layer(end, 0.5), ):",
                     "    try: edit()",
-                    "    except Exception as e: print(str(e).split('.')[1])");
+                    "    except Exception as e: print(str(e).split('.')[1])",
+                    "volume = pmx.model.parts[names[0]].volume",
+                    "pmx.model.surfaces.add('Cut', pmx.create.selection_by_ids('femodel', 'surfaces', 'parts', [2]))",
+                    "pmx.model.mesh.split_part_mesh_using_surface(pmx.create.region('PartName', names[0]), pmx.create.region('SurfaceName', 'Cut'))",
+                    "halves = [pmx.model.parts[name].volume for name in (names[0], names[0] + '-1')]",
+                    "print(round(sum(halves) / volume, 6), abs(halves[0] - halves[1]) < 0.01 * volume)");
                 using (Session session = new Session(folder))
                 {
                     string exec = session.Send(Session.Exec(1, script));
-                    Assert.Contains("True True\\nTrue\\n3\\nTrue 200.0 True\\n fatal error: A boundary layer is not grown by the gmsh stand-in of NetGen: " +
-                                    "gmsh cannot insert prism layers into an existing tetrahedral mesh\\n fatal error: A part mesh is not split", exec);
+                    Assert.Contains("True True\\nTrue\\n3\\nTrue 240.0 True\\n fatal error: A boundary layer is not grown by the gmsh stand-in of NetGen: " +
+                                    "gmsh cannot insert prism layers into an existing tetrahedral mesh\\n1.0 True\\n", exec);
                     session.Exit(2);
                 }
             }

@@ -120,7 +120,8 @@ namespace PrePoMax
         {
             _commands.AddAndExecute(new CSplitPartMeshUsingSurface(splitPartMeshData));
         }
-        // NetGen splits the tetrahedra of the base part by the triangles of the splitter surface
+        // NetGen splits the tetrahedra of the base part by the triangles of the splitter surface; the part keeps the tetrahedra
+        // of the first piece and each other piece is a new part
         public void SplitPartMeshUsingSurface(SplitPartMeshData splitPartMeshData)
         {
             FeMesh mesh = GetPartsMesh(ViewGeometryModelResults.Model);
@@ -135,7 +136,19 @@ namespace PrePoMax
                                                    new int[][] { new int[] { cell[0], cell[1], cell[2] }, new int[] { cell[0], cell[2], cell[3] } } :
                                                    new int[][] { new int[] { cell[0], cell[1], cell[2] } }).ToArray();
             FeMesh split = _netgenRunner.SplitPartMesh(mesh, part, triangles, splitPartMeshData, _settings.GetWorkDirectory());
+            if (part.ElementTypes.Contains(typeof(ParabolicTetraElement))) CaeModel.FeModel.ConvertToSecondOrder(split);
+            mesh.UpdateMaxNodeAndElementIds();
+            int maxElementId = mesh.MaxElementId;
             ReplacePartElements(mesh, part, part.Labels, split, null);
+            //
+            List<string> partNames = new List<string>() { part.Name };
+            foreach (BasePart piece in split.Parts.Values.Skip(1))
+            {
+                HashSet<int> elementIds = new HashSet<int>(piece.Labels.Select(id => maxElementId + id));
+                mesh.UpdatePartElements(part, part.Labels.Where(id => !elementIds.Contains(id)).ToArray());
+                partNames.Add(mesh.AddPartFromElements(GetNewPartName(part.Name), elementIds.ToArray()).Name);
+            }
+            WriteDataToOutput("Split: the part " + part.Name + " was split into the parts " + string.Join(", ", partNames) + ".");
             UpdateAfterMeshToolChanged();
         }
         // The items of a selection of the model
