@@ -62,7 +62,7 @@ namespace NetGenMesher
                 int numOfPieces = Entities(3).Length;
                 Save(brepFileName);
                 Console.WriteLine("Split: the part is cut into " + numOfPieces + " pieces.");
-                // The faces of the cut lie between two pieces: their edges are one segment, its whole triangles one triangle
+                // The faces of the cut lie between two pieces: their edges are one segment, a whole splitter triangle is one triangle
                 List<string> lines = new List<string>();
                 if (exact)
                 {
