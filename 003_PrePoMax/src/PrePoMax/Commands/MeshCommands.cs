@@ -258,6 +258,12 @@ namespace PrePoMax.Commands
         private double[][] _matrix;
 
 
+        // Properties                                                                                                               
+        public ViewGeometryModelResults View { get { return _view; } }
+        public string[] PartNames { get { return _partNames; } }
+        public double[][] Matrix { get { return _matrix; } }
+
+
         // Constructors                                                                                                             
         public CTransformParts(ViewGeometryModelResults view, string[] partNames, double[][] matrix)
             : base("Transform parts")

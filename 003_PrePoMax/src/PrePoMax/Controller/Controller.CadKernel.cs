@@ -383,7 +383,7 @@ namespace PrePoMax
                          FormatValues(matrix.SelectMany(row => row)), transformedFileName);
             return transformedFileName;
         }
-        private static double Determinant(double[][] m)
+        internal static double Determinant(double[][] m)
         {
             return m[0][0] * (m[1][1] * m[2][2] - m[1][2] * m[2][1]) - m[0][1] * (m[1][0] * m[2][2] - m[1][2] * m[2][0]) +
                    m[0][2] * (m[1][0] * m[2][1] - m[1][1] * m[2][0]);
