@@ -285,8 +285,12 @@ namespace PrePoMax
         {
             string[] bodyFileNames = GetCadBodyFileNames(brepFileName);
             for (int i = 0; i < bodyFileNames.Length; i++) AddCadPart(bodyFileNames[i], subPartNames[i], colors?[i]);
-            GeometryPart whole = AddCadPart(brepFileName, compoundName, null);
-            CompoundGeometryPart compoundPart = new CompoundGeometryPart(compoundName, whole.PartId, whole.NodeLabels, whole.Labels,
+            return ReplaceWithCompoundPart(AddCadPart(brepFileName, compoundName, null), subPartNames);
+        }
+        // The part, holding the whole of the sub parts, replaced by the hidden compound part of them
+        private CompoundGeometryPart ReplaceWithCompoundPart(GeometryPart whole, string[] subPartNames)
+        {
+            CompoundGeometryPart compoundPart = new CompoundGeometryPart(whole.Name, whole.PartId, whole.NodeLabels, whole.Labels,
                                                                          whole.ElementTypes, subPartNames);
             compoundPart.Visualization = whole.Visualization;
             compoundPart.BoundingBox = whole.BoundingBox;
@@ -295,7 +299,7 @@ namespace PrePoMax
             compoundPart.CADFileData = whole.CADFileData;
             compoundPart.Color = whole.Color;
             compoundPart.Visible = false;
-            _model.Geometry.Parts.Replace(compoundName, compoundName, compoundPart);
+            _model.Geometry.Parts.Replace(whole.Name, whole.Name, compoundPart);
             return compoundPart;
         }
         private void RunCadKernel(GeometryPart part, string operationName, string keyword, string[] fileNames, string values,
@@ -336,22 +340,7 @@ namespace PrePoMax
                         AddCadPart(transformedFileName, copyName, part.Color);
                         continue;
                     }
-                    FeMesh partMesh = new FeMesh(mesh.MeshRepresentation);
-                    foreach (int nodeId in part.NodeLabels)
-                    {
-                        double[] q = Transform(copyMatrix, mesh.Nodes[nodeId].Coor);
-                        partMesh.Nodes.Add(nodeId, new FeNode(nodeId, q[0], q[1], q[2]));
-                    }
-                    foreach (int elementId in part.Labels)
-                    {
-                        FeElement element = mesh.Elements[elementId].DeepCopy();
-                        if (Determinant(copyMatrix) < 0) ReflectElementNodes(element);
-                        partMesh.Elements.Add(elementId, element);
-                    }
-                    partMesh.UpdateMaxNodeAndElementIds();
-                    partMesh.AddPartFromElements(copyName, part.Labels);
-                    string addedName = mesh.AddMesh(partMesh)[0];
-                    BasePart addedPart = mesh.Parts[addedName];
+                    BasePart addedPart = AddPartsCopy(mesh, new BasePart[] { part }, copyMatrix, copyName);
                     addedPart.Color = part.Color;
                     addedPart.SetElementTypeEnums(part.GetElementTypeEnums());
                 }
@@ -360,6 +349,26 @@ namespace PrePoMax
             if (view == ViewGeometryModelResults.Model) _model.UpdateMeshPartsElementTypes(false);
             mesh.ComputeBoundingBox();
             UpdateAfterPartsChanged();
+        }
+        // The nodes and elements of the parts moved by the transformation, added to the mesh as one part with the name
+        private static BasePart AddPartsCopy(FeMesh mesh, BasePart[] parts, double[][] matrix, string name)
+        {
+            FeMesh partMesh = new FeMesh(mesh.MeshRepresentation);
+            foreach (int nodeId in parts.SelectMany(part => part.NodeLabels).Distinct())
+            {
+                double[] q = Transform(matrix, mesh.Nodes[nodeId].Coor);
+                partMesh.Nodes.Add(nodeId, new FeNode(nodeId, q[0], q[1], q[2]));
+            }
+            int[] elementIds = parts.SelectMany(part => part.Labels).ToArray();
+            foreach (int elementId in elementIds)
+            {
+                FeElement element = mesh.Elements[elementId].DeepCopy();
+                if (Determinant(matrix) < 0) ReflectElementNodes(element);
+                partMesh.Elements.Add(elementId, element);
+            }
+            partMesh.UpdateMaxNodeAndElementIds();
+            partMesh.AddPartFromElements(name, elementIds);
+            return mesh.Parts[mesh.AddMesh(partMesh)[0]];
         }
         // The copy of a compound part is a compound of copies of its sub parts
         private void CopyCompoundPart(CompoundGeometryPart compoundPart, string copyName, double[][] matrix)
@@ -439,6 +448,11 @@ namespace PrePoMax
         {
             GeometryPart[] parts = partNames.Select(name => (GeometryPart)_model.Geometry.Parts[name]).ToArray();
             string compoundName = GetNewPartName("Compound");
+            if (!parts[0].IsCADPart)
+            {
+                CreateStlCompoundPart(parts, compoundName);
+                return;
+            }
             string[] inputFileNames = parts.Select((part, i) => WriteCadFile(part, "compound_input" + (i + 1) + ".brep")).ToArray();
             string brepFileName = Path.Combine(_settings.GetWorkDirectory(), "compound.brep");
             RunCadKernel(parts[0], "Compound part", "BREP_COMPOUND",
@@ -461,6 +475,18 @@ namespace PrePoMax
             }
             WriteDataToOutput("Compound part: " + compoundName + " of the parts " + string.Join(", ", subPartNames) + ".");
             UpdateAfterImport(".brep");
+        }
+        // The stl parts are the sub parts of the compound, which, hidden, holds a copy of their triangles: the mesher meshes the
+        // triangles of the sub parts together
+        private void CreateStlCompoundPart(GeometryPart[] parts, string compoundName)
+        {
+            double[][] identity = new double[][] { new double[] { 1, 0, 0, 0 }, new double[] { 0, 1, 0, 0 }, new double[] { 0, 0, 1, 0 } };
+            string[] subPartNames = parts.Select(part => part.Name).ToArray();
+            GeometryPart whole = (GeometryPart)AddPartsCopy(_model.Geometry, parts, identity, compoundName);
+            CompoundGeometryPart compoundPart = ReplaceWithCompoundPart(whole, subPartNames);
+            compoundPart.CreatedFromPartNames = subPartNames;
+            WriteDataToOutput("Compound part: " + compoundName + " of the parts " + string.Join(", ", subPartNames) + ".");
+            UpdateAfterImport(".stl");
         }
         public void RegenerateCompoundPartsCommand(string[] compoundPartNames)
         {
