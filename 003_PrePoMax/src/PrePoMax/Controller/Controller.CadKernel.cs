@@ -492,7 +492,7 @@ namespace PrePoMax
         {
             _commands.AddAndExecute(new CRegenerateCompoundParts(compoundPartNames));
         }
-        // The compound is made again from the CAD data of its sub parts
+        // The compound is made again from the CAD data of its sub parts, or from the triangles of its stl sub parts
         public void RegenerateCompoundParts(string[] compoundPartNames)
         {
             foreach (string compoundName in compoundPartNames)
@@ -500,6 +500,20 @@ namespace PrePoMax
                 CompoundGeometryPart compoundPart = (CompoundGeometryPart)_model.Geometry.Parts[compoundName];
                 string[] subPartNames = compoundPart.SubPartNames;
                 GeometryPart[] subParts = subPartNames.Select(name => (GeometryPart)_model.Geometry.Parts[name]).ToArray();
+                int compoundPartId = compoundPart.PartId;
+                if (!compoundPart.IsCADPart)
+                {
+                    // The triangles of the stl sub parts as they are now
+                    _model.HoldPartIds(new int[] { compoundPartId });
+                    try
+                    {
+                        _model.Geometry.RemoveParts(new string[] { compoundName }, out _);
+                        CreateStlCompoundPart(subParts, compoundName);
+                    }
+                    finally { _model.ReleaseHeldPartIds(); }
+                    _model.Geometry.ChangePartId(compoundName, compoundPartId);
+                    continue;
+                }
                 string[] inputFileNames = subParts.Select((part, i) => WriteCadFile(part, "compound_input" + (i + 1) + ".brep")).ToArray();
                 string brepFileName = Path.Combine(_settings.GetWorkDirectory(), "compound.brep");
                 RunCadKernel(compoundPart, "Regenerate compound part", "BREP_COMPOUND",
