@@ -4,7 +4,7 @@
 //   MESH_SHELL "geometry" "mesh.vol" maxH [options]   triangles (or quadrilaterals) of the surfaces (.vol: points, surfaceelements)
 //   MESH_SOLID "geometry" "mesh.vol" maxH [options]   tetrahedra of the solids (.vol: points, volumeelements, each
 //     with the number of its solid); the
-//     closed surface of an .stl geometry bounds the solid
+//     closed surfaces of an .stl geometry bound the solids, the triangles two of them give both shared
 //   MESH_EDGES "geometry" "nodes.vol" maxH [options]   the nodes of the edge mesh (.vol: points)
 //     options: secondOrder "transfinite" minH optimizeSteps2D optimizeSteps3D quadDominated "sizes", "-" for no file.
 //     Gmsh meshes with the sizes maxH and minH only (not those of the geometry points). "transfinite": the edges of the
@@ -64,6 +64,99 @@ namespace NetGenMesher
                 return 1;
             }
         }
+        // The triangles of the .stl (of one or more touching solids) written as patches, each a solid of the .stl file gmsh makes a
+        // surface of: the triangles two solids share (given by both) once, as patches of their own, and the others in patches
+        // joined across the edges of two triangles only; each patch of the others bounds a solid with the shared patches it
+        // touches. The surface numbers of each solid, in the order of the triangles
+        static int[][] WriteStlPatches(string stlFileName, string patchesFileName)
+        {
+            // The vertices by their coordinates and the triangles, a shared one once
+            List<double[]> points = new List<double[]>();
+            Dictionary<string, int> pointIds = new Dictionary<string, int>();
+            List<int[]> triangles = new List<int[]>();
+            Dictionary<string, int> triangleIds = new Dictionary<string, int>();
+            HashSet<int> shared = new HashSet<int>();
+            List<int> corners = new List<int>();
+            foreach (string line in File.ReadLines(stlFileName))
+            {
+                string[] values = line.Trim().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (values.Length != 4 || values[0] != "vertex") continue;
+                string key = string.Join(" ", values.Skip(1).Select(value => Parse(value).ToString("G12", CultureInfo.InvariantCulture)));
+                if (!pointIds.TryGetValue(key, out int pointId))
+                {
+                    pointIds.Add(key, pointId = points.Count);
+                    points.Add(values.Skip(1).Select(Parse).ToArray());
+                }
+                corners.Add(pointId);
+                if (corners.Count < 3) continue;
+                string triangleKey = string.Join(" ", corners.OrderBy(id => id));
+                if (triangleIds.TryGetValue(triangleKey, out int triangleId)) shared.Add(triangleId);
+                else
+                {
+                    triangleIds.Add(triangleKey, triangles.Count);
+                    triangles.Add(corners.ToArray());
+                }
+                corners.Clear();
+            }
+            // The triangles by their edges
+            Dictionary<long, List<int>> edgeTriangles = new Dictionary<long, List<int>>();
+            for (int i = 0; i < triangles.Count; i++)
+            {
+                for (int j = 0; j < 3; j++)
+                {
+                    long edge = (long)Math.Min(triangles[i][j], triangles[i][(j + 1) % 3]) * points.Count +
+                                Math.Max(triangles[i][j], triangles[i][(j + 1) % 3]);
+                    if (!edgeTriangles.TryGetValue(edge, out List<int> list)) edgeTriangles.Add(edge, list = new List<int>());
+                    list.Add(i);
+                }
+            }
+            // The patches: triangles joined across edges of two triangles, both shared or both not
+            int[] patch = Enumerable.Repeat(-1, triangles.Count).ToArray();
+            int numOfPatches = 0;
+            for (int i = 0; i < triangles.Count; i++)
+            {
+                if (patch[i] >= 0) continue;
+                Stack<int> stack = new Stack<int>(new int[] { i });
+                patch[i] = numOfPatches;
+                while (stack.Count > 0)
+                {
+                    int t = stack.Pop();
+                    for (int j = 0; j < 3; j++)
+                    {
+                        List<int> neighbours = edgeTriangles[(long)Math.Min(triangles[t][j], triangles[t][(j + 1) % 3]) * points.Count +
+                                                             Math.Max(triangles[t][j], triangles[t][(j + 1) % 3])];
+                        int other = neighbours.Count == 2 ? neighbours.Sum() - t : -1;
+                        if (other < 0 || patch[other] >= 0 || shared.Contains(other) != shared.Contains(t)) continue;
+                        patch[other] = numOfPatches;
+                        stack.Push(other);
+                    }
+                }
+                numOfPatches++;
+            }
+            // A solid for each patch not shared, with the shared patches it touches along an edge
+            List<int[]> volumes = new List<int[]>();
+            foreach (int outer in Enumerable.Range(0, triangles.Count).Where(i => !shared.Contains(i)).Select(i => patch[i]).Distinct())
+            {
+                HashSet<int> touching = new HashSet<int>(edgeTriangles.Values.Where(list => list.Any(t => patch[t] == outer))
+                                                                     .SelectMany(list => list).Where(shared.Contains).Select(t => patch[t]));
+                volumes.Add(new int[] { outer + 1 }.Concat(touching.OrderBy(p => p).Select(p => p + 1)).ToArray());
+            }
+            StringBuilder sb = new StringBuilder();
+            for (int p = 0; p < numOfPatches; p++)
+            {
+                sb.AppendLine("solid patch" + (p + 1));
+                foreach (int[] triangle in triangles.Where((t, i) => patch[i] == p))
+                {
+                    sb.AppendLine("facet normal 0 0 0").AppendLine("outer loop");
+                    foreach (int pointId in triangle)
+                        sb.AppendLine("vertex " + string.Join(" ", points[pointId].Select(value => value.ToString("R", CultureInfo.InvariantCulture))));
+                    sb.AppendLine("endloop").AppendLine("endfacet");
+                }
+                sb.AppendLine("endsolid patch" + (p + 1));
+            }
+            File.WriteAllText(patchesFileName, sb.ToString());
+            return volumes.ToArray();
+        }
         static double Parse(string value)
         {
             return double.Parse(value, CultureInfo.InvariantCulture);
@@ -74,10 +167,16 @@ namespace NetGenMesher
             string inpFileName = volFileName + ".inp";
             string scriptFileName = volFileName + ".geo";
             StringBuilder script = new StringBuilder();
-            script.AppendLine("Merge \"" + geometryFileName + "\";");
             if (Path.GetExtension(geometryFileName).ToLowerInvariant() == ".stl" && dimension == 3)
-                script.AppendLine("Surface Loop(1) = Surface{:};\nVolume(1) = {1};");
-            else if (Path.GetExtension(geometryFileName).ToLowerInvariant() == ".stl" && dimension == 1)
+            {
+                int[][] volumes = WriteStlPatches(geometryFileName, volFileName + ".stl");
+                script.AppendLine("Merge \"" + volFileName + ".stl\";");
+                for (int i = 0; i < volumes.Length; i++)
+                    script.AppendLine("Surface Loop(" + (i + 1) + ") = {" + string.Join(", ", volumes[i]) + "};\nVolume(" + (i + 1) +
+                                      ") = {" + (i + 1) + "};");
+            }
+            else script.AppendLine("Merge \"" + geometryFileName + "\";");
+            if (Path.GetExtension(geometryFileName).ToLowerInvariant() == ".stl" && dimension == 1)
                 script.AppendLine("ClassifySurfaces{Pi / 4, 1, 0};");
             script.AppendLine("Mesh.MeshSizeFromPoints = 0;");
             script.AppendLine("Mesh.MeshSizeMax = " + maxH.ToString("R", CultureInfo.InvariantCulture) + ";");
