@@ -118,7 +118,7 @@ namespace APIs.Python
     /// <summary>
     /// A numeric array of one or two dimensions, returned in place of a numpy.ndarray when numpy is not installed.
     /// </summary>
-    public class NumericArrayAPI : BaseAPI
+    public class NumericArrayAPI : BaseAPI, IReadOnlyList<object>
     {
         #region Fields
 
@@ -140,6 +140,10 @@ namespace APIs.Python
                 return lengths;
             }
         }
+
+        public int Count => __len__();
+
+        public object this[int index] => __getitem__(index);
 
         #endregion
 
@@ -186,6 +190,16 @@ namespace APIs.Python
                 items[i] = item is NumericArrayAPI row ? row.tolist() : item;
             }
             return PythonListConverter.ToPythonList(items);
+        }
+
+        public IEnumerator<object> GetEnumerator()
+        {
+            for (int i = 0; i < __len__(); i++) yield return __getitem__(i);
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         public override string ToString()
