@@ -19,6 +19,8 @@ namespace PrePoMax.Forms
 
         // Properties                                                                                                               
         public AnalysisJob Job { get { return _job; } }
+        // The window keeps the keyboard while the monitor shows
+        protected override bool ShowWithoutActivation { get { return true; } }
 
 
         // Constructors                                                                                                             
@@ -72,6 +74,14 @@ namespace PrePoMax.Forms
                 UpdateProgress();
                 Close();
             }));
+        }
+        // Without a window manager nothing gives the window's focused control its keyboard back
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            base.OnFormClosed(e);
+            Control control = Owner;
+            while (control is ContainerControl container && container.ActiveControl != null) control = container.ActiveControl;
+            control?.Focus();
         }
         protected override void Dispose(bool disposing)
         {
