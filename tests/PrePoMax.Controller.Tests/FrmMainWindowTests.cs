@@ -90,6 +90,9 @@ namespace PrePoMax.ControllerTests
             using (FrmMain form = new FrmMain())
             {
                 form.Show();
+                // The console keeps its keyboard through the monitor
+                Control console = Find<Control>(form, "fctbConsole");
+                console.Focus();
                 RunEditorScript(form, "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\n" +
                                       "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])\n" +
                                       "pmx.model.materials.add('Aluminium', [pmx.create.elastic(70000, 0.3)])\n" +
@@ -129,6 +132,9 @@ namespace PrePoMax.ControllerTests
                         monitor.FormClosing += (s, a) => shownOutput = Find<OutputTextBox>(monitor, "outputTextBox").Text;
                     }
                 };
+                // The console keeps its keyboard through the monitor
+                Control console = Find<Control>(form, "fctbConsole");
+                console.Focus();
                 RunEditorScript(form, "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\n" +
                     "pmx.import_file(r'" + directory + "/bar.inp')\n" +
                     "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])\n" +
@@ -146,6 +152,8 @@ namespace PrePoMax.ControllerTests
                     System.Threading.Thread.Sleep(100);
                 }
                 Assert.Contains("Job finished", shownOutput);
+                Application.DoEvents();
+                Assert.True(console.Focused);
                 // The results list their field outputs, and the history output of the .dat beside them selected in the tree
                 // is plotted
                 form.Controller.OpenFile(Path.Combine(directory, "Bar.frd"));
