@@ -112,13 +112,12 @@ namespace PrePoMax.ControllerTests
                 using (FrmMain form = new FrmMain())
                 {
                     var controller = form.Controller;
-                    // The side of the cylinder r 3, h 1 is one face closed about its seam; its 38 segments of the circles
-                    // leave the hexahedra and the wedges of the triangles of the source less than 1 % short of 9 pi
+                    // The side of the cylinder r 3, h 1 is one face closed about its seam; the even number of segments of
+                    // the circles gives a source of quadrilaterals only, whose hexahedra are less than 1 % short of 9 pi
                     string[] partNames = controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
                     FeElement[] elements = Mesh(controller, partNames, meshSetupItem);
                     //
-                    Assert.All(elements, element => Assert.True(element is LinearHexaElement || element is LinearWedgeElement));
-                    Assert.True(elements.Count(element => element is LinearHexaElement) > elements.Length / 2);
+                    Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
                     Assert.InRange(controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 0.99 * 9 * Math.PI, 9 * Math.PI);
                 }
             }
@@ -264,12 +263,13 @@ namespace PrePoMax.ControllerTests
                 Assert.Throws<Xunit.Sdk.TrueException>(() => Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1")));
                 Assert.Contains(controller.LastMeshingErrors, error => error.Contains("cannot sweep the volume/s 2"));
             }
-            // gmsh's error of a full-quad recombination of the side of a cylinder ends the meshing, not the program
+            // gmsh's error of a full-quad recombination of the side of a cylinder, which the seam wall mesher meshes again,
+            // ends neither the meshing nor the program
             using (FrmMain form = new FrmMain())
             {
                 string[] partNames = form.Controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
-                Assert.Throws<Xunit.Sdk.TrueException>(() => Mesh(form.Controller, partNames, new SweepMesh("Sweep_Mesh-1")
-                    { AlgorithmRecombine = GmshAlgorithmRecombineEnum.BLOSSOM_FULL_QUAD }));
+                Assert.All(Mesh(form.Controller, partNames, new SweepMesh("Sweep_Mesh-1")
+                    { AlgorithmRecombine = GmshAlgorithmRecombineEnum.BLOSSOM_FULL_QUAD }), element => Assert.IsType<LinearHexaElement>(element));
             }
         }
 

@@ -172,6 +172,7 @@ namespace PrePoMax
                 Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)sweepMesh.AlgorithmRecombine);
             Gmsh.Model.Mesh.SetTransfiniteAutomatic(recombine: groups.Count == 0);
             foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
+            if (groups.Count == 0) SetEvenSourceEdgeNumOfElements(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys);
             // The revolved blocks divide the angles between their levels; their arcs and the edges their sources are
             // turned onto get the numbers of elements the turned source meshes put on them
             Dictionary<SweepBlock, SweepRevolvedBlock> revolvedBlocks = blocks.Where(block => block.IsRevolved)
@@ -181,6 +182,9 @@ namespace PrePoMax
                 revolvedBlocks.ToDictionary(entry => entry.Key, entry => GetIntervalCounts(entry.Value, sweepMesh, maxH));
             if (revolvedBlocks.Count > 0) SetRevolvedEdgeNumOfElements(revolvedBlocks.Values, blockIntervalCounts);
             Gmsh.Model.Mesh.Generate(2);
+            if (groups.Count == 0)
+                RecombineFullQuad(blocks.SelectMany(block => block.SourceSurfaceIds).Distinct(), sweepMesh.AlgorithmRecombine,
+                                  surfaceIdEdgeIds);
             MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
             // A wall closed on itself about a seam, as the side of a cylinder, is filled with a structured mesh around the
             // seam: gmsh's mesh of it does not keep the layers
@@ -456,6 +460,67 @@ namespace PrePoMax
                 }
             }
         }
+        // A source surface is recombined into quadrilaterals only when the numbers of elements of its edges add up to an even
+        // number: lp_solve settles the counts near gmsh's, the edges across a wall of one source and one target edge equal
+        // and the other edges of the walls and the given edges kept
+        private static void SetEvenSourceEdgeNumOfElements(IEnumerable<SweepBlock> blocks, Dictionary<int, int[]> surfaceIdEdgeIds,
+                                                           IEnumerable<int> fixedEdgeIds)
+        {
+            Gmsh.Model.Mesh.Generate(1);
+            IntervalProblem problem = new IntervalProblem(edgeId =>
+            {
+                Gmsh.Model.Mesh.GetElements(out _, out IntPtr[][] elementTags, out _, 1, edgeId);
+                return elementTags.Sum(tags => tags.Length);
+            });
+            HashSet<int> fixedIds = new HashSet<int>(fixedEdgeIds);
+            foreach (SweepBlock block in blocks)
+            {
+                foreach (int surfaceId in block.SourceSurfaceIds)
+                    problem.AddEvenSum("Surface " + surfaceId, IntervalRowTierEnum.Structured, surfaceIdEdgeIds[surfaceId]);
+                foreach (SweepWall wall in SweepWallTopology.Classify(block.SourceSurfaceIds, block.WallSurfaceIds,
+                                                                      block.TargetSurfaceIds, surfaceIdEdgeIds))
+                {
+                    if (wall.SourceEdgeIds.Length == 1 && wall.TargetEdgeIds.Length == 1)
+                        problem.AddEqualSums("Surface " + wall.SurfaceId, IntervalRowTierEnum.Hard, wall.SourceEdgeIds,
+                                             wall.TargetEdgeIds, wall.SurfaceId);
+                    else fixedIds.UnionWith(wall.SourceEdgeIds.Concat(wall.TargetEdgeIds));
+                }
+            }
+            foreach (int edgeId in problem.EdgeIds.Where(fixedIds.Contains).ToArray())
+                problem.FixEdge(edgeId, problem.EdgeIdTarget[edgeId]);
+            IntervalSolution solution = problem.Solve(false, 20);
+            Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
+            if (!solution.HasCounts) return;
+            //
+            foreach (var entry in solution.EdgeIdNumOfElements.Where(entry => entry.Value != problem.EdgeIdTarget[entry.Key]))
+                Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
+        }
+        // A source surface the recombination left with triangles, which sweep into wedges, is meshed again by the full-quad
+        // variant of the recombination (Blossom's without one), when its edges carry an even number of elements: gmsh 4.8
+        // fails natively on an odd one
+        private static void RecombineFullQuad(IEnumerable<int> surfaceIds, GmshAlgorithmRecombineEnum algorithmRecombine,
+                                              Dictionary<int, int[]> surfaceIdEdgeIds)
+        {
+            Func<int, int, int> getNumOfElements = (dim, tag) =>
+            {
+                Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out _, dim, tag);
+                return elementTags.Where((tags, i) => dim == 1 || types[i] == 2).Sum(tags => tags.Length);
+            };
+            Tuple<int, int>[] dimTags = surfaceIds.Where(id => getNumOfElements(2, id) > 0 &&
+                                                               surfaceIdEdgeIds[id].Sum(edgeId => getNumOfElements(1, edgeId)) % 2 == 0)
+                                                  .Select(id => new Tuple<int, int>(2, id)).ToArray();
+            if (dimTags.Length == 0) return;
+            //
+            Gmsh.Model.Mesh.Clear(dimTags);
+            Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", algorithmRecombine == GmshAlgorithmRecombineEnum.SIMPLE
+                                                                 ? (int)GmshAlgorithmRecombineEnum.SIMPLE_FULL_QUAD
+                                                                 : (int)GmshAlgorithmRecombineEnum.BLOSSOM_FULL_QUAD);
+            Gmsh.Option.SetNumber("Mesh.MeshOnlyEmpty", 1);
+            Gmsh.Model.Mesh.Generate(2);
+            Gmsh.Option.SetNumber("Mesh.MeshOnlyEmpty", 0);
+            Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", algorithmRecombine == GmshAlgorithmRecombineEnum.NONE
+                                                                 ? (int)GmshAlgorithmRecombineEnum.BLOSSOM : (int)algorithmRecombine);
+        }
         // The numbers of elements between the levels of a revolved block: the item's numbers of elements per layer when
         // it gives one for each interval, else the arc length at the largest radius over the element size, at least 1
         private static int[] GetIntervalCounts(SweepRevolvedBlock revolvedBlock, SweepMesh sweepMesh, double maxH)
@@ -643,9 +708,14 @@ namespace PrePoMax
                 return recombine && volumeIds.All(structuredVolumeIds.Contains);
             };
             foreach (int surfaceId in transfiniteSurfaceIds.Where(isRecombined)) Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
+            if (recombine && seamWallBlocks.Count > 0)
+                SetEvenSourceEdgeNumOfElements(seamWallBlocks.Keys, blockSurfaceIdEdgeIds, edgeIdCount.Keys);
             // The surfaces first: the triangular faces get their three blocks of quads; gmsh keeps the surface meshes
             // while it meshes the volumes, of which the prisms are cleared and built in layers
             Gmsh.Model.Mesh.Generate(2);
+            if (recombine)
+                RecombineFullQuad(seamWallBlocks.Keys.SelectMany(block => block.SourceSurfaceIds), transfiniteMesh.AlgorithmRecombine,
+                                  blockSurfaceIdEdgeIds);
             Dictionary<int, IntPtr[]> capNodeTags = new Dictionary<int, IntPtr[]>();
             Dictionary<int, ThreeBlockGrid> capGrids = new Dictionary<int, ThreeBlockGrid>();
             foreach (GmshThreeBlockPrism prism in prisms) prism.MeshCaps(capNodeTags, capGrids);
