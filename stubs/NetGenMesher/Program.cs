@@ -12,7 +12,10 @@
 //     (gmsh picks the corners; a polar corner is not passed on). optimizeSteps2D are gmsh's smoothing steps of the
 //     surface mesh, optimizeSteps3D larger than 0 turns on gmsh's tetrahedra optimization (Debian's gmsh has no Netgen), and
 //     quadDominated 1 has gmsh recombine the surface triangles into quadrilaterals (Blossom; a shell only). "sizes":
-//     "face id size edge1 .. edgen" lines, the element size of a face (gmsh tags) and its edges
+//     "face id size edge1 .. edgen" lines, the element size of a face (gmsh tags) and its edges. secondOrder 1 gives
+//     the shells and solids second order elements with the midside nodes on the geometry (gmsh's), in NetGen's node
+//     order: the corners, then the midside nodes of a tetrahedron's edges 12 13 14 23 24 34, of a triangle's edges 23 13
+//     12 and of a quadrilateral's edges 12 23 34 41
 //   BREP_REMOVE_FACES "in.brep" "out.brep" 1 0 n id1 .. idn  removes the faces (gmsh surface tags); writes out.brep.pieces
 //   BREP_REPAIR "in.brep" "out" tolerance options preview  heals the shape with the OpenCASCADE healing of gmsh, one
 //       option after the other in this order: 1 sew faces (Geometry.OCCSewFaces, only a shape without solids is sewn),
@@ -26,7 +29,7 @@
 //       other's, so of two sewn edges one is left without a match) and the vertices no vertex of the healed shape
 //       matches (as "Point: x y z" lines); each edge or vertex of the healed shape matches one of the shape at most.
 //   the CAD edits of CadKernel.cs (compounds, splits, shells and solids, transforms)
-// The mesh is first order; PrePoMax converts it to the second order.
+// A first order mesh is converted to the second order by PrePoMax.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -87,8 +90,10 @@ namespace NetGenMesher
             if (options[5] == "1" && dimension == 2) script.AppendLine("Mesh.RecombineAll = 1;");
             if (options[1] != "-") AppendTransfinite(script, options[1]);
             if (options[6] != "-") AppendSizes(script, options[6]);
+            int order = options[0] == "1" && dimension > 1 ? 2 : 1;
+            if (order == 2) script.AppendLine("Mesh.SecondOrderIncomplete = 1;\nMesh.SecondOrderLinear = 0;");
             File.WriteAllText(scriptFileName, script.ToString());
-            RunGmsh("\"" + scriptFileName + "\" -" + dimension + " -order 1 -format inp -o \"" + inpFileName + "\"");
+            RunGmsh("\"" + scriptFileName + "\" -" + dimension + " -order " + order + " -format inp -o \"" + inpFileName + "\"");
             //
             Dictionary<int, double[]> nodes = new Dictionary<int, double[]>();
             List<int[]> triangles = new List<int[]>();
@@ -106,8 +111,10 @@ namespace NetGenMesher
                     string upper = line.ToUpperInvariant();
                     section = upper.StartsWith("*NODE") ? "NODE" :
                               upper.Contains("TYPE=CPS3") || upper.Contains("TYPE=S3") || upper.Contains("TYPE=CPS4") ||
-                              upper.Contains("TYPE=S4") ? "TRIANGLE" :
-                              upper.Contains("TYPE=C3D4") ? "TETRA" : upper.Contains("TYPE=T3D2") ? "LINE" : null;
+                              upper.Contains("TYPE=S4") || upper.Contains("TYPE=CPS6") || upper.Contains("TYPE=S6") ||
+                              upper.Contains("TYPE=CPS8") || upper.Contains("TYPE=S8") ? "TRIANGLE" :
+                              upper.Contains("TYPE=C3D4") || upper.Contains("TYPE=C3D10") ? "TETRA" :
+                              upper.Contains("TYPE=T3D2") ? "LINE" : null;
                     if (section == "TRIANGLE") surfaceNumber++;
                     if (section == "TETRA") volumeNumber++;
                     continue;
@@ -123,7 +130,7 @@ namespace NetGenMesher
                 else if (section == "LINE") lineNodeIds.UnionWith(values.Skip(1).Select(int.Parse));
                 else
                 {
-                    tetrahedra.Add(values.Skip(1).Take(4).Select(int.Parse).ToArray());
+                    tetrahedra.Add(values.Skip(1).Select(int.Parse).ToArray());
                     volumeNumbers.Add(volumeNumber);
                 }
             }
@@ -133,6 +140,11 @@ namespace NetGenMesher
             Dictionary<int, int> pointNumbers = new Dictionary<int, int>();
             for (int i = 0; i < nodeIds.Length; i++) pointNumbers.Add(nodeIds[i], i + 1);
             //
+            // The .inp nodes of the second order elements in NetGen's order
+            Func<int[], int[]> toNetgenOrder = cell => (cell.Length == 10 ? new[] { 0, 1, 2, 3, 4, 6, 7, 5, 8, 9 }
+                                                        : cell.Length == 6 ? new[] { 0, 1, 2, 4, 5, 3 }
+                                                                           : Enumerable.Range(0, cell.Length).ToArray())
+                                                       .Select(j => pointNumbers[cell[j]]).ToArray();
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("mesh3d");
             sb.AppendLine("dimension");
@@ -143,14 +155,14 @@ namespace NetGenMesher
                 sb.AppendLine(triangles.Count.ToString());
                 for (int i = 0; i < triangles.Count; i++)
                     sb.AppendLine(surfaceNumbers[i] + " 1 1 0 " + triangles[i].Length + " " +
-                                  string.Join(" ", triangles[i].Select(id => pointNumbers[id])));
+                                  string.Join(" ", toNetgenOrder(triangles[i])));
             }
             if (dimension == 3)
             {
                 sb.AppendLine("volumeelements");
                 sb.AppendLine(tetrahedra.Count.ToString());
                 for (int i = 0; i < tetrahedra.Count; i++)
-                    sb.AppendLine(volumeNumbers[i] + " 4 " + string.Join(" ", tetrahedra[i].Select(id => pointNumbers[id])));
+                    sb.AppendLine(volumeNumbers[i] + " " + tetrahedra[i].Length + " " + string.Join(" ", toNetgenOrder(tetrahedra[i])));
             }
             sb.AppendLine("points");
             sb.AppendLine(nodeIds.Length.ToString());

@@ -17,12 +17,13 @@ namespace PrePoMax.ControllerTests
     {
         // The part meshed with elements of the size 0.5, first order unless asked, by the mesher setup item
         private static FeElement[] Mesh(Controller controller, string[] partNames, MeshSetupItem meshSetupItem,
-                                        bool secondOrder = false)
+                                        bool secondOrder = false, bool midsideNodesOnGeometry = false)
         {
             GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts[partNames[0]];
             int[] partIds = new int[] { FeMesh.GetGeometryId(0, (int)GeometryType.Part, part.PartId) };
             controller.AddMeshSetupItem(new MeshingParameters("Meshing_Parameters-1") { MaxH = 0.5, RelativeSize = false,
                                                                                           SecondOrder = secondOrder,
+                                                                                          MidsideNodesOnGeometry = midsideNodesOnGeometry,
                                                                                           CreationIds = partIds });
             if (meshSetupItem.CreationIds == null) meshSetupItem.CreationIds = partIds;
             controller.AddMeshSetupItem(meshSetupItem);
@@ -75,6 +76,26 @@ namespace PrePoMax.ControllerTests
                     //
                     Assert.NotEmpty(elements);
                     Assert.All(elements, element => Assert.IsType<ParabolicHexaElement>(element));
+                }
+            }
+        }
+
+        [Fact]
+        public void MidsideNodesOnTheGeometryBringTheVolumeOfACylinderCloserInEveryMesher()
+        {
+            foreach (MeshSetupItem meshSetupItem in new MeshSetupItem[] { new SweepMesh("Sweep_Mesh-1"),
+                                                                          new TransfiniteMesh("Transfinite_Mesh-1"),
+                                                                          new TetrahedralGmsh("Tetrahedral_Gmsh-1"),
+                                                                          new NetgenMesh("Netgen_Mesh-1") })
+            {
+                using (FrmMain form = new FrmMain())
+                {
+                    // The about 38 segments of the circles of the cylinder r 3, h 1 leave the chords 0.45 % short of 9 pi, the
+                    // midside nodes on the circles less than 0.3 %
+                    string[] partNames = form.Controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
+                    Mesh(form.Controller, partNames, meshSetupItem, true, true);
+                    //
+                    Assert.InRange(form.Controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 0.997 * 9 * Math.PI, 9 * Math.PI);
                 }
             }
         }

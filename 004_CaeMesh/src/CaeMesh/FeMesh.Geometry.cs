@@ -141,7 +141,8 @@ namespace CaeMesh
         /// <summary>
         /// Computes the mass properties of the part for a unit density from its visualization cells: the area, and for
         /// a solid part (a closed surface) the volume, the center of mass and the inertia matrices about the center of
-        /// mass and about the origin; for other parts the center of the area.
+        /// mass and about the origin; for other parts the center of the area. A second order cell is taken as the flat
+        /// triangles through its midside nodes.
         /// </summary>
         public MassProperties ComputeMassProperties(BasePart part)
         {
@@ -151,12 +152,18 @@ namespace CaeMesh
             double[] areaMoment = new double[3];
             double[] volumeMoment = new double[3];
             double[,] secondMoment = new double[3, 3];
+            Dictionary<int, int[][]> numOfNodesTriangles = new Dictionary<int, int[][]>()
+            {
+                { 3, new[] { new[] { 0, 1, 2 } } }, { 4, new[] { new[] { 0, 1, 2 }, new[] { 0, 2, 3 } } },
+                { 6, new[] { new[] { 0, 3, 5 }, new[] { 3, 1, 4 }, new[] { 5, 4, 2 }, new[] { 3, 4, 5 } } },
+                { 8, new[] { new[] { 0, 4, 7 }, new[] { 4, 1, 5 }, new[] { 5, 2, 6 }, new[] { 7, 6, 3 }, new[] { 4, 5, 6 },
+                             new[] { 4, 6, 7 } } }
+            };
             foreach (int[] cell in visualization.Cells)
             {
-                int numOfCorners = cell.Length == 3 || cell.Length == 6 ? 3 : 4;
-                for (int i = 1; i < numOfCorners - 1; i++)
+                foreach (int[] triangle in numOfNodesTriangles[cell.Length])
                 {
-                    double[][] p = new double[][] { _nodes[cell[0]].Coor, _nodes[cell[i]].Coor, _nodes[cell[i + 1]].Coor };
+                    double[][] p = triangle.Select(i => _nodes[cell[i]].Coor).ToArray();
                     double[] n = Cross(Subtract(p[1], p[0]), Subtract(p[2], p[0]));
                     double triangleArea = 0.5 * Math.Sqrt(Dot(n, n));
                     area += triangleArea;

@@ -53,23 +53,25 @@ namespace PrePoMax
         }
         // Sweeps a part with an active sweep mesh item into hexahedra, meshes a part with an active transfinite mesh item with
         // a structured mesh; else meshes a shell part with triangles and a solid
-        // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry, but the swept and
-        // structured meshes are read first order and converted
+        // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry when the meshing
+        // parameters say so; the swept and structured meshes are made first order and converted, in the gmsh session when
+        // the midside nodes go on the geometry
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)
         {
+            MeshingParameters meshingParameters = _controller.GetPartMeshingParameters(part.Name, null);
             SweepMesh sweepMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<SweepMesh>().FirstOrDefault();
             if (sweepMesh != null)
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
                                                  () => CreateSweepMesh(part, sweepMesh, workDirectory)),
-                                                 ConvertToSecondOrder = _controller.GetPartMeshingParameters(part.Name, null)
-                                                                                   .SecondOrder };
+                                                 ConvertToSecondOrder = meshingParameters.SecondOrder &&
+                                                                        !meshingParameters.MidsideNodesOnGeometry };
             TransfiniteMesh transfiniteMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<TransfiniteMesh>()
                                                          .FirstOrDefault();
             if (transfiniteMesh != null)
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
                                                  () => CreateTransfiniteMesh(part, transfiniteMesh)),
-                                                 ConvertToSecondOrder = _controller.GetPartMeshingParameters(part.Name, null)
-                                                                                   .SecondOrder };
+                                                 ConvertToSecondOrder = meshingParameters.SecondOrder &&
+                                                                        !meshingParameters.MidsideNodesOnGeometry };
             //
             int dimension = MesherRunnerTools.IsSolid(part) ? 3 : 2;
             int order = _controller.GetPartMeshingParameters(part.Name, null).SecondOrder ? 2 : 1;
@@ -96,6 +98,8 @@ namespace PrePoMax
                 // cylinder, BAMG) out of its meshing threads, which ends the program: the error is only written
                 Gmsh.Option.SetNumber("General.AbortOnError", 0);
                 mesh = createMesh();
+                MeshingParameters meshingParameters = _controller.GetPartMeshingParameters(part.Name, null);
+                if (meshingParameters.SecondOrder && meshingParameters.MidsideNodesOnGeometry) ConvertToSecondOrderOnGeometry(mesh);
             }
             finally
             {
@@ -104,6 +108,39 @@ namespace PrePoMax
             FileInOut.Output.MeshFileWriter.Write(meshFileName, mesh, mesh.Parts.Keys.ToArray(),
                                                   FileInOut.Output.MeshExportFormatEnum.Calculix);
             return meshFileName;
+        }
+        // Converts the mesh of the gmsh session to the second order: the midside node of an edge of gmsh's curve or surface
+        // elements goes to the closest point of the curve or surface, a curve's first
+        private static void ConvertToSecondOrderOnGeometry(FeMesh mesh)
+        {
+            Dictionary<(int, int), Tuple<int, int>> edgeDimTag = new Dictionary<(int, int), Tuple<int, int>>();
+            for (int dim = 1; dim <= 2; dim++)
+            {
+                Gmsh.Model.GetEntities(out Tuple<int, int>[] dimTags, dim);
+                foreach (Tuple<int, int> dimTag in dimTags)
+                {
+                    Gmsh.Model.Mesh.GetElements(out int[] types, out _, out IntPtr[][] nodeTags, dim, dimTag.Item2);
+                    for (int i = 0; i < types.Length; i++)
+                    {
+                        // Lines, triangles and quadrilaterals
+                        int numOfNodes = types[i] + 1;
+                        for (int j = 0; j < nodeTags[i].Length; j += numOfNodes)
+                            for (int k = 0; k < numOfNodes; k++)
+                            {
+                                int n1 = (int)nodeTags[i][j + k];
+                                int n2 = (int)nodeTags[i][j + (k + 1) % numOfNodes];
+                                (int, int) key = n1 < n2 ? (n1, n2) : (n2, n1);
+                                if (!edgeDimTag.ContainsKey(key)) edgeDimTag.Add(key, dimTag);
+                            }
+                    }
+                }
+            }
+            CaeModel.FeModel.ConvertToSecondOrder(mesh, (n1, n2, coor) =>
+            {
+                if (!edgeDimTag.TryGetValue(n1 < n2 ? (n1, n2) : (n2, n1), out Tuple<int, int> dimTag)) return coor;
+                Gmsh.Model.GetClosestPoint(dimTag.Item1, dimTag.Item2, coor, out double[] closestCoor, out _);
+                return closestCoor;
+            });
         }
         // Sweeps the part in the gmsh session. The sweep blocks of the item give the source, side and target
         // surfaces by their gmsh tags and the axes of the revolved blocks; an item without blocks sweeps one block: the
@@ -851,8 +888,10 @@ namespace PrePoMax
             }
             sb.AppendLine("Mesh " + dimension + ";");
             if (optimizeMesh != null) sb.AppendLine("OptimizeMesh \"" + optimizeMesh + "\";");
-            // The second order quadrilaterals have eight nodes
-            if (order > 1) sb.AppendLine("Mesh.SecondOrderIncomplete = 1;\nSetOrder " + order + ";");
+            // The second order quadrilaterals have eight nodes; the midside nodes lie on the geometry when the meshing parameters say so
+            if (order > 1) sb.AppendLine("Mesh.SecondOrderIncomplete = 1;\nMesh.SecondOrderLinear = " +
+                                         (_controller.GetPartMeshingParameters(part.Name, null).MidsideNodesOnGeometry ? 0 : 1) +
+                                         ";\nSetOrder " + order + ";");
             sb.AppendLine("Save \"" + meshFileName + "\";");
             return sb.ToString();
         }

@@ -84,21 +84,22 @@ namespace PrePoMax
             MesherRunnerTools.Run(_controller, part, operationName, Executable, argument, _controller.Settings.GetWorkDirectory(),
                                   outputFileName);
         }
-        // Meshes a shell part with triangles and a solid part with tetrahedra; the .vol mesh is first order and is
-        // converted to the second order after it is read
+        // Meshes a shell part with triangles and a solid part with tetrahedra; a second order mesh with the midside nodes on
+        // the geometry is NetGen's, else the .vol mesh is first order and is converted to the second order after it is read
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)
         {
             MeshingParameters meshingParameters = _controller.GetPartMeshingParameters(part.Name, null);
             string keyword = MesherRunnerTools.IsSolid(part) ? "MESH_SOLID" : "MESH_SHELL";
-            string meshFileName = WriteMesh(keyword, part, workDirectory);
+            bool secondOrder = meshingParameters.SecondOrder && meshingParameters.MidsideNodesOnGeometry;
+            string meshFileName = WriteMesh(keyword, part, workDirectory, secondOrder);
             return new GeneratedMeshData() { GeometryPart = part, MeshFileName = meshFileName,
-                                             ConvertToSecondOrder = meshingParameters.SecondOrder };
+                                             ConvertToSecondOrder = meshingParameters.SecondOrder && !secondOrder };
         }
         private FeMesh RunNetgen(string keyword, GeometryPart part, string workDirectory)
         {
             return FileInOut.Input.VolFileReader.Read(WriteMesh(keyword, part, workDirectory), MeshRepresentation.Mesh);
         }
-        private string WriteMesh(string keyword, GeometryPart part, string workDirectory)
+        private string WriteMesh(string keyword, GeometryPart part, string workDirectory, bool secondOrder = false)
         {
             string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
             string meshFileName = Path.Combine(workDirectory, Globals.VolFileName);
@@ -123,7 +124,7 @@ namespace PrePoMax
                                                                                        string.Join(" ", faceKernelIdEdgeKernelIds[entry.Key])));
             }
             string argument = keyword + " \"" + geometryFileName.ToUTF8() + "\" \"" + meshFileName.ToUTF8() + "\" " +
-                              MesherRunnerTools.Format(maxH) + " 0 \"" + (transfiniteFileName?.ToUTF8() ?? "-") + "\" " +
+                              MesherRunnerTools.Format(maxH) + (secondOrder ? " 1" : " 0") + " \"" + (transfiniteFileName?.ToUTF8() ?? "-") + "\" " +
                               MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + " " +
                               netgenMesh.OptimizeSteps2D + " " + netgenMesh.OptimizeSteps3D + " " + (netgenMesh.QuadDominated ? 1 : 0) +
                               " \"" + (sizesFileName?.ToUTF8() ?? "-") + "\"";

@@ -8,8 +8,9 @@ using System.Linq;
 namespace FileInOut.Input
 {
     /// <summary>
-    /// Reads a Netgen .vol file: the points and the linear surface elements (triangles and quadrilaterals) and tetrahedra. With volume elements the
-    /// surface elements are left out.
+    /// Reads a Netgen .vol file: the points and the linear or second order surface elements (triangles and quadrilaterals) and tetrahedra. With
+    /// volume elements the surface elements are left out. The midside nodes of NetGen's second order elements are in the order of the edges
+    /// 12 13 14 23 24 34 of a tetrahedron, 23 13 12 of a triangle and 12 23 34 41 of a quadrilateral.
     /// </summary>
     public static class VolFileReader
     {
@@ -39,15 +40,18 @@ namespace FileInOut.Input
                     else if (section == "volumeelements")
                     {
                         // matnr np p1 ...
-                        if (values[1] != "4") continue;
-                        tetrahedra.Add(values.Skip(2).Take(4).Select(int.Parse).ToArray());
+                        if (values[1] != "4" && values[1] != "10") continue;
+                        int[] nodeIds = values.Skip(2).Take(int.Parse(values[1])).Select(int.Parse).ToArray();
+                        tetrahedra.Add(nodeIds.Length == 4 ? nodeIds : new[] { 0, 1, 2, 3, 4, 7, 5, 6, 8, 9 }.Select(k => nodeIds[k]).ToArray());
                         domains.Add(int.Parse(values[0]));
                     }
                     else
                     {
                         // surfnr bcnr domin domout np p1 ...
-                        if (values[4] == "3" || values[4] == "4")
+                        if (values[4] == "3" || values[4] == "4" || values[4] == "8")
                             triangles.Add(values.Skip(5).Take(int.Parse(values[4])).Select(int.Parse).ToArray());
+                        else if (values[4] == "6")
+                            triangles.Add(new[] { 5, 6, 7, 10, 8, 9 }.Select(k => int.Parse(values[k])).ToArray());
                     }
                 }
             }
@@ -55,13 +59,16 @@ namespace FileInOut.Input
             if (tetrahedra.Count > 0)
             {
                 foreach (int[] nodeIds in tetrahedra)
-                    elements.Add(elements.Count + 1, new LinearTetraElement(elements.Count + 1, OrientTetra(nodeIds, nodes)));
+                    elements.Add(elements.Count + 1, nodeIds.Length == 4 ? (FeElement)new LinearTetraElement(elements.Count + 1, OrientTetra(nodeIds, nodes))
+                                                                         : new ParabolicTetraElement(elements.Count + 1, OrientTetra(nodeIds, nodes)));
             }
             else
             {
                 foreach (int[] nodeIds in triangles)
-                    elements.Add(elements.Count + 1, nodeIds.Length == 4 ? (FeElement)new LinearQuadrilateralElement(elements.Count + 1, nodeIds)
-                                                                         : new LinearTriangleElement(elements.Count + 1, nodeIds));
+                    elements.Add(elements.Count + 1, nodeIds.Length == 4 ? new LinearQuadrilateralElement(elements.Count + 1, nodeIds)
+                                                     : nodeIds.Length == 8 ? new ParabolicQuadrilateralElement(elements.Count + 1, nodeIds)
+                                                     : nodeIds.Length == 6 ? new ParabolicTriangleElement(elements.Count + 1, nodeIds)
+                                                                           : (FeElement)new LinearTriangleElement(elements.Count + 1, nodeIds));
             }
             string partName = Path.GetFileNameWithoutExtension(fileName);
             FeMesh mesh = new FeMesh(nodes, elements, representation, partName);
@@ -75,7 +82,8 @@ namespace FileInOut.Input
             return mesh;
         }
         /// <summary>
-        /// The corner nodes in the .inp order: the fourth node on the side the normal of the first three points to.
+        /// The nodes in the .inp order: the fourth node on the side the normal of the first three points to; the
+        /// midside nodes of a second order tetrahedron follow its corners.
         /// </summary>
         public static int[] OrientTetra(int[] nodeIds, Dictionary<int, FeNode> nodes)
         {
@@ -84,7 +92,8 @@ namespace FileInOut.Input
             double[] b = { p[2][0] - p[0][0], p[2][1] - p[0][1], p[2][2] - p[0][2] };
             double[] c = { p[3][0] - p[0][0], p[3][1] - p[0][1], p[3][2] - p[0][2] };
             double volume = a[0] * (b[1] * c[2] - b[2] * c[1]) - a[1] * (b[0] * c[2] - b[2] * c[0]) + a[2] * (b[0] * c[1] - b[1] * c[0]);
-            return volume >= 0 ? nodeIds : new[] { nodeIds[0], nodeIds[2], nodeIds[1], nodeIds[3] };
+            if (volume >= 0) return nodeIds;
+            return (nodeIds.Length == 4 ? new[] { 0, 2, 1, 3 } : new[] { 0, 2, 1, 3, 6, 5, 4, 7, 9, 8 }).Select(k => nodeIds[k]).ToArray();
         }
         private static double Parse(string value)
         {
