@@ -498,8 +498,8 @@ namespace PrePoMax
             }
         }
         // A source surface is recombined into quadrilaterals only when the numbers of elements of its edges add up to an even
-        // number: lp_solve settles the counts near gmsh's, the edges across a wall of one source and one target edge equal
-        // and the other edges of the walls and the given edges kept
+        // number, and by the full-quad recombination when each is even: lp_solve settles the counts near gmsh's, the edges
+        // across a wall of one source and one target edge equal and the other edges of the walls and the given edges kept
         private static void SetEvenSourceEdgeNumOfElements(IEnumerable<SweepBlock> blocks, Dictionary<int, int[]> surfaceIdEdgeIds,
                                                            IEnumerable<int> fixedEdgeIds)
         {
@@ -513,7 +513,11 @@ namespace PrePoMax
             foreach (SweepBlock block in blocks)
             {
                 foreach (int surfaceId in block.SourceSurfaceIds)
+                {
                     problem.AddEvenSum("Surface " + surfaceId, IntervalRowTierEnum.Structured, surfaceIdEdgeIds[surfaceId]);
+                    foreach (int edgeId in surfaceIdEdgeIds[surfaceId])
+                        problem.AddEvenSum("Edge " + edgeId, IntervalRowTierEnum.Preferred, new[] { edgeId });
+                }
                 foreach (SweepWall wall in SweepWallTopology.Classify(block.SourceSurfaceIds, block.WallSurfaceIds,
                                                                       block.TargetSurfaceIds, surfaceIdEdgeIds))
                 {
@@ -533,8 +537,8 @@ namespace PrePoMax
                 Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
         }
         // A source surface the recombination left with triangles, which sweep into wedges, is meshed again by the full-quad
-        // variant of the recombination (Blossom's without one), when its edges carry an even number of elements: gmsh 4.8
-        // fails natively on an odd one
+        // variant of the recombination (Blossom's without one), when each of its edges carries an even number of elements:
+        // gmsh 4.8 halves them and leaves a surface with an odd one empty
         private static void RecombineFullQuad(IEnumerable<int> surfaceIds, GmshAlgorithmRecombineEnum algorithmRecombine,
                                               Dictionary<int, int[]> surfaceIdEdgeIds)
         {
@@ -544,7 +548,7 @@ namespace PrePoMax
                 return elementTags.Where((tags, i) => dim == 1 || types[i] == 2).Sum(tags => tags.Length);
             };
             Tuple<int, int>[] dimTags = surfaceIds.Where(id => getNumOfElements(2, id) > 0 &&
-                                                               surfaceIdEdgeIds[id].Sum(edgeId => getNumOfElements(1, edgeId)) % 2 == 0)
+                                                               surfaceIdEdgeIds[id].All(edgeId => getNumOfElements(1, edgeId) % 2 == 0))
                                                   .Select(id => new Tuple<int, int>(2, id)).ToArray();
             if (dimTags.Length == 0) return;
             //
