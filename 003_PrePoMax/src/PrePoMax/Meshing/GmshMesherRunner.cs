@@ -498,8 +498,8 @@ namespace PrePoMax
             }
         }
         // A source surface is recombined into quadrilaterals only when the numbers of elements of its edges add up to an even
-        // number, and by the full-quad recombination when each is even: lp_solve settles the counts near gmsh's, the edges
-        // across a wall of one source and one target edge equal and the other edges of the walls and the given edges kept
+        // number: lp_solve settles the counts near gmsh's and not below them, which keep the element size, the edges across
+        // a wall of one source and one target edge equal and the other edges of the walls and the given edges kept
         private static void SetEvenSourceEdgeNumOfElements(IEnumerable<SweepBlock> blocks, Dictionary<int, int[]> surfaceIdEdgeIds,
                                                            IEnumerable<int> fixedEdgeIds)
         {
@@ -513,11 +513,7 @@ namespace PrePoMax
             foreach (SweepBlock block in blocks)
             {
                 foreach (int surfaceId in block.SourceSurfaceIds)
-                {
                     problem.AddEvenSum("Surface " + surfaceId, IntervalRowTierEnum.Structured, surfaceIdEdgeIds[surfaceId]);
-                    foreach (int edgeId in surfaceIdEdgeIds[surfaceId])
-                        problem.AddEvenSum("Edge " + edgeId, IntervalRowTierEnum.Preferred, new[] { edgeId });
-                }
                 foreach (SweepWall wall in SweepWallTopology.Classify(block.SourceSurfaceIds, block.WallSurfaceIds,
                                                                       block.TargetSurfaceIds, surfaceIdEdgeIds))
                 {
@@ -527,8 +523,11 @@ namespace PrePoMax
                     else fixedIds.UnionWith(wall.SourceEdgeIds.Concat(wall.TargetEdgeIds));
                 }
             }
-            foreach (int edgeId in problem.EdgeIds.Where(fixedIds.Contains).ToArray())
-                problem.FixEdge(edgeId, problem.EdgeIdTarget[edgeId]);
+            foreach (int edgeId in problem.EdgeIds.ToArray())
+            {
+                if (fixedIds.Contains(edgeId)) problem.FixEdge(edgeId, problem.EdgeIdTarget[edgeId]);
+                else problem.SetMaxSizeCount(edgeId, problem.EdgeIdTarget[edgeId]);
+            }
             IntervalSolution solution = problem.Solve(false, 20);
             Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
             if (!solution.HasCounts) return;
