@@ -97,6 +97,8 @@ namespace PrePoMax
                 // Debian's gmsh 4.8 throws the error of a surface it cannot mesh (a full-quad recombination of the side of a
                 // cylinder, BAMG) out of its meshing threads, which ends the program: the error is only written
                 Gmsh.Option.SetNumber("General.AbortOnError", 0);
+                // Debian's gmsh 4.8 crashes in the cross field of Frontal-Delaunay for quads that looks up closest points
+                Gmsh.Option.SetNumber("Mesh.CrossFieldClosestPoint", 0);
                 mesh = createMesh();
                 MeshingParameters meshingParameters = _controller.GetPartMeshingParameters(part.Name, null);
                 if (meshingParameters.SecondOrder && meshingParameters.MidsideNodesOnGeometry) ConvertToSecondOrderOnGeometry(mesh);
@@ -196,11 +198,13 @@ namespace PrePoMax
                                               ? GetQuadWildGroups(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys)
                                               : new List<SweepQuadWildGroup>();
             HashSet<int> quadWildSurfaceIds = new HashSet<int>(groups.SelectMany(group => group.SurfaceIds));
-            // The source and side surfaces are meshed with quads by the item's recombination (gmsh's own 2D algorithm:
-            // Debian's gmsh 4.8 crashes with Frontal-Delaunay for quads, the item's default); the direction edges get the numbers of elements of
+            // The source and side surfaces are meshed with quads by the item's 2D algorithm, unless QuadWild meshes the
+            // sources, and recombination; the direction edges get the numbers of elements of
             // the layers after the automatic transfinite counts; the targets get the swept source meshes
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
             Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
+            if (sweepMesh.SourceMesher == SweepSourceMesherEnum.GMSH)
+                Gmsh.Option.SetNumber("Mesh.Algorithm", (int)sweepMesh.SweepAlgorithmMesh2D);
             Gmsh.Option.SetNumber("Mesh.RecombineAll", groups.Count == 0 ? 1 : 0);
             if (groups.Count > 0)
                 foreach (int surfaceId in surfaceIdEdgeIds.Keys.Where(id => !quadWildSurfaceIds.Contains(id)))
@@ -853,6 +857,8 @@ namespace PrePoMax
             // The edges of stl triangles are the curves of the surfaces split at their ridges
             if (!part.IsCADPart && dimension == 1) sb.AppendLine("ClassifySurfaces{Pi / 4, 1, 0};");
             sb.AppendLine("Mesh.MeshSizeFromPoints = 0;");
+            // Debian's gmsh 4.8 crashes in the cross field of Frontal-Delaunay for quads that looks up closest points
+            sb.AppendLine("Mesh.CrossFieldClosestPoint = 0;");
             sb.AppendLine("Mesh.MeshSizeMax = " + MesherRunnerTools.Format(MesherRunnerTools.GetMaxElementSize(_controller, part)) + ";");
             sb.AppendLine("Mesh.MeshSizeMin = " + MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + ";");
             if (part.IsCADPart)
