@@ -224,8 +224,27 @@ namespace PrePoMax
             if (revolvedBlocks.Count > 0) SetRevolvedEdgeNumOfElements(revolvedBlocks.Values, blockIntervalCounts);
             Gmsh.Model.Mesh.Generate(2);
             if (groups.Count == 0)
+            {
+                // The sources of the blocks that are not revolved that are left with triangles get an even number of
+                // elements on each edge, as the full-quad recombination needs, and the surfaces are meshed again
+                List<SweepBlock> sweptBlocks = blocks.Where(block => !block.IsRevolved).ToList();
+                int[] oddSourceIds = sweptBlocks.SelectMany(block => block.SourceSurfaceIds).Distinct()
+                                                .Where(id => GetNumOfElements(2, id) > 0 &&
+                                                             surfaceIdEdgeIds[id].Any(edgeId => GetNumOfElements(1, edgeId) % 2 == 1))
+                                                .ToArray();
+                if (oddSourceIds.Length > 0)
+                {
+                    Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
+                    SetEvenSourceEdgeNumOfElements(sweptBlocks, surfaceIdEdgeIds,
+                                                   edgeIdNumOfElements.Keys.Concat(blocks.Where(block => block.IsRevolved)
+                                                                                         .SelectMany(block => block.SourceSurfaceIds)
+                                                                                         .SelectMany(id => surfaceIdEdgeIds[id])),
+                                                   oddSourceIds);
+                    Gmsh.Model.Mesh.Generate(2);
+                }
                 RecombineFullQuad(blocks.SelectMany(block => block.SourceSurfaceIds).Distinct(), sweepMesh.AlgorithmRecombine,
                                   surfaceIdEdgeIds);
+            }
             MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
             // A wall closed on itself about a seam, as the side of a cylinder, is filled with a structured mesh around the
             // seam: gmsh's mesh of it does not keep the layers
@@ -501,18 +520,23 @@ namespace PrePoMax
                 }
             }
         }
+        // The number of elements of a curve, or of the triangles of a surface
+        private static int GetNumOfElements(int dim, int tag)
+        {
+            Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out _, dim, tag);
+            return elementTags.Where((tags, i) => dim == 1 || types[i] == 2).Sum(tags => tags.Length);
+        }
         // A source surface is recombined into quadrilaterals only when the numbers of elements of its edges add up to an even
-        // number: lp_solve settles the counts near gmsh's and not below them, which keep the element size, the edges across
-        // a wall of one source and one target edge equal and the other edges of the walls and the given edges kept
+        // number, and by the full-quad recombination when each is even, as is asked for the edges of the given surfaces:
+        // lp_solve settles the counts near gmsh's and not below them, which keep the element size, the edges across a wall
+        // of one source and one target edge equal and the other edges of the walls and the given edges kept
         private static void SetEvenSourceEdgeNumOfElements(IEnumerable<SweepBlock> blocks, Dictionary<int, int[]> surfaceIdEdgeIds,
-                                                           IEnumerable<int> fixedEdgeIds)
+                                                           IEnumerable<int> fixedEdgeIds, IEnumerable<int> evenEdgeSurfaceIds = null)
         {
             Gmsh.Model.Mesh.Generate(1);
-            IntervalProblem problem = new IntervalProblem(edgeId =>
-            {
-                Gmsh.Model.Mesh.GetElements(out _, out IntPtr[][] elementTags, out _, 1, edgeId);
-                return elementTags.Sum(tags => tags.Length);
-            });
+            IntervalProblem problem = new IntervalProblem(edgeId => GetNumOfElements(1, edgeId));
+            foreach (int edgeId in evenEdgeSurfaceIds?.SelectMany(id => surfaceIdEdgeIds[id]).Distinct() ?? new int[0])
+                problem.AddEvenSum("Edge " + edgeId, IntervalRowTierEnum.Structured, new[] { edgeId });
             HashSet<int> fixedIds = new HashSet<int>(fixedEdgeIds);
             foreach (SweepBlock block in blocks)
             {
@@ -545,13 +569,8 @@ namespace PrePoMax
         private static void RecombineFullQuad(IEnumerable<int> surfaceIds, GmshAlgorithmRecombineEnum algorithmRecombine,
                                               Dictionary<int, int[]> surfaceIdEdgeIds)
         {
-            Func<int, int, int> getNumOfElements = (dim, tag) =>
-            {
-                Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out _, dim, tag);
-                return elementTags.Where((tags, i) => dim == 1 || types[i] == 2).Sum(tags => tags.Length);
-            };
-            Tuple<int, int>[] dimTags = surfaceIds.Where(id => getNumOfElements(2, id) > 0 &&
-                                                               surfaceIdEdgeIds[id].All(edgeId => getNumOfElements(1, edgeId) % 2 == 0))
+            Tuple<int, int>[] dimTags = surfaceIds.Where(id => GetNumOfElements(2, id) > 0 &&
+                                                               surfaceIdEdgeIds[id].All(edgeId => GetNumOfElements(1, edgeId) % 2 == 0))
                                                   .Select(id => new Tuple<int, int>(2, id)).ToArray();
             if (dimTags.Length == 0) return;
             //
