@@ -17,12 +17,13 @@ namespace PrePoMax.ControllerTests
     {
         // The part meshed with elements of the size 0.5, first order unless asked, by the mesher setup item
         private static FeElement[] Mesh(Controller controller, string[] partNames, MeshSetupItem meshSetupItem,
-                                        bool secondOrder = false)
+                                        bool secondOrder = false, bool midsideNodesOnGeometry = false)
         {
             GeometryPart part = (GeometryPart)controller.Model.Geometry.Parts[partNames[0]];
             int[] partIds = new int[] { FeMesh.GetGeometryId(0, (int)GeometryType.Part, part.PartId) };
             controller.AddMeshSetupItem(new MeshingParameters("Meshing_Parameters-1") { MaxH = 0.5, RelativeSize = false,
                                                                                           SecondOrder = secondOrder,
+                                                                                          MidsideNodesOnGeometry = midsideNodesOnGeometry,
                                                                                           CreationIds = partIds });
             if (meshSetupItem.CreationIds == null) meshSetupItem.CreationIds = partIds;
             controller.AddMeshSetupItem(meshSetupItem);
@@ -80,6 +81,26 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void MidsideNodesOnTheGeometryBringTheVolumeOfACylinderCloserInEveryMesher()
+        {
+            foreach (MeshSetupItem meshSetupItem in new MeshSetupItem[] { new SweepMesh("Sweep_Mesh-1"),
+                                                                          new TransfiniteMesh("Transfinite_Mesh-1"),
+                                                                          new TetrahedralGmsh("Tetrahedral_Gmsh-1"),
+                                                                          new NetgenMesh("Netgen_Mesh-1") })
+            {
+                using (FrmMain form = new FrmMain())
+                {
+                    // The about 38 segments of the circles of the cylinder r 3, h 1 leave the chords 0.45 % short of 9 pi, the
+                    // midside nodes on the circles less than 0.3 %
+                    string[] partNames = form.Controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
+                    Mesh(form.Controller, partNames, meshSetupItem, true, true);
+                    //
+                    Assert.InRange(form.Controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 0.997 * 9 * Math.PI, 9 * Math.PI);
+                }
+            }
+        }
+
+        [Fact]
         public void BrepBoxIsSweptFromAQuadWildSourceIntoHexahedra()
         {
             using (FrmMain form = new FrmMain())
@@ -112,13 +133,12 @@ namespace PrePoMax.ControllerTests
                 using (FrmMain form = new FrmMain())
                 {
                     var controller = form.Controller;
-                    // The side of the cylinder r 3, h 1 is one face closed about its seam; its 38 segments of the circles
-                    // leave the hexahedra and the wedges of the triangles of the source less than 1 % short of 9 pi
+                    // The side of the cylinder r 3, h 1 is one face closed about its seam; the even number of segments of
+                    // the circles gives a source of quadrilaterals only, whose hexahedra are less than 1 % short of 9 pi
                     string[] partNames = controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
                     FeElement[] elements = Mesh(controller, partNames, meshSetupItem);
                     //
-                    Assert.All(elements, element => Assert.True(element is LinearHexaElement || element is LinearWedgeElement));
-                    Assert.True(elements.Count(element => element is LinearHexaElement) > elements.Length / 2);
+                    Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
                     Assert.InRange(controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 0.99 * 9 * Math.PI, 9 * Math.PI);
                 }
             }
@@ -264,12 +284,13 @@ namespace PrePoMax.ControllerTests
                 Assert.Throws<Xunit.Sdk.TrueException>(() => Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1")));
                 Assert.Contains(controller.LastMeshingErrors, error => error.Contains("cannot sweep the volume/s 2"));
             }
-            // gmsh's error of a full-quad recombination of the side of a cylinder ends the meshing, not the program
+            // gmsh's error of a full-quad recombination of the side of a cylinder, which the seam wall mesher meshes again,
+            // ends neither the meshing nor the program
             using (FrmMain form = new FrmMain())
             {
                 string[] partNames = form.Controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
-                Assert.Throws<Xunit.Sdk.TrueException>(() => Mesh(form.Controller, partNames, new SweepMesh("Sweep_Mesh-1")
-                    { AlgorithmRecombine = GmshAlgorithmRecombineEnum.BLOSSOM_FULL_QUAD }));
+                Assert.All(Mesh(form.Controller, partNames, new SweepMesh("Sweep_Mesh-1")
+                    { AlgorithmRecombine = GmshAlgorithmRecombineEnum.BLOSSOM_FULL_QUAD }), element => Assert.IsType<LinearHexaElement>(element));
             }
         }
 

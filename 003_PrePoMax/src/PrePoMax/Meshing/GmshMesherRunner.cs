@@ -53,23 +53,25 @@ namespace PrePoMax
         }
         // Sweeps a part with an active sweep mesh item into hexahedra, meshes a part with an active transfinite mesh item with
         // a structured mesh; else meshes a shell part with triangles and a solid
-        // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry, but the swept and
-        // structured meshes are read first order and converted
+        // part with tetrahedra; the second order is Gmsh's own, with the midside nodes on the geometry when the meshing
+        // parameters say so; the swept and structured meshes are made first order and converted, in the gmsh session when
+        // the midside nodes go on the geometry
         public GeneratedMeshData CreateMesh(GeometryPart part, string workDirectory)
         {
+            MeshingParameters meshingParameters = _controller.GetPartMeshingParameters(part.Name, null);
             SweepMesh sweepMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<SweepMesh>().FirstOrDefault();
             if (sweepMesh != null)
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
                                                  () => CreateSweepMesh(part, sweepMesh, workDirectory)),
-                                                 ConvertToSecondOrder = _controller.GetPartMeshingParameters(part.Name, null)
-                                                                                   .SecondOrder };
+                                                 ConvertToSecondOrder = meshingParameters.SecondOrder &&
+                                                                        !meshingParameters.MidsideNodesOnGeometry };
             TransfiniteMesh transfiniteMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<TransfiniteMesh>()
                                                          .FirstOrDefault();
             if (transfiniteMesh != null)
                 return new GeneratedMeshData() { GeometryPart = part, MeshFileName = WriteSessionMesh(part, workDirectory,
                                                  () => CreateTransfiniteMesh(part, transfiniteMesh)),
-                                                 ConvertToSecondOrder = _controller.GetPartMeshingParameters(part.Name, null)
-                                                                                   .SecondOrder };
+                                                 ConvertToSecondOrder = meshingParameters.SecondOrder &&
+                                                                        !meshingParameters.MidsideNodesOnGeometry };
             //
             int dimension = MesherRunnerTools.IsSolid(part) ? 3 : 2;
             int order = _controller.GetPartMeshingParameters(part.Name, null).SecondOrder ? 2 : 1;
@@ -95,7 +97,11 @@ namespace PrePoMax
                 // Debian's gmsh 4.8 throws the error of a surface it cannot mesh (a full-quad recombination of the side of a
                 // cylinder, BAMG) out of its meshing threads, which ends the program: the error is only written
                 Gmsh.Option.SetNumber("General.AbortOnError", 0);
+                // Debian's gmsh 4.8 crashes in the cross field of Frontal-Delaunay for quads that looks up closest points
+                Gmsh.Option.SetNumber("Mesh.CrossFieldClosestPoint", 0);
                 mesh = createMesh();
+                MeshingParameters meshingParameters = _controller.GetPartMeshingParameters(part.Name, null);
+                if (meshingParameters.SecondOrder && meshingParameters.MidsideNodesOnGeometry) ConvertToSecondOrderOnGeometry(mesh);
             }
             finally
             {
@@ -104,6 +110,39 @@ namespace PrePoMax
             FileInOut.Output.MeshFileWriter.Write(meshFileName, mesh, mesh.Parts.Keys.ToArray(),
                                                   FileInOut.Output.MeshExportFormatEnum.Calculix);
             return meshFileName;
+        }
+        // Converts the mesh of the gmsh session to the second order: the midside node of an edge of gmsh's curve or surface
+        // elements goes to the closest point of the curve or surface, a curve's first
+        private static void ConvertToSecondOrderOnGeometry(FeMesh mesh)
+        {
+            Dictionary<(int, int), Tuple<int, int>> edgeDimTag = new Dictionary<(int, int), Tuple<int, int>>();
+            for (int dim = 1; dim <= 2; dim++)
+            {
+                Gmsh.Model.GetEntities(out Tuple<int, int>[] dimTags, dim);
+                foreach (Tuple<int, int> dimTag in dimTags)
+                {
+                    Gmsh.Model.Mesh.GetElements(out int[] types, out _, out IntPtr[][] nodeTags, dim, dimTag.Item2);
+                    for (int i = 0; i < types.Length; i++)
+                    {
+                        // Lines, triangles and quadrilaterals
+                        int numOfNodes = types[i] + 1;
+                        for (int j = 0; j < nodeTags[i].Length; j += numOfNodes)
+                            for (int k = 0; k < numOfNodes; k++)
+                            {
+                                int n1 = (int)nodeTags[i][j + k];
+                                int n2 = (int)nodeTags[i][j + (k + 1) % numOfNodes];
+                                (int, int) key = n1 < n2 ? (n1, n2) : (n2, n1);
+                                if (!edgeDimTag.ContainsKey(key)) edgeDimTag.Add(key, dimTag);
+                            }
+                    }
+                }
+            }
+            CaeModel.FeModel.ConvertToSecondOrder(mesh, (n1, n2, coor) =>
+            {
+                if (!edgeDimTag.TryGetValue(n1 < n2 ? (n1, n2) : (n2, n1), out Tuple<int, int> dimTag)) return coor;
+                Gmsh.Model.GetClosestPoint(dimTag.Item1, dimTag.Item2, coor, out double[] closestCoor, out _);
+                return closestCoor;
+            });
         }
         // Sweeps the part in the gmsh session. The sweep blocks of the item give the source, side and target
         // surfaces by their gmsh tags and the axes of the revolved blocks; an item without blocks sweeps one block: the
@@ -159,11 +198,13 @@ namespace PrePoMax
                                               ? GetQuadWildGroups(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys)
                                               : new List<SweepQuadWildGroup>();
             HashSet<int> quadWildSurfaceIds = new HashSet<int>(groups.SelectMany(group => group.SurfaceIds));
-            // The source and side surfaces are meshed with quads by the item's recombination (gmsh's own 2D algorithm:
-            // Debian's gmsh 4.8 crashes with Frontal-Delaunay for quads, the item's default); the direction edges get the numbers of elements of
+            // The source and side surfaces are meshed with quads by the item's 2D algorithm, unless QuadWild meshes the
+            // sources, and recombination; the direction edges get the numbers of elements of
             // the layers after the automatic transfinite counts; the targets get the swept source meshes
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
             Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
+            if (sweepMesh.SourceMesher == SweepSourceMesherEnum.GMSH)
+                Gmsh.Option.SetNumber("Mesh.Algorithm", (int)sweepMesh.SweepAlgorithmMesh2D);
             Gmsh.Option.SetNumber("Mesh.RecombineAll", groups.Count == 0 ? 1 : 0);
             if (groups.Count > 0)
                 foreach (int surfaceId in surfaceIdEdgeIds.Keys.Where(id => !quadWildSurfaceIds.Contains(id)))
@@ -172,6 +213,7 @@ namespace PrePoMax
                 Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)sweepMesh.AlgorithmRecombine);
             Gmsh.Model.Mesh.SetTransfiniteAutomatic(recombine: groups.Count == 0);
             foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
+            if (groups.Count == 0) SetEvenSourceEdgeNumOfElements(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys);
             // The revolved blocks divide the angles between their levels; their arcs and the edges their sources are
             // turned onto get the numbers of elements the turned source meshes put on them
             Dictionary<SweepBlock, SweepRevolvedBlock> revolvedBlocks = blocks.Where(block => block.IsRevolved)
@@ -181,6 +223,28 @@ namespace PrePoMax
                 revolvedBlocks.ToDictionary(entry => entry.Key, entry => GetIntervalCounts(entry.Value, sweepMesh, maxH));
             if (revolvedBlocks.Count > 0) SetRevolvedEdgeNumOfElements(revolvedBlocks.Values, blockIntervalCounts);
             Gmsh.Model.Mesh.Generate(2);
+            if (groups.Count == 0)
+            {
+                // The sources of the blocks that are not revolved that are left with triangles get an even number of
+                // elements on each edge, as the full-quad recombination needs, and the surfaces are meshed again
+                List<SweepBlock> sweptBlocks = blocks.Where(block => !block.IsRevolved).ToList();
+                int[] oddSourceIds = sweptBlocks.SelectMany(block => block.SourceSurfaceIds).Distinct()
+                                                .Where(id => GetNumOfElements(2, id) > 0 &&
+                                                             surfaceIdEdgeIds[id].Any(edgeId => GetNumOfElements(1, edgeId) % 2 == 1))
+                                                .ToArray();
+                if (oddSourceIds.Length > 0)
+                {
+                    Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
+                    SetEvenSourceEdgeNumOfElements(sweptBlocks, surfaceIdEdgeIds,
+                                                   edgeIdNumOfElements.Keys.Concat(blocks.Where(block => block.IsRevolved)
+                                                                                         .SelectMany(block => block.SourceSurfaceIds)
+                                                                                         .SelectMany(id => surfaceIdEdgeIds[id])),
+                                                   oddSourceIds);
+                    Gmsh.Model.Mesh.Generate(2);
+                }
+                RecombineFullQuad(blocks.SelectMany(block => block.SourceSurfaceIds).Distinct(), sweepMesh.AlgorithmRecombine,
+                                  surfaceIdEdgeIds);
+            }
             MeshQuadWildGroups(groups, sweepMesh, blocks, surfaceIdEdgeIds, workDirectory, output);
             // A wall closed on itself about a seam, as the side of a cylinder, is filled with a structured mesh around the
             // seam: gmsh's mesh of it does not keep the layers
@@ -456,6 +520,70 @@ namespace PrePoMax
                 }
             }
         }
+        // The number of elements of a curve, or of the triangles of a surface
+        private static int GetNumOfElements(int dim, int tag)
+        {
+            Gmsh.Model.Mesh.GetElements(out int[] types, out IntPtr[][] elementTags, out _, dim, tag);
+            return elementTags.Where((tags, i) => dim == 1 || types[i] == 2).Sum(tags => tags.Length);
+        }
+        // A source surface is recombined into quadrilaterals only when the numbers of elements of its edges add up to an even
+        // number, and by the full-quad recombination when each is even, as is asked for the edges of the given surfaces:
+        // lp_solve settles the counts near gmsh's and not below them, which keep the element size, the edges across a wall
+        // of one source and one target edge equal and the other edges of the walls and the given edges kept
+        private static void SetEvenSourceEdgeNumOfElements(IEnumerable<SweepBlock> blocks, Dictionary<int, int[]> surfaceIdEdgeIds,
+                                                           IEnumerable<int> fixedEdgeIds, IEnumerable<int> evenEdgeSurfaceIds = null)
+        {
+            Gmsh.Model.Mesh.Generate(1);
+            IntervalProblem problem = new IntervalProblem(edgeId => GetNumOfElements(1, edgeId));
+            foreach (int edgeId in evenEdgeSurfaceIds?.SelectMany(id => surfaceIdEdgeIds[id]).Distinct() ?? new int[0])
+                problem.AddEvenSum("Edge " + edgeId, IntervalRowTierEnum.Structured, new[] { edgeId });
+            HashSet<int> fixedIds = new HashSet<int>(fixedEdgeIds);
+            foreach (SweepBlock block in blocks)
+            {
+                foreach (int surfaceId in block.SourceSurfaceIds)
+                    problem.AddEvenSum("Surface " + surfaceId, IntervalRowTierEnum.Structured, surfaceIdEdgeIds[surfaceId]);
+                foreach (SweepWall wall in SweepWallTopology.Classify(block.SourceSurfaceIds, block.WallSurfaceIds,
+                                                                      block.TargetSurfaceIds, surfaceIdEdgeIds))
+                {
+                    if (wall.SourceEdgeIds.Length == 1 && wall.TargetEdgeIds.Length == 1)
+                        problem.AddEqualSums("Surface " + wall.SurfaceId, IntervalRowTierEnum.Hard, wall.SourceEdgeIds,
+                                             wall.TargetEdgeIds, wall.SurfaceId);
+                    else fixedIds.UnionWith(wall.SourceEdgeIds.Concat(wall.TargetEdgeIds));
+                }
+            }
+            foreach (int edgeId in problem.EdgeIds.ToArray())
+            {
+                if (fixedIds.Contains(edgeId)) problem.FixEdge(edgeId, problem.EdgeIdTarget[edgeId]);
+                else problem.SetMaxSizeCount(edgeId, problem.EdgeIdTarget[edgeId]);
+            }
+            IntervalSolution solution = problem.Solve(false, 20);
+            Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
+            if (!solution.HasCounts) return;
+            //
+            foreach (var entry in solution.EdgeIdNumOfElements.Where(entry => entry.Value != problem.EdgeIdTarget[entry.Key]))
+                Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
+        }
+        // A source surface the recombination left with triangles, which sweep into wedges, is meshed again by the full-quad
+        // variant of the recombination (Blossom's without one), when each of its edges carries an even number of elements:
+        // gmsh 4.8 halves them and leaves a surface with an odd one empty
+        private static void RecombineFullQuad(IEnumerable<int> surfaceIds, GmshAlgorithmRecombineEnum algorithmRecombine,
+                                              Dictionary<int, int[]> surfaceIdEdgeIds)
+        {
+            Tuple<int, int>[] dimTags = surfaceIds.Where(id => GetNumOfElements(2, id) > 0 &&
+                                                               surfaceIdEdgeIds[id].All(edgeId => GetNumOfElements(1, edgeId) % 2 == 0))
+                                                  .Select(id => new Tuple<int, int>(2, id)).ToArray();
+            if (dimTags.Length == 0) return;
+            //
+            Gmsh.Model.Mesh.Clear(dimTags);
+            Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", algorithmRecombine == GmshAlgorithmRecombineEnum.SIMPLE
+                                                                 ? (int)GmshAlgorithmRecombineEnum.SIMPLE_FULL_QUAD
+                                                                 : (int)GmshAlgorithmRecombineEnum.BLOSSOM_FULL_QUAD);
+            Gmsh.Option.SetNumber("Mesh.MeshOnlyEmpty", 1);
+            Gmsh.Model.Mesh.Generate(2);
+            Gmsh.Option.SetNumber("Mesh.MeshOnlyEmpty", 0);
+            Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", algorithmRecombine == GmshAlgorithmRecombineEnum.NONE
+                                                                 ? (int)GmshAlgorithmRecombineEnum.BLOSSOM : (int)algorithmRecombine);
+        }
         // The numbers of elements between the levels of a revolved block: the item's numbers of elements per layer when
         // it gives one for each interval, else the arc length at the largest radius over the element size, at least 1
         private static int[] GetIntervalCounts(SweepRevolvedBlock revolvedBlock, SweepMesh sweepMesh, double maxH)
@@ -643,9 +771,14 @@ namespace PrePoMax
                 return recombine && volumeIds.All(structuredVolumeIds.Contains);
             };
             foreach (int surfaceId in transfiniteSurfaceIds.Where(isRecombined)) Gmsh.Model.Mesh.SetRecombine(2, surfaceId);
+            if (recombine && seamWallBlocks.Count > 0)
+                SetEvenSourceEdgeNumOfElements(seamWallBlocks.Keys, blockSurfaceIdEdgeIds, edgeIdCount.Keys);
             // The surfaces first: the triangular faces get their three blocks of quads; gmsh keeps the surface meshes
             // while it meshes the volumes, of which the prisms are cleared and built in layers
             Gmsh.Model.Mesh.Generate(2);
+            if (recombine)
+                RecombineFullQuad(seamWallBlocks.Keys.SelectMany(block => block.SourceSurfaceIds), transfiniteMesh.AlgorithmRecombine,
+                                  blockSurfaceIdEdgeIds);
             Dictionary<int, IntPtr[]> capNodeTags = new Dictionary<int, IntPtr[]>();
             Dictionary<int, ThreeBlockGrid> capGrids = new Dictionary<int, ThreeBlockGrid>();
             foreach (GmshThreeBlockPrism prism in prisms) prism.MeshCaps(capNodeTags, capGrids);
@@ -743,6 +876,8 @@ namespace PrePoMax
             // The edges of stl triangles are the curves of the surfaces split at their ridges
             if (!part.IsCADPart && dimension == 1) sb.AppendLine("ClassifySurfaces{Pi / 4, 1, 0};");
             sb.AppendLine("Mesh.MeshSizeFromPoints = 0;");
+            // Debian's gmsh 4.8 crashes in the cross field of Frontal-Delaunay for quads that looks up closest points
+            sb.AppendLine("Mesh.CrossFieldClosestPoint = 0;");
             sb.AppendLine("Mesh.MeshSizeMax = " + MesherRunnerTools.Format(MesherRunnerTools.GetMaxElementSize(_controller, part)) + ";");
             sb.AppendLine("Mesh.MeshSizeMin = " + MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + ";");
             if (part.IsCADPart)
@@ -781,8 +916,10 @@ namespace PrePoMax
             }
             sb.AppendLine("Mesh " + dimension + ";");
             if (optimizeMesh != null) sb.AppendLine("OptimizeMesh \"" + optimizeMesh + "\";");
-            // The second order quadrilaterals have eight nodes
-            if (order > 1) sb.AppendLine("Mesh.SecondOrderIncomplete = 1;\nSetOrder " + order + ";");
+            // The second order quadrilaterals have eight nodes; the midside nodes lie on the geometry when the meshing parameters say so
+            if (order > 1) sb.AppendLine("Mesh.SecondOrderIncomplete = 1;\nMesh.SecondOrderLinear = " +
+                                         (_controller.GetPartMeshingParameters(part.Name, null).MidsideNodesOnGeometry ? 0 : 1) +
+                                         ";\nSetOrder " + order + ";");
             sb.AppendLine("Save \"" + meshFileName + "\";");
             return sb.ToString();
         }

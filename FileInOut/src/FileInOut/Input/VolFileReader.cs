@@ -8,8 +8,9 @@ using System.Linq;
 namespace FileInOut.Input
 {
     /// <summary>
-    /// Reads a Netgen .vol file: the points and the linear surface elements (triangles and quadrilaterals), tetrahedra and prisms. With volume
-    /// elements the surface elements are left out.
+    /// Reads a Netgen .vol file: the points and the linear or second order surface elements (triangles and quadrilaterals), tetrahedra and
+    /// prisms. With volume elements the surface elements are left out. The midside nodes of NetGen's second order elements are in the order of
+    /// the edges 12 13 14 23 24 34 of a tetrahedron, 23 13 12 of a triangle and 12 23 34 41 of a quadrilateral.
     /// </summary>
     public static class VolFileReader
     {
@@ -39,15 +40,18 @@ namespace FileInOut.Input
                     else if (section == "volumeelements")
                     {
                         // matnr np p1 ...
-                        if (values[1] != "4" && values[1] != "6") continue;
-                        tetrahedra.Add(values.Skip(2).Take(int.Parse(values[1])).Select(int.Parse).ToArray());
+                        if (values[1] != "4" && values[1] != "6" && values[1] != "10") continue;
+                        int[] nodeIds = values.Skip(2).Take(int.Parse(values[1])).Select(int.Parse).ToArray();
+                        tetrahedra.Add(nodeIds.Length != 10 ? nodeIds : new[] { 0, 1, 2, 3, 4, 7, 5, 6, 8, 9 }.Select(k => nodeIds[k]).ToArray());
                         domains.Add(int.Parse(values[0]));
                     }
                     else
                     {
                         // surfnr bcnr domin domout np p1 ...
-                        if (values[4] == "3" || values[4] == "4")
+                        if (values[4] == "3" || values[4] == "4" || values[4] == "8")
                             triangles.Add(values.Skip(5).Take(int.Parse(values[4])).Select(int.Parse).ToArray());
+                        else if (values[4] == "6")
+                            triangles.Add(new[] { 5, 6, 7, 10, 8, 9 }.Select(k => int.Parse(values[k])).ToArray());
                     }
                 }
             }
@@ -56,13 +60,16 @@ namespace FileInOut.Input
             {
                 foreach (int[] nodeIds in tetrahedra)
                     elements.Add(elements.Count + 1, nodeIds.Length == 6 ? (FeElement)new LinearWedgeElement(elements.Count + 1, OrientWedge(nodeIds, nodes))
-                                                                         : new LinearTetraElement(elements.Count + 1, OrientTetra(nodeIds, nodes)));
+                                                   : nodeIds.Length == 4 ? new LinearTetraElement(elements.Count + 1, OrientTetra(nodeIds, nodes))
+                                                                         : new ParabolicTetraElement(elements.Count + 1, OrientTetra(nodeIds, nodes)));
             }
             else
             {
                 foreach (int[] nodeIds in triangles)
-                    elements.Add(elements.Count + 1, nodeIds.Length == 4 ? (FeElement)new LinearQuadrilateralElement(elements.Count + 1, nodeIds)
-                                                                         : new LinearTriangleElement(elements.Count + 1, nodeIds));
+                    elements.Add(elements.Count + 1, nodeIds.Length == 4 ? new LinearQuadrilateralElement(elements.Count + 1, nodeIds)
+                                                     : nodeIds.Length == 8 ? new ParabolicQuadrilateralElement(elements.Count + 1, nodeIds)
+                                                     : nodeIds.Length == 6 ? new ParabolicTriangleElement(elements.Count + 1, nodeIds)
+                                                                           : (FeElement)new LinearTriangleElement(elements.Count + 1, nodeIds));
             }
             string partName = Path.GetFileNameWithoutExtension(fileName);
             FeMesh mesh = new FeMesh(nodes, elements, representation, partName);
@@ -76,11 +83,13 @@ namespace FileInOut.Input
             return mesh;
         }
         /// <summary>
-        /// The corner nodes in the .inp order: the fourth node on the side the normal of the first three points to.
+        /// The nodes in the .inp order: the fourth node on the side the normal of the first three points to; the
+        /// midside nodes of a second order tetrahedron follow its corners.
         /// </summary>
         public static int[] OrientTetra(int[] nodeIds, Dictionary<int, FeNode> nodes)
         {
-            return IsPositive(nodeIds, nodes) ? nodeIds : new[] { nodeIds[0], nodeIds[2], nodeIds[1], nodeIds[3] };
+            if (IsPositive(nodeIds, nodes)) return nodeIds;
+            return (nodeIds.Length == 4 ? new[] { 0, 2, 1, 3 } : new[] { 0, 2, 1, 3, 6, 5, 4, 7, 9, 8 }).Select(k => nodeIds[k]).ToArray();
         }
         /// <summary>
         /// The corner nodes of a prism in the .inp order: the second triangle on the side the normal of the first points to.
