@@ -6,15 +6,17 @@
 //     with the number of its solid); the
 //     closed surfaces of an .stl geometry bound the solids, the triangles two of them give both shared
 //   MESH_EDGES "geometry" "nodes.vol" maxH [options]   the nodes of the edge mesh (.vol: points)
-//     options: secondOrder "transfinite" minH optimizeSteps2D optimizeSteps3D quadDominated "sizes", "-" for no file.
+//     options: secondOrder "transfinite" minH optimizeSteps2D optimizeSteps3D quadDominated "sizes" curvatureSafety, "-"
+//     for no file.
 //     Gmsh meshes with the sizes maxH and minH only (not those of the geometry points). "transfinite": the edges of the
 //     transfinite file get its element counts and its faces, when each of their sides is one edge, a structured mesh
 //     (gmsh picks the corners; a polar corner is not passed on). optimizeSteps2D are gmsh's smoothing steps of the
 //     surface mesh, optimizeSteps3D larger than 0 turns on gmsh's tetrahedra optimization (Debian's gmsh has no Netgen), and
 //     quadDominated 1 has gmsh recombine the surface triangles into quadrilaterals (Blossom; a shell only). "sizes":
-//     "face id size edge1 .. edgen" lines, the element size of a face (gmsh tags) and its edges. secondOrder 1 gives
-//     the shells and solids second order elements with the midside nodes on the geometry (gmsh's), in NetGen's node
-//     order: the corners, then the midside nodes of a tetrahedron's edges 12 13 14 23 24 34, of a triangle's edges 23 13
+//     "face id size edge1 .. edgen" lines, the element size of a face (gmsh tags) and its edges. curvatureSafety, the
+//     elements per radius of curvature (2 when not given), is gmsh's Mesh.MeshSizeFromCurvature, its elements per 2 pi.
+//     secondOrder 1 gives the shells and solids second order elements with the midside nodes on the geometry (gmsh's), in
+//     NetGen's node order: the corners, then the midside nodes of a tetrahedron's edges 12 13 14 23 24 34, of a triangle's edges 23 13
 //     12 and of a quadrilateral's edges 12 23 34 41
 //   BREP_REMOVE_FACES "in.brep" "out.brep" 1 0 n id1 .. idn  removes the faces (gmsh surface tags); writes out.brep.pieces
 //   BREP_REPAIR "in.brep" "out" tolerance options preview  heals the shape with the OpenCASCADE healing of gmsh, one
@@ -50,7 +52,7 @@ namespace NetGenMesher
             {
                 if (args.Length < 3) throw new ArgumentException("Usage: NetGenMesher KEYWORD input output [values]");
                 string keyword = args[0];
-                string[] options = args.Skip(4).Concat(new string[] { "0", "-", "0", "0", "0", "0", "-" }.Skip(Math.Max(0, args.Length - 4)))
+                string[] options = args.Skip(4).Concat(new string[] { "0", "-", "0", "0", "0", "0", "-", "2" }.Skip(Math.Max(0, args.Length - 4)))
                                        .ToArray();
                 if (keyword == "MESH_SHELL") Mesh(args[1], args[2], Parse(args[3]), 2, options);
                 else if (keyword == "MESH_SOLID") Mesh(args[1], args[2], Parse(args[3]), 3, options);
@@ -187,6 +189,7 @@ namespace NetGenMesher
             script.AppendLine("Mesh.MeshSizeFromPoints = 0;");
             script.AppendLine("Mesh.MeshSizeMax = " + maxH.ToString("R", CultureInfo.InvariantCulture) + ";");
             script.AppendLine("Mesh.MeshSizeMin = " + Parse(options[2]).ToString("R", CultureInfo.InvariantCulture) + ";");
+            script.AppendLine("Mesh.MeshSizeFromCurvature = " + (int)Math.Round(2 * Math.PI * Parse(options[7])) + ";");
             script.AppendLine("Mesh.Smoothing = " + int.Parse(options[3]) + ";");
             script.AppendLine("Mesh.Optimize = " + (int.Parse(options[4]) > 0 ? 1 : 0) + ";");
             if (options[5] == "1" && dimension == 2) script.AppendLine("Mesh.RecombineAll = 1;");

@@ -42,7 +42,7 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
-        public void MaxSizeAloneSizesTheNetgenAndGmshMeshes()
+        public void MaxSizeAloneAndTheElementsPerCurveSizeTheNetgenAndGmshMeshes()
         {
             foreach (bool gmsh in new[] { false, true })
             {
@@ -57,6 +57,14 @@ namespace PrePoMax.ControllerTests
                     Assert.True(Mesh(controller, part).Length < numOfDefaultElements);
                     meshingParameters.MaxH = 2;
                     Assert.True(Mesh(controller, part).Length > numOfDefaultElements);
+                    // More elements per radius of curvature refine a cylinder below the max size
+                    controller.ImportCadFile(ControllerMeshingTests.WriteBrep("cyl", "Cylinder(1) = {0, 0, 0, 0, 0, 20, 5};\n"));
+                    part = (GeometryPart)controller.Model.Geometry.Parts["cyl"];
+                    if (gmsh) Add(controller, part, new TetrahedralGmsh("Tetrahedral_Gmsh-2"));
+                    meshingParameters = Add(controller, part, new MeshingParameters("Meshing_Parameters-2") { ElementsPerCurve = 1 });
+                    int numOfElements = Mesh(controller, part).Length;
+                    meshingParameters.ElementsPerCurve = 4;
+                    Assert.True(Mesh(controller, part).Length > numOfElements);
                 }
             }
         }

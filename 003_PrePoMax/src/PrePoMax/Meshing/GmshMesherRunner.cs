@@ -880,6 +880,9 @@ namespace PrePoMax
             sb.AppendLine("Mesh.CrossFieldClosestPoint = 0;");
             sb.AppendLine("Mesh.MeshSizeMax = " + MesherRunnerTools.Format(MesherRunnerTools.GetMaxElementSize(_controller, part)) + ";");
             sb.AppendLine("Mesh.MeshSizeMin = " + MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + ";");
+            // The elements per radius of curvature of the meshing parameters are gmsh's elements per 2 pi
+            sb.AppendLine("Mesh.MeshSizeFromCurvature = " +
+                          (int)Math.Round(2 * Math.PI * _controller.GetPartMeshingParameters(part.Name, null).ElementsPerCurve) + ";");
             if (part.IsCADPart)
             {
                 MesherRunnerTools.GetLocalMeshSizes(_controller, part, out Dictionary<int, int> edgeKernelIdNumOfElements,

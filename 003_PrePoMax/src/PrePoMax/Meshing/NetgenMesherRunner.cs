@@ -11,7 +11,8 @@ namespace PrePoMax
     // Meshes and repairs geometry with the NetGen mesher program (Globals.NetGenMesher beside PrePoMax.exe).
     // The program takes a keyword and the files it reads and writes: MESH_SHELL / MESH_SOLID "geometry" "mesh.vol" maxH,
     // MESH_EDGES "geometry" "nodes.vol" maxH, each followed by: secondOrder "transfinite" minH optimizeSteps2D
-    // optimizeSteps3D quadDominated "sizes" ("-" for a file not written; the values of the part's NetgenMesh item), and
+    // optimizeSteps3D quadDominated "sizes" curvatureSafety ("-" for a file not written; the values of the part's NetgenMesh
+    // item; the curvature safety is the elements per radius of curvature of the meshing parameters), and
     // BREP_REPAIR "in.brep" "out" tolerance options preview. The transfinite file holds the transfinite faces of the
     // NetgenMesh item and the edges with local numbers of elements, the sizes file the faces with local element sizes
     internal class NetgenMesherRunner
@@ -127,7 +128,8 @@ namespace PrePoMax
                               MesherRunnerTools.Format(maxH) + (secondOrder ? " 1" : " 0") + " \"" + (transfiniteFileName?.ToUTF8() ?? "-") + "\" " +
                               MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + " " +
                               netgenMesh.OptimizeSteps2D + " " + netgenMesh.OptimizeSteps3D + " " + (netgenMesh.QuadDominated ? 1 : 0) +
-                              " \"" + (sizesFileName?.ToUTF8() ?? "-") + "\"";
+                              " \"" + (sizesFileName?.ToUTF8() ?? "-") + "\" " +
+                              MesherRunnerTools.Format(_controller.GetPartMeshingParameters(part.Name, null).ElementsPerCurve);
             //
             MesherRunnerTools.Run(_controller, part, "Netgen", Executable, argument, workDirectory, meshFileName);
             return meshFileName;
