@@ -160,6 +160,7 @@ namespace PrePoMax
             Thread listener = new Thread(() =>
             {
                 _cancelEvent.WaitOne();
+                PrePoMax.Python.PythonEngineManager.InterruptRunning();
                 Environment.Exit(CancelledExitCode);
             });
             listener.IsBackground = true;

@@ -16,6 +16,7 @@ namespace PrePoMax.Python
         public const string DefaultPythonLibrary = "libpython3.11.so.1.0";
         private static readonly object _initializeLock = new object();
         private static bool _isInitialized;
+        private static volatile PythonExecution _running;
         private static PyDict _globals;
         private static PyObject _run;
         private static PyObject _complete;
@@ -166,12 +167,20 @@ namespace PrePoMax.Python
             isDelivered = interrupt.Wait(waitMilliseconds) && interrupt.Result;
             return true;
         }
+        // Interrupts the Python code that runs, as the program's cancel stops it: the exit waits for Python to return
+        public static void InterruptRunning()
+        {
+            bool isDelivered;
+            RequestInterrupt(_running, 1000, out isDelivered);
+        }
         private static void Run(string source, string mode, PythonEngineResult result)
         {
             AssertInitialized();
             using (Py.GIL())
             {
                 PythonExecution execution = new PythonExecution();
+                PythonExecution outer = _running;
+                _running = execution;
                 RpcRunningCall call = RpcRunningCall.Current;
                 try
                 {
@@ -204,6 +213,7 @@ namespace PrePoMax.Python
                 finally
                 {
                     execution.Finish();
+                    _running = outer;
                     if (call != null) call.DetachExecution(execution);
                 }
             }
