@@ -12,6 +12,10 @@ namespace PrePoMax.Commands
         private MeshSetupItem _meshSetupItem;
 
 
+        // Properties                                                                                                                
+        public MeshSetupItem MeshSetupItem { get { return _meshSetupItem; } }
+
+
         // Constructors                                                                                                             
         public CAddMeshSetupItem(MeshSetupItem meshSetupItem)
             : base("Add mesh setup item")
@@ -37,6 +41,11 @@ namespace PrePoMax.Commands
         // Variables                                                                                                                
         private string _oldMeshSetupItemName;
         private MeshSetupItem _meshSetupItem;
+
+
+        // Properties                                                                                                                
+        public string OldMeshSetupItemName { get { return _oldMeshSetupItemName; } }
+        public MeshSetupItem MeshSetupItem { get { return _meshSetupItem; } }
 
 
         // Constructors                                                                                                             
@@ -66,6 +75,10 @@ namespace PrePoMax.Commands
         private string[] _meshSetupItemNames;
 
 
+        // Properties                                                                                                                
+        public string[] MeshSetupItemNames { get { return _meshSetupItemNames; } }
+
+
         // Constructors                                                                                                             
         public CDuplicateMeshSetupItems(string[] meshSetupItemNames)
             : base("Duplicate mesh setup items")
@@ -90,6 +103,10 @@ namespace PrePoMax.Commands
     {
         // Variables                                                                                                                
         private string[] _meshSetupItemNames;
+
+
+        // Properties                                                                                                                
+        public string[] MeshSetupItemNames { get { return _meshSetupItemNames; } }
 
 
         // Constructors                                                                                                             
@@ -117,6 +134,11 @@ namespace PrePoMax.Commands
         // Variables                                                                                                                
         private string _oldMeshSetupItemName;
         private string _newName;
+
+
+        // Properties                                                                                                                
+        public string OldMeshSetupItemName { get { return _oldMeshSetupItemName; } }
+        public string NewName { get { return _newName; } }
 
 
         // Constructors                                                                                                             

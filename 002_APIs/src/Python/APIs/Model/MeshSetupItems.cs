@@ -216,7 +216,7 @@ namespace APIs.Python.Model
         /// transfinite item adds its recombine switch, and meshing parameters report
         /// relative_size as it is used.
         /// </summary>
-        internal static Dictionary<string, object> GetSettings(MeshSetupItem item)
+        public static Dictionary<string, object> GetSettings(MeshSetupItem item)
         {
             Dictionary<string, object> values = ModelItemValueReader.GetValues(item, GetArgumentValueNames(item));
             if (item is TransfiniteMesh)

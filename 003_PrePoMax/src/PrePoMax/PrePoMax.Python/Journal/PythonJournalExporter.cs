@@ -150,6 +150,24 @@ namespace PrePoMax.Python.Journal
                     writer.Statement(writer.Call("pmx.model.mesh", "generate", PythonValueFormatter.List(createMesh.PartNames)));
                     writer.CountEmittedCommand();
                     return;
+                case CAddMeshSetupItem addMeshSetupItem:
+                    PythonMeshSetupItemEmitter.Add(writer, addMeshSetupItem.MeshSetupItem);
+                    return;
+                case CReplaceMeshSetupItem replaceMeshSetupItem:
+                    PythonMeshSetupItemEmitter.Replace(writer, replaceMeshSetupItem.OldMeshSetupItemName,
+                                                       replaceMeshSetupItem.MeshSetupItem);
+                    return;
+                case CRemoveMeshSetupItems removeMeshSetupItems:
+                    PythonModelItemEmitter.Remove(writer, PythonMeshSetupItemEmitter.Collection, removeMeshSetupItems.MeshSetupItemNames);
+                    return;
+                case CDuplicateMeshSetupItems duplicateMeshSetupItems:
+                    PythonModelItemEmitter.Duplicate(writer, PythonMeshSetupItemEmitter.Collection,
+                                                     duplicateMeshSetupItems.MeshSetupItemNames);
+                    return;
+                case CRenameMeshSetupItem renameMeshSetupItem:
+                    EmitRename(writer, PythonMeshSetupItemEmitter.Collection, renameMeshSetupItem.OldMeshSetupItemName,
+                               renameMeshSetupItem.NewName);
+                    return;
                 case CSetParameters setParameters:
                     PythonParameterEmitter.SetAll(writer, setParameters.Parameters);
                     return;
