@@ -64,6 +64,8 @@ namespace PrePoMax.Rpc
 
             if (includeJournal)
             {
+                // The settings of mesh setup items are read through the API, which needs the engine
+                server.Form.PrepareAutomationPythonEngine();
                 WriteJournal(writer, journalFile, commands, controller.OpenedFileName, controller.Settings.General.NumOfSplitFaces,
                     controller.Settings.GetWorkDirectory(), controller.Model);
             }
