@@ -45,6 +45,14 @@ namespace UserControls
             //
             return ShowDialog(owner);
         }
+        // Without a window manager nothing gives the owner's focused control its keyboard back
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            base.OnFormClosed(e);
+            Control control = Owner;
+            while (control is ContainerControl container && container.ActiveControl != null) control = container.ActiveControl;
+            control?.Focus();
+        }
         private void InitializeComponent()
         {
             propertyGrid = new PropertyGrid();

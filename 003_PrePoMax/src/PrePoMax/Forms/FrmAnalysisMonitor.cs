@@ -79,9 +79,7 @@ namespace PrePoMax.Forms
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             base.OnFormClosed(e);
-            Control control = Owner;
-            while (control is ContainerControl container && container.ActiveControl != null) control = container.ActiveControl;
-            control?.Focus();
+            (Owner as FrmMain)?.GiveKeyboardBack();
         }
         protected override void Dispose(bool disposing)
         {

@@ -23,6 +23,7 @@ namespace PrePoMax
                 _frmCaptureViewport.Form_GetDefaultProperties = () => _captureViewportProperties;
                 _frmCaptureViewport.Form_Capture = CaptureViewport;
                 _frmCaptureViewport.Owner = this;
+                _frmCaptureViewport.VisibleChanged += (sender, e) => { if (!_frmCaptureViewport.Visible) GiveKeyboardBack(); };
             }
             _frmCaptureViewport.Location = new Point(Left + 50, Top + 100);
             if (_frmCaptureViewport.PrepareForm(null, null)) _frmCaptureViewport.Show();

@@ -102,6 +102,13 @@ namespace PrePoMax
         {
             WriteDataToOutput("Error: " + data);
         }
+        // Without a window manager nothing gives the window's focused control its keyboard back when a form of it closes
+        public void GiveKeyboardBack()
+        {
+            Control control = this;
+            while (control is ContainerControl container && container.ActiveControl != null) control = container.ActiveControl;
+            control.Focus();
+        }
         public void InvokeIfRequired(Action action)
         {
             if (InvokeRequired) Invoke(action);
