@@ -46,8 +46,9 @@ namespace PrePoMaxCmd.Tests
         [Fact]
         public void CtrlCInTerminalCancelsPrePoMaxAndReturnsSeven()
         {
-            // script gives the command a terminal of its own, whose Ctrl+C reaches its whole process group
-            ProcessStartInfo info = new ProcessStartInfo("script", "-qfec \"mono '" +
+            // script gives the command a terminal of its own, whose Ctrl+C reaches its whole process group; exec leaves no shell
+            // in the group that a SIGINT would stop (dash dies of it)
+            ProcessStartInfo info = new ProcessStartInfo("script", "-qfec \"exec mono '" +
                 Path.Combine(OutputDirectory, "PrePoMaxCmd.exe") + "' -g No --rpc\" /dev/null");
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
