@@ -88,7 +88,7 @@ namespace NetGenMesher
                                     .Average(edge => Distance(nodes[edge[0]], nodes[edge[1]]));
             size = Math.Max(Math.Min(size, maxH), minH);
             Mesh(brepFileName, volFileName, size, 3, new string[] { "0", transfiniteFileName, minH.ToString("R", CultureInfo.InvariantCulture),
-                                                                    "0", "1", "0", "-", "2" });
+                                                                    "0", "1", "0", "-", "2", "1" });
         }
         // The nodes and the corner nodes of the C3D4 and C3D10 elements of the CalculiX mesh
         static void ReadTetrahedra(string inpFileName, out Dictionary<int, double[]> nodes, out List<int[]> tetrahedra)

@@ -6,7 +6,8 @@
 //     with the number of its solid); the
 //     closed surfaces of an .stl geometry bound the solids, the triangles two of them give both shared
 //   MESH_EDGES "geometry" "nodes.vol" maxH [options]   the nodes of the edge mesh (.vol: points)
-//     options: secondOrder "transfinite" minH optimizeSteps2D optimizeSteps3D quadDominated "sizes" curvatureSafety, "-"
+//     options: secondOrder "transfinite" minH optimizeSteps2D optimizeSteps3D quadDominated "sizes" curvatureSafety
+//     elementsPerEdge, "-"
 //     for no file.
 //     Gmsh meshes with the sizes maxH and minH only (not those of the geometry points). "transfinite": the edges of the
 //     transfinite file get its element counts and its faces, when each of their sides is one edge, a structured mesh
@@ -15,6 +16,8 @@
 //     quadDominated 1 has gmsh recombine the surface triangles into quadrilaterals (Blossom; a shell only). "sizes":
 //     "face id size edge1 .. edgen" lines, the element size of a face (gmsh tags) and its edges. curvatureSafety, the
 //     elements per radius of curvature (2 when not given), is gmsh's Mesh.MeshSizeFromCurvature, its elements per 2 pi.
+//     elementsPerEdge, the least number of elements of an edge (2 when not given): an edge that gmsh meshes with fewer
+//     (a first pass meshes the edges) gets that number, unless the transfinite file gives it its count.
 //     secondOrder 1 gives the shells and solids second order elements with the midside nodes on the geometry (gmsh's), in
 //     NetGen's node order: the corners, then the midside nodes of a tetrahedron's edges 12 13 14 23 24 34, of a triangle's edges 23 13
 //     12 and of a quadrilateral's edges 12 23 34 41
@@ -52,7 +55,7 @@ namespace NetGenMesher
             {
                 if (args.Length < 3) throw new ArgumentException("Usage: NetGenMesher KEYWORD input output [values]");
                 string keyword = args[0];
-                string[] options = args.Skip(4).Concat(new string[] { "0", "-", "0", "0", "0", "0", "-", "2" }.Skip(Math.Max(0, args.Length - 4)))
+                string[] options = args.Skip(4).Concat(new string[] { "0", "-", "0", "0", "0", "0", "-", "2", "2" }.Skip(Math.Max(0, args.Length - 4)))
                                        .ToArray();
                 if (keyword == "MESH_SHELL") Mesh(args[1], args[2], Parse(args[3]), 2, options);
                 else if (keyword == "MESH_SOLID") Mesh(args[1], args[2], Parse(args[3]), 3, options);
@@ -195,6 +198,7 @@ namespace NetGenMesher
             if (options[5] == "1" && dimension == 2) script.AppendLine("Mesh.RecombineAll = 1;");
             if (options[1] != "-") AppendTransfinite(script, options[1]);
             if (options[6] != "-") AppendSizes(script, options[6]);
+            if (Path.GetExtension(geometryFileName).ToLowerInvariant() != ".stl") AppendElementsPerEdge(script, volFileName, Parse(options[8]));
             int order = options[0] == "1" && dimension > 1 ? 2 : 1;
             if (order == 2) script.AppendLine("Mesh.SecondOrderIncomplete = 1;\nMesh.SecondOrderLinear = 0;");
             File.WriteAllText(scriptFileName, script.ToString());
@@ -274,6 +278,26 @@ namespace NetGenMesher
             foreach (int nodeId in nodeIds)
                 sb.AppendLine(string.Join(" ", nodes[nodeId].Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
             File.WriteAllText(volFileName, sb.ToString());
+        }
+        // The gmsh script lines that give the edges the first pass meshes with fewer elements than elementsPerEdge that number;
+        // the edges of the transfinite file keep their count
+        static void AppendElementsPerEdge(StringBuilder script, string volFileName, double elementsPerEdge)
+        {
+            int minCount = (int)Math.Ceiling(elementsPerEdge - 1E-6);
+            if (minCount < 2) return;
+            File.WriteAllText(volFileName + ".edges.geo", script.ToString());
+            RunGmsh("\"" + volFileName + ".edges.geo\" -1 -format inp -o \"" + volFileName + ".edges.inp\"");
+            HashSet<string> transfinite = new HashSet<string>(script.ToString().Split('\n').Where(line => line.StartsWith("Transfinite Curve{"))
+                                                                    .Select(line => line.Substring(18, line.IndexOf('}') - 18)));
+            Dictionary<string, int> curveCount = new Dictionary<string, int>();
+            string curve = null;
+            foreach (string line in File.ReadLines(volFileName + ".edges.inp"))
+            {
+                if (line.StartsWith("*")) curve = line.Contains("ELSET=Line") ? line.Substring(line.IndexOf("ELSET=Line") + 10).Trim() : null;
+                else if (curve != null && line.Trim().Length > 0) curveCount[curve] = (curveCount.TryGetValue(curve, out int count) ? count : 0) + 1;
+            }
+            foreach (var entry in curveCount.Where(entry => entry.Value < minCount && !transfinite.Contains(entry.Key)))
+                script.AppendLine("Transfinite Curve{" + entry.Key + "} = " + (minCount + 1) + ";");
         }
         // The gmsh script lines that set the transfinite curves and surfaces of the transfinite file:
         // "face id sides [polar i] name", its "side n edge1 .. edgen" lines and "edge id count name" lines

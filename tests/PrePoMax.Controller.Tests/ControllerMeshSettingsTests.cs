@@ -42,7 +42,7 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
-        public void MaxSizeAloneAndTheElementsPerCurveSizeTheNetgenAndGmshMeshes()
+        public void MaxSizeAloneAndTheElementsPerCurveAndEdgeSizeTheNetgenAndGmshMeshes()
         {
             foreach (bool gmsh in new[] { false, true })
             {
@@ -54,7 +54,11 @@ namespace PrePoMax.ControllerTests
                     if (gmsh) Add(controller, part, new TetrahedralGmsh("Tetrahedral_Gmsh-1"));
                     int numOfDefaultElements = Mesh(controller, part).Length;
                     MeshingParameters meshingParameters = Add(controller, part, new MeshingParameters("Meshing_Parameters-1") { MaxH = 20 });
-                    Assert.True(Mesh(controller, part).Length < numOfDefaultElements);
+                    int numOfElements = Mesh(controller, part).Length;
+                    Assert.True(numOfElements < numOfDefaultElements);
+                    // Netgen gives each edge at least its elements per edge: the 10 long edges 5 instead of 1
+                    meshingParameters.ElementsPerEdge = 5;
+                    if (!gmsh) Assert.True(Mesh(controller, part).Length > numOfElements);
                     meshingParameters.MaxH = 2;
                     Assert.True(Mesh(controller, part).Length > numOfDefaultElements);
                     // More elements per radius of curvature refine a cylinder below the max size
@@ -62,7 +66,7 @@ namespace PrePoMax.ControllerTests
                     part = (GeometryPart)controller.Model.Geometry.Parts["cyl"];
                     if (gmsh) Add(controller, part, new TetrahedralGmsh("Tetrahedral_Gmsh-2"));
                     meshingParameters = Add(controller, part, new MeshingParameters("Meshing_Parameters-2") { ElementsPerCurve = 1 });
-                    int numOfElements = Mesh(controller, part).Length;
+                    numOfElements = Mesh(controller, part).Length;
                     meshingParameters.ElementsPerCurve = 4;
                     Assert.True(Mesh(controller, part).Length > numOfElements);
                 }

@@ -129,7 +129,8 @@ namespace PrePoMax
                               MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + " " +
                               netgenMesh.OptimizeSteps2D + " " + netgenMesh.OptimizeSteps3D + " " + (netgenMesh.QuadDominated ? 1 : 0) +
                               " \"" + (sizesFileName?.ToUTF8() ?? "-") + "\" " +
-                              MesherRunnerTools.Format(_controller.GetPartMeshingParameters(part.Name, null).ElementsPerCurve);
+                              MesherRunnerTools.Format(_controller.GetPartMeshingParameters(part.Name, null).ElementsPerCurve) + " " +
+                              MesherRunnerTools.Format(_controller.GetPartMeshingParameters(part.Name, null).ElementsPerEdge);
             //
             MesherRunnerTools.Run(_controller, part, "Netgen", Executable, argument, workDirectory, meshFileName);
             return meshFileName;
