@@ -7,8 +7,7 @@
 //     closed surfaces of an .stl geometry bound the solids, the triangles two of them give both shared
 //   MESH_EDGES "geometry" "nodes.vol" maxH [options]   the nodes of the edge mesh (.vol: points)
 //     options: secondOrder "transfinite" minH optimizeSteps2D optimizeSteps3D quadDominated "sizes" curvatureSafety
-//     elementsPerEdge, "-"
-//     for no file.
+//     elementsPerEdge, "-" for no file.
 //     Gmsh meshes with the sizes maxH and minH only (not those of the geometry points). "transfinite": the edges of the
 //     transfinite file get its element counts and its faces, when each of their sides is one edge, a structured mesh
 //     (gmsh picks the corners; a polar corner is not passed on). optimizeSteps2D are gmsh's smoothing steps of the

@@ -11,8 +11,9 @@ namespace PrePoMax
     // Meshes and repairs geometry with the NetGen mesher program (Globals.NetGenMesher beside PrePoMax.exe).
     // The program takes a keyword and the files it reads and writes: MESH_SHELL / MESH_SOLID "geometry" "mesh.vol" maxH,
     // MESH_EDGES "geometry" "nodes.vol" maxH, each followed by: secondOrder "transfinite" minH optimizeSteps2D
-    // optimizeSteps3D quadDominated "sizes" curvatureSafety ("-" for a file not written; the values of the part's NetgenMesh
-    // item; the curvature safety is the elements per radius of curvature of the meshing parameters), and
+    // optimizeSteps3D quadDominated "sizes" curvatureSafety elementsPerEdge ("-" for a file not written; the values of the
+    // part's NetgenMesh item; the curvature safety, the elements per radius of curvature, and the elements per edge are those
+    // of the meshing parameters), and
     // BREP_REPAIR "in.brep" "out" tolerance options preview. The transfinite file holds the transfinite faces of the
     // NetgenMesh item and the edges with local numbers of elements, the sizes file the faces with local element sizes
     internal class NetgenMesherRunner
@@ -104,6 +105,7 @@ namespace PrePoMax
         {
             string geometryFileName = MesherRunnerTools.WriteGeometryFile(_controller, part, workDirectory);
             string meshFileName = Path.Combine(workDirectory, Globals.VolFileName);
+            MeshingParameters meshingParameters = _controller.GetPartMeshingParameters(part.Name, null);
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
             NetgenMesh netgenMesh = _controller.GetActiveValidMesherSetupItems(part.Name, null).OfType<NetgenMesh>().FirstOrDefault() ??
                                     new NetgenMesh("Default");
@@ -129,8 +131,8 @@ namespace PrePoMax
                               MesherRunnerTools.Format(MesherRunnerTools.GetMinElementSize(_controller, part)) + " " +
                               netgenMesh.OptimizeSteps2D + " " + netgenMesh.OptimizeSteps3D + " " + (netgenMesh.QuadDominated ? 1 : 0) +
                               " \"" + (sizesFileName?.ToUTF8() ?? "-") + "\" " +
-                              MesherRunnerTools.Format(_controller.GetPartMeshingParameters(part.Name, null).ElementsPerCurve) + " " +
-                              MesherRunnerTools.Format(_controller.GetPartMeshingParameters(part.Name, null).ElementsPerEdge);
+                              MesherRunnerTools.Format(meshingParameters.ElementsPerCurve) + " " +
+                              MesherRunnerTools.Format(meshingParameters.ElementsPerEdge);
             //
             MesherRunnerTools.Run(_controller, part, "Netgen", Executable, argument, workDirectory, meshFileName);
             return meshFileName;

@@ -16,9 +16,8 @@ namespace PrePoMaxCmd
         private const int CancelledExitCode = 7;
         // The exit code of an analysis that was terminated by PrePoMaxCmd.
         private const int KilledExitCode = -1;
-        // Under Mono the killed exit code reads 255, a terminated process exits with 128 + SIGKILL, and one that a SIGINT
-        // caught while it was already ending stopped exits with 128 + SIGINT.
-        private static readonly int[] KilledExitCodes = { KilledExitCode, KilledExitCode & 0xFF, 128 + 9, 128 + 2 };
+        // Under Mono the killed exit code reads 255, and a terminated process exits with 128 + SIGKILL.
+        private static readonly int[] KilledExitCodes = { KilledExitCode, KilledExitCode & 0xFF, 128 + 9 };
 
         // The event name prefix followed by the PID of the GUI process.
         private const string CancelEventNamePrefix = "PrePoMax.Cancel.";
