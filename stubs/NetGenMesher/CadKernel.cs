@@ -20,7 +20,8 @@
 //   BREP_SHELL_TO_SOLID "in" "out"         the spaces the faces close filled as solids
 //   BREP_SOLID_TO_SHELL "in" "out"         the faces of the solids without the solids
 //   BREP_FUSE "in" "out" m s1 .. sm        the solids fused into one; the other solids are kept
-//   BREP_TRANSFORM "in" "out" a11 .. a34   the shape moved by the affine transformation (3 rows of 4)
+//   BREP_TRANSFORM "in" "out" a11 .. a34   the shape moved by the affine transformation (3 rows of 4); a translation,
+//       rotation, mirror or uniform scale keeps the kinds of its surfaces
 //   BREP_SPLIT_PERIODIC "in" "out" n       each closed cylinder, cone, sphere or torus face split into n faces by planes
 //       through its axis
 //   BREP_OFFSET_FACE "in" "out" offset n id1 .. idn   the faces moved along their normals (outwards when positive) as
@@ -316,10 +317,28 @@ namespace NetGenMesher
             Console.WriteLine("Offset faces: " + copies.Length + " faces.");
             Save(outputFileName);
         }
+        // A translation, rotation, mirror or uniform scale keeps the kinds of the surfaces: the scale (negative with a mirror, as
+        // a point reflection) is gmsh's scaling of the shapes it imports, then gmsh rotates and translates them; any other
+        // transformation is gmsh's affine one, which makes the surfaces B-splines
         static void Transform(string brepFileName, string outputFileName, double[] matrix)
         {
+            double[][] a = Enumerable.Range(0, 3).Select(i => matrix.Skip(4 * i).Take(3).ToArray()).ToArray();
+            double determinant = Dot(a[0], Cross(a[1], a[2]));
+            double scale = Math.Sign(determinant) * Math.Pow(Math.Abs(determinant), 1.0 / 3);
+            double[][] rotation = a.Select(row => Scale(row, 1 / scale)).ToArray();
+            if (!Enumerable.Range(0, 9).All(k => Math.Abs(Dot(rotation[k / 3], rotation[k % 3]) - (k / 3 == k % 3 ? 1 : 0)) < 1e-9))
+            {
+                Gmsh.Model.OCC.AffineTransform(Load(brepFileName), matrix);
+                Save(outputFileName);
+                return;
+            }
+            //
+            if (Math.Abs(scale - 1) > 1e-12) Gmsh.Option.SetNumber("Geometry.OCCScaling", scale);
             Tuple<int, int>[] dimTags = Load(brepFileName);
-            Gmsh.Model.OCC.AffineTransform(dimTags, matrix);
+            Gmsh.Option.SetNumber("Geometry.OCCScaling", 1);
+            double angle = RotationAngle(rotation, out double[] axis);
+            if (angle != 0) Gmsh.Model.OCC.Rotate(dimTags, 0, 0, 0, axis[0], axis[1], axis[2], angle);
+            Gmsh.Model.OCC.Translate(dimTags, matrix[3], matrix[7], matrix[11]);
             Save(outputFileName);
         }
         #endregion
@@ -656,6 +675,18 @@ namespace NetGenMesher
         {
             double length = Math.Sqrt(Dot(v, v));
             return v.Select(value => value / length).ToArray();
+        }
+        // The angle of the rotation matrix about its axis: R + R^T - (trace - 1) I is 2 (1 - cos) times the axis times itself,
+        // and R - R^T holds 2 sin times the axis; 0 for no rotation
+        static double RotationAngle(double[][] r, out double[] axis)
+        {
+            double trace = r[0][0] + r[1][1] + r[2][2];
+            axis = Enumerable.Range(0, 3).Select(j => Enumerable.Range(0, 3).Select(i => r[i][j] + r[j][i] - (i == j ? trace - 1 : 0))
+                                                                          .ToArray()).OrderByDescending(c => Dot(c, c)).First();
+            if (Dot(axis, axis) < 1e-24) return 0;
+            axis = Normalize(axis);
+            double[] sines = new double[] { r[2][1] - r[1][2], r[0][2] - r[2][0], r[1][0] - r[0][1] };
+            return Math.Atan2(Dot(sines, axis) / 2, (trace - 1) / 2);
         }
         // The point of the first line closest to the second line
         static double[] ClosestPointOfLines(double[] p1, double[] d1, double[] p2, double[] d2)
