@@ -346,6 +346,7 @@ namespace PrePoMax
                     BasePart addedPart = AddPartsCopy(mesh, new BasePart[] { part }, copyMatrix, copyName);
                     addedPart.Color = part.Color;
                     addedPart.SetElementTypeEnums(part.GetElementTypeEnums());
+                    if (part.Visualization?.FaceTypes != null) mesh.DetectPartFaceTypes(addedPart, true);
                 }
                 copyMatrix = Compose(matrix, copyMatrix);
             }
@@ -411,9 +412,19 @@ namespace PrePoMax
             { 8, new int[] { 0, 3, 2, 1, 4, 7, 6, 5 } },
             { 20, new int[] { 0, 3, 2, 1, 4, 7, 6, 5, 11, 10, 9, 8, 15, 14, 13, 12, 16, 19, 18, 17 } },
         };
+        // The node order of a moved triangle or quadrilateral, so that its normal is the mirror image of the one it had
+        private static readonly Dictionary<int, int[]> _reflectedShellNodeOrders = new Dictionary<int, int[]>()
+        {
+            { 3, new int[] { 0, 2, 1 } },
+            { 6, new int[] { 0, 2, 1, 5, 4, 3 } },
+            { 4, new int[] { 0, 3, 2, 1 } },
+            { 8, new int[] { 0, 3, 2, 1, 7, 6, 5, 4 } },
+        };
         private static void ReflectElementNodes(FeElement element)
         {
-            if (element is FeElement3D && _reflectedNodeOrders.TryGetValue(element.NodeIds.Length, out int[] order))
+            Dictionary<int, int[]> orders = element is FeElement3D ? _reflectedNodeOrders :
+                                            element is FeElement2D ? _reflectedShellNodeOrders : null;
+            if (orders != null && orders.TryGetValue(element.NodeIds.Length, out int[] order))
                 element.NodeIds = order.Select(i => element.NodeIds[i]).ToArray();
         }
         private static double[] Transform(double[][] matrix, double[] p)

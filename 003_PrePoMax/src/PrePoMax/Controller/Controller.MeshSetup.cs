@@ -246,7 +246,9 @@ namespace PrePoMax
                 BasePart part = mesh.Parts[partName];
                 if (!(part is GeometryPart cadPart) || !cadPart.IsCADPart)
                 {
+                    bool faceTypes = part.Visualization?.FaceTypes != null;
                     mesh.UpdatePartVisualization(part);
+                    if (faceTypes) mesh.DetectPartFaceTypes(part, true);
                     continue;
                 }
                 // A CAD part keeps its CAD faces and edges; the CAD data is moved by the CAD kernel
