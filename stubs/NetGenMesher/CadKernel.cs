@@ -253,8 +253,8 @@ namespace NetGenMesher
             int[] solids = Entities(3).Select(dimTag => dimTag.Item2).ToArray();
             Tuple<int, int>[] fused = DimTags(3, solidNumbers.Select(number => solids[number - 1]));
             Gmsh.Model.OCC.Fuse(fused.Take(1).ToArray(), fused.Skip(1).ToArray(), out _, out _);
-            // The fused solids may share faces with the others again
-            Gmsh.Model.OCC.Fragment(Entities(3), new Tuple<int, int>[0], out _, out _);
+            // The fused solids may share faces with the others again; gmsh fragments no solid alone
+            if (Entities(3).Length > 1) Gmsh.Model.OCC.Fragment(Entities(3), new Tuple<int, int>[0], out _, out _);
             SaveWithBodies(outputFileName);
         }
         #endregion
