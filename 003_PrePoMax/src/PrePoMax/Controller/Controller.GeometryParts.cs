@@ -275,7 +275,11 @@ namespace PrePoMax
                     continue;
                 }
                 foreach (int elementId in entry.Value) _model.Geometry.Elements.Remove(elementId);
+                // A closed surface opened by the deletion is a shell
+                if (FeMesh.GetFreeEdges(remaining.Select(id => _model.Geometry.Elements[id].NodeIds)).Length > 0)
+                    entry.Key.PartType = PartType.Shell;
                 _model.Geometry.UpdatePartElements(entry.Key, remaining);
+                _model.Geometry.DetectPartFaceTypes(entry.Key, true);
                 WriteDataToOutput("Delete stl part faces: " + entry.Value.Count + " triangles were deleted from the part " +
                                   entry.Key.Name + ".");
             }
