@@ -710,6 +710,7 @@ namespace PrePoMax
                         if (TryGetSplitGeometryPoint(splitterIds[i], out double[] point)) threePoints.Points[i] = point;
                     threePoints.NumberOfPoints = 3;
                 }
+                if (threePoints.GetPlaneNormal() == null) throw new CaeException("The three points of the split plane lie on one line.");
                 return "PLANE " + FormatValues(threePoints.GetPlaneOrigin().Concat(threePoints.GetPlaneNormal()));
             }
             if (geometryFeature is SplitByPointAndNormal pointAndNormal)
