@@ -1,6 +1,7 @@
 using FastColoredTextBoxNS;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -104,6 +105,47 @@ namespace UserControls.Tests
         }
 
         [Fact]
+        public void PythonPanelGivesTheConsoleItsKeyboardBackAfterItsDialogs()
+        {
+            string fileName = Path.Combine(Path.GetTempPath(), "PythonTextBoxTests" + Guid.NewGuid().ToString("N") + ".py");
+            using (Form form = new Form())
+            using (PythonPanel panel = new PythonPanel())
+            using (Timer timer = new Timer() { Interval = 200 })
+            {
+                form.Controls.Add(panel);
+                form.Show();
+                FastColoredTextBox console = Find<FastColoredTextBox>(Find<PythonConsoleTextBox>(panel));
+                FastColoredTextBox editor = Find<FastColoredTextBox>(Find<PythonEditorTextBox>(panel));
+                // A timer answers the dialogs: Save As with the file name, Cancel on the others
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray())
+                    {
+                        Button save = Find<Button>(dialog, button => button.Text == "Save");
+                        if (save != null) dialog.ActiveControl.Text = fileName;
+                        (save ?? Find<Button>(dialog, button => button.Text == "Cancel")).PerformClick();
+                    }
+                };
+                timer.Start();
+                //
+                console.Focus();
+                panel.ProcessShortcutKey(Keys.Control | Keys.Shift | Keys.S);
+                Assert.True(File.Exists(fileName));
+                Assert.True(console.Focused);
+                //
+                panel.ProcessShortcutKey(Keys.Control | Keys.O);
+                Assert.True(console.Focused);
+                //
+                editor.InsertText("x = 5");
+                console.Focus();
+                panel.ProcessShortcutKey(Keys.Control | Keys.N);
+                Assert.Contains("x = 5", editor.Text);
+                Assert.True(console.Focused);
+            }
+            File.Delete(fileName);
+        }
+
+        [Fact]
         public void PythonEditorCompletesNamesOfTheScriptAndResolvesAliases()
         {
             using (Form form = new Form())
@@ -138,12 +180,12 @@ namespace UserControls.Tests
             onKeyDown.Invoke(control, new object[] { new KeyEventArgs(key) });
         }
 
-        private static T Find<T>(Control parent) where T : Control
+        private static T Find<T>(Control parent, Func<T, bool> match = null) where T : Control
         {
             foreach (Control control in parent.Controls)
             {
-                if (control is T found) return found;
-                T child = Find<T>(control);
+                if (control is T found && (match == null || match(found))) return found;
+                T child = Find<T>(control, match);
                 if (child != null) return child;
             }
             return null;

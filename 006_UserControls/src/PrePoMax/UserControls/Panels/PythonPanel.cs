@@ -486,7 +486,9 @@ namespace UserControls
                 ofd.Filter = PythonFileFilter;
                 ofd.FileName = "";
                 ofd.InitialDirectory = this.GetDialogInitialDirectory();
-                if (ofd.ShowDialog() != DialogResult.OK)
+                DialogResult res = ofd.ShowDialog();
+                this.GiveKeyboardBack();
+                if (res != DialogResult.OK)
                     return;
 
                 this.LoadScript(ofd.FileName);
@@ -521,7 +523,9 @@ namespace UserControls
                 sfd.AddExtension = true;
                 sfd.FileName = this.GetSaveFileName();
                 sfd.InitialDirectory = this.GetDialogInitialDirectory();
-                if (sfd.ShowDialog() != DialogResult.OK)
+                DialogResult res = sfd.ShowDialog();
+                this.GiveKeyboardBack();
+                if (res != DialogResult.OK)
                     return false;
 
                 this.SaveScript(sfd.FileName);
@@ -543,10 +547,19 @@ namespace UserControls
                 return true;
 
             DialogResult res = CaeGlobals.MessageBoxes.ShowWarningQuestionYesNoCancel("Save changes to the current Python script?");
+            this.GiveKeyboardBack();
             if (res == DialogResult.Cancel)
                 return false;
 
             return res != DialogResult.Yes || this.SaveScript();
+        }
+        // Without a window manager nothing gives the panel's focused control its keyboard back when a dialog closes
+        private void GiveKeyboardBack()
+        {
+            Control control = this;
+            while (control is ContainerControl container && container.ActiveControl != null)
+                control = container.ActiveControl;
+            control.Focus();
         }
         private string GetSaveFileName()
         {
