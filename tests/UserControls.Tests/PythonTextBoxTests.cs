@@ -146,6 +146,30 @@ namespace UserControls.Tests
         }
 
         [Fact]
+        public void PythonConsoleDotKeepsTheWordAsTypedWhileTheCompletionListShowsALongerItem()
+        {
+            using (Form form = new Form())
+            using (PythonPanel panel = new PythonPanel())
+            {
+                form.Controls.Add(panel);
+                form.Show();
+                panel.AutocompleteRequested += (sender, e) =>
+                {
+                    if (e.Expression == "") e.Completions.AddRange(new[] { "vars", "pmx" }.Where(name => name.StartsWith(e.Prefix)));
+                };
+                PythonConsoleTextBox console = Find<PythonConsoleTextBox>(panel);
+                FastColoredTextBox textBox = Find<FastColoredTextBox>(console);
+                textBox.InsertText("v = pmx.view; v");
+                PressKey(textBox, Keys.Control | Keys.Space);
+                Assert.True(Find<AutocompleteMenu>(form).Visible);
+                //
+                PressKey(textBox, Keys.OemPeriod);
+                Application.DoEvents();
+                Assert.Equal("v = pmx.view; v.", console.CurrentInput);
+            }
+        }
+
+        [Fact]
         public void PythonEditorCompletesNamesOfTheScriptAndResolvesAliases()
         {
             using (Form form = new Form())

@@ -1194,7 +1194,11 @@ namespace UserControls
             if (!TryGetAutocompleteCommitAndInsertText(e, out textToInsert))
                 return false;
 
-            _autocompleteMenu.OnSelecting();
+            // A '.' ends the word being typed as it is: the focused item may be a longer one, or one of an earlier text's list
+            if (textToInsert == ".")
+                HideAutocompleteList();
+            else
+                _autocompleteMenu.OnSelecting();
 
             _textBox.InsertText(textToInsert);
 
