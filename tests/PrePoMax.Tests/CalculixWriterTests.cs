@@ -104,6 +104,39 @@ namespace PrePoMax.Tests
                 Assert.Contains("['9.523810E-03']", exec);
             });
         }
+        // The first bar of steel fixed at z = 0 in a static step with its total reaction; solved by Solve, which reads the
+        // rows of the .dat file
+        private const string SteelBar =
+            "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\npmx.import_file(W + 'bars.inp')\nregion = pmx.create.region\n" +
+            "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])\n" +
+            "pmx.model.sections.add_solid('Sec-1', 'Steel', region('ElementSetName', 'Bar'))\n" +
+            "step = pmx.model.steps.add_static('Step-1')\nstep.bcs.add_fixed('Fix-1', region('NodeSetName', 'Fixed'))\n" +
+            "step.history_outputs.add_nodal('NH-1', region('NodeSetName', 'Fixed'), ['RF'], totals_type='Only')";
+        private const string Solve = "pmx.export_to_calculix(W + 'bars.inp')\nsubprocess.run(['ccx', 'bars'], cwd=W, capture_output=True)\n" +
+                                     "rows = [line.split() for line in open(W + 'bars.dat')]";
+        [Fact]
+        public void DistributionsScaleTheValuesAtTheNodesAndFacesTheyAreWrittenOn()
+        {
+            Run(false, string.Join("\n", SteelBar,
+                "faces = lambda ids: pmx.create.selection_by_ids('femodel', 'surfaces', 'element_faces', ids)",
+                "pmx.model.distributions.add_from_equation('DistZ', '=z*4')",
+                "pmx.model.distributions.add_from_equation('DistV', ['=1', '=1', '=z'])",
+                "pmx.model.initial_conditions.add_temperature('IC-1', region('NodeSetName', 'Tip'), 10, distribution_name='DistZ')",
+                "step.loads.add_pressure('P-1', faces([21]), 5, distribution_name='DistZ')",
+                "step.loads.add_surface_traction('T-1', faces([21]), p3=3, distribution_name='DistV')",
+                "step.history_outputs.add_nodal('NH-2', region('NodeSetName', 'Tip'), ['NT'])",
+                "step = pmx.model.steps.add_static('Step-2')",
+                "step.bcs.add_fixed('Fix-2', region('NodeSetName', 'Fixed'))",
+                "middle = pmx.create.selection_by_ids('femodel', 'nodes', 'nodes', [5, 6, 7, 8])",
+                "step.bcs.add_displacement_rotation('D-1', middle, u3=1, distribution_name='DistZ')",
+                "step.history_outputs.add_nodal('NH-3', middle, ['U'])", Solve,
+                "print([row[-1] for row in rows if len(row) == 3 or row[:1] in (['8'], ['12'])])"), (folder, exec) =>
+            {
+                // At z = 2 the pressure 5 x 8 on the unit face less the traction 3 x 2 and the temperature 10 x 8; at z = 1
+                // the displacement 1 x 4
+                Assert.Contains("['3.400000E+01', '8.000000E+01', '4.000000E+00']", exec);
+            });
+        }
         [Fact]
         public void EveryModelItemIsWrittenAsCalculixTakesItAndSolves()
         {

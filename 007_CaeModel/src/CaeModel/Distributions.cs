@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using CaeGlobals;
+using CaeMesh;
 
 namespace CaeModel
 {
@@ -42,6 +45,29 @@ namespace CaeModel
         {
             _coordinateSystemName = "Global";
         }
+
+
+        // Methods                                                                                                                  
+        /// <summary>
+        /// The values at the points given in global coordinates, whose x, y and z are measured in the coordinate system
+        /// of the distribution: one value at each point of a scalar distribution, three of a vector one.
+        /// </summary>
+        public double[][] GetValues(double[][] points, FeMesh mesh)
+        {
+            if (_coordinateSystemName != "Global")
+            {
+                CoordinateSystem coordinateSystem = null;
+                if (mesh == null || !mesh.CoordinateSystems.TryGetValue(_coordinateSystemName, out coordinateSystem))
+                    throw new CaeException("The coordinate system '" + _coordinateSystemName + "' of the distribution '" +
+                                           Name + "' does not exist.");
+                double[] center = coordinateSystem.Center();
+                double[][] axes = coordinateSystem.GetAxes();
+                points = points.Select(point => axes.Select(axis => Enumerable.Range(0, 3)
+                                                    .Sum(i => axis[i] * (point[i] - center[i]))).ToArray()).ToArray();
+            }
+            return GetLocalValues(points);
+        }
+        protected abstract double[][] GetLocalValues(double[][] points);
     }
 
     /// <summary>
@@ -80,6 +106,26 @@ namespace CaeModel
             _equationD1 = equationD1;
             _equationD2 = equationD2;
             _equationD3 = equationD3;
+        }
+
+
+        // Methods                                                                                                                  
+        /// <summary>
+        /// The equations evaluated with the model parameters and the coordinates x, y and z of each point.
+        /// </summary>
+        protected override double[][] GetLocalValues(double[][] points)
+        {
+            string[] equations = _equationMagnitude != null ? new[] { _equationMagnitude } :
+                                                              new[] { _equationD1, _equationD2, _equationD3 };
+            Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (var entry in MyNCalc.ExistingParameters) parameters[entry.Key] = entry.Value;
+            return points.Select(point =>
+            {
+                parameters["x"] = point[0];
+                parameters["y"] = point[1];
+                parameters["z"] = point[2];
+                return equations.Select(equation => MyNCalc.SolveEquation(equation.Trim().TrimStart('='), parameters)).ToArray();
+            }).ToArray();
         }
     }
 
@@ -166,6 +212,52 @@ namespace CaeModel
 
 
         // Methods                                                                                                                  
+        /// <summary>
+        /// The values of the file's points, scaled and translated, at each point: the value of the closest point, or the
+        /// mean of the values of the points within the interpolator radius R weighed by their distance d, by exp(-(d/R)^2)
+        /// for Gauss and ((R - d)/(R d))^2 for Shepard (1/d^2 of all points for the standard Shepard); the value of the
+        /// closest point where none is within the radius.
+        /// </summary>
+        protected override double[][] GetLocalValues(double[][] points)
+        {
+            double[] scale = { _scaleX.Value, _scaleY.Value, _scaleZ.Value };
+            double[] translate = { _translateX.Value, _translateY.Value, _translateZ.Value };
+            List<double[]> cloudPoints = new List<double[]>();
+            List<double[]> cloudValues = new List<double[]>();
+            foreach (string line in File.ReadLines(_fileName))
+            {
+                string[] items = line.Split(new char[] { ' ', '\t', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                if (items.Length == 0 || !double.TryParse(items[0], NumberStyles.Float, CultureInfo.InvariantCulture,
+                                                          out _)) continue;
+                double[] row = items.Select(item => double.Parse(item, NumberStyles.Float, CultureInfo.InvariantCulture)).ToArray();
+                cloudPoints.Add(Enumerable.Range(0, 3).Select(i => row[i] * scale[i] + translate[i]).ToArray());
+                cloudValues.Add(row.Skip(3).ToArray());
+            }
+            double radius = _interpolatorRadius.Value;
+            return points.Select(point =>
+            {
+                double[] distances = cloudPoints.Select(cloudPoint => Math.Sqrt(Enumerable.Range(0, 3)
+                                                .Sum(i => (cloudPoint[i] - point[i]) * (cloudPoint[i] - point[i])))).ToArray();
+                int closest = Array.IndexOf(distances, distances.Min());
+                if (_interpolatorType == CaeResults.CloudInterpolatorEnum.ClosestPoint || distances[closest] == 0)
+                    return cloudValues[closest];
+                //
+                double[] sum = new double[cloudValues[closest].Length];
+                double weightSum = 0;
+                for (int i = 0; i < distances.Length; i++)
+                {
+                    double d = distances[i];
+                    double weight = _interpolatorType == CaeResults.CloudInterpolatorEnum.ShepardStandard ? 1 / (d * d) :
+                                    d >= radius ? 0 :
+                                    _interpolatorType == CaeResults.CloudInterpolatorEnum.Gauss ?
+                                    Math.Exp(-d * d / (radius * radius)) :
+                                    Math.Pow((radius - d) / (radius * d), 2);
+                    weightSum += weight;
+                    for (int j = 0; j < sum.Length; j++) sum[j] += weight * cloudValues[i][j];
+                }
+                return weightSum == 0 ? cloudValues[closest] : sum.Select(value => value / weightSum).ToArray();
+            }).ToArray();
+        }
         private static DistributionTypeEnum ReadDistributionType(string fileName)
         {
             if (!File.Exists(fileName)) throw new CaeException("The distribution file '" + fileName + "' does not exist.");

@@ -61,7 +61,7 @@ namespace FileInOut.Output.Calculix
             {
                 case InitialTemperature temperature:
                     return new CalKeyword("*Initial conditions, Type=Temperature" + nl,
-                                          region + ", " + ToString(temperature.Temperature.Value) + nl);
+                                          GetNodeValues(temperature, model, temperature.Temperature.Value));
                 case InitialVelocity velocity:
                     return GetVelocity(region, velocity.V1, velocity.V2, velocity.V3);
                 case InitialTranslationalVelocity velocity:

@@ -552,7 +552,8 @@ namespace FileInOut.Output.Calculix
                 previousKeywordNames.Add(item.GetKeywordString().Split(new[] { ',', '\r', '\n' })[0]);
             }
             //
-            keyword.Keywords.Add(GetTitle("Defined fields", step.DefinedFields.Values, GetDefinedField));
+            keyword.Keywords.Add(GetTitle("Defined fields", step.DefinedFields.Values,
+                                          definedField => GetDefinedField(definedField, model)));
             keyword.Keywords.Add(GetTitle("Field outputs", step.FieldOutputs.Values, fieldOutput => GetFieldOutput(fieldOutput, step)));
             keyword.Keywords.Add(GetTitle("History outputs", step.HistoryOutputs.Values,
                                           historyOutput => GetHistoryOutput(historyOutput, model, step)));
@@ -729,13 +730,19 @@ namespace FileInOut.Output.Calculix
                                                  displacement.UR1, displacement.UR2, displacement.UR3 };
                     // The rotations of a reference point are the displacements of its rotational node
                     bool referencePoint = displacement.RegionType == RegionTypeEnum.ReferencePointName;
-                    foreach (int dof in displacement.GetConstrainedDirections())
+                    foreach (var entry in GetNodeFactors(displacement, model))
                     {
-                        double value = dofs[dof - 1].Value;
-                        int nodeDof = referencePoint && dof > 3 ? dof - 3 : dof;
-                        sb.Append(referencePoint && dof > 3 ? region + "_rot" : region).Append(", ").Append(nodeDof).Append(", ").Append(nodeDof);
-                        if (!double.IsInfinity(value)) sb.Append(", ").Append(ToString(value));
-                        sb.Append(nl);
+                        foreach (int dof in displacement.GetConstrainedDirections())
+                        {
+                            double value = dofs[dof - 1].Value;
+                            int nodeDof = referencePoint && dof > 3 ? dof - 3 : dof;
+                            sb.Append(referencePoint && dof > 3 ? entry.Key + "_rot" : entry.Key).Append(", ").Append(nodeDof)
+                              .Append(", ").Append(nodeDof);
+                            // A vector distribution scales the displacements by its components
+                            if (!double.IsInfinity(value))
+                                sb.Append(", ").Append(ToString(value * entry.Value[Math.Min(dof, entry.Value.Length) - 1]));
+                            sb.Append(nl);
+                        }
                     }
                     return new CalKeyword("*Boundary" + amplitude + nl, sb.ToString());
                 case SubmodelBC submodel:
@@ -743,7 +750,9 @@ namespace FileInOut.Output.Calculix
                         sb.Append(region).Append(", ").Append(dof).Append(", ").Append(dof).Append(nl);
                     return new CalKeyword("*Boundary, Submodel, Step=" + (int)submodel.StepNumber.Value + nl, sb.ToString());
                 case TemperatureBC temperature:
-                    sb.Append(region).Append(", 11, 11, ").Append(ToString(temperature.Temperature.Value)).Append(nl);
+                    foreach (var entry in GetNodeFactors(temperature, model))
+                        sb.Append(entry.Key).Append(", 11, 11, ").Append(ToString(temperature.Temperature.Value * entry.Value[0]))
+                          .Append(nl);
                     return new CalKeyword("*Boundary" + amplitude + nl, sb.ToString());
                 default:
                     return null;
@@ -772,21 +781,36 @@ namespace FileInOut.Output.Calculix
                     else AppendComponents(sb, GetNodeRegion(load, model), 4, moment.M1, moment.M2, moment.M3);
                     return new CalKeyword("*Cload" + amplitude + nl, sb.ToString());
                 case DLoad dLoad:
-                    return GetSurfaceLoad("*Dsload" + amplitude, region, "P", ToString(dLoad.Magnitude.Value));
+                    if (dLoad.DistributionName == "Constant")
+                        return GetSurfaceLoad("*Dsload" + amplitude, region, "P", ToString(dLoad.Magnitude.Value));
+                    // A distribution scales the pressure at the center of each face
+                    int[] faceIds = model.Mesh.Surfaces[region].FaceIds;
+                    double[][] faceFactors = GetDistributionValues(dLoad, model, faceIds.Select(faceId => GetCenter(
+                        model.Mesh.GetElementFaceNodeIds(FeSurface.GetElementIdFromFaceId(faceId),
+                                                         FeSurface.GetFaceNameFromFaceId(faceId)), model)));
+                    Dictionary<int, double> faceIdFactor = faceIds.Select((faceId, i) => new { faceId, i })
+                                                                  .ToDictionary(item => item.faceId, item => faceFactors[item.i][0]);
+                    return GetFaceLoad("*Dload" + amplitude, region, model, "P",
+                                       faceId => ToString(dLoad.Magnitude.Value * faceIdFactor[faceId]));
                 case STLoad stLoad:
                     // A surface traction is written as the forces on the nodes of the surface, each node taking its
-                    // share of the face areas
+                    // share of the face areas; with a distribution, the traction per area scaled by the distribution at the
+                    // node times the node's area
                     Dictionary<int, double> nodeIdArea = GetNodeAreas(region, model);
                     double area = nodeIdArea.Values.Sum();
                     if (area == 0) return null;
                     double[] force = { stLoad.F1.Value, stLoad.F2.Value, stLoad.F3.Value };
-                    foreach (var entry in nodeIdArea.OrderBy(item => item.Key))
+                    double[] traction = { stLoad.P1.Value, stLoad.P2.Value, stLoad.P3.Value };
+                    int[] nodeIds = nodeIdArea.Keys.OrderBy(id => id).ToArray();
+                    double[][] nodeFactors = GetDistributionValues(stLoad, model, nodeIds.Select(id => model.Mesh.Nodes[id].Coor));
+                    for (int n = 0; n < nodeIds.Length; n++)
                     {
                         for (int i = 0; i < 3; i++)
                         {
-                            if (force[i] != 0)
-                                sb.Append(entry.Key).Append(", ").Append(i + 1).Append(", ")
-                                  .Append(ToString(force[i] * entry.Value / area)).Append(nl);
+                            double value = nodeFactors == null ? force[i] * nodeIdArea[nodeIds[n]] / area :
+                                traction[i] * nodeFactors[n][Math.Min(i + 1, nodeFactors[n].Length) - 1] * nodeIdArea[nodeIds[n]];
+                            if (value != 0)
+                                sb.Append(nodeIds[n]).Append(", ").Append(i + 1).Append(", ").Append(ToString(value)).Append(nl);
                         }
                     }
                     return new CalKeyword("*Cload" + amplitude + nl, sb.ToString());
@@ -845,13 +869,19 @@ namespace FileInOut.Output.Calculix
         /// </summary>
         private static CalKeyword GetFaceLoad(string keywordLine, string surfaceName, FeModel model, string loadType, string values)
         {
+            return GetFaceLoad(keywordLine, surfaceName, model, loadType, faceId => values);
+        }
+        private static CalKeyword GetFaceLoad(string keywordLine, string surfaceName, FeModel model, string loadType,
+                                              Func<int, string> getValues)
+        {
             StringBuilder sb = new StringBuilder();
             if (model.Mesh != null && model.Mesh.Surfaces.TryGetValue(surfaceName, out FeSurface surface) && surface.FaceIds != null)
             {
                 foreach (int faceId in surface.FaceIds)
                 {
                     sb.Append(FeSurface.GetElementIdFromFaceId(faceId)).Append(", ").Append(loadType)
-                      .Append((int)FeSurface.GetFaceNameFromFaceId(faceId) + 1).Append(", ").Append(values).Append(Environment.NewLine);
+                      .Append((int)FeSurface.GetFaceNameFromFaceId(faceId) + 1).Append(", ").Append(getValues(faceId))
+                      .Append(Environment.NewLine);
                 }
             }
             return new CalKeyword(keywordLine + Environment.NewLine, sb.ToString());
@@ -922,11 +952,44 @@ namespace FileInOut.Output.Calculix
             }
             return nodeIdArea;
         }
-        private static CalculixKeyword GetDefinedField(DefinedField definedField)
+        /// <summary>
+        /// The values of the item's distribution at the points, or null without a distribution ("Constant").
+        /// </summary>
+        private static double[][] GetDistributionValues(IDistribution item, FeModel model, IEnumerable<double[]> points)
+        {
+            if (item.DistributionName == null || item.DistributionName == "Constant") return null;
+            return model.Distributions[item.DistributionName].GetValues(points.ToArray(), model.Mesh);
+        }
+        /// <summary>
+        /// The node set of the item's region with the factor 1, or, with a distribution, each node of the region with the
+        /// values of the distribution at the node: one of a scalar distribution, three of a vector one.
+        /// </summary>
+        private static List<KeyValuePair<string, double[]>> GetNodeFactors(IMultiRegion item, FeModel model)
+        {
+            List<KeyValuePair<string, double[]>> nodeFactors = new List<KeyValuePair<string, double[]>>();
+            if (!(item is IDistribution distribution) || distribution.DistributionName == null ||
+                distribution.DistributionName == "Constant")
+            {
+                nodeFactors.Add(new KeyValuePair<string, double[]>(GetNodeRegion(item, model), new double[] { 1 }));
+                return nodeFactors;
+            }
+            int[] nodeIds = GetRegionNodeIds(item, model).OrderBy(id => id).ToArray();
+            double[][] values = GetDistributionValues(distribution, model, nodeIds.Select(id => model.Mesh.Nodes[id].Coor));
+            for (int i = 0; i < nodeIds.Length; i++) nodeFactors.Add(new KeyValuePair<string, double[]>(ToString(nodeIds[i]), values[i]));
+            return nodeFactors;
+        }
+        /// <summary>
+        /// The lines of a value on the node set of the item's region, or on each node scaled by the item's distribution.
+        /// </summary>
+        private static string GetNodeValues(IMultiRegion item, FeModel model, double value)
+        {
+            return string.Concat(GetNodeFactors(item, model).Select(entry => entry.Key + ", " + ToString(value * entry.Value[0]) +
+                                                                              Environment.NewLine));
+        }
+        private static CalculixKeyword GetDefinedField(DefinedField definedField, FeModel model)
         {
             if (definedField is DefinedTemperature temperature)
-                return new CalKeyword("*Temperature" + Environment.NewLine,
-                                      temperature.RegionName + ", " + ToString(temperature.Temperature.Value) + Environment.NewLine);
+                return new CalKeyword("*Temperature" + Environment.NewLine, GetNodeValues(temperature, model, temperature.Temperature.Value));
             return null;
         }
 
