@@ -138,6 +138,18 @@ namespace PrePoMax.Tests
             });
         }
         [Fact]
+        public void GravityOnAPointMassSectionLoadsItsMasses()
+        {
+            Run(false, string.Join("\n", SteelBar,
+                "pmx.model.sections.add_point_mass('SecTipM', region('NodeSetName', 'Tip'), 0.002)",
+                "step.loads.add_gravity('G-1', region('MassSection', 'SecTipM'), f3=-9810)", Solve,
+                "print([row[-1] for row in rows if len(row) == 3])"), (folder, exec) =>
+            {
+                // The weight of the four masses, 4 x 0.002 x 9810
+                Assert.Contains("['7.848000E+01']", exec);
+            });
+        }
+        [Fact]
         public void EveryModelItemIsWrittenAsCalculixTakesItAndSolves()
         {
             Run(true, string.Join("\n",

@@ -760,7 +760,10 @@ namespace FileInOut.Output.Calculix
         }
         private static CalculixKeyword GetLoad(Load load, FeModel model)
         {
+            // A mass section region is the element set of its elements, the mass elements of a point mass
             string region = load.RegionName;
+            if (load.RegionType == RegionTypeEnum.MassSection && model.Sections.TryGetValue(region, out Section massSection))
+                region = massSection is PointMassSection ? CaeMesh.Globals.InternalName + massSection.Name : massSection.RegionName;
             string amplitude = GetAmplitude(load.AmplitudeName);
             string nl = Environment.NewLine;
             StringBuilder sb = new StringBuilder();
