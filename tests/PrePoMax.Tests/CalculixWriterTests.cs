@@ -149,6 +149,45 @@ namespace PrePoMax.Tests
                 Assert.Contains("['7.848000E+01']", exec);
             });
         }
+        // A plate 2 x 1 of two S8R elements in the element set Plies, pulled by 6 along x at x = 2 (1, 4, 1 at its nodes)
+        private const string PlateInp =
+            "*NODE\n1, 0, 0, 0\n2, 0.5, 0, 0\n3, 1, 0, 0\n4, 1.5, 0, 0\n5, 2, 0, 0\n6, 0, 0.5, 0\n7, 1, 0.5, 0\n8, 2, 0.5, 0\n" +
+            "9, 0, 1, 0\n10, 0.5, 1, 0\n11, 1, 1, 0\n12, 1.5, 1, 0\n13, 2, 1, 0\n" +
+            "*ELEMENT, TYPE=S8R, ELSET=Plies\n1, 1, 3, 11, 9, 2, 7, 10, 6\n2, 3, 5, 13, 11, 4, 8, 12, 7\n" +
+            "*NSET, NSET=Left\n1, 6, 9\n*NSET, NSET=Corner\n1\n*NSET, NSET=TipC\n5, 13\n*NSET, NSET=TipMid\n8\n" +
+            "*NSET, NSET=All, GENERATE\n1, 13\n";
+        [Fact]
+        public void CompositePliesAndOrientationsTurnTheMaterialAxesAboutTheShellNormal()
+        {
+            Run(false, string.Join("\n",
+                "open(W + 'plate.inp', 'w').write('" + PlateInp.Replace("\n", "\\n") + "')",
+                "region = pmx.create.region",
+                "def u1(layers, axis=None, angle=0):",
+                "    pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                "    pmx.import_file(W + 'plate.inp')",
+                "    pmx.model.materials.add('Ortho', [pmx.create.elastic_engineering_constants(",
+                "        [[140000, 10000, 10000, 0.3, 0.3, 0.4, 5000, 5000, 3571.4, 0]])])",
+                "    pmx.model.sections.add_composite_shell('Lam', region('ElementSetName', 'Plies'), layers)",
+                "    if axis: pmx.model.material_orientations.add('Ori', region('ElementSetName', 'Plies'), reference_axis=axis, " +
+                "rotation_angle_deg=angle)",
+                "    step = pmx.model.steps.add_static('Step-1')",
+                "    step.bcs.add_displacement_rotation('Left', region('NodeSetName', 'Left'), u1=0)",
+                "    step.bcs.add_displacement_rotation('Corner', region('NodeSetName', 'Corner'), u2=0)",
+                "    step.bcs.add_displacement_rotation('Flat', region('NodeSetName', 'All'), u3=0)",
+                "    step.loads.add_concentrated_force('F1', region('NodeSetName', 'TipC'), f1=1)",
+                "    step.loads.add_concentrated_force('F4', region('NodeSetName', 'TipMid'), f1=4)",
+                "    step.history_outputs.add_nodal('NH-1', region('NodeSetName', 'TipMid'), 'U')",
+                "    pmx.export_to_calculix(W + 'solved.inp')",
+                "    subprocess.run(['ccx', 'solved'], cwd=W, capture_output=True)",
+                "    return [line.split()[1] for line in open(W + 'solved.dat') if line.split()[:1] == ['8']]",
+                "print(u1([[0.025, 'Ortho', 90]] * 4), u1([[0.1, 'Ortho', 0]], 'X', 30), u1([[0.1, 'Ortho', 0]], 'Y'))"), (folder, exec) =>
+            {
+                // U1 = 6 x 2 / (1 x 0.1) / E along x: E2 = 10000 for plies at 90 degrees and for axis 1 along y; at 30 degrees
+                // 1 / E = c^4 / E1 + (1 / G12 - 2 nu12 / E1) s^2 c^2 + s^4 / E2
+                Assert.Contains("['1.200000E-02'] ['5.635714E-03'] ['1.200000E-02']", exec);
+                Assert.Contains("*Element, Type=S8R, Elset=", File.ReadAllText(Path.Combine(folder, "solved.inp")));
+            });
+        }
         [Fact]
         public void EveryModelItemIsWrittenAsCalculixTakesItAndSolves()
         {

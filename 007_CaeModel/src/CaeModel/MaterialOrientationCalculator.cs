@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using CaeMesh;
 using CaeResults;
@@ -41,8 +42,12 @@ namespace CaeModel
                 double[] center = Enumerable.Range(0, 3).Select(i => p.Average(point => point[i])).ToArray();
                 axes = ResultFieldOutputCoordinateSystemTransform.GetCylindricalAxes(axes, coordinateSystem.Center(), center);
             }
-            return ShellElementData.GetShellAxes(normal, axes[(int)orientation.ReferenceAxis],
-                                                 orientation.RotationAngle.Value);
+            // An axis within 0.1 degrees of the normal is replaced by the z axis, or by the x axis when it is the z axis
+            int axis = (int)orientation.ReferenceAxis;
+            double length = Math.Sqrt(normal.Sum(value => value * value));
+            if (Math.Abs(axes[axis].Select((value, i) => value * normal[i]).Sum()) > Math.Cos(0.1 * Math.PI / 180) * length)
+                axis = axis == 2 ? 0 : 2;
+            return ShellElementData.GetShellAxes(normal, axes[axis], orientation.RotationAngle.Value);
         }
         private static double[] Subtract(double[] a, double[] b)
         {

@@ -109,16 +109,14 @@ namespace CaeModel
     /// A shell section of layers; each layer names its material, so the section names none.
     /// </summary>
     [Serializable]
-    public class CompositeShellSection : Section
+    public class CompositeShellSection : ShellSection
     {
         // Variables                                                                                                                
         private List<CompositeLayer> _layers;
         private bool _symmetric;
-        private EquationContainer _offset;
 
 
         // Properties                                                                                                               
-        public EquationContainer Offset { get { return _offset; } set { _offset = value; } }
         public List<CompositeLayer> Layers { get { return _layers; } set { _layers = value; } }
         public bool Symmetric { get { return _symmetric; } set { _symmetric = value; } }
 
@@ -130,7 +128,6 @@ namespace CaeModel
         {
             _layers = layers;
             _symmetric = false;
-            _offset = EquationValues.Create(0);
         }
 
 

@@ -575,15 +575,15 @@ namespace PrePoMax
             foreach (Section section in _model.Sections.Values.Where(item => item.Active))
             {
                 List<ShellLayerData> layers = new List<ShellLayerData>();
-                if (section is ShellSection)
-                    layers.Add(GetShellLayerData(section.MaterialName, section.Thickness.Value, 0));
-                else if (section is CompositeShellSection composite)
+                if (section is CompositeShellSection composite)
                 {
                     List<CompositeLayer> compositeLayers = composite.Layers.ToList();
                     if (composite.Symmetric) compositeLayers.AddRange(composite.Layers.AsEnumerable().Reverse());
                     foreach (CompositeLayer layer in compositeLayers)
                         layers.Add(GetShellLayerData(layer.MaterialName, layer.Thickness.Value, layer.Angle.Value));
                 }
+                else if (section is ShellSection)
+                    layers.Add(GetShellLayerData(section.MaterialName, section.Thickness.Value, 0));
                 else continue;
                 //
                 MaterialOrientation orientation = _model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&

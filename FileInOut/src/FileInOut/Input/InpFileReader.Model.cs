@@ -22,7 +22,7 @@ namespace FileInOut.Input
             List<InpKeyword> keywords = ReadKeywords(fileName);
             FeModel model = new FeModel(Path.GetFileNameWithoutExtension(fileName));
             model.Properties.ModelSpace = ModelSpaceEnum.ThreeD;
-            model.Mesh = ReadMesh(keywords, errors);
+            model.Mesh = ReadMesh(keywords, errors, true);
             //
             Material material = null;
             Step step = null;

@@ -132,10 +132,11 @@ namespace FileInOut.Input
             }
             return keywords;
         }
-        private static FeMesh ReadMesh(List<InpKeyword> keywords, List<string> errors)
+        private static FeMesh ReadMesh(List<InpKeyword> keywords, List<string> errors, bool keepElementTypes = false)
         {
             Dictionary<int, FeNode> nodes = new Dictionary<int, FeNode>();
             Dictionary<int, FeElement> elements = new Dictionary<int, FeElement>();
+            Dictionary<int, string> elementIdType = new Dictionary<int, string>();
             OrderedDictionary<string, List<int>> nodeSets = new OrderedDictionary<string, List<int>>("Node sets",
                                                                                                       StringComparer.OrdinalIgnoreCase);
             OrderedDictionary<string, List<int>> elementSets = new OrderedDictionary<string, List<int>>("Element sets",
@@ -178,6 +179,7 @@ namespace FileInOut.Input
                                     break;
                                 }
                                 elements[id] = element;
+                                elementIdType[id] = type.ToUpperInvariant();
                                 ids.Add(id);
                             }
                             string elementSetName = keyword.Get("ELSET");
@@ -197,6 +199,21 @@ namespace FileInOut.Input
             }
             //
             FeMesh mesh = new FeMesh(nodes, elements, MeshRepresentation.Mesh);
+            // The parts keep the element types of the file their element kinds have, e.g. S8R
+            if (keepElementTypes)
+            {
+                foreach (BasePart part in mesh.Parts.Values)
+                {
+                    Enum[] elementTypes = part.GetElementTypeEnums();
+                    foreach (int elementId in part.Labels)
+                    {
+                        int index = ElementKinds.GetKindIndex(elements[elementId].GetType());
+                        if (index >= 0 && Enum.IsDefined(elementTypes[index].GetType(), elementIdType[elementId]))
+                            elementTypes[index] = (Enum)Enum.Parse(elementTypes[index].GetType(), elementIdType[elementId]);
+                    }
+                    part.SetElementTypeEnums(elementTypes);
+                }
+            }
             foreach (var entry in nodeSets)
             {
                 mesh.NodeSets.Add(entry.Key, new FeNodeSet(entry.Key, entry.Value.Distinct().ToArray()));

@@ -206,7 +206,7 @@ namespace FileInOut.Output.Calculix
             keywords.Add(GetTitle("Surfaces", mesh.Surfaces.Values, surface => GetSurface(surface, mesh)));
             keywords.Add(GetTitle("Materials", model.Materials.Values, GetMaterial));
             keywords.Add(GetTitle("Material orientations", model.MaterialOrientations.Values,
-                                  orientation => GetOrientation(orientation, mesh)));
+                                  orientation => GetOrientation(orientation, model)));
             // The elements the writer adds are numbered after the mesh elements
             int maxElementId = mesh.Elements.Count == 0 ? 0 : mesh.Elements.Keys.Max();
             keywords.Add(GetTitle("Sections", model.Sections.Values, section =>
@@ -216,7 +216,7 @@ namespace FileInOut.Output.Calculix
                 MaterialOrientation orientation = section is MassSection ? null :
                     model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&
                     item.RegionType == section.RegionType && item.RegionName == section.RegionName);
-                return GetSection(section, orientation == null ? "" : ", Orientation=" + orientation.Name);
+                return GetSection(section, orientation, model);
             }));
             //
             AddModelItemKeywords(keywords, model, maxElementId);
@@ -444,33 +444,113 @@ namespace FileInOut.Output.Calculix
             return GetLine(values.Select(value => value.Value).ToArray());
         }
         /// <summary>
-        /// A rectangular orientation by the directions of the x and y axes of the coordinate system, a cylindrical one
-        /// by two points on its z axis; then the rotation about the reference axis.
+        /// The material axes of the shell elements of the orientation's region as rectangular orientations: one for a region
+        /// of the same axes (a flat one), else one for each group of its elements of the same axes, on their element set.
         /// </summary>
-        private static CalculixKeyword GetOrientation(MaterialOrientation orientation, FeMesh mesh)
+        private static CalculixKeyword GetOrientation(MaterialOrientation orientation, FeModel model)
         {
-            // The default coordinate system "Global" is not one of the mesh's: its axes are the global ones
-            bool global = orientation.CoordinateSystemName == "Global";
-            if (!mesh.CoordinateSystems.TryGetValue(orientation.CoordinateSystemName ?? "", out CoordinateSystem coordinateSystem) &&
-                !global) return null;
-            double[][] axes = global ? new double[][] { new double[] { 1, 0, 0 }, new double[] { 0, 1, 0 } } : coordinateSystem.GetAxes();
-            double[] center = global ? null : coordinateSystem.Center();
-            string data = !global && coordinateSystem.Type == CoordinateSystemTypeEnum.Cylindrical ?
-                GetLine(center[0], center[1], center[2], center[0] + axes[2][0], center[1] + axes[2][1], center[2] + axes[2][2]) :
-                GetLine(axes[0][0], axes[0][1], axes[0][2], axes[1][0], axes[1][1], axes[1][2]);
-            data += ((int)orientation.ReferenceAxis + 1) + ", " + ToString(orientation.RotationAngle.Value) + Environment.NewLine;
-            return new CalKeyword("*Orientation, Name=" + orientation.Name + ", System=" +
-                                  (global ? CoordinateSystemTypeEnum.Rectangular : coordinateSystem.Type) + Environment.NewLine,
-                                  data);
+            List<Tuple<List<int>, double[][]>> groups = GetMaterialAxesGroups(model.GetElementIdsOfRegion(orientation),
+                                                                             orientation, model);
+            if (groups.Count == 1) return GetOrientation(orientation.Name, groups[0].Item2, 0);
+            CalKeyword keyword = new CalKeyword("** Material orientation " + orientation.Name + Environment.NewLine, "");
+            for (int i = 0; i < groups.Count; i++)
+            {
+                string name = orientation.Name + "_" + (i + 1);
+                keyword.Keywords.Add(GetSet("*Elset, Elset=" + CaeMesh.Globals.InternalName + name,
+                                            groups[i].Item1.Select(ToString)));
+                keyword.Keywords.Add(GetOrientation(name, groups[i].Item2, 0));
+            }
+            return keyword;
         }
-        private static CalculixKeyword GetSection(Section section, string orientation)
+        /// <summary>
+        /// A rectangular orientation by the material axes 1 and 2, turned by the angle about axis 3, the shell normal; the
+        /// solver projects axis 1 onto each shell element.
+        /// </summary>
+        private static CalKeyword GetOrientation(string name, double[][] axes, double angle)
         {
-            string elset = section.RegionName + orientation;
+            return new CalKeyword("*Orientation, Name=" + name + ", System=Rectangular" + Environment.NewLine,
+                                  GetLine(axes[0].Concat(axes[1]).ToArray()) +
+                                  (angle == 0 ? "" : "3, " + ToString(angle) + Environment.NewLine));
+        }
+        /// <summary>
+        /// The shell elements grouped by their material axes 1 and 2 (the axes of the orientation, the default axes of a
+        /// shell without one), the groups in the order of their first elements.
+        /// </summary>
+        private static List<Tuple<List<int>, double[][]>> GetMaterialAxesGroups(int[] elementIds, MaterialOrientation orientation,
+                                                                               FeModel model)
+        {
+            List<Tuple<List<int>, double[][]>> groups = new List<Tuple<List<int>, double[][]>>();
+            Dictionary<string, int> axesGroup = new Dictionary<string, int>();
+            foreach (int elementId in elementIds.OrderBy(id => id))
+            {
+                FeElement element = model.Mesh.Elements[elementId];
+                if (!MaterialOrientationCalculator.IsShellElement(element)) continue;
+                double[][] axes = MaterialOrientationCalculator.GetShellMaterialAxes(model.Mesh, element, orientation);
+                string key = string.Join(", ", axes.Take(2).SelectMany(axis => axis)
+                                                       .Select(value => ToString(Math.Round(value, 6) + 0)));
+                if (!axesGroup.TryGetValue(key, out int index))
+                {
+                    axesGroup.Add(key, index = groups.Count);
+                    groups.Add(Tuple.Create(new List<int>(), axes));
+                }
+                groups[index].Item1.Add(elementId);
+            }
+            return groups;
+        }
+        /// <summary>
+        /// A section; one with an orientation, or a composite one with plies at an angle, is written on each group of its
+        /// shell elements of the same material axes, each ply with an orientation turned by its angle.
+        /// </summary>
+        private static CalculixKeyword GetSection(Section section, MaterialOrientation orientation, FeModel model)
+        {
+            CompositeShellSection composite = section as CompositeShellSection;
+            List<CompositeLayer> layers = composite?.Layers.ToList();
+            if (composite != null && composite.Symmetric) layers.AddRange(composite.Layers.AsEnumerable().Reverse());
+            bool plyAngles = layers != null && layers.Any(layer => layer.Angle.Value != 0);
+            List<Tuple<List<int>, double[][]>> groups = orientation == null && !plyAngles ? new List<Tuple<List<int>, double[][]>>() :
+                GetMaterialAxesGroups(model.GetElementIdsOfRegion(section), orientation, model);
+            if (groups.Count == 0) return GetSection(section, section.RegionName, "", null);
+            //
+            string nl = Environment.NewLine;
+            CalKeyword keyword = new CalKeyword("** Section " + section.Name + nl, "");
+            for (int i = 0; i < groups.Count; i++)
+            {
+                // The orientations and element sets of a region of more groups are numbered; the orientation writes its own
+                string name = (orientation?.Name ?? section.Name) + (groups.Count == 1 ? "" : "_" + (i + 1));
+                string elset = groups.Count == 1 ? section.RegionName : CaeMesh.Globals.InternalName + name;
+                if (orientation == null && groups.Count > 1)
+                    keyword.Keywords.Add(GetSet("*Elset, Elset=" + elset, groups[i].Item1.Select(ToString)));
+                string[] plyOrientations = null;
+                if (plyAngles)
+                {
+                    plyOrientations = layers.Select((layer, j) => name + "_Ply" + (j + 1)).ToArray();
+                    for (int j = 0; j < layers.Count; j++)
+                        keyword.Keywords.Add(GetOrientation(plyOrientations[j], groups[i].Item2, layers[j].Angle.Value));
+                }
+                keyword.Keywords.Add(GetSection(section, elset, orientation == null ? "" : ", Orientation=" + name, plyOrientations));
+            }
+            return keyword;
+        }
+        private static CalKeyword GetSection(Section section, string elset, string orientation, string[] plyOrientations)
+        {
+            elset += orientation;
             switch (section)
             {
                 case SolidSection solid:
                     return new CalKeyword("*Solid section, Elset=" + elset + ", Material=" + solid.MaterialName + Environment.NewLine,
                                           solid.TwoD ? GetLine(solid.Thickness) : "");
+                case CompositeShellSection composite:
+                    StringBuilder sb = new StringBuilder();
+                    List<CompositeLayer> layers = composite.Layers.ToList();
+                    if (composite.Symmetric) layers.AddRange(composite.Layers.AsEnumerable().Reverse());
+                    for (int i = 0; i < layers.Count; i++)
+                    {
+                        sb.Append(ToString(layers[i].Thickness.Value)).Append(", , ").Append(layers[i].MaterialName);
+                        if (plyOrientations != null) sb.Append(", ").Append(plyOrientations[i]);
+                        sb.Append(Environment.NewLine);
+                    }
+                    return new CalKeyword("*Shell section, Elset=" + elset + ", Composite, Offset=" +
+                                          ToString(composite.Offset.Value) + Environment.NewLine, sb.ToString());
                 case ShellSection shell:
                     return new CalKeyword("*Shell section, Elset=" + elset + ", Material=" + shell.MaterialName +
                                           ", Offset=" + ToString(shell.Offset.Value) + Environment.NewLine, GetLine(shell.Thickness));
@@ -478,14 +558,6 @@ namespace FileInOut.Output.Calculix
                     return new CalKeyword("*Membrane section, Elset=" + elset + ", Material=" + membrane.MaterialName +
                                           ", Offset=" + ToString(membrane.Offset.Value) + Environment.NewLine,
                                           GetLine(membrane.Thickness));
-                case CompositeShellSection composite:
-                    StringBuilder sb = new StringBuilder();
-                    List<CompositeLayer> layers = composite.Layers.ToList();
-                    if (composite.Symmetric) layers.AddRange(composite.Layers.AsEnumerable().Reverse());
-                    foreach (CompositeLayer layer in layers)
-                        sb.Append(ToString(layer.Thickness.Value)).Append(", , ").Append(layer.MaterialName).Append(Environment.NewLine);
-                    return new CalKeyword("*Shell section, Elset=" + elset + ", Composite, Offset=" +
-                                          ToString(composite.Offset.Value) + Environment.NewLine, sb.ToString());
                 case DistributedMassSection distributedMass:
                     return new CalKeyword("*Mass, Elset=" + elset + Environment.NewLine, GetLine(distributedMass.Mass));
                 default:
