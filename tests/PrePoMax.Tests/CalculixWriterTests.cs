@@ -104,6 +104,90 @@ namespace PrePoMax.Tests
                 Assert.Contains("['9.523810E-03']", exec);
             });
         }
+        // The first bar of steel fixed at z = 0 in a static step with its total reaction; solved by Solve, which reads the
+        // rows of the .dat file
+        private const string SteelBar =
+            "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\npmx.import_file(W + 'bars.inp')\nregion = pmx.create.region\n" +
+            "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])\n" +
+            "pmx.model.sections.add_solid('Sec-1', 'Steel', region('ElementSetName', 'Bar'))\n" +
+            "step = pmx.model.steps.add_static('Step-1')\nstep.bcs.add_fixed('Fix-1', region('NodeSetName', 'Fixed'))\n" +
+            "step.history_outputs.add_nodal('NH-1', region('NodeSetName', 'Fixed'), ['RF'], totals_type='Only')";
+        private const string Solve = "pmx.export_to_calculix(W + 'bars.inp')\nsubprocess.run(['ccx', 'bars'], cwd=W, capture_output=True)\n" +
+                                     "rows = [line.split() for line in open(W + 'bars.dat')]";
+        [Fact]
+        public void DistributionsScaleTheValuesAtTheNodesAndFacesTheyAreWrittenOn()
+        {
+            Run(false, string.Join("\n", SteelBar,
+                "faces = lambda ids: pmx.create.selection_by_ids('femodel', 'surfaces', 'element_faces', ids)",
+                "pmx.model.distributions.add_from_equation('DistZ', '=z*4')",
+                "pmx.model.distributions.add_from_equation('DistV', ['=1', '=1', '=z'])",
+                "pmx.model.initial_conditions.add_temperature('IC-1', region('NodeSetName', 'Tip'), 10, distribution_name='DistZ')",
+                "step.loads.add_pressure('P-1', faces([21]), 5, distribution_name='DistZ')",
+                "step.loads.add_surface_traction('T-1', faces([21]), p3=3, distribution_name='DistV')",
+                "step.history_outputs.add_nodal('NH-2', region('NodeSetName', 'Tip'), ['NT'])",
+                "step = pmx.model.steps.add_static('Step-2')",
+                "step.bcs.add_fixed('Fix-2', region('NodeSetName', 'Fixed'))",
+                "middle = pmx.create.selection_by_ids('femodel', 'nodes', 'nodes', [5, 6, 7, 8])",
+                "step.bcs.add_displacement_rotation('D-1', middle, u3=1, distribution_name='DistZ')",
+                "step.history_outputs.add_nodal('NH-3', middle, ['U'])", Solve,
+                "print([row[-1] for row in rows if len(row) == 3 or row[:1] in (['8'], ['12'])])"), (folder, exec) =>
+            {
+                // At z = 2 the pressure 5 x 8 on the unit face less the traction 3 x 2 and the temperature 10 x 8; at z = 1
+                // the displacement 1 x 4
+                Assert.Contains("['3.400000E+01', '8.000000E+01', '4.000000E+00']", exec);
+            });
+        }
+        [Fact]
+        public void GravityOnAPointMassSectionLoadsItsMasses()
+        {
+            Run(false, string.Join("\n", SteelBar,
+                "pmx.model.sections.add_point_mass('SecTipM', region('NodeSetName', 'Tip'), 0.002)",
+                "step.loads.add_gravity('G-1', region('MassSection', 'SecTipM'), f3=-9810)", Solve,
+                "print([row[-1] for row in rows if len(row) == 3])"), (folder, exec) =>
+            {
+                // The weight of the four masses, 4 x 0.002 x 9810
+                Assert.Contains("['7.848000E+01']", exec);
+            });
+        }
+        // A plate 2 x 1 of two S8R elements in the element set Plies, pulled by 6 along x at x = 2 (1, 4, 1 at its nodes)
+        private const string PlateInp =
+            "*NODE\n1, 0, 0, 0\n2, 0.5, 0, 0\n3, 1, 0, 0\n4, 1.5, 0, 0\n5, 2, 0, 0\n6, 0, 0.5, 0\n7, 1, 0.5, 0\n8, 2, 0.5, 0\n" +
+            "9, 0, 1, 0\n10, 0.5, 1, 0\n11, 1, 1, 0\n12, 1.5, 1, 0\n13, 2, 1, 0\n" +
+            "*ELEMENT, TYPE=S8R, ELSET=Plies\n1, 1, 3, 11, 9, 2, 7, 10, 6\n2, 3, 5, 13, 11, 4, 8, 12, 7\n" +
+            "*NSET, NSET=Left\n1, 6, 9\n*NSET, NSET=Corner\n1\n*NSET, NSET=TipC\n5, 13\n*NSET, NSET=TipMid\n8\n" +
+            "*NSET, NSET=All, GENERATE\n1, 13\n";
+        [Fact]
+        public void CompositePliesAndOrientationsTurnTheMaterialAxesAboutTheShellNormal()
+        {
+            Run(false, string.Join("\n",
+                "open(W + 'plate.inp', 'w').write('" + PlateInp.Replace("\n", "\\n") + "')",
+                "region = pmx.create.region",
+                "def u1(layers, axis=None, angle=0):",
+                "    pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                "    pmx.import_file(W + 'plate.inp')",
+                "    pmx.model.materials.add('Ortho', [pmx.create.elastic_engineering_constants(",
+                "        [[140000, 10000, 10000, 0.3, 0.3, 0.4, 5000, 5000, 3571.4, 0]])])",
+                "    pmx.model.sections.add_composite_shell('Lam', region('ElementSetName', 'Plies'), layers)",
+                "    if axis: pmx.model.material_orientations.add('Ori', region('ElementSetName', 'Plies'), reference_axis=axis, " +
+                "rotation_angle_deg=angle)",
+                "    step = pmx.model.steps.add_static('Step-1')",
+                "    step.bcs.add_displacement_rotation('Left', region('NodeSetName', 'Left'), u1=0)",
+                "    step.bcs.add_displacement_rotation('Corner', region('NodeSetName', 'Corner'), u2=0)",
+                "    step.bcs.add_displacement_rotation('Flat', region('NodeSetName', 'All'), u3=0)",
+                "    step.loads.add_concentrated_force('F1', region('NodeSetName', 'TipC'), f1=1)",
+                "    step.loads.add_concentrated_force('F4', region('NodeSetName', 'TipMid'), f1=4)",
+                "    step.history_outputs.add_nodal('NH-1', region('NodeSetName', 'TipMid'), 'U')",
+                "    pmx.export_to_calculix(W + 'solved.inp')",
+                "    subprocess.run(['ccx', 'solved'], cwd=W, capture_output=True)",
+                "    return [line.split()[1] for line in open(W + 'solved.dat') if line.split()[:1] == ['8']]",
+                "print(u1([[0.025, 'Ortho', 90]] * 4), u1([[0.1, 'Ortho', 0]], 'X', 30), u1([[0.1, 'Ortho', 0]], 'Y'))"), (folder, exec) =>
+            {
+                // U1 = 6 x 2 / (1 x 0.1) / E along x: E2 = 10000 for plies at 90 degrees and for axis 1 along y; at 30 degrees
+                // 1 / E = c^4 / E1 + (1 / G12 - 2 nu12 / E1) s^2 c^2 + s^4 / E2
+                Assert.Contains("['1.200000E-02'] ['5.635714E-03'] ['1.200000E-02']", exec);
+                Assert.Contains("*Element, Type=S8R, Elset=", File.ReadAllText(Path.Combine(folder, "solved.inp")));
+            });
+        }
         [Fact]
         public void EveryModelItemIsWrittenAsCalculixTakesItAndSolves()
         {
