@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace PrePoMax.Tests
@@ -9,7 +10,7 @@ namespace PrePoMax.Tests
     // found by angle on a cylinder, the remeshing of half a plate's shell elements by the Mmg stand-in, which keeps them
     // joined to the other half, the split of the cylinder by the plate through its middle into two parts by the NetGen
     // stand-in; the prism boundary layer the NetGen stand-in grows from a face of a bar of tetrahedra, which it refuses to
-    // grow again into the prisms
+    // grow again into the prisms; the surfaces on the faces these tools remove become invalid, the others stay valid
     public class MeshToolTests
     {
         [Fact]
@@ -90,6 +91,44 @@ namespace PrePoMax.Tests
                     string exec = session.Send(Session.Exec(1, script));
                     Assert.Contains("['C3D4', 'C3D6'] 40.0 True\\n fatal error: A boundary layer is grown into tetrahedra only by the gmsh stand-in " +
                                     "of NetGen: the part has C3D6 elements", exec);
+                    session.Exit(2);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+        [Fact]
+        public void MeshToolsLeaveTheSurfacesOnTheirRemovedFacesInvalid()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "pmx-tool-surfaces-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string[] shapes = { "Box(1) = {20, 0, 0, 10, 2, 2};", "Cylinder(1) = {0, 0, 0, 0, 0, 20, 5};", "Rectangle(1) = {-6, -6, 10, 20, 12};" };
+            string[] brepFileNames = new[] { "Bar", "Cyli", "Rect" }.Select((name, i) => Session.WriteBrep(folder, name, shapes[i])).ToArray();
+            try
+            {
+                string script = string.Join("\n",
+                    "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+                    "for name in " + "[r'" + string.Join("', r'", brepFileNames) + "']: pmx.import_file(name)",
+                    "pmx.model.mesh.generate(['Bar', 'Cyli', 'Rect'])",
+                    "box = lambda target, by, a, b: pmx.create.selection_by_box('femodel', target, a, b, by, completely_inside=True)",
+                    "S = pmx.model.surfaces",
+                    "S.add('End', box('surfaces', 'Surface', [29.9, -1, -1], [30.1, 3, 3]))",
+                    "S.add('Side', box('surfaces', 'Surface', [-6, -6, 12], [6, 6, 19]))",
+                    "S.add('Left', box('surfaces', 'Surface', [-7, -7, 9.9], [4, 7, 10.1]))",
+                    "S.add('Right', box('surfaces', 'Surface', [5.5, -7, 9.9], [15, 7, 10.1]))",
+                    "pmx.model.node_sets.add('RightNodes', box('nodes', 'Node', [5.5, -7, 9.9], [15, 7, 10.1]))",
+                    "S.add_from_node_set('FromNodes', 'RightNodes')",
+                    "pmx.model.mesh.generate_boundary_layer(box('geometry', 'GeometrySurface', [29.9, -1, -1], [30.1, 3, 3]), 0.5)",
+                    "pmx.model.mesh.remesh_elements(box('elements', 'Element', [-7, -7, 9], [4, 7, 11]), max_size=0.3)",
+                    "S.add('Cut', pmx.create.selection_by_ids('femodel', 'surfaces', 'parts', [3]))",
+                    "pmx.model.mesh.split_part_mesh_using_surface(pmx.create.region('PartName', 'Cyli'), pmx.create.region('SurfaceName', 'Cut'))",
+                    "print([S[name].valid for name in ('End', 'Side', 'Left', 'Right', 'FromNodes')], S['FromNodes'].area == S['Right'].area > 0)");
+                using (Session session = new Session(folder))
+                {
+                    string exec = session.Send(Session.Exec(1, script));
+                    Assert.Contains("[False, False, False, True, True] True\\n", exec);
                     session.Exit(2);
                 }
             }

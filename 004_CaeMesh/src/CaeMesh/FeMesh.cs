@@ -813,7 +813,8 @@ namespace CaeMesh
             double area = 0;
             if (surface.FaceIds != null)
             {
-                foreach (int faceId in surface.FaceIds)
+                // The faces of removed elements leave the surface invalid (Controller.CheckAndUpdateModelValidity)
+                foreach (int faceId in surface.FaceIds.Where(id => _elements.ContainsKey(FeSurface.GetElementIdFromFaceId(id))))
                     area += GetCellAreaAndNormal(GetElementFaceNodeIds(FeSurface.GetElementIdFromFaceId(faceId),
                                                                        FeSurface.GetFaceNameFromFaceId(faceId)), out _);
             }

@@ -57,6 +57,17 @@ namespace PrePoMax
                 foreach (FeElementSet elementSet in mesh.ElementSets.Values)
                     elementSet.Valid = AreLabelsValid(elementSet.Labels, elementSet.CreatedFromParts ? (Func<int, bool>)partIds.Contains :
                                                       mesh.Elements.ContainsKey, emptySelectionsAreOK);
+                // A surface is valid while the faces of its selection exist, one made from sets while they are valid
+                foreach (FeSurface surface in mesh.Surfaces.Values)
+                {
+                    if (surface.CreatedFrom == FeSurfaceCreatedFrom.NodeSet)
+                        surface.Valid = mesh.NodeSets.TryGetValue(surface.CreatedFromNodeSetName ?? "", out FeNodeSet nodeSet) && nodeSet.Valid;
+                    else if (surface.ElementFaces.Count > 0)
+                        surface.Valid = surface.ElementFaces.Values.All(name => mesh.ElementSets.TryGetValue(name, out FeElementSet elementSet) &&
+                                                                                elementSet.Valid);
+                    else surface.Valid = AreLabelsValid(surface.FaceIds?.Select(FeSurface.GetElementIdFromFaceId).ToArray(),
+                                                        mesh.Elements.ContainsKey, emptySelectionsAreOK);
+                }
             }
             _model.UpdateRegionItemsValidity();
             _form?.RegenerateTree();
