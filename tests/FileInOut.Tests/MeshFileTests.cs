@@ -104,6 +104,20 @@ namespace FileInOut.Tests
                 Assert.All(read.Elements.Values, element => Assert.IsType<LinearTriangleElement>(element));
             }
         }
+        [Fact]
+        public void HexahedronExportedAsMmgIsReadBack()
+        {
+            string hexahedron = Path.Combine(_directory, "hexahedron.mesh");
+            File.WriteAllText(hexahedron, "MeshVersionFormatted 2\nDimension 3\nVertices\n8\n" +
+                              string.Concat(_corners.Select(corner => string.Join(" ", corner) + " 0\n")) + "Hexahedra\n1\n1 2 3 4 5 6 7 8 1\nEnd\n");
+            FeMesh mesh = MmgFileReader.Read(hexahedron, MeshRepresentation.Mesh);
+            string mmg = Path.Combine(_directory, "export.mesh");
+            MeshFileWriter.Write(mmg, mesh, mesh.Parts.Keys.ToArray(), MeshExportFormatEnum.MMG);
+            //
+            FeElement element = Assert.Single(MmgFileReader.Read(mmg, MeshRepresentation.Mesh).Elements.Values);
+            Assert.IsType<LinearHexaElement>(element);
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 8 }, element.NodeIds);
+        }
 
         #endregion
 
