@@ -6,7 +6,7 @@ using Xunit;
 namespace PrePoMax.Tests
 {
     // A gmsh box exported through pmx to .brep (its own BREP) and .step (written by gmsh), and its stl tessellation to
-    // .stl, each imported back
+    // .stl, each imported back; the export leaves the user's files in the work directory as they were and adds only its own
     public class GeometryExportTests
     {
         [Fact]
@@ -30,9 +30,13 @@ namespace PrePoMax.Tests
                 string script = string.Join("\n",
                     "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
                     "pmx.import_file(r'" + Path.Combine(folder, "box.brep") + "')",
+                    "import os",
+                    "before = os.listdir(r'" + folder + "')",
+                    "open(r'" + Path.Combine(folder, "box.brep") + "', 'w').write('mine')",
                     "pmx.export_geometry('box', r'" + Path.Combine(folder, "out.brep") + "')",
                     "pmx.export_geometry('box', r'" + Path.Combine(folder, "out.step") + "')",
                     "pmx.export_geometry('box', r'" + Path.Combine(folder, "out.txt") + "', format='stp')",
+                    "print(sorted(set(os.listdir(r'" + folder + "')) - set(before)), open(r'" + Path.Combine(folder, "box.brep") + "').read())",
                     "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
                     "pmx.import_file(r'" + Path.Combine(folder, "out.brep") + "')",
                     "pmx.import_file(r'" + Path.Combine(folder, "out.step") + "')",
@@ -44,6 +48,7 @@ namespace PrePoMax.Tests
                 using (Session session = new Session(folder))
                 {
                     string exec = session.Send(Session.Exec(1, script));
+                    Assert.Contains("['out.brep', 'out.step', 'out.txt'] mine\\n", exec);
                     Assert.Contains("[6000.0, 6000.0] [2200.0, 2200.0]", exec);
                     Assert.StartsWith("ISO-10303-21", File.ReadAllText(Path.Combine(folder, "out.txt")));
                     session.Exit(2);

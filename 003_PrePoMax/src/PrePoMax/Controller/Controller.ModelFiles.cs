@@ -340,21 +340,31 @@ namespace PrePoMax
                 return;
             }
             //
-            StringBuilder script = new StringBuilder("SetFactory(\"OpenCASCADE\");\n");
-            foreach (GeometryPart part in parts)
+            // The intermediate files are written to a folder of their own in the work directory, removed after
+            string directory = Path.Combine(_settings.GetWorkDirectory(), "Export_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            try
             {
-                string brepFileName = Path.Combine(_settings.GetWorkDirectory(), part.Name + ".brep");
-                File.WriteAllText(brepFileName, part.CADFileData);
-                script.Append("Merge \"" + brepFileName + "\";\n");
+                StringBuilder script = new StringBuilder("SetFactory(\"OpenCASCADE\");\n");
+                foreach (GeometryPart part in parts)
+                {
+                    string brepFileName = Path.Combine(directory, part.Name + ".brep");
+                    File.WriteAllText(brepFileName, part.CADFileData);
+                    script.Append("Merge \"" + brepFileName + "\";\n");
+                }
+                string scriptFileName = Path.Combine(directory, Path.GetFileName(fileName) + ".geo");
+                File.WriteAllText(scriptFileName, script.ToString());
+                // gmsh takes the format from the extension of its output file: it writes one of the format's extension
+                string gmshFileName = scriptFileName + (format == GeometryExportFormatEnum.STP ? ".step" : ".brep");
+                string argument = "\"" + scriptFileName + "\" -0 -format " + (format == GeometryExportFormatEnum.STP ? "step" : "brep") +
+                                  " -o \"" + gmshFileName + "\"";
+                RunGeometryTool("Gmsh export", MesherRunnerTools.FindExecutable("gmsh"), argument, gmshFileName);
+                File.Copy(gmshFileName, fileName, true);
             }
-            string scriptFileName = Path.Combine(_settings.GetWorkDirectory(), Path.GetFileName(fileName) + ".geo");
-            File.WriteAllText(scriptFileName, script.ToString());
-            // gmsh takes the format from the extension of its output file: it writes one of the format's extension
-            string gmshFileName = scriptFileName + (format == GeometryExportFormatEnum.STP ? ".step" : ".brep");
-            string argument = "\"" + scriptFileName + "\" -0 -format " + (format == GeometryExportFormatEnum.STP ? "step" : "brep") +
-                              " -o \"" + gmshFileName + "\"";
-            RunGeometryTool("Gmsh export", MesherRunnerTools.FindExecutable("gmsh"), argument, gmshFileName);
-            File.Copy(gmshFileName, fileName, true);
+            finally
+            {
+                Directory.Delete(directory, true);
+            }
         }
         // The parts of the result in their deformed shape: the displacements times the factor are added to the nodes
         public void ExportResults(string[] partNames, string fileName, ResultsExportFormatEnum format, string resultName,
