@@ -15,6 +15,9 @@ namespace PrePoMax.ControllerTests
     // with Debian's gmsh and libgmsh installed
     public class ControllerSweepMeshTests
     {
+        // A box 4 x 4 x 2 with a through hole of radius 1 along z
+        private const string HoledBlock = "Box(1) = {0, 0, 0, 4, 4, 2};\nCylinder(2) = {2, 2, -1, 0, 0, 4, 1};\n" +
+                                          "BooleanDifference{ Volume{1}; Delete; }{ Volume{2}; Delete; }\n";
         // The part meshed with elements of the size 0.5, first order unless asked, by the mesher setup item
         private static FeElement[] Mesh(Controller controller, string[] partNames, MeshSetupItem meshSetupItem,
                                         bool secondOrder = false, bool midsideNodesOnGeometry = false)
@@ -178,6 +181,21 @@ namespace PrePoMax.ControllerTests
                 HashSet<string> keys = new HashSet<string>(coor.Select(c => key(c[0], c[1], c[2])));
                 Assert.All(coor, c => Assert.Contains(key(-c[0], c[1], c[2]), keys));
                 Assert.Equal(keys.Count, elements.SelectMany(element => element.NodeIds).Distinct().Count());
+            }
+        }
+
+        [Fact]
+        public void HoledBlockIsSweptWithTheItemsDefaults()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                // The walls of the box and the side of the hole, closed about its seam, get one number of element layers
+                string[] partNames = form.Controller.ImportCadFile(WriteBrep("holed", HoledBlock));
+                FeElement[] elements = Mesh(form.Controller, partNames, new SweepMesh("Sweep_Mesh-1"));
+                //
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                Assert.InRange(form.Controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 32 - 2 * Math.PI,
+                               1.01 * (32 - 2 * Math.PI));
             }
         }
 

@@ -213,6 +213,7 @@ namespace PrePoMax
                 Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)sweepMesh.AlgorithmRecombine);
             Gmsh.Model.Mesh.SetTransfiniteAutomatic(recombine: groups.Count == 0);
             foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
+            AddGmshDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds, edgeIdNumOfElements);
             if (groups.Count == 0) SetEvenSourceEdgeNumOfElements(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys);
             // The revolved blocks divide the angles between their levels; their arcs and the edges their sources are
             // turned onto get the numbers of elements the turned source meshes put on them
@@ -487,6 +488,36 @@ namespace PrePoMax
                 }
             }
             return edgeIdNumOfElements;
+        }
+        // The direction edges the item's numbers of elements per layer and the local sizes leave get one number for each layer
+        // group of a block, or for all the direction edges of a block without layer groups: the number an edge of the group
+        // has, else the most gmsh's automatic transfinite counts put on them, so that a seam wall, which keeps gmsh's seam
+        // nodes, and the other walls have the same layers
+        private static void AddGmshDirectionEdgeNumOfElements(SweepMesh sweepMesh, List<SweepBlock> blocks,
+                                                              Dictionary<int, int[]> surfaceIdEdgeIds,
+                                                              Dictionary<int, int> edgeIdNumOfElements)
+        {
+            Gmsh.Model.Mesh.Generate(1);
+            for (int i = 0; i < blocks.Count; i++)
+            {
+                if (blocks[i].IsRevolved) continue;
+                int[][] layerGroupEdgeIds = sweepMesh.LayerGroupEdgeIds != null && i < sweepMesh.LayerGroupEdgeIds.Length
+                                            ? sweepMesh.LayerGroupEdgeIds[i] : null;
+                if (layerGroupEdgeIds == null || layerGroupEdgeIds.Length == 0)
+                    layerGroupEdgeIds = new int[][] { SweepWallTopology.Classify(blocks[i].SourceSurfaceIds, blocks[i].WallSurfaceIds,
+                                                                                 blocks[i].TargetSurfaceIds, surfaceIdEdgeIds)
+                                                                       .SelectMany(wall => wall.DirectionEdgeIds).Distinct().ToArray() };
+                foreach (int[] edgeIds in layerGroupEdgeIds.Where(ids => !ids.All(edgeIdNumOfElements.ContainsKey)))
+                {
+                    int numberedEdgeId = edgeIds.FirstOrDefault(edgeIdNumOfElements.ContainsKey);
+                    int numOfElements = numberedEdgeId != 0 ? edgeIdNumOfElements[numberedEdgeId]
+                                                            : edgeIds.Max(edgeId => GetNumOfElements(1, edgeId));
+                    foreach (int edgeId in edgeIds.Where(id => !edgeIdNumOfElements.ContainsKey(id)))
+                        edgeIdNumOfElements[edgeId] = numOfElements;
+                }
+            }
+            Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
+            foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
         }
         // The local numbers of elements of the edges of the blocks that the item's numbers of elements per layer leave:
         // a direction edge gives its number to all direction edges of its block, a source or target edge to the edge across
