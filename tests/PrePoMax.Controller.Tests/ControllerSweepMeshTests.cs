@@ -200,6 +200,24 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void CylinderIsSweptIntoTheSameMeshEachTime()
+        {
+            // The caps meshed by gmsh's Frontal-Delaunay for quads, the item's default, changed from run to run
+            string[] meshes = new string[3];
+            for (int i = 0; i < meshes.Length; i++)
+            {
+                using (FrmMain form = new FrmMain())
+                {
+                    string[] partNames = form.Controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
+                    Mesh(form.Controller, partNames, new SweepMesh("Sweep_Mesh-1"));
+                    meshes[i] = string.Join(" ", form.Controller.Model.Mesh.Nodes.Values.OrderBy(node => node.Id)
+                                                                              .SelectMany(node => node.Coor).Select(value => value.ToString("R")));
+                }
+            }
+            Assert.All(meshes, mesh => Assert.Equal(meshes[0], mesh));
+        }
+
+        [Fact]
         public void TwoSweepBlocksOfTheItemAreSweptIntoHexahedra()
         {
             using (FrmMain form = new FrmMain())

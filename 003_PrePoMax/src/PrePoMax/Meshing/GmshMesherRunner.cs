@@ -200,11 +200,17 @@ namespace PrePoMax
             HashSet<int> quadWildSurfaceIds = new HashSet<int>(groups.SelectMany(group => group.SurfaceIds));
             // The source and side surfaces are meshed with quads by the item's 2D algorithm, unless QuadWild meshes the
             // sources, and recombination; the direction edges get the numbers of elements of
-            // the layers after the automatic transfinite counts; the targets get the swept source meshes
+            // the layers after the automatic transfinite counts; the targets get the swept source meshes. Debian's gmsh 4.8
+            // solves the cross field of Frontal-Delaunay for quads and of the packing of parallelograms in an order of its
+            // memory addresses, so their meshes change from run to run: Frontal-Delaunay meshes in their place
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
             Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
+            SweepAlgorithmMesh2DEnum algorithmMesh2D = sweepMesh.SweepAlgorithmMesh2D;
+            if (algorithmMesh2D == SweepAlgorithmMesh2DEnum.FrontalDelaunayForQuads ||
+                algorithmMesh2D == SweepAlgorithmMesh2DEnum.PackingOfParallelograms)
+                algorithmMesh2D = SweepAlgorithmMesh2DEnum.FrontalDelaunay;
             if (sweepMesh.SourceMesher == SweepSourceMesherEnum.GMSH)
-                Gmsh.Option.SetNumber("Mesh.Algorithm", (int)sweepMesh.SweepAlgorithmMesh2D);
+                Gmsh.Option.SetNumber("Mesh.Algorithm", (int)algorithmMesh2D);
             Gmsh.Option.SetNumber("Mesh.RecombineAll", groups.Count == 0 ? 1 : 0);
             if (groups.Count > 0)
                 foreach (int surfaceId in surfaceIdEdgeIds.Keys.Where(id => !quadWildSurfaceIds.Contains(id)))
