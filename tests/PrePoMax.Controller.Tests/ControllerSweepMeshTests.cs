@@ -185,6 +185,28 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void HalvesOfABlockWithAHoleAreSweptOneAndMirrored()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                var create = controller.PythonApi.create;
+                // The block split through its hole at y = 2: each half triangulates the faces they share inside in its own way
+                controller.ImportCadFile(WriteBrep("holed", HoledBlock));
+                controller.PythonApi.model.geometry.parts.split_solid(create.selection_by_ids("geometry", "parts", "parts",
+                    new[] { controller.Model.Geometry.Parts["holed"].PartId }),
+                    create.split_tool_plane_by_point_and_normal(new[] { 2.0, 2, 1 }, new[] { 0.0, 1, 0 }));
+                FeElement[] elements = Mesh(controller, new[] { "Compound" }, new SweepMesh("Sweep_Mesh-1"));
+                //
+                Func<double, double, double, string> key = (x, y, z) => Math.Round(x, 6) + " " + (Math.Round(y, 6) + 0.0) + " " +
+                                                                        Math.Round(z, 6);
+                double[][] coor = elements.SelectMany(element => GetCoor(controller, element)).ToArray();
+                HashSet<string> keys = new HashSet<string>(coor.Select(c => key(c[0], c[1], c[2])));
+                Assert.All(coor, c => Assert.Contains(key(c[0], 4 - c[1], c[2]), keys));
+            }
+        }
+
+        [Fact]
         public void HoledBlockIsSweptWithTheItemsDefaults()
         {
             using (FrmMain form = new FrmMain())

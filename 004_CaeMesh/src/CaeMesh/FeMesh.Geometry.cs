@@ -10,7 +10,8 @@ namespace CaeMesh
         #region Shared items
 
         /// <summary>
-        /// The faces of the parts that coincide with a face of another part. A key is the GmshTopologyId of a face and
+        /// The faces of the parts that coincide with a face of another part: faces whose edges coincide, as the parts
+        /// triangulate a shared face each in its own way inside. A key is the GmshTopologyId of a face and
         /// its value the GmshTopologyId of the coinciding face of the first part that has it. If onlyToEarlierParts is
         /// false, the first faces are also mapped to a coinciding face of a later part.
         /// </summary>
@@ -37,7 +38,10 @@ namespace CaeMesh
                 int count = faces ? visualization.FaceCount : visualization.EdgeCount;
                 for (int itemId = 0; itemId < count; itemId++)
                 {
-                    int[] nodeIds = faces ? visualization.GetNodeIdsForFaceId(itemId) : visualization.GetNodeIdsForEdgeId(itemId).ToArray();
+                    int[] nodeIds = !faces ? visualization.GetNodeIdsForEdgeId(itemId).ToArray()
+                                    : visualization.FaceEdgeIds != null && visualization.FaceEdgeIds[itemId].Length > 0
+                                      ? visualization.FaceEdgeIds[itemId].SelectMany(visualization.GetNodeIdsForEdgeId).ToArray()
+                                      : visualization.GetNodeIdsForFaceId(itemId);
                     string signature = string.Join(" ", nodeIds.Select(nodeKey).Distinct().OrderBy(key => key));
                     int id = GmshTopologyId(itemId, part.PartId);
                     if (signatureFirstId.TryGetValue(signature, out int firstId))

@@ -294,7 +294,8 @@ namespace PrePoMax
             if (symmetry != null)
                 output.Add("Sweep symmetry: the meshes of " + symmetry.MasterParts.Length + " cell/s are mirrored onto " +
                            symmetry.PartIds.Length + " cell/s across " + symmetry.Planes.Length + " plane/s.");
-            else if (reason != null) output.Add("Sweep symmetry: every cell is swept, as " + reason + ".");
+            else output.Add("Sweep symmetry: every cell is swept, as " +
+                            (reason ?? "the cells are not mirror images of each other across the planes of the faces they share") + ".");
             return symmetry;
         }
         // The gmsh volume of the cell of the compound part: the cells are the solids of the compound in their order
