@@ -15,6 +15,9 @@ namespace PrePoMax.ControllerTests
     // with Debian's gmsh and libgmsh installed
     public class ControllerSweepMeshTests
     {
+        // A box 4 x 4 x 2 with a through hole of radius 1 along z
+        private const string HoledBlock = "Box(1) = {0, 0, 0, 4, 4, 2};\nCylinder(2) = {2, 2, -1, 0, 0, 4, 1};\n" +
+                                          "BooleanDifference{ Volume{1}; Delete; }{ Volume{2}; Delete; }\n";
         // The part meshed with elements of the size 0.5, first order unless asked, by the mesher setup item
         private static FeElement[] Mesh(Controller controller, string[] partNames, MeshSetupItem meshSetupItem,
                                         bool secondOrder = false, bool midsideNodesOnGeometry = false)
@@ -179,6 +182,61 @@ namespace PrePoMax.ControllerTests
                 Assert.All(coor, c => Assert.Contains(key(-c[0], c[1], c[2]), keys));
                 Assert.Equal(keys.Count, elements.SelectMany(element => element.NodeIds).Distinct().Count());
             }
+        }
+
+        [Fact]
+        public void HalvesOfABlockWithAHoleAreSweptOneAndMirrored()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                var create = controller.PythonApi.create;
+                // The block split through its hole at y = 2: each half triangulates the faces they share inside in its own way
+                controller.ImportCadFile(WriteBrep("holed", HoledBlock));
+                controller.PythonApi.model.geometry.parts.split_solid(create.selection_by_ids("geometry", "parts", "parts",
+                    new[] { controller.Model.Geometry.Parts["holed"].PartId }),
+                    create.split_tool_plane_by_point_and_normal(new[] { 2.0, 2, 1 }, new[] { 0.0, 1, 0 }));
+                FeElement[] elements = Mesh(controller, new[] { "Compound" }, new SweepMesh("Sweep_Mesh-1"));
+                //
+                Func<double, double, double, string> key = (x, y, z) => Math.Round(x, 6) + " " + (Math.Round(y, 6) + 0.0) + " " +
+                                                                        Math.Round(z, 6);
+                double[][] coor = elements.SelectMany(element => GetCoor(controller, element)).ToArray();
+                HashSet<string> keys = new HashSet<string>(coor.Select(c => key(c[0], c[1], c[2])));
+                Assert.All(coor, c => Assert.Contains(key(c[0], 4 - c[1], c[2]), keys));
+            }
+        }
+
+        [Fact]
+        public void HoledBlockIsSweptWithTheItemsDefaults()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                // The walls of the box and the side of the hole, closed about its seam, get one number of element layers
+                string[] partNames = form.Controller.ImportCadFile(WriteBrep("holed", HoledBlock));
+                FeElement[] elements = Mesh(form.Controller, partNames, new SweepMesh("Sweep_Mesh-1"));
+                //
+                Assert.All(elements, element => Assert.IsType<LinearHexaElement>(element));
+                Assert.InRange(form.Controller.Model.Mesh.Parts[partNames[0]].MassProperties.Volume, 32 - 2 * Math.PI,
+                               1.01 * (32 - 2 * Math.PI));
+            }
+        }
+
+        [Fact]
+        public void CylinderIsSweptIntoTheSameMeshEachTime()
+        {
+            // The caps meshed by gmsh's Frontal-Delaunay for quads, the item's default, changed from run to run
+            string[] meshes = new string[3];
+            for (int i = 0; i < meshes.Length; i++)
+            {
+                using (FrmMain form = new FrmMain())
+                {
+                    string[] partNames = form.Controller.ImportCadFile(WriteBrep("cylinder", "Cylinder(1) = {0, 0, 0, 0, 0, 1, 3};\n"));
+                    Mesh(form.Controller, partNames, new SweepMesh("Sweep_Mesh-1"));
+                    meshes[i] = string.Join(" ", form.Controller.Model.Mesh.Nodes.Values.OrderBy(node => node.Id)
+                                                                              .SelectMany(node => node.Coor).Select(value => value.ToString("R")));
+                }
+            }
+            Assert.All(meshes, mesh => Assert.Equal(meshes[0], mesh));
         }
 
         [Fact]

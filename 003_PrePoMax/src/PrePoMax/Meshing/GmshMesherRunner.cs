@@ -200,11 +200,17 @@ namespace PrePoMax
             HashSet<int> quadWildSurfaceIds = new HashSet<int>(groups.SelectMany(group => group.SurfaceIds));
             // The source and side surfaces are meshed with quads by the item's 2D algorithm, unless QuadWild meshes the
             // sources, and recombination; the direction edges get the numbers of elements of
-            // the layers after the automatic transfinite counts; the targets get the swept source meshes
+            // the layers after the automatic transfinite counts; the targets get the swept source meshes. Debian's gmsh 4.8
+            // solves the cross field of Frontal-Delaunay for quads and of the packing of parallelograms in an order of its
+            // memory addresses, so their meshes change from run to run: Frontal-Delaunay meshes in their place
             double maxH = MesherRunnerTools.GetMaxElementSize(_controller, part);
             Gmsh.Option.SetNumber("Mesh.MeshSizeMax", maxH);
+            SweepAlgorithmMesh2DEnum algorithmMesh2D = sweepMesh.SweepAlgorithmMesh2D;
+            if (algorithmMesh2D == SweepAlgorithmMesh2DEnum.FrontalDelaunayForQuads ||
+                algorithmMesh2D == SweepAlgorithmMesh2DEnum.PackingOfParallelograms)
+                algorithmMesh2D = SweepAlgorithmMesh2DEnum.FrontalDelaunay;
             if (sweepMesh.SourceMesher == SweepSourceMesherEnum.GMSH)
-                Gmsh.Option.SetNumber("Mesh.Algorithm", (int)sweepMesh.SweepAlgorithmMesh2D);
+                Gmsh.Option.SetNumber("Mesh.Algorithm", (int)algorithmMesh2D);
             Gmsh.Option.SetNumber("Mesh.RecombineAll", groups.Count == 0 ? 1 : 0);
             if (groups.Count > 0)
                 foreach (int surfaceId in surfaceIdEdgeIds.Keys.Where(id => !quadWildSurfaceIds.Contains(id)))
@@ -213,6 +219,7 @@ namespace PrePoMax
                 Gmsh.Option.SetNumber("Mesh.RecombinationAlgorithm", (int)sweepMesh.AlgorithmRecombine);
             Gmsh.Model.Mesh.SetTransfiniteAutomatic(recombine: groups.Count == 0);
             foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
+            AddGmshDirectionEdgeNumOfElements(sweepMesh, blocks, surfaceIdEdgeIds, edgeIdNumOfElements);
             if (groups.Count == 0) SetEvenSourceEdgeNumOfElements(blocks, surfaceIdEdgeIds, edgeIdNumOfElements.Keys);
             // The revolved blocks divide the angles between their levels; their arcs and the edges their sources are
             // turned onto get the numbers of elements the turned source meshes put on them
@@ -287,7 +294,8 @@ namespace PrePoMax
             if (symmetry != null)
                 output.Add("Sweep symmetry: the meshes of " + symmetry.MasterParts.Length + " cell/s are mirrored onto " +
                            symmetry.PartIds.Length + " cell/s across " + symmetry.Planes.Length + " plane/s.");
-            else if (reason != null) output.Add("Sweep symmetry: every cell is swept, as " + reason + ".");
+            else output.Add("Sweep symmetry: every cell is swept, as " +
+                            (reason ?? "the cells are not mirror images of each other across the planes of the faces they share") + ".");
             return symmetry;
         }
         // The gmsh volume of the cell of the compound part: the cells are the solids of the compound in their order
@@ -487,6 +495,36 @@ namespace PrePoMax
                 }
             }
             return edgeIdNumOfElements;
+        }
+        // The direction edges the item's numbers of elements per layer and the local sizes leave get one number for each layer
+        // group of a block, or for all the direction edges of a block without layer groups: the number an edge of the group
+        // has, else the most gmsh's automatic transfinite counts put on them, so that a seam wall, which keeps gmsh's seam
+        // nodes, and the other walls have the same layers
+        private static void AddGmshDirectionEdgeNumOfElements(SweepMesh sweepMesh, List<SweepBlock> blocks,
+                                                              Dictionary<int, int[]> surfaceIdEdgeIds,
+                                                              Dictionary<int, int> edgeIdNumOfElements)
+        {
+            Gmsh.Model.Mesh.Generate(1);
+            for (int i = 0; i < blocks.Count; i++)
+            {
+                if (blocks[i].IsRevolved) continue;
+                int[][] layerGroupEdgeIds = sweepMesh.LayerGroupEdgeIds != null && i < sweepMesh.LayerGroupEdgeIds.Length
+                                            ? sweepMesh.LayerGroupEdgeIds[i] : null;
+                if (layerGroupEdgeIds == null || layerGroupEdgeIds.Length == 0)
+                    layerGroupEdgeIds = new int[][] { SweepWallTopology.Classify(blocks[i].SourceSurfaceIds, blocks[i].WallSurfaceIds,
+                                                                                 blocks[i].TargetSurfaceIds, surfaceIdEdgeIds)
+                                                                       .SelectMany(wall => wall.DirectionEdgeIds).Distinct().ToArray() };
+                foreach (int[] edgeIds in layerGroupEdgeIds.Where(ids => !ids.All(edgeIdNumOfElements.ContainsKey)))
+                {
+                    int numberedEdgeId = edgeIds.FirstOrDefault(edgeIdNumOfElements.ContainsKey);
+                    int numOfElements = numberedEdgeId != 0 ? edgeIdNumOfElements[numberedEdgeId]
+                                                            : edgeIds.Max(edgeId => GetNumOfElements(1, edgeId));
+                    foreach (int edgeId in edgeIds.Where(id => !edgeIdNumOfElements.ContainsKey(id)))
+                        edgeIdNumOfElements[edgeId] = numOfElements;
+                }
+            }
+            Gmsh.Model.Mesh.Clear(new Tuple<int, int>[0]);
+            foreach (var entry in edgeIdNumOfElements) Gmsh.Model.Mesh.SetTransfiniteCurve(entry.Key, entry.Value + 1);
         }
         // The local numbers of elements of the edges of the blocks that the item's numbers of elements per layer leave:
         // a direction edge gives its number to all direction edges of its block, a source or target edge to the edge across
