@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -115,41 +116,28 @@ namespace PrePoMax.ControllerTests
         [Fact]
         public void BarRunFromTheEditorShowsItsMonitorAndItsHistoryOutputIsPlotted()
         {
-            string directory = Path.Combine(Path.GetTempPath(), "FrmMainWindowTests" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(directory);
-            File.WriteAllText(Path.Combine(directory, "bar.inp"), "*NODE\n" + string.Concat(Enumerable.Range(0, 12).Select(i =>
-                (i + 1) + ", " + (i % 4 == 1 || i % 4 == 2 ? 1 : 0) + ", " + (i % 4 >= 2 ? 1 : 0) + ", " + i / 4 + "\n")) +
-                "*ELEMENT, TYPE=C3D8, ELSET=Bar\n1, 1, 2, 3, 4, 5, 6, 7, 8\n2, 5, 6, 7, 8, 9, 10, 11, 12\n" +
-                "*NSET, NSET=Fixed\n1, 2, 3, 4\n*NSET, NSET=Tip\n9, 10, 11, 12\n");
+            string directory = WriteBar();
             using (FrmMain form = new FrmMain())
             {
                 form.Show();
                 // The job is waited for on the window's thread, which goes on showing the solver output: the monitor is fed
                 // with it and closes when the job has ended
                 string shownOutput = null;
-                bool scriptReturned = false;
-                Find<OutputTextBox>(form, "outputTextBox").TextChanged += (sender, e) =>
-                {
-                    foreach (Form monitor in form.OwnedForms.Where(owned => owned.Tag == null && !scriptReturned))
-                    {
-                        monitor.Tag = "watched";
-                        monitor.FormClosing += (s, a) => shownOutput = Find<OutputTextBox>(monitor, "outputTextBox").Text;
-                    }
-                };
                 // The console keeps its keyboard through the monitor
                 Control console = Find<Control>(form, "fctbConsole");
                 console.Focus();
-                RunEditorScript(form, "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\n" +
-                    "pmx.import_file(r'" + directory + "/bar.inp')\n" +
-                    "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])\n" +
-                    "pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))\n" +
-                    "step = pmx.model.steps.add_static('Step-1')\n" +
-                    "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))\n" +
-                    "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Tip'), f3=-1000)\n" +
+                RunEditorScript(form, BarModelScript(directory, "") +
                     "step.field_outputs.add_nodal('NF-Output-1', ['U'])\n" +
                     "step.history_outputs.add_nodal('H-Tip', pmx.create.region('NodeSetName', 'Tip'), ['U'])\n" +
-                    "pmx.jobs.add('Bar', work_directory=r'" + directory + "').run()\n");
-                scriptReturned = true;
+                    "pmx.jobs.add('Bar', work_directory=r'" + directory + "')\n");
+                // The monitor is there when the job starts
+                form.Controller.GetJob("Bar").JobStatusChangedEvent += job =>
+                {
+                    if (job.JobStatus != CaeJob.JobStatus.Running) return;
+                    foreach (Form monitor in form.OwnedForms)
+                        monitor.FormClosing += (s, a) => shownOutput = Find<OutputTextBox>(monitor, "outputTextBox").Text;
+                };
+                RunEditorScript(form, "pmx.jobs['Bar'].run()\n");
                 for (int i = 0; i < 600 && shownOutput == null; i++)
                 {
                     Application.DoEvents();
@@ -173,6 +161,62 @@ namespace PrePoMax.ControllerTests
             Directory.Delete(directory, true);
         }
 
+        [Fact]
+        public void BarOfAThousandIncrementsRunFromTheEditorLeavesTheWindowAnswering()
+        {
+            string directory = WriteBar();
+            using (FrmMain form = new FrmMain())
+            {
+                form.Show();
+                // Another thread asks the window's thread each 100 ms during the run, whose solver writes 42,000 lines
+                double longestWait = 0;
+                bool running = true;
+                System.Threading.Thread asker = new System.Threading.Thread(() =>
+                {
+                    for (; running; System.Threading.Thread.Sleep(100))
+                    {
+                        Stopwatch wait = Stopwatch.StartNew();
+                        form.BeginInvoke(new Action(() => longestWait = Math.Max(longestWait, wait.Elapsed.TotalSeconds)));
+                    }
+                });
+                asker.Start();
+                RunEditorScript(form, BarModelScript(directory, ", time_period=1.0, initial_time_increment=0.001, " +
+                    "max_increments=2000, incrementation_type='Direct', nlgeom=True, output_frequency=1000") +
+                    "pmx.jobs.add('Bar', work_directory=r'" + directory + "').run()\n");
+                running = false;
+                asker.Join();
+                Application.DoEvents();
+                Assert.InRange(longestWait, 0, 5);
+                // The pane shows the last lines of the output
+                OutputTextBox output = Find<OutputTextBox>(form, "outputTextBox");
+                Assert.Contains("Job finished", output.Text);
+                Assert.InRange(output.LinesCount, 500, 1001);
+            }
+            Directory.Delete(directory, true);
+        }
+
+        // A bar of two hexahedra along z in a new directory, with its fixed end and its tip as node sets
+        private static string WriteBar()
+        {
+            string directory = Path.Combine(Path.GetTempPath(), "FrmMainWindowTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            File.WriteAllText(Path.Combine(directory, "bar.inp"), "*NODE\n" + string.Concat(Enumerable.Range(0, 12).Select(i =>
+                (i + 1) + ", " + (i % 4 == 1 || i % 4 == 2 ? 1 : 0) + ", " + (i % 4 >= 2 ? 1 : 0) + ", " + i / 4 + "\n")) +
+                "*ELEMENT, TYPE=C3D8, ELSET=Bar\n1, 1, 2, 3, 4, 5, 6, 7, 8\n2, 5, 6, 7, 8, 9, 10, 11, 12\n" +
+                "*NSET, NSET=Fixed\n1, 2, 3, 4\n*NSET, NSET=Tip\n9, 10, 11, 12\n");
+            return directory;
+        }
+        // A model of the bar, fixed at one end and loaded at its tip in a static step of the given arguments
+        private static string BarModelScript(string directory, string stepArguments)
+        {
+            return "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\n" +
+                   "pmx.import_file(r'" + directory + "/bar.inp')\n" +
+                   "pmx.model.materials.add('Steel', [pmx.create.elastic(210000, 0.3)])\n" +
+                   "pmx.model.sections.add_solid('Sec-1', 'Steel', pmx.create.region('ElementSetName', 'Bar'))\n" +
+                   "step = pmx.model.steps.add_static('Step-1'" + stepArguments + ")\n" +
+                   "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))\n" +
+                   "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Tip'), f3=-1000)\n";
+        }
         private static void RunEditorScript(FrmMain form, string script)
         {
             PythonPanel panel = Find<PythonPanel>(form, "pythonPanel");

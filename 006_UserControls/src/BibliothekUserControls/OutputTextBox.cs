@@ -9,6 +9,10 @@ namespace UserControls
 	public class OutputTextBox : FastColoredTextBox
     {
         readonly TextStyle _linkStyle = new TextStyle(Brushes.Blue, null, FontStyle.Underline);
+        // Mono's text box lays out each line it is given, at about a millisecond a line: the box shows the last lines of
+        // the text, from MaxLines to twice as many
+        const int MaxLines = 500;
+        string _outputText = "";
 
         public Func<int, string, int[][]> LinkFinder { get; set; }
         public event Action<string, int> LinkClicked;
@@ -77,8 +81,7 @@ namespace UserControls
         public void SetOutputText(string text)
         {
             text = text == null ? "" : text.Replace("\r\n", "\n");
-            string currentText = Text.Replace("\r\n", "\n");
-            if (text.Equals(currentText, StringComparison.Ordinal)) return;
+            if (text.Equals(_outputText, StringComparison.Ordinal)) return;
 
 			bool autoscroll = IsLastLineVisible();
             int verticalScroll = VerticalScroll.Value;
@@ -90,15 +93,18 @@ namespace UserControls
             try
             {
                 int firstStyledLine;
-                if (currentText.Length > 0 && text.Length > currentText.Length && text.StartsWith(currentText, StringComparison.Ordinal))
+                string appendedText = _outputText.Length > 0 && text.StartsWith(_outputText, StringComparison.Ordinal) ?
+                    text.Substring(_outputText.Length) : null;
+                _outputText = text;
+                if (appendedText != null && LinesCount + appendedText.Split('\n').Length <= 2 * MaxLines)
                 {
                     firstStyledLine = Math.Max(0, LinesCount - 1);
-                    AppendText(text.Substring(currentText.Length));
+                    AppendText(appendedText);
                 }
                 else
                 {
                     firstStyledLine = 0;
-                    Text = text;
+                    Text = text.Substring(GetLastLinesStart(text));
                 }
 
                 ClearUndo();
@@ -122,6 +128,15 @@ namespace UserControls
             }
 
             Invalidate();
+        }
+
+        // The start of the last MaxLines lines of the text; a line break at its end ends its last line
+        static int GetLastLinesStart(string text)
+        {
+            int lineBreaks = 0;
+            for (int i = text.Length - 2; i >= 0; i--)
+                if (text[i] == '\n' && ++lineBreaks == MaxLines) return i + 1;
+            return 0;
         }
 
         bool IsLastLineVisible()

@@ -45,11 +45,14 @@ namespace PrePoMax.Forms
             //
             _timer = new Timer();
             _timer.Interval = 500;
-            // A job that ended before the monitor was shown closes it at the next update
+            // A job that ended before the monitor was shown closes it at the next update; the next tick comes an interval after
+            // the update, which a long output can make longer than the interval: ticks one after another would hold the window
             _timer.Tick += (sender, e) =>
             {
+                _timer.Stop();
                 UpdateProgress();
                 if (_job.JobStatus > JobStatus.Running) Close();
+                else _timer.Start();
             };
             _timer.Start();
             _job.JobStatusChangedEvent += Job_JobStatusChanged;

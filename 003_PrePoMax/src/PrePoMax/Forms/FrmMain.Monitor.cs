@@ -29,6 +29,7 @@ namespace PrePoMax
         public bool RunJobWhileShown(AnalysisJob job, int timeoutMilliseconds)
         {
             if (!Visible || InvokeRequired) return false;
+            lock (_outputText) _outputTakenByJobRun = true;
             job.Submit(timeoutMilliseconds);
             while (job.JobStatus == JobStatus.Running)
             {
@@ -39,6 +40,7 @@ namespace PrePoMax
                 System.Threading.Thread.Sleep(100);
             }
             job.WaitForExit();
+            lock (_outputText) _outputTakenByJobRun = false;
             // The output shows the job's last lines when the call returns
             AppendOutputText("");
             return true;

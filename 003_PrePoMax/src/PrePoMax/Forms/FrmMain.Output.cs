@@ -14,6 +14,7 @@ namespace PrePoMax
         // Variables                                                                                                                
         private readonly StringBuilder _outputText = new StringBuilder();
         private bool _outputPosted;
+        private bool _outputTakenByJobRun;
         private static readonly Regex FilePathRegex = new Regex(@"(?:[A-Za-z]:)?[\\/][^\s""'<>|*?]*[^\s""'<>|*?.,;:)]");
         private static readonly string[] OpenedExtensions = new string[] { ".pmx", ".pmh", ".frd", ".dat" };
 
@@ -31,13 +32,14 @@ namespace PrePoMax
             }
             _outputTextBox.SetOutputText(outputText);
         }
-        // Text of another thread waits for one post: the pane takes all the lines written meanwhile at once
+        // Text of another thread waits for one post: the pane takes all the lines written meanwhile at once; a job run on
+        // the window's thread takes them itself, as posts coming one after another would leave the window no time to paint
         private void PostOutputText(string text)
         {
             lock (_outputText)
             {
                 _outputText.Append(text);
-                if (_outputPosted) return;
+                if (_outputPosted || _outputTakenByJobRun) return;
                 _outputPosted = true;
             }
             BeginInvoke(new Action(() => AppendOutputText("")));
