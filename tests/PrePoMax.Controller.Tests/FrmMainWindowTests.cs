@@ -195,6 +195,33 @@ namespace PrePoMax.ControllerTests
             Directory.Delete(directory, true);
         }
 
+        [Fact]
+        public void ImportedMeshIsDrawnInTheFEModelViewAndATreeNodeShowsTheViewOfItsRoot()
+        {
+            string directory = WriteBar();
+            using (FrmMain form = new FrmMain())
+            {
+                form.Show();
+                RunEditorScript(form, "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)\n" +
+                                      "pmx.import_file(r'" + directory + "/bar.inp')\n");
+                Assert.Equal(ViewGeometryModelResults.Model, form.Controller.CurrentView);
+                Panel viewport = Find<Panel>(form, "viewport");
+                Assert.NotEqual(0, CountDrawnPixels(viewport));
+                // The selected node stays selected in the tree made again for its view
+                TreeView tree = Find<TreeView>(form, "modelTree");
+                tree.SelectedNode = tree.Nodes[0].Nodes[0];
+                Assert.Equal(ViewGeometryModelResults.Geometry, form.Controller.CurrentView);
+                Assert.Equal(@"Geometry\Parts", tree.SelectedNode.FullPath);
+                Assert.Equal(0, CountDrawnPixels(viewport));
+                tree.SelectedNode = tree.Nodes[2];
+                Assert.Equal(ViewGeometryModelResults.Results, form.Controller.CurrentView);
+                tree.SelectedNode = tree.Nodes[1].Nodes[0].Nodes[0];
+                Assert.Equal(ViewGeometryModelResults.Model, form.Controller.CurrentView);
+                Assert.Equal(@"FE Model\Parts\Part-1", tree.SelectedNode.FullPath);
+            }
+            Directory.Delete(directory, true);
+        }
+
         // A bar of two hexahedra along z in a new directory, with its fixed end and its tip as node sets
         private static string WriteBar()
         {
@@ -216,6 +243,16 @@ namespace PrePoMax.ControllerTests
                    "step = pmx.model.steps.add_static('Step-1'" + stepArguments + ")\n" +
                    "step.bcs.add_fixed('Fix-1', pmx.create.region('NodeSetName', 'Fixed'))\n" +
                    "step.loads.add_concentrated_force('Force-1', pmx.create.region('NodeSetName', 'Tip'), f3=-1000)\n";
+        }
+        // The pixels of the viewport drawn in another colour than its background
+        private static int CountDrawnPixels(Panel viewport)
+        {
+            using (Bitmap image = new Bitmap(viewport.Width, viewport.Height))
+            {
+                viewport.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
+                return Enumerable.Range(0, image.Width * image.Height).Count(i =>
+                    image.GetPixel(i % image.Width, i / image.Width).ToArgb() != viewport.BackColor.ToArgb());
+            }
         }
         private static void RunEditorScript(FrmMain form, string script)
         {

@@ -249,6 +249,12 @@ namespace PrePoMax
                 _model.UpdateMeshPartsElementTypes(false);
             }
             UpdateAfterPartsChanged();
+            // An imported mesh is shown in the FE Model view, as opened results are in the Results view
+            if (!geometry)
+            {
+                CurrentView = ViewGeometryModelResults.Model;
+                _form?.SetZoomToFit(false);
+            }
         }
         private void ImportInpFile(string fileName, bool onlyMaterials)
         {

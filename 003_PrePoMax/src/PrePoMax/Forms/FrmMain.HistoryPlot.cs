@@ -1,10 +1,12 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using CaeResults;
 
 namespace PrePoMax
 {
-    // The history output selected in the tree is plotted over the viewport: its components against time
+    // The history output selected in the tree is plotted over the viewport: its components against time; a node selected
+    // under a root of the tree shows the view the root stands for
     public partial class FrmMain
     {
         #region History plot  ######################################################################################################
@@ -13,6 +15,15 @@ namespace PrePoMax
         {
             if (e.Node.Tag is HistoryResultField field) ShowHistoryPlot(field);
             else _xyPlot.Visible = false;
+            // The roots of the tree stand for the views: a node selected under one shows its view and stays selected in the
+            // tree made again
+            List<int> indices = new List<int>();
+            for (TreeNode node = e.Node; node != null; node = node.Parent) indices.Insert(0, node.Index);
+            if (_controller.CurrentView == (ViewGeometryModelResults)indices[0]) return;
+            _controller.CurrentView = (ViewGeometryModelResults)indices[0];
+            TreeNode selected = null;
+            foreach (int index in indices) selected = (selected == null ? _modelTree.Nodes : selected.Nodes)[index];
+            _modelTree.SelectedNode = selected;
         }
         // A component of several entries gives a curve for each entry
         private void ShowHistoryPlot(HistoryResultField field)
