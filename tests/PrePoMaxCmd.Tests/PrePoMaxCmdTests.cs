@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace PrePoMaxCmd.Tests
@@ -43,8 +46,10 @@ namespace PrePoMaxCmd.Tests
             Assert.Contains("'Maybe'", error);
         }
 
-        [Fact]
-        public void CtrlCInTerminalCancelsPrePoMaxAndReturnsSeven()
+        // Runs PrePoMaxCmd -g No --rpc, sends the Python source (when given) through the pipe and, once it has started, a
+        // Ctrl+C to the terminal; the exit code of PrePoMaxCmd. PrePoMaxCmd itself terminates PrePoMax 30 s after the Ctrl+C, so
+        // a cancel that stops PrePoMax ends well before
+        private static int CancelInTerminal(string source)
         {
             // script gives the command a terminal of its own, whose Ctrl+C reaches its whole process group; exec leaves no shell
             // in the group that a SIGINT would stop (dash dies of it)
@@ -58,12 +63,39 @@ namespace PrePoMaxCmd.Tests
                 string output = "";
                 while (!output.Contains("automation server")) output += (char)script.StandardOutput.Read();
                 string cmd = File.ReadAllText("/proc/" + script.Id + "/task/" + script.Id + "/children").Trim();
+                if (source != null)
+                {
+                    string started = Path.Combine(Path.GetTempPath(), "PrePoMaxCmd." + Guid.NewGuid().ToString("N"));
+                    string pipeName = Regex.Match(script.StandardOutput.ReadLine(), @"pipe (\S+),").Groups[1].Value;
+                    NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
+                    pipe.Connect(10000);
+                    StreamWriter writer = new StreamWriter(pipe) { AutoFlush = true };
+                    writer.Write("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"exec\",\"params\":{\"source\":\"open(r'" + started +
+                                 "', 'w').close()\\n" + source + "\"}}\n");
+                    while (!File.Exists(started)) Thread.Sleep(100);
+                    File.Delete(started);
+                }
+                Stopwatch stopwatch = Stopwatch.StartNew();
                 using (Process kill = Process.Start("sh", "-c \"kill -INT -" + cmd + "\"")) kill.WaitForExit();
                 output += script.StandardOutput.ReadToEnd();
                 script.WaitForExit();
+                Assert.True(stopwatch.Elapsed.TotalSeconds < 20, "The cancel took " + stopwatch.Elapsed.TotalSeconds + " s.");
                 Assert.Contains("Cancelling", output);
-                Assert.Equal(7, script.ExitCode);
+                Assert.DoesNotContain("Fatal", output);
+                return script.ExitCode;
             }
+        }
+
+        [Fact]
+        public void CtrlCInTerminalCancelsPrePoMaxAndReturnsSeven()
+        {
+            Assert.Equal(7, CancelInTerminal(null));
+        }
+
+        [Fact]
+        public void CtrlCInTerminalStopsARunningPythonSleepAndReturnsSeven()
+        {
+            Assert.Equal(7, CancelInTerminal("import time\\ntime.sleep(100)"));
         }
 
         [Fact]

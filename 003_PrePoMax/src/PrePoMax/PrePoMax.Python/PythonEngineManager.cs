@@ -21,9 +21,15 @@ namespace PrePoMax.Python
         private static PyObject _run;
         private static PyObject _complete;
         private static PyObject _console;
+        private static PyObject _wake;
         // Runs code with its standard output and error captured; an eval also returns the value as repr, str and JSON.
+        // SIGUSR1 raises KeyboardInterrupt in the main thread, which the program's cancel sends (wake).
         private const string HelperSource =
-            "import sys, io, json, traceback, code\n" +
+            "import sys, io, json, traceback, code, signal, threading\n" +
+            "try:\n" +
+            "    signal.signal(signal.SIGUSR1, signal.default_int_handler)\n" +
+            "except ValueError:\n" +
+            "    pass\n" +
             "def _to_json(value):\n" +
             "    if isinstance(value, (str, bytes)):\n" +
             "        raise TypeError()\n" +
@@ -51,6 +57,11 @@ namespace PrePoMax.Python
             "    finally:\n" +
             "        sys.stdout, sys.stderr = old\n" +
             "    return out.getvalue(), err.getvalue(), error, more, described\n" +
+            "def wake(ident):\n" +
+            "    if ident == threading.main_thread().ident and signal.getsignal(signal.SIGUSR1) is signal.default_int_handler:\n" +
+            "        signal.pthread_kill(ident, signal.SIGUSR1)\n" +
+            "        return True\n" +
+            "    return False\n" +
             "def complete(expression, prefix, glb):\n" +
             "    try:\n" +
             "        names = dir(eval(expression, glb)) if expression else list(glb) + dir(glb['__builtins__'])\n" +
@@ -81,6 +92,7 @@ namespace PrePoMax.Python
                         PyModule helper = PyModule.FromString("prepomax_engine", HelperSource);
                         _run = helper.GetAttr("run");
                         _complete = helper.GetAttr("complete");
+                        _wake = helper.GetAttr("wake");
                         _globals = new PyDict();
                         _globals["__builtins__"] = Py.Import("builtins");
                         _globals["__name__"] = new PyString("__main__");
@@ -170,8 +182,18 @@ namespace PrePoMax.Python
         // Interrupts the Python code that runs, as the program's cancel stops it: the exit waits for Python to return
         public static void InterruptRunning()
         {
-            bool isDelivered;
-            RequestInterrupt(_running, 1000, out isDelivered);
+            PythonExecution execution = _running;
+            if (execution == null) return;
+            // The main thread gets the interrupt from a signal's handler, which also ends a blocking call as a sleep
+            Task<bool> interrupt = Task.Run(() =>
+            {
+                using (Py.GIL())
+                {
+                    if (execution.IsFinished) return false;
+                    return _wake.Invoke(new PyInt(execution.ThreadId)).As<bool>() || execution.Interrupt();
+                }
+            });
+            if (interrupt.Wait(1000) && interrupt.Result) execution.WaitForFinish(5000);
         }
         private static void Run(string source, string mode, PythonEngineResult result)
         {

@@ -1,3 +1,4 @@
+using System.Threading;
 using Python.Runtime;
 
 namespace PrePoMax.Python
@@ -8,10 +9,13 @@ namespace PrePoMax.Python
         // Variables                                                                                                                
         private readonly ulong _pythonThreadId;
         private volatile bool _isFinished;
+        private readonly ManualResetEventSlim _finished = new ManualResetEventSlim(false);
 
 
         // Properties                                                                                                               
         public bool IsFinished { get { return _isFinished; } }
+        // The Python identifier of the thread that runs the code.
+        public ulong ThreadId { get { return _pythonThreadId; } }
 
 
         // Constructors                                                                                                             
@@ -28,6 +32,12 @@ namespace PrePoMax.Python
         public void Finish()
         {
             _isFinished = true;
+            _finished.Set();
+        }
+        // Waits for the code to return; false when it did not within the time.
+        public bool WaitForFinish(int milliseconds)
+        {
+            return _finished.Wait(milliseconds);
         }
         // Raises KeyboardInterrupt at the next Python statement of the run; false when it has finished.
         public bool Interrupt()

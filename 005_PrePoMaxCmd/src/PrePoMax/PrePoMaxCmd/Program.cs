@@ -45,12 +45,14 @@ namespace PrePoMaxCmd
                 ProcessStartInfo processInfo = new ProcessStartInfo(guiExePath, GetForwardedArguments());
                 processInfo.UseShellExecute = false;
 
+                // Without a handler Ctrl+C would terminate PrePoMaxCmd and orphan the analysis. It is added before
+                // PrePoMax starts: Mono sets up the terminal then, waiting up to 1 s for its answer, and a Ctrl+C that
+                // comes meanwhile leaves PrePoMaxCmd's exit stuck for minutes.
+                Console.CancelKeyPress += OnCancelKeyPress;
+
                 using (Process process = Process.Start(processInfo))
                 {
                     _guiProcess = process;
-
-                    // Without a handler Ctrl+C would terminate PrePoMaxCmd and orphan the analysis.
-                    Console.CancelKeyPress += OnCancelKeyPress;
 
                     process.WaitForExit();
 
