@@ -8,17 +8,19 @@ namespace PrePoMax.Tests
     public class StartTests
     {
         [Fact]
-        public void RegenerationWritesTheExportAgainAndFailsWhenTheMeshingFails()
+        public void RegenerationAndOpenedHistoryWriteTheExportAgainAndRegenerationFailsWhenTheMeshingFails()
         {
             string folder = Path.Combine(Path.GetTempPath(), "pmx-regenerate-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string brepFileName = Session.WriteBrep(folder, "box", "Box(1) = {0, 0, 0, 2, 1, 1};");
             string inpFileName = Path.Combine(folder, "model.inp");
             string pmxFileName = Path.Combine(folder, "saved.pmx");
+            string pmhFileName = Path.Combine(folder, "saved.pmh");
             try
             {
                 using (Session session = new Session(folder))
                 {
+                    // The .pmh file is the history of the saved model written by the BinaryFormatter
                     Assert.Contains("\"failed\":false", session.Send(Session.Exec(1, string.Join("\n",
                         "pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
                         "pmx.import_file(r'" + brepFileName + "')",
@@ -26,13 +28,26 @@ namespace PrePoMax.Tests
                         "pmx.model.mesh.setup_items.add_sweep_mesh('Sweep-1', part)",
                         "pmx.model.mesh.generate('box')",
                         "pmx.export_to_calculix(r'" + inpFileName + "')",
-                        "pmx.save(r'" + pmxFileName + "')"))));
+                        "pmx.save(r'" + pmxFileName + "')",
+                        "import clr",
+                        "clr.AddReference('FileInOut')",
+                        "from FileInOut.Input import PmxFileReader",
+                        "from System.IO import File",
+                        "from System.Runtime.Serialization.Formatters.Binary import BinaryFormatter",
+                        "model, history = PmxFileReader.Read(r'" + pmxFileName + "', None)",
+                        "stream = File.Create(r'" + pmhFileName + "')",
+                        "BinaryFormatter().Serialize(stream, history)",
+                        "stream.Close()"))));
                     session.Exit(2);
                 }
                 string exported = File.ReadAllText(inpFileName);
                 File.Delete(inpFileName);
                 string error;
                 Assert.Equal(0, Session.Run("-g No -r -f \"" + pmxFileName + "\" -w \"" + folder + "\"", out error));
+                Assert.Equal(exported, File.ReadAllText(inpFileName));
+                // The history opened without a window meshes and exports again too
+                File.Delete(inpFileName);
+                Assert.Equal(0, Session.Run("-g No -f \"" + pmhFileName + "\" -w \"" + folder + "\"", out error));
                 Assert.Equal(exported, File.ReadAllText(inpFileName));
                 // A sphere in place of the box cannot be swept
                 File.Copy(Session.WriteBrep(folder, "sphere", "Sphere(1) = {0, 0, 0, 1};"), brepFileName, true);

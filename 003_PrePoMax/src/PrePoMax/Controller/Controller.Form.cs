@@ -144,7 +144,7 @@ namespace PrePoMax
             else throw new CaeException("The mesh file " + fileName + " cannot be read.");
         }
         // Writes to the output pane of the window, or to the console in a session without a window
-        private void WriteDataToOutput(string data)
+        public void WriteDataToOutput(string data)
         {
             if (_form != null) _form.WriteDataToOutput(data);
             else Console.WriteLine(data);

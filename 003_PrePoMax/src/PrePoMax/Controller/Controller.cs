@@ -127,10 +127,10 @@ namespace PrePoMax
                 if (preserveFilesForDebugging)
                 {
                     batchDir.Retain();
-                    _form.WriteDataToOutput("QuadWild meshing files retained for debugging: " + meshingRoot);
+                    WriteDataToOutput("QuadWild meshing files retained for debugging: " + meshingRoot);
                 }
                 else if (!batchDir.Delete())
-                    _form.WriteDataToOutput("The meshing folder could not be deleted and will be deleted at the next start: " + meshingRoot);
+                    WriteDataToOutput("The meshing folder could not be deleted and will be deleted at the next start: " + meshingRoot);
             }
 
             totalStopwatch.Stop();
@@ -143,10 +143,10 @@ namespace PrePoMax
 
             if (errors.Count > 0)
             {
-                _form.WriteDataToOutput("");
+                WriteDataToOutput("");
                 foreach (var item in errors)
                 {
-                    _form.WriteErrorToOutput(item);
+                    WriteDataToOutput("Error: " + item);
                 }
                 if (_batchRegenerationMode && _commands.IsReplayingHistory)
                     throw new CaeException(string.Join(Environment.NewLine, errors));
@@ -186,7 +186,7 @@ namespace PrePoMax
             else
                 convertToSecondOrder = meshingParameters.SecondOrder && !meshingParameters.MidsideNodesOnGeometry;  // Gmsh mesher
 
-            if (convertToSecondOrder) _form.WriteDataToOutput("Converting mesh to second order...");
+            if (convertToSecondOrder) WriteDataToOutput("Converting mesh to second order...");
 
             CaeMesh.SweepMesh symmetricSweepMesh = GetSymmetricSweepMesh(part.Name);
             generatedMesh.Mesh = _model.PrepareGeneratedMeshFromMeshFile(generatedMesh.MeshFileName, part,
@@ -194,13 +194,13 @@ namespace PrePoMax
                 meshingParameters.MergeCells, out Dictionary<int, string> elementIdMaterialName, symmetricSweepMesh);
 
             if (convertToSecondOrder)
-                _form.WriteDataToOutput("Done.");
+                WriteDataToOutput("Done.");
 
             generatedMesh.ElementIdMaterialName = elementIdMaterialName;
 
             if (generatedMesh.QuadWildInputFileInfo != null)
             {
-                _form.WriteDataToOutput("Recovering QuadWild model edges...");
+                WriteDataToOutput("Recovering QuadWild model edges...");
                 try
                 {
                     var edgeRecovery = QuadWildEdgeRecovery.Restore(generatedMesh.Mesh, part.Name,
@@ -211,25 +211,25 @@ namespace PrePoMax
                     {
                         string fallback = edgeRecovery.UsedFallback ?
                             " (adaptive fallback used: " + edgeRecovery.Warning + ")" : "";
-                        _form.WriteDataToOutput("QuadWild model edges: " + edgeRecovery.EdgeCount +
+                        WriteDataToOutput("QuadWild model edges: " + edgeRecovery.EdgeCount +
                             " edges, " + edgeRecovery.SegmentCount + " mesh segments" + fallback + ".");
                         if (edgeRecovery.FreeEdgeCount > 0)
-                            _form.WriteDataToOutput("QuadWild free boundary: " + edgeRecovery.FreeEdgeCount +
+                            WriteDataToOutput("QuadWild free boundary: " + edgeRecovery.FreeEdgeCount +
                                 " model edge/s recovered from the mesh boundary.");
                         if (edgeRecovery.FaceCount > 0)
-                            _form.WriteDataToOutput("QuadWild model faces: " + edgeRecovery.FaceCount + " faces.");
+                            WriteDataToOutput("QuadWild model faces: " + edgeRecovery.FaceCount + " faces.");
                         if (edgeRecovery.FaceWarning != null)
-                            _form.WriteDataToOutput("Warning: " + edgeRecovery.FaceWarning);
+                            WriteDataToOutput("Warning: " + edgeRecovery.FaceWarning);
                     }
                     else
                     {
-                        _form.WriteDataToOutput("Warning: QuadWild model edges could not be reconstructed. " +
+                        WriteDataToOutput("Warning: QuadWild model edges could not be reconstructed. " +
                             edgeRecovery.Warning + " The mesh will use automatically detected edges.");
                     }
                 }
                 catch (Exception ex)
                 {
-                    _form.WriteDataToOutput("Warning: QuadWild model edges could not be reconstructed. " +
+                    WriteDataToOutput("Warning: QuadWild model edges could not be reconstructed. " +
                         ex.Message + " The mesh will use automatically detected edges.");
                 }
             }
@@ -262,7 +262,7 @@ namespace PrePoMax
                 generatedMesh.GeometryPart.Name, null);
             if (thickenShellMeshSetup.Length > 0)
             {
-                _form.WriteDataToOutput("Warning: the QuadWild debug visualization is skipped for a " +
+                WriteDataToOutput("Warning: the QuadWild debug visualization is skipped for a " +
                     "thickened shell mesh.");
                 return;
             }
@@ -271,11 +271,11 @@ namespace PrePoMax
                 QuadWildDebugVisualization.Add(generatedMesh.Mesh, generatedMesh.GeometryPart.Name,
                     debugTracePrefix, generatedMesh.QuadWildTriangularPreview,
                     generatedMesh.QuadWildInputFileInfo, generatedMesh.ElementIdMaterialName,
-                    msg => _form.WriteDataToOutput(msg));
+                    msg => WriteDataToOutput(msg));
             }
             catch (Exception ex)
             {
-                _form.WriteDataToOutput("Warning: the QuadWild debug visualization could not be created. " + ex.Message);
+                WriteDataToOutput("Warning: the QuadWild debug visualization could not be created. " + ex.Message);
             }
         }
         private SweepMesh GetSymmetricSweepMesh(string partName)
@@ -415,13 +415,13 @@ namespace PrePoMax
                     {
                         importedPartsCount++;
 
-                        _form.WriteDataToOutput(relMPart + ": " + part.NodeLabels.Length + " nodes, " +
+                        WriteDataToOutput(relMPart + ": " + part.NodeLabels.Length + " nodes, " +
                                                                part.Labels.Length + " elements");
 
                         int invertedCount = InvertedElements.GetElementIds(_model.Mesh, part).Length;
                         if (invertedCount > 0)
                         {
-                            _form.WriteDataToOutput(MessageInvertedElements.GetMessage(relMPart, invertedCount));
+                            WriteDataToOutput(MessageInvertedElements.GetMessage(relMPart, invertedCount));
                             invertedElementPartsList.Add(relMPart);
                         }
 
@@ -448,7 +448,7 @@ namespace PrePoMax
             performance.Import = stopwatch.Elapsed.TotalSeconds;
 
             if (importedPartsCount > 1)
-                _form.WriteDataToOutput("Model mesh: " + _model.Mesh.Nodes.Count + " nodes, " +
+                WriteDataToOutput("Model mesh: " + _model.Mesh.Nodes.Count + " nodes, " +
                                                          _model.Mesh.Elements.Count + " elements");
 
             stopwatch.Restart();
@@ -470,9 +470,9 @@ namespace PrePoMax
 
             // Draw
             stopwatch.Restart();
-            _form.Clear3D();
+            _form?.Clear3D();
             _currentView = ViewGeometryModelResults.Model;
-            _form.SetCurrentView(_currentView);
+            _form?.SetCurrentView(_currentView);
             FeModelUpdate(UpdateType.DrawModel);
             stopwatch.Stop();
             performance.Drawing = stopwatch.Elapsed.TotalSeconds;
@@ -484,7 +484,7 @@ namespace PrePoMax
                 UpdateGeometryBasedItems(checkMeshJob: false, checkMeshItems: true);
 
             FeModelUpdate(UpdateType.Check | UpdateType.RedrawSymbols);
-            _form.RegenerateTree();
+            _form?.RegenerateTree();
             // Inverted elements
             _lastInvertedElementPartNames = invertedElementPartsList.ToArray();
             stopwatch.Stop();

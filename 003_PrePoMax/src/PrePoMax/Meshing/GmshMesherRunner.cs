@@ -43,7 +43,7 @@ namespace PrePoMax
             double[] offset = _controller.GetExplodedViewOffsetForGeneratedMeshPart(part, null);
             if (offset != null) foreach (double[] c in coor) for (int i = 0; i < 3; i++) c[i] += offset[i];
             _controller.HighlightNodes(coor, false);
-            _controller.Form.WriteDataToOutput("QuadWild Gmsh edge-node preview: " + coor.Length + " edge nodes.");
+            _controller.WriteDataToOutput("QuadWild Gmsh edge-node preview: " + coor.Length + " edge nodes.");
             return true;
         }
         public FeMesh CreateFirstOrderShellMeshForQuadWild(GeometryPart part, string workDirectory,

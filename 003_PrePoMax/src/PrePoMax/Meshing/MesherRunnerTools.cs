@@ -184,7 +184,7 @@ namespace PrePoMax
                                string workDirectory, string outputFileName)
         {
             if (File.Exists(outputFileName)) File.Delete(outputFileName);
-            JobStatus status = controller.JobRunner.Run(part.Name, executable, argument, workDirectory, controller.Form.WriteDataToOutput);
+            JobStatus status = controller.JobRunner.Run(part.Name, executable, argument, workDirectory, controller.WriteDataToOutput);
             if (status == JobStatus.Killed) throw new CaeException(mesherName + " was canceled.");
             if (status != JobStatus.OK || !File.Exists(outputFileName))
                 throw new CaeException(mesherName + " failed (" + status + ")." +

@@ -48,7 +48,7 @@ namespace PrePoMax
             double[] offset = _controller.GetExplodedViewOffsetForGeneratedMeshPart(part, null);
             if (offset != null) foreach (double[] c in coor) for (int i = 0; i < 3; i++) c[i] += offset[i];
             _controller.HighlightNodes(coor, false);
-            _controller.Form.WriteDataToOutput("QuadWild Netgen edge-node preview: " + coor.Length + " edge nodes.");
+            _controller.WriteDataToOutput("QuadWild Netgen edge-node preview: " + coor.Length + " edge nodes.");
             return true;
         }
         public FeMesh CreateFirstOrderShellMeshForQuadWild(GeometryPart part, string workDirectory,
@@ -72,7 +72,7 @@ namespace PrePoMax
             }
             catch (CaeException ex)
             {
-                _controller.Form.WriteDataToOutput(ex.Message);
+                _controller.WriteDataToOutput(ex.Message);
                 return null;
             }
             return repairedFileName;
