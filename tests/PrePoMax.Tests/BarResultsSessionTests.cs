@@ -85,6 +85,14 @@ namespace PrePoMax.Tests
         }
 
         [Fact]
+        public void StepsAndIncrementsTakeLenAndFor()
+        {
+            Assert.Contains("\"output\":\"2 [1, 2] 1 [1]\\n\"", _bar.Exec(
+                "print(len(r.steps), [step.id for step in r.steps], len(r.steps[2].increments), " +
+                "[increment.id for increment in r.steps[2].increments])"));
+        }
+
+        [Fact]
         public void EnvelopeAverageOfFAnd2FIsOneAndAHalfTimesTheDisplacementOfF()
         {
             Assert.Contains("\"output\":\"1.5\\n\"", _bar.Exec(

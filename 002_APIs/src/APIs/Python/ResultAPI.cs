@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using CaeResults;
 
@@ -68,7 +70,7 @@ namespace APIs.Python
     /// <summary>
     /// The steps of a result, indexed by their result step IDs.
     /// </summary>
-    public class ResultStepsAPI : BaseAPI
+    public class ResultStepsAPI : BaseAPI, IReadOnlyList<ResultStepAPI>
     {
         #region Fields
 
@@ -94,6 +96,20 @@ namespace APIs.Python
         public int __len__()
         {
             return GetIds().Length;
+        }
+
+        public int Count => __len__();
+
+        ResultStepAPI IReadOnlyList<ResultStepAPI>.this[int index] => this[GetIdAt(GetIds(), index)];
+
+        public IEnumerator<ResultStepAPI> GetEnumerator()
+        {
+            return GetIds().Select(stepId => new ResultStepAPI(_resultName, stepId, _resolver, _dataService)).GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         public ResultStepAPI this[int stepId] => __getitem__(stepId);
@@ -124,6 +140,15 @@ namespace APIs.Python
         private int[] GetIds()
         {
             return _resolver.ResolveResult(_resultName).GetAllStepIds();
+        }
+
+        // The ID at the position in the IDs, counted from the end when negative
+        internal static int GetIdAt(int[] ids, int index)
+        {
+            int i = index < 0 ? ids.Length + index : index;
+            if (i < 0 || i >= ids.Length)
+                throw new PythonAPIException("The index " + index + " is out of range.");
+            return ids[i];
         }
 
         public override string ToString()
@@ -183,7 +208,7 @@ namespace APIs.Python
     /// <summary>
     /// The increments of one step of a result, indexed by their increment IDs.
     /// </summary>
-    public class ResultIncrementsAPI : BaseAPI
+    public class ResultIncrementsAPI : BaseAPI, IReadOnlyList<ResultIncrementAPI>
     {
         #region Fields
 
@@ -211,6 +236,21 @@ namespace APIs.Python
         public int __len__()
         {
             return GetIds().Length;
+        }
+
+        public int Count => __len__();
+
+        ResultIncrementAPI IReadOnlyList<ResultIncrementAPI>.this[int index] => this[ResultStepsAPI.GetIdAt(GetIds(), index)];
+
+        public IEnumerator<ResultIncrementAPI> GetEnumerator()
+        {
+            return GetIds().Select(incrementId => new ResultIncrementAPI(_resultName, _stepId, incrementId, _dataService))
+                           .GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         public ResultIncrementAPI this[int incrementId] => __getitem__(incrementId);
