@@ -277,7 +277,7 @@ namespace PrePoMax
             if (symmetry != null) MirrorCellMeshes(part, symmetry);
             //
             FeMesh mesh = ReadGmshVolumeMesh(blocks.Select(block => block.VolumeId).Concat(mirroredVolumeIds).Distinct(), part.Name);
-            foreach (string line in output) _controller.Form?.WriteDataToOutput(line);
+            foreach (string line in output) _controller.WriteDataToOutput(line);
             return mesh;
         }
         // The mirror symmetry of the cells of a compound part: the cells are its sub parts; none for another part or for cells

@@ -108,18 +108,18 @@ namespace PrePoMax
             FileInOut.Output.QuadWildInputFileInfo inputInfo =
                 FileInOut.Output.QuadWildInputWriter.Write(triangularMeshFileName, sharpConstraintsFileName, featureNodesFileName, triangularMesh, part.Name,
                                                            shellQuadWild.PinEdgeNodes);
-            _controller.Form.WriteDataToOutput("QuadWild input: " + inputInfo.NodeCount + " nodes, " + inputInfo.FaceCount + " triangles, " +
+            _controller.WriteDataToOutput("QuadWild input: " + inputInfo.NodeCount + " nodes, " + inputInfo.FaceCount + " triangles, " +
                                                inputInfo.SharpEdgeCount + " sharp-edge segments.");
             if (inputInfo.SeamEdgeCount > 0)
-                _controller.Form.WriteDataToOutput("QuadWild shell compound: " + inputInfo.SeamEdgeCount + " model edge/s shared by more than two faces are " +
+                _controller.WriteDataToOutput("QuadWild shell compound: " + inputInfo.SeamEdgeCount + " model edge/s shared by more than two faces are " +
                                                    "meshed as seams between detached sheets (" + inputInfo.SplitNodeCoordinates.Length + " split nodes).");
             if (inputInfo.SeamEdgeCount > 0 && shellQuadWild.TriangulationMesher != MesherTypeEnum.Gmsh)
-                _controller.Form.WriteDataToOutput("Warning: only the Gmsh triangulation gives every seam an even number of elements. " +
+                _controller.WriteDataToOutput("Warning: only the Gmsh triangulation gives every seam an even number of elements. " +
                                                    "With " + GetMesherName(shellQuadWild.TriangulationMesher) + " a sheet bounded only by seams can have an " +
                                                    "odd number of seam segments, which QuadWild cannot mesh with quads.");
             if (shellQuadWild.Preview && !shellQuadWild.DebugVisualization)
             {
-                _controller.Form.WriteDataToOutput("QuadWild preview is enabled: importing the " + GetMesherName(shellQuadWild.TriangulationMesher) +
+                _controller.WriteDataToOutput("QuadWild preview is enabled: importing the " + GetMesherName(shellQuadWild.TriangulationMesher) +
                                                    " triangular pre-mesh and skipping QuadWild.");
                 return new GeneratedMeshData()
                 {
@@ -137,10 +137,10 @@ namespace PrePoMax
             QuadWildRuntime.ValidateRuntime(executable, patchExecutable, libraryDirectory);
             QuadWildRuntime.WritePrepConfig(libraryDirectory, preparationConfigFileName, shellQuadWild.OldAlgorithm);
             if (shellQuadWild.PinEdgeNodes)
-                _controller.Form.WriteDataToOutput("QuadWild edge nodes: pinned, every node of the triangulation on the model edges is kept.");
+                _controller.WriteDataToOutput("QuadWild edge nodes: pinned, every node of the triangulation on the model edges is kept.");
             if (shellQuadWild.OldAlgorithm)
-                _controller.Form.WriteDataToOutput("QuadWild algorithm: old, without the patch layout and mesh quality improvements.");
-            _controller.Form.WriteDataToOutput("Running QuadWild preparation and patch tracing...");
+                _controller.WriteDataToOutput("QuadWild algorithm: old, without the patch layout and mesh quality improvements.");
+            _controller.WriteDataToOutput("Running QuadWild preparation and patch tracing...");
             string preparationArgument = QuadWildRuntime.Quote(triangularMeshFileName) + " 2 " +
                          QuadWildRuntime.Quote(preparationConfigFileName) + " " +
                          QuadWildRuntime.Quote(sharpConstraintsFileName);
@@ -153,7 +153,7 @@ namespace PrePoMax
 
             if (shellQuadWild.Preview)
             {
-                _controller.Form.WriteDataToOutput("QuadWild preview with debug visualization: importing the traced triangle patches and skipping quad generation.");
+                _controller.WriteDataToOutput("QuadWild preview with debug visualization: importing the traced triangle patches and skipping quad generation.");
                 return new GeneratedMeshData()
                 {
                     GeometryPart = part,
@@ -204,10 +204,10 @@ namespace PrePoMax
                 {
                     _controller.ResumeExplodedViews(false);
                 }
-                _controller.Form.WriteDataToOutput("QuadWild transfinite faces: " + transfiniteFaceCount +
+                _controller.WriteDataToOutput("QuadWild transfinite faces: " + transfiniteFaceCount +
                                                    " structured faces of " + part.Name + " given.");
             }
-            _controller.Form.WriteDataToOutput("Running QuadWild quad generation (" + GetFlowProfileName(shellQuadWild.FlowProfile) +
+            _controller.WriteDataToOutput("Running QuadWild quad generation (" + GetFlowProfileName(shellQuadWild.FlowProfile) +
                                                ", alpha " + shellQuadWild.Alpha.ToString("R", CultureInfo.InvariantCulture) +
                                                (shellQuadWild.Smooth ? ", smoothed" : ", not smoothed") +
                                                (shellQuadWild.EdgeRotations && !shellQuadWild.OldAlgorithm ? ", edge rotations" : "") +
@@ -230,11 +230,11 @@ namespace PrePoMax
             if (hasSeams)
             {
                 int mergedNodeCount = MergeSplitNodes(outputFileName, mergedOutputFileName, inputInfo.SplitNodeCoordinates);
-                _controller.Form.WriteDataToOutput("QuadWild seams: " + mergedNodeCount + " node copies merged.");
+                _controller.WriteDataToOutput("QuadWild seams: " + mergedNodeCount + " node copies merged.");
                 outputFileName = mergedOutputFileName;
             }
             QuadWildOutputInfo outputInfo = ValidateOutput(outputFileName, hasSeams);
-            _controller.Form.WriteDataToOutput("QuadWild output: " + outputInfo.NodeCount + " nodes, " + outputInfo.QuadCount +
+            _controller.WriteDataToOutput("QuadWild output: " + outputInfo.NodeCount + " nodes, " + outputInfo.QuadCount +
                                                " quadrilaterals, " + outputInfo.TriangleCount + " triangles.");
             WarnAboutDegenerateFaces(outputInfo);
             return new GeneratedMeshData()
@@ -251,7 +251,7 @@ namespace PrePoMax
         private bool PreviewEdgeNodes(GeometryPart part, MeshSetupItem[] mesherSetupItems, OrderedDictionary<string, MeshSetupItem> meshSetupItems)
         {
             ShellQuadWild shellQuadWild = GetShellQuadWild(mesherSetupItems);
-            _controller.Form.WriteDataToOutput("Creating the QuadWild " + GetMesherName(shellQuadWild.TriangulationMesher) + " edge-node preview...");
+            _controller.WriteDataToOutput("Creating the QuadWild " + GetMesherName(shellQuadWild.TriangulationMesher) + " edge-node preview...");
             if (shellQuadWild.TriangulationMesher == MesherTypeEnum.Gmsh)
                 return _gmshRunner.PreviewEdgeNodesForQuadWild(part, meshSetupItems);
             if (shellQuadWild.TriangulationMesher == MesherTypeEnum.Netgen)
@@ -264,7 +264,7 @@ namespace PrePoMax
         private FeMesh CreateTriangularMesh(GeometryPart part, ShellQuadWild shellQuadWild, string workDirectory,
                                             OrderedDictionary<string, MeshSetupItem> meshSetupItems)
         {
-            _controller.Form.WriteDataToOutput("Creating the triangular QuadWild input mesh using " + GetMesherName(shellQuadWild.TriangulationMesher) + "...");
+            _controller.WriteDataToOutput("Creating the triangular QuadWild input mesh using " + GetMesherName(shellQuadWild.TriangulationMesher) + "...");
             FeMesh mesh;
             if (shellQuadWild.TriangulationMesher == MesherTypeEnum.Gmsh)
                 mesh = _gmshRunner.CreateFirstOrderShellMeshForQuadWild(part, workDirectory, meshSetupItems);
@@ -301,7 +301,7 @@ namespace PrePoMax
             _controller.Model.Geometry.GetNodesAndCellsForModelEdges(part, out int[] _, out double[][] nodeCoors, out int[][] _, out int[] _);
             if (nodeCoors == null || nodeCoors.Length == 0)
             {
-                _controller.Form.WriteDataToOutput("The part has no model-edge nodes to preview.");
+                _controller.WriteDataToOutput("The part has no model-edge nodes to preview.");
                 return false;
             }
             var previewCoordinates = new double[nodeCoors.Length][];
@@ -315,7 +315,7 @@ namespace PrePoMax
                         previewCoordinates[i][j] += offset[j];
             }
             _controller.HighlightNodes(previewCoordinates, false);
-            _controller.Form.WriteDataToOutput("QuadWild " + mesherName + " edge-node preview: " + previewCoordinates.Length + " source model-edge nodes.");
+            _controller.WriteDataToOutput("QuadWild " + mesherName + " edge-node preview: " + previewCoordinates.Length + " source model-edge nodes.");
             return true;
         }
 
@@ -327,7 +327,7 @@ namespace PrePoMax
         private bool RunStage(GeometryPart part, string stageName, string executable, string argument, string workDirectory,
                               params string[] expectedFileNames)
         {
-            JobStatus status = _controller.JobRunner.Run(part.Name, executable, argument, workDirectory, _controller.Form.WriteDataToOutput);
+            JobStatus status = _controller.JobRunner.Run(part.Name, executable, argument, workDirectory, _controller.WriteDataToOutput);
             if (status != JobStatus.OK)
             {
                 // Cancellation must take precedence over a file that is already present: a canceled run is not a
@@ -338,7 +338,7 @@ namespace PrePoMax
                 {
                     // As long as the stage wrote its output, the output is accepted and validated.
                     if (QuadWildRuntime.AreFilesWritten(expectedFileNames))
-                        _controller.Form.WriteDataToOutput("QuadWild " + stageName + " returned " + status +
+                        _controller.WriteDataToOutput("QuadWild " + stageName + " returned " + status +
                                                            " after writing its output; validating the output...");
                     else
                     {
@@ -587,7 +587,7 @@ namespace PrePoMax
         private void WarnAboutDegenerateFaces(QuadWildOutputInfo outputInfo)
         {
             if (outputInfo.DegenerateFaceCount == 0) return;
-            _controller.Form.WriteDataToOutput("Warning: " + outputInfo.DegenerateFaceCount + " QuadWild output faces collapsed onto a feature line and have no area.");
+            _controller.WriteDataToOutput("Warning: " + outputInfo.DegenerateFaceCount + " QuadWild output faces collapsed onto a feature line and have no area.");
         }
 
         private static double GetFaceArea2(FeMesh mesh, int[] nodeIds)
