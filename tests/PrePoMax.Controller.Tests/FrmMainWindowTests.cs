@@ -191,6 +191,7 @@ namespace PrePoMax.ControllerTests
                 OutputTextBox output = Find<OutputTextBox>(form, "outputTextBox");
                 Assert.Contains("Job finished", output.Text);
                 Assert.InRange(output.LinesCount, 500, 1001);
+                Assert.True(output.VisibleRange.End.iLine >= output.LinesCount - 1);
             }
             Directory.Delete(directory, true);
         }

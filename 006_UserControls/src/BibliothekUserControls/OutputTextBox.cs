@@ -111,6 +111,8 @@ namespace UserControls
                 SetLinkStyles(firstStyledLine);
 
                 int textLength = TextLength;
+                // The caret of a pane that shows its last line follows the output, as putting it back scrolls the box to it
+                if (autoscroll && selectionStart == selectionEnd) selectionStart = selectionEnd = textLength;
                 Selection = GetRange(PositionToPlace(Math.Min(selectionStart, textLength)),
                     PositionToPlace(Math.Min(selectionEnd, textLength)));
             }

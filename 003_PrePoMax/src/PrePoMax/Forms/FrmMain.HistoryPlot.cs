@@ -19,7 +19,7 @@ namespace PrePoMax
             // tree made again
             List<int> indices = new List<int>();
             for (TreeNode node = e.Node; node != null; node = node.Parent) indices.Insert(0, node.Index);
-            if (_controller.CurrentView == (ViewGeometryModelResults)indices[0]) return;
+            if (_treeRegenerating || _controller.CurrentView == (ViewGeometryModelResults)indices[0]) return;
             _controller.CurrentView = (ViewGeometryModelResults)indices[0];
             TreeNode selected = null;
             foreach (int index in indices) selected = (selected == null ? _modelTree.Nodes : selected.Nodes)[index];

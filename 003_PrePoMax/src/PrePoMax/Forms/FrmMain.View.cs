@@ -28,6 +28,8 @@ namespace PrePoMax
         private string _selectedComponentName;
         private vtkMaxActorData _resultData;
         private bool _screenUpdating = true;
+        // Mono's ExpandAll selects the nodes it expands: those selections show no view
+        private bool _treeRegenerating;
         private bool _renderingOn = true;
         private string _workingText;
         private string _pythonEngineError;
@@ -85,11 +87,13 @@ namespace PrePoMax
             if (!_screenUpdating || _controller == null) return;
             InvokeIfRequired(() =>
             {
+                _treeRegenerating = true;
                 _modelTree.BeginUpdate();
                 _modelTree.Nodes.Clear();
                 AddTreeNodes();
                 _modelTree.ExpandAll();
                 _modelTree.EndUpdate();
+                _treeRegenerating = false;
             });
             if (!blockRendering) Render();
         }
