@@ -8,6 +8,9 @@ using System.Windows.Forms;
 using UserControls;
 using Xunit;
 
+// The controls measure their text with libgdiplus, whose pango is not safe on two threads at once
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace UserControls.Tests
 {
     public class PythonTextBoxTests
