@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using CaeGlobals;
 
 namespace CaeModel
@@ -141,6 +142,15 @@ namespace CaeModel
             foreach (CompositeLayer layer in _layers) thickness += layer.Thickness.Value;
             if (_symmetric) thickness *= 2;
             return thickness;
+        }
+        /// <summary>
+        /// The layers from the first; a symmetric section has them again after, in reverse order.
+        /// </summary>
+        public List<CompositeLayer> GetAllLayers()
+        {
+            List<CompositeLayer> layers = _layers.ToList();
+            if (_symmetric) layers.AddRange(_layers.AsEnumerable().Reverse());
+            return layers;
         }
     }
 

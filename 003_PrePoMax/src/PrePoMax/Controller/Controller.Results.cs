@@ -577,9 +577,7 @@ namespace PrePoMax
                 List<ShellLayerData> layers = new List<ShellLayerData>();
                 if (section is CompositeShellSection composite)
                 {
-                    List<CompositeLayer> compositeLayers = composite.Layers.ToList();
-                    if (composite.Symmetric) compositeLayers.AddRange(composite.Layers.AsEnumerable().Reverse());
-                    foreach (CompositeLayer layer in compositeLayers)
+                    foreach (CompositeLayer layer in composite.GetAllLayers())
                         layers.Add(GetShellLayerData(layer.MaterialName, layer.Thickness.Value, layer.Angle.Value));
                 }
                 else if (section is ShellSection)

@@ -504,8 +504,7 @@ namespace FileInOut.Output.Calculix
         private static CalculixKeyword GetSection(Section section, MaterialOrientation orientation, FeModel model)
         {
             CompositeShellSection composite = section as CompositeShellSection;
-            List<CompositeLayer> layers = composite?.Layers.ToList();
-            if (composite != null && composite.Symmetric) layers.AddRange(composite.Layers.AsEnumerable().Reverse());
+            List<CompositeLayer> layers = composite?.GetAllLayers();
             bool plyAngles = layers != null && layers.Any(layer => layer.Angle.Value != 0);
             List<Tuple<List<int>, double[][]>> groups = orientation == null && !plyAngles ? new List<Tuple<List<int>, double[][]>>() :
                 GetMaterialAxesGroups(model.GetElementIdsOfRegion(section), orientation, model);
@@ -541,8 +540,7 @@ namespace FileInOut.Output.Calculix
                                           solid.TwoD ? GetLine(solid.Thickness) : "");
                 case CompositeShellSection composite:
                     StringBuilder sb = new StringBuilder();
-                    List<CompositeLayer> layers = composite.Layers.ToList();
-                    if (composite.Symmetric) layers.AddRange(composite.Layers.AsEnumerable().Reverse());
+                    List<CompositeLayer> layers = composite.GetAllLayers();
                     for (int i = 0; i < layers.Count; i++)
                     {
                         sb.Append(ToString(layers[i].Thickness.Value)).Append(", , ").Append(layers[i].MaterialName);
