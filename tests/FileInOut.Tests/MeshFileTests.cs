@@ -118,6 +118,20 @@ namespace FileInOut.Tests
             Assert.IsType<LinearHexaElement>(element);
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 8 }, element.NodeIds);
         }
+        [Fact]
+        public void PrismsExportedAsMmgAreReadBackWithTheCubesVolume()
+        {
+            string prisms = Path.Combine(_directory, "prisms.mesh");
+            File.WriteAllText(prisms, "MeshVersionFormatted 2\nDimension 3\nVertices\n8\n" + string.Concat(_corners.Select(corner =>
+                              string.Join(" ", corner) + " 0\n")) + "Prisms\n2\n1 2 3 5 6 7 1\n1 4 3 5 8 7 1\nEnd\n");
+            FeMesh mesh = MmgFileReader.Read(prisms, MeshRepresentation.Mesh);
+            string mmg = Path.Combine(_directory, "export.mesh");
+            MeshFileWriter.Write(mmg, mesh, mesh.Parts.Keys.ToArray(), MeshExportFormatEnum.MMG);
+            //
+            FeMesh read = MmgFileReader.Read(mmg, MeshRepresentation.Mesh);
+            Assert.All(read.Elements.Values, element => Assert.IsType<LinearWedgeElement>(element));
+            Assert.Equal(1.0, read.Parts.Values.Single().MassProperties.Volume, 12);
+        }
 
         #endregion
 

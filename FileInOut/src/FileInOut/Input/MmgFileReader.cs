@@ -8,7 +8,7 @@ using System.Linq;
 namespace FileInOut.Input
 {
     /// <summary>
-    /// Reads a Medit/Mmg .mesh file: the Vertices, and the Triangles, Quadrilaterals, Tetrahedra and Hexahedra with
+    /// Reads a Medit/Mmg .mesh file: the Vertices, and the Triangles, Quadrilaterals, Tetrahedra, Prisms and Hexahedra with
     /// their reference number last.
     /// </summary>
     public static class MmgFileReader
@@ -51,6 +51,7 @@ namespace FileInOut.Input
                     FeElement element = keyword == "Triangles" ? new LinearTriangleElement(id, nodeIds) :
                                         keyword == "Quadrilaterals" ? new LinearQuadrilateralElement(id, nodeIds) :
                                         keyword == "Tetrahedra" ? new LinearTetraElement(id, VolFileReader.OrientTetra(nodeIds, nodes)) :
+                                        keyword == "Prisms" ? new LinearWedgeElement(id, VolFileReader.OrientWedge(nodeIds, nodes)) :
                                         keyword == "Hexahedra" ? new LinearHexaElement(id, nodeIds) :
                                         (FeElement)null;
                     if (element != null) elements.Add(id, element);
@@ -67,6 +68,7 @@ namespace FileInOut.Input
                 case "Triangles": return 4;
                 case "Quadrilaterals": return 5;
                 case "Tetrahedra": return 5;
+                case "Prisms": return 7;
                 case "Hexahedra": return 9;
                 case "Corners":
                 case "RequiredVertices":

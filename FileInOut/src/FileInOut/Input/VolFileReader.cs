@@ -94,7 +94,7 @@ namespace FileInOut.Input
         /// <summary>
         /// The corner nodes of a prism in the .inp order: the second triangle on the side the normal of the first points to.
         /// </summary>
-        private static int[] OrientWedge(int[] nodeIds, Dictionary<int, FeNode> nodes)
+        public static int[] OrientWedge(int[] nodeIds, Dictionary<int, FeNode> nodes)
         {
             return IsPositive(nodeIds, nodes) ? nodeIds : new[] { nodeIds[0], nodeIds[2], nodeIds[1], nodeIds[3], nodeIds[5], nodeIds[4] };
         }

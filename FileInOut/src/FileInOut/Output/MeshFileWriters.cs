@@ -110,7 +110,7 @@ namespace FileInOut.Output
             }
         }
         /// <summary>
-        /// The corner nodes of the triangles, quadrilaterals, tetrahedra and hexahedra, the part id as their reference.
+        /// The corner nodes of the triangles, quadrilaterals, tetrahedra, prisms and hexahedra, the part id as their reference.
         /// </summary>
         private static void WriteMmg(string fileName, FeMesh mesh, BasePart[] parts)
         {
@@ -121,7 +121,7 @@ namespace FileInOut.Output
             sb.AppendLine("MeshVersionFormatted 2").AppendLine("Dimension 3").AppendLine("Vertices").AppendLine(nodeIds.Length.ToString());
             foreach (int nodeId in nodeIds) sb.Append(ToText(mesh.Nodes[nodeId].Coor, " ")).AppendLine(" 0");
             var elements = parts.SelectMany(part => part.Labels.Select(id => (Element: mesh.Elements[id], Reference: part.PartId))).ToArray();
-            foreach (var kind in new[] { ("Triangles", 3, 2), ("Quadrilaterals", 4, 2), ("Tetrahedra", 4, 3), ("Hexahedra", 8, 3) })
+            foreach (var kind in new[] { ("Triangles", 3, 2), ("Quadrilaterals", 4, 2), ("Tetrahedra", 4, 3), ("Prisms", 6, 3), ("Hexahedra", 8, 3) })
             {
                 var items = elements.Where(item => item.Element.Dimension == kind.Item3 && item.Element.NumOfCornerNodes == kind.Item2).ToArray();
                 if (items.Length == 0) continue;
