@@ -156,37 +156,50 @@ namespace PrePoMax.Tests
             "*ELEMENT, TYPE=S8R, ELSET=Plies\n1, 1, 3, 11, 9, 2, 7, 10, 6\n2, 3, 5, 13, 11, 4, 8, 12, 7\n" +
             "*NSET, NSET=Left\n1, 6, 9\n*NSET, NSET=Corner\n1\n*NSET, NSET=TipC\n5, 13\n*NSET, NSET=TipMid\n8\n" +
             "*NSET, NSET=All, GENERATE\n1, 13\n";
+        // u1(layers, *orientations) solves the plate of a composite section on Plies and the orientations (region, axis, angle)
+        private static readonly string PlateScript = string.Join("\n",
+            "open(W + 'plate.inp', 'w').write('" + PlateInp.Replace("\n", "\\n") + "')",
+            "region = pmx.create.region",
+            "def u1(layers, *orientations):",
+            "    pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
+            "    pmx.import_file(W + 'plate.inp')",
+            "    pmx.model.materials.add('Ortho', [pmx.create.elastic_engineering_constants(",
+            "        [[140000, 10000, 10000, 0.3, 0.3, 0.4, 5000, 5000, 3571.4, 0]])])",
+            "    pmx.model.sections.add_composite_shell('Lam', region('ElementSetName', 'Plies'), layers)",
+            "    for i, (reg, axis, angle) in enumerate(orientations):",
+            "        pmx.model.material_orientations.add('Ori%d' % i, reg, reference_axis=axis, rotation_angle_deg=angle)",
+            "    step = pmx.model.steps.add_static('Step-1')",
+            "    step.bcs.add_displacement_rotation('Left', region('NodeSetName', 'Left'), u1=0)",
+            "    step.bcs.add_displacement_rotation('Corner', region('NodeSetName', 'Corner'), u2=0)",
+            "    step.bcs.add_displacement_rotation('Flat', region('NodeSetName', 'All'), u3=0)",
+            "    step.loads.add_concentrated_force('F1', region('NodeSetName', 'TipC'), f1=1)",
+            "    step.loads.add_concentrated_force('F4', region('NodeSetName', 'TipMid'), f1=4)",
+            "    step.history_outputs.add_nodal('NH-1', region('NodeSetName', 'TipMid'), 'U')",
+            "    pmx.export_to_calculix(W + 'solved.inp')",
+            "    subprocess.run(['ccx', 'solved'], cwd=W, capture_output=True)",
+            "    return [line.split()[1] for line in open(W + 'solved.dat') if line.split()[:1] == ['8']]",
+            "plies = region('ElementSetName', 'Plies')") + "\n";
         [Fact]
         public void CompositePliesAndOrientationsTurnTheMaterialAxesAboutTheShellNormal()
         {
-            Run(false, string.Join("\n",
-                "open(W + 'plate.inp', 'w').write('" + PlateInp.Replace("\n", "\\n") + "')",
-                "region = pmx.create.region",
-                "def u1(layers, axis=None, angle=0):",
-                "    pmx.new_model('ThreeD', 'MM_TON_S_C', discard_changes=True)",
-                "    pmx.import_file(W + 'plate.inp')",
-                "    pmx.model.materials.add('Ortho', [pmx.create.elastic_engineering_constants(",
-                "        [[140000, 10000, 10000, 0.3, 0.3, 0.4, 5000, 5000, 3571.4, 0]])])",
-                "    pmx.model.sections.add_composite_shell('Lam', region('ElementSetName', 'Plies'), layers)",
-                "    if axis: pmx.model.material_orientations.add('Ori', region('ElementSetName', 'Plies'), reference_axis=axis, " +
-                "rotation_angle_deg=angle)",
-                "    step = pmx.model.steps.add_static('Step-1')",
-                "    step.bcs.add_displacement_rotation('Left', region('NodeSetName', 'Left'), u1=0)",
-                "    step.bcs.add_displacement_rotation('Corner', region('NodeSetName', 'Corner'), u2=0)",
-                "    step.bcs.add_displacement_rotation('Flat', region('NodeSetName', 'All'), u3=0)",
-                "    step.loads.add_concentrated_force('F1', region('NodeSetName', 'TipC'), f1=1)",
-                "    step.loads.add_concentrated_force('F4', region('NodeSetName', 'TipMid'), f1=4)",
-                "    step.history_outputs.add_nodal('NH-1', region('NodeSetName', 'TipMid'), 'U')",
-                "    pmx.export_to_calculix(W + 'solved.inp')",
-                "    subprocess.run(['ccx', 'solved'], cwd=W, capture_output=True)",
-                "    return [line.split()[1] for line in open(W + 'solved.dat') if line.split()[:1] == ['8']]",
-                "print(u1([[0.025, 'Ortho', 90]] * 4), u1([[0.1, 'Ortho', 0]], 'X', 30), u1([[0.1, 'Ortho', 0]], 'Y'))"), (folder, exec) =>
+            Run(false, PlateScript +
+                "print(u1([[0.025, 'Ortho', 90]] * 4), u1([[0.1, 'Ortho', 0]], (plies, 'X', 30)), u1([[0.1, 'Ortho', 0]], (plies, 'Y', 0)))",
+                (folder, exec) =>
             {
                 // U1 = 6 x 2 / (1 x 0.1) / E along x: E2 = 10000 for plies at 90 degrees and for axis 1 along y; at 30 degrees
                 // 1 / E = c^4 / E1 + (1 / G12 - 2 nu12 / E1) s^2 c^2 + s^4 / E2
                 Assert.Contains("['1.200000E-02'] ['5.635714E-03'] ['1.200000E-02']", exec);
                 Assert.Contains("*Element, Type=S8R, Elset=", File.ReadAllText(Path.Combine(folder, "solved.inp")));
             });
+        }
+        [Fact]
+        public void EachShellElementOfASectionTakesTheLastOrientationWhoseRegionHoldsIt()
+        {
+            // Both elements along y by a selection, then the second along x by the later one: U1 = 6 / 0.1 (1 / E2 + 1 / E1),
+            // 6.4286E-03 but for the thickness strains of the two elements, which differ a little
+            Run(false, PlateScript + "sel = lambda ids: pmx.create.selection_by_ids('femodel', 'elements', 'elements', ids)\n" +
+                "print(u1([[0.1, 'Ortho', 0]], (sel([1, 2]), 'Y', 0), (sel([2]), 'X', 0)))",
+                (folder, exec) => Assert.Contains("['6.43", exec));
         }
         [Fact]
         public void EveryModelItemIsWrittenAsCalculixTakesItAndSolves()

@@ -572,6 +572,10 @@ namespace PrePoMax
         {
             Dictionary<int, ShellElementData> shellElementData = new Dictionary<int, ShellElementData>();
             if (_model.Mesh == null) return shellElementData;
+            // Each shell element takes the last active orientation whose region holds it, as the solver input gives it
+            Dictionary<int, MaterialOrientation> elementOrientations = new Dictionary<int, MaterialOrientation>();
+            foreach (MaterialOrientation orientation in _model.MaterialOrientations.Values.Where(item => item.Active && item.Valid))
+                foreach (int elementId in _model.GetElementIdsOfRegion(orientation)) elementOrientations[elementId] = orientation;
             foreach (Section section in _model.Sections.Values.Where(item => item.Active))
             {
                 List<ShellLayerData> layers = new List<ShellLayerData>();
@@ -584,12 +588,11 @@ namespace PrePoMax
                     layers.Add(GetShellLayerData(section.MaterialName, section.Thickness.Value, 0));
                 else continue;
                 //
-                MaterialOrientation orientation = _model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&
-                    item.RegionType == section.RegionType && item.RegionName == section.RegionName);
                 foreach (int elementId in _model.GetElementIdsOfRegion(section))
                 {
                     FeElement element = _model.Mesh.Elements[elementId];
                     if (!MaterialOrientationCalculator.IsShellElement(element)) continue;
+                    elementOrientations.TryGetValue(elementId, out MaterialOrientation orientation);
                     shellElementData[elementId] = new ShellElementData
                     {
                         Axes = MaterialOrientationCalculator.GetShellMaterialAxes(_model.Mesh, element, orientation),

@@ -209,14 +209,11 @@ namespace FileInOut.Output.Calculix
                                   orientation => GetOrientation(orientation, model)));
             // The elements the writer adds are numbered after the mesh elements
             int maxElementId = mesh.Elements.Count == 0 ? 0 : mesh.Elements.Keys.Max();
+            Dictionary<int, Tuple<string, double[][]>> elementOrientations = GetElementOrientations(model);
             keywords.Add(GetTitle("Sections", model.Sections.Values, section =>
             {
                 if (section is PointMassSection pointMass) return GetPointMass(pointMass, model, ref maxElementId);
-                // The orientation of the elements of a section is given by the section
-                MaterialOrientation orientation = section is MassSection ? null :
-                    model.MaterialOrientations.Values.FirstOrDefault(item => item.Active &&
-                    item.RegionType == section.RegionType && item.RegionName == section.RegionName);
-                return GetSection(section, orientation, model);
+                return GetSection(section, elementOrientations, model);
             }));
             //
             AddModelItemKeywords(keywords, model, maxElementId);
@@ -498,35 +495,63 @@ namespace FileInOut.Output.Calculix
             return groups;
         }
         /// <summary>
-        /// A section; one with an orientation, or a composite one with plies at an angle, is written on each group of its
-        /// shell elements of the same material axes, each ply with an orientation turned by its angle.
+        /// The orientation of each shell element, the last active one whose region holds it: the name it is written with and
+        /// the material axes.
         /// </summary>
-        private static CalculixKeyword GetSection(Section section, MaterialOrientation orientation, FeModel model)
+        private static Dictionary<int, Tuple<string, double[][]>> GetElementOrientations(FeModel model)
+        {
+            Dictionary<int, Tuple<string, double[][]>> elementOrientations = new Dictionary<int, Tuple<string, double[][]>>();
+            foreach (MaterialOrientation orientation in model.MaterialOrientations.Values.Where(item => item.Active && item.Valid))
+            {
+                List<Tuple<List<int>, double[][]>> groups = GetMaterialAxesGroups(model.GetElementIdsOfRegion(orientation),
+                                                                                 orientation, model);
+                for (int i = 0; i < groups.Count; i++)
+                {
+                    string name = orientation.Name + (groups.Count == 1 ? "" : "_" + (i + 1));
+                    foreach (int elementId in groups[i].Item1) elementOrientations[elementId] = Tuple.Create(name, groups[i].Item2);
+                }
+            }
+            return elementOrientations;
+        }
+        /// <summary>
+        /// A section; one with oriented elements, or a composite one with plies at an angle, is written on each group of its
+        /// shell elements of the same orientation (or of the same default material axes), each ply with an orientation turned
+        /// by its angle.
+        /// </summary>
+        private static CalculixKeyword GetSection(Section section, Dictionary<int, Tuple<string, double[][]>> elementOrientations,
+                                                  FeModel model)
         {
             CompositeShellSection composite = section as CompositeShellSection;
             List<CompositeLayer> layers = composite?.GetAllLayers();
             bool plyAngles = layers != null && layers.Any(layer => layer.Angle.Value != 0);
-            List<Tuple<List<int>, double[][]>> groups = orientation == null && !plyAngles ? new List<Tuple<List<int>, double[][]>>() :
-                GetMaterialAxesGroups(model.GetElementIdsOfRegion(section), orientation, model);
+            int[] elementIds = section is MassSection ? new int[0] : model.GetElementIdsOfRegion(section).OrderBy(id => id).ToArray();
+            // The groups of the orientations, then the elements without one
+            List<Tuple<string, List<int>, double[][]>> groups = elementIds.Where(elementOrientations.ContainsKey)
+                .GroupBy(id => elementOrientations[id].Item1)
+                .Select(group => Tuple.Create(group.Key, group.ToList(), elementOrientations[group.First()].Item2)).ToList();
+            int[] otherIds = elementIds.Where(id => !elementOrientations.ContainsKey(id)).ToArray();
+            if (plyAngles) groups.AddRange(GetMaterialAxesGroups(otherIds, null, model)
+                                           .Select(group => Tuple.Create((string)null, group.Item1, group.Item2)));
+            else if (groups.Count > 0 && otherIds.Length > 0) groups.Add(Tuple.Create((string)null, otherIds.ToList(), (double[][])null));
             if (groups.Count == 0) return GetSection(section, section.RegionName, "", null);
             //
             string nl = Environment.NewLine;
             CalKeyword keyword = new CalKeyword("** Section " + section.Name + nl, "");
             for (int i = 0; i < groups.Count; i++)
             {
-                // The orientations and element sets of a region of more groups are numbered; the orientation writes its own
-                string name = (orientation?.Name ?? section.Name) + (groups.Count == 1 ? "" : "_" + (i + 1));
+                // The element sets and ply orientations of a section of more groups are numbered
+                string name = section.Name + (groups.Count == 1 ? "" : "_" + (i + 1));
                 string elset = groups.Count == 1 ? section.RegionName : CaeMesh.Globals.InternalName + name;
-                if (orientation == null && groups.Count > 1)
-                    keyword.Keywords.Add(GetSet("*Elset, Elset=" + elset, groups[i].Item1.Select(ToString)));
+                if (groups.Count > 1) keyword.Keywords.Add(GetSet("*Elset, Elset=" + elset, groups[i].Item2.Select(ToString)));
                 string[] plyOrientations = null;
                 if (plyAngles)
                 {
                     plyOrientations = layers.Select((layer, j) => name + "_Ply" + (j + 1)).ToArray();
                     for (int j = 0; j < layers.Count; j++)
-                        keyword.Keywords.Add(GetOrientation(plyOrientations[j], groups[i].Item2, layers[j].Angle.Value));
+                        keyword.Keywords.Add(GetOrientation(plyOrientations[j], groups[i].Item3, layers[j].Angle.Value));
                 }
-                keyword.Keywords.Add(GetSection(section, elset, orientation == null ? "" : ", Orientation=" + name, plyOrientations));
+                string orientation = groups[i].Item1 == null ? "" : ", Orientation=" + groups[i].Item1;
+                keyword.Keywords.Add(GetSection(section, elset, orientation, plyOrientations));
             }
             return keyword;
         }
