@@ -353,6 +353,21 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void BlockWithABlindHoleIsNotSweptIntoPartOfItsVolume()
+        {
+            using (FrmMain form = new FrmMain())
+            {
+                var controller = form.Controller;
+                // A hole from the top to half the height: no source sweeps onto its target as one extrusion
+                string blindBlock = HoledBlock.Replace("2, 2, -1, 0, 0, 4", "2, 2, 1, 0, 0, 2");
+                string[] partNames = controller.ImportCadFile(WriteBrep("blind", blindBlock));
+                Assert.NotEqual("Sweep", controller.PythonApi.model.geometry.parts["blind"].mesh_type);
+                Assert.Throws<Xunit.Sdk.TrueException>(() => Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1")));
+                Assert.Contains(controller.LastMeshingErrors, error => error.Contains("cannot sweep the volume/s 1 of the part blind"));
+            }
+        }
+
+        [Fact]
         public void RevolvedSweepBlockIsTurnedIntoHexahedra()
         {
             using (FrmMain form = new FrmMain())

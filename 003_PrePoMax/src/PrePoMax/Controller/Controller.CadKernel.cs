@@ -218,7 +218,8 @@ namespace PrePoMax
                     double[] direction = normals[i];
                     bool walls = Enumerable.Range(0, normals.Length).Where(k => k != i && k != j).All(k =>
                         (faceTypes[k] == GeomFaceType.Plane && Math.Abs(Dot(normals[k], direction)) < 1e-6) ||
-                        faceTypes[k] == GeomFaceType.Cylinder || faceTypes[k] == GeomFaceType.SurfaceOfExtrusion);
+                        (faceTypes[k] == GeomFaceType.Cylinder && IsAxisAlong(geometryPart, k, direction)) ||
+                        faceTypes[k] == GeomFaceType.SurfaceOfExtrusion);
                     if (walls && visualization.FaceEdgeIds[i].Length == visualization.FaceEdgeIds[j].Length) return "Sweep";
                 }
             }
@@ -226,6 +227,15 @@ namespace PrePoMax
                                                            GeomFaceType.Sphere, GeomFaceType.Torus, GeomFaceType.SurfaceOfRevolution };
             if (faceTypes.All(revolved.Contains) && faceTypes.Any(type => type != GeomFaceType.Plane)) return "Revolve";
             return "Tetrahedral";
+        }
+        // True for a face whose CAD axis runs along the direction, as the side of a hole along the sweep does; true without
+        // the axis
+        private static bool IsAxisAlong(GeometryPart part, int faceId, double[] direction)
+        {
+            int[] kernelIds = part.Visualization.FaceKernelIds;
+            GeometryMetadataEntity entity = kernelIds == null ? null : part.GeometryMetadata?.GetEntity("face", kernelIds[faceId]);
+            if (entity == null || !entity.TryGetNumbers("axis", out double[] axis) || axis.Length != 6) return true;
+            return Math.Abs(Math.Abs(Dot(axis.Skip(3).ToArray(), direction)) - 1) < 1e-6;
         }
         private double[] GetFaceNormal(VisualizationData visualization, int faceId)
         {

@@ -12,8 +12,9 @@ namespace PrePoMax
     // volumes. Each cell gets its candidates: each of its surfaces, and each connected group of its surfaces that lie in
     // one plane, is a source; the target is the surfaces of the cell that share no edge with the source and the walls are
     // the rest. A candidate is valid when every wall runs from the source to the target: its source edges and its target
-    // edges are each one connected piece and it has direction edges. The score of a candidate is 1 when its source lies in
-    // one plane and its target in one plane, plus 1 when all the direction edges of its walls are lines.
+    // edges are each one connected piece and it has direction edges, and its target is one piece that no edge off the walls
+    // splits. The score of a candidate is 1 when its source lies in one plane and its target in one plane, plus 1 when all
+    // the direction edges of its walls are lines.
     // lp_solve picks one candidate or none for each cell, so that the candidates of the cells that share a surface do not
     // conflict, for the most cells, then the most continuing pairs, then the highest scores
     internal static class GmshSweepBlockDetector
@@ -113,8 +114,12 @@ namespace PrePoMax
                 HashSet<int> wallEdgeIds = new HashSet<int>(wallIds.SelectMany(id => surfaceIdEdgeIds[id]));
                 SweepBlocks blocks = new SweepBlocks(new[] { sourceIds }, new[] { wallIds }, new[] { targetIds }, new int[1][][],
                                                      new double[1][], new double[1][]);
-                candidates.Add(new SweepCellCandidate(volumeId, sourceIds, wallIds, targetIds, false, wallEdgeIds, faceEdgeIds,
-                                                      wallIdSideCentroids, blocks, score));
+                SweepCellCandidate candidate = new SweepCellCandidate(volumeId, sourceIds, wallIds, targetIds, false, wallEdgeIds,
+                                                                      faceEdgeIds, wallIdSideCentroids, blocks, score);
+                // A target in pieces or split by an edge off the walls, as a blind hole leaves it, is not one extrusion of
+                // the source: the cell would have to be split there first
+                if (!IsConnected(targetIds, 2) || targetIds.Any(id => candidate.GetEdgeSplittingTarget(id) >= 0)) continue;
+                candidates.Add(candidate);
             }
             return candidates;
         }
@@ -150,20 +155,20 @@ namespace PrePoMax
             return Math.Abs(Math.Abs(n[0] * m[0] + n[1] * m[1] + n[2] * m[2]) - 1) < 1e-6 &&
                    Math.Abs(n[0] * (q[0] - p[0]) + n[1] * (q[1] - p[1]) + n[2] * (q[2] - p[2])) < tolerance;
         }
-        // True for edges joined by their vertices into one piece; false for none
-        private static bool IsConnected(int[] edgeIds)
+        // True for edges joined by their vertices, or surfaces by their edges, into one piece; false for none
+        private static bool IsConnected(int[] edgeIds, int dim = 1)
         {
             if (edgeIds.Length == 0) return false;
             List<int> connectedIds = new List<int>() { edgeIds[0] };
-            HashSet<int> vertexIds = new HashSet<int>(GetBoundaryIds(1, edgeIds[0]));
+            HashSet<int> vertexIds = new HashSet<int>(GetBoundaryIds(dim, edgeIds[0]));
             for (bool added = true; added; )
             {
                 added = false;
-                foreach (int edgeId in edgeIds.Where(id => !connectedIds.Contains(id) && GetBoundaryIds(1, id).Any(vertexIds.Contains))
+                foreach (int edgeId in edgeIds.Where(id => !connectedIds.Contains(id) && GetBoundaryIds(dim, id).Any(vertexIds.Contains))
                                               .ToArray())
                 {
                     connectedIds.Add(edgeId);
-                    vertexIds.UnionWith(GetBoundaryIds(1, edgeId));
+                    vertexIds.UnionWith(GetBoundaryIds(dim, edgeId));
                     added = true;
                 }
             }

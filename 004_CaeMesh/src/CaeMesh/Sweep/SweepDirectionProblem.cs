@@ -128,6 +128,9 @@ namespace CaeMesh
                     if (_scores[c][i] != 0)
                         sweptObjectives.Add(columns[c][i], _scores[c][i]);
                 }
+            // no cell has a candidate: each takes none
+            if (objectives.Count == 0)
+                return _scores.Select((_ => -1)).ToArray();
             foreach (var pair in _compatibility)
             {
                 var cellA = (int)(pair.Key >> 32);
