@@ -361,7 +361,7 @@ namespace PrePoMax.ControllerTests
                 // A hole from the top to half the height: no source sweeps onto its target as one extrusion
                 string blindBlock = HoledBlock.Replace("2, 2, -1, 0, 0, 4", "2, 2, 1, 0, 0, 2");
                 string[] partNames = controller.ImportCadFile(WriteBrep("blind", blindBlock));
-                Assert.NotEqual("Sweep", controller.PythonApi.model.geometry.parts["blind"].mesh_type);
+                Assert.Equal("Tetrahedral", controller.PythonApi.model.geometry.parts["blind"].mesh_type);
                 Assert.Throws<Xunit.Sdk.TrueException>(() => Mesh(controller, partNames, new SweepMesh("Sweep_Mesh-1")));
                 Assert.Contains(controller.LastMeshingErrors, error => error.Contains("cannot sweep the volume/s 1 of the part blind"));
             }

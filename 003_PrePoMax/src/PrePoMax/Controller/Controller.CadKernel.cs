@@ -225,17 +225,47 @@ namespace PrePoMax
             }
             GeomFaceType[] revolved = new GeomFaceType[] { GeomFaceType.Plane, GeomFaceType.Cylinder, GeomFaceType.Cone,
                                                            GeomFaceType.Sphere, GeomFaceType.Torus, GeomFaceType.SurfaceOfRevolution };
-            if (faceTypes.All(revolved.Contains) && faceTypes.Any(type => type != GeomFaceType.Plane)) return "Revolve";
+            if (faceTypes.All(revolved.Contains) && faceTypes.Any(type => type != GeomFaceType.Plane) && IsAboutOneAxis(geometryPart))
+                return "Revolve";
             return "Tetrahedral";
         }
         // True for a face whose CAD axis runs along the direction, as the side of a hole along the sweep does; true without
         // the axis
         private static bool IsAxisAlong(GeometryPart part, int faceId, double[] direction)
         {
+            double[] axis = GetFaceAxis(part, faceId);
+            return axis == null || Math.Abs(Math.Abs(Dot(axis.Skip(3).ToArray(), direction)) - 1) < 1e-6;
+        }
+        // True when the curved faces turn about the axis of the first one and the planes lie across it or hold it
+        private static bool IsAboutOneAxis(GeometryPart part)
+        {
+            GeomFaceType[] faceTypes = part.Visualization.FaceTypes;
+            int first = Array.FindIndex(faceTypes, type => type != GeomFaceType.Plane);
+            double[] axis = GetFaceAxis(part, first);
+            if (axis == null) return true;
+            double[] point = axis.Take(3).ToArray();
+            double[] direction = axis.Skip(3).ToArray();
+            double tolerance = 1e-6 * part.BoundingBox.GetDiagonal();
+            Func<double[], bool> onAxis = coor => Dot(Cross(Subtract(coor, point), direction), Cross(Subtract(coor, point), direction))
+                                                  < tolerance * tolerance;
+            return Enumerable.Range(0, faceTypes.Length).All(faceId =>
+            {
+                double[] faceAxis = GetFaceAxis(part, faceId);
+                if (faceAxis == null) return true;
+                double[] faceDirection = faceAxis.Skip(3).ToArray();
+                double cos = Math.Abs(Dot(faceDirection, direction));
+                if (faceTypes[faceId] == GeomFaceType.Plane)
+                    return Math.Abs(cos - 1) < 1e-6 || (cos < 1e-6 && Math.Abs(Dot(Subtract(faceAxis, point), faceDirection)) < tolerance);
+                return onAxis(faceAxis) && (faceTypes[faceId] == GeomFaceType.Sphere || Math.Abs(cos - 1) < 1e-6);
+            });
+        }
+        // The point and direction of the CAD axis of a face, null without one
+        private static double[] GetFaceAxis(GeometryPart part, int faceId)
+        {
             int[] kernelIds = part.Visualization.FaceKernelIds;
             GeometryMetadataEntity entity = kernelIds == null ? null : part.GeometryMetadata?.GetEntity("face", kernelIds[faceId]);
-            if (entity == null || !entity.TryGetNumbers("axis", out double[] axis) || axis.Length != 6) return true;
-            return Math.Abs(Math.Abs(Dot(axis.Skip(3).ToArray(), direction)) - 1) < 1e-6;
+            if (entity == null || !entity.TryGetNumbers("axis", out double[] axis) || axis.Length != 6) return null;
+            return axis;
         }
         private double[] GetFaceNormal(VisualizationData visualization, int faceId)
         {
