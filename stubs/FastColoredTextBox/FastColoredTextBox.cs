@@ -452,11 +452,15 @@ namespace FastColoredTextBoxNS
             RaiseTextChanged();
         }
 
+        // Mono's RichTextBox leaves the caret before the text when the line wraps at it: the caret is put after it
         public void InsertText(string text)
         {
             if (!OnTextChanging()) return;
             //
-            SelectedText = Normalize(text);
+            text = Normalize(text);
+            int position = SelectionStart + text.Length;
+            SelectedText = text;
+            Select(position, 0);
         }
 
         public new void AppendText(string text)

@@ -197,6 +197,40 @@ namespace PrePoMax.ControllerTests
         }
 
         [Fact]
+        public void BarOfTwoThousandIncrementsRunWithoutWaitingLeavesTheWindowPaintingAndTheConsoleItsKeyboard()
+        {
+            string directory = WriteBar();
+            using (FrmMain form = new FrmMain())
+            {
+                form.Show();
+                Control console = Find<Control>(form, "fctbConsole");
+                console.Focus();
+                RunEditorScript(form, BarModelScript(directory, ", time_period=1.0, initial_time_increment=0.0005, " +
+                    "max_increments=4000, incrementation_type='Direct', nlgeom=True, output_frequency=1000") +
+                    "pmx.jobs.add('Bar', work_directory=r'" + directory + "').run(wait=False)\n");
+                // The solver output posted from the job's thread leaves the window time to paint while the job runs, and the
+                // monitor leaves the console its keyboard
+                CaeJob.AnalysisJob job = form.Controller.GetJob("Bar");
+                Panel viewport = Find<Panel>(form, "viewport");
+                int paints = 0;
+                bool keyboardLost = false;
+                viewport.Paint += (sender, e) => paints += job.JobStatus == CaeJob.JobStatus.Running ? 1 : 0;
+                for (int i = 0; i < 40; i += job.JobStatus == CaeJob.JobStatus.Running ? 0 : 1)
+                {
+                    viewport.Invalidate();
+                    Application.DoEvents();
+                    keyboardLost |= !console.Focused;
+                    System.Threading.Thread.Sleep(50);
+                }
+                Assert.InRange(paints, 2, int.MaxValue);
+                Assert.False(keyboardLost);
+                // The pane ends with the run's last lines after it
+                Assert.Contains("Total CalculiX Time", Find<OutputTextBox>(form, "outputTextBox").Text);
+            }
+            Directory.Delete(directory, true);
+        }
+
+        [Fact]
         public void ImportedMeshIsDrawnInTheFEModelViewAndATreeNodeShowsTheViewOfItsRoot()
         {
             string directory = WriteBar();

@@ -61,13 +61,16 @@ namespace PrePoMax.Forms
 
 
         // Methods                                                                                                                  
+        // Mono's tab control takes the keyboard when its tab is selected again: the window's focused control gets it back
         public void UpdateProgress()
         {
+            bool focused = ContainsFocus;
             Text = "Monitor - " + _job.Name + " - " + _job.JobStatus;
             _progressView.SetStatusData(_job.GetStatusData());
             _progressView.SetConvergenceData(_job.GetConvergenceData());
             _progressView.SetEnergyData(_job.GetEnergyData());
             _outputTextBox.SetOutputText(_job.GetAllOutputData());
+            if (!focused && ContainsFocus) (Owner as FrmMain)?.GiveKeyboardBack();
         }
         private void Job_JobStatusChanged(AnalysisJob job)
         {

@@ -20,6 +20,8 @@ namespace PrePoMax
                 monitor.Owner = this;
                 monitor.Location = new System.Drawing.Point(Left + 100, Top + 80);
                 monitor.Show();
+                // Mono's form takes the keyboard when it shows
+                GiveKeyboardBack();
             };
             if (InvokeRequired) BeginInvoke(show);
             else show();

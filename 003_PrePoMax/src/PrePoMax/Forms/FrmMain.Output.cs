@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
 namespace PrePoMax
 {
@@ -13,8 +14,11 @@ namespace PrePoMax
     {
         // Variables                                                                                                                
         private readonly StringBuilder _outputText = new StringBuilder();
+        private int _outputLineCount;
         private bool _outputPosted;
+        private bool _outputChanged;
         private bool _outputTakenByJobRun;
+        private const int OutputLines = 1000;
         private static readonly Regex FilePathRegex = new Regex(@"(?:[A-Za-z]:)?[\\/][^\s""'<>|*?]*[^\s""'<>|*?.,;:)]");
         private static readonly string[] OpenedExtensions = new string[] { ".pmx", ".pmh", ".frd", ".dat" };
 
@@ -26,23 +30,49 @@ namespace PrePoMax
             string outputText;
             lock (_outputText)
             {
-                _outputText.Append(text);
-                _outputPosted = false;
+                AddOutputText(text);
                 outputText = _outputText.ToString();
             }
             _outputTextBox.SetOutputText(outputText);
         }
-        // Text of another thread waits for one post: the pane takes all the lines written meanwhile at once; a job run on
-        // the window's thread takes them itself, as posts coming one after another would leave the window no time to paint
+        // The output keeps what the pane can show: past twice OutputLines lines, its last OutputLines
+        private void AddOutputText(string text)
+        {
+            _outputText.Append(text);
+            _outputLineCount += text.Count(c => c == '\n');
+            if (_outputLineCount <= 2 * OutputLines) return;
+            //
+            string outputText = _outputText.ToString();
+            int start = outputText.Length;
+            for (int lineBreaks = 0; lineBreaks <= OutputLines; lineBreaks++) start = outputText.LastIndexOf('\n', start - 1);
+            _outputText.Remove(0, start + 1);
+            _outputLineCount = OutputLines;
+        }
+        // Text of another thread waits for one post: the pane takes all the lines written meanwhile at once, and lines
+        // written while it took them are posted 100 ms after, as posts coming one after another would leave the window no
+        // time to paint and to read the keyboard (Mono reads them only when no post waits); a job run on the window's
+        // thread takes its output itself
         private void PostOutputText(string text)
         {
             lock (_outputText)
             {
-                _outputText.Append(text);
+                AddOutputText(text);
+                _outputChanged = true;
                 if (_outputPosted || _outputTakenByJobRun) return;
                 _outputPosted = true;
             }
-            BeginInvoke(new Action(() => AppendOutputText("")));
+            PostOutputUpdate();
+        }
+        private void PostOutputUpdate()
+        {
+            Task.Delay(100).ContinueWith(task => BeginInvoke(new Action(() =>
+            {
+                bool posted;
+                lock (_outputText) _outputChanged = false;
+                AppendOutputText("");
+                lock (_outputText) posted = _outputPosted = _outputChanged && !_outputTakenByJobRun;
+                if (posted) PostOutputUpdate();
+            })));
         }
         // The paths of the existing files a line names: their start and length
         private static int[][] FindOutputLinks(int line, string text)
