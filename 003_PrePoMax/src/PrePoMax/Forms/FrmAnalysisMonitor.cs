@@ -46,11 +46,14 @@ namespace PrePoMax.Forms
             _timer = new Timer();
             _timer.Interval = 500;
             // A job that ended before the monitor was shown closes it at the next update; the next tick comes an interval after
-            // the update, which a long output can make longer than the interval: ticks one after another would hold the window
+            // the update, which a long output can make longer than the interval: ticks one after another would hold the window,
+            // so the interval is at least four times the update
             _timer.Tick += (sender, e) =>
             {
                 _timer.Stop();
+                DateTime start = DateTime.UtcNow;
                 UpdateProgress();
+                _timer.Interval = Math.Max(500, 4 * (int)(DateTime.UtcNow - start).TotalMilliseconds);
                 if (_job.JobStatus > JobStatus.Running) Close();
                 else _timer.Start();
             };
