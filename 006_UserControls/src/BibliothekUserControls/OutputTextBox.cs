@@ -11,7 +11,7 @@ namespace UserControls
         readonly TextStyle _linkStyle = new TextStyle(Brushes.Blue, null, FontStyle.Underline);
         // Mono's text box lays out each line it is given, at about a millisecond a line: the box shows the last lines of
         // the text, from MaxLines to twice as many
-        const int MaxLines = 500;
+        public const int MaxLines = 500;
         string _outputText = "";
 
         public Func<int, string, int[][]> LinkFinder { get; set; }
@@ -133,7 +133,7 @@ namespace UserControls
         }
 
         // The start of the last MaxLines lines of the text; a line break at its end ends its last line
-        static int GetLastLinesStart(string text)
+        public static int GetLastLinesStart(string text)
         {
             int lineBreaks = 0;
             for (int i = text.Length - 2; i >= 0; i--)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using UserControls;
 
 namespace PrePoMax
 {
@@ -18,7 +19,6 @@ namespace PrePoMax
         private bool _outputPosted;
         private bool _outputChanged;
         private bool _outputTakenByJobRun;
-        private const int OutputLines = 1000;
         private static readonly Regex FilePathRegex = new Regex(@"(?:[A-Za-z]:)?[\\/][^\s""'<>|*?]*[^\s""'<>|*?.,;:)]");
         private static readonly string[] OpenedExtensions = new string[] { ".pmx", ".pmh", ".frd", ".dat" };
 
@@ -35,18 +35,15 @@ namespace PrePoMax
             }
             _outputTextBox.SetOutputText(outputText);
         }
-        // The output keeps what the pane can show: past twice OutputLines lines, its last OutputLines
+        // The output keeps what the pane can show: past four times its lines, the last lines it shows
         private void AddOutputText(string text)
         {
             _outputText.Append(text);
             _outputLineCount += text.Count(c => c == '\n');
-            if (_outputLineCount <= 2 * OutputLines) return;
+            if (_outputLineCount <= 4 * OutputTextBox.MaxLines) return;
             //
-            string outputText = _outputText.ToString();
-            int start = outputText.Length;
-            for (int lineBreaks = 0; lineBreaks <= OutputLines; lineBreaks++) start = outputText.LastIndexOf('\n', start - 1);
-            _outputText.Remove(0, start + 1);
-            _outputLineCount = OutputLines;
+            _outputText.Remove(0, OutputTextBox.GetLastLinesStart(_outputText.ToString()));
+            _outputLineCount = OutputTextBox.MaxLines;
         }
         // Text of another thread waits for one post: the pane takes all the lines written meanwhile at once, and lines
         // written while it took them are posted 100 ms after, as posts coming one after another would leave the window no

@@ -186,7 +186,7 @@ namespace PrePoMax
             List<SweepBlock> blocks = hasBlocks ? GetSweepBlocks(sweepMesh)
                                                       : new List<SweepBlock>() { GetSweepBlock(source, surfaceIdEdgeIds) };
             // A selected source whose target an edge off the sides splits, as a blind hole leaves it, is not one extrusion
-            HashSet<int> sideEdgeIds = new HashSet<int>(blocks.SelectMany(block => block.WallSurfaceIds).SelectMany(id => surfaceIdEdgeIds[id]));
+            HashSet<int> sideEdgeIds = new HashSet<int>(blocks[0].WallSurfaceIds.SelectMany(id => surfaceIdEdgeIds[id]));
             if (!hasBlocks && blocks[0].TargetSurfaceIds.SelectMany(id => surfaceIdEdgeIds[id]).Any(id => !sideEdgeIds.Contains(id)))
                 throw new CaeException("The sweep mesh " + sweepMesh.Name + " cannot sweep the volume/s " + blocks[0].VolumeId +
                                        " of the part " + part.Name + ".");

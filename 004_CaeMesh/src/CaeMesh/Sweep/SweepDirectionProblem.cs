@@ -130,7 +130,7 @@ namespace CaeMesh
                 }
             // no cell has a candidate: each takes none
             if (objectives.Count == 0)
-                return _scores.Select((_ => -1)).ToArray();
+                return _scores.Select(_ => -1).ToArray();
             foreach (var pair in _compatibility)
             {
                 var cellA = (int)(pair.Key >> 32);
