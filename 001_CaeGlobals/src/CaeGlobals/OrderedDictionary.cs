@@ -200,16 +200,16 @@ namespace CaeGlobals
         public void MoveItems(IEnumerable<TKey> keys, Guid? targetGroupId, int index)
         {
             List<OrderedDictionaryItemNode<TKey>> moved = new List<OrderedDictionaryItemNode<TKey>>();
+            IList<OrderedDictionaryItemNode<TKey>> siblings = GetChildren(targetGroupId);
             foreach (TKey key in keys)
             {
                 OrderedDictionaryItemNode<TKey> node = FindItemNode(_nodes, key);
-                if (node == null)
+                if (node == null || moved.Contains(node))
                     throw new CaeException("The " + _description + " does not contain an item named '" + key + "'.");
-                FindParentList(_nodes, node).Remove(node);
                 moved.Add(node);
             }
+            foreach (OrderedDictionaryItemNode<TKey> node in moved) FindParentList(_nodes, node).Remove(node);
             //
-            IList<OrderedDictionaryItemNode<TKey>> siblings = GetChildren(targetGroupId);
             index = ClampIndex(index, siblings.Count);
             for (int i = 0; i < moved.Count; i++) siblings.Insert(index + i, moved[i]);
             UpdateKeys();
@@ -224,8 +224,8 @@ namespace CaeGlobals
                 (targetGroupId.Value == groupId || FindGroupNode(group.Children, targetGroupId.Value) != null))
                 throw new CaeException("A group cannot be moved into itself.");
             //
-            FindParentList(_nodes, group).Remove(group);
             IList<OrderedDictionaryItemNode<TKey>> siblings = GetChildren(targetGroupId);
+            FindParentList(_nodes, group).Remove(group);
             siblings.Insert(ClampIndex(index, siblings.Count), group);
             UpdateKeys();
         }
