@@ -76,11 +76,7 @@ namespace APIs.Python.Model
 
         public void Add(string stepName, BoundaryCondition boundaryCondition)
         {
-            Step step = StepService.ResolveStep(stepName);
-            if (!step.IsBoundaryConditionSupported(boundaryCondition))
-                throw new PythonAPIException("A " + BoundaryConditionAPI.GetItemType(boundaryCondition) +
-                    " boundary condition is not supported by the step '" + stepName + "', which is a " +
-                    StepAPI.GetItemType(step) + " step.");
+            EnsureSupportedByStep(stepName, boundaryCondition);
             EnsureReferencePointRegionSupported(boundaryCondition);
             EnsureDefined(boundaryCondition);
             EnsureCommandsAvailable();
@@ -91,10 +87,23 @@ namespace APIs.Python.Model
         {
             string resolvedOldName = ResolveItem(stepName, oldName).Name;
             ValidateName(stepName, boundaryCondition.Name, resolvedOldName);
+            EnsureSupportedByStep(stepName, boundaryCondition);
             EnsureReferencePointRegionSupported(boundaryCondition);
             EnsureDefined(boundaryCondition);
             EnsureCommandsAvailable();
             ModelGateway.ReplaceBoundaryCondition(stepName, resolvedOldName, boundaryCondition);
+        }
+
+        /// <summary>
+        /// A boundary condition goes only into a step that supports its type.
+        /// </summary>
+        private void EnsureSupportedByStep(string stepName, BoundaryCondition boundaryCondition)
+        {
+            Step step = StepService.ResolveStep(stepName);
+            if (!step.IsBoundaryConditionSupported(boundaryCondition))
+                throw new PythonAPIException("A " + BoundaryConditionAPI.GetItemType(boundaryCondition) +
+                    " boundary condition is not supported by the step '" + stepName + "', which is a " +
+                    StepAPI.GetItemType(step) + " step.");
         }
 
         /// <summary>
