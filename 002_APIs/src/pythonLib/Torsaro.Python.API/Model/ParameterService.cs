@@ -120,6 +120,7 @@ namespace APIs.Python.Model
             HashSet<string> seenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < nameList.Length; ++i) {
                 ValidateNameFormat(nameList[i], "names", null);
+                ValidateNameNotReserved(nameList[i], "names");
                 if (!seenNames.Add(nameList[i])) {
                     throw new PythonAPIException(
                         "The parameter '" + nameList[i] + "' is given more than once.");
@@ -326,6 +327,17 @@ namespace APIs.Python.Model
                 && PythonNameComparer.AreSame(name, allowedExistingName)) {
                 return;
             }
+            ValidateNameNotReserved(name, argumentName);
+            foreach (string existingName in GetNames()) {
+                if (PythonNameComparer.AreSame(name, existingName)) {
+                    throw new PythonAPIException("The parameter '" + name + "' already exists.");
+                }
+            }
+        }
+
+        // A parameter name neither starts with a digit nor is a name that equations reserve.
+        private void ValidateNameNotReserved(string name, string argumentName)
+        {
             if (char.IsDigit(name[0])) {
                 throw new PythonAPIException(
                     "The argument '" + argumentName + "' must not start with a digit.");
@@ -336,11 +348,6 @@ namespace APIs.Python.Model
                     throw new PythonAPIException(
                         "The argument '" + argumentName + "' names '" + name
                         + "', which is reserved in equations.");
-                }
-            }
-            foreach (string existingName in GetNames()) {
-                if (PythonNameComparer.AreSame(name, existingName)) {
-                    throw new PythonAPIException("The parameter '" + name + "' already exists.");
                 }
             }
         }
