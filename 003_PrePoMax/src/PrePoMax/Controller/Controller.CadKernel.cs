@@ -878,7 +878,8 @@ namespace PrePoMax
             // The solids of the fused compound by the sub parts they are: the fused one where the kept ones are not
             string[] newSubPartNames = new string[bodyFileNames.Length];
             Color[] colors = new Color[bodyFileNames.Length];
-            _model.HoldPartIds(partIds.Concat(new int[] { compoundPart.PartId }).ToArray());
+            int compoundPartId = compoundPart.PartId;
+            _model.HoldPartIds(partIds.Concat(new int[] { compoundPartId }).ToArray());
             try
             {
                 RemoveGeometryParts(new string[] { compoundPartName }, softDelete: true, validInvalid: false);
@@ -893,6 +894,9 @@ namespace PrePoMax
                 compoundPart = AddCompoundPart(fusedFileName, compoundPartName, newSubPartNames, colors);
             }
             finally { _model.ReleaseHeldPartIds(); }
+            for (int i = 0; i < newSubPartNames.Length; i++)
+                _model.Geometry.ChangePartId(newSubPartNames[i], partIds[Array.IndexOf(subPartNames, newSubPartNames[i])]);
+            _model.Geometry.ChangePartId(compoundPartName, compoundPartId);
             if (cellSubPartNames != null)
                 compoundPart.CellSubPartNames = newSubPartNames.Select(name => cellSubPartNames[Array.IndexOf(subPartNames, name)]).ToArray();
             UpdateAfterImport(".brep");
