@@ -228,7 +228,7 @@ namespace PrePoMax
         {
             FeMesh mesh = GetPartsMesh(view);
             partNames = partNames.Concat(partNames.SelectMany(name => (mesh.Parts[name] as CompoundGeometryPart)?.SubPartNames ??
-                                                                      new string[0])).ToArray();
+                                                                      new string[0])).Distinct().ToArray();
             HashSet<int> nodeIds = new HashSet<int>(partNames.SelectMany(name => mesh.Parts[name].NodeLabels));
             foreach (int nodeId in nodeIds)
             {
