@@ -156,8 +156,10 @@ namespace PrePoMax
                 if (results == null)
                     throw new CaeException("The file '" + fileName + "' cannot be opened without the file " + frdFileName + ".");
                 results.SetHistory(DatFileReader.Read(fileName));
-                _results.Add(_results.FindResultName(name) ?? name, results);
-                _currentFieldData = null;
+                string resultName = _results.FindResultName(name) ?? name;
+                _results.Add(resultName, results);
+                _results.SetCurrentResult(resultName);
+                SetDefaultFieldData(results);
                 CurrentView = ViewGeometryModelResults.Results;
             }
             else throw new CaeException("The file '" + fileName + "' cannot be opened: the " + extension +
