@@ -120,8 +120,10 @@ namespace PrePoMax
                         {
                             int[] cell = visualization.Cells[cellId];
                             if (cell.Length < 3) continue;
-                            double distance = Geometry.PointToTriangleDistance(point, new double[][] { coor(cell[0]), coor(cell[1]),
-                                                                                                       coor(cell[2]) });
+                            double distance = double.MaxValue;
+                            for (int j = 2; j < cell.Length; j++)
+                                distance = Math.Min(distance, Geometry.PointToTriangleDistance(point,
+                                    new double[][] { coor(cell[0]), coor(cell[j - 1]), coor(cell[j]) }));
                             Closer(distance, pickPart ? FeMesh.GetGeometryId(0, (int)GeometryType.Part, part.PartId) :
                                              FeMesh.GetGeometryId(i, (int)GetSurfaceType(part), part.PartId),
                                    ref minDistance, ref pickedId);
