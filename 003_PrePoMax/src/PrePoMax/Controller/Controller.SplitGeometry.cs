@@ -154,8 +154,8 @@ namespace PrePoMax
                 // Through the region: from the edges past the extent box
                 double[] edgeRange = GetSplitGeometryEdgeRange(extrudedEdges.SplitterIds, direction);
                 GetSplitGeometryAxisRange(new double[3], direction, extent, out double tMin, out double tMax);
-                start = extrudedEdges.BothDirections ? tMin - edgeRange[0] : 0;
-                length = tMax - (extrudedEdges.BothDirections ? tMin : edgeRange[0]);
+                start = extrudedEdges.BothDirections ? tMin - edgeRange[1] : 0;
+                length = tMax - (extrudedEdges.BothDirections ? tMin + edgeRange[0] - edgeRange[1] : edgeRange[0]);
             }
             first = new double[] { start * direction[0], start * direction[1], start * direction[2] };
             second = new double[] { length * direction[0], length * direction[1], length * direction[2] };
