@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -138,6 +139,19 @@ namespace PrePoMax.ControllerTests
                 double[][] after = geometry.Nodes.Values.OrderBy(node => node.Id).Select(node => node.Coor).ToArray();
                 for (int i = 0; i < before.Length; i++)
                     for (int j = 0; j < 3; j++) Assert.Equal(before[i][j], after[i][j], 9);
+                // Mesh parts that share nodes move them once: the meshed compound of two boxes is pulled off a larger base
+                controller.ImportCadFile(WriteBrep("a", "Box(1) = {0, 0, 0, 1, 1, 1};\n"));
+                controller.ImportCadFile(WriteBrep("b", "Box(1) = {1, 0, 0, 1, 1, 1};\n"));
+                controller.ImportCadFile(WriteBrep("base", "Box(1) = {-1, -1, -2, 4, 3, 2};\n"));
+                controller.PythonApi.model.geometry.parts.add_compound(new[] { "a", "b" });
+                Assert.True(controller.CreateMeshes(new[] { "Compound", "base" }, out _), string.Join(" ", controller.LastMeshingErrors));
+                controller.CurrentView = ViewGeometryModelResults.Model;
+                FeMesh mesh = controller.Model.Mesh;
+                Dictionary<int, double> heights = mesh.Nodes.ToDictionary(node => node.Key, node => node.Value.Z);
+                parameters.Method = ExplodedViewMethodEnum.Disassembly;
+                controller.ApplyExplodedView(parameters, null, true);
+                foreach (int nodeId in mesh.Parts["a"].NodeLabels.Concat(mesh.Parts["b"].NodeLabels))
+                    Assert.Equal(heights[nodeId] + mesh.Parts["a"].Offset[2], mesh.Nodes[nodeId].Z, 9);
             }
         }
 

@@ -98,11 +98,12 @@ namespace PrePoMax
         {
             FeMesh geometry = _model.Geometry;
             if (geometry == null || partNames == null) return;
+            HashSet<int> movedNodeIds = new HashSet<int>();
             foreach (string partName in partNames)
             {
                 BasePart part;
                 if (!geometry.Parts.TryGetValue(partName, out part) || part.Offset == null) continue;
-                TranslatePart(geometry, part, part.Offset, -1);
+                TranslatePart(geometry, part, part.Offset, -1, movedNodeIds);
                 _explodedViewSuppressedOffsets[partName] = part.Offset;
                 part.Offset = null;
             }
@@ -110,12 +111,13 @@ namespace PrePoMax
         public void ResumeExplodedViews(bool update)
         {
             FeMesh geometry = _model.Geometry;
+            HashSet<int> movedNodeIds = new HashSet<int>();
             foreach (KeyValuePair<string, double[]> entry in _explodedViewSuppressedOffsets)
             {
                 BasePart part;
                 if (geometry == null || !geometry.Parts.TryGetValue(entry.Key, out part)) continue;
                 part.Offset = entry.Value;
-                TranslatePart(geometry, part, part.Offset, 1);
+                TranslatePart(geometry, part, part.Offset, 1, movedNodeIds);
             }
             _explodedViewSuppressedOffsets.Clear();
             if (update) _form?.RedrawResults();
@@ -269,26 +271,28 @@ namespace PrePoMax
         private static void ApplyPartOffsets(FeMesh mesh, Dictionary<string, double[]> offsets)
         {
             if (mesh == null) return;
-            foreach (KeyValuePair<string, double[]> entry in offsets)
+            HashSet<int> movedNodeIds = new HashSet<int>();
+            foreach (BasePart part in mesh.Parts.Values.Where(part => offsets.ContainsKey(part.Name)))
             {
-                BasePart part = mesh.Parts[entry.Key];
-                part.Offset = entry.Value;
-                TranslatePart(mesh, part, part.Offset, 1);
+                part.Offset = offsets[part.Name];
+                TranslatePart(mesh, part, part.Offset, 1, movedNodeIds);
             }
         }
         private static void RemovePartOffsets(FeMesh mesh)
         {
             if (mesh == null) return;
+            HashSet<int> movedNodeIds = new HashSet<int>();
             foreach (BasePart part in mesh.Parts.Values.Where(part => part.Offset != null))
             {
-                TranslatePart(mesh, part, part.Offset, -1);
+                TranslatePart(mesh, part, part.Offset, -1, movedNodeIds);
                 part.Offset = null;
             }
         }
-        private static void TranslatePart(FeMesh mesh, BasePart part, double[] offset, double sign)
+        private static void TranslatePart(FeMesh mesh, BasePart part, double[] offset, double sign, HashSet<int> movedNodeIds)
         {
             foreach (int nodeId in part.NodeLabels)
             {
+                if (!movedNodeIds.Add(nodeId)) continue;
                 FeNode node;
                 if (!mesh.Nodes.TryGetValue(nodeId, out node)) continue;
                 mesh.Nodes[nodeId] = new FeNode(nodeId, node.X + sign * offset[0], node.Y + sign * offset[1],
