@@ -126,7 +126,9 @@ namespace PrePoMax
         }
         public void Add3DNodes(vtkMaxActorData data)
         {
-            _actors[data.Name ?? ("actor_" + _actors.Count)] = data;
+            string name = data.Name;
+            for (int i = _actors.Count; name == null; i++) if (!_actors.ContainsKey("actor_" + i)) name = "actor_" + i;
+            _actors[name] = data;
             Render();
         }
         public void AddOrientedArrowsActor(vtkMaxActorData data, double symbolSize, bool invert, double relativeSize)
@@ -187,16 +189,22 @@ namespace PrePoMax
             {
                 int[] nodeIds = geometry.Elements[elementId].NodeIds;
                 if (nodeIds.Length < 3) continue;
-                sb.AppendLine("facet normal 0 0 0");
-                sb.AppendLine("outer loop");
-                for (int i = 0; i < 3; i++)
+                FeElement element = geometry.Elements[elementId];
+                int[][] triangles = element is LinearQuadrilateralElement || element is ParabolicQuadrilateralElement ?
+                                    new[] { new[] { 0, 1, 2 }, new[] { 0, 2, 3 } } : new[] { new[] { 0, 1, 2 } };
+                foreach (int[] triangle in triangles)
                 {
-                    double[] p = smoothed[nodeIds[i]];
-                    sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                                                "vertex {0} {1} {2}", p[0], p[1], p[2]));
+                    sb.AppendLine("facet normal 0 0 0");
+                    sb.AppendLine("outer loop");
+                    for (int i = 0; i < 3; i++)
+                    {
+                        double[] p = smoothed[nodeIds[triangle[i]]];
+                        sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                                                    "vertex {0} {1} {2}", p[0], p[1], p[2]));
+                    }
+                    sb.AppendLine("endloop");
+                    sb.AppendLine("endfacet");
                 }
-                sb.AppendLine("endloop");
-                sb.AppendLine("endfacet");
             }
             sb.AppendLine("endsolid " + partName);
             System.IO.File.WriteAllText(fileName, sb.ToString());
