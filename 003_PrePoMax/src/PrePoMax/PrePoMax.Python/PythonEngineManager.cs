@@ -154,7 +154,7 @@ namespace PrePoMax.Python
             AssertInitialized();
             using (Py.GIL())
             {
-                PyObject value = _globals.GetItem(name);
+                PyObject value = _globals.HasKey(name) ? _globals.GetItem(name) : null;
                 if (value == null || value.IsNone())
                 {
                     error = "The name " + name + " is not defined.";
