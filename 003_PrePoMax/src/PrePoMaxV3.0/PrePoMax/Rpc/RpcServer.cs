@@ -398,6 +398,13 @@ namespace PrePoMax.Rpc
                     if (_isStopping)
                         break;
 
+                    // Every pipe instance is held by a connected client: wait for one of them to leave.
+                    if (PipeConnectionCount >= MaximumConnections)
+                    {
+                        Thread.Sleep(200);
+                        continue;
+                    }
+
                     consecutiveFailures++;
                     ReportError("The automation server could not accept a connection: " + ex.Message);
 
