@@ -97,6 +97,10 @@ namespace CaeMesh.Sweep
             for (int e = 0; e < elements.Length; e++)
             {
                 int[] element = elements[e];
+                if (element.Length != 3 && element.Length != 4)
+                {
+                    continue;
+                }
                 if (!ProjectToElementPlane(data, element, localX, localY))
                 {
                     continue;
