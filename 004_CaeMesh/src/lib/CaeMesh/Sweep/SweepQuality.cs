@@ -116,7 +116,7 @@ namespace CaeMesh.Sweep
                 int num4 = data.SourceElements[index].Length;
                 for (int j = num2; j <= num3; j++)
                 {
-                    FillOrientedElementNodes(data, index, j, buffers);
+                    GetElementNodes(data, index, j, flip, buffers.Nodes);
                     double num5 = ScaledJacobian(data.Coords, buffers, num4);
                     if (num5 < num)
                     {
@@ -138,7 +138,7 @@ namespace CaeMesh.Sweep
                 int num = data.SourceElements[i].Length;
                 for (int j = 0; j < data.NumLayers - 1; j++)
                 {
-                    FillOrientedElementNodes(data, i, j, buffers);
+                    GetElementNodes(data, i, j, flip, buffers.Nodes);
                     double num2 = ScaledJacobian(data.Coords, buffers, num);
                     if (num2 < minimum)
                     {
