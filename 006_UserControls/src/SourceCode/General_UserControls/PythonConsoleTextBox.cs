@@ -17,6 +17,7 @@ namespace UserControls
         private bool _internalTextChange;
         private bool _consoleInitialized;
         private bool _mouseSelecting;
+        private bool _executingCommand;
         private int _lastCompletionReplaceStartLocal = -1;
         private List<string> _lastCompletions = new List<string>();
         private int _lastCompletionIndex = -1;
@@ -236,7 +237,7 @@ namespace UserControls
 
             try
             {
-                AppendConsoleText(text, _outputStyle);
+                WriteConsoleText(text, _outputStyle);
                 MoveCaretToEnd();
             }
             finally
@@ -254,7 +255,7 @@ namespace UserControls
 
             try
             {
-                AppendConsoleText(text, _errorStyle);
+                WriteConsoleText(text, _errorStyle);
                 MoveCaretToEnd();
             }
             finally
@@ -646,6 +647,7 @@ namespace UserControls
 
             PythonTextBoxCommandEventArgs ea = new PythonTextBoxCommandEventArgs(command);
 
+            _executingCommand = true;
             try
             {
                 EventHandler<PythonTextBoxCommandEventArgs> handler = ExecuteCommand;
@@ -658,6 +660,10 @@ namespace UserControls
                 ea.Output = "";
                 ea.Error = ex.ToString() + Environment.NewLine;
                 ea.NeedMoreInput = false;
+            }
+            finally
+            {
+                _executingCommand = false;
             }
 
             _internalTextChange = true;
@@ -676,6 +682,30 @@ namespace UserControls
             {
                 _internalTextChange = false;
             }
+        }
+
+        private void WriteConsoleText(string text, Style style)
+        {
+            if (_executingCommand)
+            {
+                AppendConsoleText(text, style);
+                return;
+            }
+
+            int oldLength = _textBox.TextLength;
+
+            _textBox.SelectionStart = _promptStart;
+            _textBox.SelectionLength = 0;
+            _textBox.InsertText(text);
+
+            int delta = _textBox.TextLength - oldLength;
+
+            _textBox.SelectionStart = _promptStart;
+            _textBox.SelectionLength = delta;
+            _textBox.Selection.SetStyle(style);
+
+            _promptStart += delta;
+            _inputStart += delta;
         }
 
         private void AppendPrompt(string prompt)
