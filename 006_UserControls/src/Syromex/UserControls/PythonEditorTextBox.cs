@@ -547,7 +547,11 @@ namespace UserControls
 
             if (e.Control && (e.KeyCode == Keys.OemQuestion || e.KeyCode == Keys.Divide))
             {
-                ToggleCommentSelectedLines();
+                if (!fastColoredTextBox.ReadOnly)
+                {
+                    ToggleCommentSelectedLines();
+                }
+
                 e.SuppressKeyPress = true;
                 return true;
             }
@@ -568,7 +572,11 @@ namespace UserControls
 
             if (e.KeyCode == Keys.Tab)
             {
-                if (e.Shift)
+                if (fastColoredTextBox.ReadOnly)
+                {
+                    // A read-only editor takes no indentation
+                }
+                else if (e.Shift)
                 {
                     UnindentSelectedLines();
                 }
@@ -587,7 +595,11 @@ namespace UserControls
 
             if (e.KeyCode == Keys.Return)
             {
-                InsertNewLineWithIndent();
+                if (!fastColoredTextBox.ReadOnly)
+                {
+                    InsertNewLineWithIndent();
+                }
+
                 e.SuppressKeyPress = true;
                 return true;
             }
@@ -836,7 +848,7 @@ namespace UserControls
             firstLine = Math.Min(start.iLine, end.iLine);
             lastLine = Math.Max(start.iLine, end.iLine);
 
-            if (HasSelection && end.iChar == 0 && lastLine > firstLine)
+            if (HasSelection && (start.iLine > end.iLine ? start.iChar : end.iChar) == 0 && lastLine > firstLine)
             {
                 lastLine--;
             }
