@@ -375,8 +375,8 @@ namespace CaeModel
             Z = EquationValues.Create(0);
             // An axisymmetric model turns about its y axis
             N1 = EquationValues.Create(0);
-            N2 = EquationValues.Create(twoD ? 1 : 0);
-            N3 = EquationValues.Create(twoD ? 0 : 1);
+            N2 = EquationValues.Create(axisymmetric ? 1 : 0);
+            N3 = EquationValues.Create(axisymmetric ? 0 : 1);
             RotationalSpeed = EquationValues.Create(0);
         }
     }
