@@ -25,6 +25,7 @@ namespace vtkControl
         private const int VALUE_CAPS_LINK_COLLECTION = 6;
         private const int VALUE_CAPS_IS_RANGE = 12;
         private const int VALUE_CAPS_UNITS_EXP = 32;
+        private const int VALUE_CAPS_UNITS = 36;
         private const int VALUE_CAPS_LOGICAL_MIN = 40;
         private const int VALUE_CAPS_LOGICAL_MAX = 44;
         private const int VALUE_CAPS_PHYSICAL_MIN = 48;
@@ -571,8 +572,10 @@ namespace vtkControl
                         unitExponent -= 16;
                     }
 
-                    //The physical size is given in centimeters.
-                    padSizeMm = physicalSize * 10.0 * Math.Pow(10.0, unitExponent);
+                    //The physical size is given in inches for the English
+                    //linear unit system and in centimeters otherwise.
+                    uint units = BitConverter.ToUInt32(valueCaps, offset + VALUE_CAPS_UNITS);
+                    padSizeMm = physicalSize * ((units & 0xF) == 3 ? 25.4 : 10.0) * Math.Pow(10.0, unitExponent);
                 }
 
                 if (padSizeMm < _minPadSizeMm || padSizeMm > _maxPadSizeMm)
