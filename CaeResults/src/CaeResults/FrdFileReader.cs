@@ -108,17 +108,18 @@ namespace CaeResults
         private static int ReadElements(string[] lines, int start, Dictionary<int, FeElement> elements)
         {
             int i = start;
+            int idWidth = GetIdWidth(lines[start - 1]);
             while (i < lines.Length && !lines[i].StartsWith(" -3"))
             {
-                string[] record = lines[i].Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                int id = int.Parse(record[1]);
-                int type = int.Parse(record[2]);
+                int id = ParseInt(lines[i], 3, idWidth);
+                int type = ParseInt(lines[i], 3 + idWidth, 5);
                 List<int> nodeIds = new List<int>();
                 i++;
                 while (i < lines.Length && lines[i].StartsWith(" -2"))
                 {
-                    nodeIds.AddRange(lines[i].Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                                             .Skip(1).Select(int.Parse));
+                    string nodeLine = lines[i];
+                    nodeIds.AddRange(Enumerable.Range(0, (nodeLine.Length - 3) / idWidth)
+                                               .Select(j => ParseInt(nodeLine, 3 + idWidth * j, idWidth)));
                     i++;
                 }
                 FeElement element = CreateElement(id, type, nodeIds.ToArray());
