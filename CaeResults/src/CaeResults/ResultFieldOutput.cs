@@ -417,7 +417,7 @@ namespace CaeResults
                     int index = indices[i];
                     if (TakesLargestFirstValue && counts[index] > 0)
                     {
-                        if (!(nodeValues[i][0] > sums[0][index])) continue;
+                        if (!(nodeValues[i][0] > sums[0][index]) && !double.IsNaN(sums[0][index])) continue;
                         counts[index] = 0;
                         for (int j = 0; j < sums.Length; j++) sums[j][index] = 0;
                     }
