@@ -108,7 +108,7 @@ namespace FileInOut.Tests
         public void HexahedronExportedAsMmgIsReadBack()
         {
             string hexahedron = Path.Combine(_directory, "hexahedron.mesh");
-            File.WriteAllText(hexahedron, "MeshVersionFormatted 2\nDimension 3\nVertices\n8\n" +
+            File.WriteAllText(hexahedron, "MeshVersionFormatted 2\nDimension 3\n# the corners of a unit cube\nVertices\n8\n" +
                               string.Concat(_corners.Select(corner => string.Join(" ", corner) + " 0\n")) + "Hexahedra\n1\n1 2 3 4 5 6 7 8 1\nEnd\n");
             FeMesh mesh = MmgFileReader.Read(hexahedron, MeshRepresentation.Mesh);
             string mmg = Path.Combine(_directory, "export.mesh");

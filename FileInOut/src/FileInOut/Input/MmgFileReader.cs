@@ -17,15 +17,17 @@ namespace FileInOut.Input
 
         public static FeMesh Read(string fileName, MeshRepresentation representation)
         {
-            string[] tokens = File.ReadAllText(fileName)
-                                  .Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] tokens = File.ReadAllLines(fileName)
+                                  .Select(line => line.Split('#')[0])
+                                  .SelectMany(line => line.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                                  .ToArray();
             Dictionary<int, FeNode> nodes = new Dictionary<int, FeNode>();
             Dictionary<int, FeElement> elements = new Dictionary<int, FeElement>();
             int position = 0;
             while (position < tokens.Length)
             {
                 string keyword = tokens[position++];
-                if (keyword.StartsWith("#") || keyword == "End") break;
+                if (keyword == "End") break;
                 if (keyword == "MeshVersionFormatted" || keyword == "Dimension")
                 {
                     position++;
