@@ -8,13 +8,13 @@ namespace CaeMesh.Sweep
         public static void GetElementNodes(SweepMeshData data, int elementIndex, int bottomLayer, bool flip, int[] nodes)
         {
             int[] source = data.SourceElements[elementIndex];
-            int num = source.Length;
-            int num2 = (flip ? (bottomLayer + 1) : bottomLayer);
-            int num3 = (flip ? bottomLayer : (bottomLayer + 1));
-            for (int i = 0; i < num; i++)
+            int count = source.Length;
+            int bottom = flip ? bottomLayer + 1 : bottomLayer;
+            int top = flip ? bottomLayer : bottomLayer + 1;
+            for (int i = 0; i < count; i++)
             {
-                nodes[i] = data.Index(num2, source[i]);
-                nodes[num + i] = data.Index(num3, source[i]);
+                nodes[i] = data.Index(bottom, source[i]);
+                nodes[count + i] = data.Index(top, source[i]);
             }
         }
 
@@ -23,9 +23,9 @@ namespace CaeMesh.Sweep
                                                     int bottomLayer,
                                                     SweepQualityBuffers buffers)
         {
-            int num = data.SourceElements[elementIndex].Length;
+            int numSourceNodes = data.SourceElements[elementIndex].Length;
             GetElementNodes(data, elementIndex, bottomLayer, false, buffers.Nodes);
-            if (SignedVolume(data.Coords, buffers, num) < 0.0)
+            if (SignedVolume(data.Coords, buffers, numSourceNodes) < 0.0)
             {
                 GetElementNodes(data, elementIndex, bottomLayer, true, buffers.Nodes);
                 return true;
@@ -77,28 +77,28 @@ namespace CaeMesh.Sweep
             double[] e2 = buffers.E2;
             double[] e3 = buffers.E3;
             bool wedge = numSourceNodes == 3;
-            int num = (wedge ? 6 : 8);
-            double num2 = double.MaxValue;
-            for (int i = 0; i < num; i++)
+            int numCorners = wedge ? 6 : 8;
+            double minimum = double.MaxValue;
+            for (int i = 0; i < numCorners; i++)
             {
                 int to = nodes[i];
                 Subtract(coords, nodes[wedge ? _wedgeCorners[i, 0] : _hexaCorners[i, 0]], to, e1);
                 Subtract(coords, nodes[wedge ? _wedgeCorners[i, 1] : _hexaCorners[i, 1]], to, e2);
                 Subtract(coords, nodes[wedge ? _wedgeCorners[i, 2] : _hexaCorners[i, 2]], to, e3);
-                double num3 = Length(e1);
-                double num4 = Length(e2);
-                double num5 = Length(e3);
-                if (num3 <= 0.0 || num4 <= 0.0 || num5 <= 0.0)
+                double length1 = Length(e1);
+                double length2 = Length(e2);
+                double length3 = Length(e3);
+                if (length1 <= 0.0 || length2 <= 0.0 || length3 <= 0.0)
                 {
                     return 0.0;
                 }
-                double num6 = Determinant(e1, e2, e3) / (num3 * num4 * num5);
-                if (num6 < num2)
+                double quality = Determinant(e1, e2, e3) / (length1 * length2 * length3);
+                if (quality < minimum)
                 {
-                    num2 = num6;
+                    minimum = quality;
                 }
             }
-            return num2;
+            return minimum;
         }
 
         public static double MinQualityAroundNode(SweepMeshData data,
@@ -107,24 +107,24 @@ namespace CaeMesh.Sweep
                                                   int node,
                                                   bool flip)
         {
-            double num = double.MaxValue;
-            int num2 = Math.Max(0, layer - 1);
-            int num3 = Math.Min(data.NumLayers - 2, layer);
+            double minimum = double.MaxValue;
+            int firstLayer = Math.Max(0, layer - 1);
+            int lastLayer = Math.Min(data.NumLayers - 2, layer);
             for (int i = data.NodeElementStart[node]; i < data.NodeElementStart[node + 1]; i++)
             {
-                int index = (data.NodeElements[i]);
-                int num4 = data.SourceElements[index].Length;
-                for (int j = num2; j <= num3; j++)
+                int index = data.NodeElements[i];
+                int numSourceNodes = data.SourceElements[index].Length;
+                for (int j = firstLayer; j <= lastLayer; j++)
                 {
                     GetElementNodes(data, index, j, flip, buffers.Nodes);
-                    double num5 = ScaledJacobian(data.Coords, buffers, num4);
-                    if (num5 < num)
+                    double quality = ScaledJacobian(data.Coords, buffers, numSourceNodes);
+                    if (quality < minimum)
                     {
-                        num = num5;
+                        minimum = quality;
                     }
                 }
             }
-            return num;
+            return minimum;
         }
 
         public static void GetQualityRange(SweepMeshData data, bool flip, out double minimum, out double maximum, out int numInverted)
@@ -135,20 +135,20 @@ namespace CaeMesh.Sweep
             numInverted = 0;
             for (int i = 0; i < data.SourceElements.Length; i++)
             {
-                int num = data.SourceElements[i].Length;
+                int numSourceNodes = data.SourceElements[i].Length;
                 for (int j = 0; j < data.NumLayers - 1; j++)
                 {
                     GetElementNodes(data, i, j, flip, buffers.Nodes);
-                    double num2 = ScaledJacobian(data.Coords, buffers, num);
-                    if (num2 < minimum)
+                    double quality = ScaledJacobian(data.Coords, buffers, numSourceNodes);
+                    if (quality < minimum)
                     {
-                        minimum = num2;
+                        minimum = quality;
                     }
-                    if (num2 > maximum)
+                    if (quality > maximum)
                     {
-                        maximum = num2;
+                        maximum = quality;
                     }
-                    if (num2 <= 0.0)
+                    if (quality <= 0.0)
                     {
                         numInverted++;
                     }
