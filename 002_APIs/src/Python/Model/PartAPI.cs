@@ -37,7 +37,7 @@ namespace APIs.Python.Model
         {
             get
             {
-                var labels = ((FeGroup)ResolvePart()).Labels;
+                var labels = ResolvePart().Labels;
                 return labels == null ? 0 : labels.Length;
             }
         }
@@ -88,7 +88,7 @@ namespace APIs.Python.Model
         [PythonAPI("Returns the element IDs of the part.", Returns = "IntList")]
         public IntListAPI get_element_ids()
         {
-            var labels = ((FeGroup)ResolvePart()).Labels;
+            var labels = ResolvePart().Labels;
             return new IntListAPI(labels != null ? labels : new int[0]);
         }
 

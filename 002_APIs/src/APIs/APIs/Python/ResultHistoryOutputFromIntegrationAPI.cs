@@ -120,7 +120,7 @@ namespace APIs.Python
         }
 
         [PythonAPI("The region type: Selection, ElementSetName or SurfaceName.", Returns = "str")]
-        public string region_type { get { return ((ResultHistoryOutput)ResolveFromIntegration()).RegionType.ToString(); } }
+        public string region_type { get { return ResolveFromIntegration().RegionType.ToString(); } }
 
         [PythonAPI("The region name, or None when the region is a selection.", Returns = "str or None")]
         public string region_name { get { return FormatRegionName(ResolveFromIntegration()); } }
