@@ -292,7 +292,7 @@ namespace PrePoMax
             if (meshSetupItems == null || meshSetupItems.Length == 0)
                 return;
 
-            ThickenShellMesh thickenShellMesh = (ThickenShellMesh)meshSetupItems[meshSetupItems.Length - 1];
+            ThickenShellMesh thickenShellMesh = meshSetupItems[meshSetupItems.Length - 1];
 
             string[] meshedPartNames = generatedMesh.Mesh.Parts.Keys.ToArray();
             Dictionary<int, Vec3D> normals;
