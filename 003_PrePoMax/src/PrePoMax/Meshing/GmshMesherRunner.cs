@@ -843,8 +843,7 @@ namespace PrePoMax
                 prism.Build(capNodeTags, capGrids);
             }
             //
-            FeMesh mesh = ReadGmshVolumeMesh(volumeDimTags.Select(dimTag => dimTag.Item2), part.Name);
-            return mesh;
+            return ReadGmshVolumeMesh(volumeDimTags.Select(dimTag => dimTag.Item2), part.Name);
         }
         // The face by gmsh tags: the kernel ids of the face and its side edges, the corners by the gmsh points where the
         // sides meet
