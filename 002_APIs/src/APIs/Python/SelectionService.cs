@@ -463,8 +463,8 @@ namespace APIs.Python
 
             if (source == "edges" || source == "surfaces")
             {
-                SortedDictionary<int, int[]> ids2 = PythonIntListMapConverter.ToIntListMap(ids, "ids");
-                selection.AddItem(new SelectionItemAPI(source, ids2, ParseOperation(operation), geometryMode));
+                SortedDictionary<int, int[]> idsByPart = PythonIntListMapConverter.ToIntListMap(ids, "ids");
+                selection.AddItem(new SelectionItemAPI(source, idsByPart, ParseOperation(operation), geometryMode));
                 return;
             }
 

@@ -52,9 +52,9 @@ namespace APIs.Python
                 return converted;
             }
 
-            if (!(value is IDictionary dictionary2))
+            if (!(value is IDictionary clrDictionary))
                 throw InvalidDictionary(argumentName);
-            foreach (DictionaryEntry entry in dictionary2)
+            foreach (DictionaryEntry entry in clrDictionary)
             {
                 if (!(entry.Key is string key))
                     throw new PythonAPIException("All keys in '" + argumentName + "' must be strings.");

@@ -249,12 +249,12 @@ namespace APIs.Python.Model {
                     throw new PythonAPIException("The group '" + group.Name +
                         "' cannot be moved into itself or into one of its own groups.");
             }
-            IList<OrderedDictionaryItemNode<string>> siblings2 = GetGroupChildren(nodes, target,
+            IList<OrderedDictionaryItemNode<string>> targetSiblings = GetGroupChildren(nodes, target,
                 "target_group_id", treeView, itemType);
-            CheckSiblingGroupName(siblings2, group.Name, createdId, itemType);
+            CheckSiblingGroupName(targetSiblings, group.Name, createdId, itemType);
             bool sameParent = (oldParent == null) == (target == null) &&
                 (target == null || oldParent.Value == target.Value);
-            CheckTargetIndex(targetIndex, siblings2.Count - (sameParent ? 1 : 0));
+            CheckTargetIndex(targetIndex, targetSiblings.Count - (sameParent ? 1 : 0));
             EnsureCommandsAvailable();
             _modelResolver.ModelGateway.ChangeTreeLayout("MoveGroup", treeView, itemType, stepName,
                 null, null, groupId, targetId, targetIndex, null);
@@ -307,14 +307,14 @@ namespace APIs.Python.Model {
             if (layout == null)
                 throw new PythonAPIException("The argument 'layout' must not be None.");
             List<object> entries = ToLayoutEntries(layout, "layout");
-            IOrderedDictionaryItemLayout<string> layout2 = ResolveLayout(treeView, itemType, stepName);
-            OrderedDictionaryItemLayout<string> oldLayout = layout2.GetItemLayoutSnapshot();
-            var names = new HashSet<string>(layout2.Comparer);
+            IOrderedDictionaryItemLayout<string> currentLayout = ResolveLayout(treeView, itemType, stepName);
+            OrderedDictionaryItemLayout<string> oldLayout = currentLayout.GetItemLayoutSnapshot();
+            var names = new HashSet<string>(currentLayout.Comparer);
             var groupIds = new HashSet<Guid>();
             var groups = new List<TreeLayoutGroup>();
-            CheckLayoutEntries(layout2, entries, names, groupIds, groups, treeView, itemType);
+            CheckLayoutEntries(currentLayout, entries, names, groupIds, groups, treeView, itemType);
             var missing = new List<string>();
-            foreach (string name in layout2.Keys) {
+            foreach (string name in currentLayout.Keys) {
                 if (!names.Contains(name))
                     missing.Add(name);
             }
@@ -327,8 +327,8 @@ namespace APIs.Python.Model {
                 linkedRenames = GetLinkedPartGroupRenames(groups, oldLayout.Nodes, treeView);
                 CheckPartGroupNames(groups, oldLayout.Nodes, treeView, linkedRenames);
             }
-            var preview = new OrderedDictionary<string, object>("Tree layout", layout2.Comparer);
-            foreach (string name in layout2.Keys)
+            var preview = new OrderedDictionary<string, object>("Tree layout", currentLayout.Comparer);
+            foreach (string name in currentLayout.Keys)
                 preview.Add(name, null);
             PlaceLayoutEntries(preview, entries, null);
             OrderedDictionaryItemLayout<string> newLayout = preview.GetItemLayoutSnapshot();
@@ -769,11 +769,11 @@ namespace APIs.Python.Model {
             foreach (TreeLayoutGroup group in groups)
                 AddOwner(groupOwners, group.Name, group.Id);
             AddPartNames(_modelResolver.GetModel(), partNames, compoundPartGroups);
-            var oldNodes2 = new List<OrderedDictionaryItemNode<string>>(oldNodes);
+            var oldNodeList = new List<OrderedDictionaryItemNode<string>>(oldNodes);
             foreach (TreeLayoutGroup group in groups) {
                 Guid? oldParent;
                 IList<OrderedDictionaryItemNode<string>> oldSiblings;
-                OrderedDictionaryItemNode<string> old = FindNode(oldNodes2, group.Id, null,
+                OrderedDictionaryItemNode<string> old = FindNode(oldNodeList, group.Id, null,
                     out oldParent, out oldSiblings);
                 if (old != null && old.IsGroup && old.Name == group.Name)
                     continue;
@@ -850,13 +850,13 @@ namespace APIs.Python.Model {
             IOrderedDictionaryItemLayout<string> linkedLayout = GetLinkedPartLayout(view);
             if (linkedLayout == null)
                 return renames;
-            var oldNodes2 = new List<OrderedDictionaryItemNode<string>>(oldNodes);
+            var oldNodeList = new List<OrderedDictionaryItemNode<string>>(oldNodes);
             var linkedNodes = new List<OrderedDictionaryItemNode<string>>(
                 linkedLayout.GetItemLayoutSnapshot().Nodes);
             foreach (TreeLayoutGroup group in groups) {
                 Guid? oldParent;
                 IList<OrderedDictionaryItemNode<string>> oldSiblings;
-                OrderedDictionaryItemNode<string> old = FindNode(oldNodes2, group.Id, null,
+                OrderedDictionaryItemNode<string> old = FindNode(oldNodeList, group.Id, null,
                     out oldParent, out oldSiblings);
                 if (old == null || !old.IsGroup || old.Name == group.Name)
                     continue;

@@ -209,14 +209,14 @@ namespace APIs.Python.Model
                 }
                 result.Append(char.ToLowerInvariant(c));
             }
-            string result2 = result.ToString();
-            if (result2 == "step_number")
+            string pythonName = result.ToString();
+            if (pythonName == "step_number")
                 return "step_id";
-            if (result2.StartsWith("num_of_"))
-                return "number_of_" + result2.Substring("num_of_".Length);
-            if (result2.StartsWith("num_"))
-                return "number_of_" + result2.Substring("num_".Length);
-            return result2;
+            if (pythonName.StartsWith("num_of_"))
+                return "number_of_" + pythonName.Substring("num_of_".Length);
+            if (pythonName.StartsWith("num_"))
+                return "number_of_" + pythonName.Substring("num_".Length);
+            return pythonName;
         }
     }
 }
