@@ -193,16 +193,16 @@ namespace CaeMesh
                 IsOptimal = true;
                 double[] solution = null;
                 // three objectives in order: the count, the continuity, the scores
-                foreach (var objectives2 in new[] { objectives, continuingObjectives, sweptObjectives })
+                foreach (var stageObjectives in new[] { objectives, continuingObjectives, sweptObjectives })
                 {
-                    if (objectives2.Count == 0)
+                    if (stageObjectives.Count == 0)
                         continue;
-                    var columns2 = objectives2.Keys.ToArray();
+                    var stageColumns = stageObjectives.Keys.ToArray();
                     // the scores are solved within an absolute gap of one
-                    LpSolve.set_mip_gap(model, (byte)1, ReferenceEquals(objectives2, sweptObjectives) ?
+                    LpSolve.set_mip_gap(model, (byte)1, ReferenceEquals(stageObjectives, sweptObjectives) ?
                         1 : 1e-9);
-                    LpSolve.set_obj_fnex(model, columns2.Length,
-                        columns2.Select((column) => -objectives2[column]).ToArray(), columns2);
+                    LpSolve.set_obj_fnex(model, stageColumns.Length,
+                        stageColumns.Select((column) => -stageObjectives[column]).ToArray(), stageColumns);
                     int result = LpSolve.solve(model);
                     if (result != LpSolve.Optimal && result != LpSolve.SubOptimal)
                         // no result; what is in hand stays
@@ -210,11 +210,11 @@ namespace CaeMesh
                     IsOptimal = IsOptimal && result == LpSolve.Optimal;
                     solution = new double[variableCount];
                     LpSolve.get_variables(model, solution);
-                    var bestValue = columns2.Sum((column) => objectives2[column] * solution[column - 1]);
+                    var bestValue = stageColumns.Sum((column) => stageObjectives[column] * solution[column - 1]);
                     // goals within this tolerance are one result
-                    var tolerance = ReferenceEquals(objectives2, sweptObjectives) ? 0.0 : 0.5;
-                    var goals = columns2.Select((column) => objectives2[column]).ToArray();
-                    LpSolve.add_constraintex(model, columns2.Length, goals, columns2,
+                    var tolerance = ReferenceEquals(stageObjectives, sweptObjectives) ? 0.0 : 0.5;
+                    var goals = stageColumns.Select((column) => stageObjectives[column]).ToArray();
+                    LpSolve.add_constraintex(model, stageColumns.Length, goals, stageColumns,
                         LpSolve.GE, bestValue - tolerance);
                 }
                 return solution != null ? GetChoices(solution, columns) : null;

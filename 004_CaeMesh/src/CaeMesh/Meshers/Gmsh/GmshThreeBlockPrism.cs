@@ -205,11 +205,11 @@ namespace CaeMesh
             }
             for (int nodeId = 0; nodeId < numberOfBoundaryNodes; nodeId++)
             {
-                int side1;
+                int sideIndex;
                 int index;
-                bottomGrid.TryGetBoundaryNode(nodeId, out side1, out index);
+                bottomGrid.TryGetBoundaryNode(nodeId, out sideIndex, out index);
                 for (int j = 1; j < N; j++)
-                    tags[j, nodeId] = wallTags[side1][index, j];
+                    tags[j, nodeId] = wallTags[sideIndex][index, j];
             }
 
             IntPtr maxTag;
