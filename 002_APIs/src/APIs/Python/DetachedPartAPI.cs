@@ -34,8 +34,8 @@ namespace APIs.Python
                 return "None";
             if (value is string text)
                 return StringListAPI.ToDisplayString(text);
-            if (value is bool flag)
-                return flag ? "True" : "False";
+            if (value is bool boolean)
+                return boolean ? "True" : "False";
             if (value is double number)
                 return PythonValueConverter.ToRoundTripString(number);
             if (value is BaseAPI api)
