@@ -149,7 +149,7 @@ namespace PrePoMax.Rpc
         {
             if (value == null) _text.Append("null");
             else if (value is string text) WriteString(text);
-            else if (value is bool flag) _text.Append(flag ? "true" : "false");
+            else if (value is bool boolean) _text.Append(boolean ? "true" : "false");
             else if (value is IDictionary<string, object> dictionary)
             {
                 Open('{');

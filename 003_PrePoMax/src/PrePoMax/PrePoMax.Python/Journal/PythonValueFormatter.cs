@@ -86,7 +86,7 @@ namespace PrePoMax.Python.Journal
         public static string Format(object value)
         {
             if (value == null) return "None";
-            if (value is bool flag) return flag ? "True" : "False";
+            if (value is bool boolean) return boolean ? "True" : "False";
             if (value is string text) return Text(text);
             if (value is Enum) return Text(value.ToString());
             if (value is double || value is float || value is decimal)
