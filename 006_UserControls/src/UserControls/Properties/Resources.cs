@@ -2,7 +2,7 @@ using System.Drawing;
 
 namespace UserControls.Properties
 {
-    // The images of the controls. The first commit holds none: each is drawn as a plain glyph of what its button does.
+    // The images of the controls. The project holds no image files: each is drawn as a plain glyph of what its button does.
     internal static class Resources
     {
         #region Images
