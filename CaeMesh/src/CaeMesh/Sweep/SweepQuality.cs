@@ -1,17 +1,211 @@
-using CaeGlobals;
-using GmshCommon;
+using System;
+using System.Linq;
 
 namespace CaeMesh.Sweep
 {
-    public class SweepQualityBuffers
+    public static class SweepQuality
     {
-        /// <summary>Corner nodes of the element being measured.</summary>
-        public readonly int[] Nodes = new int[8];
+        public static void GetElementNodes(SweepMeshData data, int elementIndex, int bottomLayer, bool flip, int[] nodes)
+        {
+            int[] source = data.SourceElements[elementIndex];
+            int num = source.Length;
+            int num2 = (flip ? (bottomLayer + 1) : bottomLayer);
+            int num3 = (flip ? bottomLayer : (bottomLayer + 1));
+            for (int i = 0; i < num; i++)
+            {
+                nodes[i] = data.Index(num2, source[i]);
+                nodes[num + i] = data.Index(num3, source[i]);
+            }
+        }
 
-        public readonly double[] E1 = new double[3];
+        public static bool FillOrientedElementNodes(SweepMeshData data,
+                                                    int elementIndex,
+                                                    int bottomLayer,
+                                                    SweepQualityBuffers buffers)
+        {
+            int num = data.SourceElements[elementIndex].Length;
+            GetElementNodes(data, elementIndex, bottomLayer, false, buffers.Nodes);
+            if (SignedVolume(data.Coords, buffers, num) < 0.0)
+            {
+                GetElementNodes(data, elementIndex, bottomLayer, true, buffers.Nodes);
+                return true;
+            }
+            return false;
+        }
 
-        public readonly double[] E2 = new double[3];
+        public static bool ComputeOrientationFlip(SweepMeshData data)
+        {
+            double volume = 0.0;
+            SweepQualityBuffers buffers = new SweepQualityBuffers();
+            for (int i = 0; i < data.SourceElements.Length; i++)
+            {
+                GetElementNodes(data, i, 0, false, buffers.Nodes);
+                volume += SignedVolume(data.Coords, buffers, data.SourceElements[i].Length);
+            }
+            return volume < 0.0;
+        }
 
-        public readonly double[] E3 = new double[3];
+        public static double SignedVolume(double[] coords, SweepQualityBuffers buffers, int numSourceNodes)
+        {
+            int[] nodes = buffers.Nodes;
+            if (numSourceNodes == 3)
+            {
+                return TetraVolume(coords, buffers, nodes[0], nodes[1], nodes[2], nodes[3]) +
+                       TetraVolume(coords, buffers, nodes[1], nodes[2], nodes[3], nodes[4]) +
+                       TetraVolume(coords, buffers, nodes[2], nodes[3], nodes[4], nodes[5]);
+            }
+
+            double[] e1 = buffers.E1;
+            double[] e2 = buffers.E2;
+            double[] e3 = buffers.E3;
+            for (int i = 0; i < 3; i++)
+            {
+                e1[i] = coords[3 * nodes[1] + i] + coords[3 * nodes[2] + i] + coords[3 * nodes[6] + i] + coords[3 * nodes[5] + i] -
+                        (coords[3 * nodes[0] + i] + coords[3 * nodes[3] + i] + coords[3 * nodes[7] + i] + coords[3 * nodes[4] + i]);
+                e2[i] = coords[3 * nodes[3] + i] + coords[3 * nodes[2] + i] + coords[3 * nodes[6] + i] + coords[3 * nodes[7] + i] -
+                        (coords[3 * nodes[0] + i] + coords[3 * nodes[1] + i] + coords[3 * nodes[5] + i] + coords[3 * nodes[4] + i]);
+                e3[i] = coords[3 * nodes[4] + i] + coords[3 * nodes[5] + i] + coords[3 * nodes[6] + i] + coords[3 * nodes[7] + i] -
+                        (coords[3 * nodes[0] + i] + coords[3 * nodes[1] + i] + coords[3 * nodes[2] + i] + coords[3 * nodes[3] + i]);
+            }
+            return Determinant(e1, e2, e3) / 64.0;
+        }
+
+        public static double ScaledJacobian(double[] coords, SweepQualityBuffers buffers, int numSourceNodes)
+        {
+            int[] nodes = buffers.Nodes;
+            double[] e1 = buffers.E1;
+            double[] e2 = buffers.E2;
+            double[] e3 = buffers.E3;
+            bool wedge = numSourceNodes == 3;
+            int num = (wedge ? 6 : 8);
+            double num2 = double.MaxValue;
+            for (int i = 0; i < num; i++)
+            {
+                int to = nodes[i];
+                Subtract(coords, nodes[wedge ? _wedgeCorners[i, 0] : _hexaCorners[i, 0]], to, e1);
+                Subtract(coords, nodes[wedge ? _wedgeCorners[i, 1] : _hexaCorners[i, 1]], to, e2);
+                Subtract(coords, nodes[wedge ? _wedgeCorners[i, 2] : _hexaCorners[i, 2]], to, e3);
+                double num3 = Length(e1);
+                double num4 = Length(e2);
+                double num5 = Length(e3);
+                if (num3 <= 0.0 || num4 <= 0.0 || num5 <= 0.0)
+                {
+                    return 0.0;
+                }
+                double num6 = Determinant(e1, e2, e3) / (num3 * num4 * num5);
+                if (num6 < num2)
+                {
+                    num2 = num6;
+                }
+            }
+            return num2;
+        }
+
+        public static double MinQualityAroundNode(SweepMeshData data,
+                                                  SweepQualityBuffers buffers,
+                                                  int layer,
+                                                  int node,
+                                                  bool flip)
+        {
+            double num = double.MaxValue;
+            int num2 = Math.Max(0, layer - 1);
+            int num3 = Math.Min(data.NumLayers - 2, layer);
+            for (int i = data.NodeElementStart[node]; i < data.NodeElementStart[node + 1]; i++)
+            {
+                int index = (data.NodeElements[i]);
+                int num4 = data.SourceElements[index].Length;
+                for (int j = num2; j <= num3; j++)
+                {
+                    FillOrientedElementNodes(data, index, j, buffers);
+                    double num5 = ScaledJacobian(data.Coords, buffers, num4);
+                    if (num5 < num)
+                    {
+                        num = num5;
+                    }
+                }
+            }
+            return num;
+        }
+
+        public static void GetQualityRange(SweepMeshData data, bool flip, out double minimum, out double maximum, out int numInverted)
+        {
+            SweepQualityBuffers buffers = new SweepQualityBuffers();
+            minimum = double.MaxValue;
+            maximum = double.MinValue;
+            numInverted = 0;
+            for (int i = 0; i < data.SourceElements.Length; i++)
+            {
+                int num = data.SourceElements[i].Length;
+                for (int j = 0; j < data.NumLayers - 1; j++)
+                {
+                    FillOrientedElementNodes(data, i, j, buffers);
+                    double num2 = ScaledJacobian(data.Coords, buffers, num);
+                    if (num2 < minimum)
+                    {
+                        minimum = num2;
+                    }
+                    if (num2 > maximum)
+                    {
+                        maximum = num2;
+                    }
+                    if (num2 <= 0.0)
+                    {
+                        numInverted++;
+                    }
+                }
+            }
+            if (minimum == double.MaxValue)
+            {
+                minimum = 0.0;
+                maximum = 0.0;
+            }
+        }
+
+        private static double TetraVolume(double[] coords, SweepQualityBuffers buffers, int a, int b, int c, int d)
+        {
+            Subtract(coords, b, a, buffers.E1);
+            Subtract(coords, c, a, buffers.E2);
+            Subtract(coords, d, a, buffers.E3);
+            return Determinant(buffers.E1, buffers.E2, buffers.E3) / 6.0;
+        }
+
+        private static void Subtract(double[] coords, int to, int from, double[] result)
+        {
+            result[0] = coords[3 * to] - coords[3 * from];
+            result[1] = coords[3 * to + 1] - coords[3 * from + 1];
+            result[2] = coords[3 * to + 2] - coords[3 * from + 2];
+        }
+
+        private static double Length(double[] v)
+        {
+            return Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
+        }
+
+        private static double Determinant(double[] a, double[] b, double[] c)
+        {
+            return a[0] * (b[1] * c[2] - b[2] * c[1]) - a[1] * (b[0] * c[2] - b[2] * c[0]) + a[2] * (b[0] * c[1] - b[1] * c[0]);
+        }
+
+        private static readonly int[,] _hexaCorners = new int[,]
+        {
+            { 1, 3, 4 },
+            { 2, 0, 5 },
+            { 3, 1, 6 },
+            { 0, 2, 7 },
+            { 7, 5, 0 },
+            { 4, 6, 1 },
+            { 5, 7, 2 },
+            { 6, 4, 3 }
+        };
+
+        private static readonly int[,] _wedgeCorners = new int[,]
+        {
+            { 1, 2, 3 },
+            { 2, 0, 4 },
+            { 0, 1, 5 },
+            { 5, 4, 0 },
+            { 3, 5, 1 },
+            { 4, 3, 2 }
+        };
     }
 }
