@@ -1,5 +1,5 @@
 // Stand-in for Kitware's VTK wrapper (ActiViz, namespace Kitware.VTK), written from the calls in
-// vtkControl/src/vtkControl/SectionViewCap.cs and SectionViewHatch.cs.
+// 008_CaeGlobals/src/CaeGlobals/Section/SectionViewCap.cs and SectionViewHatch.cs.
 // vtkCellArray: a list of cells, each an array of point ids.
 using System.Collections.Generic;
 

@@ -1,5 +1,5 @@
 // Stand-in for Kitware's VTK wrapper (ActiViz, namespace Kitware.VTK), written from the calls in
-// vtkControl/src/vtkControl/SectionViewCap.cs and SectionViewHatch.cs.
+// 008_CaeGlobals/src/CaeGlobals/Section/SectionViewCap.cs and SectionViewHatch.cs.
 // vtkCleanPolyData: merges coincident points (tolerance 0), drops unused points, repeated ids
 // in a row and the degenerate lines (< 2 points) and polygons (< 3 points). Only the settings the
 // callers make are built: point merging on, no conversion of lines, polygons or strips.

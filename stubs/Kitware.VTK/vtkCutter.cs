@@ -1,5 +1,5 @@
 // Stand-in for Kitware's VTK wrapper (ActiViz, namespace Kitware.VTK), written from the calls in
-// vtkControl/src/vtkControl/SectionViewCap.cs and SectionViewHatch.cs.
+// 008_CaeGlobals/src/CaeGlobals/Section/SectionViewCap.cs and SectionViewHatch.cs.
 // vtkCutter: cuts the polygons of the input with the cut function plane at each contour value
 // (value = plane.EvaluateFunction, i.e. the distance along a unit normal) and gives line segments.
 // Points on a cut edge are shared; each segment runs along planeNormal x polygonNormal, so the

@@ -1,5 +1,5 @@
 // Stand-in for Kitware's VTK wrapper (ActiViz, namespace Kitware.VTK), written from the calls in
-// vtkControl/src/vtkControl/SectionViewCap.cs and SectionViewHatch.cs.
+// 008_CaeGlobals/src/CaeGlobals/Section/SectionViewCap.cs and SectionViewHatch.cs.
 // vtkDataSet: the base of the data sets; only vtkPolyData derives from it here.
 namespace Kitware.VTK
 {

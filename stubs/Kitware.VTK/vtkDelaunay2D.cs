@@ -1,5 +1,5 @@
 // Stand-in for Kitware's VTK wrapper (ActiViz, namespace Kitware.VTK), written from the calls in
-// vtkControl/src/vtkControl/SectionViewCap.cs and SectionViewHatch.cs.
+// 008_CaeGlobals/src/CaeGlobals/Section/SectionViewCap.cs and SectionViewHatch.cs.
 // vtkDelaunay2D: the plainest version the callers need - a Bowyer-Watson Delaunay triangulation of
 // the input points projected on z = 0 (projection plane mode 0) inside a large bounding triangle
 // whose triangles are dropped at the end (bounding triangulation off). The source lines are kept
