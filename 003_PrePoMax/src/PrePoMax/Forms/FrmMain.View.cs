@@ -187,9 +187,9 @@ namespace PrePoMax
             sb.AppendLine("solid " + partName);
             foreach (int elementId in part.Labels)
             {
-                int[] nodeIds = geometry.Elements[elementId].NodeIds;
-                if (nodeIds.Length < 3) continue;
                 FeElement element = geometry.Elements[elementId];
+                int[] nodeIds = element.NodeIds;
+                if (nodeIds.Length < 3) continue;
                 int[][] triangles = element is LinearQuadrilateralElement || element is ParabolicQuadrilateralElement ?
                                     new[] { new[] { 0, 1, 2 }, new[] { 0, 2, 3 } } : new[] { new[] { 0, 1, 2 } };
                 foreach (int[] triangle in triangles)
