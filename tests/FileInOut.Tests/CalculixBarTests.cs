@@ -1,3 +1,4 @@
+using CaeGlobals;
 using CaeModel;
 using FileInOut.Input;
 using FileInOut.Output;
@@ -63,6 +64,10 @@ namespace FileInOut.Tests
             FeModel opened = PmxFileReader.Read(pmxFileName, out object history);
             Assert.Equal(new[] { "pmx.new_model()" }, (List<string>)history);
             Assert.Equal(CalculixFileWriter.GetInpText(model), CalculixFileWriter.GetInpText(opened));
+            // A file holding a type that is not one of a model file is refused before its object is made
+            PmxFileWriter.Write(pmxFileName, model, new Version(1, 0));
+            CaeException exception = Assert.Throws<CaeException>(() => PmxFileReader.Read(pmxFileName, out history));
+            Assert.Contains("'System.Version' is not one", exception.Message);
         }
 
         #endregion

@@ -128,7 +128,7 @@ namespace PrePoMax
             {
                 List<Command> history;
                 using (FileStream stream = File.OpenRead(fileName))
-                    history = (List<Command>)new BinaryFormatter().Deserialize(stream);
+                    history = (List<Command>)new BinaryFormatter { Binder = new ModelFileBinder() }.Deserialize(stream);
                 New();
                 ReplayHistory(history);
                 _openedFileName = null;

@@ -19,7 +19,7 @@ namespace FileInOut.Input
             using (FileStream fileStream = File.OpenRead(fileName))
             using (GZipStream zipStream = new GZipStream(fileStream, CompressionMode.Decompress))
             {
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = new ModelFileBinder() };
                 if (!(formatter.Deserialize(zipStream) is string header) || header != PmxFileWriter.Header)
                     throw new CaeException("The file '" + fileName + "' is not a PrePoMax model file of this version.");
                 FeModel model = (FeModel)formatter.Deserialize(zipStream);
