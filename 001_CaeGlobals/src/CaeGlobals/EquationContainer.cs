@@ -84,7 +84,7 @@ namespace CaeGlobals
         private StringDoubleConverter GetConverter()
         {
             StringDoubleConverter converter = null;
-            if (_stringDoubleConverterType != null)
+            if (_stringDoubleConverterType != null && typeof(StringDoubleConverter).IsAssignableFrom(_stringDoubleConverterType))
                 converter = Activator.CreateInstance(_stringDoubleConverterType) as StringDoubleConverter;
             return converter ?? new StringDoubleConverter();
         }
