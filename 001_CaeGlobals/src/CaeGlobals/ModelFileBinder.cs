@@ -13,9 +13,8 @@ namespace CaeGlobals
         // Variables                                                                                                                
         private static readonly string[] _programAssemblyNames = { "CaeGlobals", "CaeMesh", "CaeModel", "CaeResults", "CaeJob",
                                                                    "FileInOut", "PrePoMax", "UserControls", "vtkControl" };
-        private static readonly string[] _frameworkAssemblyNames = { "mscorlib", "System", "System.Core" };
-        private static readonly string[] _frameworkTypeNames = { "System.Guid", "System.DateTime", "System.TimeSpan",
-                                                                 "System.Decimal", "System.Nullable`1", "System.Type",
+        private static readonly string[] _frameworkAssemblyNames = { "mscorlib", "System" };
+        private static readonly string[] _frameworkTypeNames = { "System.Guid", "System.Nullable`1", "System.Type",
                                                                  "System.UnitySerializationHolder", "System.OrdinalComparer",
                                                                  "System.Drawing.Color" };
 
